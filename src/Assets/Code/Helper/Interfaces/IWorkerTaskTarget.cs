@@ -1,0 +1,14 @@
+namespace FieldHospital
+{
+    public interface IWorkerTaskTarget
+    {
+        public BuildingRoom TargetRoom 
+        {
+            get; 
+        }
+        public int Owner 
+        {
+            get; 
+        }
+    }
+}

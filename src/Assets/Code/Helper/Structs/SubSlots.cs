@@ -1,0 +1,10 @@
+namespace FieldHospital
+{
+
+    [System.Serializable]
+    internal struct SubSlots
+    {
+        public SubHolderSlot subSlotRef;
+        public bool shouldBeActive;
+    }
+}

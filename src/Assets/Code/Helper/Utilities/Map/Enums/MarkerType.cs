@@ -1,0 +1,10 @@
+namespace FieldHospital
+{
+    public enum MarkerType
+    {
+        Location,   
+        Mission,    
+        Depot,      
+        Looting,    
+    }
+}

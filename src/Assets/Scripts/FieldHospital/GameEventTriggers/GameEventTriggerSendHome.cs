@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+
+namespace FieldHospital
+{
+    /// <summary>
+    /// Counts actions of sending personell home.
+    /// </summary>
+    public class GameEventTriggerSendHome : GameEventTrigger
+    {
+        public override GameEvent.TriggerType EnumType
+        {
+            get { return GameEvent.TriggerType.SendHome; }
+        }
+
+        private static List<KeyValuePair<string, Type>> InConnectors
+        {
+            get
+            {
+                return new List<KeyValuePair<string, Type>>
+                {
+                    new KeyValuePair<string, Type>("count", typeof(int))
+                };
+            }
+        }
+
+        protected override void InitializeInner(GameEventTrigger.ITriggerSource source)
+        {
+            Events.Gameplay.Train.OnSendHome += ChangeProgress;
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            Events.Gameplay.Train.OnSendHome -= ChangeProgress;
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using Base.Events.Generic;
+using FSM;
+
+namespace FieldHospital
+{
+	public class OnAdmissionTentInteriorCameraToggleNode : ActionNode, IEventNode
+	{
+		public OnAdmissionTentInteriorCameraToggleNode(NodeData data) : base(data)
+		{
+		}
+
+		public override void Begin()
+		{
+			base.Begin();
+			NodeThread.Current.SubscribeToEvent(Camera.OnCameraCustomStateChange, this, new Action(this.OnCameraCustomStateChange));
+		}
+
+		private void OnCameraCustomStateChange()
+		{
+			if (Camera.OnCameraCustomStateChange.lastParam != "AdmissionInterior")
+			{
+				return;
+			}
+			NodeThread.Current.UnsubscribeFromEvent(Camera.OnCameraCustomStateChange, this);
+			this.End();
+		}
+
+		public void OnGameSave()
+		{
+		}
+
+		public void OnGameLoaded()
+		{
+			NodeThread.Current.SubscribeToEvent(Camera.OnCameraCustomStateChange, this, new Action(this.OnCameraCustomStateChange));
+		}
+
+		private static string EditorType
+		{
+			get
+			{
+				return "FSM.ActionNodeEditor";
+			}
+		}
+	}
+}

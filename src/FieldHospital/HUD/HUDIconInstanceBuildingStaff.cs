@@ -1,0 +1,7 @@
+namespace FieldHospital
+{
+    public class HUDIconInstanceBuildingStaff : HUDIconInstanceBuildingSubselection
+    {
+
+    }
+}

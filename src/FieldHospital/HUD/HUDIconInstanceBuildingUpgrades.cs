@@ -1,0 +1,6 @@
+namespace FieldHospital
+{
+    public class HUDIconInstanceBuildingUpgrades : HUDIconInstanceBuildingSubselection
+    {
+    }
+}

@@ -1,0 +1,19 @@
+using UnityEngine;
+
+namespace FieldHospital
+{
+    public class HolderSlotAnimationsWatcher : MonoBehaviour
+    {
+        private HolderSlot _slot;
+
+        private void Awake()
+        {
+            _slot = GetComponent<HolderSlot>();
+        }
+
+        private void Update()
+        {
+            _slot.TryRefreshAnimations();
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using UnityEngine;
+using FSM;
+
+namespace FieldHospital {
+	///======================================================================
+	public class GetPOIAccessNode : ValueNodeBase {
+	///======================================================================
+		ActorSideDataPOI.POIAccessType accessType;
+
+	///----------------------------------------------------------------------
+		public GetPOIAccessNode( NodeData data ) : base( data ) {
+	///----------------------------------------------------------------------
+			accessType = (ActorSideDataPOI.POIAccessType)data.GetInt("EnumValue");
+
+		}
+	///----------------------------------------------------------------------
+		public override float GetNumber( string name = "" ) {
+	///----------------------------------------------------------------------
+			var SourcePOI	= GetLinkedObject( "poi" ) as ActorSideDataPOI;
+			return SourcePOI.GetPOIAccess( accessType );
+		}
+		static string EditorType => "FSM.ValueNodeEditorBase";
+		static List<KeyValuePair<string, System.Type>> InConnectors {
+			get {
+				List<KeyValuePair<string, System.Type>> types = new List<KeyValuePair<string, System.Type>>();
+				types.Add( new KeyValuePair<string, System.Type>( "poi", typeof( ActorSideDataPOI ) ) );
+				return types;
+			}
+		}
+		static List<KeyValuePair<string, System.Type>> OutConnectors {
+			get {
+				List<KeyValuePair<string, System.Type>> types = new List<KeyValuePair<string, System.Type>>();
+				types.Add( new KeyValuePair<string, System.Type>( "access", typeof( float ) ) );
+				return types;
+			}
+		}
+		static bool EditorOnly => true;
+		static System.Type EnumPicker => typeof(ActorSideDataPOI.POIAccessType);
+		static bool SimpleConnectors => true;
+	}
+}

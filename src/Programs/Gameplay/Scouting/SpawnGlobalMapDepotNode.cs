@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FSM;
+using static Events.Gameplay.Scouting;
+
+namespace FieldHospital
+{
+    public class SpawnGlobalMapDepotNode : ActionNode, IEventNode
+    {
+        private readonly int _count;
+        private Actor truck;
+        private string region;
+        private string segment;
+
+        public SpawnGlobalMapDepotNode(NodeData data) : base(data) {
+            _count = data.GetInt("Count");
+        }
+
+        public void OnGameLoaded()
+        {
+            Load(out truck);
+            Load(out region, "region");
+            Load(out segment, "segment");
+
+            if (truck != null)
+            {
+                NodeThread.Current.SubscribeToEvent(OnDepotFetchTruck, this, OnFetchTruck);
+            }
+            else
+            {
+                NodeThread.Current.SubscribeToEvent(OnDepotFetchTruck, this, OnSendTruck);
+            }
+
+            
+        }
+
+        public void OnGameSave()
+        {
+        }
+
+        protected override void CreateEvents()
+        {
+            base.CreateEvents();
+
+            _events["OnTruckFetch"] = new List<Action>();
+            _events["OnProductionStart"] = new List<Action>();
+        }
+
+        protected override void CreateActions()
+        {
+            base.CreateActions();
+            _actions["despawn"] = new Action(this.Despawn);
+        }
+
+        public override void Begin()
+        {
+            base.Begin();
+
+            string depotName = GetLinkedString("name");
+            string description = GetLinkedString("description");
+            region = GetLinkedString("region");
+            segment = GetLinkedString("segment");
+
+            Save(region, "region");
+            Save(segment, "segment");
+
+            int medkitAmount = 0;
+            int foodAmount = 0;
+            int alcoholAmount = 0;
+            int physicalMedicineAmount = 0;
+            int chemicalMedicineAmount = 0;
+            int psychologicalMedicineAmount = 0;
+
+            for (int lootCounter = 0; lootCounter < _count; lootCounter++)
+            {
+                string lootName = GetLinkedString(Node.PARAM[lootCounter]);
+                int lootValue = (int)GetLinkedNumber(Node.PARAM_OUT[lootCounter]);
+
+                switch (lootName)
+                {
+                    case "food":
+                        foodAmount = lootValue;
+                        break;
+                    case "alcohol":
+                        alcoholAmount = lootValue;
+                        break;
+                    case "physical_medicine":
+                        physicalMedicineAmount = lootValue;
+                        break;
+                    case "chemical_medicine":
+                        chemicalMedicineAmount = lootValue;
+                        break;
+                    case "psychological_medicine":
+                        psychologicalMedicineAmount = lootValue;
+                        break;
+                    default:
+                        medkitAmount = lootValue;
+                        break;
+                }
+            }
+
+            GlobalMapManager.SpawnDepot(new GlobalMapManager.GlobalMapDepot(depotName,
+                description,
+                region,
+                segment,
+                medkitAmount,
+                foodAmount,
+                alcoholAmount,
+                physicalMedicineAmount,
+                chemicalMedicineAmount,
+                psychologicalMedicineAmount));
+
+            NodeThread.Current.SubscribeToEvent(OnDepotSendTruck, this, OnSendTruck);
+
+
+            End();
+        }
+
+        public override object GetObject(string name = "")
+        {
+            Load(out object agent);
+            return agent;
+        }
+
+        private void OnSendTruck()
+        {
+            if (OnLocationReached.lastParam != truck)
+            {
+                return;
+            }
+
+            truck = GlobalMapManager.FindVehicleInDepot(region, segment);
+            NodeThread.Current.UnsubscribeFromEvent(OnDepotSendTruck, (Node)this);
+            NodeThread.Current.SubscribeToEvent(OnDepotCancelTruck, this, OnCancelTruck);
+            NodeThread.Current.SubscribeToEvent(OnDepotFetchTruck, this, OnFetchTruck);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnProductionStart, this, OnProductionStart);
+        }
+
+        private void OnCancelTruck()
+        {
+            if (OnDepotCancelTruck.lastParam1 != region && OnDepotCancelTruck.lastParam1 != segment)
+                return;
+
+            truck = null;
+
+            NodeThread.Current.UnsubscribeFromEvent(OnDepotCancelTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(OnDepotFetchTruck, (Node)this);
+        }
+
+        private void OnFetchTruck()
+        {
+            if (OnDepotFetchTruck.lastParam1 != region && OnDepotFetchTruck.lastParam1 != segment)
+            {
+                return;
+            }
+                
+
+            NodeThread.Current.UnsubscribeFromEvent(OnDepotFetchTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(OnDepotCancelTruck, (Node)this);
+            RaiseEvent("OnTruckFetch");
+        }
+
+        private void OnProductionStart()
+        {
+            if (Events.Gameplay.Scouting.OnProductionStart.lastParam != truck)
+                return;
+
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnProductionStart, (Node)this);
+            RaiseEvent("OnProductionStart");
+        }
+
+        private void Despawn()
+        {
+            GlobalMapManager.DespawnDepot(region, segment);
+        }
+
+        public static bool EditorOnly => true;
+    }
+}

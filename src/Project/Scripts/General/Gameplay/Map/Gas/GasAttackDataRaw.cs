@@ -1,0 +1,34 @@
+using System;
+
+namespace FieldHospital
+{
+	[Serializable]
+	public struct GasAttackDataRaw
+	{
+		public ArtilleryArea arA;
+
+		public ArtilleryArea.ArtilleryAreaType rTp;
+		public Base.StringIntPair[] wnd;
+		public int cpT;
+		public bool enm;
+		public float dur;
+		public int cpA;
+		public float tim;
+		public int neS;
+		public GasPoint.GasPointDataRaw[] gaP;
+
+		public GasAttackDataRaw(GasAttack data)
+		{
+			arA = data.artilleryArea;
+			rTp = data.artilleryAreaType;
+			wnd = data.wounds.Serialize();
+			cpT = data.cpToAffect;
+			enm = data.shouldAffectEnemy;
+			dur = data.duration;
+			cpA = data.cpAffected;
+			tim = data.timePassed;
+			neS = data.nextSalve;
+			gaP = data.GetGasPointsData();
+		}
+	}
+}

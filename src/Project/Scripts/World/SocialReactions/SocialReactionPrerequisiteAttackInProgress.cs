@@ -1,0 +1,10 @@
+namespace FieldHospital
+{
+	public class SocialReactionPrerequisiteAttackInProgress : SocialReactionPrerequisiteAttackInProgressBase
+	{
+		public override bool Meets()
+		{
+			return Met;
+		}
+	}
+}

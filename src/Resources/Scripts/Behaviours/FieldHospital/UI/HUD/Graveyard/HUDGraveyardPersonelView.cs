@@ -1,0 +1,7 @@
+using UnityEngine;
+namespace FieldHospital
+{
+    public class HUDGraveyardPersonelView : HUDCardPersonelView
+    {
+    }
+}

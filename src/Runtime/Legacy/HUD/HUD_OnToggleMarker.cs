@@ -1,0 +1,21 @@
+using UnityEngine;
+
+namespace FieldHospital
+{
+    public class OnToggleMarker : MonoBehaviour
+    {
+        [SerializeField] private string marker;
+
+        private string Marker => !string.IsNullOrEmpty(marker) ? marker : name;
+
+        private void OnEnable()
+        {
+            Events.Gameplay.Flow.OnToggleMarker(Marker, true);
+        }
+
+        private void OnDisable()
+        {
+            Events.Gameplay.Flow.OnToggleMarker(Marker, false);
+        }
+    }
+}

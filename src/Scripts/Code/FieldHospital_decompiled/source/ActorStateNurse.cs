@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using Base;
+using static Base.GameData;
+
+namespace FieldHospital
+{
+	public class ActorStateNurse : ActorStateEffect
+	{
+		public override string Type => "nurse";
+
+		protected override void OnDispose()
+		{
+		}
+
+		protected override void OnFire(List<string> parameters)
+		{
+		}
+
+		protected override void OnRareUpdate(int count)
+		{
+			ActorBuilding actorBuilding = State.Owner as ActorBuilding;
+			float num = ((Actor.GetParam("ready_for_operation") == -1f) ? 0f : actorBuilding.GetParamWithRoomMultiplicative("at_hp_slow"));
+			float num2 = 1f;
+			int num3 = actorBuilding.Holder.CountActorsInside(null, SlotType.HolderCapacityOverflow);
+			for (int i = 0; i < num3; i++)
+			{
+				num2 *= 1f - Etc.admission_modifiers.overflow_penalty_float;
+			}
+			Actor.SetParamModifier("nurse_hp_depletion_resistance", 100f * num * num2);
+		}
+	}
+}

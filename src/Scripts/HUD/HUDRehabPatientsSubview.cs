@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.Text;
+using Base;
+using TMPro;
+using UnityEngine;
+
+namespace FieldHospital;
+
+public class HUDRehabPatientsSubview : HUDCardView
+{
+	[SerializeField]
+	private HUDRehabPatientDetails detailsView;
+
+	[SerializeField]
+	private TMP_Text counterBeds;
+
+	private StringBuilder _bedBuilder;
+
+	private ActorBuilding RehabTent => (SubParent as HUDBuildingView).Building;
+
+	private void Awake()
+	{
+		_bedBuilder = new StringBuilder(5);
+		_bedBuilder.Append("00/00");
+	}
+
+	public override void Activate()
+	{
+		base.Activate();
+		RefreshPatientsList();
+	}
+
+	protected override void OnActivate()
+	{
+		base.OnActivate();
+		Events.Player.Controls.OnAIBehaviourCreated += OnBehaviourAssigned;
+		Events.ActorsHolder.OnEnter += OnEnterLeaveHolder;
+		Events.ActorsHolder.OnLeave += OnEnterLeaveHolder;
+		Events.Gameplay.Wounded.OnRehabFinished += OnRehabFinished;
+	}
+
+	protected override void OnDeactivate()
+	{
+		base.OnDeactivate();
+		Events.Player.Controls.OnAIBehaviourCreated -= OnBehaviourAssigned;
+		Events.ActorsHolder.OnEnter -= OnEnterLeaveHolder;
+		Events.ActorsHolder.OnLeave -= OnEnterLeaveHolder;
+		Events.Gameplay.Wounded.OnRehabFinished -= OnRehabFinished;
+	}
+
+	public void RefreshPatientsList()
+	{
+		ClearElements();
+		List<ActorHuman> elements = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+		RehabTent.Holder.FetchActorsInsideWithJob(string.Empty, ref elements, SlotType.Static, state: false);
+		foreach (ActorHuman item in elements)
+		{
+			if (!item.IsJob("nurse"))
+			{
+				(SpawnCard(false) as HUDPatientRehabCard).AssignPatient(item);
+			}
+		}
+		SortCards();
+		ObjectPool.ReturnToGenericPool(elements);
+	}
+
+	public override void SortCards()
+	{
+		base.SortCards();
+		int num = RehabTent.Holder.CountActorsInside(string.Empty, SlotType.Static, useFilter: false, "", 0f, inverseFilter: false, "", "");
+		int num2 = RehabTent.Holder.CountActorsInside("nurse", SlotType.Static, useFilter: false, "", 0f, inverseFilter: false, "", "");
+		num -= num2;
+		int availableSlotsCount = RehabTent.Holder.GetAvailableSlotsCount(string.Empty, false, SlotType.Patient, 0, false);
+		TextUtility.FillIntToStringBuilder(_bedBuilder, num, 0, 1, false, ' ');
+		TextUtility.FillIntToStringBuilder(_bedBuilder, availableSlotsCount, 3, 4, false, ' ');
+		counterBeds.SetText(_bedBuilder);
+	}
+
+	protected override void OnCardAction_Inner(HUDCard card)
+	{
+		base.OnCardAction_Inner(card);
+		HUDPatientRehabCard hUDPatientRehabCard = card as HUDPatientRehabCard;
+		detailsView.AssignPatient(hUDPatientRehabCard.Patient);
+		SubParent.ActivateSubView(detailsView);
+	}
+
+	private void OnEnterLeaveHolder(ActorHolder holder, ActorHuman human)
+	{
+		if (!human.IsHealthy())
+		{
+			RefreshPatientsList();
+		}
+	}
+
+	private void OnBehaviourAssigned(AIBehaviour behaviour)
+	{
+		if (behaviour.Owner == 0 && behaviour.Type == BehaviourType.IdentifyWounded)
+		{
+			RefreshPatientsList();
+		}
+	}
+
+	private void OnRehabFinished(ActorHuman patient)
+	{
+		RefreshPatientsList();
+	}
+}

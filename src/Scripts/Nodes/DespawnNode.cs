@@ -1,0 +1,40 @@
+using FSM;
+
+namespace FieldHospital
+{
+    public class DespawnNode : ActionNode
+    {
+        public DespawnNode(NodeData data) : base(data)
+        {
+        }
+
+        public override void Begin()
+        {
+            base.Begin();
+
+            var actor = GetLinkedObject("actor") as Actor;
+
+            // Validate:
+            if (actor)
+            {
+                actor.KillActor(true);
+            }
+            End();
+        }
+
+        #region Editor Interface
+
+        static string EditorType => "FSM.ActionNodeEditor";
+
+        static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Type>> InConnectors
+        {
+            get
+            {
+                var result = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Type>>();
+                result.Add(new System.Collections.Generic.KeyValuePair<string, System.Type>("actor", typeof(Actor)));
+                return result;
+            }
+        }
+        #endregion Editor Interface
+    }
+}

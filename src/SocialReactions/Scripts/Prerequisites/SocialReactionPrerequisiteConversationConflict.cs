@@ -1,0 +1,24 @@
+namespace FieldHospital
+{
+    public class SocialReactionPrerequisiteConversationConflict : MultipleActorsSocialReactionPrerequisite
+    {
+        private readonly string actorTrait;
+        private readonly string otherActorTrait;
+        public SocialReactionPrerequisiteConversationConflict(string trait, string otherTrait)
+        {
+            actorTrait = trait;
+            otherActorTrait = otherTrait;
+        }
+
+        public override bool Meets(ActorHuman actorHuman, ActorHuman otherHuman)
+        {
+            if (otherHuman == null)
+            {
+                return false;
+            }
+
+            return actorHuman.CheckContainTrait(otherActorTrait) && otherHuman.CheckContainTrait(actorTrait) &&
+                   actorHuman.HasTraitConflict(otherHuman);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FieldHospital
+{
+    public class SocialReactionPrerequisiteNoAttackInProgress : SocialReactionPrerequisiteAttackInProgressBase
+    {
+        public override bool Meets()
+        {
+            return !Met;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FieldHospital
+{
+    public class SocialReactionPrerequisiteStory : NoActorsSocialReactionPrerequisite
+    {
+        public override bool Meets()
+        {
+            return true;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Melravex.Graphic
+{
+	public class PathAsset : ScriptableObject
+	{
+		
+	}
+}
