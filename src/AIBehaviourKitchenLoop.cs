@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using Base;
 using static Base.GameData;
-using Events.Actors.States;
 using FSM;
 using UnityEngine;
 
@@ -58,7 +57,7 @@ namespace FieldHospital {
 				feedingTimes.Add((int)f);
 				feedingTimeCounter.Add(0);
 			}
-			OnOwnerChange.Subscribe(AssignNextActorTick);
+			Events.Actors.States.OnOwnerChange.Subscribe(AssignNextActorTick);
 
 			if (GameSave.LoadPending) {
 				nextFeedingTickIndex = 0;
@@ -78,7 +77,7 @@ namespace FieldHospital {
 			ObjectPool.ReturnToGenericPool(feedingTimeCounter);
 			ObjectPool.ReturnToGenericPool(feedingTimes);
 			nextFeedingTickIndex = -1;
-			OnOwnerChange.Unsubscribe(AssignNextActorTick);
+			Events.Actors.States.OnOwnerChange.Unsubscribe(AssignNextActorTick);
 		}
 
 		private void AssignNextActorTick(Actor actor = null) {
@@ -264,7 +263,7 @@ namespace FieldHospital {
 						if (actor.HasState("starvation"))
 							actor.RemoveState("starvation");
 
-						OnMeal.Invoke(actor);
+						Events.Actors.States.OnMeal.Invoke(actor);
 
 						if (namnam == 0) {
 							float foodCost = actor.GetParam("food_consumption");

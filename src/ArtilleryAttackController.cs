@@ -134,7 +134,7 @@ namespace FieldHospital {
         if (_attacks[i].ShouldBeFinished) {
           _attacks.RemoveAt(i);
           if (_attacks.Count == 0) {
-            Events.Gameplay.Map.OnArtilleryFinished();
+            Events.Gameplay.Map.OnArtilleryFinished.Invoke();
           }
         }
       }
@@ -170,7 +170,7 @@ namespace FieldHospital {
     private void Strike(Vector3 pos, Actor target, float radius, out int hitParam, StrikeType type) {
 		hitParam = 2;
 		_struckPositions.Add(pos);
-		Events.Gameplay.Map.OnShellImpact(pos, type);
+		Events.Gameplay.Map.OnShellImpact.Invoke(pos, type);
 		if (!RTSCamera.GameCamera.isActiveAndEnabled || RTSCamera.IsVisible(pos)) {
 			var explosion = ObjectPool.GetFromPool(explosionEffect).Parent.transform;
 			explosion.position   = pos;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Base;
-using Melravex.UI;
 using UnityEngine;
 using UnityEngine.Video;
 using Random = UnityEngine.Random;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Base;
 using Base.Events;
-using Events;
+using static FieldHospital.Events;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

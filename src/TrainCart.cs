@@ -1,6 +1,6 @@
 using System;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

@@ -770,7 +770,7 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 		return null;
 	}
 
-	public float GetCreationSpeed(string resource, bool countActorsOnTheWay)
+	public float GetCreationSpeed(string resource, bool countActorsOnTheWay = false)
 	{
 		CreationInstance creationInstance = FindCreationInstance(resource);
 		if (creationInstance != null)

@@ -1236,7 +1236,7 @@ namespace FieldHospital
                         Traits.RemoveAt(i);
                         traitTimes.Remove(traitId);
 
-                        Events.Actors.States.OnTraitRemoved(traitId, this);
+                        Events.Actors.States.OnTraitRemoved.Invoke(traitId, this);
                     }
                 }
             }
@@ -1509,7 +1509,7 @@ namespace FieldHospital
 
             if (param == "ConsideredCivilian" && value > 0.5f)
             {
-                Events.Actors.States.OnMadeCivilian(this);
+                Events.Actors.States.OnMadeCivilian.Invoke(this);
             }
         }
 
@@ -1585,7 +1585,7 @@ namespace FieldHospital
                 traitTimes.Add(traitID, 0);
             }
 
-            Events.Actors.States.OnTraitAdded(trait.ID, this);
+            Events.Actors.States.OnTraitAdded.Invoke(trait.ID, this);
 
             if (trait.ContainEffect("energy_pool_size", ActorTrait.EffectPurpose.Neutral))
                 stats[1].maxValue += (int)trait.GetEffectValue("energy_pool_size", ActorTrait.EffectPurpose.Neutral);
@@ -1606,7 +1606,7 @@ namespace FieldHospital
                 traitTimes.Remove(traitID);
             }
 
-            Events.Actors.States.OnTraitRemoved(traitID, this);
+            Events.Actors.States.OnTraitRemoved.Invoke(traitID, this);
 
             if (trait.ContainEffect("energy_pool_size", ActorTrait.EffectPurpose.Neutral))
                 stats[1].maxValue -= (int)trait.GetEffectValue("energy_pool_size", ActorTrait.EffectPurpose.Neutral);

@@ -50,7 +50,7 @@ namespace FieldHospital
                 return engiDepot;
             }
         }
-        private float upgradeSpeedMod => EngiDepot.GetParamMod(nameof(FinalParams.construction_time));
+        private float upgradeSpeedMod => EngiDepot.GetParamMod("construction_time");
         
         public IEnumerable<ActorHuman> ActorsInside => _actorsInside;
         public int ActorsInsideCount => _actorsInside.Count;
@@ -1439,7 +1439,7 @@ namespace FieldHospital
 
         public void RepairDamage()
         {
-            Events.Gameplay.Workers.OnTaskCreated.Invoke(this, "repair");
+            Events.Gameplay.Workers.OnTaskCreated.Invoke(this, "repair", null);
         }
 
         public bool IncreaseConstructionProgress(string upgrade, float add)

@@ -249,11 +249,11 @@ namespace FieldHospital
 
                 if (Player.Metadata[UpgradeKey] == 1)
                 {
-                    Events.Building.Upgrade.OnButtonUpdate(1, UpgradeKey);
+                    Events.Building.Upgrade.OnButtonUpdate.Invoke(1, UpgradeKey);
                 }
                 else
                 {
-                    Events.Building.Upgrade.OnButtonUpdate(0, UpgradeKey);
+                    Events.Building.Upgrade.OnButtonUpdate.Invoke(0, UpgradeKey);
                 }
             }
 

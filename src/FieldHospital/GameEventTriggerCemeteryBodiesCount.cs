@@ -17,7 +17,7 @@ namespace FieldHospital {
             var player = Base.PlayersManager.GetPlayerAgent(0) as PlayerHuman;
             cemetery = player.Actors.FindBuilding("cemetery").Holder;
 
-            var actorsCount = cemetery.CountActorsInside(slotsInside:SlotType.Dead);
+            var actorsCount = cemetery.CountActorsInside(null, SlotType.Dead);
             if (AutoComplete(actorsCount)) {
                 return;
             }

@@ -39,7 +39,7 @@ namespace FieldHospital
 
         private void Refresh()
         {
-            PlayerHuman player = Base.PlayersManager.GetPlayerAgent<PlayerHuman>((int)Owner.Player);
+            PlayerHuman player = Base.PlayersManager.GetPlayerAgent<PlayerHuman>(PlayerID.Human);
 
             int count = 0;
             foreach (string j in jobs)

@@ -73,7 +73,7 @@ namespace FieldHospital
 
         private void OnBuildingChanged()
         {
-            PlayerGameAgent player = PlayersManager.GetPlayerAgent((int)Owner.Player) as PlayerHuman;
+            PlayerGameAgent player = PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerHuman;
             if (!player)
                 return;
 
@@ -90,7 +90,7 @@ namespace FieldHospital
 
         private void OnActorStateChange(Actor actor = null)
         {
-            PlayerGameAgent player = PlayersManager.GetPlayerAgent((int)Owner.Player) as PlayerHuman;
+            PlayerGameAgent player = PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerHuman;
 
             int count = 0;
             foreach (string j in jobs)

@@ -66,7 +66,7 @@ namespace FieldHospital
 
         private void OnActorStateChange(Actor actor = null)
         {
-            PlayerGameAgent player = PlayersManager.GetPlayerAgent((int)Owner.Player) as PlayerHuman;
+            PlayerGameAgent player = PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerHuman;
             if (!player)
                 return;
 

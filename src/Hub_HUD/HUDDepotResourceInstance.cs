@@ -41,7 +41,7 @@ namespace FieldHospital
             if (!gameObject.activeSelf)
                 return;
 
-            PlayerGameAgent player = PlayersManager.GetPlayerAgent((int)Owner.Player) as PlayerGameAgent;
+            PlayerGameAgent player = PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerGameAgent;
 
             List<ActorBuilding> depots = ObjectPool.GetFromGenericPool<List<ActorBuilding>>();
             player.Actors.GetAllBuildings(ref depots, "");

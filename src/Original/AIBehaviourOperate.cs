@@ -1641,7 +1641,7 @@ namespace FieldHospital
                             args.Add(healed);
                             patient.AddState("reappear_trauma", 
                                 playerAgent.Actors.GetReappearTimeInMinutes(healed), 
-                                args: args);
+                                paramOverride: args);
 
                             ObjectPool.ReturnToGenericPool(args);
                         }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Base.Events.Generic;
+using static Base.Events.Generic;
 using FSM;
 using UnityEngine;
 

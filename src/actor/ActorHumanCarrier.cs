@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.AI;
 using static Base.GameData;
-using Events;
+using static FieldHospital.Events;
 using UnityEngine.Serialization;
 
 namespace FieldHospital

@@ -430,7 +430,7 @@ namespace FieldHospital
             {
                 return;
             }
-            if (DayTimeController.targetRainState == DayTimeController.RainStates.NoRain)
+            if (DayTimeController.targetRainState == DayTimeController.RainStates.None)
             {
                 return;
             }

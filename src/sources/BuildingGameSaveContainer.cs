@@ -135,7 +135,7 @@ namespace FieldHospital
 				{
 					buildings.Add(b);
 					buildingsData.Add(bd);
-					b.ChangeStat( Actor.StatType.HP, bd.hp, true, false );
+					b.ChangeStat( ActorStatType.Health, bd.hp, true, false );
 					for ( int j = 0; j < bd.rms.Length; ++j )
 					{
 						BuildingData.RoomData rd = bd.rms[j];

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using UnityEngine;
 
 namespace FieldHospital
@@ -164,7 +164,7 @@ namespace FieldHospital
 				if ( b != null )
 				{
 					buildings.Add(b);
-					b.ChangeStat( Actor.StatType.HP, bd.hp, true, false );
+					b.ChangeStat( ActorStatType.Health, bd.hp, true, false );
 					for ( int j = 0; j < bd.rms.Length; ++j )
 					{
 						BuildingGameSaveContainer.BuildingData.RoomData rd = bd.rms[j];
@@ -231,9 +231,9 @@ namespace FieldHospital
 						{
 							ActorHuman ah = pl.Actors.CreateActor( a.j, a.fNm, a.lNm, IconContainer.FindIcon(a.fac), 
 								a.dsc, (ActorHuman.Race)a.rac, new List<string>(a.trt), a.pl, null, null, -1, 0, false );
-							ah.ChangeStat( Actor.StatType.Energy, ah.EnergyMax, true, false );
+							ah.ChangeStat( ActorStatType.Energy, ah.EnergyMax, true, false );
 							actors.Add( ah );
-							ah.ChangeStat( Actor.StatType.HP, a.hp, true, false );
+							ah.ChangeStat( ActorStatType.Health, a.hp, true, false );
 							ah.SetIndex( a.id );
 							//Animators
 							ah.DeserializeAdInformation( a.adI, a.adO, a.adS, a.trtT );

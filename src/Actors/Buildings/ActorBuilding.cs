@@ -1,9 +1,8 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Base;
-using Holders;
-using Base.GameData;
-using Base.Events.Generic;
+using static Base.GameData;
+using static Base.Events.Generic;
 using FMODUnity;
 using System.Linq;
 using System;
@@ -256,7 +255,7 @@ namespace FieldHospital {
 
 		public int RoomsCount => _allRooms.Count;
 
-		public BuildingRoom GetRoom(int index, bool alsoInactive = false) {
+		public BuildingRoom GetRoom(int index = 0, bool alsoInactive = false) {
 			int count = RoomsCount;
 			if (index < 0 || index >= count) return null;
 			return alsoInactive ? _allRooms[index] : _allRooms[index];
@@ -307,8 +306,8 @@ namespace FieldHospital {
 		}
 
 		public void DesaturateCurrentOnRoom() {
-			if (_roomSelected == -1) { Events.Generic.Visual.OnDesaturateViewOff.Invoke(); return; }
-			if (GetDesaturationRadius() > 0.1f) Events.Generic.Visual.OnDesaturateViewOn.Invoke(GetDesaturationRoot(_roomSelected), GetDesaturationRadius(_roomSelected));
+			if (_roomSelected == -1) { Base.Events.Generic.Visual.OnDesaturateViewOff.Invoke(); return; }
+			if (GetDesaturationRadius() > 0.1f) Base.Events.Generic.Visual.OnDesaturateViewOn.Invoke(GetDesaturationRoot(_roomSelected), GetDesaturationRadius(_roomSelected));
 		}
 
 		public void FocusCameraOnCurrentRoom() {

@@ -111,9 +111,9 @@ namespace FieldHospital {
 
             }
             //Next several lines probably a better place would be in ActorHuman script
-            if (_footstepID == FootstepID.Dirt && DayTimeController.targetRainState != WeatherState.NONE)
+            if (_footstepID == FootstepID.Dirt && DayTimeController.targetRainState != DayTimeController.RainStates.None)
                 _footstepID = FootstepID.Mud;
-            if (_actor.ActorContaining == null && DayTimeController.targetSnowState != WeatherState.NONE)
+            if (_actor.ActorContaining == null && DayTimeController.targetSnowState != DayTimeController.RainStates.None)
                 _footstepID = FootstepID.Snow;
             
         }

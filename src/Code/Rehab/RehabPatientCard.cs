@@ -7,7 +7,6 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.VFX;
-using WSUISpatialNavigation;
 
 namespace FieldHospital
 {

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Text;
 using TMPro;
 using UnityEngine;
-using WSUISpatialNavigation;
 
 namespace FieldHospital
 {
@@ -64,8 +63,8 @@ namespace FieldHospital
                     else
                         cantUseBoxKey = UNIT_BOX;
 
-                    var promptData = new GenericEvents.ImagePromptHolder.ImagePromptData(card.Patient.ToStringShort(), "", GameData.Lang[cantUseBoxKey], card.Patient.Face);
-                    Events.Generic.ImagePrompt.OnOpen.Invoke(card.Patient.ToStringShort(), promptData);
+                    var promptData = new Base.GenericEvents.ImagePromptHolder.ImagePromptData(card.Patient.ToStringShort(), "", GameData.Lang[cantUseBoxKey], card.Patient.Face);
+                    Base.Events.Generic.ImagePrompt.OnOpen.Invoke(card.Patient.ToStringShort(), promptData);
                 }
                 return false;
             }

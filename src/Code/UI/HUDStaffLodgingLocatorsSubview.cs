@@ -61,7 +61,7 @@ namespace FieldHospital
         {
             base.SortCards();
             int num1 = this.StaffLodging.Holder.CountActorsInside(this.jobView, SlotType.Worker);
-            int availableSlotsCount = this.StaffLodging.Holder.GetAvailableSlotsCount(this.jobView, slotType: SlotType.Worker);
+            int availableSlotsCount = this.StaffLodging.Holder.GetAvailableSlotsCount(this.jobView, type: SlotType.Worker);
             this._bedBuilder.FillIntToStringBuilder(num1, 0, 1);
             this._bedBuilder.FillIntToStringBuilder(availableSlotsCount, 3, 4);
             this.counterBeds.SetText(this._bedBuilder);

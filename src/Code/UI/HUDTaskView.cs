@@ -81,7 +81,7 @@ namespace FieldHospital
           int time)
         {
             this.taskType = HUDTaskView.TaskType.customTask;
-            this.preparedWorkersView.Initialize(this, title, objective, requiredJobs, (float)time);
+            this.preparedWorkersView.Initialize(this, title, objective, requiredJobs, time);
             if (this.workersPlaces.Count > 0)
                 this.ResetAssigment();
             foreach (string job in requiredJobs.Keys)
@@ -94,7 +94,7 @@ namespace FieldHospital
             this.taskType = HUDTaskView.TaskType.engineeringTask;
             this.requiredJobs = ObjectPool.GetFromGenericPool<Dictionary<string, int>>();
             this.requiredJobs.Add("engineer", 1);
-            this.preparedWorkersView.Initialize(this, title, objective, this.requiredJobs, (float)time);
+            this.preparedWorkersView.Initialize(this, title, objective, this.requiredJobs, time);
             if (this.workersPlaces.Count > 0)
                 this.ResetAssigment();
             this.PopulateWorkerPlaces("engineer", isOneJob: true);
@@ -205,7 +205,7 @@ namespace FieldHospital
 
         public void CloseTaskView()
         {
-            Events.UI.Other.OnTaskViewClose();
+            Events.UI.Other.OnTaskViewClose.Invoke();
             this.Deactivate();
         }
 
@@ -433,7 +433,7 @@ namespace FieldHospital
         private void RefreshNavigateOfPlaces()
         {
             if (this.workersPlaces.Count > 0)
-                this.preparedWorkersView.SetNeighours((CUIWorkersAssignmentHolder)null, (CUIWorkersAssignmentHolder)null, this.workersPlaces[0]);
+                this.preparedWorkersView.SetNeighours((CUIWorkersAssignmentHolder)null, (CUIWorkersAssignmentHolder)null, this.workersPlaces[0], null);
             for (int index = 0; index < this.workersPlaces.Count; ++index)
             {
                 HUDTaskViewElement left = index - 1 >= 0 ? this.workersPlaces[index - 1] : (HUDTaskViewElement)null;

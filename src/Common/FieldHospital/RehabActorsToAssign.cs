@@ -18,7 +18,7 @@ public class RehabActorsToAssign : MonoBehaviour, IActorProvider<ActorHuman>
 	{
 		List<ActorHuman> fromGenericPool = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
 		PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.GetAllActorsWithJob("nurse", ref fromGenericPool);
-		rehabView.Building.Holder.FetchActorsInsideWithJob("nurse", ref actors, SlotType.Worker, state: false);
+		rehabView.Building.Holder.FetchActorsInsideWithJob("nurse", ref actors, SlotType.Worker, false);
 		for (int i = 0; i < fromGenericPool.Count; i++)
 		{
 			ActorHuman actorHuman = fromGenericPool[i];

@@ -115,7 +115,7 @@ namespace FieldHospital
 
         private void OnSkipDialogue()
         {
-            if (Mathf.Approximately(Time.timeScale, 0f) && !GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.MenuOrLoc))
+            if (Mathf.Approximately(Time.timeScale, 0f) && !GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.Menu))
             {
                 return;
             }
@@ -161,7 +161,7 @@ namespace FieldHospital
             {
                 return;
             }
-            if (Mathf.Approximately(Time.timeScale, 0f) && !GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.MenuOrLoc))
+            if (Mathf.Approximately(Time.timeScale, 0f) && !GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.Menu))
             {
                 return;
             }

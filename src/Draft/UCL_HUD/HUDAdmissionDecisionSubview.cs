@@ -143,7 +143,7 @@ namespace FieldHospital
                 ActorBuilding admissionTent = player.Actors.FindBuilding("admission_tent");
                 if (admissionTent)
                 {
-                    player.Selection.Select(admissionTent, ActorSelection.SelectionType.SelectionClicked);
+                    player.Selection.Select(admissionTent);
                 }
             }
             else
@@ -526,7 +526,7 @@ namespace FieldHospital
 
             denied.ModifyNeighbors(null, toDecide.ElementsCount > 0 ? toDecide.Selectable : toOperate.ElementsCount > 0 ? toOperate.Selectable : null, null, null);
             toDecide.ModifyNeighbors(denied.ElementsCount > 0 ? denied.Selectable : null, toOperate.ElementsCount > 0 ? toOperate.Selectable : null, null, null);
-            toOperate.ModifyNeighbors(toDecide.ElementsCount > 0 ? toDecide.Selectable : denied.ElementsCount > 0 ? denied.Selectable : null);
+            toOperate.ModifyNeighbors(toDecide.ElementsCount > 0 ? toDecide.Selectable : denied.ElementsCount > 0 ? denied.Selectable : null, null, null, null);
             
             toDecide.RefreshNavigation();
             denied.RefreshNavigation();

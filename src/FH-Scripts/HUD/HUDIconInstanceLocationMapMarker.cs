@@ -5,7 +5,6 @@ using Base;
 using UnityEngine;
 using UnityEngine.UI;
 
-using static FieldHospital.Events.Gameplay.Scouting;
 
 namespace FieldHospital
 {
@@ -30,14 +29,14 @@ namespace FieldHospital
         protected override bool LerpScale => true;
         private void OnEnable()
         {
-            OnMissionHover += ToggleDetails;
-            OnMissionDehover += HideDetails;
+            Events.Gameplay.Scouting.OnMissionHover += ToggleDetails;
+            Events.Gameplay.Scouting.OnMissionDehover += HideDetails;
             HideDetails(Segment);
         }
         private void OnDisable()
         {
-            OnMissionHover -= ToggleDetails;
-            OnMissionDehover -= HideDetails;
+            Events.Gameplay.Scouting.OnMissionHover -= ToggleDetails;
+            Events.Gameplay.Scouting.OnMissionDehover -= HideDetails;
         }
         #region Events
         private void ToggleDetails(GlobalMapRegionSegment segment, string mission, MarkerType markerType)

@@ -25,7 +25,7 @@ namespace FieldHospital
         private void Awake()
         {
             Events.Gameplay.Time.OnMinutePass += OnMinutePassed;
-            Events.Generic.OnLanguageChanged += RefreshTimer;
+            Base.Events.Generic.OnLanguageChanged += RefreshTimer;
             builder = new StringBuilder(5);
             builder.Append("00:00");
             ApplyText();
@@ -45,7 +45,7 @@ namespace FieldHospital
         {
             Events.Gameplay.Time.OnMinutePass -= OnMinutePassed;
             Events.UI.Other.OnSelectionHUDToggle -= ChangeRaycast;
-            Events.Generic.OnLanguageChanged -= RefreshTimer;
+            Base.Events.Generic.OnLanguageChanged -= RefreshTimer;
         }
         private void RefreshTimer()
         {

@@ -86,7 +86,7 @@ namespace FieldHospital
 		{
 			needRefresh = false;
 			_personelView = GetComponentInParent<HUDScoutingPersonelView>();
-			Events.Generic.OnLanguageChanged += OnLanguageChanged;
+			Base.Events.Generic.OnLanguageChanged += OnLanguageChanged;
 			RemakeOrderSummaryBuilder();
 		}
 		
@@ -106,7 +106,7 @@ namespace FieldHospital
 		
 		private void OnDestroy()
 		{
-			Events.Generic.OnLanguageChanged -= OnLanguageChanged;
+			Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
 		}
 
 		public void AssignActor(ActorHuman actor)

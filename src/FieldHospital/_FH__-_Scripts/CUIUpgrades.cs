@@ -12,7 +12,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using static Base.GameData;
-using static Events.UI.Other;
 using Debug = UnityEngine.Debug;
 
 namespace FieldHospital {
@@ -104,8 +103,8 @@ namespace FieldHospital {
         /// An action to take when activating the object.
         /// </summary>
         protected override void OnActivate() {
-            OnTaskViewClose += OnAssigmentViewClose;
-            OnCallTaskEngineerView += OnAssigmentViewOpen;
+            Events.UI.Other.OnTaskViewClose += OnAssigmentViewClose;
+            Events.UI.Other.OnCallTaskEngineerView += OnAssigmentViewOpen;
             Events.UI.Other.OnCompendiumShow += TurnOnActionBlocker;
             Events.UI.Other.OnCompendiumClose += TurnOffActionBlocker;
         }
@@ -144,8 +143,8 @@ namespace FieldHospital {
         /// </summary>
         private void UnsubscribeEvents() {
             Events.Building.Upgrade.OnButtonUpdate -= UpdateFillUpgrade;
-            OnTaskViewClose -= OnAssigmentViewClose;
-            OnCallTaskEngineerView -= OnAssigmentViewOpen;
+            Events.UI.Other.OnTaskViewClose -= OnAssigmentViewClose;
+            Events.UI.Other.OnCallTaskEngineerView -= OnAssigmentViewOpen;
             Events.UI.Other.OnCompendiumShow -= TurnOnActionBlocker;
             Events.UI.Other.OnCompendiumClose -= TurnOffActionBlocker;
         }
@@ -254,7 +253,7 @@ namespace FieldHospital {
         /// <param name="upgradeButton">Building that should be upgraded.</param>
         public void PrepareToUpgradeWindow(CUIUpgradeButton upgradeButton) {
             BuildingRoom building = FindBuildingRoom(upgradeButton.RoomID);
-            OnCallTaskEngineerView.Invoke(upgradeButton.UpgradeKey, building.BuildingID,
+            Events.UI.Other.OnCallTaskEngineerView.Invoke(upgradeButton.UpgradeKey, building.BuildingID,
                 upgradeButton.GetRemainingTime());
         }
 
@@ -312,7 +311,7 @@ namespace FieldHospital {
                 upgradeSlider.gameObject.SetActive(isUpgrading);
             }
 
-            bool isLocked = ((FSM.PlayerHuman) PlayersManager.GetPlayerAgent(0)).Metadata[lastSelected.UpgradeKey] != 1;
+            bool isLocked = ((PlayerHuman) PlayersManager.GetPlayerAgent(0)).Metadata[lastSelected.UpgradeKey] != 1;
 
             (bool divUpgrading, bool enoughResources) = (lastSelected.IsDivUpgrading(),
                 DebugConsole.GetCheat("leavemealoan") > 0 || _costElements.All(c => c.canAfford));
@@ -718,7 +717,7 @@ namespace FieldHospital {
             upgradeBonuses.SetText(bonusesText);
 
             // Creates cost
-            bool unlocked = (((FSM.PlayerHuman) PlayersManager.GetPlayerAgent(0)).Metadata[upgrade.UpgradeKey] == 1);
+            bool unlocked = (((PlayerHuman) PlayersManager.GetPlayerAgent(0)).Metadata[upgrade.UpgradeKey] == 1);
 
             if (!unlocked) {
                 foreach (KeyValuePair<string, double> res in PlayerResourcesContainer.DecodeResourceCosts(Upgrades[upgrade.UpgradeKey]

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Base;
-using Events;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -72,7 +71,7 @@ namespace FieldHospital
 				rehab = player.Actors.FindBuildingRoom("rehab_tent");
 			}
 
-			Gameplay.Emergency.OnEmergencyMeasures += OnEmergencyMeasures;
+			Events.Gameplay.Emergency.OnEmergencyMeasures += OnEmergencyMeasures;
 		}
 
 		protected override void PostActivate()
@@ -178,7 +177,7 @@ namespace FieldHospital
 		protected override void OnDeactivate()
 		{
 			alreadyWarned = false;
-			Gameplay.Emergency.OnEmergencyMeasures -= OnEmergencyMeasures;
+			Events.Gameplay.Emergency.OnEmergencyMeasures -= OnEmergencyMeasures;
 		}
 
 		private void OnEmergencyMeasures(PlayerActorsContainer.EmergencyType emergencyType)
@@ -276,7 +275,7 @@ namespace FieldHospital
 
 		public void AcceptEmergency()
 		{
-			Gameplay.Emergency.OnEmergencyMeasures.Invoke(preparedEmergency);
+			Events.Gameplay.Emergency.OnEmergencyMeasures.Invoke(preparedEmergency);
 			ToggleWarning(false);
 		}
 	}

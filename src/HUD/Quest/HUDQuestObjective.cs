@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
-using EventsQuest = Events.Gameplay.Quest;
 
 namespace FieldHospital
 {
@@ -66,7 +65,7 @@ namespace FieldHospital
             _trigger = trigger;
             UpdateProgress(trigger);
 
-            EventsQuest.OnProgress.Subscribe(trigger, UpdateProgress);
+            Events.Gameplay.Quest.OnProgress.Subscribe(trigger, UpdateProgress);
             Generic.OnLanguageChanged.Subscribe(LanguageRefresh);
         }
 
@@ -193,7 +192,7 @@ namespace FieldHospital
         {
             if (_trigger != null)
             {
-                EventsQuest.OnProgress.Unsubscribe(_trigger, UpdateProgress);
+                Events.Gameplay.Quest.OnProgress.Unsubscribe(_trigger, UpdateProgress);
             }
             Generic.OnLanguageChanged.Unsubscribe(LanguageRefresh);
         }

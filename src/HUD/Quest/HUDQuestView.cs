@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Base;
-using Events;
+using static FieldHospital.Events;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;

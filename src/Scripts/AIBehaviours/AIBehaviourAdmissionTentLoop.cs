@@ -151,12 +151,12 @@ namespace FieldHospital
                     if (worker.IsJob("nurse"))
                     {
                         var chunk = Building.Holder.CountActorsInside(null, SlotType.Patient) > 0 ? GameData.Shifts.job_tending.enegy_loss_float : GameData.Shifts.job_waiting.enegy_loss_float;
-                        worker.ChangeStat((int)StatName.Energy, -(int)(chunk * conflict * Actor.STAT_RESOLUTION));
+                        worker.ChangeStat((int)ActorStatType.Energy, -(int)(chunk * conflict * Actor.STAT_RESOLUTION));
                     }
                     else if (worker.IsJob("medic"))
                     {
                         var chunk = GameData.Shifts.job_waiting.enegy_loss_float;
-                        worker.ChangeStat((int)StatName.Energy, -(int)(chunk * conflict * Actor.STAT_RESOLUTION));
+                        worker.ChangeStat((int)ActorStatType.Energy, -(int)(chunk * conflict * Actor.STAT_RESOLUTION));
                     }
                 }
             }
@@ -303,7 +303,7 @@ namespace FieldHospital
             if (actors.Count > 0 && others.Count == 0)
             {
                 currentCommunicate = CreateCommunicate(CommunicateType.AdmissionNoNurses);
-                Events.Generic.Communicate.OnIssue.Invoke(this);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(this);
             }
 
             if (others.Count > 0)
@@ -326,7 +326,7 @@ namespace FieldHospital
                 if(exhausted == others.Count)
                 {
                     currentCommunicate = CreateCommunicate(CommunicateType.AdmissionNursesExhausted);
-                    Events.Generic.Communicate.OnIssue.Invoke(this);
+                    Base.Events.Generic.Communicate.OnIssue.Invoke(this);
                 }
             }
 
@@ -343,7 +343,7 @@ namespace FieldHospital
             {
                 lastTotalCount = count;
                 currentCommunicate = CreateCommunicate(count > 1 ? CommunicateType.AdmissionPatients : CommunicateType.AdmissionPatient, count.ToString());
-                Events.Generic.Communicate.OnIssue.Invoke(this);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(this);
             }
             
             UpdateMetaParam();
@@ -440,21 +440,21 @@ namespace FieldHospital
                 if(lastTotalCount != -1)
                     SceneAudioManager.Play2DSound("FB_Patient_New");
                 currentCommunicate = CreateCommunicate(CommunicateType.AdmissionPatient);
-                Events.Generic.Communicate.OnIssue.Invoke(this);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(this);
             }
             else if (count > 1 && count > lastTotalCount)
             {
                 if(lastTotalCount != -1)
                     SceneAudioManager.Play2DSound("FB_Patient_New");
                 currentCommunicate = CreateCommunicate(CommunicateType.AdmissionPatients, count.ToString());
-                Events.Generic.Communicate.OnIssue.Invoke(this);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(this);
             }
 
             if (lastOverflowCount != 0 && overflow == 0)
             {
                 lastOverflowCount = 0;
                 var comm = CreateCommunicate(CommunicateType.AdmissionOverflow);
-                Events.Generic.Communicate.OnFinish.Invoke(comm.Communicate, this);
+                Base.Events.Generic.Communicate.OnFinish.Invoke(comm.Communicate, this);
                 
                 SceneAudioManager.StopPriorityMusic("AdmissionOverflowMusic");
             }
@@ -462,7 +462,7 @@ namespace FieldHospital
             {
                 lastOverflowCount = overflow;
                 currentCommunicate = CreateCommunicate(CommunicateType.AdmissionOverflow);
-                Events.Generic.Communicate.OnIssue.Invoke(this);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(this);
                 
                 SceneAudioManager.PlayPriorityMusic("AdmissionOverflowMusic");
             }

@@ -105,7 +105,7 @@ namespace FieldHospital
 
             public override bool IsFinished()
             {
-                return Behaviour.Ambulance.Holder.CountActorsInside() == 1;
+                return Behaviour.Ambulance.Holder.CountActorsInside(null) == 1;
             }
 
             public override void RareUpdate()

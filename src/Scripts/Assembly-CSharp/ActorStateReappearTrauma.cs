@@ -94,7 +94,7 @@ namespace FieldHospital
             Actor.KillActor(false);
             ActorHuman actor = Actor as ActorHuman;
             Param = CallbackParamBuilder.Prepare.PromptCenter(CommunicateType.SoldierCommittedSuicide, actor.ToStringVeryShort(), actor.ToStringShort()).Create();
-            Events.Generic.Communicate.OnIssue.Invoke(this);
+            Base.Events.Generic.Communicate.OnIssue.Invoke(this);
         }
 
         void BreakDown()
@@ -109,15 +109,15 @@ namespace FieldHospital
             }
             Actor.KillActor(false);
             Param = CallbackParamBuilder.Prepare.PromptCenter(CommunicateType.SoldierSufferedBreakdown, soldier.ToStringShort(), closestDefender.ToStringShort()).Create();
-            Events.Generic.Communicate.OnIssue.Invoke(this);
+            Base.Events.Generic.Communicate.OnIssue.Invoke(this);
         }
 
         void Desertion()
         {
-            PlayerAgent.Orders.CreateBehaviour(BehaviourType.MoveAndDispose, Actor, evPosition: EventPosition.GetPoint("LeavingCityDespawn"));
+            PlayerAgent.Orders.CreateBehaviour(BehaviourType.MoveAndDispose, Actor, structParam: EventPosition.GetPoint("LeavingCityDespawn"));
             ActorHuman soldier = Actor as ActorHuman;
             Param = CallbackParamBuilder.Prepare.PromptCenter(CommunicateType.SoldierDeserted, soldier.ToStringShort()).Create();
-            Events.Generic.Communicate.OnIssue.Invoke(this);
+            Base.Events.Generic.Communicate.OnIssue.Invoke(this);
         }
 
         public void OnCallback(string marker)

@@ -49,7 +49,7 @@ namespace FieldHospital
             if (Actor.GetParam("vip") > 0)
             {
                 SimpleNotification notification = new SimpleNotification(CallbackParamBuilder.Prepare.PromptCenter(hasInjuryComplications ? CommunicateType.VIP_LeftHospital_Crippled : CommunicateType.VIP_LeftHospital, Human.ToStringShort(), Human.ToStringVeryShort()).Create());
-                Events.Generic.Communicate.OnIssue.Invoke(notification);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(notification);
             }
             else if (Human.IsJob("soldier") & hasInjuryComplications)
             {

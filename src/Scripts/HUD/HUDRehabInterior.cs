@@ -105,7 +105,7 @@ public class HUDRehabInterior : HUDView
 			emergencyDispatchButton.SetActive(EmergencyMeasureAvailable);
 		}
 		Base.Events.Generic.UI.OnToggleSimple(false);
-		Events.UI.Timeline.OnToggle(true);
+		Events.UI.Timeline.OnToggle.Invoke(true);
 	}
 
 	protected override void Update()

@@ -18,8 +18,9 @@ public class HUDRehabPatientsSubview : HUDCardView
 
 	private ActorBuilding RehabTent => (SubParent as HUDBuildingView).Building;
 
-	private void Awake()
+	public override void Awake()
 	{
+		base.Awake();
 		_bedBuilder = new StringBuilder(5);
 		_bedBuilder.Append("00/00");
 	}
@@ -52,7 +53,7 @@ public class HUDRehabPatientsSubview : HUDCardView
 	{
 		ClearElements();
 		List<ActorHuman> elements = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-		RehabTent.Holder.FetchActorsInsideWithJob(string.Empty, ref elements, SlotType.Static, state: false);
+		RehabTent.Holder.FetchActorsInsideWithJob(string.Empty, ref elements, SlotType.Static, false);
 		foreach (ActorHuman item in elements)
 		{
 			if (!item.IsJob("nurse"))
@@ -67,8 +68,8 @@ public class HUDRehabPatientsSubview : HUDCardView
 	public override void SortCards()
 	{
 		base.SortCards();
-		int num = RehabTent.Holder.CountActorsInside(string.Empty, SlotType.Static, useFilter: false, "", 0f, inverseFilter: false, "", "");
-		int num2 = RehabTent.Holder.CountActorsInside("nurse", SlotType.Static, useFilter: false, "", 0f, inverseFilter: false, "", "");
+		int num = RehabTent.Holder.CountActorsInside(string.Empty, SlotType.Static, false, "", 0f, false, "", "");
+		int num2 = RehabTent.Holder.CountActorsInside("nurse", SlotType.Static, false, "", 0f, false, "", "");
 		num -= num2;
 		int availableSlotsCount = RehabTent.Holder.GetAvailableSlotsCount(string.Empty, false, SlotType.Patient, 0, false);
 		TextUtility.FillIntToStringBuilder(_bedBuilder, num, 0, 1, false, ' ');

@@ -95,7 +95,7 @@ public class HUDRehabView : HUDBuildingView
 	{
 		PatientsList.ScrollView.ClearContents(true);
 		List<ActorHuman> elements = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-		base.Building.Holder.FetchActorsInsideWithJob((string)null, ref elements, SlotType.Patient, state: true);
+		base.Building.Holder.FetchActorsInsideWithJob((string)null, ref elements, SlotType.Patient, true);
 		PatientsList.AssignPersonel(elements);
 		ObjectPool.ReturnToGenericPool(elements);
 	}

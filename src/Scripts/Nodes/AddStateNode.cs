@@ -25,7 +25,7 @@ namespace FieldHospital
             // Validate:
             if (actor)
             {
-                actor.AddState(wound, parameters: parameters);
+                actor.AddState(wound, paramOverride: parameters);
             }
             End();
         }

@@ -183,7 +183,7 @@ namespace FieldHospital
 
             var shiftType = BuildingShiftType.Shift24H;
             Load(out ActorHuman actor);
-            var currentBuildingBehaviour = building.GetCurrentBehaviour<AIBehaviourWorkerBuildingBase>(exactType: false);
+            var currentBuildingBehaviour = building.GetCurrentBehaviour<AIBehaviourWorkerBuildingBase>(false);
             if (currentBuildingBehaviour != null)
             {
                 if (ActorMovable.IsJobCompatible(actor.Job, "medic"))
@@ -197,7 +197,7 @@ namespace FieldHospital
             }
             else
             {
-                shiftType = building.GetCurrentBehaviour<AIBehaviourProductionBuilding>(exactType: false).CurrentBuildingShiftType;
+                shiftType = building.GetCurrentBehaviour<AIBehaviourProductionBuilding>(false).CurrentBuildingShiftType;
             }
 
             switch (shiftType)

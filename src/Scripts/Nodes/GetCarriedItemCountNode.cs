@@ -16,7 +16,7 @@ namespace FieldHospital
             var resourceName = GetLinkedString("resource");
             
             if (actor)
-                return actor.GetCarriedItemCount(resourceName);
+                return (float)actor.GetCarriedItemCount(resourceName);
 
             return 0f;
         }

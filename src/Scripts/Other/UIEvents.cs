@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Base;
 using Base.Events;
-using Base.Events.Generic;
+using static Base.Events.Generic;
 using Base.GenericEvents;
 using UnityEngine.InputSystem;
 

@@ -84,8 +84,8 @@ namespace FieldHospital
 
 
 
-            Events.Scene.OnLoadPreFinish += OnSceneLoaded;
-            Events.Scene.OnResetDueToUserChangeRequest += OnResetToMenuSceneRequest;
+            Base.Events.Scene.OnLoadPreFinish += OnSceneLoaded;
+            Base.Events.Scene.OnResetDueToUserChangeRequest += OnResetToMenuSceneRequest;
         }
 
         private string levelToLoad = "";
@@ -112,8 +112,8 @@ namespace FieldHospital
             GameSpeedManager.TimePreset = GameSpeedManager.Preset.NORMAL;
             GameSpeedManager.UnpauseTotal();
 
-            Events.Scene.OnLoadPreFinish -= OnSceneLoaded;
-            Events.Scene.OnResetDueToUserChangeRequest -= OnResetToMenuSceneRequest;
+            Base.Events.Scene.OnLoadPreFinish -= OnSceneLoaded;
+            Base.Events.Scene.OnResetDueToUserChangeRequest -= OnResetToMenuSceneRequest;
 
             SceneTerrain.AssignSceneTerrain(null);
         }
@@ -144,7 +144,7 @@ namespace FieldHospital
 
         private void InitializeLevel()
         {
-            Events.Scene.OnPrePoolRequest.Invoke();
+            Base.Events.Scene.OnPrePoolRequest.Invoke();
 
             SceneTerrain.AssignSceneTerrain(TerrainManager.Instance);
             GameSpeedManager.UnpauseTotal();
@@ -227,7 +227,7 @@ namespace FieldHospital
             }
 
 
-            Events.Generic.Overlay.OnToggle.Invoke(false, 2f);
+            Base.Events.Generic.Overlay.OnToggle.Invoke(false, 2f);
 
             GameFlowManager.Instance.LoadLevel(levelToLoad);
 

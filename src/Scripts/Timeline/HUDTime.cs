@@ -41,13 +41,13 @@ namespace FieldHospital
             InitializeStringBuilders();
 
             Events.Gameplay.Time.OnMinutePass += OnTimeChanged;
-            Events.Generic.OnLanguageChanged += OnLanguageChanged;
+            Base.Events.Generic.OnLanguageChanged += OnLanguageChanged;
         }
 
         private void OnDestroy()
         {
             Events.Gameplay.Time.OnMinutePass -= OnTimeChanged;
-            Events.Generic.OnLanguageChanged -= OnLanguageChanged;
+            Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
         }
 
         private void InitializeStringBuilders()

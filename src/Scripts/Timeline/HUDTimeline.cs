@@ -72,7 +72,7 @@ namespace FieldHospital
 
 			Events.UI.Timeline.OnForceRefreshCounter += OnRefreshCounter;
 
-			Events.Generic.SaveState.OnLoad += OnRefreshCounter;
+			Base.Events.Generic.SaveState.OnLoad += OnRefreshCounter;
 		}
 
 		public override void OnDestroy()
@@ -96,7 +96,7 @@ namespace FieldHospital
 
 			Events.UI.Timeline.OnForceRefreshCounter -= OnRefreshCounter;
 
-			Events.Generic.SaveState.OnLoad -= OnRefreshCounter;
+			Base.Events.Generic.SaveState.OnLoad -= OnRefreshCounter;
 		}
 
 		private void OnToggle(bool state)

@@ -107,7 +107,7 @@ namespace FieldHospital
             {
                 case DependencyType.Time:
                     if (timeOnTimeline < musicDuration)
-                    { Events.UI.Timeline.OnStartMarkerMusic(this); }
+                    { Events.UI.Timeline.OnStartMarkerMusic.Invoke(this); }
 
                     if (updateLoop && timeOnTimeline > 0)
                     { timeOnTimeline -= Time.deltaTime; }
@@ -334,7 +334,7 @@ namespace FieldHospital
                 if (markerType == HUDTimeline.TimelineMarkerType.rehabEnd)
                 {
                     // notify timeline update because there might be rehab place metadata set to update
-                    Events.UI.Timeline.OnForceRefreshCounter();
+                    Events.UI.Timeline.OnForceRefreshCounter.Invoke();
                 }
             }
         }

@@ -1,5 +1,5 @@
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using FSM;
 using System.Collections.Generic;
 using System.Linq;
@@ -240,7 +240,7 @@ namespace FieldHospital
 			}
 
 			var percantage = GetFloatValue(nPercentage);
-			actor.ChangeStat((int)Actor.Stat.Health, (int)(actor.HealthMax * percantage / 100), true);
+			actor.ChangeStat((int)ActorStatType.Health, (int)(actor.HealthMax * percantage / 100), true);
 
 			_console.AddLine($"Current health of {actor.ToString()} is <color=red>{actor.Health / Actor.STAT_RESOLUTION}</color>");
 		}
@@ -257,7 +257,7 @@ namespace FieldHospital
 			}
 
 			var value = GetFloatValue(nValue);
-			actor.ChangeStat((int)Actor.Stat.Energy, (int)(value * Actor.STAT_RESOLUTION), true);
+			actor.ChangeStat((int)ActorStatType.Energy, (int)(value * Actor.STAT_RESOLUTION), true);
 
 			_console.AddLine($"Current energy of {actor.ToString()} is <color=yellow>{actor.Energy / Actor.STAT_RESOLUTION}</color>");
 		}
@@ -597,7 +597,7 @@ namespace FieldHospital
 			if (GetBoolValue(bState))
 				(PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerHuman).Civilians.ChangeCivilianStatus(CivilianActorsManager.State.Panic);
 			else
-				(PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerHuman).Civilians.ChangeCivilianStatus(CivilianActorsManager.State.Normal);
+				(PlayersManager.GetPlayerAgent(PlayerID.Human) as PlayerHuman).Civilians.ChangeCivilianStatus(CivilianActorsManager.State.Neutral);
 		}
 
 		[DebugCommand("Logs which spline name the actors is moving by, selects it if in editor", true)]
@@ -984,7 +984,7 @@ namespace FieldHospital
 			else
 				RTSCamera.EnableStrategicCamera();
 
-			Events.Generic.UI.OnToggle.Invoke(RTSCamera.StrategicCameraEnabled);
+			Base.Events.Generic.UI.OnToggle.Invoke(RTSCamera.StrategicCameraEnabled);
 			Cursor.visible = RTSCamera.StrategicCameraEnabled;
 
 			int mask = RTSCamera.GameCamera.cullingMask;
@@ -1025,7 +1025,7 @@ namespace FieldHospital
 		[DebugCommand("Activates/Deactivates the game's HUD", false)]
 		void ToggleHUD(string bState)
 		{
-			Events.Generic.UI.OnToggle.Invoke(GetBoolValue(bState));
+			Base.Events.Generic.UI.OnToggle.Invoke(GetBoolValue(bState));
 		}
 
 		[DebugCommand("Loads a scenario loader debug scene to load any level from", false)]

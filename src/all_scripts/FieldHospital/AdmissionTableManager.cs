@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Base;
 using UnityEngine;
-using FieldHospital.Events;
 
 namespace FieldHospital {
 
@@ -1014,13 +1013,14 @@ namespace FieldHospital {
 		}
 
 		public enum DecisionType {
+			None = 0,
 			Operate = 1,
 			Special = 2,
 			Denied = 4
 		}
 
 		public static string GetFocusName(AdmissionPatientCardBox.CardBoxType type) {
-			return type == AdmissionPatientCardBox.CardBoxType.DENIED ? DENIED_FOCUS : PENDING_FOCUS;
+			return type == AdmissionPatientCardBox.CardBoxType.Denied ? DENIED_FOCUS : PENDING_FOCUS;
 		}
 	}
 }

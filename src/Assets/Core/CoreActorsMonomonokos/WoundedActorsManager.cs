@@ -71,7 +71,7 @@ namespace FieldHospital
 
 				if (human.GetParam("dontCarry") != 0 && RefreshDontCarryFlag(human) == false)
 				{
-					Events.Gameplay.Wounded.OnListRefresh();
+					Events.Gameplay.Wounded.OnListRefresh.Invoke();
 				}
 			}
 			else
@@ -169,7 +169,7 @@ namespace FieldHospital
 
 		private void RefreshList()
 		{
-			Events.Gameplay.Wounded.OnListRefresh();
+			Events.Gameplay.Wounded.OnListRefresh.Invoke();
 		}
 
 		void AddToList(ActorHuman human)

@@ -19,7 +19,7 @@ namespace FieldHospital
 
             ActorBuilding actorBuilding = human.Actors.FindBuilding(building);
 
-            if (actorBuilding) human.Selection.Select(actorBuilding, subSelection: subSelection);
+            if (actorBuilding) human.Selection.Select(actorBuilding, subSelection);
 
             End();
         }

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using Base;
 using UnityEngine;
-using FieldHospital.Events.Gameplay;
 using UnityEngine.InputSystem;
 using System.Collections;
-using FieldHospital.Events.Player;
 
 namespace FieldHospital
 {
@@ -39,8 +37,8 @@ namespace FieldHospital
         {
             AssignActor(null);
 
-            Wounded.OnIdentify += OnWoundedIdentified;
-            Controls.OnAIBehaviourCreated += OnAIBehaviourCreated;
+            Events.Gameplay.Wounded.OnIdentify += OnWoundedIdentified;
+            Events.Player.Controls.OnAIBehaviourCreated += OnAIBehaviourCreated;
 
             foreach (var elem in hudElements)
             {
@@ -54,8 +52,8 @@ namespace FieldHospital
 
         public void Deactivatge()
         {
-            Wounded.OnIdentify -= OnWoundedIdentified;
-            Controls.OnAIBehaviourCreated -= OnAIBehaviourCreated;
+            Events.Gameplay.Wounded.OnIdentify -= OnWoundedIdentified;
+            Events.Player.Controls.OnAIBehaviourCreated -= OnAIBehaviourCreated;
 
             GameSpeedManager.Unlock(this);
         }
@@ -179,7 +177,7 @@ namespace FieldHospital
                 return;
 
             actor.SetParamModifier("ready_for_operation", -1);
-            Wounded.OnFateDecided.Invoke("admission");
+            Events.Gameplay.Wounded.OnFateDecided.Invoke("admission");
 
             SceneAudioManager.Play2DSound("UI_Governing_BookStamp");
 
@@ -198,7 +196,7 @@ namespace FieldHospital
                 return;
 
             actor.SetParamModifier("ready_for_operation", 1);
-            Wounded.OnFateDecided.Invoke("admission");
+            Events.Gameplay.Wounded.OnFateDecided.Invoke("admission");
 
             ProcessInitialOperationEffects();
 

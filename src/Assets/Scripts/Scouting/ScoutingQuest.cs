@@ -26,7 +26,7 @@ namespace FieldHospital
             public string segment;
             public float waitTime;
 
-            public ScoutingQuest(string id, string locKey, string desc, int minScouts, bool requiresDog, string region, string segment, float waitTime)
+            public ScoutingQuest(string id, string locKey, string desc, int minScouts, bool requiresDog, string region, string segment, float waitTime = 0)
             {
                 this.id = id;
                 this.desc = desc;
@@ -592,10 +592,10 @@ namespace FieldHospital
 
             SimpleNotification notification = new SimpleNotification(CallbackParamBuilder.Prepare.PromptCenter(
                     type: CommunicateType.TruckDepotSendBack,
-                    replace: new[] { GameData.Lang[region], builder.ToString()}
+                    new[] { GameData.Lang[region], builder.ToString()}
                 ).Create()
             );
-            Events.Generic.Communicate.OnIssue.Invoke(notification);
+            Base.Events.Generic.Communicate.OnIssue.Invoke(notification);
 
             inDepot.SetParamModifier("depot_work", 2f);
         }
@@ -604,10 +604,10 @@ namespace FieldHospital
         {
             SimpleNotification notification = new SimpleNotification(CallbackParamBuilder.Prepare.PromptCenter(
                     type: CommunicateType.TruckArrivedDepot,
-                    replace: new[] { GameData.Lang[segment] }
+                    new[] { GameData.Lang[segment] }
                 ).Create()
             );
-            Events.Generic.Communicate.OnIssue.Invoke(notification);
+            Base.Events.Generic.Communicate.OnIssue.Invoke(notification);
         }
 
         private void OnDepotTruckReturned(string segment, ActorVehicle vehicle)
@@ -616,10 +616,10 @@ namespace FieldHospital
             {
                 SimpleNotification notification = new SimpleNotification(CallbackParamBuilder.Prepare.PromptCenter(
                         type: CommunicateType.TruckArrivedHospital,
-                        replace: new[] { GameData.Lang[segment] }
+                        new[] { GameData.Lang[segment] }
                     ).Create()
                 );
-                Events.Generic.Communicate.OnIssue.Invoke(notification);
+                Base.Events.Generic.Communicate.OnIssue.Invoke(notification);
             }
 
             if (vehicle.GetParam("depot_work") == 0f)
@@ -1390,7 +1390,7 @@ namespace FieldHospital
             ISelectable selectable = default;
             for (int i = 0; i < hitCount; i++)
             {
-                ObjectsMatcher<Collider, ISelectable, SelectableColliderMatcher>.GetMatch(hits[i].collider, ref selectable);
+                ObjectsMatcher<Collider, ISelectable, SelectableColliderMatcher>.GetMatch(hits[i].collider, out selectable);
 
                 if (selectable is GlobalMapRegion regionToCheck && regionToCheck != region)
                 {

@@ -1,5 +1,4 @@
 using Base;
-using Events;
 
 namespace FieldHospital
 {
@@ -9,14 +8,14 @@ namespace FieldHospital
         {
             RTSCamera.GameCamera.farClipPlane = 100f;
             DayTimeController.ToggleClouds(false);
-            Gameplay.Map.OnGlobalMapToggle.Invoke(true);
+            Events.Gameplay.Map.OnGlobalMapToggle.Invoke(true);
         }
 
         protected override void OnDeactivate()
         {
             RTSCamera.GameCamera.farClipPlane = 1000f;
             DayTimeController.ToggleClouds(true);
-            Gameplay.Map.OnGlobalMapToggle.Invoke(false);
+            Events.Gameplay.Map.OnGlobalMapToggle.Invoke(false);
         }
     }
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Base;
-using UI;
 using FSM;
 
 namespace FieldHospital

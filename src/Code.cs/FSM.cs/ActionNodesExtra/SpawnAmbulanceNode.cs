@@ -69,7 +69,7 @@ namespace FieldHospital
             BezierSpline4PointWide spline =
                 MonoSingleton<SceneObjectsCollection<BezierSpline>>.Instance.FindObject(
                     GetLinkedString("entrySpline")) as BezierSpline4PointWide;
-            if (spline && !spline.IsFreeAt(time: 0))
+            if (spline && !spline.IsFreeAt(0))
             {
                 Save(spline,splineCache);
                 Save(0f);
@@ -115,7 +115,7 @@ namespace FieldHospital
                 string wond = _wounds[index];
                 _wounds.RemoveAt(index);
 
-                ActorHuman woundedActor = player.Actors.CreateRandomActor("soldier", wounds: wond);
+                ActorHuman woundedActor = player.Actors.CreateRandomActor("soldier", forcedWound: wond);
                 ambulance.Holder.ActorEnter(woundedActor, SlotType.Patient);
             }
 
@@ -150,7 +150,7 @@ namespace FieldHospital
             {
                 case State.WaitUntilHaveSpace:
                     Load(out BezierSpline4PointWide spline, splineCache);
-                    if (!spline.IsFreeAt(time: 0))
+                    if (!spline.IsFreeAt(0))
                         return;
                     
                     SpawnAmbulance();

@@ -24,7 +24,7 @@ namespace FieldHospital
         private const string ON_RETURNING = "HUD_ScoutsReturning";
         private const string SQUAD_NAME = "HUD_ScoutsSquad";
         private const string PERCENT_VIEW = "HUD_SimplePercent";
-        private GlobalMapManager.ScoutingQuest missionData = null;
+        private GlobalMapManager.ScoutingQuest missionData = default;
 
         private float rareUpdateTimer = 0;
         private ActorHuman scout;

@@ -1,5 +1,5 @@
 using System;
-using Base.Events.Generic;
+using static Base.Events.Generic;
 using FSM;
 
 namespace FieldHospital

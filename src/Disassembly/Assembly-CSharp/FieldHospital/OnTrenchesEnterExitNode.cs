@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Base.Events.Generic;
+using static Base.Events.Generic;
 using FSM;
 
 namespace FieldHospital

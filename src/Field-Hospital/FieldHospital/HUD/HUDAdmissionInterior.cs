@@ -57,16 +57,16 @@ namespace FieldHospital
             _showingCommunicate = false;
             _queuedCommunicates = new Queue<string>();
             communicateObject.alpha = 0;
-            Events.Generic.Camera.OnCameraCustomStateChange += OnCameraStateChange;
+            Base.Events.Generic.Camera.OnCameraCustomStateChange += OnCameraStateChange;
 			Events.UI.Other.OnAdmissionInteriorCommunicate += OnCommunicate;
-            Events.Generic.OnControllerStateChange += RefreshState;
+            Base.Events.Generic.OnControllerStateChange += RefreshState;
 		}
 		protected override void OnDestroy()
 		{
 			base.OnDestroy();
-			Events.Generic.Camera.OnCameraCustomStateChange -= OnCameraStateChange;
+			Base.Events.Generic.Camera.OnCameraCustomStateChange -= OnCameraStateChange;
             Events.UI.Other.OnAdmissionInteriorCommunicate -= OnCommunicate;
-            Events.Generic.OnControllerStateChange -= RefreshState;
+            Base.Events.Generic.OnControllerStateChange -= RefreshState;
 			Events.UI.Other.OnCardFocusChange -= OnFocusedCard;
 		}
 		protected override void OnActivate()
@@ -88,7 +88,7 @@ namespace FieldHospital
 		public override void OnBecomeCurrent()
 		{
 			base.OnBecomeCurrent();
-			Events.Generic.UI.OnToggleSimple.Invoke(false);
+			Base.Events.Generic.UI.OnToggleSimple.Invoke(false);
 			RefreshState();
 		}
 		public override void OnStopBeingCurrent()
@@ -411,7 +411,7 @@ namespace FieldHospital
             _communicateTimer = 0;
             communicateObject.alpha = 0;
             HideCommunicate();
-            Events.Generic.UI.OnToggleSimple.Invoke(true);
+            Base.Events.Generic.UI.OnToggleSimple.Invoke(true);
 		}
 		protected override void PostDeactivate()
 		{

@@ -219,8 +219,9 @@ namespace FieldHospital
         /// <summary>
         /// If the object is destroyed in any way, this needs to be as well.
         /// </summary>
-        private void OnDestroy()
+        public override void OnDestroy()
         {
+            base.OnDestroy();
             Dispose();
         }
     }

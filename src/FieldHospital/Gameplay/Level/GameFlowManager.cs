@@ -136,7 +136,7 @@ namespace FieldHospital
 				}
 			}
 			_blockEventInitialization = false;
-			Events.Player.State.OnLevelInitialized();
+			Events.Player.State.OnLevelInitialized.Invoke();
 		}
 
 		#region events
@@ -168,7 +168,7 @@ namespace FieldHospital
 		public static void InitializeQuest(GameEventQuest.QuestRawData data)
 		{
 			GameEventQuest quest = GameEventFactory.GetEvent(GameEvent.EventType.Quest) as GameEventQuest;
-			quest.Initialize(data);
+			quest.Initialize(data, null);
 			MonoSingleton<GameFlowManager>.Instance._quests.Add(quest);
 			quest.Fire();
 			if (GameSave.LoadPending)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Events;
 
 namespace FieldHospital
 {
@@ -17,7 +16,7 @@ namespace FieldHospital
 
         protected override void OnFire(List<string> parameters)
         {
-            UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Vehicle, "emergencyTravel");
+            Events.UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Vehicle, "emergencyTravel");
         }
 
         protected override void OnDispose()
@@ -32,7 +31,7 @@ namespace FieldHospital
         public override void ApplyCustomSerializationData(Dictionary<string, string> container)
         {
             base.ApplyCustomSerializationData(container);
-            UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Vehicle, "emergencyTravel");
+            Events.UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Vehicle, "emergencyTravel");
         }
 
     }

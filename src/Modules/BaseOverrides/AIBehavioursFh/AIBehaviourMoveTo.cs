@@ -56,7 +56,7 @@ namespace FieldHospital
         {
             if (Actor == null)
                 return false;
-            if (!GameSave.LoadPending)
+            if (!Base.GameSave.LoadPending)
                 currentPoint = 0;
             return true;
         }

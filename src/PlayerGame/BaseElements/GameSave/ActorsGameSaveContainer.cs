@@ -61,12 +61,12 @@ namespace FieldHospital
                 {
                     actor = player.Actors.CreateActor(element.j, element.fNm, element.lNm, IdentifyIcon(element.fac),
                                                             element.dsc, (ActorHuman.Race)element.rac, new List<string>(element.trt), element.pl);
-                    actor.ChangeStat(ActorStatID.Energy, element.ep, false, true);
+                    actor.ChangeStat(ActorStatType.Energy, element.ep, false, true);
 
                 }
                 
                 actorsAll.Add(actor);
-                actor.ChangeStat(ActorStatID.Health, element.hp, true, false);
+                actor.ChangeStat(ActorStatType.Health, element.hp, true, false);
                 
                 actor.SetIndex(element.id);
                 actor.DeserializeInventory(element.inv);

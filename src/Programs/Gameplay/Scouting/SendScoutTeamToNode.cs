@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Base;
 using FSM;
 using UnityEngine;
-using Events;
-using static Events.Gameplay.Scouting;
 
 namespace FieldHospital
 {
@@ -28,13 +26,13 @@ namespace FieldHospital
             {
                 GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest(missionName, missionName, missionDesc, 1, false, region, segment, waitTime));
                 GlobalMapManager.MarkMissionAsStarted(missionName);
-                NodeThread.Current.SubscribeToEvent(OnMissionCancel, this, OnCancel);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnMissionCancel, this, OnCancel);
                 NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnFinish, this, OnFinish);
             }
             else
             {
-                NodeThread.Current.SubscribeToEvent(OnLootingCancelActor, this, OnCancel);
-                NodeThread.Current.SubscribeToEvent(OnLocationReached, this, OnReachedDestination);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingCancelActor, this, OnCancel);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLocationReached, this, OnReachedDestination);
             }
         }
 
@@ -100,14 +98,14 @@ namespace FieldHospital
                 behaviour.SendToMission(missionName, squad, cancelBlocked);
 
                 NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnFinish, this, OnFinish);
-                NodeThread.Current.SubscribeToEvent(OnMissionCancel, this, OnCancel);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnMissionCancel, this, OnCancel);
             }
             else
             {
                 GlobalMapManager.SendToLocation(region, segment, squad, missionName, (int)waitTime, cancelBlocked);
 
-                NodeThread.Current.SubscribeToEvent(OnLootingCancelActor, this, OnCancel);
-                NodeThread.Current.SubscribeToEvent(OnLocationReached, this, OnReachedDestination);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingCancelActor, this, OnCancel);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLocationReached, this, OnReachedDestination);
             }
 
             End();
@@ -121,7 +119,7 @@ namespace FieldHospital
                 return;
             }
 
-            NodeThread.Current.UnsubscribeFromEvent(OnMissionCancel, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnMissionCancel, (Node)this);
             NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnFinish, (Node)this);
 
             RaiseEvent("OnReachedDestination");
@@ -136,12 +134,12 @@ namespace FieldHospital
             if (taskType == "Mission")
             {
                 Load(out string missionName, "missionName");
-                if (OnMissionCancel.lastParam2 != actor && OnMissionCancel.lastParam1 != missionName)
+                if (Events.Gameplay.Scouting.OnMissionCancel.lastParam2 != actor && Events.Gameplay.Scouting.OnMissionCancel.lastParam1 != missionName)
                 {
                     return;
                 }
 
-                NodeThread.Current.UnsubscribeFromEvent(OnMissionCancel, (Node)this);
+                NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnMissionCancel, (Node)this);
                 NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnFinish, (Node)this);
             }
             else
@@ -149,13 +147,13 @@ namespace FieldHospital
                 Load(out string region, "region");
                 Load(out string segment, "segment");
 
-                if (OnLootingCancelActor.lastParam3 != actor && OnLootingCancelActor.lastParam2 != segment && OnLootingCancelActor.lastParam1 != region)
+                if (Events.Gameplay.Scouting.OnLootingCancelActor.lastParam3 != actor && Events.Gameplay.Scouting.OnLootingCancelActor.lastParam2 != segment && Events.Gameplay.Scouting.OnLootingCancelActor.lastParam1 != region)
                 {
                     return;
                 }
 
-                NodeThread.Current.UnsubscribeFromEvent(OnLootingCancelActor, (Node)this);
-                NodeThread.Current.UnsubscribeFromEvent(OnLocationReached, (Node)this);
+                NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnLootingCancelActor, (Node)this);
+                NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnLocationReached, (Node)this);
             }
 
             RaiseEvent("OnCancel");
@@ -164,13 +162,13 @@ namespace FieldHospital
         private void OnReachedDestination()
         {
             Load(out ActorHuman actor);
-            if (OnLocationReached.lastParam != actor)
+            if (Events.Gameplay.Scouting.OnLocationReached.lastParam != actor)
             {
                 return;
             }
 
-            NodeThread.Current.UnsubscribeFromEvent(OnLootingCancelActor, (Node)this);
-            NodeThread.Current.UnsubscribeFromEvent(OnLocationReached, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnLootingCancelActor, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnLocationReached, (Node)this);
 
             RaiseEvent("OnReachedDestination");
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Base;
 using FSM;
-using static Events.Gameplay.Scouting;
 
 namespace FieldHospital
 {
@@ -25,11 +24,11 @@ namespace FieldHospital
 
             if (truck != null)
             {
-                NodeThread.Current.SubscribeToEvent(OnDepotFetchTruck, this, OnFetchTruck);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, this, OnFetchTruck);
             }
             else
             {
-                NodeThread.Current.SubscribeToEvent(OnDepotFetchTruck, this, OnSendTruck);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, this, OnSendTruck);
             }
 
             
@@ -111,7 +110,7 @@ namespace FieldHospital
                 chemicalMedicineAmount,
                 psychologicalMedicineAmount));
 
-            NodeThread.Current.SubscribeToEvent(OnDepotSendTruck, this, OnSendTruck);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotSendTruck, this, OnSendTruck);
 
 
             End();
@@ -125,39 +124,39 @@ namespace FieldHospital
 
         private void OnSendTruck()
         {
-            if (OnLocationReached.lastParam != truck)
+            if (Events.Gameplay.Scouting.OnLocationReached.lastParam != truck)
             {
                 return;
             }
 
             truck = GlobalMapManager.FindVehicleInDepot(region, segment);
-            NodeThread.Current.UnsubscribeFromEvent(OnDepotSendTruck, (Node)this);
-            NodeThread.Current.SubscribeToEvent(OnDepotCancelTruck, this, OnCancelTruck);
-            NodeThread.Current.SubscribeToEvent(OnDepotFetchTruck, this, OnFetchTruck);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotSendTruck, (Node)this);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotCancelTruck, this, OnCancelTruck);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, this, OnFetchTruck);
             NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnProductionStart, this, OnProductionStart);
         }
 
         private void OnCancelTruck()
         {
-            if (OnDepotCancelTruck.lastParam1 != region && OnDepotCancelTruck.lastParam1 != segment)
+            if (Events.Gameplay.Scouting.OnDepotCancelTruck.lastParam1 != region && Events.Gameplay.Scouting.OnDepotCancelTruck.lastParam1 != segment)
                 return;
 
             truck = null;
 
-            NodeThread.Current.UnsubscribeFromEvent(OnDepotCancelTruck, (Node)this);
-            NodeThread.Current.UnsubscribeFromEvent(OnDepotFetchTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotCancelTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, (Node)this);
         }
 
         private void OnFetchTruck()
         {
-            if (OnDepotFetchTruck.lastParam1 != region && OnDepotFetchTruck.lastParam1 != segment)
+            if (Events.Gameplay.Scouting.OnDepotFetchTruck.lastParam1 != region && Events.Gameplay.Scouting.OnDepotFetchTruck.lastParam1 != segment)
             {
                 return;
             }
                 
 
-            NodeThread.Current.UnsubscribeFromEvent(OnDepotFetchTruck, (Node)this);
-            NodeThread.Current.UnsubscribeFromEvent(OnDepotCancelTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotCancelTruck, (Node)this);
             RaiseEvent("OnTruckFetch");
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Base;
 using FSM;
-using static Events.Gameplay.Scouting;
 
 namespace FieldHospital
 {
@@ -23,7 +22,7 @@ namespace FieldHospital
         {
             Load(out ActorHuman scout);
 
-            if (GameManager.LOADED_SAVE_VERSION <= 1)
+            if ((int)GameManager.LOADED_SAVE_VERSION <= 1)
                 TryFindRegionAfterOldSave();
 
             if (scout)
@@ -32,7 +31,7 @@ namespace FieldHospital
                 return;
             }
 
-            NodeThread.Current.SubscribeToEvent(OnLootingSendActor, this, OnActorSent);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingSendActor, this, OnActorSent);
         }
 
 
@@ -122,7 +121,7 @@ namespace FieldHospital
                 chemicalMedicineAmount,
                 psychologicalMedicineAmount));
 
-            NodeThread.Current.SubscribeToEvent(OnLootingSendActor, this, OnActorSent);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingSendActor, this, OnActorSent);
 
             Save(region, _regionCache);
             Save(segment, _segmentCache);
@@ -140,14 +139,14 @@ namespace FieldHospital
             TryFindRegionAfterOldSave();
             Load(out string regionCache, _regionCache);
             Load(out string segmentCache, _segmentCache);
-            if (OnLootingSendActor.lastParam1 != regionCache && OnLootingSendActor.lastParam2 != segmentCache)
+            if (Events.Gameplay.Scouting.OnLootingSendActor.lastParam1 != regionCache && Events.Gameplay.Scouting.OnLootingSendActor.lastParam2 != segmentCache)
             {
                 return;
             }
 
-            Actor scout = OnLootingSendActor.lastParam3;
+            Actor scout = Events.Gameplay.Scouting.OnLootingSendActor.lastParam3;
             Save(scout);
-            NodeThread.Current.SubscribeToEvent(OnLootingCancelActor, this, OnActorCancel);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingCancelActor, this, OnActorCancel);
 
             ChangeAvailability(false);
         }
@@ -161,11 +160,11 @@ namespace FieldHospital
             if (available)
             {
                 NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnLocationReached, (Node)this);
-                NodeThread.Current.SubscribeToEvent(OnLootingSendActor, this, OnActorSent);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingSendActor, this, OnActorSent);
                 return;
             }
 
-            NodeThread.Current.UnsubscribeFromEvent(OnLootingSendActor, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnLootingSendActor, (Node)this);
             NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLocationReached, this, OnLocationReached);
         }
 
@@ -175,9 +174,9 @@ namespace FieldHospital
             Load(out string regionCache, _regionCache);
             Load(out string segmentCache, _segmentCache);
             Load(out Actor scout);
-            if (OnLootingCancelActor.lastParam1 != regionCache &&
-                OnLootingCancelActor.lastParam2 != segmentCache &&
-                OnLootingCancelActor.lastParam3 != scout)
+            if (Events.Gameplay.Scouting.OnLootingCancelActor.lastParam1 != regionCache &&
+                Events.Gameplay.Scouting.OnLootingCancelActor.lastParam2 != segmentCache &&
+                Events.Gameplay.Scouting.OnLootingCancelActor.lastParam3 != scout)
             {
                 return;
             }

@@ -44,7 +44,7 @@ namespace FieldHospital
         {
             if (!building && PlayersManager.PlayersCount > 0)
             {
-                PlayerHuman hm = PlayersManager.GetPlayerAgent<PlayerHuman>((int)Owner.Player);
+                PlayerHuman hm = PlayersManager.GetPlayerAgent<PlayerHuman>(PlayerID.Human);
                 building = hm.Actors.FindBuilding(buildingName, "", 0);
             }
 

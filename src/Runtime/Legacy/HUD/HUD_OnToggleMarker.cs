@@ -10,12 +10,12 @@ namespace FieldHospital
 
         private void OnEnable()
         {
-            Events.Gameplay.Flow.OnToggleMarker(Marker, true);
+            Events.Gameplay.Flow.OnToggleMarker.Invoke(Marker, true);
         }
 
         private void OnDisable()
         {
-            Events.Gameplay.Flow.OnToggleMarker(Marker, false);
+            Events.Gameplay.Flow.OnToggleMarker.Invoke(Marker, false);
         }
     }
 }

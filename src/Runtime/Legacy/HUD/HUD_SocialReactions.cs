@@ -63,15 +63,15 @@ namespace FieldHospital
             }
 
             Base.Events.Generic.OnLanguageChanged += OnLanguageChanged;
-            Events.UI.Icons.OnRequest(this);
-            Events.UI.Icons.OnRefresh(this);
+            Events.UI.Icons.OnRequest.Invoke(this);
+            Events.UI.Icons.OnRefresh.Invoke(this);
         }
 
         private void OnDisable()
         {
             Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
 
-            Events.UI.Icons.OnDispose(this);
+            Events.UI.Icons.OnDispose.Invoke(this);
         }
 
         private void OnLanguageChanged()

@@ -30,7 +30,7 @@ namespace FieldHospital
 
         private void Awake()
         {
-            Events.Scene.OnResetDueToUserChangeRequest += OnResetSceneRequest;
+            Base.Events.Scene.OnResetDueToUserChangeRequest += OnResetSceneRequest;
         }
         
         private void Start()
@@ -40,7 +40,7 @@ namespace FieldHospital
         
         private void OnDestroy()
         {
-            Events.Scene.OnResetDueToUserChangeRequest -= OnResetSceneRequest;
+            Base.Events.Scene.OnResetDueToUserChangeRequest -= OnResetSceneRequest;
         }
         
         private void Initialize()

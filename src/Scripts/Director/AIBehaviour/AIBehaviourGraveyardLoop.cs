@@ -85,7 +85,7 @@ namespace FieldHospital
 					// apply loss of energy, higher during a funeral
 					float shift = FuneralHappening? Base.GameData.Shifts.job_graveyard.enegy_loss_float : Base.GameData.Shifts.job_waiting.enegy_loss_float;
 					float consider = ShiftTraitConflictModifier(human);
-					human.ChangeStat(Actor.Stat.Energy, (int)(-shift * consider * Actor.STAT_RESOLUTION));
+					human.ChangeStat(ActorStatType.Energy, (int)(-shift * consider * Actor.STAT_RESOLUTION));
 				}
 			}
 
@@ -166,7 +166,7 @@ namespace FieldHospital
 					List<ActorHuman> deadBodies = Base.ObjectPool.GetFromGenericPool<List<ActorHuman>>();
 					Building.Holder.FetchActorsInsideWithJob("", ref deadBodies, SlotType.Dead, true);
 					if(deadBodies.Count == 0)
-						Events.Gameplay.Workers.OnTaskCompleted.Invoke(Building.GetRoom(0), "bury");
+						Events.Gameplay.Workers.OnTaskCompleted.Invoke(Building.GetRoom(0), "bury", null);
 
 					AwardExperienceToWorkers();
 					Base.ObjectPool.ReturnToGenericPool(deadBodies);
@@ -188,7 +188,7 @@ namespace FieldHospital
 							break;
 
 						// tell the graveyard room that we have something to be done
-						Events.Gameplay.Workers.OnTaskCreated.Invoke(Building.GetRoom(0), "bury");
+						Events.Gameplay.Workers.OnTaskCreated.Invoke(Building.GetRoom(0), "bury", null);
 						break;
 					}
 

@@ -57,7 +57,7 @@ namespace FieldHospital
 
 				// apply shift
 				float consider = ShiftTraitConflictModifier(human);
-				human.ChangeStat(Actor.Stat.Energy, -(int)(Base.GameData.Shifts.job_waiting.enegy_loss_float * consider * Actor.STAT_RESOLUTION));
+				human.ChangeStat(ActorStatType.Energy, -(int)(Base.GameData.Shifts.job_waiting.enegy_loss_float * consider * Actor.STAT_RESOLUTION));
 			}
 		}
 

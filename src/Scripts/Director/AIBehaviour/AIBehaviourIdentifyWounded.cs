@@ -32,7 +32,7 @@ namespace FieldHospital
 
 			// send an event
 			Events.Gameplay.Wounded.OnIdentify.Invoke(Wounded);
-			Events.Gameplay.Workers.OnTaskCompleted.Invoke(Wounded, "identifyWound");
+			Events.Gameplay.Workers.OnTaskCompleted.Invoke(Wounded, "identifyWound", null);
 		}
 
 		private void IncreaseProgress()

@@ -316,7 +316,7 @@ namespace FieldHospital
             ConfigureShiftControls();
 
             PlayerHuman player = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
-            ActorBuildingRoom room = player.Actors.FindBuildingRoom(Building);
+            BuildingRoom room = player.Actors.FindBuildingRoom(Building);
             if (!room)
             {
                 return;

@@ -1,5 +1,4 @@
 using Base;
-using Events;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Base;
-using FieldHospital.AI;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.AI;
@@ -272,7 +271,7 @@ namespace FieldHospital
 			return null;
 		}
 
-		public HolderSlot FindEmptySlot(ActorHuman human, SlotType mask, BuildingRoom searchedRoom = null)
+		public HolderSlot FindEmptySlot(ActorHuman human, SlotType mask = SlotType.None, BuildingRoom searchedRoom = null)
 		{
 			return FindBestEmptySlot(human, mask, false, true, searchedRoom);
 		}

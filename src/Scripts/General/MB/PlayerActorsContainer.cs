@@ -287,10 +287,10 @@ namespace FieldHospital
                 switch (Injuries[forcedWound].tier_int)
                 {
                     case 2:
-                        actor.ChangeStat(ActorStat.Health, (int) (actor.HealthMax * GameConsts.Float("wound_second_tier_threshold") / 100f));
+                        actor.ChangeStat(ActorStatType.Health, (int) (actor.HealthMax * GameConsts.Float("wound_second_tier_threshold") / 100f));
                         break;
                     case 3:
-                        actor.ChangeStat(ActorStat.Health, (int) (actor.HealthMax * GameConsts.Float("wound_third_tier_threshold") / 100f));
+                        actor.ChangeStat(ActorStatType.Health, (int) (actor.HealthMax * GameConsts.Float("wound_third_tier_threshold") / 100f));
                         break;
                 }
             }
@@ -489,7 +489,7 @@ namespace FieldHospital
             return IsActorWithinArea(actor, _houseVolume);
         }
 
-        public int CountActors(string job, bool onlyWounded, bool includeNoAssignBuild = false, bool countDead = true)
+        public int CountActors(string job, bool onlyWounded = false, bool includeNoAssignBuild = false, bool countDead = true)
         {
             var count = 0;
             for (var i = 0; i < _actors.Count; i++)
@@ -1648,7 +1648,7 @@ namespace FieldHospital
             List<string> data = ObjectPool.GetFromGenericPool<List<string>>();
             data.Add(stat.ToString());
             data.Add(injury);
-            actor.AddState(state, (int) time, data: data);
+            actor.AddState(state, (int) time, paramOverride: data);
             ObjectPool.ReturnToGenericPool<List<string>>(data);
         }
 

@@ -144,7 +144,7 @@ namespace FieldHospital
             Deactivate();
             if (HUDView.Current is HUDDecisionViewBase decisionView && (bool)decisionView.DefaultControl)
             {
-                decisionView.DefaultControl.Select(arbitrarily: false);
+                decisionView.DefaultControl.Select(false);
             }
         }
 

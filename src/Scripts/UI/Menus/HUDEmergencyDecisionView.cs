@@ -172,7 +172,7 @@ namespace FieldHospital
             }
 
             RTSCamera.SetFilterStrength(1f);
-            Events.Gameplay.Quest.OnToggleQuestsSideHUDOff();
+            Events.Gameplay.Quest.OnToggleQuestsSideHUDOff.Invoke();
             Base.Events.Generic.UI.OnToggleSimple.Invoke(false);
         }
 
@@ -305,8 +305,8 @@ namespace FieldHospital
             emergency.GetFailChanceRate(nextOptionIndex, out string nextFailChanceRate, out string currentFailChanceRate);
             emergency.GetEnergyUsageRate(nextOptionIndex, out string nextEnergyUse, out string currentEnergyUse);
             emergency.GetCostDescriptor(nextOptionIndex, out string opCost);
-            emergency.GetTimeDescriptor(nextOptionIndex, out string surgeryTimeText, overrideBetter: false);
-            emergency.GetTimeDescriptor(nextOptionIndex, out string rehabTimeText, overrideBetter: true);
+            emergency.GetTimeDescriptor(nextOptionIndex, out string surgeryTimeText, false);
+            emergency.GetTimeDescriptor(nextOptionIndex, out string rehabTimeText, true);
 
             PlayerGameAgent playerAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
             ActorHuman ah = playerAgent.Actors.FindActorByIndex(emergency.PatientId, false) as ActorHuman;

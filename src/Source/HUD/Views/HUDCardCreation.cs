@@ -42,8 +42,8 @@ namespace FieldHospital
         public void AssignResource(string resource)
         {
             RefreshBuildersIfNeeded();
-            Events.Generic.OnLanguageChanged -= OnLanguageChanged;
-            Events.Generic.OnLanguageChanged += OnLanguageChanged;
+            Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
+            Base.Events.Generic.OnLanguageChanged += OnLanguageChanged;
 
             doublePicker.OnValueChanged -= PickedNumberChanged;
             doublePicker.OnValueChanged += PickedNumberChanged;
@@ -69,7 +69,7 @@ namespace FieldHospital
             doublePicker.Deactivate();
             doublePicker.OnValueChanged -= PickedNumberChanged;
 
-            Events.Generic.OnLanguageChanged -= OnLanguageChanged;
+            Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
         }
 
         protected override void OnDispose()

@@ -1,4 +1,3 @@
-using FieldHospital.Behaviours;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Base;
-using Base.GameData;
-using Base.Events.Generic;
+using static Base.GameData;
+using static Base.Events.Generic;
 using Base.GenericEvents;
-using Events.UI;
 using Base.Utility;
 using System.Text;
 
@@ -63,7 +62,7 @@ namespace FieldHospital
         {
             _operation = operation;
 
-            CustomChoicePrompt.OnEmergencyOpen.Invoke(this, true, true);
+            Events.UI.CustomChoicePrompt.OnEmergencyOpen.Invoke(this, true, true);
 
             bool isFirst = true;
 
@@ -105,7 +104,7 @@ namespace FieldHospital
 
                 var whatever = new ChoicePromptHolder.CommunicateChoiceInfo(choice.Desc, choice.OutcomeDesc, nonAvailableReqForLocked, isFirst);
                 isFirst = false;
-                CustomChoicePrompt.OnAddEmergencyChoice.Invoke(whatever);
+                Events.UI.CustomChoicePrompt.OnAddEmergencyChoice.Invoke(whatever);
             }
 
             ChoicePrompt.OnOption -= OnOption;
@@ -301,7 +300,7 @@ namespace FieldHospital
 
             var injuryState = patient.GetFirstHealableState();
 
-            injuryState.GetOperationDifficultyData(out var difficultyText, out current, out var color, negativeValIsGood: true, ignoreDoctorHidden: true);
+            injuryState.GetOperationDifficultyData(out var difficultyText, out current, out var color, true, true);
             current = $"<color=#{ColorUtility.ToHtmlStringRGB(color)}>" + GameData.Lang[current] + "</color>";
 
             if (_choices.Count <= choice)
@@ -313,7 +312,7 @@ namespace FieldHospital
 
                 if (outcome.Key == "ev_doctor_energy_spend" || outcome.Key == "ev_doctor_energy_regain")
                 {
-                    injuryState.GetOperationDifficultyData(out difficultyText, out effect, out color, negativeValIsGood: true, ignoreDoctorHidden: true, this, choice);
+                    injuryState.GetOperationDifficultyData(out difficultyText, out effect, out color, true, true, this, choice);
                     effect = $"<color=#{ColorUtility.ToHtmlStringRGB(color)}>" + GameData.Lang[effect] + "</color>";
                     return;
                 }
@@ -404,7 +403,7 @@ namespace FieldHospital
 
                 if (rehab && (outcome.Key.Contains("rehab_longer") || outcome.Key.Contains("rehab_shorter")))
                 {
-                    time = Mathf.Abs(_operation.CalculateRehabTime(this, choice) - _operation.CalculateRehabTime(null));
+                    time = Mathf.Abs(_operation.CalculateRehabTime(this, choice) - _operation.CalculateRehabTime(null, 0));
                 }
                 else
                 {

@@ -1,6 +1,5 @@
 using Base;
 using Base.Utility;
-using Events.Gameplay;
 using FMODUnity;
 using UnityEngine;
 
@@ -110,7 +109,7 @@ namespace FieldHospital
             }
 
             if(overrideDefendersCP == -1)
-                Combat.OnTargetStruck.Invoke(target);
+                Events.Gameplay.Combat.OnTargetStruck.Invoke(target);
 
             if (string.IsNullOrEmpty(outcome) && target.GetParam("vip") > 0)
                 outcome = "physical_1";
@@ -151,7 +150,7 @@ namespace FieldHospital
                 if (playerCP < targetCP)
                 {
                     if (overrideDefendersCP == -1)
-                        Combat.OnTargetStruck.Invoke(target);
+                        Events.Gameplay.Combat.OnTargetStruck.Invoke(target);
 
                     target.SetParamModifier("CombatPower", targetCP - playerCP);
                     Events.UI.Timeline.OnForceRefreshCounter.Invoke();

@@ -1,10 +1,9 @@
 using System.Collections.Generic;
-using FieldHospital.Actions;
 using UnityEngine;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 
-using GameData = Base.GameData.GameData;
+using GameData = Base.GameData;
 
 namespace FieldHospital
 {

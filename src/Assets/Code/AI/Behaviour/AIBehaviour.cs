@@ -621,7 +621,7 @@ namespace FieldHospital
             (PlayersManager.GetPlayerAgent(actor.Owner) as PlayerGameAgent).Orders.CreateBehaviour(type, actor, target, sideTarget, param);
         }
 
-        public void OrderAllActors(BehaviourType type, Actor target, Actor sideTarget, object param = null)
+        public void OrderAllActors(BehaviourType type, Actor target = null, Actor sideTarget = null, object param = null)
         {
             for(int a=0; a<actors.Count; a++)
             {

@@ -12,4 +12,18 @@ namespace FieldHospital
         /// </summary>
         void ToggleVisuals (bool toggle);
     }
+
+    public interface IViewElement <TData>
+    {
+        void UpdateVisuals (TData data);
+
+        void ToggleVisuals (bool toggle);
+    }
+
+    public interface IViewElement <TData, UData>
+    {
+        void UpdateVisuals (TData tdata, UData udata);
+
+        void ToggleVisuals (bool toggle);
+    }
 }

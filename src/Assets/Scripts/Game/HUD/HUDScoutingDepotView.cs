@@ -373,19 +373,19 @@ namespace FieldHospital
             if (_roomCount) _possibleTrucks = Mathf.RoundToInt(_roomCount.GetParamModOfRoom("truck_count"));
             int trucksDeployed = GlobalMapManager.CountTrucksInUse();
             if (_possibleTrucks <= trucksDeployed) return;
-            Events.Gameplay.Scouting.OnDepotSendTruck(_region, _segment);
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke(_region, _segment);
             Refresh();
         }
 
         public void OnCancelTruck()
         {
-            Events.Gameplay.Scouting.OnDepotCancelTruck(_region, _segment);
+            Events.Gameplay.Scouting.OnDepotCancelTruck.Invoke(_region, _segment);
             Refresh();
         }
 
         public void OnFetchTruckResources()
         {
-            Events.Gameplay.Scouting.OnDepotFetchTruck(_region, _segment);
+            Events.Gameplay.Scouting.OnDepotFetchTruck.Invoke(_region, _segment);
             Refresh();
         }
 

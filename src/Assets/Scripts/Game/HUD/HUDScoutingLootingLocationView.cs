@@ -56,7 +56,7 @@ namespace FieldHospital
         {
             if (Scouting.Behaviour == null) return;
             List<ActorHuman> _rosettaIdle = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-            Scouting.Behaviour.FetchIdleScouts(ref _rosettaIdle);
+            Scouting.Behaviour.FetchIdleScouts(ref _rosettaIdle, 0, false);
             AssignPersonel(_rosettaIdle);
             
             

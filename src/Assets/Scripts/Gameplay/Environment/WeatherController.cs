@@ -146,6 +146,7 @@ namespace FieldHospital
 
         public override void OnDestroy()
         {
+            base.OnDestroy();
             foreach (IDictionary<WeatherType, WeatherTransition> dic in mapping.Values) {
                 ObjectPool.ReturnToGenericPool(dic);
             }

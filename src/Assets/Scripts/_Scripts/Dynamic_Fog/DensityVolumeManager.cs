@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using Base;
-using static Events.Gameplay;
 
 namespace FieldHospital
 {
@@ -28,12 +27,12 @@ namespace FieldHospital
         private void Start()
         {
 			currentFogDistance = densityVolume.parameters.meanFreePath;
-			Combat.OnGasAttack += OnGasAttack;
+			Events.Gameplay.Combat.OnGasAttack += OnGasAttack;
         }
 
         private void OnDestroy()
         {
-            Combat.OnGasAttack -= OnGasAttack;
+            Events.Gameplay.Combat.OnGasAttack -= OnGasAttack;
         }
 
         private void Update()

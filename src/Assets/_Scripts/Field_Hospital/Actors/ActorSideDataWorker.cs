@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using FieldHospital;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 
 namespace FieldHospital
 {

@@ -2,7 +2,7 @@ using FMODUnity;
 using System;
 using UnityEngine;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 
 namespace FieldHospital {
     public class SubSelection : MonoBehaviour, IHUDIcon {

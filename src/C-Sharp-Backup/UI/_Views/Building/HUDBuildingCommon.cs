@@ -436,7 +436,7 @@ namespace FieldHospital
 
                 if(string.IsNullOrEmpty(tierRestict) || player.Metadata[tierRestict] > 0)
                 {
-                    for (int i = 0; i < subViews.Count; i++)
+                    for (int i = 0; i < subViews.Length; i++)
                     {
                         HUDView view = subViews[i];
 
@@ -462,7 +462,7 @@ namespace FieldHospital
         {
             base.OnOtherInput1(context);
 
-            for (int i = 0; i < subViews.Count; i++)
+            for (int i = 0; i < subViews.Length; i++)
             {
                 HUDView view = subViews[i];
 
@@ -483,7 +483,7 @@ namespace FieldHospital
             base.OnOtherInput2(context);
             if (TooltipManager.AreTooltipsVisible == false)
             {
-                for (int i = 0; i < subViews.Count; i++)
+                for (int i = 0; i < subViews.Length; i++)
                 {
                     HUDView view = subViews[i];
 
@@ -627,7 +627,7 @@ namespace FieldHospital
 
             SetBuildingState(BuildingState.Normal);
 
-            for (int i = 0; i < subViews.Count; i++)
+            for (int i = 0; i < subViews.Length; i++)
             {
                 subViews[i].Refresh();
             }

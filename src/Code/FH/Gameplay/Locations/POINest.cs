@@ -112,7 +112,7 @@ namespace FieldHospital
 			POIData = GetComponentInParent<ActorSideDataPOI>();
 			const float DRAW_RANGE = 180f - 0.01f;
 			float angle = DRAW_RANGE < 1f ? 180f : DRAW_RANGE;
-			LineOfSight = new LineOfSight(LOSRoot, angle);
+			LineOfSight = new LineOfSight(LOSRoot, angle, 0f);
 		}
 
 		private void OnDestroy()

@@ -1,6 +1,5 @@
 using UnityEngine;
 using FSM;
-using Events.Player;
 using Base.Events;
 
 namespace FieldHospital
@@ -21,12 +20,12 @@ namespace FieldHospital
             string prompt = GetLinkedString("prompt");
             Sprite image = GetLinkedObject("image") as Sprite;
             TutorialManager.FocusMarker(marker, prompt, image);
-            NodeThread.Current.SubscribeToEvent(Tutorial.OnSimpleClick, this, OnTutorialClick);
+            NodeThread.Current.SubscribeToEvent(Events.Player.Tutorial.OnSimpleClick, this, OnTutorialClick);
         }
 
         void OnTutorialClick()
         {
-            NodeThread.Current.UnsubscribeFromEvent(Tutorial.OnSimpleClick, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Player.Tutorial.OnSimpleClick, this);
             End();
         }
         public void OnGameSave() { }

@@ -1,5 +1,4 @@
 using Base;
-using static Events.UI.Radials;
 using FSM;
 using UnityEngine;
 
@@ -29,12 +28,12 @@ namespace FieldHospital
             
             if (!PlayerAgentBase.GamepadInUse)
             {
-                NodeThread.Current.SubscribeToEvent(OnRadialNavigatePointer, this, OnPCRadialSelected);
+                NodeThread.Current.SubscribeToEvent(Events.UI.Radials.OnRadialNavigatePointer, this, OnPCRadialSelected);
                 Base.MonoSingleton<HUDRadialPC>.Instance.ToggleBackground(true);
             }
             else
             {
-                NodeThread.Current.SubscribeToEvent(OnRadialNavigateGamepad, this, OnRadialSelected);
+                NodeThread.Current.SubscribeToEvent(Events.UI.Radials.OnRadialNavigateGamepad, this, OnRadialSelected);
             }
             End();
         }
@@ -44,15 +43,15 @@ namespace FieldHospital
             if (HUDRadialView.SelectedInstance == null || HUDRadialView.SelectedInstance.InfoName != GameData.Lang[HUDRadialView.TutorialForcedRadial]) return;
 
             ToggleRadials(false);
-            NodeThread.Current.UnsubscribeFromEvent(OnRadialNavigateGamepad, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.UI.Radials.OnRadialNavigateGamepad, this);
             HUDRadialView.TutorialForcedRadial = "";
             End();
         }
 
         void OnPCRadialSelected()
         {
-            if (OnRadialNavigatePointer.lastParam != GameData.Lang[HUDRadialView.TutorialForcedRadial]) return;
-            NodeThread.Current.UnsubscribeFromEvent(OnRadialNavigatePointer, this);
+            if (Events.UI.Radials.OnRadialNavigatePointer.lastParam != GameData.Lang[HUDRadialView.TutorialForcedRadial]) return;
+            NodeThread.Current.UnsubscribeFromEvent(Events.UI.Radials.OnRadialNavigatePointer, this);
             HUDRadialView.TutorialForcedRadial = "";
             Base.MonoSingleton<HUDRadialPC>.Instance.ToggleBackground(false);
             End();
@@ -67,10 +66,10 @@ namespace FieldHospital
                 case "CameraJump_0":
                 case "CameraJump_1":
                 case "RehabInterior":
-                    OnSpecificRadial.Invoke(on);
+                    Events.UI.Radials.OnSpecificRadial.Invoke(on);
                     break;
                 default:
-                    OnCUIRadial.Invoke(on);
+                    Events.UI.Radials.OnCUIRadial.Invoke(on);
                     break;
             }
         }
@@ -78,8 +77,8 @@ namespace FieldHospital
         public void Break()
         {
             HUDRadialView.TutorialForcedRadial = "";
-            NodeThread.Current.UnsubscribeFromEvent(OnRadialNavigatePointer, this);
-            NodeThread.Current.UnsubscribeFromEvent(OnRadialNavigateGamepad, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.UI.Radials.OnRadialNavigatePointer, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.UI.Radials.OnRadialNavigateGamepad, this);
             End();
         }
         static bool EditorOnly { get { return true; } }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using FSM;
 using Base;
-using Events.Player;
 using Base.Events;
 
 namespace FieldHospital
@@ -9,7 +8,7 @@ namespace FieldHospital
     public class TutorialHighlightSelectableNode : HighlightNodeBase
     {   
         protected override EventBase evSelect { get { return Events.Player.Selection.OnHover; } }
-        protected override EventBase evAction { get { return Tutorial.OnSelectableClick; } }
+        protected override EventBase evAction { get { return Events.Player.Tutorial.OnSelectableClick; } }
 
         public TutorialHighlightSelectableNode(NodeData data) : base(data) { }
 

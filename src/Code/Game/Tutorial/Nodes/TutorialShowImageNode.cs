@@ -1,4 +1,3 @@
-using Events.Player;
 using FSM;
 using UnityEngine;
 
@@ -17,12 +16,12 @@ namespace FieldHospital
         void FireTutorial()
         {
             TutorialManager.ShowTutorialObject(GetLinkedString("image"));
-            NodeThread.Current.SubscribeToEvent(Tutorial.OnSimpleClick, this, OnTutorialClick);
+            NodeThread.Current.SubscribeToEvent(Events.Player.Tutorial.OnSimpleClick, this, OnTutorialClick);
         }
 
         void OnTutorialClick()
         {
-            NodeThread.Current.UnsubscribeFromEvent(Tutorial.OnSimpleClick, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Player.Tutorial.OnSimpleClick, this);
             End();
         }
         public void OnGameSave() { }

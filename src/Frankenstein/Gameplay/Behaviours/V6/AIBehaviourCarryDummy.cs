@@ -261,9 +261,9 @@ if(GameSave.LoadPending)
 return true;}
 protected override void OnDispose(){}
 protected override void GetCustomSerializationData(Dictionary<string,string>container){base.GetCustomSerializationData(container);
-if(TargetSlot!=null){container["Slot"]=TargetSlot.SerializeHolderSlot();}}
+if(TargetSlot!=null){container["Slot"]=SerializationHelperFH.SerializeHolderSlot(TargetSlot);}}
 protected override void ApplyCustomSerializationData(Dictionary<string,string>container){base.ApplyCustomSerializationData(container);
-if(container.TryGetValue("Slot",out string slot)){parameters.Add(slot.DeserializeHolderSlot());}}
+if(container.TryGetValue("Slot",out string slot)){parameters.Add(SerializationHelperFH.DeserializeHolderSlot(slot));}}
 private void ApplyMovementPenalty(){
 float speedPenalty=GameData.Units[MainCarrier.Job].GetFloat("velocity_load");
 if(UnityEngine.Mathf.Approximately(speedPenalty,0)){speedPenalty=0.6f;if(Helper==null){speedPenalty=0.4f;}}

@@ -81,7 +81,7 @@ public class AIBehaviourCasualtyClearingStation:AIBehaviourWorkerBuildingBase,IC
             Behaviour.ShiftRareUpdate();
 
             var nurses = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-            Behaviour.Building.Holder.FetchActorsInsideWithJob(null, ref nurses, SlotType.Patient, recursive: true);
+            Behaviour.Building.Holder.FetchActorsInsideWithJob(null, ref nurses, SlotType.Patient, true);
             foreach (var nurse in nurses)
             {
                 nurse.AddState("resting", 2);

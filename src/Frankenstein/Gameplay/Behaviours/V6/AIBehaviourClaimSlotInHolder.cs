@@ -90,8 +90,8 @@ protected override bool GetActorForChildPart(int id,ref List<Actor>actors){actor
 protected override bool GetSideActorForChildPart(int id,ref List<Actor>sidetargets){sidetargets.Add(this.Holder.Actor);return true;}
 protected override bool GetParametersForChildPart(int id,ref List<object>parameters){parameters.Add(Slot);return true;}
 protected override void GetCustomSerializationData(Dictionary<string,string>container){base.GetCustomSerializationData(container);
-container["Slot"]=this.Slot.SerializeHolderSlot();}
+container["Slot"]=SerializationHelperFH.SerializeHolderSlot(this.Slot);}
 protected override void ApplyCustomSerializationData(Dictionary<string,string>container){
 base.ApplyCustomSerializationData(container);
-parameters.Add(container["Slot"].DeserializeHolderSlot());}}
+parameters.Add(SerializationHelperFH.DeserializeHolderSlot(container["Slot"]));}}
 }

@@ -1,13 +1,11 @@
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using FSM;
-using FSM.ActorStates;
 using System;
 using System.Text;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static Base.GameData.DataSheetBase<DataRow_Injuries>;
 
 namespace FieldHospital
 {
@@ -440,7 +438,7 @@ namespace FieldHospital
                     vipMarker.SetActive(patient.GetParam("vip") > 0);
                 }
 
-                ActorHuman player = PlayersManager.GetPlayerAgent(0);
+                var player = PlayersManager.GetPlayerAgent(0);
 
                 int combatPower = (int)patient.GetParam("CombatPower");
 
@@ -807,7 +805,7 @@ namespace FieldHospital
                 Events.Gameplay.Wounded.OnFeedback.Invoke(Patient, (CurrentBox as DoctorRow).Doctor, "decision_operation", false);
 
                 bool special = (int)Patient.GetParam("to_be_disabled") > 0;
-                Events.Gameplay.Wounded.OnFateDecidedInitial.Invoke(special ? AdmissionTableManager.DecisionType.Special : AdmissionTableManager.DecisionType.Operation, Patient);
+                Events.Gameplay.Wounded.OnFateDecidedInitial.Invoke(special ? AdmissionTableManager.DecisionType.Special : AdmissionTableManager.DecisionType.Operate, Patient);
 
                 Patient.TryRemoveHistoryEntry(DECISION_OPERATION);
                 Patient.TryRemoveHistoryEntry(DECISION_AMPUTATION);
@@ -865,13 +863,13 @@ namespace FieldHospital
             {
                 if (admBox.Type == AdmissionPatientCardBox.CardBoxType.DoctorBox)
                 {
-                    Events.Gameplay.Wounded.OnFeedback.Invoke(Patient, (admBox as DoctorRow).Doctor, "decision_cancel_operation");
+                    Events.Gameplay.Wounded.OnFeedback.Invoke(Patient, (admBox as DoctorRow).Doctor, "decision_cancel_operation", false);
                     Patient.TryRemoveHistoryEntry(DECISION_OPERATION);
                 }
 
                 if (admBox.Type == AdmissionPatientCardBox.CardBoxType.Denied)
                 {
-                    Events.Gameplay.Wounded.OnFeedback.Invoke(Patient, null, "decision_cancel_decline");
+                    Events.Gameplay.Wounded.OnFeedback.Invoke(Patient, null, "decision_cancel_decline", false);
                     Patient.TryRemoveHistoryEntry(SIGNED_DENIED);
                 }
             }

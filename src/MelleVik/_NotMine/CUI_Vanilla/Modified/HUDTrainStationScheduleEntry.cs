@@ -43,12 +43,12 @@ namespace FieldHospital
         // but we need to cache it as the language in builders can change.
         private void OnEnable()
         {
-            Events.Generic.OnLanguageChanged += RefreshScheduleBuilders;
+            Base.Events.Generic.OnLanguageChanged += RefreshScheduleBuilders;
         }
 
         private void OnDisable()
         {
-            Events.Generic.OnLanguageChanged -= RefreshScheduleBuilders;
+            Base.Events.Generic.OnLanguageChanged -= RefreshScheduleBuilders;
             ToggleExpand(false);
         }
 

@@ -71,14 +71,14 @@ namespace FieldHospital
         {
             FillData();
 
-            Events.Generic.OnControllerStateChange += OnControllerStateChanged;
+            Base.Events.Generic.OnControllerStateChange += OnControllerStateChanged;
         }
 
         protected override void OnDeactivate()
         {
             DisposeTraits();
 
-            Events.Generic.OnControllerStateChange -= OnControllerStateChanged;
+            Base.Events.Generic.OnControllerStateChange -= OnControllerStateChanged;
         }
 
         protected override void OnRefresh()

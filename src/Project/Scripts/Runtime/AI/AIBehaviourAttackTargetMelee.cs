@@ -93,7 +93,7 @@ namespace FieldHospital
 
                 if (actorContainer && slot)
                 {
-                    actorContainer.Holder.ActorEnter(Soldier, slot, animate: false);
+                    actorContainer.Holder.ActorEnter(Soldier, slot);
                 }
 
                 slot = null;

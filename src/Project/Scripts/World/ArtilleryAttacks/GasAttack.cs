@@ -152,7 +152,7 @@ namespace FieldHospital
 			PlayerGameAgent player1 = Base.PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
 			player1.Actors.FilterActorsInArea(artilleryArea.Corners, ref targets, true, false, true, "", true);
 
-			if (shouldAffectEnemy && artilleryAreaType != ArtilleryArea.ArtilleryAreaType.player)
+			if (shouldAffectEnemy && artilleryAreaType != ArtilleryArea.ArtilleryAreaType.trenches)
 			{
 				PlayerGameAgent player2 = Base.PlayersManager.GetPlayerAgent(1) as PlayerGameAgent;
 				player2.Actors.FilterActorsInArea(artilleryArea.Corners, ref targets, true, false, true, "", true);

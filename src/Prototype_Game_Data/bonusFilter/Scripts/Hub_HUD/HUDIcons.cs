@@ -154,7 +154,7 @@ namespace FieldHospital
             {
                 var human = (ActorHuman)actor;
 
-                if (human.Owner == (int)Owner.Enemy && human.IsDetected == false)
+                if (human.Owner == PlayerID.Enemy && human.IsDetected == false)
                     return false;
 
                 if(human.ActorContaining != null)

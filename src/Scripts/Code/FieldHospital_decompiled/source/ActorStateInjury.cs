@@ -98,7 +98,7 @@ namespace FieldHospital
 			int num = HPDepletion / 60;
 			if (Actor.Health - num <= 0 && StateID == "disease_1")
 			{
-				Actor.ChangeStat(0, Actor.HealthMax, relative: true, showAsDelta: false);
+				Actor.ChangeStat(0, Actor.HealthMax, true, false);
 				ShouldBeDisposed = true;
 			}
 			else
@@ -517,7 +517,7 @@ namespace FieldHospital
 		{
 			if (param == "hp_depletion_resistance")
 			{
-				if (Actor.HasBehaviourOfType(BehaviourType.Operate, includingQueued: true))
+				if (Actor.HasBehaviourOfType(BehaviourType.Operate, true))
 				{
 					return 1000f;
 				}
@@ -525,7 +525,7 @@ namespace FieldHospital
 				{
 					return 1000f;
 				}
-				if (Actor.GetCurrentBehaviour<AIBehaviourCarry>(includeCountermanded: false)?.MainCarrier.IsJob("soldier") == true)
+				if (Actor.GetCurrentBehaviour<AIBehaviourCarry>(false)?.MainCarrier.IsJob("soldier") == true)
 				{
 					return 1000f;
 				}

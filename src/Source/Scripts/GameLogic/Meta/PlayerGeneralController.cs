@@ -41,7 +41,7 @@ namespace FieldHospital
         {
             if (context.performed)
             {
-                Base.GameSpeedManager.Pause(Base.GameSpeedManager.PauseType.Manual);
+                Base.GameSpeedManager.Pause(Base.GameSpeedManager.PauseType.MANUAL);
             }
         }
 
@@ -49,8 +49,8 @@ namespace FieldHospital
         {
             if (context.performed)
             {
-                Base.GameSpeedManager.Unpause(Base.GameSpeedManager.PauseType.Manual);
-                Base.GameSpeedManager.TimePreset = Base.GameSpeedManager.Preset.Regular;
+                Base.GameSpeedManager.Unpause(Base.GameSpeedManager.PauseType.MANUAL);
+                Base.GameSpeedManager.TimePreset = Base.GameSpeedManager.Preset.NORMAL;
             }
         }
 
@@ -58,8 +58,8 @@ namespace FieldHospital
         {
             if (context.performed)
             {
-                Base.GameSpeedManager.Unpause(Base.GameSpeedManager.PauseType.Manual);
-                Base.GameSpeedManager.TimePreset = Base.GameSpeedManager.Preset.Fast;
+                Base.GameSpeedManager.Unpause(Base.GameSpeedManager.PauseType.MANUAL);
+                Base.GameSpeedManager.TimePreset = Base.GameSpeedManager.Preset.FASTER;
             }
         }
 
@@ -67,8 +67,8 @@ namespace FieldHospital
         {
             if (context.performed)
             {
-                Base.GameSpeedManager.Unpause(Base.GameSpeedManager.PauseType.Manual);
-                Base.GameSpeedManager.TimePreset = Base.GameSpeedManager.Preset.FastPlus;
+                Base.GameSpeedManager.Unpause(Base.GameSpeedManager.PauseType.MANUAL);
+                Base.GameSpeedManager.TimePreset = Base.GameSpeedManager.Preset.FASTEST;
             }
         }
 

@@ -96,7 +96,7 @@ namespace FieldHospital
 
 
                 _data[val] = value;
-                Events.Player.State.OnMetaParamChange(val);
+                Events.Player.State.OnMetaParamChange.Invoke(val);
             }
         }
 

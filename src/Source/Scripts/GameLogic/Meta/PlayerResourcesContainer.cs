@@ -62,7 +62,7 @@ namespace FieldHospital
             }
 
             _resources[resource] = newValue;
-            Events.Player.State.OnResourceChange(resource);
+            Events.Player.State.OnResourceChange.Invoke(resource);
 
             int low = (int)(maxCap * Base.GameData.Etc.resource_icon.low_amount_float);
 
@@ -143,7 +143,7 @@ namespace FieldHospital
             }
 
             _resources[resource] = amount;
-            Events.Player.State.OnResourceChange(resource);
+            Events.Player.State.OnResourceChange.Invoke(resource);
         }
 
         public double GetAmount(string resource)
@@ -186,7 +186,7 @@ namespace FieldHospital
                 return;
             foreach (var kvp in costs)
             {
-                Events.Gameplay.Resources.OnResourceSpent(kvp.Key, (int)kvp.Value);
+                Events.Gameplay.Resources.OnResourceSpent.Invoke(kvp.Key, (int)kvp.Value);
                 this[kvp.Key] -= kvp.Value * (1 + modifier);
             }
         }

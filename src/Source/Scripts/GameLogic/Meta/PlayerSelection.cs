@@ -72,7 +72,7 @@ namespace FieldHospital
             hover = selectable;
             selectable.Selection.Hover();
 
-            Events.Player.Selection.OnHover(selectable);
+            Events.Player.Selection.OnHover.Invoke(selectable);
         }
 
         public ISelectable GetHover()
@@ -92,7 +92,7 @@ namespace FieldHospital
                 return;
             }
 
-            Events.Player.Selection.OnDehover(hover);
+            Events.Player.Selection.OnDehover.Invoke(hover);
 
             hover.Selection.Dehover();
             hover = null;
@@ -115,7 +115,7 @@ namespace FieldHospital
                 return;
             }
 
-            Events.Player.Selection.OnDeselect(selected);
+            Events.Player.Selection.OnDeselect.Invoke(selected);
             selected.Selection.Deselect();
             selected = null;
         }
@@ -135,13 +135,13 @@ namespace FieldHospital
                 {
                     return;
                 }
-                Events.Player.Tutorial.OnSelectableClick(selectable);
+                Events.Player.Tutorial.OnSelectableClick.Invoke(selectable);
             }
 
             selected = selectable;
             if (selected.Selection.Select(subselectIndex, subselectionRawIndex))
             {
-                Events.Player.Selection.OnSelect(selected);
+                Events.Player.Selection.OnSelect.Invoke(selected);
             }
         }
     }

@@ -176,7 +176,7 @@ namespace FieldHospital
                 Events.Gameplay.Quest.OnFail.Subscribe(quest, OnFail);
             }
             Events.Gameplay.Time.OnMinutePass.Subscribe(Refresh);
-            Events.Generic.OnLanguageChanged.Subscribe(LanguageRefresh);
+            Base.Events.Generic.OnLanguageChanged.Subscribe(LanguageRefresh);
             
             
             
@@ -435,7 +435,7 @@ namespace FieldHospital
                 Events.Gameplay.Quest.OnFail.Unsubscribe(Quest, OnFail);
             }
             Events.Gameplay.Time.OnMinutePass.Unsubscribe(Refresh);
-            Events.Generic.OnLanguageChanged.Unsubscribe(LanguageRefresh);
+            Base.Events.Generic.OnLanguageChanged.Unsubscribe(LanguageRefresh);
 
             Quest = null;
 

@@ -104,13 +104,13 @@ namespace FieldHospital
 		protected override void OnAddTarget(Actor target)
 		{
 			base.OnAddTarget(target);
-			Events.UI.Timeline.OnForceRefreshCounter();
+			Events.UI.Timeline.OnForceRefreshCounter.Invoke();
 			ActorHuman actorHuman = target as ActorHuman;
-			Events.Actors.Equipment.OnWeaponEquip(actorHuman, ActorSideDataWeapon.standingHolder);
+			Events.Actors.Equipment.OnWeaponEquip.Invoke(actorHuman, ActorSideDataWeapon.standingHolder);
 			actorHuman.AddTimeToReapears(360);
 			if (_combatInProgress)
 			{
-				Events.Actors.States.OnChangedBlocker(target, "battle", val: true);
+				Events.Actors.States.OnChangedBlocker.Invoke(target, "battle", true);
 			}
 			if (!(actorHuman.ActorContaining != POI))
 			{
@@ -120,17 +120,17 @@ namespace FieldHospital
 			{
 				ActorSideDataPOI sideData = POI.GetSideData<ActorSideDataPOI>();
 				HolderSlot holderSlot = null;
-				if (sideData.HasFreeMachineGunSlot(loader: true))
+				if (sideData.HasFreeMachineGunSlot(reloader: true))
 				{
-					holderSlot = POI.GetRoom(0).FindSlotForActor(actorHuman, SlotType.Worker, findReserved: true, "reloader");
+					holderSlot = POI.GetRoom(0).FindSlotForActor(actorHuman, SlotType.Worker, true, "reloader");
 				}
-				if (holderSlot == null && sideData.HasFreeMachineGunSlot(loader: false))
+				if (holderSlot == null && sideData.HasFreeMachineGunSlot(reloader: false))
 				{
-					holderSlot = POI.GetRoom(0).FindSlotForActor(actorHuman, SlotType.Worker, findReserved: true, "gunner");
+					holderSlot = POI.GetRoom(0).FindSlotForActor(actorHuman, SlotType.Worker, true, "gunner");
 				}
 				if (holderSlot == null)
 				{
-					holderSlot = POI.GetRoom(0).FindSlotForActor(actorHuman, SlotType.Worker, findReserved: true, "reloader", reservedOrFree: false);
+					holderSlot = POI.GetRoom(0).FindSlotForActor(actorHuman, SlotType.Worker, true, "reloader", false);
 				}
 				if (holderSlot != null)
 				{
@@ -143,7 +143,7 @@ namespace FieldHospital
 		protected override void OnRemoveTarget(Actor target)
 		{
 			base.OnRemoveTarget(target);
-			Events.UI.Timeline.OnForceRefreshCounter();
+			Events.UI.Timeline.OnForceRefreshCounter.Invoke();
 			if (!(target as ActorHuman).IsHealthy())
 			{
 				parameters.Add(target);
@@ -194,7 +194,7 @@ namespace FieldHospital
 			SceneAudioManager.PlayPriorityMusic("AttackMusic");
 			foreach (Actor target in targets)
 			{
-				Events.Actors.States.OnChangedBlocker(target, "battle", val: true);
+				Events.Actors.States.OnChangedBlocker.Invoke(target, "battle", true);
 			}
 		}
 
@@ -210,10 +210,10 @@ namespace FieldHospital
 			for (int num = targets.Count - 1; num >= 0; num--)
 			{
 				ActorHuman actorHuman = (ActorHuman)targets[num];
-				Events.Actors.States.OnChangedBlocker(actorHuman, "battle", val: false);
+				Events.Actors.States.OnChangedBlocker.Invoke(actorHuman, "battle", false);
 				if (actorHuman.HasState("reappear_trauma") && actorHuman.IsHealthy() && UnityEngine.Random.Range(0, 100) >= 50)
 				{
-					Events.Actors.States.OnReappearTrauma(actorHuman);
+					Events.Actors.States.OnReappearTrauma.Invoke(actorHuman);
 				}
 			}
 			foreach (ActorHuman parameter in parameters)
@@ -229,7 +229,7 @@ namespace FieldHospital
 		private void CarryWoundedToAggregationPoint(ActorHuman wounded)
 		{
 			ActorHolder woundedAggregationPoint = POIData.WoundedAggregationPoint;
-			ActorHuman actorHuman = Dummy.Actors.CreateRandomActor("soldier", male: false, "", null, commandable: true, persistant: true);
+			ActorHuman actorHuman = Dummy.Actors.CreateRandomActor("soldier", false, "", null, true, true);
 			actorHuman.SetParamModifier("CarrierDummy", 1f);
 			woundedAggregationPoint.ActorEnter(actorHuman, SlotType.Patient);
 			Dummy.Orders.CreateBehaviour(BehaviourType.MoveAndDispose, actorHuman, null, null, null, woundedAggregationPoint.transform.position);

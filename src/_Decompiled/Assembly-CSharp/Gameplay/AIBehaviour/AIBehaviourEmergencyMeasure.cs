@@ -52,7 +52,7 @@ namespace FieldHospital
 			{
 				for (int i = 0; i < count; i++)
 				{
-					ActorVehicle actor = Behaviour.Player.Actors.CreateVehicle("truck", "engineer", onlyCommandable: false);
+					ActorVehicle actor = Behaviour.Player.Actors.CreateVehicle("truck", "engineer", false);
 					Behaviour.Player.Orders.CreateBehaviour(BehaviourType.EmergencyTruck, actor);
 				}
 			}

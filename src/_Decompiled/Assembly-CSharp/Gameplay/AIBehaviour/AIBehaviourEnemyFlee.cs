@@ -66,7 +66,7 @@ namespace FieldHospital
 			NavMesh.SamplePosition(Actor.transform.position, out hit, 100f, 1);
 			Actor.Warp(hit.position);
 			Actor.StopMoving();
-			Events.Actors.Equipment.OnWeaponEquip(Actor, ActorSideDataWeapon.runningHolder);
+			Events.Actors.Equipment.OnWeaponEquip.Invoke(Actor, ActorSideDataWeapon.runningHolder);
 			return true;
 		}
 

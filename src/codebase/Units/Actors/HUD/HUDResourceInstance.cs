@@ -189,7 +189,7 @@ namespace FieldHospital
             }
 
             var player = (Base.PlayersManager.GetPlayerAgent(0) as PlayerGameAgent);
-            float cap = player.Resources.GetCurrentCap(resource);
+            float cap = (float)player.Resources.GetCurrentCap(resource);
 
             float fill = _current / cap;
 

@@ -198,7 +198,7 @@ namespace FieldHospital
 					}
 					else
 					{
-						unit.ToggleRenderers(renderersState: false);
+						unit.ToggleRenderers(false);
 					}
 				}
 				AIBehaviourWaitForTime waitBehaviour = player.Orders.CreateBehaviour(BehaviourType.WaitForTime, unit) as AIBehaviourWaitForTime;
@@ -249,7 +249,7 @@ namespace FieldHospital
 						}
 						else
 						{
-							unit.ToggleRenderers(renderersState: true);
+							unit.ToggleRenderers(true);
 						}
 					}
 					while (!unit.IsIdle)

@@ -177,7 +177,7 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 		GlobalMapRegionSegment globalMapRegionSegment2 = GlobalMapManager.FindSegment(((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion : null).name, ((globalMapRegionSegment != null) ? globalMapRegionSegment.name : null));
 		int timeRemaining = TimeRemaining;
 		questRawData.icon = ScriptableSingleton<IconContainer>.Instance.FindPersonelIcon("scout");
-		questRawData.questDataType = ((!(globalMapRegionSegment2 == GlobalMapManager.RootSegment)) ? GameEventQuest.QuestType.scouting : GameEventQuest.QuestType.outside_mission);
+		questRawData.questDataType = ((!(globalMapRegionSegment2 == GlobalMapManager.RootSegment)) ? GameEventQuest.QuestType.ScoutLocation : GameEventQuest.QuestType.ReturnToHospital);
 		questRawData.questTimer = timeRemaining + WaitTime;
 		questRawData.questName = ((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion : null).name;
 		questRawData.questNamePrefix = "UI_scout_moving_to";

@@ -2,6 +2,7 @@ namespace FieldHospital
 {
     public enum SlotType
     {
+        None = 0,
         Worker = (1 << 0),
         Dead = (1 << 1),
         Patient = (1 << 2),
@@ -10,6 +11,13 @@ namespace FieldHospital
         Idle = (1 << 5),
         HolderCapacityOverflow = (1 << 6),
         VisualWork = (1 << 7),
-        CombatCover = (1 << 8)
+        CombatCover = (1 << 8),
+        DrivePoint = (1 << 9),
+        SeatPoint = (1 << 10),
+        DefenderSlot = (1 << 11),
+        Aftermath = (1 << 12),
+        BuildingOverflow = HolderCapacityOverflow,
+        Static = Worker | Patient,
+        Any = ~0
     }
 }

@@ -90,7 +90,7 @@ namespace FieldHospital
             if (side == null) return;
             var building = actor as ActorBuilding;
             if (building == null) return;
-            if (side.PlaceCategory == CivilianPathSpot.Category.house)
+            if (side.PlaceCategory == CivilianPathSpot.Category.building)
             {
                 houses.Add(building);
             }

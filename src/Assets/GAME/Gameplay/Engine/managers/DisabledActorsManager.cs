@@ -134,8 +134,8 @@ namespace FieldHospital
 
             if (camps.Count < 1) return;
 
-            var tier0Count = camps[0].GetRoom().GetFiniteVisibleCountOfJobCapacityForTier(tier: 0);
-            var tier1Count = camps[0].GetRoom().GetFiniteVisibleCountOfJobCapacityForTier(tier: 1);
+            var tier0Count = camps[0].GetRoom().GetFiniteVisibleCountOfJobCapacityForTier("", tier: 0);
+            var tier1Count = camps[0].GetRoom().GetFiniteVisibleCountOfJobCapacityForTier("", tier: 1);
             var temp = count;
 
             foreach (var camp in camps)
@@ -150,7 +150,7 @@ namespace FieldHospital
                     tier = 1;
 
                 camp.GetRoom().SetUpgradeTier(tier);
-                temp -= camp.GetRoom().GetFiniteVisibleCountOfJobCapacityForTier(tier: tier);
+                temp -= camp.GetRoom().GetFiniteVisibleCountOfJobCapacityForTier("", tier: tier);
             }
         }
 

@@ -6,6 +6,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.Video;
 
 using Base;
+using Base.Events;
 
 namespace FieldHospital
 {

@@ -45,13 +45,14 @@ namespace FieldHospital
 
 		protected override void OnDestroy()
 		{
+			base.OnDestroy();
 			_elements = null;
 		}
 
 		
 		protected override void OnActivate()
 		{
-			Events.Generic.OnControllerStateChange += RefreshCompendiumView;
+			Base.Events.Generic.OnControllerStateChange += RefreshCompendiumView;
 
 			currentEntry = null;
 			description.Deactivate();
@@ -69,7 +70,7 @@ namespace FieldHospital
 
 		protected override void OnDeactivate()
 		{
-			Events.Generic.OnControllerStateChange -= RefreshCompendiumView;
+			Base.Events.Generic.OnControllerStateChange -= RefreshCompendiumView;
 		}
 
 

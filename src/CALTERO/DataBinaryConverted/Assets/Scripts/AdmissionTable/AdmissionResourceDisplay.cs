@@ -24,7 +24,7 @@ namespace FieldHospital
                 }
             }
 
-            PlayerHuman player = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
+            PlayerHuman player = Base.PlayersManager.GetPlayerAgent(0) as PlayerHuman;
             string medicineName = AIBehaviourOperate.GetMedicineForInjuryType(ward);
             int resourceCount = (int)player.Resources[medicineName];
             Base.TextUtility.FillIntToStringBuilder(_builder, resourceCount);

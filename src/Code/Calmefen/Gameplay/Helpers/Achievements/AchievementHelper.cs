@@ -186,7 +186,7 @@ namespace FieldHospital
 			int doctorTraits = 0;
 			foreach (var trait in human.Traits)
 			{
-				if(trait.Type == GameData.ActorTraits.DataEnumType_ActorTraits.doctor)
+				if(trait.Jobs.Contains("doctor"))
 					doctorTraits++;
 			}
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Base;
-using GameTimer;
 using TMPro;
 using UnityEngine;
 

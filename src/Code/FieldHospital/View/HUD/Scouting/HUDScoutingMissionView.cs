@@ -34,7 +34,7 @@ namespace FieldHospital
         {
             if (Behaviour == null)
             {
-                ActorBuilding scoutingTent = (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuilding("scout_tent");
+                ActorBuilding scoutingTent = (Base.PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuilding("scout_tent");
                 if(scoutingTent)
                     Behaviour = scoutingTent.CurrentBehaviour as AIBehaviourScoutingLoop;
             }

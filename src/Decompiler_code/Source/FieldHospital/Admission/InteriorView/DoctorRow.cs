@@ -228,7 +228,7 @@ namespace FieldHospital
 
 		private bool CanAssign(bool force = false)
 		{
-			return (((AdmissionTableManager.DecisionType)((int)TutorialManager.GetTutorialValue("OperationDecisionBlock"))) & AdmissionTableManager.DecisionType.AssignPatient) == AdmissionTableManager.DecisionType.None || force;
+			return (((AdmissionTableManager.DecisionType)((int)TutorialManager.GetTutorialValue("OperationDecisionBlock"))) & AdmissionTableManager.DecisionType.Operate) == AdmissionTableManager.DecisionType.None || force;
 		}
 
 		public void PopulateTraits()

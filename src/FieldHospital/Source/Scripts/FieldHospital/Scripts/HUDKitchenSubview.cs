@@ -3,12 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using UI;
 using UnityEngine;
 using Base;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Renderer;
 using UnityEngine.Playables;
 using TMPro;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using FSM;
-using static Events.UI.Other;
 
 namespace FieldHospital
 {
@@ -42,7 +41,7 @@ namespace FieldHospital
                 case ActionType.DecisionScreenEnter:
                 case ActionType.DecisionScreenExit:
 
-                    NodeThread.Current.SubscribeToEvent(OnInteriorOpen, this, OnDecisionScreenChanged);
+                    NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnInteriorOpen, this, OnDecisionScreenChanged);
 
                     break;
 
@@ -50,14 +49,14 @@ namespace FieldHospital
                 case ActionType.PendingEnter:
                 case ActionType.DeniedEnter:
 
-                    NodeThread.Current.SubscribeToEvent(OnInteriorFocusEnter, this, OnFocusChange);
+                    NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnInteriorFocusEnter, this, OnFocusChange);
                     break;
 
                 case ActionType.LineupExit:
                 case ActionType.PendingExit:
                 case ActionType.DeniedExit:
 
-                    NodeThread.Current.SubscribeToEvent(OnInteriorFocusExit, this, OnFocusExit);
+                    NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnInteriorFocusExit, this, OnFocusExit);
                     break;
             }
         }
@@ -69,7 +68,7 @@ namespace FieldHospital
                 case ActionType.DecisionScreenEnter:
                 case ActionType.DecisionScreenExit:
 
-                    NodeThread.Current.UnsubscribeFromEvent(OnInteriorOpen,this);
+                    NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnInteriorOpen,this);
 
                     break;
 
@@ -77,7 +76,7 @@ namespace FieldHospital
                 case ActionType.PendingEnter:
                 case ActionType.DeniedEnter:
 
-                    NodeThread.Current.UnsubscribeFromEvent(OnInteriorFocusEnter, this);
+                    NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnInteriorFocusEnter, this);
 
                     break;
 
@@ -85,7 +84,7 @@ namespace FieldHospital
                 case ActionType.PendingExit:
                 case ActionType.DeniedExit:
 
-                    NodeThread.Current.UnsubscribeFromEvent(OnInteriorFocusExit, this);
+                    NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnInteriorFocusExit, this);
 
                     break;
             }
@@ -99,13 +98,13 @@ namespace FieldHospital
 
         private void OnDecisionScreenChanged()
         {
-            if (OnInteriorOpen.lastParam1 != "admission")
+            if (Events.UI.Other.OnInteriorOpen.lastParam1 != "admission")
                 return;
 
             switch (actionType)
             {
                 case ActionType.DecisionScreenEnter:
-                    if (OnInteriorOpen.lastParam2)
+                    if (Events.UI.Other.OnInteriorOpen.lastParam2)
                         ForceNode();
                     else
                         return;
@@ -114,7 +113,7 @@ namespace FieldHospital
 
                 case ActionType.DecisionScreenExit:
 
-                    if (!OnInteriorOpen.lastParam2)
+                    if (!Events.UI.Other.OnInteriorOpen.lastParam2)
                         ForceNode();
                     else
                         return;
@@ -129,7 +128,7 @@ namespace FieldHospital
             if (AdmissionTableManager.Instance == null)
                 return;
 
-            if (OnInteriorFocusEnter.lastParam1 != "admission")
+            if (Events.UI.Other.OnInteriorFocusEnter.lastParam1 != "admission")
                 return;
 
             if (AdmissionTableManager.Instance.CurrentFocusIsPending && actionType == ActionType.PendingEnter)
@@ -153,10 +152,10 @@ namespace FieldHospital
             if (AdmissionTableManager.Instance == null)
                 return;
 
-            if (OnInteriorFocusExit.lastParam1 != "admission")
+            if (Events.UI.Other.OnInteriorFocusExit.lastParam1 != "admission")
                 return;
 
-            string focusName = OnInteriorFocusExit.lastParam2;
+            string focusName = Events.UI.Other.OnInteriorFocusExit.lastParam2;
 
             if (focusName == "pending" && actionType == ActionType.PendingExit)
             {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using FSM;
-using static Events.UI.Other;
 
 namespace FieldHospital
 {
@@ -44,7 +43,7 @@ namespace FieldHospital
                 case ActionType.SendingSoldiersEnter:
                 case ActionType.SendingSoldiersExit:
 
-                    NodeThread.Current.SubscribeToEvent(OnInteriorOpen, this, OnDecisionScreenChanged);
+                    NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnInteriorOpen, this, OnDecisionScreenChanged);
 
                     break;
 
@@ -53,7 +52,7 @@ namespace FieldHospital
                 case ActionType.ToHQEnter:
                 case ActionType.ReleaseEnter:
 
-                    NodeThread.Current.SubscribeToEvent(OnInteriorFocusEnter, this, OnFocusChange);
+                    NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnInteriorFocusEnter, this, OnFocusChange);
                     break;
 
                 case ActionType.PendingExit:
@@ -61,7 +60,7 @@ namespace FieldHospital
                 case ActionType.ToHQExit:
                 case ActionType.ReleaseExit:
 
-                    NodeThread.Current.SubscribeToEvent(OnInteriorFocusExit, this, OnFocusExit);
+                    NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnInteriorFocusExit, this, OnFocusExit);
                     break;
             }
         }
@@ -73,7 +72,7 @@ namespace FieldHospital
                 case ActionType.SendingSoldiersEnter:
                 case ActionType.SendingSoldiersExit:
 
-                    NodeThread.Current.UnsubscribeFromEvent(OnInteriorOpen,this);
+                    NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnInteriorOpen,this);
 
                     break;
 
@@ -82,7 +81,7 @@ namespace FieldHospital
                 case ActionType.ToHQEnter:
                 case ActionType.ReleaseEnter:
 
-                    NodeThread.Current.UnsubscribeFromEvent(OnInteriorFocusEnter, this);
+                    NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnInteriorFocusEnter, this);
 
                     break;
 
@@ -91,7 +90,7 @@ namespace FieldHospital
                 case ActionType.ToHQExit:
                 case ActionType.ReleaseExit:
 
-                    NodeThread.Current.UnsubscribeFromEvent(OnInteriorFocusExit, this);
+                    NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnInteriorFocusExit, this);
 
                     break;
             }
@@ -105,13 +104,13 @@ namespace FieldHospital
 
         private void OnDecisionScreenChanged()
         {
-            if (OnInteriorOpen.lastParam1 != "rehab")
+            if (Events.UI.Other.OnInteriorOpen.lastParam1 != "rehab")
                 return;
 
             switch (actionType)
             {
                 case ActionType.SendingSoldiersEnter:
-                    if (OnInteriorOpen.lastParam2)
+                    if (Events.UI.Other.OnInteriorOpen.lastParam2)
                         ForceNode();
                     else
                         return;
@@ -120,7 +119,7 @@ namespace FieldHospital
 
                 case ActionType.SendingSoldiersExit:
 
-                    if (!OnInteriorOpen.lastParam2)
+                    if (!Events.UI.Other.OnInteriorOpen.lastParam2)
                         ForceNode();
                     else
                         return;
@@ -133,7 +132,7 @@ namespace FieldHospital
             if (RehabTableManager.Instance == null)
                 return;
 
-            if (OnInteriorFocusEnter.lastParam1 != "rehab")
+            if (Events.UI.Other.OnInteriorFocusEnter.lastParam1 != "rehab")
                 return;
 
             switch (actionType)
@@ -161,10 +160,10 @@ namespace FieldHospital
             if (RehabTableManager.Instance == null)
                 return;
 
-            if (OnInteriorFocusExit.lastParam1 != "rehab")
+            if (Events.UI.Other.OnInteriorFocusExit.lastParam1 != "rehab")
                 return;
 
-            string focusName = OnInteriorFocusExit.lastParam2;
+            string focusName = Events.UI.Other.OnInteriorFocusExit.lastParam2;
 
             switch (actionType)
             {

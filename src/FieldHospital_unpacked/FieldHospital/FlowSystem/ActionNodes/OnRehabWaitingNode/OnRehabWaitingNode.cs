@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using FieldHospital;
 using FSM;
 using Base;
-using static Events.Gameplay.Wounded;
 
 namespace FieldHospital
 {
@@ -17,7 +16,7 @@ namespace FieldHospital
             Save(GetLinkedNumber("count"), "max");
             Save(ObjectPool.GetFromGenericPool<List<ActorHuman>>(), "actorsInRehab");
 
-            NodeThread.Current.SubscribeToEvent(OnWaitingAfterRehab , this, OnActorWaiting);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Wounded.OnWaitingAfterRehab , this, OnActorWaiting);
             NodeThread.Current.SubscribeToEvent(Events.Gameplay.Wounded.OnRehabFinished, this, OnRehabFinished);
             End();
         }
@@ -35,7 +34,7 @@ namespace FieldHospital
             List<ActorHuman> waitingUnits;
             Load(out waitingUnits, "actorsInRehab");
 
-            var actor = OnWaitingAfterRehab.lastParam;
+            var actor = Events.Gameplay.Wounded.OnWaitingAfterRehab.lastParam;
             if (waitingUnits.Contains(actor))
                 return;
 
@@ -45,7 +44,7 @@ namespace FieldHospital
             if (waitingUnits.Count < max)
                 return;
 
-            NodeThread.Current.UnsubscribeFromEvent(OnWaitingAfterRehab, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Wounded.OnWaitingAfterRehab, this);
             NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Wounded.OnRehabFinished, this);
             ObjectPool.ReturnToGenericPool(waitingUnits);
 
@@ -62,7 +61,7 @@ namespace FieldHospital
 
         public void OnGameSave() { }
 
-        public void OnGameLoaded() { NodeThread.Current.SubscribeToEvent(OnWaitingAfterRehab, this, OnActorWaiting);
+        public void OnGameLoaded() { NodeThread.Current.SubscribeToEvent(Events.Gameplay.Wounded.OnWaitingAfterRehab, this, OnActorWaiting);
             NodeThread.Current.SubscribeToEvent(Events.Gameplay.Wounded.OnRehabFinished, this, OnRehabFinished); }
 
         static string EditorType { get { return "FSM.ActionNodeEditor"; } }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using FSM;
 using Base;
-using static Events.UI.Other;
 
 namespace FieldHospital
 {
@@ -28,7 +27,7 @@ namespace FieldHospital
                 else
                 {
                     SubscribeToEvent();
-                    OnCompendiumShow.Invoke(tex, true);
+                    Events.UI.Other.OnCompendiumShow.Invoke(tex, true);
                 }
             }
 
@@ -36,14 +35,14 @@ namespace FieldHospital
         }
         private void SubscribeToEvent()
         {
-            NodeThread.Current.SubscribeToEvent(OnCompendiumSwitchPage,this, OnSwitchPage);
-            NodeThread.Current.SubscribeToEvent(OnCompendiumClose, this, OnClose);
+            NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnCompendiumSwitchPage,this, OnSwitchPage);
+            NodeThread.Current.SubscribeToEvent(Events.UI.Other.OnCompendiumClose, this, OnClose);
         }
         private void OnClose()
         {
             var comp  = FetchEntry();
 
-            if (comp == null || !OnCompendiumClose.lastParam.Contains(comp))
+            if (comp == null || !Events.UI.Other.OnCompendiumClose.lastParam.Contains(comp))
                 return;
 
             Close();
@@ -53,7 +52,7 @@ namespace FieldHospital
         {
             var comp = FetchEntry();
 
-            if (comp == null || OnCompendiumSwitchPage.lastParam != comp) return;
+            if (comp == null || Events.UI.Other.OnCompendiumSwitchPage.lastParam != comp) return;
 
             SwitchPage();
         }
@@ -67,8 +66,8 @@ namespace FieldHospital
 
         private void Close()
         {
-            NodeThread.Current.UnsubscribeFromEvent(OnCompendiumClose, this);
-            NodeThread.Current.UnsubscribeFromEvent(OnCompendiumSwitchPage, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnCompendiumClose, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.UI.Other.OnCompendiumSwitchPage, this);
             RaiseEvent("OnClose");
         }
 

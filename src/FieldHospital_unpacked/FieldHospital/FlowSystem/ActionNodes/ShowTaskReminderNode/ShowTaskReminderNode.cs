@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using FSM;
 using Base;
-using static Events.Gameplay.Time;
 
 namespace FieldHospital
 {
@@ -73,12 +72,12 @@ namespace FieldHospital
 
         private void SubscribeToEvent()
         {
-            NodeThread.Current.SubscribeToEvent(OnMinutePass, this, OnTimeChanged);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Time.OnMinutePass, this, OnTimeChanged);
         }
 
         private void UnsubscribeToEvent()
         {
-            NodeThread.Current.UnsubscribeFromEvent(OnMinutePass, this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Time.OnMinutePass, this);
         }
         private void OnTimeChanged()
         {

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using FSM;
 using Base.Events;
 using Base.Core;
-using Manager;
 using Object = UnityEngine.Object;
 using UnityEngine;
-using Base.GameData;
+using static Base.GameData;
 using Base.Assets;
 using Base;
-using Events;
+using static FieldHospital.Events;
 
 namespace FieldHospital
 {

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using FSM;
 using Base.Events;
-using Base.GameData;
+using static Base.GameData;
 using Base.Core;
-using Manager;
 using Object = UnityEngine.Object;
 
 

@@ -1,7 +1,7 @@
 using FSM;
 using System.Collections.Generic;
 using System;
-using Base.GameData;
+using static Base.GameData;
 using Base;
 
 namespace FieldHospital

@@ -1,8 +1,7 @@
 using FSM;
 using System.Collections.Generic;
 using System;
-using Base.GameData;
-using Events.UI.Other;
+using static Base.GameData;
 using Base;
 
 
@@ -25,8 +24,8 @@ namespace FieldHospital
                 End();
                 return;
             }
-            OnCallCUI.Invoke("cui_upgrades");
-            OnCallTaskEngineerView.Invoke(upgrade, room.BuildingID, room.GetUpgradeRemainingTimeInMinutes(upgrade));
+            Events.UI.Other.OnCallCUI.Invoke("cui_upgrades");
+            Events.UI.Other.OnCallTaskEngineerView.Invoke(upgrade, room.BuildingID, room.GetUpgradeRemainingTimeInMinutes(upgrade));
             End();
         }
 

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using FSM;
 using Base.Events;
 using Base.Core;
-using Manager;
 using Object = UnityEngine.Object;
 using UnityEngine;
-using Base.GameData;
+using static Base.GameData;
 using Base.Assets;
 using Base;
 

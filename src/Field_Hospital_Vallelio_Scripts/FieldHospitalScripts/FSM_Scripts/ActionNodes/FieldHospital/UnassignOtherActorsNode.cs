@@ -3,8 +3,7 @@ using System.Collections;
 using System;
 using Base;
 using Base.SaveLoad;
-using Serialization;
-using Base.GameData;
+using static Base.GameData;
 using Base.Assets;
 using Base.Core;
 using Base.Events;
@@ -54,7 +53,7 @@ namespace FieldHospital
 
                 if (!exclude)
                 {
-                    worker.AssignBuilding("staff_lodging", signalEvent: true);
+                    worker.AssignBuilding("staff_lodging", true);
                     toUnassignCount--;
                 }
             }

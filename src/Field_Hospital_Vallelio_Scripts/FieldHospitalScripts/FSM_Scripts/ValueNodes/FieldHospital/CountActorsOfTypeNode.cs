@@ -2,7 +2,6 @@ using FSM;
 using System.Collections.Generic;
 using System;
 using Base.SaveLoad;
-using Serialization;
 using Base.Core;
 using Base;
 

@@ -1,9 +1,8 @@
 using System;
 using FSM;
 using Base.Core;
-using Manager;
+using Base;
 using Object = UnityEngine.Object;
-using Events.Gameplay.Plague;
 using Base.Events.DataTypes;
 using Base.Events;
 
@@ -22,7 +21,7 @@ namespace FieldHospital
             base.Begin();
             var playerHuman = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
             playerHuman.Civilians.ChangeCivilianStatus(CivilianActorsManager.State.Neutral);
-            OnPlagueEnded.Invoke();
+            Events.Gameplay.Plague.OnPlagueEnded.Invoke();
             End();
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using FSM;
-using Serialization;
 using Base.SaveLoad;
 using UnityEngine;
 

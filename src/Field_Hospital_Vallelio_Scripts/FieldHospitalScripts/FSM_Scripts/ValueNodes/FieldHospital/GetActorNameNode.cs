@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using FSM;
-using Serialization;
 using Base.SaveLoad;
 using UnityEngine;
-using Base.GameData;
+using static Base.GameData;
 using Base.Assets;
 using Base.Core;
 using Base.Misc;

@@ -20,7 +20,7 @@ namespace FieldHospital
         public override object GetObject(string name = "")
         {
             var buildingName = GetLinkedString("building");
-            PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.GetAllActorsAssignedToBuilding(ref _actors, buildingName);
+            Base.PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.GetAllActorsAssignedToBuilding(ref _actors, buildingName);
             for (int i = _actors.Count - 1; i >= 0; i--)
             {
                 var actor = _actors[i];

@@ -1,7 +1,6 @@
 using System;
 using FSM;
 using Base.SaveLoad;
-using Serialization;
 using System.Collections.Generic;
 using Base.Core;
 using Base;

@@ -26,23 +26,23 @@ namespace FieldHospital {
 
         public override void Awake() {
             base.Awake();
-            Events.Generic.OnControllerStateChange += this.ToggleSideMenu;
+            Base.Events.Generic.OnControllerStateChange += this.ToggleSideMenu;
             Events.UI.Radials.OnRadialElementHidden += this.ChangeVisibilityOfRadialElement;
             Events.Player.State.OnLevelInitialized += this.InitRefresh;
             Events.Building.Upgrade.OnFinish += this.OnBuildingUpgraded;
             Events.UI.Other.OnUIToggle += this.OnUIToggle;
-            Events.Generic.SaveState.OnLoad += this.OnLoad;
+            Base.Events.Generic.SaveState.OnLoad += this.OnLoad;
             Events.UI.Radials.OnRadialShortcut += OnRadialShortcut;
         }
 
         public override void OnDestroy() {
             base.OnDestroy();
-            Events.Generic.OnControllerStateChange -= this.ToggleSideMenu;
+            Base.Events.Generic.OnControllerStateChange -= this.ToggleSideMenu;
             Events.UI.Radials.OnRadialElementHidden -= this.ChangeVisibilityOfRadialElement;
             Events.Player.State.OnLevelInitialized -= this.InitRefresh;
             Events.Building.Upgrade.OnFinish -= this.OnBuildingUpgraded;
             Events.UI.Other.OnUIToggle -= this.OnUIToggle;
-            Events.Generic.SaveState.OnLoad -= this.OnLoad;
+            Base.Events.Generic.SaveState.OnLoad -= this.OnLoad;
             Events.UI.Radials.OnRadialShortcut -= OnRadialShortcut;
         }
 

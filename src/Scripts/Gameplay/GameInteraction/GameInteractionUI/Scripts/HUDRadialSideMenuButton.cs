@@ -34,7 +34,7 @@ namespace FieldHospital {
         }
 
         private void OnDestroy() {
-            Events.Generic.OnLanguageChanged -= this.Refresh;
+            Base.Events.Generic.OnLanguageChanged -= this.Refresh;
         }
 
         protected override void OnUpdate() {
@@ -48,9 +48,9 @@ namespace FieldHospital {
         }
 
         public void ChangeAvailability(bool isAvailable) {
-            Events.Generic.OnLanguageChanged -= this.Refresh;
+            Base.Events.Generic.OnLanguageChanged -= this.Refresh;
             if (isAvailable) {
-                Events.Generic.OnLanguageChanged += this.Refresh;
+                Base.Events.Generic.OnLanguageChanged += this.Refresh;
             }
         }
 

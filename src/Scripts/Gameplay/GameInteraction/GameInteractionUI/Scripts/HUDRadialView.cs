@@ -73,7 +73,7 @@ namespace FieldHospital {
                 if (value == _tutorialForcedRadial)
                     return;
                 _tutorialForcedRadial = value;
-                Events.UI.Radials.OnRadialTutorial();
+                Events.UI.Radials.OnRadialTutorial.Invoke();
             }
         }
 
@@ -280,7 +280,7 @@ namespace FieldHospital {
 
             UpdateRadialSelectionVisuals();
             (PlayersManager.GetPlayerAgent(0) as PlayerHuman).ToggleRadialInput(true);
-            Events.Generic.UI.OnFadeUIOn(this.gameObject);
+            Base.Events.Generic.UI.OnFadeUIOn(this.gameObject);
             if (onActivate != null)
                 onActivate.Invoke();
         }
@@ -301,7 +301,7 @@ namespace FieldHospital {
                 if (onOptionPick != null)
                         onOptionPick.Invoke();
             }
-            Events.Generic.UI.OnFadeUIOff(this.gameObject);
+            Base.Events.Generic.UI.OnFadeUIOff(this.gameObject);
             if (onDeactivate != null)
                 onDeactivate.Invoke();
         }
@@ -344,11 +344,11 @@ namespace FieldHospital {
         private void ChangeVisibilityOfRadial(string radial, bool hide) {
             if (radial == "cui") {
                 _cuiRadial.IsHidden = hide;
-                Events.UI.Radials.OnRadialHidden(radial, hide);
+                Events.UI.Radials.OnRadialHidden.Invoke(radial, hide);
             }
             if (radial == "special") {
                 _specificRadial.IsHidden = hide;
-                Events.UI.Radials.OnRadialHidden(radial, hide);
+                Events.UI.Radials.OnRadialHidden.Invoke(radial, hide);
             }
             if (_cuiRadial.AllVisable && _specificRadial.AllVisable) {
                 AllVisable = true;

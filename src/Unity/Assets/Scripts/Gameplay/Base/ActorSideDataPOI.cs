@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Base;
-using FieldHospital.Events.Gameplay;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;

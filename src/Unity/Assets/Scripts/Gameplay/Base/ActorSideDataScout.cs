@@ -1,13 +1,10 @@
 using Base;
-using FieldHospital.Events;
-using FieldHospital.Events.ActorsHolder;
-using FieldHospital.Events.Gameplay;
 using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using static FieldHospital.AIBehaviour;
-using static GlobalMapManager;
+using static FieldHospital.GlobalMapManager;
 
 namespace FieldHospital
 {
@@ -58,7 +55,7 @@ namespace FieldHospital
         public void OnArriveToSegment()
         {
             CurrentSegment = TargetSegment;
-            Scouting.OnLocationReached.Invoke(actor);
+            Events.Gameplay.Scouting.OnLocationReached.Invoke(actor);
         }
         
         public void SetCurrentMission(ScoutingQuest quest)

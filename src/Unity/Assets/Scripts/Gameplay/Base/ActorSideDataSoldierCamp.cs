@@ -3,14 +3,9 @@ using UnityEngine;
 using UnityEngine.AI;
 using Base;
 
-using FieldHospital.Events;
-using FieldHospital.Events.Gameplay;
-using FieldHospital.Events.ActorsHolder;
 
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
-using FieldHospital.Events.Actors.Equipment;
-using FieldHospital.Network;
 using FMOD;
 
 namespace FieldHospital
@@ -70,14 +65,14 @@ namespace FieldHospital
                 foreach (var slot in guardSlots)
                 {
                     var soldier = SpawnSoldier(slot);
-                    OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.runningHolder);
+                    Events.Actors.Equipment.OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.runningHolder);
                     _guards.Add(soldier);
                 }
                 foreach (var slot in armedSoldiersSlots)
                 {
                     var soldier = slot.GetActorInside();
                     if(soldier)
-                        OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.runningHolder);
+                        Events.Actors.Equipment.OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.runningHolder);
                 }
             }
             else
@@ -87,7 +82,7 @@ namespace FieldHospital
 
             _changeGuardTimer = _shiftLengthInSeconds;
             Events.Gameplay.Time.OnTimeOfDayChange += OnTimeOfDayChange;
-            ActorsHolder.Slot.OnEnter.Subscribe(actor.Holder, OnGuardEnter);
+            Events.ActorsHolder.Slot.OnEnter.Subscribe(actor.Holder, OnGuardEnter);
         }
 
         private ActorHuman SpawnSoldier(HolderSlot slot)
@@ -234,7 +229,7 @@ namespace FieldHospital
                     continue;
 
                 var soldier = SpawnSoldier(tent);
-                OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.runningHolder);
+                Events.Actors.Equipment.OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.runningHolder);
                 _guards.Add(soldier);
 
 
@@ -258,7 +253,7 @@ namespace FieldHospital
             {
                 if (armedSoldiersSlots[i] == slot)
                 {
-                    OnWeaponEquip.Invoke(guard, ActorSideDataWeapon.runningHolder);
+                    Events.Actors.Equipment.OnWeaponEquip.Invoke(guard, ActorSideDataWeapon.runningHolder);
                     return;
                 }
             }
@@ -267,7 +262,7 @@ namespace FieldHospital
                 return;
 
             guard.ClearBehaviour();
-            OnWeaponEquip.Invoke(guard, ActorSideDataWeapon.standingHolder);
+            Events.Actors.Equipment.OnWeaponEquip.Invoke(guard, ActorSideDataWeapon.standingHolder);
 
             if (slot.SlotContents == _slotContentsGuard)
             {
@@ -293,7 +288,7 @@ namespace FieldHospital
                 DespawnGuard(otherGuard);
                 return;
             }
-            OnWeaponEquip.Invoke(otherGuard, ActorSideDataWeapon.runningHolder);
+            Events.Actors.Equipment.OnWeaponEquip.Invoke(otherGuard, ActorSideDataWeapon.runningHolder);
             _dummyPlayer.Orders.CreateBehaviour(BehaviourType.LeaveEnterHolder, otherGuard, null, slot.Holder.Building, slot);
         }
 
@@ -363,7 +358,7 @@ namespace FieldHospital
         private void OnDestroy()
         {
             Events.Gameplay.Time.OnTimeOfDayChange -= OnTimeOfDayChange;
-            ActorsHolder.Slot.OnEnter.Unsubscribe(actor.Holder, OnGuardEnter);
+            Events.ActorsHolder.Slot.OnEnter.Unsubscribe(actor.Holder, OnGuardEnter);
         }
     }
 }

@@ -388,7 +388,7 @@ namespace FieldHospital
 
                     if (insertID > -1)
                     {
-                        DoctorRestMarker ghost = SelectedDoctor.MoveRestMarkerGhost(SelectedDoctor.GetMarkerPosByID(insertID));
+                        SelectedDoctor.MoveRestMarkerGhost(SelectedDoctor.GetMarkerPosByID(insertID));
                     }
                     else SelectedDoctor.DisposeRestMarkerGhost();
                 
@@ -413,7 +413,7 @@ namespace FieldHospital
 
                             if (insertID >= markerID) insertID--;
 
-                            var ghost = SelectedDoctor.MoveDragDropGhost(insertID);
+                            SelectedDoctor.MoveDragDropGhost(insertID);
                         }
                     }
                 }
@@ -461,7 +461,7 @@ namespace FieldHospital
 
                     if (insertID >= markerID) insertID--;
 
-                    var ghost = SelectedDoctor.MoveDragDropGhost(insertID);
+                    SelectedDoctor.MoveDragDropGhost(insertID);
                 }
             }
 

@@ -174,11 +174,11 @@ namespace FieldHospital
 				stampIgnore.interactable = true;
 				stampOperate.interactable = governingHelper.CanOperate(actor);
 
-				ActorHuman.Limb wounedLimb = actor.GetWoundedLimb(bOnlyUnbandaged: false);
+				ActorHuman.Limb wounedLimb = actor.GetWoundedLimb(false);
 				bool canAmputate =
 					wounedLimb != ActorHuman.Limb.Head &&
 					wounedLimb != ActorHuman.Limb.Torso &&
-					wounedLimb != ActorHuman.Limb.none;
+					wounedLimb != ActorHuman.Limb.Invalid;
 
 				stampAmputate.interactable = canAmputate;
 			}

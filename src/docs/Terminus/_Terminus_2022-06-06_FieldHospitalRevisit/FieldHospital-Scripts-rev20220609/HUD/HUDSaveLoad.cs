@@ -128,8 +128,8 @@ namespace FieldHospital
 
 		protected override void OnActivate()
 		{
-			Events.Generic.SaveState.OnSave += OnGameSaved;
-			Events.Generic.OnLanguageChanged += SetLabelDescription;
+			Base.Events.Generic.SaveState.OnSave += OnGameSaved;
+			Base.Events.Generic.OnLanguageChanged += SetLabelDescription;
 
 			header.SetText(GameData.Lang[ IsLoading ? LOAD_HEADER : SAVE_HEADER]);
 
@@ -239,15 +239,15 @@ namespace FieldHospital
 		protected override void OnDeactivate()
 		{
 			HideConfirmationCheck();
-			Events.Generic.SaveState.OnSave -= OnGameSaved;
-			Events.Generic.OnLanguageChanged -= SetLabelDescription;
+			Base.Events.Generic.SaveState.OnSave -= OnGameSaved;
+			Base.Events.Generic.OnLanguageChanged -= SetLabelDescription;
 		}
 
 		protected override void OnDestroy()
 		{
 			base.OnDestroy();
-			Events.Generic.SaveState.OnSave -= OnGameSaved;
-			Events.Generic.OnLanguageChanged -= SetLabelDescription;
+			Base.Events.Generic.SaveState.OnSave -= OnGameSaved;
+			Base.Events.Generic.OnLanguageChanged -= SetLabelDescription;
 		}
 		#endregion
 		protected override void OnRefresh()

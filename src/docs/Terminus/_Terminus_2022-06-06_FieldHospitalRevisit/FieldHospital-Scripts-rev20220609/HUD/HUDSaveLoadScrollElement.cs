@@ -37,12 +37,12 @@ namespace FieldHospital
 		private int _lastChapterTime;
 		protected virtual void OnEnable()
 		{
-			Events.Generic.OnControllerStateChange += ChangeSlotMarkable;
+			Base.Events.Generic.OnControllerStateChange += ChangeSlotMarkable;
 		}
 
 		protected virtual void OnDisable()
 		{
-			Events.Generic.OnControllerStateChange -= ChangeSlotMarkable;
+			Base.Events.Generic.OnControllerStateChange -= ChangeSlotMarkable;
 		}
 
 		public override void Initialize(HUDScrollView parentView)
@@ -50,13 +50,13 @@ namespace FieldHospital
 			base.Initialize(parentView);
 			IsMarkable = !PlayerAgentBase.GamepadInUse;
 
-			Events.Generic.OnLanguageChanged -= OnLanguageChanged;
-			Events.Generic.OnLanguageChanged += OnLanguageChanged;
+			Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
+			Base.Events.Generic.OnLanguageChanged += OnLanguageChanged;
 		}
 
 		private void OnDestroy()
 		{
-			Events.Generic.OnLanguageChanged -= OnLanguageChanged;
+			Base.Events.Generic.OnLanguageChanged -= OnLanguageChanged;
 		}
 
 		public void SetContents(string name, bool isLoadState)

@@ -122,9 +122,9 @@ namespace FieldHospital
 				alcoholRation.SetActive(value: false);
 			}
 			rationTypeText.SetText(GameData.Lang["food_" + text2 + "_title"]);
-			int resourceCount2 = (int)aIBehaviourKitchenLoop.GetCurrentFoodConsumption(withFactory: true);
+			int resourceCount2 = (int)aIBehaviourKitchenLoop.GetCurrentFoodConsumption(true);
 			SetResourceToConsumption(resourceCount2, foodRationInf);
-			int num2 = (int)aIBehaviourKitchenLoop.GetCurrentFoodConsumption(withFactory: false);
+			int num2 = (int)aIBehaviourKitchenLoop.GetCurrentFoodConsumption(false);
 			TextUtility.FillIntToStringBuilder(consumptionBuilder, num2, 0, 2);
 			PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
 			List<ActorBuilding> fromGenericPool = ObjectPool.GetFromGenericPool<List<ActorBuilding>>();

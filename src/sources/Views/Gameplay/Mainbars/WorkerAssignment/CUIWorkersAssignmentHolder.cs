@@ -125,7 +125,7 @@ namespace FieldHospital
             SetNeighbor(right, Direction.Right);
         }
 
-        public virtual void SetNeighbor(CUIWorkersAssignmentHolder neighbor, Direction direction)
+        public virtual void SetNeighbor(CUIWorkersAssignmentHolder neighbor, Direction direction = Direction.Right)
         {
             var navigation = PickerButton.Selectable.navigation;
             switch(direction)

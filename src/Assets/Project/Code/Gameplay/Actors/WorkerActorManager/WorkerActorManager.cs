@@ -539,7 +539,7 @@ namespace FieldHospital
                 sideData.AssignBuilding(Room.Building.Type);
                 sideData.RepairTask = true;
                 player.Orders.CreateBehaviour(BehaviourType.Repair, human, null, null, Room);
-                Events.Building.Repair.OnStart(Room.Building);
+                Events.Building.Repair.OnStart.Invoke(Room.Building);
             }
 
             protected override void OnWorkerRemoved(ActorHuman human)
@@ -1279,7 +1279,7 @@ namespace FieldHospital
 
             if (shiftCommunicate)
             {
-                Events.Actors.States.OnShiftEnded(actor);
+                Events.Actors.States.OnShiftEnded.Invoke(actor);
             }
         }
         #endregion
@@ -1817,7 +1817,7 @@ namespace FieldHospital
                     if (sideData.IsOnShift() == false || actor.HasState("completely_exhausted"))
                     {
                         AddActorToRestingSpot(housingBuilding, actor);
-                        Events.Actors.States.OnShiftEnded(actor);
+                        Events.Actors.States.OnShiftEnded.Invoke(actor);
                     }
                 }
             }
@@ -1911,11 +1911,11 @@ namespace FieldHospital
 
             if(_admissionOverflow)
             {
-                Events.Gameplay.Wounded.OnAdmissionOverflow();
+                Events.Gameplay.Wounded.OnAdmissionOverflow.Invoke();
             }
             if (_rehabOverflow)
             {
-                Events.Gameplay.Wounded.OnRehabOverflow();
+                Events.Gameplay.Wounded.OnRehabOverflow.Invoke();
             }
         }
 
@@ -2442,7 +2442,7 @@ namespace FieldHospital
                 doctor = wounded.GetCurrentBehaviour<AIBehaviourOperate>(false).HeadDoctor;
                 wounded.SetParamModifier("MiscarriedToOperation", 0f);
             }
-            Events.Player.Controls.OnAssignTask();
+            Events.Player.Controls.OnAssignTask.Invoke();
 
             List<Actor> medics = ObjectPool.GetFromGenericPool<List<Actor>>();
             List<Actor> wounded_list = ObjectPool.GetFromGenericPool<List<Actor>>();
@@ -2892,7 +2892,7 @@ namespace FieldHospital
                 }
 
                 int post_rehab_decision = (int)actor.GetParam("PostRehabDecision");
-                Events.Actors.States.OnActorSentFromRehab(actor, post_rehab_decision);
+                Events.Actors.States.OnActorSentFromRehab.Invoke(actor, post_rehab_decision);
                 switch (post_rehab_decision)
                 {
                     //Goes back into combat
@@ -2952,7 +2952,7 @@ namespace FieldHospital
                             PlayerHuman player = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
                             int releaseResources = Mathf.Clamp((int)actor.GetParam("CombatPower"), 1, Etc.combat_power.upgrade_max_int) * Etc.sending_soldiers.drafts_per_cp_int;
                             player.Resources["military_drafts"] += releaseResources;
-                            Events.Gameplay.Workers.OnResourceCreationProgress("military_drafts", releaseResources);
+                            Events.Gameplay.Workers.OnResourceCreationProgress.Invoke("military_drafts", releaseResources);
                             _player.Orders.CreateBehaviour(BehaviourType.DespawnByTrain, actor);
                             continue;
                         }

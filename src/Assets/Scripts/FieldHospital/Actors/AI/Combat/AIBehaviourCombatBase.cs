@@ -1,8 +1,7 @@
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using UnityEngine;
 using FMODUnity;
-using Events;
 
 namespace FieldHospital
 {

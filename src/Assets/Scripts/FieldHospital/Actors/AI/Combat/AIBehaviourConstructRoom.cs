@@ -1,9 +1,7 @@
 using Base;
 using Base.Serialization;
-using Localization;
 using System.Collections.Generic;
 using UnityEngine;
-using Events;
 
 namespace FieldHospital
 {
@@ -95,7 +93,7 @@ namespace FieldHospital
             {
                 for (int i = 0; i < Behaviour.actors.Count; i++)
                 {
-                    if (Behaviour.actors[i].ActorContaining == Behaviour.Building)
+                    if ((Behaviour.actors[i] as ActorHuman)?.ActorContaining == Behaviour.Building)
                     {
                         Behaviour.SetRoomState(Behaviour.actors[i]);
                         return true;
@@ -139,7 +137,7 @@ namespace FieldHospital
                     Actor actor = Behaviour.actors[i];
                     if (actor is ActorHuman human && actor.CurrentBehaviour is AIBehaviourConstructRoom)
                     {
-                        human.ChangeStat(1, -(int)(Shifts.job_construct.enegy_loss_float * Actor.STAT_RESOLUTION));
+                        human.ChangeStat(1, -(int)(GameData.Shifts.job_construct.enegy_loss_float * Actor.STAT_RESOLUTION));
                     }
                 }
             }
@@ -147,7 +145,7 @@ namespace FieldHospital
             public override void Update()
             {
                 float progressDelta = DayTimeController.TimeFlowDeltaTime;
-                progressDelta *= Behaviour.Room.GetBuildingProgressMod(Behaviour.actors, behaviour: Behaviour, usePlayerMetadata: true);
+                progressDelta *= Behaviour.Room.GetBuildingProgressMod(Behaviour.actors, Behaviour, true);
 
                 if (DebugConsole.GetCheat("bobdabuilder") != 0)
                 {

@@ -55,7 +55,7 @@ namespace FieldHospital
                     return true;
                 }
 
-                var targetsBehaviour = Behaviour.AttackTarget.GetCurrentBehaviour<AIBehaviourAttackTarget>(checkExtras: true);
+                var targetsBehaviour = Behaviour.AttackTarget.GetCurrentBehaviour<AIBehaviourAttackTarget>(true);
                 if (targetsBehaviour == null || targetsBehaviour.InTrench)
                 {
                     return true;
@@ -84,7 +84,7 @@ namespace FieldHospital
                     return;
                 }
 
-                if (!Behaviour.Soldier.LineOfSight.IsInSight(Behaviour.AttackTarget.transform.position, sightModifier: 2.5f))
+                if (!Behaviour.Soldier.LineOfSight.IsInSight(Behaviour.AttackTarget.transform.position, rangeMargin: 2.5f))
                 {
                     return;
                 }

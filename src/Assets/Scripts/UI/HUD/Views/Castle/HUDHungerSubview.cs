@@ -249,7 +249,7 @@ namespace FieldHospital
                     target = _starvingCards[0];
                 }
                 Select(target, !PlayerAgentBase.GamepadInUse);
-                ScrollToCard(target, centerObject: true);
+                ScrollToCard(target, true);
 
                 if (emptyStarvingViewParent)
                 {

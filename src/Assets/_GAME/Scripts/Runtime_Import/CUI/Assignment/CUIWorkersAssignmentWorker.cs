@@ -288,7 +288,7 @@ namespace FieldHospital
             energyRegainMarkerHigh.gameObject.SetActive(!working && (sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift12H1 || sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift12H2));
             energyRegainMarkerVeryHigh.gameObject.SetActive(!working && (sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift8H1 || sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift8H2 || sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift8H3));
 
-            shiftTypeMarker.gameObject.SetActive(!(sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.None || sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift24H));
+            shiftTypeMarker.gameObject.SetActive(!(sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Unassigned || sideDataWorker.AssignedShiftType == ActorSideDataWorker.ActorShiftType.Shift24H));
 
             int start = 0, end = 0;
             switch (sideDataWorker.AssignedShiftType)

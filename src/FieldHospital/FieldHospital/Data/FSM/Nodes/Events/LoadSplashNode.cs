@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Base;
-using CombatCinematicContainer;
+using static FieldHospital.CombatCinematicContainer;
 using FMODUnity;
 using FSM;
 using UnityEngine;

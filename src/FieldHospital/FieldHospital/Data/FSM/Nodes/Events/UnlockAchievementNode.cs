@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using Base.UI;
 using FSM;
 using UnityEngine;

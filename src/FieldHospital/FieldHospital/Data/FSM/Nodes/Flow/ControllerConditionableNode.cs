@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using Base.UI;
 using FSM;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System;
 using Base;
-using Base.GameData;
+using static Base.GameData;
 using Base.UI;
 using FSM;
 using UnityEngine;

@@ -24,8 +24,9 @@ namespace FieldHospital
 
         private ActorHuman actor;
 
-        private void Awake()
+        public override void Awake()
         {
+            base.Awake();
             hudElements = GetComponentsInChildren<IViewElement<ActorHuman>>(true);
             governingHelper = this.GetComponent<HUDGoverningHelper>();
             governingFile = this.GetComponentInChildren<HUDGoverningFile>();

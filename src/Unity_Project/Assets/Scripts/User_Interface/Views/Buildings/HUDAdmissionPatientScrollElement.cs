@@ -69,14 +69,14 @@ namespace FieldHospital
         {
             base.Activate();
 
-            Events.Generic.OnLanguageChanged += RefreshStringBuilder;
+            Base.Events.Generic.OnLanguageChanged += RefreshStringBuilder;
         }
 
         public override void Deactivate()
         {
             base.Deactivate();
 
-            Events.Generic.OnLanguageChanged -= RefreshStringBuilder;
+            Base.Events.Generic.OnLanguageChanged -= RefreshStringBuilder;
         }
 
         public override void OnSelect(bool withMouse)

@@ -191,7 +191,7 @@ namespace FieldHospital
 
         private void OnBehaviourAssigned(AIBehaviour behaviour)
         {
-            if (behaviour.Owner != PlayerSide.HEROES)
+            if (behaviour.Owner != PlayerID.Human)
             {
                 return;
             }

@@ -56,7 +56,7 @@ namespace FieldHospital
             soldiers.ScrollView.ClearContents(true);
 
             var personel = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-            Building.Holder.FetchActorsInsideWithJob("soldier", ref personel, SlotType.Worker, inclusive: true);
+            Building.Holder.FetchActorsInsideWithJob("soldier", ref personel, SlotType.Worker, true);
 
             var playerAgent = PlayersManager.GetPlayerAgent(Building.Owner) as PlayerHuman;
             var outpostsContainer = new List<ActorBuilding>();
@@ -64,7 +64,7 @@ namespace FieldHospital
 
             for (int i = 0; i < outpostsContainer.Count; i++)
             {
-                outpostsContainer[i].Holder.FetchActorsInsideWithJob("soldier", ref personel, SlotType.Worker, inclusive: false);
+                outpostsContainer[i].Holder.FetchActorsInsideWithJob("soldier", ref personel, SlotType.Worker, false);
             }
 
             soldiers.AssignPersonel(personel);

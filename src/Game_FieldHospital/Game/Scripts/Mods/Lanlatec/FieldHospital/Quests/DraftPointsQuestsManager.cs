@@ -164,7 +164,7 @@ public class DraftPointQuestsManager : MonoSingleton<DraftPointQuestsManager>
 
         rawData.questName = questData.name;
         
-        CharacterMoodHolder.GetCharacterMoodData(questData.characterArt, "Neutral", true, out GameEventQuest.CharacterArt art, out _);
+        CharacterMoodHolder.GetCharacterMoodData(questData.characterArt, "Neutral", true, out var art, out _);
         rawData.characterArt = art;
         
         rawData.descriptionLockit = questData.description;

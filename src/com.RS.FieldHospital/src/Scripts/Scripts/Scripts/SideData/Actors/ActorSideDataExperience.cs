@@ -166,14 +166,14 @@ namespace FieldHospital
 				_choices.Add( info );
 			}
 
-			Events.Generic.ChoicePrompt.OnOption -= OnOption;
-			Events.Generic.ChoicePrompt.OnOption += OnOption;
+			Base.Events.Generic.ChoicePrompt.OnOption -= OnOption;
+			Base.Events.Generic.ChoicePrompt.OnOption += OnOption;
 			Events.UI.CustomChoicePrompt.OnLevelUpOpen.Invoke( this, true, true );
 		}
 
 		private void OnOption(string marker, ICommunicateChoiceCallback callback, int id)
 		{
-			Events.Generic.ChoicePrompt.OnOption -= OnOption;
+			Base.Events.Generic.ChoicePrompt.OnOption -= OnOption;
 			var data = _choices[id];
 			LevelUp( data.contents, data.header );
 			TrySpawnBubble(checkIfBubbleExists: false);
@@ -228,7 +228,7 @@ namespace FieldHospital
 				{
 					if( i == 0 )
 					{
-						Events.Generic.ChoicePrompt.ForceClose.Invoke();
+						Base.Events.Generic.ChoicePrompt.ForceClose.Invoke();
 						return;
 					}
 					else
@@ -262,7 +262,7 @@ namespace FieldHospital
 				var trait = _human.Traits[i];
 				if(trait.Type == type)
 				{
-					var replacement = Singleton<ActorTraitManager>.Instance.GetRandomTrait( _human, ActorTrait.TraitType.Positive );
+					var replacement = Singleton<ActorTraitManager>.Instance.GetRandomTrait( _human, ActorTrait.TraitType.Positive, null );
 					if( replacement != null )
 					{
 						var newInfo = new CommunicateChoiceInfo( replacement.ID, trait.ID );
@@ -321,7 +321,7 @@ namespace FieldHospital
 
 		private void DisposeLevelUpBubble()
 		{
-			Events.Generic.ChoicePrompt.OnOption -= OnOption;
+			Base.Events.Generic.ChoicePrompt.OnOption -= OnOption;
 			Events.Gameplay.Bubble.OnClickBubble -= OnBubbleClick;
 
 			Events.Gameplay.Bubble.OnCloseBubble.Invoke( _bubble );
@@ -333,7 +333,7 @@ namespace FieldHospital
 		private void OnDestroy()
 		{
 			Events.Actors.States.OnDeath -= OnActorDeath;
-			Events.Generic.ChoicePrompt.OnOption -= OnOption;
+			Base.Events.Generic.ChoicePrompt.OnOption -= OnOption;
 			Events.Gameplay.Bubble.OnClickBubble -= OnBubbleClick;
 		}
 

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FMOD.Studio;
+using FMODUnity;
+using UnityEngine;
+using UnityEngine.AI;
+
+namespace FieldHospital
+{
+    // Extra cost of walking over each kind of ground, per nav mesh area.
+    [Serializable]
+    public struct AreaCost
+    {
+        public float Grass;
+        public float Dirt;
+        public float DirtHard;
+        public float DirtRoad;
+        public float Field;
+    }
+
+    // Navigation settings shared by all agents; SamplePosition snaps a point onto the nav mesh.
+    public class NavigationConfig : ScriptableObject
+    {
+        private static NavigationConfig _current;
+
+        [SerializeField] private float defaultSampleDistance = 2f;
+        [SerializeField] private AreaCost areaCost;
+
+        public static NavigationConfig Current
+        {
+            get
+            {
+                if (_current == null)
+                {
+                    _current = Resources.Load<NavigationConfig>("NavigationConfig");
+                    if (_current == null)
+                    {
+                        _current = CreateInstance<NavigationConfig>();
+                    }
+                }
+                return _current;
+            }
+        }
+
+        public AreaCost AreaCost => areaCost;
+
+        public bool SamplePosition(ref Vector3 position, int areaMask, float maxDistance = -1f)
+        {
+            NavMeshHit hit;
+            if (!NavMesh.SamplePosition(position, out hit, maxDistance > 0f ? maxDistance : defaultSampleDistance, areaMask))
+            {
+                return false;
+            }
+            position = hit.position;
+            return true;
+        }
+    }
+
+    // Keys of the game's data used by code.
+    public static class GameAssetData
+    {
+        public static class DataBuildingState
+        {
+            public const string cadaver = "cadaver";
+        }
+
+        public static class DataBuildingType
+        {
+            public const string cemetery = "cemetery";
+            public const string staff_lodging = "staff_lodging";
+        }
+    }
+
+    // Props an actor holds during animations (called from animation events), hidden together when the actor is culled or dies.
+    public class AnimationObjectToggler : MonoBehaviour
+    {
+        [SerializeField] private GameObject[] objects = new GameObject[0];
+
+        public void EnableObject(string objectName)
+        {
+            Toggle(objectName, true);
+        }
+
+        public void DisableObject(string objectName)
+        {
+            Toggle(objectName, false);
+        }
+
+        public void DisableAll()
+        {
+            foreach (GameObject obj in objects)
+            {
+                if (obj != null)
+                {
+                    obj.SetActive(false);
+                }
+            }
+        }
+
+        private void Toggle(string objectName, bool state)
+        {
+            foreach (GameObject obj in objects)
+            {
+                if (obj != null && obj.name == objectName)
+                {
+                    obj.SetActive(state);
+                }
+            }
+        }
+    }
+
+    // Moves a transform to the position set for the screen aspect closest to the current one.
+    [Serializable]
+    public class PerAspectTransformContainer
+    {
+        [Serializable]
+        public struct AspectPosition
+        {
+            public float aspect;
+            public Vector3 localPosition;
+        }
+
+        [SerializeField] private Transform target;
+        [SerializeField] private AspectPosition[] positions = new AspectPosition[0];
+
+        public void UpdatePosition()
+        {
+            if (target == null || positions.Length == 0 || Screen.height == 0)
+            {
+                return;
+            }
+            float aspect = (float)Screen.width / Screen.height;
+            AspectPosition best = positions[0];
+            foreach (AspectPosition position in positions)
+            {
+                if (Mathf.Abs(position.aspect - aspect) < Mathf.Abs(best.aspect - aspect))
+                {
+                    best = position;
+                }
+            }
+            target.localPosition = best.localPosition;
+        }
+    }
+
+    // Receives "Play" animation events and plays the named sound.
+    public class SFXAnimationEvent : MonoBehaviour
+    {
+        public virtual void Play(string sound)
+        {
+            RuntimeManager.PlayOneShot(sound);
+        }
+    }
+
+    // A singleton that voices dialogue lines: one line at a time, each verse played on the given FMOD event.
+    public abstract class VOSoundBase<T> : MonoSingleton<T> where T : VOSoundBase<T>
+    {
+        private EventInstance _current;
+
+        public string CurrentVerse { get; private set; }
+
+        public static void StopDialogue()
+        {
+            if (Exists)
+            {
+                Instance.StopCurrent();
+            }
+        }
+
+        public void PlayDialogue(string verse, string eventPath)
+        {
+            if (string.IsNullOrEmpty(verse) || string.IsNullOrEmpty(eventPath))
+            {
+                return;
+            }
+            StopCurrent();
+            CurrentVerse = verse;
+            _current = RuntimeManager.CreateInstance(RuntimeManager.PathToGUID(eventPath));
+            RuntimeManager.AttachInstanceToGameObject(_current, transform);
+            _current.start();
+        }
+
+        private void StopCurrent()
+        {
+            if (_current.isValid())
+            {
+                _current.stop(STOP_MODE.ALLOWFADEOUT);
+                _current.release();
+            }
+            CurrentVerse = null;
+        }
+    }
+
+    public class VOSoundManager : VOSoundBase<VOSoundManager>
+    {
+    }
+
+    public static class DistanceExtensions
+    {
+        // True when self is closer to the point than other (or other is missing).
+        public static bool IsCloserTo<T>(this T self, Vector3 point, T other) where T : Component
+        {
+            if (other == null)
+            {
+                return true;
+            }
+            return (self.transform.position - point).sqrMagnitude < (other.transform.position - point).sqrMagnitude;
+        }
+    }
+}

@@ -1,0 +1,466 @@
+// Stand-in for UnityEngine.SceneManagement (Unity scene manager) and AsyncOperation: scenes are built by code the host registers; loading destroys the previous scene's objects and fires the events.
+using System;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public class AsyncOperation : YieldInstruction
+    {
+        private Action<AsyncOperation> m_Completed;
+
+        public bool isDone { get; private set; }
+        public float progress { get; internal set; }
+        public bool allowSceneActivation { get; set; } = true;
+        public int priority { get; set; }
+
+        // Like Unity, a handler added after completion is called at once.
+        public event Action<AsyncOperation> completed
+        {
+            add
+            {
+                if (isDone)
+                {
+                    value?.Invoke(this);
+                    return;
+                }
+                m_Completed += value;
+            }
+            remove => m_Completed -= value;
+        }
+
+        internal void Complete()
+        {
+            if (isDone)
+            {
+                return;
+            }
+            progress = 1f;
+            isDone = true;
+            Action<AsyncOperation> handlers = m_Completed;
+            m_Completed = null;
+            handlers?.Invoke(this);
+        }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode
+    {
+        Single = 0,
+        Additive = 1
+    }
+
+    public enum UnloadSceneOptions
+    {
+        None = 0,
+        UnloadAllEmbeddedSceneObjects = 1
+    }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        internal int m_Handle;
+
+        internal Scene(int handle)
+        {
+            m_Handle = handle;
+        }
+
+        public int handle => m_Handle;
+        public string name => SceneManager.Info(this)?.name;
+        public string path => SceneManager.Info(this) == null ? null : "Assets/Scenes/" + name + ".unity";
+        public int buildIndex => SceneManager.Info(this)?.buildIndex ?? -1;
+        public bool isLoaded => SceneManager.Info(this)?.loaded ?? false;
+        public int rootCount => GetRootGameObjects().Length;
+
+        public bool IsValid() => SceneManager.Info(this) != null;
+
+        public GameObject[] GetRootGameObjects() => SceneManager.RootsOf(this).ToArray();
+
+        public void GetRootGameObjects(List<GameObject> rootGameObjects)
+        {
+            rootGameObjects.Clear();
+            rootGameObjects.AddRange(SceneManager.RootsOf(this));
+        }
+
+        public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
+        public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
+        public bool Equals(Scene other) => m_Handle == other.m_Handle;
+        public override bool Equals(object other) => other is Scene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class SceneInfo
+        {
+            public int handle;
+            public string name;
+            public int buildIndex;
+            public Action build;
+            public bool loaded;
+            public readonly List<GameObject> roots = new List<GameObject>();
+        }
+
+        private sealed class Pending
+        {
+            public SceneInfo scene;
+            public LoadSceneMode mode;
+            public bool unload;
+            public AsyncOperation operation;
+            public int steps;
+        }
+
+        private static readonly List<SceneInfo> Registered = new List<SceneInfo>();
+        private static readonly List<SceneInfo> Loaded = new List<SceneInfo>();
+        private static readonly List<Pending> Queue = new List<Pending>();
+        private static SceneInfo active;
+        private static int nextHandle;
+        private static GameObject runner;
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+
+        public static int sceneCount => Loaded.Count == 0 ? 1 : Loaded.Count;
+        public static int sceneCountInBuildSettings => Registered.Count;
+
+        internal static void Register(string sceneName, Action build)
+        {
+            SceneInfo info = Registered.Find(s => s.name == sceneName);
+            if (info == null)
+            {
+                info = new SceneInfo { handle = ++nextHandle, name = sceneName, buildIndex = Registered.Count };
+                Registered.Add(info);
+            }
+            info.build = build;
+        }
+
+        internal static SceneInfo Info(Scene scene)
+        {
+            if (scene.m_Handle == 0)
+            {
+                return null;
+            }
+            foreach (SceneInfo s in Registered)
+            {
+                if (s.handle == scene.m_Handle)
+                {
+                    return s;
+                }
+            }
+            return active != null && active.handle == scene.m_Handle ? active : null;
+        }
+
+        // The objects of the running scene not listed under another loaded scene, nor kept by DontDestroyOnLoad.
+        internal static List<GameObject> RootsOf(Scene scene)
+        {
+            List<GameObject> result = new List<GameObject>();
+            SceneInfo info = Info(scene);
+            if (info == null || !info.loaded)
+            {
+                return result;
+            }
+            foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
+            {
+                if (go.m_DontDestroyOnLoad || go == runner)
+                {
+                    continue;
+                }
+                SceneInfo owner = Loaded.Find(s => s.roots.Contains(go));
+                if (owner == info || owner == null && info == Active)
+                {
+                    result.Add(go);
+                }
+            }
+            return result;
+        }
+
+        private static SceneInfo Active
+        {
+            get
+            {
+                // The runner only dies when the player loop is reset: the scenes go with it.
+                if ((object)runner != null && runner == null)
+                {
+                    Reset();
+                }
+                if (active == null)
+                {
+                    // Before any scene is loaded the objects the host builds live in an untitled scene.
+                    active = new SceneInfo { handle = ++nextHandle, name = string.Empty, buildIndex = -1, loaded = true };
+                    Loaded.Add(active);
+                }
+                return active;
+            }
+        }
+
+        public static Scene GetActiveScene() => new Scene(Active.handle);
+
+        public static Scene GetSceneAt(int index) => new Scene((Loaded.Count == 0 ? Active : Loaded[index]).handle);
+
+        public static Scene GetSceneByName(string name)
+        {
+            SceneInfo info = Loaded.Find(s => s.name == name);
+            return new Scene(info?.handle ?? 0);
+        }
+
+        public static Scene GetSceneByBuildIndex(int buildIndex)
+        {
+            SceneInfo info = Loaded.Find(s => s.buildIndex == buildIndex);
+            return new Scene(info?.handle ?? 0);
+        }
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            SceneInfo info = Info(scene);
+            if (info == null || !info.loaded)
+            {
+                return false;
+            }
+            SceneInfo old = Active;
+            active = info;
+            if (old != info)
+            {
+                activeSceneChanged?.Invoke(new Scene(old.handle), scene);
+            }
+            return true;
+        }
+
+        private static SceneInfo Find(string sceneName)
+        {
+            SceneInfo info = Registered.Find(s => s.name == sceneName || s.name.EndsWith("/" + sceneName, StringComparison.Ordinal));
+            if (info == null)
+            {
+                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+            }
+            return info;
+        }
+
+        private static SceneInfo Find(int sceneBuildIndex)
+        {
+            if (sceneBuildIndex < 0 || sceneBuildIndex >= Registered.Count)
+            {
+                Debug.LogError("Cannot load scene: Invalid scene build index " + sceneBuildIndex);
+                return null;
+            }
+            return Registered[sceneBuildIndex];
+        }
+
+        // As in Unity, a scene asked for with LoadScene is loaded during the next frame.
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Enqueue(Find(sceneName), mode, false, 1);
+
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Enqueue(Find(sceneBuildIndex), mode, false, 1);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Enqueue(Find(sceneName), mode, false, 0);
+
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Enqueue(Find(sceneBuildIndex), mode, false, 0);
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            SceneInfo info = Loaded.Find(s => s.name == sceneName);
+            return info == null ? null : Enqueue(info, LoadSceneMode.Additive, true, 1);
+        }
+
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            SceneInfo info = Info(scene);
+            return info == null || !info.loaded ? null : Enqueue(info, LoadSceneMode.Additive, true, 1);
+        }
+
+        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex)
+        {
+            SceneInfo info = Loaded.Find(s => s.buildIndex == sceneBuildIndex);
+            return info == null ? null : Enqueue(info, LoadSceneMode.Additive, true, 1);
+        }
+
+        private static AsyncOperation Enqueue(SceneInfo scene, LoadSceneMode mode, bool unload, int steps)
+        {
+            if (scene == null)
+            {
+                return null;
+            }
+            if (Active != null && runner == null)
+            {
+                runner = ModuleRunner.Ensure();
+            }
+            AsyncOperation operation = new AsyncOperation();
+            Queue.Add(new Pending { scene = scene, mode = mode, unload = unload, operation = operation, steps = steps });
+            return operation;
+        }
+
+        // Called once a frame: an asynchronous load reports progress for a frame, then waits for allowSceneActivation.
+        internal static void Step()
+        {
+            while (Queue.Count > 0)
+            {
+                Pending p = Queue[0];
+                if (p.steps == 0)
+                {
+                    p.steps = 1;
+                    p.operation.progress = 0.9f;
+                    return;
+                }
+                if (!p.unload && !p.operation.allowSceneActivation)
+                {
+                    return;
+                }
+                Queue.RemoveAt(0);
+                if (p.unload)
+                {
+                    Unload(p.scene);
+                }
+                else
+                {
+                    Load(p.scene, p.mode);
+                }
+                p.operation.Complete();
+            }
+        }
+
+        private static void Unload(SceneInfo info)
+        {
+            foreach (GameObject go in RootsOf(new Scene(info.handle)))
+            {
+                Object.DestroyImmediate(go);
+            }
+            info.roots.Clear();
+            info.loaded = false;
+            Loaded.Remove(info);
+            if (active == info)
+            {
+                SceneInfo old = info;
+                active = Loaded.Count > 0 ? Loaded[0] : null;
+                if (active != null)
+                {
+                    activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(active.handle));
+                }
+            }
+            sceneUnloaded?.Invoke(new Scene(info.handle));
+        }
+
+        private static void Load(SceneInfo info, LoadSceneMode mode)
+        {
+            SceneInfo old = Active;
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
+                {
+                    if (!go.m_DontDestroyOnLoad && go != runner)
+                    {
+                        Object.DestroyImmediate(go);
+                    }
+                }
+                foreach (SceneInfo s in Loaded.ToArray())
+                {
+                    s.roots.Clear();
+                    s.loaded = false;
+                    Loaded.Remove(s);
+                    sceneUnloaded?.Invoke(new Scene(s.handle));
+                }
+            }
+            else if (info.loaded)
+            {
+                Unload(info);
+            }
+            HashSet<GameObject> before = new HashSet<GameObject>(StandIn.PlayerLoop.SceneRoots());
+            info.loaded = true;
+            info.roots.Clear();
+            Loaded.Add(info);
+            if (mode == LoadSceneMode.Single)
+            {
+                active = info;
+            }
+            try
+            {
+                info.build?.Invoke();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+            foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
+            {
+                if (!before.Contains(go) && !go.m_DontDestroyOnLoad)
+                {
+                    info.roots.Add(go);
+                }
+            }
+            Scene scene = new Scene(info.handle);
+            sceneLoaded?.Invoke(scene, mode);
+            if (mode == LoadSceneMode.Single && old != info)
+            {
+                activeSceneChanged?.Invoke(new Scene(old.handle), scene);
+            }
+        }
+
+        private static void Reset()
+        {
+            Queue.Clear();
+            Loaded.Clear();
+            foreach (SceneInfo s in Registered)
+            {
+                s.loaded = false;
+                s.roots.Clear();
+            }
+            active = null;
+            runner = null;
+        }
+    }
+
+}
+
+namespace UnityEngine
+{
+    // A hidden object kept across scenes whose Update does, each frame, the engine work that has no component of its own.
+    internal sealed class ModuleRunner : MonoBehaviour
+    {
+        private static GameObject s_Instance;
+
+        internal static GameObject Ensure()
+        {
+            if (s_Instance == null)
+            {
+                s_Instance = new GameObject("[StandIn Modules]");
+                s_Instance.hideFlags = HideFlags.HideAndDontSave;
+                DontDestroyOnLoad(s_Instance);
+                s_Instance.AddComponent<ModuleRunner>();
+            }
+            return s_Instance;
+        }
+
+        private void Update()
+        {
+            SceneManager.Step();
+            CullingGroup.UpdateAll();
+        }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    public static partial class PlayerLoop
+    {
+        // The host gives the code that builds a scene's objects; SceneManager calls it when the scene loads.
+        public static void RegisterScene(string sceneName, Action build)
+        {
+            SceneManager.Register(sceneName, build);
+        }
+
+        // Loads a registered scene now, as if the previous frame had asked for it.
+        public static void LoadSceneNow(string sceneName)
+        {
+            SceneManager.LoadScene(sceneName);
+            SceneManager.Step();
+        }
+    }
+}

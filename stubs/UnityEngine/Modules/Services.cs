@@ -1,0 +1,354 @@
+// Stand-in for UnityEngine (Unity engine core): Debug, Application, PlayerPrefs, Screen and Cursor services.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text.Json.Nodes;
+
+namespace UnityEngine
+{
+    public enum LogType
+    {
+        Error = 0,
+        Assert = 1,
+        Warning = 2,
+        Log = 3,
+        Exception = 4
+    }
+
+    public class Logger
+    {
+        public bool logEnabled { get; set; } = true;
+        public LogType filterLogType { get; set; } = LogType.Log;
+
+        // Writes one message to the console as Unity's player log would.
+        public void Log(LogType logType, object message, Object context)
+        {
+            if (!logEnabled)
+            {
+                return;
+            }
+            string text = message == null ? "Null" : message.ToString();
+            switch (logType)
+            {
+                case LogType.Warning:
+                    Console.Out.WriteLine("[Warning] " + text);
+                    break;
+                case LogType.Error:
+                case LogType.Assert:
+                case LogType.Exception:
+                    Console.Out.WriteLine("[" + logType + "] " + text);
+                    break;
+                default:
+                    Console.Out.WriteLine(text);
+                    break;
+            }
+        }
+    }
+
+    public static class Debug
+    {
+        public static Logger unityLogger { get; } = new Logger();
+
+        public static bool isDebugBuild => true;
+
+        public static void Log(object message) => unityLogger.Log(LogType.Log, message, null);
+        public static void Log(object message, Object context) => unityLogger.Log(LogType.Log, message, context);
+        public static void LogWarning(object message) => unityLogger.Log(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => unityLogger.Log(LogType.Warning, message, context);
+        public static void LogError(object message) => unityLogger.Log(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => unityLogger.Log(LogType.Error, message, context);
+        public static void LogException(Exception exception) => unityLogger.Log(LogType.Exception, exception, null);
+        public static void LogException(Exception exception, Object context) => unityLogger.Log(LogType.Exception, exception, context);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(CultureInfo.InvariantCulture, format, args));
+        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(CultureInfo.InvariantCulture, format, args));
+        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(CultureInfo.InvariantCulture, format, args));
+
+        public static void Assert(bool condition)
+        {
+            if (!condition)
+            {
+                unityLogger.Log(LogType.Assert, "Assertion failed", null);
+            }
+        }
+
+        public static void Assert(bool condition, object message)
+        {
+            if (!condition)
+            {
+                unityLogger.Log(LogType.Assert, message, null);
+            }
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end)
+        {
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f)
+        {
+        }
+    }
+
+    public enum RuntimePlatform
+    {
+        OSXPlayer = 1,
+        WindowsPlayer = 2,
+        LinuxPlayer = 13
+    }
+
+    public static class Application
+    {
+        private static string persistentPath;
+
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isFocused { get; private set; } = true;
+
+        public static RuntimePlatform platform
+        {
+            get
+            {
+                if (OperatingSystem.IsWindows())
+                {
+                    return RuntimePlatform.WindowsPlayer;
+                }
+                return OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+            }
+        }
+
+        public static string version => "1.0";
+        public static string productName => "Field Hospital";
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; }
+
+        public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+
+        public static string persistentDataPath
+        {
+            get
+            {
+                if (persistentPath == null)
+                {
+                    string path = Environment.GetEnvironmentVariable("FH_PERSISTENT_DATA_PATH");
+                    if (string.IsNullOrEmpty(path))
+                    {
+                        path = Path.Combine(Path.GetTempPath(), "FieldHospital");
+                    }
+                    Directory.CreateDirectory(path);
+                    persistentPath = path;
+                }
+                return persistentPath;
+            }
+        }
+
+        public static event Action quitting;
+        public static event Action<bool> focusChanged;
+
+        public static void Quit()
+        {
+            Quit(0);
+        }
+
+        public static void Quit(int exitCode)
+        {
+            if (StandIn.PlayerLoop.QuitRequested)
+            {
+                return;
+            }
+            StandIn.PlayerLoop.QuitRequested = true;
+            StandIn.PlayerLoop.ExitCode = exitCode;
+            quitting?.Invoke();
+            PlayerPrefs.SaveIfLoaded();
+        }
+
+        public static void OpenURL(string url)
+        {
+        }
+
+        internal static void SetFocus(bool focus)
+        {
+            if (isFocused == focus)
+            {
+                return;
+            }
+            isFocused = focus;
+            focusChanged?.Invoke(focus);
+        }
+    }
+
+    public static class PlayerPrefs
+    {
+        private const string FileName = "PlayerPrefs.json";
+        private static Dictionary<string, object> values;
+
+        private static Dictionary<string, object> Values
+        {
+            get
+            {
+                if (values == null)
+                {
+                    values = new Dictionary<string, object>();
+                    Load();
+                }
+                return values;
+            }
+        }
+
+        private static string FilePath => Path.Combine(Application.persistentDataPath, FileName);
+
+        private static void Load()
+        {
+            if (!File.Exists(FilePath))
+            {
+                return;
+            }
+            try
+            {
+                JsonObject root = JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject;
+                if (root == null)
+                {
+                    return;
+                }
+                foreach (KeyValuePair<string, JsonNode> pair in root)
+                {
+                    JsonObject entry = pair.Value as JsonObject;
+                    if (entry == null)
+                    {
+                        continue;
+                    }
+                    string type = (string)entry["t"];
+                    JsonNode v = entry["v"];
+                    if (type == "i")
+                    {
+                        values[pair.Key] = (int)v;
+                    }
+                    else if (type == "f")
+                    {
+                        values[pair.Key] = (float)v;
+                    }
+                    else
+                    {
+                        values[pair.Key] = (string)v;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning("PlayerPrefs could not be read: " + e.Message);
+            }
+        }
+
+        public static void Save()
+        {
+            JsonObject root = new JsonObject();
+            foreach (KeyValuePair<string, object> pair in Values)
+            {
+                JsonObject entry = new JsonObject();
+                switch (pair.Value)
+                {
+                    case int i:
+                        entry["t"] = "i";
+                        entry["v"] = i;
+                        break;
+                    case float f:
+                        entry["t"] = "f";
+                        entry["v"] = f;
+                        break;
+                    default:
+                        entry["t"] = "s";
+                        entry["v"] = (string)pair.Value;
+                        break;
+                }
+                root[pair.Key] = entry;
+            }
+            File.WriteAllText(FilePath, root.ToJsonString());
+        }
+
+        // Unity writes the preferences when the application quits.
+        internal static void SaveIfLoaded()
+        {
+            if (values != null)
+            {
+                Save();
+            }
+        }
+
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+
+        public static void DeleteKey(string key) => Values.Remove(key);
+
+        public static void DeleteAll() => Values.Clear();
+
+        public static void SetInt(string key, int value) => Values[key] = value;
+
+        public static void SetFloat(string key, float value) => Values[key] = value;
+
+        public static void SetString(string key, string value) => Values[key] = value ?? string.Empty;
+
+        public static int GetInt(string key) => GetInt(key, 0);
+
+        public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
+
+        public static float GetFloat(string key) => GetFloat(key, 0f);
+
+        public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
+
+        public static string GetString(string key) => GetString(key, string.Empty);
+
+        public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static bool fullScreen { get; set; } = true;
+        public static float dpi => 96f;
+
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreen = fullscreen;
+        }
+    }
+
+    public enum CursorLockMode
+    {
+        None = 0,
+        Locked = 1,
+        Confined = 2
+    }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    public static partial class PlayerLoop
+    {
+        // Set by Application.Quit; the host stops running frames when it sees it.
+        public static bool QuitRequested { get; set; }
+        public static int ExitCode { get; set; }
+
+        public static void SetApplicationFocus(bool focus)
+        {
+            Application.SetFocus(focus);
+        }
+    }
+}
