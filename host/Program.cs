@@ -1,10 +1,19 @@
-// The host example: does the Unity host's part and no more. It builds the boot scene's objects from the
-// game's real classes, sets their serialized fields as the scene file would, and runs the player loop.
+// The host example: does the Unity host's part and no more. It builds each scene's objects from the game's real classes
+// when the game loads that scene (boot scene, menu, level), sets their serialized fields as the scene files would,
+// and runs the player loop: a player pressing a key and clicking a button is all it adds.
 using System;
 using System.Globalization;
+using System.Reflection;
+using Base;
 using FieldHospital;
 using FSM;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 
@@ -12,31 +21,74 @@ namespace FieldHospitalHost
 {
     public static class Program
     {
+        private static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot" };
+
+        // Each building prefab's default behaviour, in the order of LevelBuildings.
+        private static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding };
+
         public static void Main(string[] args)
         {
-            float seconds = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 12f;
+            float hours = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 6f;
 
             PlayerLoop.RegisterScene("StartScene", BuildStartScene);
-            PlayerLoop.LoadSceneNow("StartScene");
+            PlayerLoop.RegisterScene("Menu", BuildMenuScene);
+            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", BuildLevelScene);
+            Base.Events.Scene.OnLoadPreFinish += () => Debug.Log("[host] scene loaded: " + SceneManager.GetActiveScene().name);
+            Events.Player.State.OnLevelInitialized += () => Debug.Log("[host] level initialized: " + GameFlowManager.Instance.Level);
+            Events.Gameplay.Time.OnDayStart += day => Debug.Log("[host] day starts: " + day);
+            Events.Gameplay.Map.OnWeatherChanged += weather => Debug.Log("[host] weather: " + weather);
+            Events.UI.Other.OnShowSimpleLogo += (id, time) => Debug.Log("[host] logo " + id + " for " + time + "s");
+            Base.Events.Generic.Cinematics.OnCinematicStarted += player => Debug.Log("[host] intro cinematic starts (clip: " + (player.clip != null) + ")");
 
-            // The release build turns its own log off in StartSceneManager.Start; the host prints it.
+            // Boot: the release build turns its own log off in StartSceneManager.Start; the host prints it.
+            PlayerLoop.LoadSceneNow("StartScene");
             PlayerLoop.Frame();
             Debug.unityLogger.logEnabled = true;
-            Debug.Log("[host] boot scene started, start sequence thread running: " + (ThreadCount() > 0));
-
-            Slider loadingBar = GameObject.Find("SceneLoader").GetComponent<SceneLoaderUI>() != null
-                ? GameObject.Find("SceneLoader/Progress").GetComponent<Slider>()
-                : null;
-            Base.Events.Scene.OnLoadProgress.Invoke(0.5f);
-            Debug.Log("[host] loading bar shows " + loadingBar.value);
-
+            Slider loadingBar = GameObject.Find("SceneLoader").transform.Find("Progress").GetComponent<Slider>();
             Image logo = GameObject.Find("LogoScreen").transform.Find("Logo0").GetComponent<Image>();
-            Events.UI.Other.OnShowSimpleLogo.Invoke(0, 3f);
-            for (float t = 0f; t < seconds; t += 1f)
+            for (int second = 1; second <= 12 && SceneManager.GetActiveScene().name == "StartScene"; second++)
             {
                 PlayerLoop.RunSeconds(1f);
-                Debug.Log(string.Format(CultureInfo.InvariantCulture, "[host] t={0:0}s logo alpha {1:0.00} active {2}, threads {3}, time scale {4}",
-                    Time.unscaledTime, logo.color.a, logo.gameObject.activeSelf, ThreadCount(), Time.timeScale));
+                Debug.Log(string.Format(CultureInfo.InvariantCulture, "[host] t={0:0}s first logo alpha {1:0.00} active {2}, time scale {3}",
+                    Time.unscaledTime, logo.color.a, logo.gameObject.activeSelf, Time.timeScale));
+            }
+            Debug.Log("[host] loading bar showed " + loadingBar.value);
+
+            // Menu: the player presses a key to close the intro, then clicks New game.
+            MenuCameraManager menuCamera = UnityEngine.Object.FindObjectOfType<MenuCameraManager>();
+            Keyboard.current.leftShiftKey.SetPressed(true);
+            PlayerLoop.RunSeconds(1.5f);
+            Keyboard.current.leftShiftKey.SetPressed(false);
+            Debug.Log("[host] menu intro closed: " + menuCamera.FirstInputPressed + ", continue shown: " + (GameObject.Find("Continue") != null) + ", player name: '" + GameManager.GetPlayerName() + "'");
+            GameObject.Find("Play").GetComponent<Button>().onClick.Invoke();
+            PlayerLoop.Run(5);
+            Debug.Log("[host] level to load: " + TempData.GetString("LevelToLoad") + ", scene " + SceneManager.GetActiveScene().name
+                + ", the level graph shows the chapter intro: " + (GameObject.Find("Intro_Chapter_1_content") != null));
+
+            // Level: the player sets the fastest speed (key 3); a frame is then one game minute.
+            InputAction fastest = PlayerAgent.Input.asset.FindAction("General/TimeScale3", true);
+            fastest.Trigger();
+            PlayerLoop.Frame(1f / 3f);
+            fastest.Release();
+            Debug.Log("[host] game speed: time scale " + Time.timeScale);
+            PlayerGameAgent human = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
+            for (int hour = 1; hour <= hours; hour++)
+            {
+                PlayerLoop.Run(60, 1f / 3f);
+                int buildings = 0;
+                foreach (string id in LevelBuildings)
+                {
+                    buildings += human.Actors.FindBuilding(id) != null ? 1 : 0;
+                }
+                Debug.Log(string.Format(CultureInfo.InvariantCulture, "[host] game time day {0} {1:00}:{2:00}, season {3}, weather {4}, {5} buildings of {6} players, intro shown: {7}, hint shown: {8}",
+                    DayTimeController.DaySinceStart, DayTimeController.Hour, DayTimeController.Minutes, DayTimeController.timeOfYear,
+                    DayTimeController.Instance.CurrentWeather, buildings, PlayersManager.PlayersCount, GameObject.Find("Intro_Chapter_1_content") != null,
+                    GameObject.Find("Hint_Chapter_1_content") != null));
+            }
+            foreach (string id in LevelBuildings)
+            {
+                ActorBuilding building = human.Actors.FindBuilding(id);
+                Debug.Log("[host] " + id + ": type " + building.Type + ", behaviour " + (building.CurrentBehaviour != null ? building.CurrentBehaviour.GetType().Name : "none"));
             }
         }
 
@@ -57,32 +109,249 @@ namespace FieldHospitalHost
             Image[] images = new Image[2];
             for (int i = 0; i < images.Length; i++)
             {
-                GameObject logo = new GameObject("Logo" + i);
-                logo.transform.SetParent(logoScreen.transform);
-                images[i] = logo.AddComponent<Image>();
-                logo.SetActive(false);
+                images[i] = Inactive("Logo" + i, logoScreen.transform).AddComponent<Image>();
             }
             PlayerLoop.SetField(logos, "fadeTime", 0.5f);
             PlayerLoop.SetField(logos, "logos", images);
             logoScreen.SetActive(true);
 
             GameObject loader = Inactive("SceneLoader");
-            GameObject bar = new GameObject("Progress");
-            bar.transform.SetParent(loader.transform);
+            DontDestroy(loader);
             SceneLoaderUI loaderUI = loader.AddComponent<SceneLoaderUI>();
-            PlayerLoop.SetField(loaderUI, "slider", bar.AddComponent<Slider>());
+            PlayerLoop.SetField(loaderUI, "slider", Child<Slider>(loader.transform, "Progress"));
             loader.SetActive(true);
         }
 
-        private static int ThreadCount()
+        // The menu scene: the main menu view with its buttons and texts, the credits, the menu camera with the intro splash.
+        private static void BuildMenuScene()
         {
-            return NodeTicker.Instance != null ? NodeTicker.Instance.ActiveThreads.Count : 0;
+            GameObject root = Inactive("MenuCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject menuGo = Inactive("MainMenu", root.transform);
+            MainMenu menu = menuGo.AddComponent<MainMenu>();
+            GameObject buttonsGo = Inactive("Buttons", menuGo.transform);
+            HUDAutoView buttons = buttonsGo.AddComponent<HUDAutoView>();
+            HUDButton play = Child<Button>(buttonsGo.transform, "Play").gameObject.AddComponent<HUDButton>();
+            UnityEvent newGame = new UnityEvent();
+            newGame.AddListener(menu.NewGameButton);
+            PlayerLoop.SetField(play, "onClick", newGame);
+            HUDButton cont = Child<Button>(buttonsGo.transform, "Continue").gameObject.AddComponent<HUDButton>();
+            UnityEvent continueGame = new UnityEvent();
+            continueGame.AddListener(menu.OnContinueButton);
+            PlayerLoop.SetField(cont, "onClick", continueGame);
+            Navigation navigation = cont.Selectable.navigation;
+            navigation.mode = Navigation.Mode.Explicit;
+            navigation.selectOnRight = play.Selectable;
+            cont.Selectable.navigation = navigation;
+
+            GameObject creditsGo = Inactive("Credits", menuGo.transform);
+            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
+            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
+            viewPort.sizeDelta = new Vector2(1920f, 1080f);
+            RectTransform content = Child<RectTransform>(viewPort, "Content");
+            content.sizeDelta = new Vector2(1920f, 2000f);
+            content.gameObject.AddComponent<VerticalLayoutGroup>();
+            PlayerLoop.SetField(credits, "viewPort", viewPort);
+            PlayerLoop.SetField(credits, "content", content);
+            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
+            PlayerLoop.SetField(credits, "maxSpeed", 4f);
+            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
+
+            GameObject cameraGo = new GameObject("MenuCamera");
+            cameraGo.tag = "MainCamera";
+            cameraGo.AddComponent<Camera>();
+            MenuCameraManager cameraManager = cameraGo.AddComponent<MenuCameraManager>();
+            PlayerLoop.SetField(cameraManager, "_menuUI", root.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(cameraManager, "_splashScreen", Child<CanvasGroup>(root.transform, "Splash"));
+
+            PlayerLoop.SetField(menu, "newGameNode", Resources.Load<ScriptableParentNode>("Sequences/NewGame"));
+            PlayerLoop.SetField(menu, "loadChapterNode", Resources.Load<ScriptableParentNode>("Sequences/LoadChapter"));
+            PlayerLoop.SetField(menu, "subViews", new HUDView[] { buttons, credits });
+            PlayerLoop.SetField(menu, "buttonsParent", buttons);
+            PlayerLoop.SetField(menu, "continueButtonControllable", cont);
+            PlayerLoop.SetField(menu, "playButtonControllable", play);
+            PlayerLoop.SetField(menu, "chapterName", Child<TextMeshProUGUI>(menuGo.transform, "ChapterName"));
+            PlayerLoop.SetField(menu, "inGameDate", Child<TextMeshProUGUI>(menuGo.transform, "InGameDate"));
+            PlayerLoop.SetField(menu, "userID", Child<Text>(menuGo.transform, "UserID"));
+            PlayerLoop.SetField(menu, "userIDScaleDummy", Child<Text>(menuGo.transform, "UserIDDummy"));
+            PlayerLoop.SetField(menu, "userIDNoSave", Child<Text>(menuGo.transform, "UserIDNoSave"));
+            PlayerLoop.SetField(menu, "userIDNoSaveScaleDummy", Child<Text>(menuGo.transform, "UserIDNoSaveDummy"));
+            PlayerLoop.SetField(menu, "userLvl", Child<TextMeshProUGUI>(Child<RectTransform>(menuGo.transform, "UserLevel"), "Level"));
+            PlayerLoop.SetField(menu, "userIconParent", new GameObject("UserIcon"));
+            PlayerLoop.SetField(menu, "userImage", Child<Image>(menuGo.transform, "UserImage"));
+            PlayerLoop.SetField(menu, "newsImage", Child<Image>(menuGo.transform, "NewsImage"));
+            PlayerLoop.SetField(menu, "menuCameraManager", cameraManager);
+            PlayerLoop.SetField(menu, "moddingButton", Child<Button>(menuGo.transform, "Modding").gameObject);
+            PlayerLoop.SetField(menu, "quitButton", Child<Button>(menuGo.transform, "Quit").gameObject);
+            root.SetActive(true);
+            // The menu scene opens on the main menu view once its HUD is initialized.
+            root.AddComponent<MenuOpener>().View = menu;
         }
 
-        private static GameObject Inactive(string name)
+        // Opens a view once the HUD under it is initialized (its first frame), as the menu scene does on load.
+        private class MenuOpener : MonoBehaviour
+        {
+            public HUDView View;
+
+            private void Update()
+            {
+                View.Activate();
+                Destroy(this);
+            }
+        }
+
+        // The level scene: the managers, the world controllers, the camera with its bounds, the buildings with their
+        // holders and the level's event objects; GameManager initializes it when the load finishes.
+        private static void BuildLevelScene()
+        {
+            GameObject cameraPrefab = Inactive("CAM_MainCamera_prefab");
+            GameObject cam = new GameObject("Main Camera");
+            cam.tag = "MainCamera";
+            cam.transform.SetParent(cameraPrefab.transform);
+            PlayerLoop.SetField(cameraPrefab.AddComponent<RTSCamera>(), "cam", cam.AddComponent<Camera>());
+            ObjectPool.RegisterPrefab("CAM_MainCamera", cameraPrefab);
+            CameraBounds bounds = new GameObject("CameraBounds").AddComponent<CameraBounds>();
+            Transform cameraRoot = new GameObject("CameraRoot").transform;
+            cameraRoot.position = new Vector3(40f, 0f, 60f);
+
+            GameObject buildings = Inactive("Buildings");
+            int sceneID = 1;
+            foreach (string id in LevelBuildings)
+            {
+                GameObject building = Inactive(id, buildings.transform);
+                ActorHolder holder = building.AddComponent<ActorHolder>();
+                PlayerLoop.SetField(holder, "insideArea", building.AddComponent<BoxCollider>());
+                if (id == "cemetery")
+                {
+                    building.AddComponent<ActorSideDataGraveyard>();
+                }
+                ActorBuilding actor = building.AddComponent<ActorBuilding>();
+                PlayerLoop.SetField(actor, "buildingSceneID", sceneID++);
+                PlayerLoop.SetField(actor, "autoOwner", 1);
+                PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[sceneID - 2] });
+                PlayerLoop.SetField(Child<BuildingRoom>(building.transform, id + "_room"), "buildingID", id);
+            }
+            buildings.SetActive(true);
+            foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
+            {
+                GameObject eventObject = new GameObject(marker);
+                eventObject.AddComponent<EventObject>();
+                Inactive(marker + "_content", eventObject.transform);
+            }
+
+            GameObject managers = Inactive("Managers");
+            managers.AddComponent<GameFlowManager>();
+            managers.AddComponent<DraftPointQuestsManager>();
+            managers.AddComponent<AchievementHelper>();
+            managers.SetActive(true);
+
+            GameObject time = Inactive("DayTimeController");
+            time.AddComponent<Light>();
+            time.AddComponent<HDAdditionalLightData>();
+            VolumeProfile sky = ScriptableObject.CreateInstance<VolumeProfile>();
+            sky.Add<DayTime>();
+            sky.Add<global::FogOfWar>();
+            time.AddComponent<Volume>().sharedProfile = sky;
+            DayTimeController dayTime = time.AddComponent<DayTimeController>();
+            Volume skyFog = new GameObject("SkyFog").AddComponent<Volume>();
+            skyFog.sharedProfile = sky;
+            PlayerLoop.SetField(dayTime, "skyFogVolume", skyFog);
+            FillSceneHolders(dayTime);
+            FillSceneHolders(time.AddComponent<SeasonsController>());
+            WeatherController weather = time.AddComponent<WeatherController>();
+            FillSceneHolders(weather);
+            Type weatherType = typeof(WeatherController).GetNestedType("WeatherType", BindingFlags.NonPublic);
+            string[] weathers = { "Sunny", "Cloudy", "Rain", "Fog", "Snow" };
+            Array weatherIDs = Array.CreateInstance(weatherType, weathers.Length);
+            for (int i = 0; i < weathers.Length; i++)
+            {
+                object entry = Activator.CreateInstance(weatherType);
+                weatherType.GetField("name").SetValue(entry, weathers[i]);
+                weatherType.GetField("tsvName").SetValue(entry, weathers[i].ToLowerInvariant());
+                weatherIDs.SetValue(entry, i);
+            }
+            PlayerLoop.SetField(weather, "weatherIDs", weatherIDs);
+            PlayerLoop.SetField(weather, "minDuration", 120);
+            PlayerLoop.SetField(weather, "maxDuration", 360);
+            PlayerLoop.SetField(weather, "checkInterval", 60);
+            time.SetActive(true);
+
+            GameObject gameManager = Inactive("GameManager");
+            GameManager manager = gameManager.AddComponent<GameManager>();
+            PlayerLoop.SetField(manager, "players", new[]
+            {
+                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = new GameObject("HumanHouse").AddComponent<BoxCollider>() },
+                new GameManager.PlayerData { name = "Enemy", color = Color.red, allies = new int[0], houseVolume = new GameObject("EnemyHouse").AddComponent<BoxCollider>() },
+                new GameManager.PlayerData { name = "Dummy", color = Color.gray, allies = new[] { 0 }, houseVolume = new GameObject("DummyHouse").AddComponent<BoxCollider>() }
+            });
+            PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
+            PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
+            gameManager.SetActive(true);
+        }
+
+        // The render holders a scene object points at (lights, volumes, particles, probes): one child object each.
+        private static void FillSceneHolders(Component component)
+        {
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.GetValue(component) as UnityEngine.Object != null || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false)))
+                    {
+                        continue;
+                    }
+                    GameObject holder = new GameObject(field.Name);
+                    holder.transform.SetParent(component.transform);
+                    if (field.FieldType == typeof(GameObject))
+                    {
+                        field.SetValue(component, holder);
+                    }
+                    else if (field.FieldType == typeof(Transform))
+                    {
+                        field.SetValue(component, holder.transform);
+                    }
+                    else if (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract)
+                    {
+                        if (field.FieldType == typeof(Light))
+                        {
+                            holder.AddComponent<HDAdditionalLightData>();
+                        }
+                        Component held = holder.AddComponent(field.FieldType);
+                        field.SetValue(component, held);
+                        if (held is MonoBehaviour && held.GetType().Assembly == component.GetType().Assembly)
+                        {
+                            FillSceneHolders(held);
+                        }
+                    }
+                    else
+                    {
+                        UnityEngine.Object.DestroyImmediate(holder);
+                    }
+                }
+            }
+        }
+
+        private static T Child<T>(Transform parent, string name) where T : Component
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent);
+            return go.AddComponent<T>();
+        }
+
+        private static void DontDestroy(GameObject go)
+        {
+            UnityEngine.Object.DontDestroyOnLoad(go);
+        }
+
+        private static GameObject Inactive(string name, Transform parent = null)
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent);
+            }
             return go;
         }
     }

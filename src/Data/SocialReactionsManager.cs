@@ -85,6 +85,12 @@ namespace FieldHospital
                         case "artilleryInProgress":
                             prerequisites.Add(new SocialReactionPrerequisiteArtilleryInProgress());
                             continue;
+                        case "artilleryStart":
+                            prerequisites.Add(new SocialReactionPrerequisiteArtilleryStart());
+                            continue;
+                        case "plague":
+                            prerequisites.Add(new SocialReactionPrerequisitePlague());
+                            continue;
                         case "artilleryEnd":
                             prerequisites.Add(new SocialReactionPrerequisiteArtilleryEnd());
                             continue;

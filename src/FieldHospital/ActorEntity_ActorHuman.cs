@@ -44,7 +44,7 @@ namespace FieldHospital
         private CachedAnimatorData _cachedAnimatorData = new CachedAnimatorData();
 
         private int SeedHash = Animator.StringToHash("Seed");
-        private int Seed2Hash = Animator.StringToHash("Seed");
+        private int Seed2Hash = Animator.StringToHash("Seed2");
 
         private float _isVisibleCheckDelay;
         private bool _lastIsVisibleResult;

@@ -130,6 +130,12 @@ namespace FieldHospital
                 progress = 0;
                 awaitingEmergencyReaction = false;
 
+                // The 2D and governing screens stamp the amputation as "operation_amputation"; the operation reads "to_be_disabled".
+                if (Patient.GetParam("operation_amputation") > 0 && (int)Patient.GetParam("to_be_disabled") == 0)
+                {
+                    Patient.SetParamModifier("to_be_disabled", (GameData.Injuries[Injury.StateID].type == "chemical" ? 2 : 1) + 0.1f);
+                }
+
                 PlayerHuman playerAgent = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
                 string resource = GetMedicineForHealing(Injury.StateID);
                 playerAgent.Resources[resource] -= CalculateCostToHeal(Patient, HeadDoctor);
@@ -1626,6 +1632,7 @@ namespace FieldHospital
                     patient.SetParamModifier("operation_force_simplification", 0);
                     patient.SetParamModifier("DoctorToOperate", 0);
                     patient.SetParamModifier("to_be_disabled", 0);
+                    patient.SetParamModifier("operation_amputation", 0);
                     patient.SetParamModifier("lockedTriggerAssigment", 0);
                     patient.SetParamModifier("ForcedRehab", 0);
                     patient.SetParamModifier("operation_priority", 0);

@@ -94,9 +94,12 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => m_Value >= 0.5f;
 
-        public bool wasPressedThisFrame => _pressFrame == Time.frameCount;
+        private int _pressEpoch;
+        private int _releaseEpoch;
 
-        public bool wasReleasedThisFrame => _releaseFrame == Time.frameCount;
+        public bool wasPressedThisFrame => _pressFrame == Time.frameCount && _pressEpoch == Time.s_ClockEpoch;
+
+        public bool wasReleasedThisFrame => _releaseFrame == Time.frameCount && _releaseEpoch == Time.s_ClockEpoch;
 
         public override void SetValue(float value)
         {
@@ -104,11 +107,13 @@ namespace UnityEngine.InputSystem.Controls
             base.SetValue(value);
             if (!was && isPressed)
             {
-                _pressFrame = Time.frameCount;
+                _pressFrame = Time.s_InFrame ? Time.frameCount : Time.frameCount + 1;
+                _pressEpoch = Time.s_ClockEpoch;
             }
             else if (was && !isPressed)
             {
-                _releaseFrame = Time.frameCount;
+                _releaseFrame = Time.s_InFrame ? Time.frameCount : Time.frameCount + 1;
+                _releaseEpoch = Time.s_ClockEpoch;
             }
         }
 

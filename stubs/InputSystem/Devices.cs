@@ -125,6 +125,25 @@ namespace UnityEngine.InputSystem
         {
             current = this;
         }
+
+        internal static void Unplug()
+        {
+            current = null;
+        }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    public static partial class PlayerLoop
+    {
+        // A new session starts with a mouse and a keyboard with nothing held, and no gamepad.
+        static partial void ResetModules()
+        {
+            new UnityEngine.InputSystem.Mouse().MakeCurrent();
+            new UnityEngine.InputSystem.Keyboard().MakeCurrent();
+            UnityEngine.InputSystem.Gamepad.Unplug();
+        }
     }
 }
 

@@ -40,8 +40,8 @@ namespace FieldHospital.Tests
             Assert.IsType<FHGameSaveWorker>(PlayerLoop.GetField<GameSaveWorker>(Singleton<GameSave>.Instance, "_worker"));
             NodeThread thread = PlayerLoop.GetField<NodeThread>(manager, "_startSequenceThread");
             Assert.NotNull(thread);
-            // The splash node of the start sequence pauses the game for its cinematic.
-            Assert.True(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.Cinematic));
+            // The start sequence opens with its first logo, which runs on the thread.
+            Assert.Contains(thread, NodeTicker.Instance.ActiveThreads);
         }
 
         [Fact]

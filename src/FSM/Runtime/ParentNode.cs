@@ -44,6 +44,11 @@ namespace FSM
                 ActionNode target = to as ActionNode;
                 if (source != null && target != null && target.HasAction(link.input))
                 {
+                    if (!source.HasEvent(link.output))
+                    {
+                        Debug.LogError($"FSM: graph {Name} links {link.from}.{link.output}, an output {source.GetType().Name} does not create");
+                        continue;
+                    }
                     source.Connect(link.output, target, link.input);
                     flowTargets.Add(target);
                 }

@@ -282,7 +282,7 @@ public abstract class GameEvent : Base.ICommunicateCallback {
     /// Создание списка ивентов с правильными параметрами (параметры трепарсим)
     /// </summary>
     protected void InitializeConditions(List<TriggerNode> rawData, bool fail = false) {
-        conditionsMet = false;
+        conditionsMet = failConditionsMet = false;
         List<GameEventTrigger> evTrigger = fail ? failTriggers : triggers;
         foreach (var et in evTrigger)
         {
@@ -300,7 +300,7 @@ public abstract class GameEvent : Base.ICommunicateCallback {
 
     protected void InitializeConditions(GameEventFSMObject.TriggerData[] fsmTriggers, bool fail = false) {
         _initializationLoop = true;
-        conditionsMet = false;
+        conditionsMet = failConditionsMet = false;
         List<GameEventTrigger> evTrigger = fail ? failTriggers : triggers;
         foreach (var et in evTrigger)
         {

@@ -8,6 +8,16 @@ public class DesaturateOutsideControler : MonoBehaviour
     public Volume desaturateVolume;
     public float changeOpacitySpeed = 2f;
 
+    private void OnEnable() {
+        Base.Events.Generic.Visual.OnDesaturateViewOn += OnDesaturateON;
+        Base.Events.Generic.Visual.OnDesaturateViewOff += OnDesaturateOFF;
+    }
+
+    private void OnDisable() {
+        Base.Events.Generic.Visual.OnDesaturateViewOn -= OnDesaturateON;
+        Base.Events.Generic.Visual.OnDesaturateViewOff -= OnDesaturateOFF;
+    }
+
     private void LateUpdate() {
         if(targetWeight != desaturateVolume.weight) {
             if(targetWeight > desaturateVolume.weight) {

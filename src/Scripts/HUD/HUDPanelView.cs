@@ -78,16 +78,16 @@ namespace FieldHospital
 
         public override void Activate()
         {
-            Events.UI.Input.OnAction.Subscribe("SwitchLeft2", SlideLeft);
-            Events.UI.Input.OnAction.Subscribe("SwitchRight2", SlideRight);
+            Events.UI.Input.OnAction.Subscribe("Switch2Left", SlideLeft);
+            Events.UI.Input.OnAction.Subscribe("Switch2Right", SlideRight);
             
             _currentPanel = 0;
         }
         
         public override void Deactivate()
         {
-            Events.UI.Input.OnAction.Unsubscribe("SwitchLeft2", SlideLeft);
-            Events.UI.Input.OnAction.Unsubscribe("SwitchRight2", SlideRight);
+            Events.UI.Input.OnAction.Unsubscribe("Switch2Left", SlideLeft);
+            Events.UI.Input.OnAction.Unsubscribe("Switch2Right", SlideRight);
 
             ClearContents();
         }

@@ -1121,8 +1121,8 @@ namespace FieldHospital
 		[DebugCommand("Get info about selected quest or lists all active quests", false)]
 		private void QuestInfo()
 		{
-			var field = typeof(GameFlowManager).GetField("_events", BindingFlags.NonPublic | BindingFlags.Instance);
-			var events = field.GetValue(GameFlowManager.Instance) as List<GameEvent>;
+			var field = typeof(GameFlowManager).GetField("_quests", BindingFlags.NonPublic | BindingFlags.Instance);
+			var events = field.GetValue(GameFlowManager.Instance) as IReadOnlyList<GameEvent>;
 
 			if (events.Count == 0)
 				_console.AddLine("No active quests found");
@@ -1145,8 +1145,8 @@ namespace FieldHospital
 		[DebugCommand("Get info about selected quest or lists all active quests", false)]
 		private void QuestInfo(string sQuest)
 		{
-			var field = typeof(GameFlowManager).GetField("_events", BindingFlags.NonPublic | BindingFlags.Instance);
-			var events = field.GetValue(GameFlowManager.Instance) as List<GameEvent>;
+			var field = typeof(GameFlowManager).GetField("_quests", BindingFlags.NonPublic | BindingFlags.Instance);
+			var events = field.GetValue(GameFlowManager.Instance) as IReadOnlyList<GameEvent>;
 
 			if (events.Count == 0)
 				return;
@@ -1171,8 +1171,8 @@ namespace FieldHospital
 		[DebugCommand("Forces quest finish", false)]
 		private void QuestForce(string sQuest)
 		{
-			var field = typeof(GameFlowManager).GetField("_events", BindingFlags.NonPublic | BindingFlags.Instance);
-			var events = field.GetValue(GameFlowManager.Instance) as List<GameEvent>;
+			var field = typeof(GameFlowManager).GetField("_quests", BindingFlags.NonPublic | BindingFlags.Instance);
+			var events = field.GetValue(GameFlowManager.Instance) as IReadOnlyList<GameEvent>;
 
 			if (events.Count == 0)
 				return;
@@ -1189,7 +1189,7 @@ namespace FieldHospital
 
 						_console.AddLine("Forcing quest finish...");
 						var triggers = triggerField.GetValue(q) as List<GameEventTrigger>;
-						var method = typeof(GameEventTrigger).GetMethod("ForceProgress", BindingFlags.NonPublic | BindingFlags.Instance);
+						var method = typeof(GameEventTrigger).GetMethod("ForceProgress", BindingFlags.Public | BindingFlags.Instance);
 						for (int i = 0; i < triggers.Count; i++)
 							method.Invoke(triggers[i], new object[] { triggers[i].ProgressMax });
 						return;

@@ -82,7 +82,7 @@ namespace Melravex.Graphic
 						while (dist < 1)
 						{
 							float _t = Mathf.Lerp(lastT, t, dist);
-							pos = bezierPoint(
+							Vector3 sample = bezierPoint(
 								points[i].positionHeight,
 								points[i + 1].positionHeight,
 								points[i].positionHeight + tangentA,
@@ -91,7 +91,7 @@ namespace Melravex.Graphic
 							);
 							Vector3 normal = Vector3.Lerp(sideA, sideB, _t);
 							Vector3 tangent = Vector3.Lerp(tangentA, tangentB, _t);
-							positions.Add(pos);
+							positions.Add(sample);
 							normals.Add(normal);
 							tangents.Add(tangent);
 							nextDistance += minDistance;

@@ -36,6 +36,7 @@ namespace UnityEngine.StandIn
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
+            Time.s_InFrame = true;
             Time.s_UnscaledDeltaTime = deltaTime;
             Time.s_UnscaledTime += deltaTime;
             Time.s_DeltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
@@ -65,6 +66,7 @@ namespace UnityEngine.StandIn
             ProcessDestroys();
             RunCoroutines(Phase.EndOfFrame);
             ProcessDestroys();
+            Time.s_InFrame = false;
         }
 
         public static void Run(int frames, float deltaTime = 1f / 60f)
@@ -478,6 +480,27 @@ namespace UnityEngine.StandIn
                 if (!b.m_Destroyed && b.m_EnabledCalled && b.m_Started)
                 {
                     Call(b, method);
+                }
+            }
+        }
+
+        // An engine message with one argument (OnApplicationFocus, OnApplicationPause) to every enabled behaviour.
+        internal static void SendToAll(string method, object argument)
+        {
+            foreach (Behaviour b in s_Behaviours.ToArray())
+            {
+                MethodInfo m = b.m_Destroyed || !b.m_EnabledCalled || !(b is MonoBehaviour) ? null : FindMethod(b.GetType(), method, 1);
+                if (m == null)
+                {
+                    continue;
+                }
+                try
+                {
+                    m.Invoke(b, new[] { argument });
+                }
+                catch (TargetInvocationException e)
+                {
+                    LogException(e);
                 }
             }
         }

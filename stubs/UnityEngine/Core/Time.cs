@@ -11,6 +11,8 @@ namespace UnityEngine
         internal static float s_UnscaledDeltaTime;
         internal static float s_SmoothDeltaTime;
         internal static bool s_InFixedStep;
+        // True while PlayerLoop.Frame runs: input given between frames is read by the next frame, as Unity processes it.
+        internal static bool s_InFrame;
         private static float s_TimeScale = 1f;
 
         public static float time { get { return s_InFixedStep ? (float)s_FixedTime : (float)s_Time; } }
@@ -35,8 +37,12 @@ namespace UnityEngine
             set { s_TimeScale = value < 0f ? 0f : value; }
         }
 
+        // Counts clock resets, so that input recorded at a frame number before a reset is not read after it.
+        internal static int s_ClockEpoch;
+
         internal static void ResetClock()
         {
+            s_ClockEpoch++;
             s_Time = 0.0;
             s_UnscaledTime = 0.0;
             s_FixedTime = 0.0;
@@ -45,6 +51,7 @@ namespace UnityEngine
             s_UnscaledDeltaTime = 0f;
             s_SmoothDeltaTime = 0f;
             s_InFixedStep = false;
+            s_InFrame = false;
             s_TimeScale = 1f;
             frameCount = 0;
             fixedDeltaTime = 0.02f;

@@ -401,6 +401,36 @@ namespace UnityEngine.SceneManagement
             {
                 activeSceneChanged?.Invoke(new Scene(old.handle), scene);
             }
+            if (!runtimeInitialized)
+            {
+                runtimeInitialized = true;
+                RunRuntimeInitializeMethods();
+            }
+        }
+
+        // Unity calls the static [RuntimeInitializeOnLoadMethod] methods once the first scene has loaded (AfterSceneLoad, the default).
+        private static bool runtimeInitialized;
+
+        private static void RunRuntimeInitializeMethods()
+        {
+            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (assembly.IsDynamic || !Array.Exists(assembly.GetReferencedAssemblies(), a => a.Name == typeof(Object).Assembly.GetName().Name))
+                {
+                    continue;
+                }
+                foreach (Type type in assembly.GetTypes())
+                {
+                    foreach (System.Reflection.MethodInfo method in type.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        RuntimeInitializeOnLoadMethodAttribute attribute = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(method, typeof(RuntimeInitializeOnLoadMethodAttribute));
+                        if (attribute != null && attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad && method.GetParameters().Length == 0)
+                        {
+                            method.Invoke(null, null);
+                        }
+                    }
+                }
+            }
         }
 
         private static void Reset()
@@ -414,6 +444,7 @@ namespace UnityEngine.SceneManagement
             }
             active = null;
             runner = null;
+            runtimeInitialized = false;
         }
     }
 

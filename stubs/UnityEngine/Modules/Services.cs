@@ -182,6 +182,7 @@ namespace UnityEngine
             }
             isFocused = focus;
             focusChanged?.Invoke(focus);
+            StandIn.PlayerLoop.SendToAll("OnApplicationFocus", focus);
         }
     }
 

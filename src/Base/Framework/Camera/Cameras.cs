@@ -295,6 +295,14 @@ namespace Base
             InitializeInputs();
         }
 
+        // The bounds belong to the level whose camera this is (GameManager adds them per level): they go with it.
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+            _bounds.Clear();
+            _currentBounds = 0;
+        }
+
         public virtual void InitializeInputs()
         {
         }

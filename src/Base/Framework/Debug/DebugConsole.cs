@@ -316,7 +316,13 @@ namespace Base
             }
         }
 
+        // An overload taking exactly the typed arguments wins over one whose last string takes the rest of the line.
         private bool RunCommand(string name, List<string> args)
+        {
+            return RunCommand(name, args, false) || RunCommand(name, args, true);
+        }
+
+        private bool RunCommand(string name, List<string> args, bool allowJoinRest)
         {
             foreach (var set in commands)
             {
@@ -329,7 +335,7 @@ namespace Base
                     var parameters = method.GetParameters();
                     int offset = attribute.UsesSelection ? 1 : 0;
                     int typed = parameters.Length - offset;
-                    bool joinRest = typed > 0 && args.Count > typed && parameters[parameters.Length - 1].ParameterType == typeof(string);
+                    bool joinRest = allowJoinRest && typed > 0 && args.Count > typed && parameters[parameters.Length - 1].ParameterType == typeof(string);
                     if (typed != args.Count && !joinRest)
                     {
                         continue;

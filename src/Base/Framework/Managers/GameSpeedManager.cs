@@ -68,7 +68,6 @@ namespace Base
                 }
                 _timePreset = value;
                 Apply();
-                Generic.Time.OnScaleChange.Invoke();
             }
         }
 
@@ -138,8 +137,10 @@ namespace Base
 
         public static void UndoBlock(object locker) => Unlock(locker);
 
+        // Raises OnScaleChange whenever the applied time scale changes (a preset, a pause, a forcing block).
         private static void Apply()
         {
+            float before = Time.timeScale;
             float scale = Speeds[_timePreset];
             foreach (var forced in _locks.Values)
             {
@@ -149,6 +150,10 @@ namespace Base
                 }
             }
             Time.timeScale = IsPaused ? 0f : scale;
+            if (before != Time.timeScale)
+            {
+                Generic.Time.OnScaleChange.Invoke();
+            }
         }
     }
 }

@@ -39,7 +39,16 @@ namespace Base
 
         private GameSaveWorker _worker;
 
-        public static bool LoadPending { get; private set; }
+        private static bool _stateLoadPending;
+
+        private static int _chapterLoads;
+
+        // A game state or a chapter state is being applied: actors keep their saved indices (Actor.SetIndex) meanwhile.
+        public static bool LoadPending
+        {
+            get { return _stateLoadPending || _chapterLoads > 0; }
+            private set { _stateLoadPending = value; }
+        }
 
         public static bool SavePending { get; private set; }
 
@@ -207,13 +216,10 @@ namespace Base
             string json = raw.Substring(raw.IndexOf('\n') + 1);
             string scene;
             var containers = new Dictionary<string, string>();
-            using (var document = JsonDocument.Parse(json))
+            if (!TryReadState(json, out scene, containers))
             {
-                scene = document.RootElement.GetProperty("scene").GetString();
-                foreach (var property in document.RootElement.GetProperty("containers").EnumerateObject())
-                {
-                    containers[property.Name] = property.Value.GetString();
-                }
+                Debug.LogError("GameSave: state " + fileName + " is corrupt");
+                return;
             }
             foreach (var container in worker.Containers)
             {
@@ -228,6 +234,39 @@ namespace Base
             }
             Events.Scene.OnLoadPreFinish += OnStateSceneLoaded;
             SceneLoader.LoadScene(scene);
+        }
+
+        // The body of a state file: its scene and the JSON of each container's elements.
+        private static bool TryReadState(string json, out string scene, Dictionary<string, string> containers)
+        {
+            scene = null;
+            try
+            {
+                using (var document = JsonDocument.Parse(json))
+                {
+                    if (document.RootElement.ValueKind != JsonValueKind.Object
+                        || !document.RootElement.TryGetProperty("scene", out var sceneName)
+                        || !document.RootElement.TryGetProperty("containers", out var parts)
+                        || parts.ValueKind != JsonValueKind.Object)
+                    {
+                        return false;
+                    }
+                    scene = sceneName.GetString();
+                    foreach (var property in parts.EnumerateObject())
+                    {
+                        containers[property.Name] = property.Value.GetString();
+                    }
+                    return true;
+                }
+            }
+            catch (JsonException)
+            {
+                return false;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         private static void OnStateSceneLoaded()
@@ -272,11 +311,13 @@ namespace Base
         public static void LoadChapterStateStarted()
         {
             _chapterOperations++;
+            _chapterLoads++;
         }
 
         public static void OnChapterLoadFinished()
         {
             _chapterOperations = Math.Max(0, _chapterOperations - 1);
+            _chapterLoads = Math.Max(0, _chapterLoads - 1);
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -40,6 +41,22 @@ namespace Base
                 if (!keep)
                 {
                     typeInfo.Properties.RemoveAt(i);
+                }
+            }
+            // Unity also writes the non-public fields marked [SerializeField], which the default contract leaves out.
+            for (var type = typeInfo.Type; type != null && type != typeof(object); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsNotSerialized || !field.IsDefined(typeof(SerializeField), true) || typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType)
+                        || typeInfo.Properties.Any(p => p.Name == field.Name))
+                    {
+                        continue;
+                    }
+                    var property = typeInfo.CreateJsonPropertyInfo(field.FieldType, field.Name);
+                    property.Get = field.GetValue;
+                    property.Set = field.SetValue;
+                    typeInfo.Properties.Add(property);
                 }
             }
             if (typeInfo.CreateObject == null && !typeInfo.Type.IsAbstract && !typeInfo.Type.IsInterface)

@@ -59,7 +59,7 @@ namespace FieldHospital
             {
                 if (_actors[i].ToBeDisposed)
                 {
-                    _actors[i--].KillActor();
+                    _actors[i--].KillActor(true);
                 }
             }
 

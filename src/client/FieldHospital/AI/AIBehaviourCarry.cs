@@ -135,7 +135,7 @@ namespace FieldHospital
 
 			if (mover != null)
 			{
-				return mover.GetMoraleModifier(GameData.Morale.medic) / 100;
+				return mover.GetMoraleModifier(GameData.Morale.medic) / 100f;
 			}
 			return 1.0f;
 		}

@@ -50,6 +50,7 @@ namespace FieldHospital
             }
         }
 
+        [RuntimeInitializeOnLoadMethod]
         private static void CreateConsole()
         {
             GameObject gameObject = new GameObject("Console");

@@ -8,7 +8,7 @@ namespace FieldHospital
 		private string job;
 		private string buildingType;
 		private string trait;
-		public override GameEvent.TriggerType EnumType { get { return GameEvent.TriggerType.ShiftMatchingTraits; } }
+		public override GameEvent.TriggerType EnumType { get { return GameEvent.TriggerType.UnitWithTraitWorkingAt; } }
 		protected override void InitializeInner(GameEventTrigger.ITriggerSource source)
 		{
 			this.job = source.GetString("job");

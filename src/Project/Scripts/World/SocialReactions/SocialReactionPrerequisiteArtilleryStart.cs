@@ -4,7 +4,7 @@ namespace FieldHospital
 {
 	public class SocialReactionPrerequisiteArtilleryStart : SocialReactionPrerequisiteEvent
 	{
-		private SocialReactionPrerequisiteArtilleryStart()
+		public SocialReactionPrerequisiteArtilleryStart()
 		{
 			Events.Gameplay.Map.OnArtilleryStrike += ArtilleryStrike;
 		}

@@ -75,6 +75,7 @@ namespace FieldHospital
                         int lowMoraleTreshold = Base.GameConsts.Int("low_morale_treshold");
                         if(lastValue > lowMoraleTreshold && value < lowMoraleTreshold)
                         {
+                            Param = CallbackParamBuilder.Prepare.PromptCenter(LOW_MORALE_COMMUNICATE).Create();
                             Base.Events.Generic.Communicate.OnIssue(this);
                         }
 

@@ -11,6 +11,7 @@ namespace FieldHospital
         public static ActorStateEffect GetStateEffect(string type)
         {
             if (_effectsPool == null) { _effectsPool = new Dictionary<string, Stack<ActorStateEffect>>(100); }
+            if(Base.GameData.Injuries.HasKey(type)) { type = "injury"; }
             if (_effectsPool.TryGetValue(type, out Stack<ActorStateEffect> pool))
             {
                 if (pool.Count > 0)
@@ -18,7 +19,6 @@ namespace FieldHospital
                     return pool.Pop();
                 }
             }
-            if(Base.GameData.Injuries.HasKey(type)) { type = "injury"; }
             switch (type)
             {
                 case "injury":  return new ActorStateInjury();
@@ -28,7 +28,7 @@ namespace FieldHospital
                 case "rehab":   return new ActorStateRehab();
                 case "postCombatDecompose": return new ActorStatePostCombatDecompose();
                 case "hunger":  return new ActorStateHunger();
-                case "starvation": return new ActorStateHunger();
+                case "starvation": return new ActorStateStarvation();
                 case "reappear_phys":   return new ActorStateReappearPhys();
                 case "reappear_chem":   return new ActorStateReappearChem();
                 case "reappear_trauma":   return new ActorStateReappearTrauma();

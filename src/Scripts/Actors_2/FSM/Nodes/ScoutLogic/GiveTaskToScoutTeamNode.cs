@@ -26,7 +26,8 @@ namespace FieldHospital
 		protected override void CreateEvents()
 		{
 			base.CreateEvents();
-			_events["OnTimerEnd"] = new List<Action>();
+			_events["OnFinish"] = new List<Action>();
+			_events["OnCancel"] = new List<Action>();
 		}
 
 		public override void Begin()

@@ -43,6 +43,7 @@ namespace FieldHospital
         {
             base.CreateEvents();
             _events["vidReady"] = new List<Action>();
+            _events["onSkip"] = new List<Action>();
         }
 
         public override void Begin()

@@ -94,7 +94,7 @@ namespace FieldHospital
             operatingRoom.Holder.FetchActorsInsideWithJob("doctor", ref doctors, SlotType.Worker);
             for (var i = 0; i < doctors.Count; i++)
             {
-                if (doctors[i].GetParam("amputation") > 0)
+                if (doctors[i].GetParam("amputation") > 0 || operatingRoom.GetRoom().HasParam("unlock_amputation"))
                 {
                     canAmputate = true;
                     break;

@@ -1,0 +1,247 @@
+using System;
+using System.IO;
+using Base;
+using FieldHospital;
+using FSM;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // The menu scene's objects, built as the menu scene file builds them (the host's BuildMenuScene does the same).
+    internal static class J02Menu
+    {
+        public static MainMenu Menu;
+        public static HUDCredits Credits;
+        public static RectTransform CreditsContent;
+
+        public static T Child<T>(Transform parent, string name) where T : Component
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent);
+            return go.AddComponent<T>();
+        }
+
+        private static HUDButton Button(Transform parent, string name)
+        {
+            Button button = Child<Button>(parent, name);
+            return button.gameObject.AddComponent<HUDButton>();
+        }
+
+        public static MainMenu Build()
+        {
+            GameObject root = J03Level.Inactive("MenuCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject menuGo = J03Level.Inactive("MainMenu", root.transform);
+            MainMenu menu = menuGo.AddComponent<MainMenu>();
+            GameObject buttonsGo = J03Level.Inactive("Buttons", menuGo.transform);
+            HUDAutoView buttons = buttonsGo.AddComponent<HUDAutoView>();
+            HUDButton play = Button(buttonsGo.transform, "Play");
+            HUDButton cont = Button(buttonsGo.transform, "Continue");
+            Navigation navigation = cont.Selectable.navigation;
+            navigation.mode = Navigation.Mode.Explicit;
+            navigation.selectOnRight = play.Selectable;
+            cont.Selectable.navigation = navigation;
+
+            GameObject creditsGo = J03Level.Inactive("Credits", menuGo.transform);
+            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
+            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
+            viewPort.sizeDelta = new Vector2(1920f, 1080f);
+            RectTransform content = Child<RectTransform>(viewPort, "Content");
+            content.sizeDelta = new Vector2(1920f, 2000f);
+            content.gameObject.AddComponent<VerticalLayoutGroup>();
+            PlayerLoop.SetField(credits, "viewPort", viewPort);
+            PlayerLoop.SetField(credits, "content", content);
+            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
+            PlayerLoop.SetField(credits, "maxSpeed", 4f);
+            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
+
+            GameObject cameraGo = new GameObject("MenuCamera");
+            cameraGo.tag = "MainCamera";
+            cameraGo.AddComponent<Camera>();
+            MenuCameraManager cameraManager = cameraGo.AddComponent<MenuCameraManager>();
+            PlayerLoop.SetField(cameraManager, "_menuUI", root.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(cameraManager, "_splashScreen", Child<CanvasGroup>(root.transform, "Splash"));
+
+            PlayerLoop.SetField(menu, "newGameNode", Resources.Load<ScriptableParentNode>("Sequences/NewGame"));
+            PlayerLoop.SetField(menu, "loadChapterNode", Resources.Load<ScriptableParentNode>("Sequences/LoadChapter"));
+            PlayerLoop.SetField(menu, "subViews", new HUDView[] { buttons, credits });
+            PlayerLoop.SetField(menu, "buttonsParent", buttons);
+            PlayerLoop.SetField(menu, "continueButtonControllable", cont);
+            PlayerLoop.SetField(menu, "playButtonControllable", play);
+            PlayerLoop.SetField(menu, "chapterName", Child<TextMeshProUGUI>(menuGo.transform, "ChapterName"));
+            PlayerLoop.SetField(menu, "inGameDate", Child<TextMeshProUGUI>(menuGo.transform, "InGameDate"));
+            PlayerLoop.SetField(menu, "userID", Child<Text>(menuGo.transform, "UserID"));
+            PlayerLoop.SetField(menu, "userIDScaleDummy", Child<Text>(menuGo.transform, "UserIDDummy"));
+            PlayerLoop.SetField(menu, "userIDNoSave", Child<Text>(menuGo.transform, "UserIDNoSave"));
+            PlayerLoop.SetField(menu, "userIDNoSaveScaleDummy", Child<Text>(menuGo.transform, "UserIDNoSaveDummy"));
+            PlayerLoop.SetField(menu, "userLvl", Child<TextMeshProUGUI>(Child<RectTransform>(menuGo.transform, "UserLevel"), "Level"));
+            PlayerLoop.SetField(menu, "userIconParent", new GameObject("UserIcon"));
+            PlayerLoop.SetField(menu, "userImage", Child<Image>(menuGo.transform, "UserImage"));
+            PlayerLoop.SetField(menu, "newsImage", Child<Image>(menuGo.transform, "NewsImage"));
+            PlayerLoop.SetField(menu, "menuCameraManager", cameraManager);
+            PlayerLoop.SetField(menu, "moddingButton", Child<Button>(menuGo.transform, "Modding").gameObject);
+            PlayerLoop.SetField(menu, "quitButton", Child<Button>(menuGo.transform, "Quit").gameObject);
+            root.SetActive(true);
+            // The menu scene opens on the main menu view once its HUD is initialized.
+            PlayerLoop.Frame();
+            menu.Activate();
+            PlayerLoop.Run(3);
+            Menu = menu;
+            Credits = credits;
+            CreditsContent = content;
+            return menu;
+        }
+    }
+
+    public class J02MainMenuTests : IDisposable
+    {
+        public J02MainMenuTests()
+        {
+            J03Level.ResetWorld();
+            ClearSaves();
+            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
+            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", () => new GameObject("LevelMarker"));
+        }
+
+        public void Dispose()
+        {
+            J03Level.ResetWorld();
+            ClearSaves();
+        }
+
+        private static void ClearSaves()
+        {
+            if (Directory.Exists(GameSave.SaveDirectory))
+            {
+                Directory.Delete(GameSave.SaveDirectory, true);
+            }
+        }
+
+        private static void WriteState(string slot, string chapter, int seconds, DateTime written)
+        {
+            GameSave.Save(slot, chapter + "#" + seconds + "\n{\"scene\":\"Field_Hospital_Main_Scene\",\"containers\":{}}", null);
+            File.SetLastWriteTimeUtc(Path.Combine(GameSave.SaveDirectory, slot + GameSave.Extension), written);
+        }
+
+        [Fact]
+        public void New_game_sets_the_first_chapter_and_loads_the_level_scene()
+        {
+            MainMenu menu = J02Menu.Build();
+            menu.NewGameButton();
+            PlayerLoop.Run(3);
+            Assert.Equal("Chapter_1", TempData.GetString("LevelToLoad"));
+            Assert.Equal("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
+        }
+
+        // The menu's part of Continue only: a worker without the level's containers (restoring them is J05's).
+        private class MenuOnlySaveWorker : GameSaveWorker
+        {
+        }
+
+        [Fact]
+        public void Continue_shows_and_loads_the_newest_save()
+        {
+            Singleton<GameSave>.Instance.AssignWorker(new MenuOnlySaveWorker());
+            WriteState("state1", "Chapter_1", 3 * 86400, new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            WriteState("state2", "Chapter_1", 9 * 86400, new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc));
+            WriteState("state3", "Chapter_1", 5 * 86400, new DateTime(2024, 2, 1, 0, 0, 0, DateTimeKind.Utc));
+            MainMenu menu = J02Menu.Build();
+            Assert.Equal("state2", PlayerLoop.GetField<string>(menu, "_mostRecentSaveFile"));
+            Assert.True(PlayerLoop.GetField<HUDButton>(menu, "continueButtonControllable").gameObject.activeSelf);
+            Assert.Equal(GameData.Lang["Chapter_1"], PlayerLoop.GetField<TMP_Text>(menu, "chapterName").text);
+
+            menu.OnContinueButton();
+            PlayerLoop.Run(5);
+            Assert.Equal("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
+            Assert.False(GameSave.LoadPending);
+        }
+
+        [Fact]
+        public void Continue_stays_hidden_without_a_save_or_for_a_locked_chapter()
+        {
+            MainMenu menu = J02Menu.Build();
+            Assert.False(PlayerLoop.GetField<HUDButton>(menu, "continueButtonControllable").gameObject.activeSelf);
+            menu.OnContinueButton();
+            PlayerLoop.Run(3);
+            Assert.NotEqual("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
+
+            // A save of chapter 3 while chapter 2 was never finished: the chapter is locked, Continue stays hidden.
+            WriteState("state1", "Chapter_3", 86400, DateTime.UtcNow);
+            menu.RefreshMostRecentSaveFile();
+            PlayerLoop.Run(3);
+            Assert.False(PlayerLoop.GetField<HUDButton>(menu, "continueButtonControllable").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void A_chapter_unlocks_once_the_previous_chapter_is_saved_and_loads_through_the_chapter_graph()
+        {
+            MainMenu menu = J02Menu.Build();
+            Assert.True(MainMenu.IsChapterUnlocked("Chapter_1"));
+            Assert.False(MainMenu.IsChapterUnlocked("Chapter_2"));
+            menu.LoadChapterButton("Chapter_2");
+            PlayerLoop.Run(3);
+            Assert.NotEqual("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
+
+            GameSave.Save("Chapter_1", "{}", null);
+            menu.RefreshMostRecentSaveFile();
+            PlayerLoop.Run(3);
+            Assert.True(MainMenu.IsChapterUnlocked("Chapter_2"));
+            Assert.False(MainMenu.IsChapterUnlocked("Chapter_3"));
+            menu.LoadChapterButton("Chapter_2");
+            PlayerLoop.Run(3);
+            Assert.Equal("Chapter_2", TempData.GetString("LevelToLoad"));
+            Assert.Equal("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void Credits_scroll_faster_on_their_input_and_return_to_the_menu_at_the_end()
+        {
+            MainMenu menu = J02Menu.Build();
+            menu.ActivateSubView(1);
+            PlayerLoop.Run(3);
+            float start = J02Menu.CreditsContent.position.y;
+            PlayerLoop.RunSeconds(1f);
+            float normal = J02Menu.CreditsContent.position.y - start;
+            Assert.True(normal > 0f);
+
+            UnityEngine.InputSystem.InputAction scroll = PlayerAgent.Input.asset.FindAction("UI/ScrollCredits", true);
+            scroll.Trigger();
+            float before = J02Menu.CreditsContent.position.y;
+            PlayerLoop.RunSeconds(1f);
+            Assert.Equal(4f * normal, J02Menu.CreditsContent.position.y - before, 0);
+            scroll.Release();
+
+            PlayerLoop.RunSeconds(10f);
+            Assert.False(J02Menu.Credits.gameObject.activeSelf);
+            Assert.Same(menu, HUDView.Current);
+        }
+
+        [Fact]
+        public void The_first_key_closes_the_intro_offline_and_quit_asks_the_application_to_quit()
+        {
+            MainMenu menu = J02Menu.Build();
+            MenuCameraManager cameraManager = PlayerLoop.GetField<MenuCameraManager>(menu, "menuCameraManager");
+            Assert.True(cameraManager.SplashscreenOn);
+            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(true);
+            PlayerLoop.RunSeconds(2f);
+            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(false);
+            Assert.True(cameraManager.FirstInputPressed);
+            Assert.False(cameraManager.SplashscreenOn);
+
+            // Offline: no Steam name, the modding button is hidden.
+            Assert.Equal("", GameManager.GetPlayerName());
+            Assert.False(PlayerLoop.GetField<GameObject>(menu, "moddingButton").activeSelf);
+
+            PlayerLoop.QuitRequested = false;
+            menu.Quit();
+            Assert.True(PlayerLoop.QuitRequested);
+            PlayerLoop.QuitRequested = false;
+        }
+    }
+}

@@ -1,0 +1,277 @@
+using System;
+using Base;
+using FieldHospital;
+using FSM;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // The level scene's objects, built as the level scene file builds them (the host's BuildLevelScene does the same).
+    internal static class J03Level
+    {
+        // A fresh engine and game clock for each test: the game's speed and pause state are static, like the engine's.
+        public static void ResetWorld()
+        {
+            PlayerLoop.Reset();
+            GameSpeedManager.UnpauseTotal();
+            GameSpeedManager.TimePreset = GameSpeedManager.Preset.NORMAL;
+        }
+
+        public static readonly string[] Buildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot" };
+
+        // Each building prefab's default behaviour, in the order of Buildings.
+        public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding };
+
+        public static GameObject Inactive(string name, Transform parent = null)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent);
+            }
+            return go;
+        }
+
+        // The render holders a scene object points at (lights, volumes, particles, probes): one child object each.
+        public static void FillSceneHolders(Component component)
+        {
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (field.GetValue(component) as UnityEngine.Object != null || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false)))
+                    {
+                        continue;
+                    }
+                    GameObject holder = new GameObject(field.Name);
+                    holder.transform.SetParent(component.transform);
+                    if (field.FieldType == typeof(GameObject))
+                    {
+                        field.SetValue(component, holder);
+                    }
+                    else if (field.FieldType == typeof(Transform))
+                    {
+                        field.SetValue(component, holder.transform);
+                    }
+                    else if (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract)
+                    {
+                        if (field.FieldType == typeof(Light))
+                        {
+                            holder.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
+                        }
+                        Component held = holder.AddComponent(field.FieldType);
+                        field.SetValue(component, held);
+                        if (held is MonoBehaviour && held.GetType().Assembly == component.GetType().Assembly)
+                        {
+                            FillSceneHolders(held);
+                        }
+                    }
+                    else
+                    {
+                        UnityEngine.Object.DestroyImmediate(holder);
+                    }
+                }
+            }
+        }
+
+        public static GameManager Build(string level = "Chapter_1")
+        {
+            TempData.SetString("LevelToLoad", level);
+            GameObject cameraPrefab = Inactive("CAM_MainCamera_prefab");
+            GameObject cam = new GameObject("Main Camera");
+            cam.tag = "MainCamera";
+            cam.transform.SetParent(cameraPrefab.transform);
+            PlayerLoop.SetField(cameraPrefab.AddComponent<RTSCamera>(), "cam", cam.AddComponent<Camera>());
+            ObjectPool.RegisterPrefab("CAM_MainCamera", cameraPrefab);
+
+            GameObject boundsGo = new GameObject("CameraBounds");
+            CameraBounds bounds = boundsGo.AddComponent<CameraBounds>();
+            Transform cameraRoot = new GameObject("CameraRoot").transform;
+            cameraRoot.position = new Vector3(40f, 0f, 60f);
+
+            GameObject buildings = Inactive("Buildings");
+            int sceneID = 1;
+            foreach (string id in Buildings)
+            {
+                GameObject building = Inactive(id, buildings.transform);
+                ActorHolder holder = building.AddComponent<ActorHolder>();
+                PlayerLoop.SetField(holder, "insideArea", building.AddComponent<BoxCollider>());
+                if (id == "cemetery")
+                {
+                    building.AddComponent<ActorSideDataGraveyard>();
+                }
+                ActorBuilding actor = building.AddComponent<ActorBuilding>();
+                PlayerLoop.SetField(actor, "buildingSceneID", sceneID++);
+                PlayerLoop.SetField(actor, "autoOwner", 1);
+                PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[sceneID - 2] });
+                GameObject room = new GameObject(id + "_room");
+                room.transform.SetParent(building.transform);
+                PlayerLoop.SetField(room.AddComponent<BuildingRoom>(), "buildingID", id);
+            }
+            // The buildings stay off until the level enables them.
+            buildings.SetActive(true);
+            foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
+            {
+                GameObject eventObject = new GameObject(marker);
+                eventObject.AddComponent<EventObject>();
+                Inactive(marker + "_content", eventObject.transform);
+            }
+
+            GameObject flow = Inactive("GameFlowManager");
+            flow.AddComponent<GameFlowManager>();
+            flow.AddComponent<DraftPointQuestsManager>();
+            flow.SetActive(true);
+
+            GameObject time = Inactive("DayTimeController");
+            time.AddComponent<Light>();
+            time.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
+            UnityEngine.Rendering.VolumeProfile sky = ScriptableObject.CreateInstance<UnityEngine.Rendering.VolumeProfile>();
+            sky.Add<DayTime>();
+            sky.Add<global::FogOfWar>();
+            time.AddComponent<UnityEngine.Rendering.Volume>().sharedProfile = sky;
+            DayTimeController dayTime = time.AddComponent<DayTimeController>();
+            UnityEngine.Rendering.Volume skyFog = new GameObject("SkyFog").AddComponent<UnityEngine.Rendering.Volume>();
+            skyFog.sharedProfile = sky;
+            PlayerLoop.SetField(dayTime, "skyFogVolume", skyFog);
+            FillSceneHolders(dayTime);
+            FillSceneHolders(time.AddComponent<SeasonsController>());
+            WeatherController weather = time.AddComponent<WeatherController>();
+            FillSceneHolders(weather);
+            Type weatherType = typeof(WeatherController).GetNestedType("WeatherType", System.Reflection.BindingFlags.NonPublic);
+            string[] weathers = { "Sunny", "Cloudy", "Rain", "Fog", "Snow" };
+            Array weatherIDs = Array.CreateInstance(weatherType, weathers.Length);
+            for (int i = 0; i < weathers.Length; i++)
+            {
+                object id = Activator.CreateInstance(weatherType);
+                weatherType.GetField("name").SetValue(id, weathers[i]);
+                weatherType.GetField("tsvName").SetValue(id, weathers[i].ToLowerInvariant());
+                weatherIDs.SetValue(id, i);
+            }
+            PlayerLoop.SetField(weather, "weatherIDs", weatherIDs);
+            PlayerLoop.SetField(weather, "minDuration", 120);
+            PlayerLoop.SetField(weather, "maxDuration", 360);
+            PlayerLoop.SetField(weather, "checkInterval", 60);
+            time.SetActive(true);
+
+            GameObject go = Inactive("GameManager");
+            GameManager manager = go.AddComponent<GameManager>();
+            GameManager.PlayerData[] players =
+            {
+                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = new GameObject("HumanHouse").AddComponent<BoxCollider>() },
+                new GameManager.PlayerData { name = "Enemy", color = Color.red, allies = new int[0], houseVolume = new GameObject("EnemyHouse").AddComponent<BoxCollider>() },
+                new GameManager.PlayerData { name = "Dummy", color = Color.gray, allies = new[] { 0 }, houseVolume = new GameObject("DummyHouse").AddComponent<BoxCollider>() }
+            };
+            PlayerLoop.SetField(manager, "players", players);
+            PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
+            PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
+            go.SetActive(true);
+            return manager;
+        }
+    }
+
+    public class J03LevelSessionTests : IDisposable
+    {
+        public J03LevelSessionTests()
+        {
+            J03Level.ResetWorld();
+            Debug.unityLogger.logEnabled = true;
+        }
+
+        public void Dispose()
+        {
+            J03Level.ResetWorld();
+        }
+
+        [Fact]
+        public void Scene_load_initializes_the_level_players_and_runs_its_graph()
+        {
+            GameManager manager = J03Level.Build();
+            bool initialized = false;
+            Events.Player.State.OnLevelInitialized += () => initialized = true;
+            int minutes = 0;
+            Events.Gameplay.Time.OnMinutePass += (h, m) => minutes++;
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            // One game minute a second at normal speed (a frame is at most a third of a second): three game hours.
+            PlayerLoop.Run(543, 1f / 3f);
+
+            Assert.True(initialized);
+            Assert.Equal("Chapter_1", GameFlowManager.Instance.Level);
+            Assert.IsType<PlayerHuman>(PlayersManager.GetPlayerAgent(0));
+            Assert.IsType<PlayerEnemy>(PlayersManager.GetPlayerAgent(1));
+            Assert.IsType<PlayerDummy>(PlayersManager.GetPlayerAgent(2));
+            Assert.Equal(12, DayTimeController.Hour);
+            Assert.InRange(minutes, 178, 181);
+            Assert.False(string.IsNullOrEmpty(DayTimeController.Instance.CurrentWeather));
+            Assert.Equal(new Vector3(40f, 0f, 60f), RTSCamera.Instance.transform.position);
+            foreach (string id in J03Level.Buildings)
+            {
+                ActorBuilding building = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.FindBuilding(id);
+                Assert.Equal(J03Level.BuildingLoops[Array.IndexOf(J03Level.Buildings, id)], building.CurrentBehaviour.Type);
+            }
+        }
+
+        // The game-over scene: its view and the end report under one initialized HUD.
+        private static void BuildGameOverScene()
+        {
+            GameObject root = J03Level.Inactive("GameOverCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject view = new GameObject("GameOver");
+            view.transform.SetParent(root.transform);
+            EndRaport report = view.AddComponent<EndRaport>();
+            PlayerLoop.SetField(report, "playerName", J02Menu.Child<UnityEngine.UI.Text>(view.transform, "PlayerName"));
+            PlayerLoop.SetField(report, "patientSaved", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Saved"));
+            PlayerLoop.SetField(report, "patientDied", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Died"));
+            PlayerLoop.SetField(report, "civilians", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Civilians"));
+            GameOver gameOver = view.AddComponent<GameOver>();
+            PlayerLoop.SetField(gameOver, "endRaport", report);
+            PlayerLoop.SetField(gameOver, "gameOverReason", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Reason"));
+            root.SetActive(true);
+        }
+
+        [Fact]
+        public void Losing_loads_the_game_over_scene_with_its_reason_and_the_level_counters()
+        {
+            PlayerLoop.RegisterScene("GameOver", BuildGameOverScene);
+            J03Level.Build();
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(3);
+            TempData.ChangeNumber("sum_deaths", 1);
+            TempData.ChangeNumber("sum_deaths", 1);
+            TempData.ChangeNumber("sum_healed", 5);
+            PlayersManager.GetPlayerAgent<PlayerHuman>(0).Metadata["MemorialUnlocked"] = 1;
+
+            // The cheat holds off a defeat.
+            DebugConsole.SetCheat("irollnat21", 1);
+            GameManager.Instance.ProcessPlayerLosing("GameOverReason_defenseLost");
+            PlayerLoop.Run(3);
+            Assert.NotEqual("GameOver", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            DebugConsole.SetCheat("irollnat21", 0);
+
+            GameManager.Instance.ProcessPlayerLosing("GameOverReason_defenseLost");
+            PlayerLoop.Run(3);
+            Assert.Equal("GameOver", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.NotNull(TempData.GetObject("DeceasedList"));
+            GameObject view = UnityEngine.Object.FindObjectOfType<GameOver>().gameObject;
+            Assert.Equal(GameData.Lang["GameOverReason_defenseLost"], view.transform.Find("Reason").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Equal("2", view.transform.Find("Died").GetComponent<TMPro.TMP_Text>().text.Trim());
+            Assert.Equal("5", view.transform.Find("Saved").GetComponent<TMPro.TMP_Text>().text.Trim());
+            Assert.Equal("0", view.transform.Find("Civilians").GetComponent<TMPro.TMP_Text>().text.Trim());
+        }
+
+        [Fact]
+        public void A_level_without_a_graph_is_reported_and_not_started()
+        {
+            J03Level.Build("Chapter_9");
+            bool initialized = false;
+            Events.Player.State.OnLevelInitialized += () => initialized = true;
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(3);
+            Assert.False(initialized);
+            Assert.Null(GameFlowManager.Instance.Level);
+            Assert.IsType<PlayerHuman>(PlayersManager.GetPlayerAgent(0));
+        }
+    }
+}

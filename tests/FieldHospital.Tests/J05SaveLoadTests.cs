@@ -1,0 +1,409 @@
+using System;
+using System.IO;
+using System.Linq;
+using Base;
+using FieldHospital;
+using FSM;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // Shared setup for J05/J06: a level scene built as the scene file builds it, started as the game starts it.
+    public static class J05Level
+    {
+        // Saves and prefs of a test run go to a folder of its own, set before anything reads Application.persistentDataPath.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseOwnDataFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "FieldHospital-tests-" + Environment.ProcessId);
+            Environment.SetEnvironmentVariable("FH_PERSISTENT_DATA_PATH", folder);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            };
+        }
+
+        public static void Build()
+        {
+            GameObject camera = new GameObject("CAM_MainCamera");
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            ObjectPool.RegisterPrefab("CAM_MainCamera", camera);
+
+            GameObject level = new GameObject("Level");
+            level.SetActive(false);
+            GameManager manager = level.AddComponent<GameManager>();
+            PlayerLoop.SetField(manager, "buildingsParents", new GameObject[0]);
+            PlayerLoop.SetField(manager, "cameraSpaces", new GameManager.CameraSpaceData[0]);
+            PlayerLoop.SetField(manager, "players", new[]
+            {
+                new GameManager.PlayerData { name = "Human", allies = new[] { 2 }, color = Color.white },
+                new GameManager.PlayerData { name = "Enemy", allies = new int[0], color = Color.red },
+                new GameManager.PlayerData { name = "Dummy", allies = new[] { 0 }, color = Color.grey },
+            });
+            level.AddComponent<GameFlowManager>();
+            level.AddComponent<DraftPointQuestsManager>();
+            Fill(level.AddComponent<TrainController>());
+            GameObject seasons = new GameObject("Seasons");
+            seasons.transform.SetParent(level.transform);
+            seasons.AddComponent<UnityEngine.Rendering.Volume>().profile.Add<DayTime>();
+            Fill(seasons.AddComponent<SeasonsController>());
+            GameObject sky = new GameObject("SkyFog");
+            sky.transform.SetParent(level.transform);
+            UnityEngine.Rendering.Volume skyFog = sky.AddComponent<UnityEngine.Rendering.Volume>();
+            skyFog.profile.Add<DayTime>();
+            skyFog.profile.Add<global::FogOfWar>();
+            DayTimeController dayTime = level.AddComponent<DayTimeController>();
+            PlayerLoop.SetField(dayTime, "skyFogVolume", skyFog);
+            Fill(dayTime);
+            level.SetActive(true);
+        }
+
+        // What the scene file references: every empty serialized object field gets an object of its type under the component.
+        public static void Fill(Component component, bool baseTypes = true)
+        {
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour) && type != typeof(Component) && (baseTypes || type == component.GetType()); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (field.GetValue(component) != null && !(field.GetValue(component) is UnityEngine.Object o && o == null))
+                    {
+                        continue;
+                    }
+                    if (field.FieldType == typeof(AnimationCurve))
+                    {
+                        field.SetValue(component, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+                    }
+                    else if (field.FieldType.IsArray)
+                    {
+                        field.SetValue(component, Array.CreateInstance(field.FieldType.GetElementType(), 0));
+                    }
+                    else if (field.FieldType == typeof(Gradient))
+                    {
+                        field.SetValue(component, new Gradient());
+                    }
+                    else if (field.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(field.FieldType) && (!field.FieldType.IsAbstract || field.FieldType == typeof(TMPro.TMP_Text)))
+                    {
+                        GameObject child = new GameObject(field.Name);
+                        child.transform.SetParent(component.transform);
+                        field.SetValue(component, field.FieldType == typeof(GameObject) ? child : field.FieldType == typeof(Transform) ? child.transform : (object)child.AddComponent(field.FieldType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshProUGUI) : field.FieldType));
+                    }
+                }
+            }
+        }
+
+        // The save/load screen as its prefab holds it: a slot prefab with its two texts and the scroll view the slots go into.
+        public static HUDSaveLoad BuildSaveLoadView(bool loading)
+        {
+            GameObject slotPrefab = new GameObject("SaveSlot");
+            slotPrefab.SetActive(false);
+            slotPrefab.AddComponent<RectTransform>();
+            slotPrefab.AddComponent<UnityEngine.UI.Button>();
+            Fill(slotPrefab.AddComponent<HUDButton>(), false);
+            HUDSaveLoadScrollElement slot = slotPrefab.AddComponent<HUDSaveLoadScrollElement>();
+            Fill(slot);
+            UnityEngine.Object.DontDestroyOnLoad(slotPrefab);
+
+            GameObject view = new GameObject("HUDSaveLoad");
+            view.SetActive(false);
+            view.AddComponent<RectTransform>();
+            GameObject scroll = new GameObject("Slots");
+            scroll.AddComponent<RectTransform>();
+            scroll.transform.SetParent(view.transform);
+            GameObject content = new GameObject("Content");
+            content.transform.SetParent(scroll.transform);
+            content.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            scroll.AddComponent<UnityEngine.UI.ScrollRect>().content = content.AddComponent<RectTransform>();
+            HUDScrollView slots = scroll.AddComponent<HUDScrollView>();
+            Fill(slots, false);
+            HUDSaveLoad hud = view.AddComponent<HUDSaveLoad>();
+            PlayerLoop.SetField(hud, "saveLoadPrefab", slotPrefab);
+            PlayerLoop.SetField(hud, "slotsParent", slots);
+            PlayerLoop.SetField(hud, "loadConfirmation", true);
+            Fill(hud, false);
+            view.SetActive(true);
+            hud.Initialize();
+            hud.IsLoading = loading;
+            hud.Activate();
+            PlayerLoop.Run(3);
+            return hud;
+        }
+
+        // A level graph as the game ships it in Resources/Levels.
+        public static ScriptableParentNode Graph(string name, string json)
+        {
+            ScriptableParentNode graph = ScriptableObject.CreateInstance<ScriptableParentNode>();
+            JsonUtility.FromJsonOverwrite(json.Replace('\'', '"'), graph);
+            graph.name = name;
+            PlayerLoop.RegisterAsset("Levels/" + name, graph);
+            return graph;
+        }
+
+        public static void RunWhile(Func<bool> condition, int maxFrames = 600)
+        {
+            for (int i = 0; i < maxFrames && condition(); i++)
+            {
+                PlayerLoop.Frame();
+            }
+        }
+
+        // The actor prefabs of a job, as the scene's pool settings list them: a plain actor the pool fills from.
+        public static void RegisterActorPrefabs(params string[] jobs)
+        {
+            // The ActorGenerator asset with the jobs' presets: names and a face each.
+            var presets = new System.Collections.Generic.List<ActorPreset>();
+            foreach (string presetName in jobs.SelectMany(job => GameData.Units[job + "_t1"].preset_cell))
+            {
+                ActorPreset preset = ScriptableObject.CreateInstance<ActorPreset>();
+                preset.name = presetName;
+                Sprite face = Sprite.Create(null, new Rect(0, 0, 8, 8), Vector2.zero);
+                face.name = presetName + "_face";
+                PlayerLoop.SetField(preset, "ageRange", new Vector2Int(18, 40));
+                PlayerLoop.SetField(preset, "icons", new[] { face });
+                PlayerLoop.SetField(preset, "availableNames", new[] { "Tom", "Will" });
+                PlayerLoop.SetField(preset, "availableSurnames", new[] { "Hart", "Lowe" });
+                presets.Add(preset);
+            }
+            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
+            PlayerLoop.SetField(generator, "presets", presets.ToArray());
+            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            foreach (string prefabName in jobs.SelectMany(job => GameData.Units[job + "_t1"].prefab_name_cell))
+            {
+                GameObject prefab = new GameObject(prefabName);
+                prefab.SetActive(false);
+                prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+                GameObject model = new GameObject("Model");
+                model.transform.SetParent(prefab.transform);
+                model.AddComponent<Animator>();
+                prefab.AddComponent<ActorHuman>();
+                UnityEngine.Object.DontDestroyOnLoad(prefab);
+                ObjectPool.RegisterPrefab(prefabName, prefab);
+            }
+        }
+
+        public static void Start(string levelName = "Chapter_1")
+        {
+            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
+            PlayerLoop.RegisterScene("Level", Build);
+            TempData.SetString("LevelToLoad", levelName);
+            SceneLoader.LoadScene("Level");
+            PlayerLoop.Run(5);
+        }
+    }
+
+    public class J05SaveLoadTests : IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+
+        public J05SaveLoadTests(ITestOutputHelper output)
+        {
+            _out = output;
+            PlayerLoop.Reset();
+            if (Directory.Exists(GameSave.SaveDirectory))
+            {
+                Directory.Delete(GameSave.SaveDirectory, true);
+            }
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        [Fact]
+        public void A_running_level_saved_to_a_slot_loads_back_its_time_resources_metadata_actors_and_fsm_threads()
+        {
+            J05Level.RegisterActorPrefabs("soldier");
+            J05Level.Start();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorHuman healthy = human.Actors.CreateRandomActor("soldier");
+            ActorHuman wounded = human.Actors.CreateRandomActor("soldier", true);
+            string woundedName = wounded.FirstName + " " + wounded.LastName;
+            string[] woundedStates = wounded.States.Select(st => st.StateID).ToArray();
+            int woundedHealth = wounded.Health;
+            human.Orders.CreateBehaviour(BehaviourType.MoveTo, healthy, null, null, null, new AIBehaviour.BehaviourParam(new Vector3(40f, 0f, 0f)));
+            PlayerLoop.Run(10);
+            Vector3 walkedTo = healthy.transform.position;
+            _out.WriteLine("saved: " + healthy + " / " + wounded + " states " + string.Join(",", woundedStates) + " hp " + woundedHealth);
+            human.Resources.SetAmount("freight", 120);
+            human.Metadata["morale"] = 42;
+            DayTimeController.ForceHour(17, 30);
+            GameSave.SaveGameState("state1");
+            Assert.StartsWith("Chapter_1#", File.ReadAllText(Path.Combine(GameSave.SaveDirectory, "state1.sav")));
+
+            DayTimeController.ForceHour(6, 0);
+            human.Resources.SetAmount("freight", 5);
+            human.Metadata["morale"] = 3;
+            GameSave.LoadGameState("state1");
+            J05Level.RunWhile(() => GameSave.LoadPending);
+
+            human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            Assert.Equal(17, DayTimeController.Hour);
+            Assert.InRange(DayTimeController.Minutes, 29f, 31f);
+            Assert.Equal(120, human.Resources.GetAmount("freight"), 0);
+            Assert.Equal(42, human.Metadata["morale"]);
+            Assert.Equal("Chapter_1", GameFlowManager.Instance.Level);
+            ActorHuman loaded = (ActorHuman)human.Actors.FindActorByIndex(wounded.Index);
+            _out.WriteLine("loaded: " + string.Join(" / ", human.Actors.GetAllActors()) + " states " + string.Join(",", loaded.States.Select(st => st.StateID)) + " hp " + loaded.Health);
+            Assert.NotSame(wounded, loaded);
+            ActorHuman walker = (ActorHuman)human.Actors.FindActorByIndex(healthy.Index);
+            _out.WriteLine("walker " + walker.transform.position + " was " + walkedTo + " behaviour " + walker.CurrentBehaviour);
+            // the walker goes on with its order from where it was, toward the saved target
+            Assert.Equal(BehaviourType.MoveTo, walker.CurrentBehaviour.Type);
+            Assert.InRange(walker.transform.position.x, walkedTo.x, 40f);
+            Assert.Equal(2, human.Actors.GetAllActors().Count());
+            Assert.Equal(woundedName, loaded.FirstName + " " + loaded.LastName);
+            Assert.Equal(woundedStates, loaded.States.Select(st => st.StateID).ToArray());
+            Assert.Equal(woundedHealth, loaded.Health);
+            // The level graph's thread runs again with its hint timer waiting.
+            Assert.Contains(NodeTicker.Instance.ActiveThreads, t => t.ToString() == "Chapter_1" && !PlayerLoop.GetField<bool>(t, "IsIdle"));
+        }
+
+        private static HUDSaveLoadScrollElement Slot(HUDSaveLoad hud, string state)
+        {
+            return PlayerLoop.GetField<HUDScrollView>(hud, "slotsParent").Elements.Cast<HUDSaveLoadScrollElement>().FirstOrDefault(e => e.State == state);
+        }
+
+        private static string SlotText(HUDSaveLoad hud, string state)
+        {
+            return PlayerLoop.GetField<TMPro.TMP_Text>(Slot(hud, state), "saveInfo").text;
+        }
+
+        private static bool Confirming(HUDSaveLoad hud)
+        {
+            return PlayerLoop.GetField<GameObject>(hud, "confirmationParent").activeSelf;
+        }
+
+        [Fact]
+        public void The_slots_screen_lists_saves_overwrites_after_confirmation_saves_deletes_and_loads()
+        {
+            J05Level.Start();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            GameSave.SaveGameState("state1");
+            string state1 = Path.Combine(GameSave.SaveDirectory, "state1.sav");
+            HUDSaveLoad hud = J05Level.BuildSaveLoadView(false);
+            var slots = PlayerLoop.GetField<HUDScrollView>(hud, "slotsParent");
+
+            // a saved slot shows its chapter, then one empty slot to save into
+            Assert.Equal(2, slots.ElementsCount);
+            Assert.StartsWith("Chapter_1 - ", SlotText(hud, "state1"));
+            Assert.True(Slot(hud, "state2").IsEmpty);
+
+            // overwriting asks first; cancelling keeps the file, confirming rewrites it
+            human.Resources.SetAmount("freight", 77);
+            string before = File.ReadAllText(state1);
+            hud.SelectedSlot = Slot(hud, "state1");
+            hud.LoadSaveSelectedSlot();
+            Assert.True(Confirming(hud));
+            hud.HideConfirmationCheck();
+            Assert.Equal(before, File.ReadAllText(state1));
+            hud.LoadSaveSelectedSlot();
+            hud.Confirm();
+            Assert.False(Confirming(hud));
+            Assert.NotEqual(before, File.ReadAllText(state1));
+
+            // saving into the empty slot needs no confirmation and opens a new empty slot
+            hud.SelectedSlot = Slot(hud, "state2");
+            hud.LoadSaveSelectedSlot();
+            PlayerLoop.Run(3);
+            Assert.True(File.Exists(Path.Combine(GameSave.SaveDirectory, "state2.sav")));
+            Assert.False(Slot(hud, "state2").IsEmpty);
+            Assert.True(Slot(hud, "state3").IsEmpty);
+
+            // deleting asks first, then removes the file and the slot
+            hud.SelectedSlot = Slot(hud, "state2");
+            hud.DeleteSelectedSlot();
+            Assert.True(Confirming(hud));
+            hud.Confirm();
+            PlayerLoop.Run(2);
+            Assert.False(File.Exists(Path.Combine(GameSave.SaveDirectory, "state2.sav")));
+            Assert.Null(Slot(hud, "state2"));
+
+            // loading a slot, after its confirmation, brings the saved level back
+            HUDSaveLoad loadView = J05Level.BuildSaveLoadView(true);
+            human.Resources.SetAmount("freight", 1);
+            loadView.SelectedSlot = Slot(loadView, "state1");
+            loadView.LoadSaveSelectedSlot();
+            Assert.True(Confirming(loadView));
+            loadView.Confirm();
+            Assert.True(GameSave.LoadPending);
+            J05Level.RunWhile(() => GameSave.LoadPending);
+            Assert.Equal(77, PlayersManager.GetPlayerAgent<PlayerHuman>(0).Resources.GetAmount("freight"), 0);
+        }
+
+        [Fact]
+        public void A_missing_corrupt_or_unowned_dlc_save_is_not_loaded()
+        {
+            J05Level.Start();
+            Directory.CreateDirectory(GameSave.SaveDirectory);
+            File.WriteAllText(Path.Combine(GameSave.SaveDirectory, "state1.sav"), "garbage without a header");
+            File.WriteAllText(Path.Combine(GameSave.SaveDirectory, "state2.sav"), "Chapter_1#540\n{not json");
+            File.WriteAllText(Path.Combine(GameSave.SaveDirectory, "state3.sav"), "Little Curie Scenario#540\n{\"scene\":\"\",\"containers\":{}}");
+            HUDSaveLoad hud = J05Level.BuildSaveLoadView(true);
+
+            Assert.Equal("Empty slot", SlotText(hud, "state1"));
+            hud.SelectedSlot = Slot(hud, "state2");
+            hud.LoadSaveSelectedSlot();
+            hud.Confirm();
+            Assert.False(GameSave.LoadPending);
+            // a save of a DLC chapter the player does not own is refused, with no way to confirm
+            hud.SelectedSlot = Slot(hud, "state3");
+            hud.LoadSaveSelectedSlot();
+            Assert.True(Confirming(hud));
+            Assert.False(PlayerLoop.GetField<GameObject>(hud, "confirmButtonKBM").activeSelf);
+            hud.Confirm();
+            Assert.False(GameSave.LoadPending);
+            GameSave.LoadGameState("state9");
+            Assert.False(GameSave.LoadPending);
+            Assert.Equal("Chapter_1", GameFlowManager.Instance.Level);
+        }
+
+        [Fact]
+        public void A_chapter_saved_at_its_end_carries_staff_resources_and_metadata_into_the_next_chapter()
+        {
+            J05Level.RegisterActorPrefabs("nurse", "soldier");
+            J05Level.Start();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorHuman[] nurses = { human.Actors.CreateRandomActor("nurse"), human.Actors.CreateRandomActor("nurse") };
+            human.Actors.CreateRandomActor("soldier");
+            string[] names = nurses.Select(n => n.FirstName + n.LastName).ToArray();
+            int[] indices = nurses.Select(n => n.Index).ToArray();
+            human.Metadata["H_R"] = 5;
+            human.Resources.SetAmount("freight", 40);
+
+            // the end of chapter 1: its graph saves the chapter state under the chapter's name
+            ScriptableParentNode end = J05Level.Graph("Chapter_1_End", "{'nodes':[{'type':'FSM.ValueNode','name':'chapter','values':[{'key':'levelName','value':'Chapter_1'}]},{'type':'FieldHospital.SaveChapterStateNode','name':'save'}],"
+                + "'links':[{'from':'chapter','output':'levelName','to':'save','input':'levelName'}],'start':['save']}");
+            NodeThread.GetThread().FireThread(end.GetNode());
+            PlayerLoop.Run(2);
+            Assert.True(File.Exists(Path.Combine(GameSave.SaveDirectory, "Chapter_1.sav")));
+
+            // chapter 2 starts a new level whose graph loads the chapter 1 save
+            J05Level.Graph("Chapter_2", "{'nodes':[{'type':'FSM.ValueNode','name':'previous','values':[{'key':'levelName','value':'Chapter_1'}]},{'type':'FieldHospital.LoadChapterStateNode','name':'load'}],"
+                + "'links':[{'from':'previous','output':'levelName','to':'load','input':'levelName'}],'start':['load']}");
+            TempData.SetString("LevelToLoad", "Chapter_2");
+            SceneLoader.LoadScene("Level");
+            PlayerLoop.Run(5);
+
+            human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            Assert.Equal("Chapter_2", GameFlowManager.Instance.Level);
+            _out.WriteLine("chapter 2 staff: " + string.Join(" / ", human.Actors.GetAllActors()));
+            // the staff come along under their own indices; the soldier stays behind
+            Assert.Equal(2, human.Actors.GetAllActors().Count());
+            for (int i = 0; i < indices.Length; i++)
+            {
+                ActorHuman carried = (ActorHuman)human.Actors.FindActorByIndex(indices[i]);
+                Assert.Equal(names[i], carried.FirstName + carried.LastName);
+            }
+            Assert.Equal(5, human.Metadata["H_R"]);
+            Assert.Equal(40, human.Resources.GetAmount("freight"), 0);
+        }
+    }
+}

@@ -1,0 +1,414 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // Builds the level's players as GameManager.InitializeLevel does and a HUD root as the level's HUD prefab holds it.
+    internal static class J07Rig
+    {
+        public static PlayerHuman Players()
+        {
+            PlayersManager.FlushPlayers();
+            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
+            PlayerHuman human = new GameObject("Player").AddComponent<PlayerHuman>();
+            human.Initialize("Player", 0, Color.white);
+            PlayersManager.AddPlayer(human);
+            PlayerUI.CreateInstance();
+            human.InitializeControllers();
+            human.SetInputToKeyboardAndMouse();
+            CameraRig();
+            return human;
+        }
+
+        public static InputAction Action(string map, string name)
+        {
+            return PlayerAgent.Input.asset.FindActionMap(map, true).FindAction(name, true);
+        }
+
+        public static void Press(string map, string name, object value = null)
+        {
+            InputAction action = Action(map, name);
+            action.Trigger(value);
+            action.Release();
+        }
+
+        public static GameObject Inactive(string name, Transform parent = null)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent);
+            }
+            return go;
+        }
+
+        // A view under a parent, inactive as in the HUD prefab, with its subviews.
+        public static T View<T>(string name, Transform parent, params HUDView[] subViews) where T : HUDView
+        {
+            T view = Inactive(name, parent).AddComponent<T>();
+            PlayerLoop.SetField(view, "mainViewName", name);
+            PlayerLoop.SetField(view, "subViews", subViews);
+            PlayerLoop.SetField(view, "mainSubViews", subViews.Length);
+            foreach (HUDView sub in subViews)
+            {
+                sub.transform.SetParent(view.transform);
+            }
+            return view;
+        }
+
+        public static GameObject HudRoot()
+        {
+            GameObject root = Inactive("HUD");
+            root.AddComponent<HUDInitializer>();
+            root.SetActive(true);
+            return root;
+        }
+
+        // The strategic camera rig of the level: RTSCameraFH on the pivot, the game camera below it.
+        public static RTSCameraFH CameraRig()
+        {
+            GameObject rig = Inactive("CAM_MainCamera");
+            GameObject cam = new GameObject("Camera");
+            cam.tag = "MainCamera";
+            cam.transform.SetParent(rig.transform);
+            cam.AddComponent<Camera>();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            RTSCameraFH camera = rig.AddComponent<RTSCameraFH>();
+            rig.SetActive(true);
+            return camera;
+        }
+
+        // A building as the level holds it: collider, Selection, holder and one room of the given type.
+        public static ActorBuilding Building(string name, string buildingId, Vector3 position)
+        {
+            GameObject go = Inactive(name);
+            go.transform.position = position;
+            go.AddComponent<BoxCollider>().size = new Vector3(10f, 4f, 10f);
+            go.AddComponent<Selection>();
+            go.AddComponent<ActorHolder>();
+            GameObject roomGo = new GameObject(name + "Room");
+            roomGo.transform.SetParent(go.transform);
+            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
+            PlayerLoop.SetField(room, "buildingID", buildingId);
+            GameObject focus = new GameObject(name + "Focus");
+            focus.transform.SetParent(roomGo.transform);
+            PlayerLoop.SetField(room, "cameraFociOther", new List<CutsceneCamera> { focus.AddComponent<CutsceneCamera>() });
+            ActorBuilding building = go.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            go.SetActive(true);
+            building.InitializeAutoOwner();
+            return building;
+        }
+
+        public static void Reset()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            PlayerCursorController.HUDBlockSelection = false;
+            CameraMainControls.ZoomingBlocked = false;
+            CameraMainControls.PanningBlocked = false;
+            CameraMainControls.RotationBlocked = false;
+            if (!string.IsNullOrEmpty(RTSCamera.CurrentCustomState))
+            {
+                RTSCamera.ToggleCustomState("");
+            }
+        }
+    }
+
+    public class J07InputSelectionCameraTests : IDisposable
+    {
+        public J07InputSelectionCameraTests()
+        {
+            J07Rig.Reset();
+        }
+
+        public void Dispose()
+        {
+            J07Rig.Reset();
+        }
+
+        [Fact]
+        public void UI_input_reaches_the_current_view_and_the_game()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            HUDEmpty tab0 = J07Rig.View<HUDEmpty>("Tab0", null);
+            HUDEmpty tab1 = J07Rig.View<HUDEmpty>("Tab1", null);
+            HUDEmpty tab2 = J07Rig.View<HUDEmpty>("Tab2", null);
+            HUDEmpty view = J07Rig.View<HUDEmpty>("View", hud.transform, tab0, tab1, tab2);
+            PlayerLoop.Frame();
+
+            List<string> raised = new List<string>();
+            Events.UI.Input.OnAction.Subscribe((id, ctx) => { if (ctx.performed) raised.Add(id); });
+
+            view.Activate();
+            PlayerLoop.Frame();
+            Assert.Same(view, HUDView.Current);
+            Assert.True(tab0.gameObject.activeSelf);
+
+            J07Rig.Press("UI", "SwitchRight");
+            J07Rig.Press("UI", "SwitchRight");
+            PlayerLoop.Frame();
+            Assert.True(tab2.gameObject.activeSelf);
+            Assert.False(tab0.gameObject.activeSelf);
+            J07Rig.Press("UI", "SwitchRight");
+            PlayerLoop.Frame();
+            Assert.True(tab0.gameObject.activeSelf);
+
+            J07Rig.Press("UI", "Cancel");
+            PlayerLoop.Frame();
+            Assert.Null(HUDView.Current);
+            Assert.False(view.gameObject.activeSelf);
+            Assert.Equal(new[] { "SwitchRight", "SwitchRight", "SwitchRight", "Cancel" }, raised);
+        }
+
+        // A carousel (HUDPanelView) in a view: its panels come from the "UI_Panel" pool, Switch2Left/Right slide between them.
+        [Fact]
+        public void Second_switch_pair_slides_the_panel_carousel_of_the_current_view()
+        {
+            J07Rig.Players();
+            GameObject panelPrefab = new GameObject("UI_Panel", typeof(RectTransform));
+            panelPrefab.SetActive(false);
+            panelPrefab.AddComponent<HUDPanel>();
+            ObjectPool.RegisterPrefab("UI_Panel", panelPrefab);
+            GameObject hud = J07Rig.HudRoot();
+            HUDEmpty view = J07Rig.View<HUDEmpty>("Priorities", hud.transform);
+            GameObject carousel = new GameObject("Carousel", typeof(RectTransform));
+            carousel.transform.SetParent(view.transform);
+            carousel.SetActive(false);
+            HUDPanelView panels = carousel.AddComponent<HUDPanelView>();
+            RectTransform viewport = new GameObject("Viewport", typeof(RectTransform)).transform as RectTransform;
+            viewport.SetParent(carousel.transform);
+            viewport.sizeDelta = new Vector2(100f, 100f);
+            PlayerLoop.SetField(panels, "viewport", viewport);
+            GameObject switchGo = J07Rig.Inactive("Switch", carousel.transform);
+            HUDPanelSwitchSlider slider = switchGo.AddComponent<HUDPanelSwitchSlider>();
+            PlayerLoop.SetField(slider, "slider", new GameObject("Slider", typeof(RectTransform)).AddComponent<UnityEngine.UI.Slider>());
+            PlayerLoop.SetField(slider, "sliderText", new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>());
+            PlayerLoop.SetField(slider, "btns", new[] { new GameObject("Prev").AddComponent<HUDButton>(), new GameObject("Next").AddComponent<HUDButton>() });
+            switchGo.SetActive(true);
+            PlayerLoop.SetField(panels, "panelSwitch", slider);
+            carousel.SetActive(true);
+            PlayerLoop.Frame();
+
+            view.Activate();
+            PlayerLoop.Frame();
+            for (int i = 0; i < 3; i++)
+            {
+                GameObject element = new GameObject("Element" + i, typeof(RectTransform));
+                (element.transform as RectTransform).sizeDelta = new Vector2(100f, 50f);
+                element.AddComponent<UnityEngine.UI.Button>();
+                element.AddComponent<HUDButton>();
+                panels.AddElement(element.AddComponent<HUDPriorityElement>());
+            }
+            Assert.Equal(0, PlayerLoop.GetField<int>(panels, "_currentPanel"));
+
+            J07Rig.Action("UI", "Switch2Right").Trigger();
+            Assert.Equal(1, PlayerLoop.GetField<int>(panels, "_currentPanel"));
+            J07Rig.Action("UI", "Switch2Right").Release();
+            J07Rig.Action("UI", "Switch2Left").Trigger();
+            Assert.Equal(0, PlayerLoop.GetField<int>(panels, "_currentPanel"));
+            J07Rig.Action("UI", "Switch2Left").Release();
+
+            // Closed, the view's carousel no longer listens.
+            view.Deactivate();
+            J07Rig.Press("UI", "Switch2Right");
+            Assert.Equal(0, PlayerLoop.GetField<int>(panels, "_currentPanel"));
+        }
+
+        [Fact]
+        public void Controller_legend_shows_the_actions_of_the_open_view_while_the_gamepad_is_in_use()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            GameObject legendGo = J07Rig.Inactive("Legend", hud.transform);
+            HUDControllerLegend legend = legendGo.AddComponent<HUDControllerLegend>();
+            ControllerIcons icons = ScriptableObject.CreateInstance<ControllerIcons>();
+            Sprite cancelIcon = Sprite.Create(null, new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+            Type iconType = typeof(ControllerIcons).GetNestedType("ActionIcon", System.Reflection.BindingFlags.NonPublic);
+            Array actions = Array.CreateInstance(iconType, 1);
+            object cancel = Activator.CreateInstance(iconType);
+            iconType.GetField("Action").SetValue(cancel, "Cancel");
+            iconType.GetField("Icon").SetValue(cancel, cancelIcon);
+            actions.SetValue(cancel, 0);
+            PlayerLoop.SetField(icons, "actions", actions);
+            PlayerLoop.SetField(legend, "gamepadIcons", icons);
+            CanvasGroup canvas = legendGo.AddComponent<CanvasGroup>();
+            PlayerLoop.SetField(legend, "canvas", canvas);
+            HUDControllerButton[] buttons = new HUDControllerButton[2];
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                buttons[i] = new GameObject("Button" + i).AddComponent<HUDControllerButton>();
+                buttons[i].transform.SetParent(legendGo.transform);
+                PlayerLoop.SetField(buttons[i], "icon", new GameObject("Icon").AddComponent<UnityEngine.UI.Image>());
+                PlayerLoop.SetField(buttons[i], "label", new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>());
+            }
+            PlayerLoop.SetField(legend, "buttons", buttons);
+            legendGo.SetActive(true);
+
+            HUDEmpty view = J07Rig.View<HUDEmpty>("View", hud.transform);
+            GameObject helperGo = J07Rig.Inactive("LegendHelper", view.transform);
+            HUDControllerLegendHelper helper = helperGo.AddComponent<HUDControllerLegendHelper>();
+            ButtonLegend back = new ButtonLegend();
+            PlayerLoop.SetField(back, "buttonID", "Cancel");
+            PlayerLoop.SetField(back, "description", new LocalisedString("ADM_U1"));
+            PlayerLoop.SetField(helper, "buttons", new List<ButtonLegend> { back });
+            helperGo.SetActive(true);
+            Gamepad pad = new Gamepad();
+            pad.MakeCurrent();
+            PlayerLoop.Frame();
+
+            view.Activate();
+            PlayerLoop.Frame();
+            Assert.Equal(0f, canvas.alpha);
+
+            PlayerLoop.Frame();
+            pad.buttonSouth.SetPressed(true);
+            PlayerLoop.Frame();
+            Assert.Equal(1f, canvas.alpha);
+            Assert.Same(cancelIcon, PlayerLoop.GetField<UnityEngine.UI.Image>(buttons[0], "icon").sprite);
+            Assert.Equal("Admission tent upgrade 1", PlayerLoop.GetField<TMPro.TMP_Text>(buttons[0], "label").text);
+            Assert.True(buttons[0].gameObject.activeSelf);
+            Assert.False(buttons[1].gameObject.activeSelf);
+
+            view.Deactivate();
+            PlayerLoop.Frame();
+            Assert.Equal(0f, canvas.alpha);
+            Assert.False(buttons[0].gameObject.activeSelf);
+            pad.buttonSouth.SetPressed(false);
+        }
+
+        [Fact]
+        public void Cursor_hovers_and_selects_a_building_under_the_mouse()
+        {
+            PlayerHuman human = J07Rig.Players();
+            ActorBuilding kitchen = J07Rig.Building("Kitchen", "field_kitchen", Vector3.zero);
+            ActorBuilding far = J07Rig.Building("Far", "field_kitchen", new Vector3(500f, 0f, 500f));
+            List<ISelectable> selected = new List<ISelectable>();
+            Events.Player.Selection.OnSelect.Subscribe(s => selected.Add(s));
+            PlayerLoop.Frame();
+
+            J07Rig.Action("Cursor", "MousePos").Trigger(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            PlayerLoop.Frame();
+            Assert.Same(kitchen, human.Selection.GetHover());
+            Assert.True(kitchen.Selection.IsHovered);
+
+            J07Rig.Press("Cursor", "MouseSelect");
+            PlayerLoop.Frame();
+            Assert.Same(kitchen, human.Selection.GetSelected());
+            Assert.True(kitchen.Selection.IsSelected);
+            Assert.Equal(new ISelectable[] { kitchen }, selected);
+            Assert.False(far.Selection.IsHovered);
+
+            // The mouse moved off every building: a click there clears the selection.
+            J07Rig.Action("Cursor", "MousePos").Trigger(new Vector2(5f, 5f));
+            PlayerLoop.Frame();
+            J07Rig.Press("Cursor", "MouseSelect");
+            PlayerLoop.Frame();
+            Assert.Null(human.Selection.GetSelected());
+            Assert.False(kitchen.Selection.IsSelected);
+
+            // Over a UI element the cursor neither hovers nor selects the building behind it.
+            UnityEngine.EventSystems.EventSystem.current.pointerOverGameObject = true;
+            J07Rig.Action("Cursor", "MousePos").Trigger(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            PlayerLoop.Frame();
+            J07Rig.Press("Cursor", "MouseSelect");
+            PlayerLoop.Frame();
+            Assert.Null(human.Selection.GetHover());
+            Assert.Null(human.Selection.GetSelected());
+            Assert.Single(selected);
+        }
+
+        [Fact]
+        public void Camera_pans_and_zooms_within_bounds_and_a_view_blocks_zooming()
+        {
+            J07Rig.Players();
+            RTSCameraFH camera = (RTSCameraFH)RTSCamera.Instance;
+            CameraBounds bounds = new GameObject("Bounds").AddComponent<CameraBounds>();
+            PlayerLoop.SetField(bounds, "size", new Vector2(40f, 40f));
+            RTSCamera.AddBounds(bounds, Vector3.zero);
+            RTSCamera.ApplyCameraBounds(RTSCamera.BoundsCount - 1);
+            PlayerLoop.Frame();
+            Transform cam = RTSCamera.GameCamera.transform;
+            float startDistance = Vector3.Distance(cam.position, camera.transform.position);
+
+            J07Rig.Action("Camera", "Pan").Trigger(new Vector2(1f, 0f));
+            PlayerLoop.RunSeconds(3f);
+            J07Rig.Action("Camera", "Pan").Release();
+            Assert.Equal(20f, camera.transform.position.x, 3);
+
+            J07Rig.Action("Camera", "Zoom").Trigger(1f);
+            PlayerLoop.RunSeconds(0.5f);
+            J07Rig.Action("Camera", "Zoom").Release();
+            PlayerLoop.Frame();
+            Assert.True(Vector3.Distance(cam.position, camera.transform.position) < startDistance - 1f);
+
+            // A view open blocks zooming.
+            CameraMainControls.ZoomingBlocked = true;
+            float zoomed = Vector3.Distance(cam.position, camera.transform.position);
+            J07Rig.Action("Camera", "Zoom").Trigger(1f);
+            PlayerLoop.RunSeconds(0.5f);
+            J07Rig.Action("Camera", "Zoom").Release();
+            Assert.Equal(zoomed, Vector3.Distance(cam.position, camera.transform.position), 3);
+
+            // The next level builds its own camera and bounds: its first bounds are index 0.
+            UnityEngine.Object.Destroy(camera.gameObject);
+            PlayerLoop.Frame();
+            RTSCameraFH next = J07Rig.CameraRig();
+            RTSCamera.AddBounds(new GameObject("NextBounds").AddComponent<CameraBounds>(), new Vector3(100f, 0f, 0f));
+            RTSCamera.ApplyCameraBounds(0);
+            PlayerLoop.Frame();
+            Assert.Equal(1, RTSCamera.BoundsCount);
+            Assert.Equal(100f, next.transform.position.x, 3);
+        }
+
+        [Fact]
+        public void Camera_enters_and_leaves_the_global_map_state_and_ignores_an_unknown_state()
+        {
+            PlayerHuman human = J07Rig.Players();
+            ActorBuilding kitchen = J07Rig.Building("Kitchen", "field_kitchen", Vector3.zero);
+            GameObject mapGo = J07Rig.Inactive("GlobalMap");
+            GlobalMapController map = mapGo.AddComponent<GlobalMapController>();
+            GlobalMapFirstPersonStatic state = new GlobalMapFirstPersonStatic();
+            GameObject anchor = new GameObject("MapAnchor");
+            anchor.transform.position = new Vector3(0f, 500f, -1000f);
+            PlayerLoop.SetField(state, "anchor", anchor.transform);
+            PlayerLoop.SetField(map, "stateName", "GlobalMap");
+            PlayerLoop.SetField(map, "cameraState", state);
+            mapGo.SetActive(true);
+            List<bool> mapToggles = new List<bool>();
+            Events.Gameplay.Map.OnGlobalMapToggle.Subscribe(on => mapToggles.Add(on));
+            PlayerLoop.Frame();
+            human.Selection.Select(kitchen);
+
+            RTSCamera.ToggleCustomState("GlobalMap");
+            PlayerLoop.Frame();
+            Assert.Equal("GlobalMap", RTSCamera.CurrentCustomState);
+            Assert.Equal(anchor.transform.position, RTSCamera.GameCamera.transform.position);
+            Assert.Equal(100f, RTSCamera.GameCamera.farClipPlane);
+            Assert.Null(human.Selection.GetSelected());
+
+            // The mouse at the right edge turns the look to the right once the entry movement is over.
+            PlayerLoop.RunSeconds(1f);
+            J07Rig.Action("Camera", "MousePos").Trigger(new Vector2(Screen.width, Screen.height / 2f));
+            PlayerLoop.RunSeconds(2f);
+            Assert.True(RTSCamera.GameCamera.transform.forward.x > 0.3f);
+
+            RTSCamera.ToggleCustomState("NoSuchState");
+            Assert.Equal("GlobalMap", RTSCamera.CurrentCustomState);
+
+            RTSCamera.ToggleCustomState("GlobalMap");
+            PlayerLoop.Frame();
+            Assert.Equal("", RTSCamera.CurrentCustomState);
+            Assert.Equal(1000f, RTSCamera.GameCamera.farClipPlane);
+            Assert.Equal(new[] { true, false }, mapToggles);
+        }
+    }
+}

@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // A level's players and unit prefabs, built as GameManager.InitializeLevel and the scene's pools build them.
+    public class J12Level : IDisposable
+    {
+        public PlayerHuman Human;
+
+        public J12Level()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B", "Civilian_Male_A", "Civilian_Female_A" })
+            {
+                ObjectPool.RegisterPrefab(prefab, UnitPrefab(prefab));
+            }
+            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
+            GameObject camera = new GameObject("Main Camera");
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
+            string[] names = { "Human", "Enemy", "Dummy" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                GameObject go = new GameObject(names[i]);
+                PlayerGameAgent player = i == 0 ? go.AddComponent<PlayerHuman>() : i == 1 ? (PlayerGameAgent)go.AddComponent<PlayerEnemy>() : go.AddComponent<PlayerDummy>();
+                player.Initialize(names[i], i, Color.white);
+                PlayersManager.AddPlayer(player);
+            }
+            for (int i = 0; i < names.Length; i++)
+            {
+                ((PlayerAgent)PlayersManager.GetPlayerAgent(i)).InitializeControllers();
+            }
+            Human = (PlayerHuman)PlayersManager.GetPlayerAgent(0);
+            GameObject house = new GameObject("HouseVolume");
+            BoxCollider volume = house.AddComponent<BoxCollider>();
+            volume.size = new Vector3(200f, 50f, 200f);
+            Human.Actors.AssignHouseVolume(volume);
+            Pharmacy = Building("pharmacy", 1, new Vector3(30f, 0f, 0f));
+            Depot = Building("engineering_depot", 2, new Vector3(-30f, 0f, 0f));
+        }
+
+        public ActorBuilding Pharmacy, Depot;
+
+        // A building placed in the level: the building actor, its holder and its main room, owned by the human player.
+        public ActorBuilding Building(string id, int sceneId, Vector3 position, BehaviourType loop = BehaviourType.Null, int slots = 0, SlotType slotType = SlotType.Worker, int patientSlots = 0, bool overflow = false, bool requiresConstruction = false, CivilianPathSpot.Category? civilianSpot = null)
+        {
+            GameObject go = new GameObject(id);
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<ActorHolder>();
+            if (civilianSpot.HasValue)
+            {
+                PlayerLoop.SetField(go.AddComponent<CivilianPathSpot>(), "placeCategory", civilianSpot.Value);
+            }
+            GameObject roomObject = new GameObject(id + "_room");
+            roomObject.transform.SetParent(go.transform, false);
+            BuildingRoom room = roomObject.AddComponent<BuildingRoom>();
+            PlayerLoop.SetField(room, "buildingID", id);
+            PlayerLoop.SetField(room, "requiresConstruction", requiresConstruction);
+            HolderSlot[] roomSlots = new HolderSlot[slots + patientSlots + (overflow ? 1 : 0)];
+            for (int i = 0; i < roomSlots.Length; i++)
+            {
+                GameObject slotObject = new GameObject("slot" + i);
+                slotObject.transform.SetParent(roomObject.transform, false);
+                slotObject.transform.localPosition = new Vector3(i, 0f, 2f);
+                roomSlots[i] = slotObject.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(roomSlots[i], "type", i < slots ? slotType : i < slots + patientSlots ? SlotType.Patient : SlotType.HolderCapacityOverflow);
+                if (civilianSpot.HasValue)
+                {
+                    PlayerLoop.SetField(roomSlots[i], "maxCap", -1);   // a village spot takes any number of civilians
+                }
+                if (i >= slots + patientSlots)
+                {
+                    // the overflow area in front of the building: outside, no cap
+                    PlayerLoop.SetField(roomSlots[i], "isOutside", true);
+                    PlayerLoop.SetField(roomSlots[i], "maxCap", -1);
+                    slotObject.transform.localPosition = new Vector3(4f, 0f, -6f);
+                }
+            }
+            PlayerLoop.SetField(room, "slots", roomSlots);
+            GameObject door = new GameObject("door");
+            door.transform.SetParent(go.transform, false);
+            door.transform.localPosition = new Vector3(0f, 0f, -3f);
+            HolderDoor holderDoor = door.AddComponent<HolderDoor>();
+            PlayerLoop.SetField(holderDoor, "entryPoint", door.transform);
+            PlayerLoop.SetField(holderDoor, "areaSize", new Vector2(3f, 3f));
+            ActorBuilding building = go.AddComponent<ActorBuilding>();
+            if (loop != BehaviourType.Null)
+            {
+                PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop });
+            }
+            PlayerLoop.SetField(building, "mainRoom", room);
+            PlayerLoop.SetField(building, "buildingSceneID", sceneId);
+            go.SetActive(true);
+            building.AssignOwner(0);
+            PlayerLoop.Frame();
+            if (room.UpgradeTier < 0 && !requiresConstruction)
+            {
+                room.SetUpgradeTier(0);   // built before the level starts, as a chapter save or the debug console builds it
+            }
+            return building;
+        }
+
+        // The ambulance: a vehicle holding its driver and its stretchers, with a door at the back.
+        private static GameObject AmbulancePrefab()
+        {
+            GameObject go = new GameObject("Ambulance");
+            go.SetActive(false);
+            go.AddComponent<NavMeshAgent>();
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<PoolableObject>();
+            go.AddComponent<ActorHolder>();
+            SlotType[] types = { SlotType.Worker, SlotType.Patient, SlotType.Patient };
+            for (int i = 0; i < types.Length; i++)
+            {
+                HolderSlot slot = new GameObject("Seat" + i).AddComponent<HolderSlot>();
+                slot.transform.SetParent(go.transform, false);
+                PlayerLoop.SetField(slot, "type", types[i]);
+            }
+            GameObject door = new GameObject("BackDoor");
+            door.transform.SetParent(go.transform, false);
+            door.transform.localPosition = new Vector3(0f, 0f, -3f);
+            HolderDoor holderDoor = door.AddComponent<HolderDoor>();
+            PlayerLoop.SetField(holderDoor, "entryPoint", door.transform);
+            PlayerLoop.SetField(holderDoor, "areaSize", new Vector2(3f, 3f));
+            go.AddComponent<ActorVehicle>();
+            GameObject model = new GameObject("Model");
+            model.transform.SetParent(go.transform, false);
+            PlayerLoop.SetField(go.GetComponent<ActorVehicle>(), "model", model.transform);
+            return go;
+        }
+
+        private static GameObject UnitPrefab(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            go.AddComponent<NavMeshAgent>();
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<PoolableObject>();
+            bool medic = name.StartsWith("Medic");
+            if (medic)
+                go.AddComponent<ActorSideDataMedicTeam>();
+            else if (!name.StartsWith("Civilian"))
+                go.AddComponent<ActorSideDataWorker>();
+            HolderSlot helper = null, carried = null;
+            if (medic)
+            {
+                // A medic team's stretcher: the medic holds its helper and the carried patient.
+                go.AddComponent<ActorHolder>();
+                helper = new GameObject("HelperSlot").AddComponent<HolderSlot>();
+                helper.transform.SetParent(go.transform);
+                helper.transform.localPosition = new Vector3(0f, 0f, -1.5f);
+                PlayerLoop.SetField(helper, "type", SlotType.Worker);
+                PlayerLoop.SetField(helper, "isOutside", true);
+                carried = new GameObject("CarriedSlot").AddComponent<HolderSlot>();
+                carried.transform.SetParent(go.transform);
+                carried.transform.localPosition = new Vector3(0f, 0f, -0.75f);
+                PlayerLoop.SetField(carried, "type", SlotType.Patient);
+                PlayerLoop.SetField(carried, "isOutside", true);
+            }
+            go.AddComponent<ActorHuman>();
+            GameObject model = new GameObject("Model");
+            model.transform.SetParent(go.transform);
+            model.AddComponent<Animator>();
+            if (medic)
+            {
+                ActorHumanCarrier carrier = go.AddComponent<ActorHumanCarrier>();
+                PlayerLoop.SetField(carrier, "helperSlot", helper);
+                PlayerLoop.SetField(carrier, "carriedSlot", carried);
+                PlayerLoop.SetField(carrier, "actorModel", model.transform);
+                PlayerLoop.SetField(carrier, "modelHandsPivot", model.transform);
+                PlayerLoop.SetField(carrier, "helperHandsPivot", helper.transform);
+                GameObject stretcher = new GameObject("Stretcher");
+                stretcher.transform.SetParent(go.transform);
+                GameObject tip = new GameObject("StretcherTip");
+                tip.transform.SetParent(stretcher.transform);
+                tip.transform.localPosition = new Vector3(0f, 0f, 1.5f);
+                PlayerLoop.SetField(carrier, "holdBaseModel", stretcher.transform);
+                PlayerLoop.SetField(carrier, "holdBaseModelTip", tip.transform);
+            }
+            return go;
+        }
+
+        // A UI card as its prefab holds it: every serialized image, text and object field points at its own child.
+        public static T Card<T>(string name) where T : MonoBehaviour
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.SetActive(false);
+            T card = go.AddComponent<T>();
+            for (Type type = typeof(T); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (field.GetCustomAttributes(typeof(SerializeField), false).Length == 0 || field.GetValue(card) is UnityEngine.Object o && o != null)
+                        continue;
+                    GameObject child = new GameObject(field.Name, typeof(RectTransform));
+                    child.transform.SetParent(go.transform);
+                    if (field.FieldType == typeof(GameObject)) field.SetValue(card, child);
+                    else if (field.FieldType == typeof(UnityEngine.UI.Image)) field.SetValue(card, child.AddComponent<UnityEngine.UI.Image>());
+                    else if (field.FieldType == typeof(TMPro.TMP_Text)) field.SetValue(card, child.AddComponent<TMPro.TextMeshProUGUI>());
+                }
+            }
+            go.SetActive(true);
+            return card;
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+        }
+    }
+
+    public class J12WorkersTests : IDisposable
+    {
+        private readonly J12Level level = new J12Level();
+        private readonly ITestOutputHelper output;
+        public J12WorkersTests(ITestOutputHelper output) { this.output = output; }
+        public void Dispose() => level.Dispose();
+
+
+        [Fact]
+        public void An_idle_tired_doctor_without_patients_goes_to_the_staff_lodging_and_rests()
+        {
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(0f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor");
+            doctor.ChangeStat(1, -doctor.EnergyMax / 2);
+            PlayerLoop.RunSeconds(20f);
+            float tired = doctor.EnergyPercentage;
+            output.WriteLine($"after 20 s: inside {doctor.ActorContaining?.name}, energy {tired}, behaviour {doctor.CurrentBehaviour?.Type}, pos {doctor.transform.position}");
+            Assert.Same(lodging, doctor.ActorContaining);
+            Assert.Equal(BehaviourType.RestingPlaceLoop, doctor.CurrentBehaviour.Type);
+            PlayerLoop.RunSeconds(120f, 1f / 3f);
+            output.WriteLine($"after 140 s: inside {doctor.ActorContaining?.name}, energy {doctor.EnergyPercentage}");
+            Assert.True(doctor.EnergyPercentage > tired + 0.3f);
+        }
+
+        [Fact]
+        public void The_assignment_card_moves_an_idle_nurse_to_another_building_and_toggles_her_shift()
+        {
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding rehab = level.Building("rehab_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.Null, 4);
+            ActorBuilding ccs = level.Building("casualty_clearing_station", 5, new Vector3(20f, 0f, 20f), BehaviourType.Null, 4);
+            ActorHuman nurse = level.Human.Actors.CreateRandomActor("nurse");
+            ActorSideDataWorker worker = nurse.GetSideData<ActorSideDataWorker>();
+            PlayerLoop.RunSeconds(15f);
+            // Her default ward is not built in this level: she waits at the staff lodging.
+            output.WriteLine($"nurse assigned to {worker.AssignedBuildingType}, inside {nurse.ActorContaining?.name}, shift {worker.AssignedShiftType}");
+            Assert.Same(lodging, nurse.ActorContaining);
+
+            CUIWorkersAssignmentWorker card = J12Level.Card<CUIWorkersAssignmentWorker>("WorkerCard");
+            card.AssignWorker(nurse);
+            foreach (ActorBuilding target in new[] { rehab, ccs })
+            {
+                card.ProcessAssignment(target.TypeNoTier);
+                PlayerLoop.RunSeconds(20f);
+                output.WriteLine($"after the card: assigned to {worker.AssignedBuildingType}, inside {nurse.ActorContaining?.name}");
+                Assert.Equal(target.TypeNoTier, worker.AssignedBuildingType);
+                Assert.Same(target, nurse.ActorContaining);
+            }
+
+            card.ToggleShift();
+            output.WriteLine($"shift after toggle {worker.AssignedShiftType}");
+            Assert.Equal(ActorSideDataWorker.ActorShiftType.Shift24H, worker.AssignedShiftType);
+        }
+
+        [Fact]
+        public void A_nurse_off_her_shift_goes_to_rest_and_returns_to_her_ward_when_it_starts()
+        {
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding rehab = level.Building("rehab_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.Null, 4);
+            ActorHuman nurse = level.Human.Actors.CreateRandomActor("nurse");
+            ActorSideDataWorker worker = nurse.GetSideData<ActorSideDataWorker>();
+            var ended = new List<ActorHuman>();
+            var started = new List<ActorHuman>();
+            Events.Actors.States.OnShiftEnded += ended.Add;
+            Events.Actors.States.OnShiftStarted += started.Add;
+            worker.AssignBuilding("rehab_tent");
+            PlayerLoop.RunSeconds(15f);
+            Assert.Same(rehab, nurse.ActorContaining);
+
+            // Noon (the clock's hour without a day-time controller): the night shift is off.
+            worker.AssignShift(ActorSideDataWorker.ActorShiftType.Shift12H2);
+            Events.Gameplay.Time.OnMinutePass.Invoke(DayTimeController.Hour, 1);
+            PlayerLoop.RunSeconds(15f);
+            output.WriteLine($"night shift at {DayTimeController.Hour}h: on shift {worker.IsOnShift()}, inside {nurse.ActorContaining?.name}, shift ended {ended.Count}");
+            Assert.Same(lodging, nurse.ActorContaining);
+            Assert.Contains(nurse, ended);
+
+            worker.AssignShift(ActorSideDataWorker.ActorShiftType.Shift12H1);
+            Events.Gameplay.Time.OnMinutePass.Invoke(DayTimeController.Hour, 2);
+            PlayerLoop.RunSeconds(15f);
+            output.WriteLine($"day shift: on shift {worker.IsOnShift()}, inside {nurse.ActorContaining?.name}, shift started {started.Count}");
+            Assert.Same(rehab, nurse.ActorContaining);
+            Assert.Contains(nurse, started);
+        }
+
+        [Fact]
+        public void A_nurse_on_shift_in_the_admission_tent_tires()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 2);
+            ActorHuman working = level.Human.Actors.CreateRandomActor("nurse");
+            working.GetSideData<ActorSideDataWorker>().AssignBuilding("admission_tent");
+            PlayerLoop.RunSeconds(15f);
+            Assert.Same(admission, working.ActorContaining);
+            float before = working.EnergyPercentage;
+            PlayerLoop.RunSeconds(30f, 1f / 3f);
+            output.WriteLine($"nurse on shift in {working.ActorContaining?.name}: energy {before} -> {working.EnergyPercentage}");
+            Assert.True(working.EnergyPercentage < before);
+        }
+    }
+}

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J13: wounded are carried to admission by idle medic teams, identified there and queued for a decision.
+    public class J13WoundedTests : IDisposable
+    {
+        private readonly J12Level level = new J12Level();
+        private readonly ITestOutputHelper output;
+        public J13WoundedTests(ITestOutputHelper output) { this.output = output; }
+        public void Dispose() => level.Dispose();
+
+        [Fact]
+        public void Medics_carry_the_wounded_to_admission_where_they_are_identified_and_queued()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 4);
+            ActorHuman medic1 = level.Human.Actors.CreateRandomActor("medic");
+            ActorHuman medic2 = medic1.GetSideData<ActorSideDataMedicTeam>().Partner;
+            var wounded = new List<ActorHuman>();
+            for (int i = 0; i < 2; i++)
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1");
+                soldier.transform.position = new Vector3(10f + 3f * i, 0f, -10f);
+                wounded.Add(soldier);
+            }
+            for (int t = 0; t < 5; t++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                output.WriteLine($"t={10 * (t + 1)}s medics {medic1.name}@{medic1.transform.position} {medic1.CurrentBehaviour?.Type}:{medic1.CurrentBehaviour?.CurrentPart} in {medic1.ActorContaining?.name} / {medic2?.name}@{medic2?.transform.position} {medic2?.CurrentBehaviour?.Type} in {medic2?.ActorContaining?.name} partner {medic1.GetSideData<ActorSideDataMedicTeam>().Partner?.name}; " +
+                    string.Join("; ", wounded.ConvertAll(w => $"{w.name} in {w.ActorContaining?.name} beh {w.CurrentBehaviour?.Type} identified {w.GetParam("wound_identified")}")));
+            }
+            Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
+            Assert.All(wounded, w => Assert.Equal(1f, w.GetParam("wound_identified")));
+            Assert.Contains(level.Human.WoundedActors.GetFirstWoundedForDecision(), wounded);
+            Assert.Equal(2, new List<ActorHuman>(level.Human.WoundedActors.Container).FindAll(wounded.Contains).Count);
+        }
+
+        [Fact]
+        public void A_full_admission_tent_raises_the_overflow_and_puts_the_next_wounded_in_its_overflow_area_but_leaves_one_beyond_the_hospital()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 1, overflow: true);
+            level.Human.Actors.CreateRandomActor("medic");
+            level.Human.Actors.CreateRandomActor("medic");
+            int overflows = 0;
+            Events.Gameplay.Wounded.OnAdmissionOverflow += () => overflows++;
+            var near = new List<ActorHuman>();
+            for (int i = 0; i < 2; i++)
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2");
+                soldier.transform.position = new Vector3(3f * i, 0f, 0f);
+                near.Add(soldier);
+            }
+            ActorHuman far = level.Human.Actors.CreateRandomActor("soldier");
+            far.transform.position = new Vector3(150f, 0f, 0f);   // wounded beyond the hospital's house volume
+            far.AddState("chemical_1");
+            for (int t = 0; t < 6; t++)
+            {
+                PlayerLoop.RunSeconds(15f);
+                output.WriteLine($"t={15 * t + 15}: " + string.Join("; ", near.ConvertAll(w => $"{w.name} in {w.ActorContaining?.name} {w.CurrentBehaviour?.Type}")) + $"; far in {far.ActorContaining?.name} {far.CurrentBehaviour?.Type} at {far.transform.position}");
+            }
+            foreach (ActorHuman w in near) output.WriteLine($"{w.name} in {w.ActorContaining?.name} behaviour {w.CurrentBehaviour?.Type}");
+            output.WriteLine($"far one in {far.ActorContaining?.name}, dontCarry {far.GetParam("dontCarry")}; overflow raised {overflows}");
+            Assert.True(overflows > 0);
+            Assert.All(near, w => Assert.Same(admission, w.ActorContaining));
+            var slotTypes = near.ConvertAll(w => admission.Holder.GetActorsSlot(w).Type);
+            Assert.Contains(SlotType.Patient, slotTypes);
+            Assert.Contains(SlotType.HolderCapacityOverflow, slotTypes);
+            Assert.Null(far.ActorContaining);
+            Assert.Equal(1f, far.GetParam("dontCarry"));
+        }
+
+        [Fact]
+        public void An_ambulance_waiting_at_the_hospital_is_emptied_into_admission()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 4);
+            level.Human.Actors.CreateRandomActor("medic");
+            ActorVehicle ambulance = level.Human.Actors.CreateVehicle("ambulance", "engineer");
+            ambulance.transform.position = new Vector3(10f, 0f, 0f);
+            var wounded = new List<ActorHuman>();
+            foreach (string wound in new[] { "physical_1", "chemical_2" })
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", forcedWound: wound);
+                ambulance.Holder.ActorEnter(soldier, SlotType.Patient);
+                wounded.Add(soldier);
+            }
+            // Reached the hospital (SpawnAmbulanceNode's end of the entry spline): it waits until it is empty.
+            level.Human.Orders.CreateBehaviour(BehaviourType.WaitUntillEmpty, ambulance);
+            for (int t = 0; t < 3; t++)
+            {
+                PlayerLoop.RunSeconds(15f);
+                output.WriteLine($"t={15 * t + 15}: ambulance {ambulance.CurrentBehaviour?.Type}; " + string.Join("; ", wounded.ConvertAll(w => $"{w.name} in {w.ActorContaining?.name} identified {w.GetParam("wound_identified")}")));
+            }
+            Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
+            Assert.True(ambulance.IsIdle);
+        }
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using Base.GenericEvents;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J14: traits given, expiring and acting; states applying their effects; morale; experience and the level-up choice.
+    public class J14TraitsStatesMoraleTests : IDisposable
+    {
+        private readonly J12Level level = new J12Level();
+        private readonly ITestOutputHelper output;
+        public J14TraitsStatesMoraleTests(ITestOutputHelper output) { this.output = output; }
+        public void Dispose() => level.Dispose();
+
+        // The scene's communicate display, filled from its pool as the HUD's holder is.
+        private List<CommunicateInstance> Communicates()
+        {
+            GameObject prefab = new GameObject("UI_Communicate");
+            prefab.SetActive(false);
+            prefab.AddComponent<CommunicateInstance>();
+            ObjectPool.RegisterPrefab("UI_Communicate", prefab);
+            CommunicatesHolder holder = new GameObject("Communicates").AddComponent<CommunicatesHolder>();
+            return PlayerLoop.GetField<List<CommunicateInstance>>(holder, "instances");
+        }
+
+        [Fact]
+        public void Morale_falling_below_the_low_treshold_shows_the_low_morale_communicate_once()
+        {
+            List<CommunicateInstance> shown = Communicates();
+            PlayerMetadataContainer meta = level.Human.Metadata;
+            meta["globalMorale"] = 500;
+            meta["globalMorale"] = 20;
+            output.WriteLine($"morale {meta["globalMorale"]}, {meta.GetMoraleTreshold()}, communicates {shown.Count}: {shown[0].Target.Param.Communicate}");
+            Assert.Equal(PlayerMetadataContainer.MoraleTreshold.DepressinglyLow, meta.GetMoraleTreshold());
+            Assert.Single(shown);
+            Assert.Equal("Communicate_LowMorale", shown[0].Target.Param.Communicate);
+
+            meta["globalMorale"] = 10;   // already low: no second communicate
+            meta["globalMorale"] = 900;  // rising: none either
+            Assert.Single(shown);
+        }
+
+        [Fact]
+        public void Hunger_and_starvation_slow_a_medic_each_by_its_own_rate()
+        {
+            ActorHuman medic = level.Human.Actors.CreateRandomActor("medic");
+            NavMeshAgent agent = medic.GetComponent<NavMeshAgent>();
+            float full = agent.speed;
+            medic.AddState("hunger");
+            float hungry = agent.speed;
+            medic.RemoveState("hunger");
+            medic.AddState("starvation");
+            float starving = agent.speed;
+            output.WriteLine($"speed full {full} hungry {hungry} starving {starving}");
+            Assert.Equal(full * GameData.Etc.hunger_data.medic_move_speed_float, hungry, 3);
+            Assert.Equal(full * GameData.Etc.starvation_data.medic_move_speed_float, starving, 3);
+        }
+
+        [Fact]
+        public void Enough_experience_offers_a_level_up_and_the_chosen_trait_is_given()
+        {
+            GameObject bubblePrefab = new GameObject("HUD_BubbleQuest");
+            bubblePrefab.SetActive(false);
+            bubblePrefab.AddComponent<BubbleQuestHandle>();
+            ObjectPool.RegisterPrefab("HUD_BubbleQuest", bubblePrefab);
+            var choices = new List<ChoicePromptHolder.CommunicateChoiceInfo>();
+            ICommunicateChoiceCallback opened = null;
+            Events.UI.CustomChoicePrompt.OnAddLevelUpChoice += choices.Add;
+            Events.UI.CustomChoicePrompt.OnLevelUpOpen += (callback, pause, hud) => opened = callback;
+            UnityEngine.Random.InitState(1);
+
+            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor", includeTraits: false);
+            ActorSideDataExperience experience = doctor.GetSideData<ActorSideDataExperience>();
+            experience.ForceAwardExperience(100);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<BubbleQuestHandle>());
+            experience.ForceAwardExperience(1000000);
+            BubbleQuestHandle bubble = UnityEngine.Object.FindObjectOfType<BubbleQuestHandle>();
+            Assert.NotNull(bubble);
+
+            bubble.OnSelect();
+            foreach (var c in choices) output.WriteLine($"choice add '{c.header}' remove '{c.contents}'");
+            Assert.Same(experience, opened);
+            int pick = choices.FindIndex(c => !string.IsNullOrEmpty(c.header));
+            Assert.True(pick >= 0);
+            Base.Events.Generic.ChoicePrompt.OnOption("", experience, pick);
+            output.WriteLine("traits: " + string.Join(",", doctor.Traits.ConvertAll(t => t.ID)));
+            Assert.Contains(doctor.Traits, t => t.ID == choices[pick].header);
+        }
+
+        [Fact]
+        public void A_temporary_trait_expires_after_its_dispose_time_and_a_lasting_one_stays()
+        {
+            ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", includeTraits: false);
+            soldier.AddTrait("shell_shock");
+            soldier.AddTrait("tireless");
+            string removed = null;
+            Events.Actors.States.OnTraitRemoved += (id, actor) => removed = id;
+            PlayerLoop.RunSeconds(700f, 1f / 3f);
+            Assert.Contains(soldier.Traits, t => t.ID == "shell_shock");
+            PlayerLoop.RunSeconds(800f, 1f / 3f);
+            output.WriteLine("traits after 1500 game seconds: " + string.Join(",", soldier.Traits.ConvertAll(t => t.ID)) + ", removed " + removed);
+            Assert.DoesNotContain(soldier.Traits, t => t.ID == "shell_shock");
+            Assert.Contains(soldier.Traits, t => t.ID == "tireless");
+            Assert.Equal("shell_shock", removed);
+        }
+
+        [Fact]
+        public void An_injury_drains_health_faster_by_its_tier_and_a_healthy_soldier_keeps_his()
+        {
+            ActorHuman light = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1");
+            ActorHuman heavy = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_3");
+            ActorHuman healthy = level.Human.Actors.CreateRandomActor("soldier");
+            PlayerLoop.Frame();
+            int light0 = light.Health, heavy0 = heavy.Health, healthy0 = healthy.Health;
+            PlayerLoop.RunSeconds(30f, 1f / 3f);
+            output.WriteLine($"health after 30 s: light {light0}->{light.Health}, heavy {heavy0}->{heavy.Health}, healthy {healthy0}->{healthy.Health}");
+            Assert.True(light.Health < light0);
+            Assert.True(heavy0 - heavy.Health > light0 - light.Health);
+            Assert.Equal(healthy0, healthy.Health);
+        }
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J15: civilians between their spots, the disabled sent to the refugee camps, animals fleeing.
+    public class J15CiviliansDisabledAnimalsTests : IDisposable
+    {
+        private readonly J12Level level = new J12Level();
+        private readonly ITestOutputHelper output;
+        public J15CiviliansDisabledAnimalsTests(ITestOutputHelper output) { this.output = output; }
+        public void Dispose() => level.Dispose();
+
+        [Fact]
+        public void Disabled_soldiers_raise_the_refugee_camp_and_are_sent_to_it()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding camp = level.Building("refugee_camp_A", 6, new Vector3(20f, 0f, 20f), BehaviourType.Null, 4, requiresConstruction: true);
+            level.Human.Civilians.InitializeSleepingData(2200, 600);
+            Assert.False(camp.IsBuilt);
+            var disabled = new List<ActorHuman>();
+            for (int i = 0; i < 2; i++)
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier");
+                soldier.transform.position = new Vector3(3f * i, 0f, 0f);
+                soldier.AddState("disability");
+                disabled.Add(soldier);
+            }
+            output.WriteLine($"camp built {camp.IsBuilt} tier {camp.GetRoom().UpgradeTier}, cripples {new List<ActorHuman>(level.Human.Disabled.Container).Count}");
+            Assert.True(camp.IsBuilt);
+            PlayerLoop.RunSeconds(20f);
+            foreach (var d in disabled) output.WriteLine($"{d.name} in {d.ActorContaining?.name} behaviour {d.CurrentBehaviour?.Type} at {d.transform.position}");
+            Assert.All(disabled, d => Assert.Same(camp, d.ActorContaining));
+        }
+
+        private static FieldHospital.Animals.Bird Bird(Vector3 position)
+        {
+            GameObject go = new GameObject("Bird");
+            go.SetActive(false);
+            go.transform.position = position;
+            var bird = go.AddComponent<FieldHospital.Animals.Bird>();
+            bird.rend = go.AddComponent<MeshRenderer>();
+            bird.filter = go.AddComponent<MeshFilter>();
+            bird.ScareMinimumTime = 3f;
+            bird.speed = 4f;
+            go.SetActive(true);
+            return bird;
+        }
+
+        [Fact]
+        public void Birds_near_an_explosion_fly_off_and_come_back_while_far_ones_stay()
+        {
+            var near = Bird(new Vector3(2f, 0f, 0f));
+            var far = Bird(new Vector3(50f, 0f, 0f));
+            PlayerLoop.Frame();
+            GameObject blast = new GameObject("Explosion");
+            blast.SetActive(false);
+            blast.AddComponent<FieldHospital.Animals.AnimalScareExample>().radius = 10f;
+            blast.SetActive(true);   // an explosion's object enabling scares the animals around it
+            PlayerLoop.RunSeconds(2f);
+            output.WriteLine($"after 2 s: near bird at {near.transform.position} state {near.animationState}, far bird at {far.transform.position}");
+            Assert.True(Vector3.Distance(near.transform.position, near.startPoint) > 2f);
+            Assert.Equal(far.startPoint, far.transform.position);
+            PlayerLoop.RunSeconds(30f);
+            output.WriteLine($"after 32 s: near bird at {near.transform.position} state {near.animationState}");
+            Assert.Equal(near.startPoint, near.transform.position);
+        }
+
+        [Fact]
+        public void Civilians_spawn_at_home_and_move_to_the_meeting_spot()
+        {
+            level.Human.Civilians.InitializeCivilians(3, 50f, 0f);   // no spots in the level yet: refused
+            Assert.False(level.Human.Civilians.AlreadyInitialized);
+
+            ActorBuilding house = level.Building("civilian_house", 7, new Vector3(-30f, 0f, -30f), BehaviourType.Null, 2, SlotType.Idle, civilianSpot: CivilianPathSpot.Category.building);
+            ActorBuilding square = level.Building("meeting_spot", 8, new Vector3(30f, 0f, -30f), BehaviourType.Null, 2, SlotType.Idle, civilianSpot: CivilianPathSpot.Category.meetingSpot);
+            level.Human.Civilians.InitializeMeetingData(50, 30, 60);
+            level.Human.Civilians.InitializeCivilians(0, 50f, 0f);   // no civilians asked for: refused
+            Assert.False(level.Human.Civilians.AlreadyInitialized);
+            level.Human.Civilians.InitializeCivilians(3, 100f, 0f);   // all spawn at home, none idle
+            PlayerLoop.RunSeconds(1f);
+            var civilians = new List<ActorHuman>();
+            level.Human.Actors.GetAllActorsWithJob("civilian", ref civilians);
+            foreach (var c in civilians) output.WriteLine($"{c.name} in {c.ActorContaining?.name} behaviour {c.CurrentBehaviour?.Type}");
+            Assert.Equal(3, civilians.Count);
+            Assert.All(civilians, c => Assert.Same(house, c.ActorContaining));
+            Assert.All(civilians, c => Assert.Equal(BehaviourType.WaitForTime, c.CurrentBehaviour.Type));
+
+            // Sent out from anywhere, a civilian goes to the meeting spot first.
+            ActorHuman mover = civilians[0];
+            ActorBuilding other = square;
+            mover.ClearAndDisposeBehaviour();
+            level.Human.Civilians.MoveToFromAnyPlace(mover);
+            PlayerLoop.RunSeconds(40f);
+            output.WriteLine($"{mover.name} moved to {mover.ActorContaining?.name}");
+            Assert.Same(other, mover.ActorContaining);
+        }
+    }
+}

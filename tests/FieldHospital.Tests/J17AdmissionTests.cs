@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J17 Admission triage: the admission tent's table (AdmissionTableManager) lays out the waiting wounded's cards; the boxes carry out the decision.
+    public class J17AdmissionTests : IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly PlayerHuman _player;
+        private readonly ActorBuilding _tent;
+        private readonly ActorBuilding _hospital;
+        private readonly ActorHuman _doctor;
+
+        public J17AdmissionTests(ITestOutputHelper output)
+        {
+            _out = output;
+            _player = J17HospitalLevel.Build();
+            _tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient, SlotType.Patient);
+            _hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            _doctor = J17HospitalLevel.Staff("doctor");
+            _hospital.Holder.ActorEnter(_doctor, _hospital.Holder.FindEmptySlot(_doctor, SlotType.Worker));
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        private ActorHuman Waiting(string injury)
+        {
+            ActorHuman patient = J17HospitalLevel.Wounded(injury);
+            _tent.Holder.ActorEnter(patient, _tent.Holder.FindEmptySlot(patient, SlotType.Patient));
+            patient.SetParamModifier("wound_identified", 1);
+            return patient;
+        }
+
+        [Fact]
+        public void The_table_lays_out_the_waiting_wounded_and_the_boxes_carry_out_the_decisions()
+        {
+            ActorHuman first = Waiting("physical_1");
+            ActorHuman second = Waiting("physical_2");
+            AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
+            table.Activate();
+            PlayerLoop.Frame();
+            _out.WriteLine($"pending {table.PendingBox.Cards.Count}, denied {table.DeniedBox.Cards.Count}");
+            Assert.Equal(2, table.PendingBox.Cards.Count);
+
+            DoctorRow row = PlayerLoop.GetField<DoctorRow[]>(table, "doctorLines")[0];
+            _out.WriteLine($"doctor row shows {row.Doctor}");
+            PatientCard toDeny = table.PendingBox.Cards.Find(c => c.Patient == first);
+            PatientCard toOperate = table.PendingBox.Cards.Find(c => c.Patient == second);
+            Assert.True(toDeny.TryAssignBox(table.DeniedBox));
+            Assert.True(toOperate.TryAssignBox(row));
+            int decided = 0;
+            Action<string> onDecided = building => decided++;
+            Events.Gameplay.Wounded.OnFateDecided += onDecided;
+            table.Deactivate();
+            Events.Gameplay.Wounded.OnFateDecided -= onDecided;
+            _out.WriteLine($"first ready_for_operation {first.GetParam("ready_for_operation")}, second {second.GetParam("ready_for_operation")} doctor {second.GetParam("DoctorToOperate")}, fate events {decided}");
+            Assert.Equal(-1f, first.GetParam("ready_for_operation"));
+            Assert.Equal(1f, second.GetParam("ready_for_operation"));
+            Assert.Equal(_doctor.Index + 1, (int)second.GetParam("DoctorToOperate"));
+            Assert.True(decided > 0);
+        }
+
+        [Fact]
+        public void The_special_operation_needs_the_wards_amputation_upgrade_and_toggles_off_again()
+        {
+            ActorHuman patient = Waiting("physical_2");
+            AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
+            table.Activate();
+            PlayerLoop.Frame();
+            AdmissionPatientCard card = (AdmissionPatientCard)table.PendingBox.Cards[0];
+
+            card.ToggleSpecialOperation();
+            Assert.Equal(0, (int)patient.GetParam("to_be_disabled"));
+
+            _hospital.GetRoom().FinishConstruction("HSW_AMP", true);
+            card.ToggleSpecialOperation();
+            _out.WriteLine($"to_be_disabled {patient.GetParam("to_be_disabled")}");
+            Assert.Equal(1, (int)patient.GetParam("to_be_disabled"));
+            card.ToggleSpecialOperation();
+            Assert.Equal(0, (int)patient.GetParam("to_be_disabled"));
+        }
+    }
+}

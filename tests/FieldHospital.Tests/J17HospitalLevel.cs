@@ -1,0 +1,324 @@
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.StandIn;
+
+namespace FieldHospital.Tests
+{
+    // Shared setup of the hospital jobs (J17-J20, J26): the human player and the level's objects built as the scene builds them.
+    internal static class J17HospitalLevel
+    {
+        public static PlayerHuman Player;
+
+        public static PlayerHuman Build()
+        {
+            PlayerLoop.Reset();
+            // The project's icon asset: the sprite of an unknown wound stands for every wound icon here.
+            IconContainer icons = ScriptableObject.CreateInstance<IconContainer>();
+            PlayerLoop.SetField(icons, "woundUnknown", Face());
+            List<Sprite> iconSprites = new List<Sprite>();
+            foreach (string icon in new[] { "Surgical_Medicine", "Chemical_Medicine", "Psychiatric_Medicine" })
+            {
+                Sprite sprite = Face();
+                sprite.name = icon;
+                iconSprites.Add(sprite);
+            }
+            PlayerLoop.SetField(icons, "icons", iconSprites.ToArray());
+            PlayerLoop.RegisterAsset("IconContainer", icons);
+            typeof(ScriptableSingleton<IconContainer>).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            foreach (string prefab in new[] { "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Soldier_A", "Soldier_B", "Medic_A", "Medic_B" })
+            {
+                GameObject go = new GameObject(prefab);
+                go.SetActive(false);
+                go.AddComponent<NavMeshAgent>();
+                go.AddComponent<UnitOutline>().outlinable = go.AddComponent<EPOOutline.Outlinable>();
+                if (prefab.StartsWith("Doctor") || prefab.StartsWith("Nurse"))
+                {
+                    go.AddComponent<ActorSideDataWorker>();
+                }
+                else if (prefab.StartsWith("Medic"))
+                {
+                    go.AddComponent<ActorSideDataMedicTeam>();
+                }
+                else
+                {
+                    go.AddComponent<ActorSideDataExperience>();
+                }
+                new GameObject("Model").AddComponent<Animator>().transform.SetParent(go.transform);
+                go.AddComponent<ActorHuman>();
+                ObjectPool.RegisterPrefab(prefab, go);
+            }
+            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
+            GameObject playerObject = new GameObject("Human");
+            Player = playerObject.AddComponent<PlayerHuman>();
+            Player.Initialize("Human", 0, Color.white);
+            PlayersManager.AddPlayer(Player);
+            return Player;
+        }
+
+        // A building of the level: its holder, one room of the given id and the room's slots (type per slot).
+        public static ActorBuilding Building(string id, params SlotType[] slotTypes)
+        {
+            return Building(id, null, slotTypes);
+        }
+
+        public static ActorBuilding Building(string id, BehaviourType? loop, params SlotType[] slotTypes)
+        {
+            GameObject go = new GameObject(id);
+            go.SetActive(false);
+            go.AddComponent<ActorHolder>();
+            go.AddComponent<Selection>();
+            ActorBuilding building = go.AddComponent<ActorBuilding>();
+            GameObject roomObject = new GameObject(id + "_room");
+            roomObject.transform.SetParent(go.transform);
+            BuildingRoom room = roomObject.AddComponent<BuildingRoom>();
+            PlayerLoop.SetField(room, "buildingID", id);
+            HolderSlot[] slots = new HolderSlot[slotTypes.Length];
+            for (int i = 0; i < slotTypes.Length; i++)
+            {
+                GameObject slotObject = new GameObject("Slot" + i);
+                slotObject.transform.SetParent(roomObject.transform);
+                slots[i] = slotObject.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(slots[i], "type", slotTypes[i]);
+                PlayerLoop.SetField(slots[i], "maxCap", 1);
+            }
+            PlayerLoop.SetField(room, "slots", slots);
+            new GameObject("CameraFocus_T1").AddComponent<CutsceneCamera>().transform.SetParent(roomObject.transform);
+            GameObject door = new GameObject("Door");
+            door.transform.SetParent(roomObject.transform);
+            door.transform.position = new Vector3(0f, 0f, 3f);
+            HolderDoor holderDoor = door.AddComponent<HolderDoor>();
+            PlayerLoop.SetField(holderDoor, "entryPoint", door.transform);
+            PlayerLoop.SetField(holderDoor, "areaSize", new Vector2(2f, 2f));
+            PlayerLoop.SetField(room, "deactivationObjects", new GameObject[0]);
+            PlayerLoop.SetField(building, "mainRoom", room);
+            if (loop.HasValue)
+            {
+                PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop.Value });
+            }
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            go.SetActive(true);
+            building.InitializeAutoOwner();
+            PlayerLoop.Frame();
+            // The level hands the building over built (tier 1), as a construction or the level's script does.
+            room.SetUpgradeTier(0);
+            return building;
+        }
+
+        // Gives a component the child objects its prefab holds: every empty serialized field of an engine type
+        // (GameObject, Transform, text, image, renderer, ...) gets a child object, also inside serializable structs.
+        // deep: also the game's own parts it holds (portraits, markers), each with its own children.
+        public static T Wire<T>(T component, bool deep = false) where T : Component
+        {
+            WireFields(component, component.GetType(), component.transform, deep ? 0 : 2);
+            return component;
+        }
+
+        private static void WireFields(object target, System.Type type, Transform parent, int depth)
+        {
+            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly;
+            for (; type != null && type != typeof(MonoBehaviour) && type != typeof(object) && type != typeof(System.ValueType); type = type.BaseType)
+            {
+                foreach (System.Reflection.FieldInfo field in type.GetFields(flags))
+                {
+                    if (!(field.IsPublic || field.IsDefined(typeof(SerializeField), false)) || field.IsNotSerialized || field.IsInitOnly)
+                    {
+                        continue;
+                    }
+                    object value = field.GetValue(target);
+                    System.Type fieldType = field.FieldType;
+                    bool empty = value == null || (value is Object unityObject && unityObject == null);
+                    if (fieldType.IsArray && value == null)
+                    {
+                        field.SetValue(target, System.Array.CreateInstance(fieldType.GetElementType(), 0));
+                    }
+                    else if (fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>) && value == null)
+                    {
+                        field.SetValue(target, System.Activator.CreateInstance(fieldType));
+                    }
+                    else if (typeof(Object).IsAssignableFrom(fieldType))
+                    {
+                        if (!empty)
+                        {
+                            continue;
+                        }
+                        string ns = fieldType.Namespace ?? "";
+                        if (fieldType == typeof(Material))
+                        {
+                            field.SetValue(target, new Material((Shader)null));
+                            continue;
+                        }
+                        if ((ns.StartsWith("FieldHospital") || ns == "Base") && typeof(MonoBehaviour).IsAssignableFrom(fieldType) && !fieldType.IsAbstract && depth < 2)
+                        {
+                            GameObject part = new GameObject(field.Name, typeof(RectTransform));
+                            part.transform.SetParent(parent);
+                            part.AddComponent<MeshRenderer>().material = new Material((Shader)null);
+                            if (typeof(ISelectable).IsAssignableFrom(fieldType))
+                            {
+                                part.AddComponent<BoxCollider>();
+                                part.AddComponent<Selection>();
+                            }
+                            Component added = part.AddComponent(fieldType);
+                            WireFields(added, fieldType, part.transform, depth + 1);
+                            field.SetValue(target, added);
+                            continue;
+                        }
+                        if (fieldType != typeof(GameObject) && !ns.StartsWith("UnityEngine") && !ns.StartsWith("TMPro"))
+                        {
+                            continue;
+                        }
+                        GameObject child = new GameObject(field.Name, typeof(RectTransform));
+                        child.transform.SetParent(parent);
+                        if (fieldType == typeof(GameObject))
+                        {
+                            field.SetValue(target, child);
+                        }
+                        else if (fieldType == typeof(TMPro.TMP_Text))
+                        {
+                            field.SetValue(target, child.AddComponent<TMPro.TextMeshProUGUI>());
+                        }
+                        else if (fieldType == typeof(Renderer))
+                        {
+                            field.SetValue(target, child.AddComponent<MeshRenderer>());
+                        }
+                        else if (typeof(Transform).IsAssignableFrom(fieldType))
+                        {
+                            field.SetValue(target, child.transform);
+                        }
+                        else if (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract)
+                        {
+                            field.SetValue(target, child.AddComponent(fieldType));
+                        }
+                        if (field.GetValue(target) is Renderer renderer)
+                        {
+                            renderer.material = new Material((Shader)null);
+                        }
+                    }
+                    else if (depth < 3 && fieldType.IsSerializable && !fieldType.IsPrimitive && !fieldType.IsEnum && fieldType != typeof(string)
+                        && (fieldType.Namespace ?? "").StartsWith("FieldHospital") && !fieldType.IsArray)
+                    {
+                        if (value == null)
+                        {
+                            if (fieldType.GetConstructor(System.Type.EmptyTypes) == null && !fieldType.IsValueType)
+                            {
+                                continue;
+                            }
+                            value = System.Activator.CreateInstance(fieldType);
+                        }
+                        WireFields(value, fieldType, parent, depth + 1);
+                        field.SetValue(target, value);
+                    }
+                }
+            }
+        }
+
+        // The context of a key press as the input system hands it to HUDView.TryInvokeInput.
+        public static UnityEngine.InputSystem.InputAction.CallbackContext Performed()
+        {
+            object context = default(UnityEngine.InputSystem.InputAction.CallbackContext);
+            PlayerLoop.SetField(context, "_phase", UnityEngine.InputSystem.InputActionPhase.Performed);
+            return (UnityEngine.InputSystem.InputAction.CallbackContext)context;
+        }
+
+        public static string States(Actor actor)
+        {
+            List<string> ids = new List<string>();
+            actor.GetStateIDs(ids);
+            return string.Join(",", ids);
+        }
+
+        public static ActorHuman Wounded(string injury)
+        {
+            ActorHuman wounded = Player.Actors.CreateActor("soldier", null, null, Face(), "");
+            wounded.AddState(injury);
+            return wounded;
+        }
+
+        public static ActorHuman Staff(string job)
+        {
+            return Player.Actors.CreateActor(job, null, null, Face(), "");
+        }
+
+        // The portrait an actor preset gives (the presets are project assets the level does not load here).
+        public static Sprite Face()
+        {
+            Texture2D texture = new Texture2D(4, 4);
+            return Sprite.Create(texture, new Rect(0, 0, 4, 4), Vector2.zero);
+        }
+
+        // A doctor operates a patient lying on the ward's bed, as WorkerActorsManager.CarryWoundedToOperation orders it.
+        public static AIBehaviourOperate Operate(ActorBuilding hospital, ActorHuman doctor, ActorHuman patient)
+        {
+            doctor.transform.position = new Vector3(0f, 0f, 12f);
+            hospital.Holder.ActorEnter(patient, hospital.Holder.FindEmptySlot(patient, SlotType.Special));
+            return Player.Orders.CreateBehaviour(BehaviourType.Operate, new List<Actor> { doctor }, patient, hospital) as AIBehaviourOperate;
+        }
+
+        public static void RunUntil(System.Func<bool> done, float maxSeconds = 120f)
+        {
+            for (float t = 0f; t < maxSeconds && !done(); t += 0.5f)
+            {
+                PlayerLoop.RunSeconds(0.5f);
+            }
+        }
+
+        private static T Selectable<T>(string name, Transform parent) where T : Component
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent);
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<Selection>();
+            return Wire(go.AddComponent<T>(), true);
+        }
+
+        // The table of the admission tent's interior, as the scene holds it.
+        public static AdmissionTableManager AdmissionTable()
+        {
+            GameObject card = new GameObject("ADM_PatientCard");
+            card.SetActive(false);
+            card.AddComponent<BoxCollider>();
+            card.AddComponent<Selection>();
+            card.AddComponent<Rigidbody>();
+            Wire(card.AddComponent<AdmissionPatientCardDrag>(), true);
+            GameObject cardFace = new GameObject("Card");
+            cardFace.transform.SetParent(card.transform);
+            Wire(cardFace.AddComponent<AdmissionPatientCard>(), true);
+            ObjectPool.RegisterPrefab("ADM_PatientCard", card);
+
+            GameObject go = new GameObject("AdmissionTable");
+            go.SetActive(false);
+            AdmissionTableManager table = go.AddComponent<AdmissionTableManager>();
+            AdmissionPatientCardBox denied = Selectable<AdmissionPatientCardBox>("Denied", go.transform);
+            PlayerLoop.SetField(denied, "type", AdmissionPatientCardBox.CardBoxType.Denied);
+            AdmissionPatientCardBox pending = Selectable<AdmissionPatientCardBox>("Pending", go.transform);
+            PlayerLoop.SetField(pending, "type", AdmissionPatientCardBox.CardBoxType.Pending);
+            DoctorRow row = Selectable<DoctorRow>("DoctorRow", go.transform);
+            PlayerLoop.SetField(row, "type", AdmissionPatientCardBox.CardBoxType.DoctorBox);
+            LineupBoard lineup = Selectable<LineupBoard>("Lineup", go.transform);
+            PlayerLoop.SetField(lineup, "doctorRows", new[] { row });
+            List<AdmissionWardsSelection> wards = new List<AdmissionWardsSelection>();
+            foreach (string ward in new[] { "physical", "psychological", "chemical" })
+            {
+                AdmissionWardsSelection selection = Selectable<AdmissionWardsSelection>(ward, go.transform);
+                PlayerLoop.SetField(selection, "ward", ward);
+                wards.Add(selection);
+            }
+            GameObject inspect = new GameObject("Inspect");
+            inspect.transform.SetParent(go.transform);
+            PlayerLoop.SetField(table, "patientCardPool", "ADM_PatientCard");
+            PlayerLoop.SetField(table, "deniedBox", denied);
+            PlayerLoop.SetField(table, "pendingBox", pending);
+            PlayerLoop.SetField(table, "lineup", lineup);
+            PlayerLoop.SetField(table, "doctorLines", new[] { row });
+            PlayerLoop.SetField(table, "wards", wards.ToArray());
+            PlayerLoop.SetField(table, "resourceDisplay", Wire(new GameObject("Resources").AddComponent<AdmissionResourceDisplay>(), true));
+            PlayerLoop.SetField(table, "inspect", Wire(inspect.AddComponent<PatientInspectAdmission>(), true));
+            go.SetActive(true);
+            PlayerLoop.Frame();
+            return table;
+        }
+
+    }
+}

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J18 Operations and emergencies: AIBehaviourOperate with a doctor in the surgical ward.
+    public class J18OperationTests : IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly PlayerHuman _player;
+        private readonly ActorBuilding _hospital;
+
+        public J18OperationTests(ITestOutputHelper output)
+        {
+            _out = output;
+            _player = J17HospitalLevel.Build();
+            _hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            J17HospitalLevel.Building("rehab_tent", BehaviourType.Rehab, SlotType.Worker, SlotType.Patient, SlotType.Patient);
+            _player.Resources["physical_medicine"] = 50;
+            _player.Resources["chemical_medicine"] = 50;
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        private ActorHuman Patient(string injury, string force)
+        {
+            ActorHuman patient = J17HospitalLevel.Wounded(injury);
+            patient.SetParamModifier("op_time", 0.01f);
+            patient.SetParamModifier(force, 1);
+            patient.SetParamModifier("operation_force_noEvent", 1);
+            return patient;
+        }
+
+        [Fact]
+        public void A_doctor_operates_two_patients_one_after_the_other_into_rehab()
+        {
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
+            int finished = 0;
+            Action<AIBehaviourOperate> onFinish = op => finished++;
+            Events.Gameplay.Operation.OnFinish += onFinish;
+            foreach (string injury in new[] { "physical_1", "physical_2" })
+            {
+                ActorHuman patient = Patient(injury, "operation_force_success");
+                AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
+                _out.WriteLine($"{injury}: medicine left {_player.Resources["physical_medicine"]}, time {operation.OperationTime}");
+                J17HospitalLevel.RunUntil(() => !patient.HasState(injury));
+                _out.WriteLine($"{injury}: states after {J17HospitalLevel.States(patient)}, doctor energy {doctor.Energy}");
+                Assert.True(patient.HasState("rehab"));
+                Assert.False(patient.HasState(injury));
+                Assert.Equal(0f, patient.GetParam("ready_for_operation"));
+                _hospital.Holder.ActorLeave(patient);
+            }
+            Events.Gameplay.Operation.OnFinish -= onFinish;
+            Assert.Equal(2, finished);
+            // physical_1 costs 2 medicine, physical_2 its own cost from GameData.Injuries.
+            Assert.Equal(50 - 2 - GameData.Injuries["physical_2"].op_cost_int, (int)_player.Resources["physical_medicine"]);
+        }
+
+        [Fact]
+        public void An_amputation_stamped_as_operation_amputation_reaches_the_operation()
+        {
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
+            ActorHuman patient = Patient("physical_2", "operation_force_success");
+            patient.SetParamModifier("operation_amputation", 1);
+            int fullCost = AIBehaviourOperate.CalculateCostToHeal(patient, doctor);
+
+            AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
+            Assert.Equal(50 - Mathf.RoundToInt(fullCost * 0.5f), (int)_player.Resources["physical_medicine"]);
+            J17HospitalLevel.RunUntil(() => !patient.HasState("physical_2"));
+            _out.WriteLine($"states {J17HospitalLevel.States(patient)} disability_type {patient.GetParam("disability_type")}");
+
+            Assert.True(patient.HasState("disability"));
+            Assert.Equal(1, (int)patient.GetParam("disability_type"));
+            Assert.Equal(0f, patient.GetParam("operation_amputation"));
+            Assert.Equal(0f, patient.GetParam("to_be_disabled"));
+        }
+
+        [Fact]
+        public void A_failed_operation_kills_the_patient()
+        {
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
+            ActorHuman patient = Patient("physical_1", "operation_force_fail");
+            bool failed = false;
+            Action<AIBehaviourOperate> onFail = op => failed = true;
+            Events.Gameplay.Operation.OnFail += onFail;
+            J17HospitalLevel.Operate(_hospital, doctor, patient);
+            J17HospitalLevel.RunUntil(() => failed);
+            Events.Gameplay.Operation.OnFail -= onFail;
+            _out.WriteLine($"states {J17HospitalLevel.States(patient)}");
+            Assert.True(failed);
+            Assert.False(patient.HasState("rehab"));
+        }
+
+        [Fact]
+        public void An_emergency_stops_the_operation_until_the_player_chooses_and_its_effects_apply()
+        {
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_2");
+            patient.SetParamModifier("op_time", 0.02f);
+            patient.SetParamModifier("operation_force_success", 1);
+            FSM.TempData.SetString("forced_emergency", "em_bleeding");
+            bool emergency = false;
+            Action<AIBehaviourOperate> onEmergency = op => emergency = true;
+            Events.Gameplay.Operation.OnEmergency += onEmergency;
+            AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
+            J17HospitalLevel.RunUntil(() => emergency);
+            Events.Gameplay.Operation.OnEmergency -= onEmergency;
+            Assert.Equal("em_bleeding", operation.CurrentEmergency.ID);
+            Assert.True(operation.EmergencyPending);
+            float progress = operation.PercentProgress;
+            PlayerLoop.RunSeconds(3f);
+            Assert.Equal(progress, operation.PercentProgress);
+
+            int time = operation.OperationTime;
+            double medicine = _player.Resources["physical_medicine"];
+            operation.ExecuteEmergency(0); // first choice: ev_op_longer 20, ev_op_more_cost 25
+            _out.WriteLine($"time {time} -> {operation.OperationTime}, medicine {medicine} -> {_player.Resources["physical_medicine"]}");
+            Assert.Equal(time + (int)(time * 0.2f), operation.OperationTime);
+            Assert.True(_player.Resources["physical_medicine"] < medicine);
+            J17HospitalLevel.RunUntil(() => patient.HasState("rehab"), 300f);
+            Assert.True(patient.HasState("rehab"));
+        }
+
+        [Fact]
+        public void The_emergency_prompt_shows_the_choices_and_the_clicked_one_applies()
+        {
+            GameObject hud = new GameObject("HUD");
+            hud.SetActive(false);
+            hud.AddComponent<HUDInitializer>();
+            GameObject viewObject = new GameObject("EmergencyDecision");
+            viewObject.transform.SetParent(hud.transform);
+            HUDEmergencyDecisionView view = viewObject.AddComponent<HUDEmergencyDecisionView>();
+            List<HUDEmergencyDecisionViewOption> options = new List<HUDEmergencyDecisionViewOption>();
+            for (int i = 0; i < 4; i++)
+            {
+                GameObject option = new GameObject("Option" + i, typeof(RectTransform));
+                option.transform.SetParent(viewObject.transform);
+                option.AddComponent<UnityEngine.UI.Button>();
+                option.AddComponent<HUDButton>();
+                options.Add(J17HospitalLevel.Wire(option.AddComponent<HUDEmergencyDecisionViewOption>(), true));
+            }
+            PlayerLoop.SetField(view, "options", options.ToArray());
+            J17HospitalLevel.Wire(view);
+            hud.SetActive(true);
+            PlayerLoop.Frame();
+            // The admission tent's table is part of the level scene; the prompt reads the chances from it.
+            J17HospitalLevel.Building("admission_tent", SlotType.Patient);
+            J17HospitalLevel.AdmissionTable();
+
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_2");
+            patient.SetParamModifier("op_time", 0.02f);
+            patient.SetParamModifier("operation_force_success", 1);
+            FSM.TempData.SetString("forced_emergency", "em_bleeding");
+            AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
+            J17HospitalLevel.RunUntil(() => operation.EmergencyPending);
+            operation.InvokeEmergencyPrompt();
+            PlayerLoop.Frame();
+            _out.WriteLine($"view active {view.gameObject.activeSelf}, options shown {options.FindAll(o => o.gameObject.activeSelf).Count}");
+            Assert.True(view.gameObject.activeSelf);
+
+            int time = operation.OperationTime;
+            options[1].OnClick(); // second choice: ev_op_chance_fail 15
+            PlayerLoop.RunSeconds(1f);
+            _out.WriteLine($"pending {operation.EmergencyPending}, time {time} -> {operation.OperationTime}, view active {view.gameObject.activeSelf}");
+            Assert.False(operation.EmergencyPending);
+            Assert.Equal(1, PlayerLoop.GetField<int>(operation, "emergencyChoice"));
+            Assert.Equal(time, operation.OperationTime);
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J19 Rehab: the rehab tent's AIBehaviourRehab with its nurses runs ActorStateRehab, then the post-rehab decision is carried out.
+    public class J19RehabTests : IDisposable
+    {
+        private readonly ITestOutputHelper _out;
+        private readonly PlayerHuman _player;
+        private readonly ActorBuilding _rehab;
+
+        public J19RehabTests(ITestOutputHelper output)
+        {
+            _out = output;
+            _player = J17HospitalLevel.Build();
+            _rehab = J17HospitalLevel.Building("rehab_tent", BehaviourType.Rehab, SlotType.Worker, SlotType.Patient, SlotType.Patient);
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        private ActorHuman InRehab(int minutes, int decision)
+        {
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
+            patient.RemoveState("physical_1");
+            patient.SetStringParam("last_healed", "physical_1");
+            patient.AddState("rehab", minutes);
+            patient.SetParamModifier("PostRehabDecision", decision);
+            _rehab.Holder.ActorEnter(patient, _rehab.Holder.FindEmptySlot(patient, SlotType.Patient));
+            return patient;
+        }
+
+        private void AddNurse()
+        {
+            ActorHuman nurse = J17HospitalLevel.Staff("nurse");
+            _rehab.Holder.ActorEnter(nurse, _rehab.Holder.FindEmptySlot(nurse, SlotType.Worker));
+        }
+
+        [Fact]
+        public void Nurses_rehabilitate_the_patients_and_the_decided_one_leaves_for_the_trenches()
+        {
+            _out.WriteLine($"rehab behaviour {_rehab.CurrentBehaviour?.GetType().Name}");
+            AddNurse();
+            ActorHuman decided = InRehab(30, (int)RehabTableManager.CardBoxType.Trenches);
+            ActorHuman waiting = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
+            int waitingEvents = 0;
+            Action<ActorHuman> onWaiting = h => waitingEvents++;
+            Events.Gameplay.Wounded.OnWaitingAfterRehab += onWaiting;
+            J17HospitalLevel.RunUntil(() => !decided.HasState("rehab"), 200f);
+            Events.Gameplay.Wounded.OnWaitingAfterRehab -= onWaiting;
+            _out.WriteLine($"decided: {J17HospitalLevel.States(decided)}; waiting: {J17HospitalLevel.States(waiting)}, waiting events {waitingEvents}");
+            Assert.False(decided.HasState("rehab"));
+            Assert.True(waiting.HasState("rehab"));
+            Assert.True(waitingEvents > 0);
+            Assert.Contains(decided.History, h => h.entryKey == "actor_medical_history_sending_trenches");
+        }
+
+        [Fact]
+        public void Without_a_nurse_the_rehab_does_not_progress()
+        {
+            ActorHuman patient = InRehab(30, (int)RehabTableManager.CardBoxType.Trenches);
+            PlayerLoop.RunSeconds(60f);
+            Assert.True(patient.HasState("rehab"));
+        }
+
+        [Fact]
+        public void Emergency_measures_send_the_nearly_rehabilitated_soldiers_back_to_duty()
+        {
+            ActorBuilding waitingPlace = J17HospitalLevel.Building("emergency_waiting_place", BehaviourType.EmergencyMeasure, SlotType.Idle);
+            ActorHuman nearlyDone = InRehab(100, (int)RehabTableManager.CardBoxType.Pending);
+            ActorHuman freshlyOperated = InRehab(100, (int)RehabTableManager.CardBoxType.Pending);
+            nearlyDone.ChangeStateRemainintTime("rehab", -80);
+            _out.WriteLine($"rehab left {nearlyDone.GetStateTimePercent("rehab")} and {freshlyOperated.GetStateTimePercent("rehab")}");
+
+            GameObject viewObject = new GameObject("EmergencyMeasureView");
+            viewObject.SetActive(false);
+            HUDEmergencyMeasureView view = viewObject.AddComponent<HUDEmergencyMeasureView>();
+            PlayerLoop.SetField(view, "blur", new GameObject("Blur"));
+            PlayerLoop.SetField(view, "warning", new GameObject("Warning"));
+            viewObject.SetActive(true);
+            view.Initialize();
+            view.Activate();
+            PlayerLoop.Frame();
+            view.preparedEmergency = PlayerActorsContainer.EmergencyType.DischargeAble;
+            view.AcceptEmergency();
+
+            _out.WriteLine($"decisions {nearlyDone.GetParam("PostRehabDecision")} {freshlyOperated.GetParam("PostRehabDecision")}, waiting place states {J17HospitalLevel.States(waitingPlace)}");
+            Assert.Equal(1f, nearlyDone.GetParam("PostRehabDecision"));
+            Assert.Equal(0f, freshlyOperated.GetParam("PostRehabDecision"));
+        }
+    }
+}

@@ -1,0 +1,238 @@
+using System;
+using Base;
+using FieldHospital;
+using FSM;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace FieldHospital.Tests
+{
+    // Shared setup for J21-J25: the human player as GameManager.InitializeLevel creates it, and buildings
+    // built as a level scene holds them (ActorBuilding + ActorHolder, a child BuildingRoom with its fields).
+    public sealed class J21to25Level : IDisposable
+    {
+        public PlayerHuman Human { get; private set; }
+
+        public J21to25Level()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            TempData.Clear();
+            Scene<Camera>("Main Camera").tag = "MainCamera";
+            // The game's ActorGenerator asset: one preset per staff nationality the jobs use, each with a face.
+            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
+            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry" };
+            ActorPreset[] presets = new ActorPreset[presetNames.Length];
+            for (int i = 0; i < presets.Length; i++)
+            {
+                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
+                presets[i].name = presetNames[i];
+                Texture2D face = new Texture2D(8, 8);
+                face.name = presetNames[i] + "_face";
+                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
+                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(face, new Rect(0, 0, 8, 8), Vector2.zero) });
+                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas" });
+                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown" });
+            }
+            PlayerLoop.SetField(generator, "presets", presets);
+            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            Scene<DraftPointQuestsManager>("DraftPointQuestsManager");
+            GameObject go = new GameObject("Player");
+            Human = go.AddComponent<PlayerHuman>();
+            Human.Initialize("Player", 0, Color.white);
+            PlayersManager.AddPlayer(Human);
+            Human.InitializeControllers();
+            // GameManager.InitializeLevel also creates the enemy (1) and the dummy player (2), who owns props such as the station's porters.
+            PlayerEnemy enemy = new GameObject("Enemy").AddComponent<PlayerEnemy>();
+            enemy.Initialize("Enemy", 1, Color.red);
+            PlayersManager.AddPlayer(enemy);
+            PlayerDummy dummy = new GameObject("Dummy").AddComponent<PlayerDummy>();
+            dummy.Initialize("Dummy", 2, Color.gray);
+            PlayersManager.AddPlayer(dummy);
+        }
+
+        // Every level holds a pharmacy and an engineering depot, which the workers' manager looks up each tick.
+        public void StandardBuildings()
+        {
+            Building("engineering_depot");
+            Building("pharmacy", BehaviourType.ProductionBuilding, false, null, SlotType.Worker, SlotType.Worker);
+            Building("staff_lodging", BehaviourType.RestingPlaceLoop);
+        }
+
+        // A building of the scene: inactive while its fields are set, then activated so Awake sees them.
+        public ActorBuilding Building(string buildingID, BehaviourType loop = BehaviourType.Null, bool requiresConstruction = false, Type sideData = null, params SlotType[] slots)
+        {
+            GameObject go = new GameObject(buildingID);
+            go.SetActive(false);
+            go.AddComponent<ActorHolder>();
+            if (sideData != null)
+            {
+                go.AddComponent(sideData);
+            }
+            ActorBuilding building = go.AddComponent<ActorBuilding>();
+            ActorBuilding.BuildingBehaviour behaviour = new ActorBuilding.BuildingBehaviour();
+            if (loop != BehaviourType.Null)
+            {
+                behaviour.type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour;
+                behaviour.behaviourParam = loop;
+            }
+            PlayerLoop.SetField(building, "behaviour", behaviour);
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            GameObject roomGo = new GameObject(buildingID + "_room");
+            roomGo.transform.SetParent(go.transform);
+            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
+            PlayerLoop.SetField(room, "buildingID", buildingID);
+            PlayerLoop.SetField(room, "requiresConstruction", requiresConstruction);
+            HolderSlot[] holderSlots = new HolderSlot[slots.Length];
+            for (int i = 0; i < slots.Length; i++)
+            {
+                GameObject slotGo = new GameObject(buildingID + "_slot" + i);
+                slotGo.transform.SetParent(roomGo.transform);
+                holderSlots[i] = slotGo.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(holderSlots[i], "type", slots[i]);
+            }
+            PlayerLoop.SetField(room, "slots", holderSlots);
+            // The building's door, a little way off its centre, where actors enter.
+            GameObject doorGo = new GameObject(buildingID + "_door");
+            doorGo.transform.SetParent(roomGo.transform);
+            doorGo.transform.position = new Vector3(3f, 0f, 0f);
+            HolderDoor door = doorGo.AddComponent<HolderDoor>();
+            PlayerLoop.SetField(door, "entryPoint", doorGo.transform);
+            PlayerLoop.SetField(door, "areaSize", new Vector2(2f, 2f));
+            PlayerLoop.SetField(building, "mainRoom", room);
+            // GameManager.InitializeLevel: enable the building, then InitializeAutoOwner.
+            go.SetActive(true);
+            building.InitializeAutoOwner();
+            PlayerLoop.Frame();
+            if (room.UpgradeTier < 0 && !requiresConstruction)
+            {
+                // A level's rooms come built from the chapter save (BuildingGameSaveContainer: room.SetUpgradeTier).
+                room.SetUpgradeTier(0);
+            }
+            return building;
+        }
+
+        // An actor of the level, from its job's prefab pool as PlayerActorsContainer.CreateRandomActor takes it.
+        public ActorHuman Actor(string job, ActorHuman partner = null)
+        {
+            Prefabs(job);
+            return Human.Actors.CreateRandomActor(job, false, "", partner);
+        }
+
+        // The actor prefabs of a job's pools, as the scene's pool settings register them.
+        public static void Prefabs(string job)
+        {
+            foreach (string prefabName in GameData.Units[job].prefab_name_cell)
+            {
+                GameObject prefab = new GameObject(prefabName);
+                prefab.SetActive(false);
+                prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+                GameObject model = new GameObject("Model");
+                model.transform.SetParent(prefab.transform);
+                model.AddComponent<Animator>();
+                prefab.AddComponent<ActorHuman>();
+                if (job.StartsWith("medic"))
+                {
+                    prefab.AddComponent<ActorSideDataMedicTeam>();
+                }
+                else
+                {
+                    prefab.AddComponent<ActorSideDataWorker>();
+                }
+                ObjectPool.RegisterPrefab(prefabName, prefab);
+            }
+        }
+
+        // The level's clock: its light, clouds and reflection probe as the scene holds them.
+        public DayTimeController Clock()
+        {
+            DayTimeController clock = View<DayTimeController>("DayTimeController", null, c =>
+            {
+                PlayerLoop.SetField(c, "sceneLight", c.gameObject.AddComponent<Light>());
+                c.gameObject.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
+                foreach (string weather in new[] { "rainRenderer", "snowRenderer" })
+                {
+                    GameObject renderer = new GameObject(weather);
+                    renderer.SetActive(false);
+                    renderer.transform.SetParent(c.transform);
+                    renderer.AddComponent<MeshFilter>();
+                    ProceduralRainRenderer rain = renderer.AddComponent<ProceduralRainRenderer>();
+                    rain.mr = renderer.AddComponent<MeshRenderer>();
+                    PlayerLoop.SetField(c, weather, rain);
+                    renderer.SetActive(true);
+                }
+                foreach (string curve in new[] { "fogFmodValue", "rainFmodValue", "snowFmodValue" })
+                {
+                    PlayerLoop.SetField(c, curve, AnimationCurve.Constant(0f, 1f, 0f));
+                }
+            });
+            return clock;
+        }
+
+        // A view as its prefab holds it: every serialized GameObject/Component field left empty gets a child object
+        // carrying that component (texts, buttons, markers), set before the view wakes.
+        public static T View<T>(string name, Transform parent = null, Action<T> fields = null) where T : Component
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.SetParent(parent);
+            T view = go.AddComponent<T>();
+            fields?.Invoke(view);
+            for (Type type = typeof(T); type != null && type != typeof(HUDView) && type != typeof(HUDControllableElement) && type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (!Attribute.IsDefined(field, typeof(SerializeField)) && !field.IsPublic || field.GetValue(view) != null)
+                    {
+                        continue;
+                    }
+                    GameObject child = null;
+                    Type component = field.FieldType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshProUGUI) : field.FieldType;
+                    if (field.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(component) && !component.IsAbstract)
+                    {
+                        child = new GameObject(field.Name);
+                        child.transform.SetParent(go.transform);
+                    }
+                    if (field.FieldType == typeof(GameObject))
+                    {
+                        field.SetValue(view, child);
+                    }
+                    else if (child != null)
+                    {
+                        if (component == typeof(TextFormattable))
+                        {
+                            child.AddComponent<TMPro.TextMeshProUGUI>();
+                        }
+                        field.SetValue(view, component == typeof(Transform) ? child.transform : child.GetComponent(component) ?? child.AddComponent(component));
+                    }
+                }
+            }
+            go.SetActive(true);
+            return view;
+        }
+
+        // An FSM node as a level graph authors it: its class and its input values.
+        public static T Node<T>(params (string key, object value)[] values) where T : Node
+        {
+            NodeData data = new NodeData { type = typeof(T).Name, name = typeof(T).Name };
+            foreach ((string key, object value) in values)
+            {
+                data.values.Add(new NodeValue { key = key, value = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) });
+            }
+            return (T)Activator.CreateInstance(typeof(T), data);
+        }
+
+        // A scene object with no serialized fields to set.
+        public static T Scene<T>(string name) where T : Component
+        {
+            return new GameObject(name).AddComponent<T>();
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            TempData.Clear();
+        }
+    }
+}

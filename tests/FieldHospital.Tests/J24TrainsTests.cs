@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using FSM;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace FieldHospital.Tests
+{
+    // J24 Trains: the controller runs its schedule by game minutes; trains come along their tracks and unload.
+    public class J24TrainsTests : IDisposable
+    {
+        private readonly J21to25Level _level = new J21to25Level();
+        private readonly ITestOutputHelper _out;
+        private readonly TrainController _trains;
+
+        public J24TrainsTests(ITestOutputHelper output)
+        {
+            _out = output;
+            _level.Clock();
+            _level.StandardBuildings();
+            _level.Building("warehouse", BehaviourType.Warehouse);
+            ActorBuilding station = _level.Building("train_station", BehaviourType.TrainStation, false, null, SlotType.Patient, SlotType.Patient, SlotType.Worker, SlotType.Worker);
+            foreach (string pool in new[] { "TRN_Locomotive", "TRN_Wagon" })
+            {
+                GameObject prefab = new GameObject(pool);
+                prefab.SetActive(false);
+                new GameObject("Attachment").transform.SetParent(prefab.transform);
+                prefab.AddComponent<ActorHolder>();
+                for (int i = 0; i < 4; i++)
+                {
+                    GameObject slot = new GameObject("CargoSlot" + i);
+                    slot.transform.SetParent(prefab.transform);
+                    PlayerLoop.SetField(slot.AddComponent<HolderSlot>(), "type", SlotType.Special);
+                }
+                TrainCart cart = prefab.AddComponent<TrainCart>();
+                PlayerLoop.SetField(cart, "previousCartAttachment", prefab.transform.GetChild(0));
+                PlayerLoop.SetField(cart, "wagonsCount", new Vector2Int(2, 2));
+                ObjectPool.RegisterPrefab(pool, prefab);
+            }
+            J21to25Level.Prefabs("engineer_t1");
+            GameObject go = new GameObject("TrainController");
+            go.SetActive(false);
+            _trains = go.AddComponent<TrainController>();
+            PlayerLoop.SetField(_trains, "tracksHome", Tracks("Home", 0f));
+            PlayerLoop.SetField(_trains, "tracksFront", Tracks("Front", 30f));
+            foreach (string field in new[] { "personnelLocomotivePool", "resourceLocomotivePool" })
+                PlayerLoop.SetField(_trains, field, "TRN_Locomotive");
+            foreach (string field in new[] { "personnelWagonPool", "resourceWagonPool" })
+                PlayerLoop.SetField(_trains, field, "TRN_Wagon");
+            PlayerLoop.SetField(_trains, "resourcesDeposit", station);
+            PlayerLoop.SetField(_trains, "woundedHolder", station.Holder);
+            PlayerLoop.SetField(_trains, "personelHolder", station.Holder);
+            PlayerLoop.SetField(_trains, "trainMaxSpeed", 20f);
+            PlayerLoop.SetField(_trains, "trainAcceleration", 5f);
+            PlayerLoop.SetField(_trains, "trainDecceleration", 5f);
+            go.SetActive(true);
+        }
+
+        // A track of the scene: a straight spline through the station and the point where trains rest.
+        private static TrainController.TrainTracks Tracks(string name, float z)
+        {
+            GameObject splineGo = new GameObject("Tracks" + name);
+            BezierSpline4Point spline = splineGo.AddComponent<BezierSpline4Point>();
+            BezierSpline4Point.BezierPart part = new BezierSpline4Point.BezierPart
+            {
+                start = new Vector4(-300f, 0f, z, 0f), startTangent = new Vector3(-100f, 0f, z),
+                endTangent = new Vector3(100f, 0f, z), end = new Vector4(300f, 0f, z, 0f),
+            };
+            PlayerLoop.SetField(spline, "parts", new[] { part });
+            GameObject rest = new GameObject("Rest" + name);
+            rest.transform.position = new Vector3(0f, 0f, z);
+            return new TrainController.TrainTracks { spline = spline, restPoint = rest.transform };
+        }
+
+        public void Dispose() { _level.Dispose(); }
+
+        private void RunMinutes(int minutes)
+        {
+            PlayerLoop.RunSeconds(minutes);
+        }
+
+        private HUDShopResourceElement ShopElement(string resource)
+        {
+            J21to25Level.Scene<UnityEngine.EventSystems.EventSystem>("EventSystem");
+            GameObject hud = new GameObject("HUD");
+            hud.SetActive(false);
+            hud.AddComponent<HUDInitializer>();
+            HUDShopResourceElement element = null;
+            J21to25Level.View<HUDShopView>("HUDShopView", hud.transform, v =>
+            {
+                element = J21to25Level.View<HUDShopResourceElement>(resource, v.transform, e =>
+                {
+                    e.gameObject.AddComponent<UnityEngine.UI.Button>();
+                    PlayerLoop.SetField(e, "resource", resource);
+                });
+            });
+            hud.SetActive(true);
+            PlayerLoop.Frame();
+            element.ActivateElement();
+            return element;
+        }
+
+        [Fact]
+        public void Food_ordered_in_the_shop_is_paid_in_drafts_and_brought_by_the_next_supply_train()
+        {
+            DayTimeController.ForceHour(8, 0);
+            _level.Human.Resources["food"] = 0;
+            _level.Human.Resources["military_drafts"] = 30;
+            HUDShopResourceElement food = ShopElement("food");
+            food.TryChangePickedCount(1);
+            food.TryChangePickedCount(1);
+            food.MakeOrder();
+            int arrival = TrainController.GetNextArrivalTime(0, true);
+            _out.WriteLine("ordered " + 20 + " food for 10 drafts, drafts left " + _level.Human.Resources["military_drafts"] + ", train due " + arrival / 60 + ":" + arrival % 60 + " now " + DayTimeController.Hour + ":" + DayTimeController.Minutes);
+            Assert.Equal(20, _level.Human.Resources["military_drafts"], 0);
+            Assert.True(arrival > DayTimeController.FullDate);
+            while (DayTimeController.FullDate < arrival - 1)
+            {
+                RunMinutes(10);
+            }
+            Assert.Equal(0, _level.Human.Resources["food"], 3);
+            RunMinutes(20);
+            _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " food " + _level.Human.Resources["food"] + " train " + TrainController.FindCurrentTrain(0));
+            Assert.Equal(20, _level.Human.Resources["food"], 3);
+            Assert.NotNull(TrainController.FindCurrentTrain(0));
+        }
+
+        [Fact]
+        public void The_shop_refuses_more_than_the_warehouse_can_hold()
+        {
+            _level.Human.Resources["food"] = 195;
+            HUDShopResourceElement food = ShopElement("food");
+            food.TryChangePickedCount(1);
+            Assert.Equal(0, food.PickedCount);
+            food.MakeOrder();
+            Assert.Empty(TrainController.AllEvents);
+        }
+
+        [Fact]
+        public void A_personnel_train_brings_the_staff_that_was_hired()
+        {
+            _level.Building("hospital_surgical_ward", BehaviourType.HospitalLoop);
+            J21to25Level.Prefabs("nurse_t1");
+            DayTimeController.ForceHour(8, 0);
+            int before = _level.Human.Actors.CountActors("nurse");
+            TrainController.CallToGivePersonel(2, 0, "nurse");
+            int arrival = TrainController.GetNextArrivalTime(1, true);
+            while (DayTimeController.FullDate < arrival + 10)
+            {
+                RunMinutes(10);
+            }
+            _out.WriteLine("nurses " + before + " -> " + _level.Human.Actors.CountActors("nurse"));
+            Assert.Equal(before + 2, _level.Human.Actors.CountActors("nurse"));
+        }
+
+        [Fact]
+        public void The_cancel_train_node_cancels_the_ordered_train_and_refunds_its_cost()
+        {
+            DayTimeController.ForceHour(8, 0);
+            _level.Human.Resources["military_drafts"] = 30;
+            _level.Human.Resources["food"] = 0;
+            HUDShopResourceElement food = ShopElement("food");
+            food.TryChangePickedCount(1);
+            food.MakeOrder();
+            int arrival = TrainController.GetNextArrivalTime(0, true);
+            Assert.Equal(25, _level.Human.Resources["military_drafts"], 0);
+            J21to25Level.Node<CancelTrainNode>(("dateStart", arrival - 60), ("dateEnd", arrival + 60), ("tracks", 0)).Begin();
+            Assert.Equal(1, TrainController.CanceledTrains);
+            Assert.Equal(30, _level.Human.Resources["military_drafts"], 0);
+            while (DayTimeController.FullDate < arrival + 30)
+            {
+                RunMinutes(10);
+            }
+            Assert.Equal(0, _level.Human.Resources["food"], 3);
+        }
+
+        [Fact]
+        public void The_delay_train_node_moves_the_scheduled_train_back_and_it_comes_later()
+        {
+            DayTimeController.ForceHour(8, 0);
+            _level.Human.Resources["food"] = 0;
+            TrainController.CallToGiveResources(20, 0, "food");
+            int arrival = TrainController.GetNextArrivalTime(0, true);
+            J21to25Level.Node<DelayTrainNode>(("delay", 120), ("tracks", 0), ("dateStart", arrival - 60), ("dateEnd", arrival + 60)).Begin();
+            int delayed = System.Linq.Enumerable.First(TrainController.AllEvents).ArrivalTime;
+            _out.WriteLine("due " + arrival + ", after the delay node " + delayed + ", delayed trains " + TrainController.DelayedTrains);
+            Assert.Equal(1, TrainController.DelayedTrains);
+            Assert.True(delayed >= arrival + 120);
+            while (DayTimeController.FullDate < arrival + 30)
+            {
+                RunMinutes(10);
+            }
+            Assert.Equal(0, _level.Human.Resources["food"], 3);
+            while (DayTimeController.FullDate < delayed + 30)
+            {
+                RunMinutes(10);
+            }
+            Assert.Equal(20, _level.Human.Resources["food"], 3);
+        }
+    }
+}

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using Base;
+using FieldHospital;
+using FSM;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // J27 Level scripts: a level graph from Resources/Levels runs on the FSM runtime through its real nodes.
+    public class J27LevelScriptTests : IDisposable
+    {
+        public J27LevelScriptTests() { PlayerLoop.Reset(); PlayersManager.FlushPlayers(); TempData.Clear(); }
+        public void Dispose() { PlayerLoop.Reset(); PlayersManager.FlushPlayers(); }
+
+        internal static class Scene
+        {
+            // A level's event object (EventObject) with child objects the script shows and hides.
+            public static GameObject EventObject(string name, int children)
+            {
+                GameObject go = new GameObject(name);
+                for (int i = 0; i < children; i++)
+                {
+                    GameObject child = new GameObject(name + "_" + i);
+                    child.transform.SetParent(go.transform);
+                    child.SetActive(false);
+                }
+                go.AddComponent<EventObject>();
+                return go;
+            }
+
+            public static ScriptableParentNode Graph(string name, string json)
+            {
+                ScriptableParentNode graph = ScriptableObject.CreateInstance<ScriptableParentNode>();
+                JsonUtility.FromJsonOverwrite(json, graph);
+                graph.name = name;
+                return graph;
+            }
+
+            // The game's log while the action runs.
+            public static string Log(Action action)
+            {
+                System.IO.TextWriter console = Console.Out;
+                System.IO.StringWriter log = new System.IO.StringWriter();
+                Console.SetOut(log);
+                try { action(); } finally { Console.SetOut(console); }
+                return log.ToString();
+            }
+
+            // The human player as GameManager creates it on a level start (the level scene holds the draft-point quests manager it reads).
+            public static PlayerHuman Player()
+            {
+                if (MonoSingleton<DraftPointQuestsManager>.Instance == null) new GameObject("DraftPointQuests").AddComponent<DraftPointQuestsManager>();
+                PlayerHuman player = new GameObject("Player").AddComponent<PlayerHuman>();
+                player.Initialize("Player", 0, Color.white);
+                PlayersManager.AddPlayer(player);
+                return player;
+            }
+
+            public static bool Shown(GameObject go)
+            {
+                foreach (Transform child in go.transform)
+                {
+                    if (!child.gameObject.activeSelf) return false;
+                }
+                return true;
+            }
+        }
+
+        [Fact]
+        public void Chapter_1_shows_its_intro_for_ten_seconds_then_its_hint_at_thirty()
+        {
+            GameObject intro = Scene.EventObject("Intro_Chapter_1", 2);
+            GameObject hint = Scene.EventObject("Hint_Chapter_1", 1);
+            GameFlowManager flow = new GameObject("GameFlowManager").AddComponent<GameFlowManager>();
+            flow.LoadLevel("Chapter_1");
+
+            Assert.Equal("Chapter_1", TempData.GetString("LastLevel"));
+            Assert.True(Scene.Shown(intro));
+            Assert.False(Scene.Shown(hint));
+            PlayerLoop.RunSeconds(10.5f);
+            Assert.False(Scene.Shown(intro));
+            Assert.False(Scene.Shown(hint));
+            PlayerLoop.RunSeconds(20f);
+            Assert.True(Scene.Shown(hint));
+            Assert.True(TempData.GetFlag("Hint_Chapter_1"));
+        }
+
+        // The cinematic splash of a chapter end: a skip (two presses) raises onSkip, a finished clip raises vidReady.
+        private const string SplashGraph = @"{
+  ""nodes"": [
+    { ""type"": ""LoadSplashNode"", ""name"": ""splash"" },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""skipped"", ""values"": [ { ""key"": ""scenario"", ""value"": ""skipped"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""ready"", ""values"": [ { ""key"": ""scenario"", ""value"": ""ready"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""splash"", ""output"": ""onSkip"", ""to"": ""skipped"", ""input"": ""in"" },
+    { ""from"": ""splash"", ""output"": ""vidReady"", ""to"": ""ready"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""splash"" ]
+}";
+
+        [Fact]
+        public void Splash_node_raises_onSkip_on_the_second_skip_press()
+        {
+            new GameObject("Main Camera").AddComponent<Camera>();
+            string log = Scene.Log(() => NodeThread.GetThread().FireThread(Scene.Graph("Splash", SplashGraph).GetNode()));
+            Assert.DoesNotContain("does not create", log);
+
+            Events.Player.Input.OnSkipCinematic.Invoke();
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            Events.Player.Input.OnSkipCinematic.Invoke();
+            Assert.Equal("skipped", TempData.GetString("LevelToLoad"));
+        }
+
+        [Fact]
+        public void A_link_from_an_output_the_node_never_creates_is_reported_and_the_rest_of_the_graph_runs()
+        {
+            GameObject intro = Scene.EventObject("Intro", 1);
+            string json = SplashGraph.Replace("\"splash\"", "\"mode\"").Replace("LoadSplashNode", "ControllerConditionableNode")
+                .Replace("\"onSkip\"", "\"Keyboard\"").Replace("\"vidReady\"", "\"MouseKB\"");
+            string log = Scene.Log(() => NodeThread.GetThread().FireThread(Scene.Graph("Mislinked", json).GetNode()));
+            Assert.Contains("mode.Keyboard, an output ControllerConditionableNode does not create", log);
+            Assert.Equal("ready", TempData.GetString("LevelToLoad"));
+        }
+
+        // The save containers the level script's state rests on (the level and players containers, which need the whole level scene, are left out).
+        internal class ScriptSaveWorker : GameSaveWorker
+        {
+            public ScriptSaveWorker()
+            {
+                AddContainer(new FSMGameSaveContainer());
+                AddContainer(new ActorsGameSaveContainer());
+                AddContainer(new PlayersGameSaveContainer());
+                AddContainer(new BuildingGameSaveContainer());
+                AddContainer(new BehavioursGameSaveContainer());
+            }
+        }
+
+        [Fact]
+        public void Chapter_1_script_survives_a_save_and_load_mid_way()
+        {
+            ScriptSaveWorker worker = new ScriptSaveWorker();
+            Singleton<GameSave>.Instance.AssignWorker(worker);
+            Scene.Player();
+            Scene.EventObject("Intro_Chapter_1", 2);
+            Scene.EventObject("Hint_Chapter_1", 1);
+            new GameObject("GameFlowManager").AddComponent<GameFlowManager>().LoadLevel("Chapter_1");
+            PlayerLoop.RunSeconds(5f);
+            GameSave.SaveGameState("j27_chapter_1");
+
+            PlayerLoop.Reset();
+            TempData.Clear();
+            PlayersManager.FlushPlayers();
+            Singleton<GameSave>.Instance.AssignWorker(worker);
+            Scene.Player();
+            GameObject intro = Scene.EventObject("Intro_Chapter_1", 2);
+            GameObject hint = Scene.EventObject("Hint_Chapter_1", 1);
+            GameSave.LoadGameState("j27_chapter_1");
+            worker.FindContainer<FSMGameSaveContainer>().LevelToLoad = "Chapter_1";
+            new GameObject("GameFlowManager").AddComponent<GameFlowManager>().LoadLevel("Chapter_1");
+            Assert.False(Scene.Shown(intro));
+            PlayerLoop.Run(3);
+            Assert.False(GameSave.LoadPending);
+            Assert.True(Scene.Shown(intro));
+            PlayerLoop.RunSeconds(5.5f);
+            Assert.False(Scene.Shown(intro));
+            Assert.False(Scene.Shown(hint));
+            PlayerLoop.RunSeconds(20f);
+            Assert.True(Scene.Shown(hint));
+        }
+    }
+}

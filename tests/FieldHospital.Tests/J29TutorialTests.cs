@@ -1,0 +1,244 @@
+using System;
+using Base;
+using FieldHospital;
+using FSM;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // J29 Tutorial: the Tutorial* nodes drive TutorialManager; the flow goes on when the player does what was asked.
+    public class J29TutorialTests : IDisposable
+    {
+        public J29TutorialTests() { PlayerLoop.Reset(); TempData.Clear(); }
+        public void Dispose() { PlayerLoop.Reset(); }
+
+        private const string TutorialGraph = @"{
+  ""nodes"": [
+    { ""type"": ""TutorialShowImageNode"", ""name"": ""welcome"", ""values"": [ { ""key"": ""image"", ""value"": ""Tut_Welcome"" } ] },
+    { ""type"": ""TutorialHUDElementActionNode"", ""name"": ""hide_bars"", ""values"": [ { ""key"": ""EnumValue"", ""value"": ""1"" }, { ""key"": ""MaskEnumValue"", ""value"": ""5"" } ] },
+    { ""type"": ""TutorialFocusControlNode"", ""name"": ""focus_build"", ""values"": [ { ""key"": ""marker"", ""value"": ""build_button"" }, { ""key"": ""prompt"", ""value"": ""tut_build"" } ] },
+    { ""type"": ""TutorialHighlightSelectableNode"", ""name"": ""pick_ward"", ""values"": [ { ""key"": ""marker"", ""value"": ""ward"" }, { ""key"": ""force"", ""value"": ""true"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""done"", ""values"": [ { ""key"": ""scenario"", ""value"": ""done"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""welcome"", ""output"": ""out"", ""to"": ""hide_bars"", ""input"": ""in"" },
+    { ""from"": ""hide_bars"", ""output"": ""out"", ""to"": ""focus_build"", ""input"": ""in"" },
+    { ""from"": ""focus_build"", ""output"": ""out"", ""to"": ""pick_ward"", ""input"": ""in"" },
+    { ""from"": ""pick_ward"", ""output"": ""out"", ""to"": ""done"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""welcome"" ]
+}";
+
+        internal class Scene
+        {
+            public GameObject Welcome, Other, Timeline, Morale, Log, BuildButton, Arrow, Overlay;
+
+            // The level HUD's tutorial objects as the scene holds them.
+            public Scene()
+            {
+                GameObject tutorial = new GameObject("TutorialManager");
+                tutorial.SetActive(false);
+                TutorialManager manager = tutorial.AddComponent<TutorialManager>();
+                Transform togglables = new GameObject("Togglables").transform;
+                Welcome = Child(togglables, "Tut_Welcome");
+                Other = Child(togglables, "Tut_Other");
+                GameObject overlay = new GameObject("Overlay");
+                PlayerLoop.SetField(manager, "overlay", overlay.AddComponent<RectTransform>());
+                PlayerLoop.SetField(manager, "overlayMask", Child(overlay.transform, "Mask").AddComponent<RectTransform>());
+                PlayerLoop.SetField(manager, "overlayImage", overlay.AddComponent<Image>());
+                PlayerLoop.SetField(manager, "togglablesParent", togglables);
+                Overlay = overlay;
+                overlay.SetActive(false);
+                Timeline = new GameObject("Timeline");
+                Timeline.AddComponent<RectTransform>();
+                Morale = new GameObject("MoraleBar");
+                Log = new GameObject("Log");
+                PlayerLoop.SetField(manager, "hudElements", new[]
+                {
+                    Element(TutorialManager.UITogglableCategory.Timeline, Timeline),
+                    Element(TutorialManager.UITogglableCategory.MoraleBar, Morale),
+                    Element(TutorialManager.UITogglableCategory.Log, Log),
+                });
+                tutorial.SetActive(true);
+
+                Arrow = new GameObject("HUDTutorialArrow");
+                Arrow.SetActive(false);
+                HUDTutorialArrow arrow = Arrow.AddComponent<HUDTutorialArrow>();
+                PlayerLoop.SetField(arrow, "arrowTransform", Child(Arrow.transform, "Arrow").AddComponent<RectTransform>());
+                PlayerLoop.SetField(arrow, "arrowImage", Arrow.transform.Find("Arrow").gameObject.AddComponent<Image>());
+                GameObject prompt = Child(Arrow.transform, "Prompt");
+                PlayerLoop.SetField(arrow, "promptParent", prompt.transform);
+                PlayerLoop.SetField(arrow, "promptText", prompt.AddComponent<TextMeshProUGUI>());
+                PlayerLoop.SetField(arrow, "promptImage", Child(prompt.transform, "Image").AddComponent<Image>());
+                Arrow.SetActive(true);
+
+                BuildButton = Button("build_button", true);
+                PlayerAgent.Input.SimpleAcceptDecline.Enable();
+                PlayerLoop.Frame();
+            }
+
+            // The ward plaques of the admission table (the first is the current ward): selectables the tutorial can mark.
+            public static AdmissionWardsSelection[] Wards(params string[] names)
+            {
+                GameObject table = new GameObject("AdmissionTable");
+                table.SetActive(false);
+                AdmissionTableManager manager = table.AddComponent<AdmissionTableManager>();
+                AdmissionWardsSelection[] wards = new AdmissionWardsSelection[names.Length];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    GameObject go = Child(table.transform, names[i]);
+                    go.AddComponent<BoxCollider>();
+                    go.AddComponent<Selection>();
+                    wards[i] = go.AddComponent<AdmissionWardsSelection>();
+                    PlayerLoop.SetField(wards[i], "ward", names[i]);
+                    PlayerLoop.SetField(wards[i], "plaque", Child(go.transform, "Plaque"));
+                    if (i == 0) go.AddComponent<TutorialMarkerSelectable>();
+                }
+                PlayerLoop.SetField(manager, "wards", wards);
+                table.SetActive(true);
+                return wards;
+            }
+
+            public static void Accept()
+            {
+                InputAction accept = PlayerAgent.Input.SimpleAcceptDecline.Get().FindAction("Accept");
+                accept.Trigger();
+                accept.Release();
+            }
+
+            // A HUD button; a marked one carries the tutorial marker of its name.
+            public static GameObject Button(string name, bool marked)
+            {
+                GameObject go = new GameObject(name);
+                go.SetActive(false);
+                go.AddComponent<RectTransform>();
+                go.AddComponent<Button>();
+                go.AddComponent<HUDButtonSolo>();
+                if (marked) go.AddComponent<TutorialMarkerUI>();
+                go.SetActive(true);
+                return go;
+            }
+
+            public static void Click(GameObject button)
+            {
+                button.GetComponent<Button>().onClick.Invoke();
+            }
+
+            private static GameObject Child(Transform parent, string name)
+            {
+                GameObject go = new GameObject(name);
+                go.transform.SetParent(parent);
+                return go;
+            }
+
+            private static TutorialManager.TutorialHUDElement Element(TutorialManager.UITogglableCategory category, GameObject element)
+            {
+                return new TutorialManager.TutorialHUDElement { category = category, element = element };
+            }
+        }
+
+        private static ScriptableParentNode Graph(string name, string json)
+        {
+            ScriptableParentNode graph = ScriptableObject.CreateInstance<ScriptableParentNode>();
+            JsonUtility.FromJsonOverwrite(json, graph);
+            graph.name = name;
+            return graph;
+        }
+
+        [Fact]
+        public void Tutorial_shows_an_image_hides_bars_points_at_a_button_and_waits_for_the_marked_selectable()
+        {
+            Scene scene = new Scene();
+            NodeThread.GetThread().FireThread(Graph("Tutorial", TutorialGraph).GetNode());
+
+            Assert.True(TutorialManager.IsActive);
+            Assert.True(scene.Welcome.activeSelf);
+            Assert.False(scene.Other.activeSelf);
+            Assert.False(TutorialManager.IsControlAvailable(scene.BuildButton));
+            Scene.Accept(); // too soon after the image came up: ignored
+            Assert.True(scene.Welcome.activeSelf);
+
+            PlayerLoop.RunSeconds(0.6f);
+            Scene.Accept();
+            Assert.False(scene.Welcome.activeSelf);
+            Assert.False(scene.Timeline.activeSelf);
+            Assert.False(scene.Morale.activeSelf);
+            Assert.True(scene.Log.activeSelf);
+            Assert.True(TutorialManager.BlockDeactivation);
+            Assert.True(scene.Arrow.activeSelf);
+            Assert.Equal(scene.BuildButton.transform, PlayerLoop.GetField<Transform>(MonoSingleton<HUDTutorialArrow>.Instance, "_lastTarget"));
+
+            PlayerLoop.RunSeconds(0.6f);
+            AdmissionWardsSelection[] wards = Scene.Wards("ward", "other");
+            AdmissionWardsSelection ward = wards[0], other = wards[1];
+            Scene.Accept();
+            Assert.False(scene.Arrow.activeSelf);
+            Assert.True(TutorialManager.IsSelectableAvailable(ward));
+            Assert.False(TutorialManager.IsSelectableAvailable(other));
+
+            PlayerSelection selection = new PlayerSelection(null);
+            selection.Select(other);
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            selection.Select(ward);
+            Assert.Equal("done", TempData.GetString("LevelToLoad"));
+            Assert.True(TutorialManager.IsSelectableAvailable(other));
+        }
+
+        // A HUD step: force the build button, focus the timeline until the script breaks it, then show a marked panel.
+        private const string HudGraph = @"{
+  ""nodes"": [
+    { ""type"": ""TutorialHighlightUIContextNode"", ""name"": ""press_build"", ""values"": [ { ""key"": ""marker"", ""value"": ""build_button"" }, { ""key"": ""pointArrow"", ""value"": ""true"" }, { ""key"": ""force"", ""value"": ""true"" } ] },
+    { ""type"": ""TutorialHUDElementActionNode"", ""name"": ""focus_timeline"", ""values"": [ { ""key"": ""EnumValue"", ""value"": ""2"" }, { ""key"": ""MaskEnumValue"", ""value"": ""1"" } ] },
+    { ""type"": ""TutorialToggleElementsNode"", ""name"": ""show_panel"", ""values"": [ { ""key"": ""marker"", ""value"": ""train_panel"" }, { ""key"": ""state"", ""value"": ""true"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""done"", ""values"": [ { ""key"": ""scenario"", ""value"": ""done"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""press_build"", ""output"": ""out"", ""to"": ""focus_timeline"", ""input"": ""in"" },
+    { ""from"": ""focus_timeline"", ""output"": ""out"", ""to"": ""show_panel"", ""input"": ""in"" },
+    { ""from"": ""show_panel"", ""output"": ""out"", ""to"": ""done"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""press_build"" ]
+}";
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Tutorial_forces_a_HUD_button_focuses_an_element_and_toggles_a_marked_panel(bool tutorialsOption)
+        {
+            GameOptions.SetBoolOption("Tutorials", tutorialsOption);
+            Scene scene = new Scene();
+            GameObject other = Scene.Button("other_button", false);
+            GameObject panel = new GameObject("train_panel");
+            panel.SetActive(false);
+            CanvasGroup panelGroup = panel.AddComponent<CanvasGroup>();
+            panel.AddComponent<TutorialHUDToggler>();
+            panel.SetActive(true);
+            ParentNode graph = Graph("HudTutorial", HudGraph).GetNode();
+            NodeThread thread = NodeThread.GetThread();
+            thread.FireThread(graph);
+
+            Assert.True(TutorialManager.BlocksInputs);
+            Assert.True(scene.Arrow.activeSelf);
+            Assert.True(TutorialManager.IsControlAvailable(scene.BuildButton));
+            Assert.False(TutorialManager.IsControlAvailable(other));
+            Assert.Equal(0f, panelGroup.alpha); // the tutorial hides the HUD parts it marks
+            Scene.Click(other);
+            Assert.False(scene.Overlay.activeSelf);
+
+            Scene.Click(scene.BuildButton);
+            Assert.False(scene.Arrow.activeSelf);
+            Assert.False(TutorialManager.BlocksInputs);
+            Assert.Equal(tutorialsOption, scene.Overlay.activeSelf);
+            Assert.Equal(1f, panelGroup.alpha);
+            Assert.Equal("done", TempData.GetString("LevelToLoad"));
+
+            thread.FireThreadByCustomAction(graph, typeof(TutorialHUDElementActionNode), "Break", false);
+            Assert.False(scene.Overlay.activeSelf);
+        }
+    }
+}

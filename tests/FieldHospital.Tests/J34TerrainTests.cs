@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using FieldHospital;
+using Melravex.Graphic;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // J34 Terrain: the level's terrain manager answers ground heights and digs a crater where a shell lands.
+    public class J34TerrainTests : IDisposable
+    {
+        private readonly TerrainManager _manager;
+
+        public J34TerrainTests()
+        {
+            PlayerLoop.Reset();
+            GameObject go = new GameObject("Terrain");
+            go.SetActive(false);
+            Terrain terrain = go.AddComponent<Terrain>();
+            terrain.terrainData = new TerrainData { heightmapResolution = 65, size = new Vector3(100f, 20f, 100f) };
+            float[,] flat = new float[65, 65];
+            for (int z = 0; z < 65; z++)
+            {
+                for (int x = 0; x < 65; x++)
+                {
+                    flat[z, x] = 0.5f;
+                }
+            }
+            terrain.terrainData.SetHeights(0, 0, flat);
+            _manager = go.AddComponent<TerrainManager>();
+            _manager.deformationWidth = 8;
+            _manager.deformationHeight = 8;
+            _manager.DeformationCurve = AnimationCurve.Linear(0f, -0.1f, 1f, 0f);
+            go.SetActive(true);
+            PlayerLoop.Frame();
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        [Fact]
+        public void A_shell_impact_digs_a_crater_deepest_at_its_centre_and_leaves_the_rest()
+        {
+            Vector3 impact = new Vector3(50f, 0f, 50f);
+            Assert.Equal(10f, TerrainManager.GetHeightAtLoc(impact), 3);
+
+            TerrainManager.DeformHole(impact);
+
+            float centre = TerrainManager.GetHeightAtLoc(impact);
+            float rim = TerrainManager.GetHeightAtLoc(impact + new Vector3(5f, 0f, 0f));
+            Assert.True(centre < 9.5f, "centre " + centre);
+            Assert.True(rim > centre && rim < 10f, "rim " + rim);
+            Assert.Equal(10f, TerrainManager.GetHeightAtLoc(new Vector3(10f, 0f, 10f)), 3);
+
+            // A second shell in the same place deepens the crater.
+            TerrainManager.DeformHole(impact);
+            Assert.True(TerrainManager.GetHeightAtLoc(impact) < centre - 1f);
+        }
+
+        [Fact]
+        public void A_point_off_the_colliders_takes_its_height_from_the_terrain()
+        {
+            Vector3 point = _manager.GetTerrainPoint(new Vector3(20f, 3f, 30f));
+            Assert.Equal(10f, point.y, 3);
+            Assert.Equal(20f, point.x);
+        }
+    
+        [Fact]
+        public void A_road_is_sampled_at_even_steps_along_its_curve_with_its_width_as_normal()
+        {
+            PathGenerator road = new GameObject("Road").AddComponent<PathGenerator>();
+            road.points = new List<PathGenerator.RiverPoint>
+            {
+                new PathGenerator.RiverPoint { position = new Vector2(0f, 0f), tangentLength = 30f, width = 4f },
+                new PathGenerator.RiverPoint { position = new Vector2(60f, 0f), tangentLength = 30f, width = 4f },
+                new PathGenerator.RiverPoint { position = new Vector2(100f, 40f), rotation = 90f, tangentLength = 20f, width = 6f }
+            };
+
+            float length = road.GetPathByDensity(out List<Vector3> positions, out List<Vector3> normals, out List<Vector3> tangents, 5f);
+
+            // 60 m straight, then a bend whose true length is 64.25 m.
+            Assert.InRange(length, 124.1f, 124.4f);
+            Assert.Equal(positions.Count, normals.Count);
+            for (int i = 1; i < positions.Count - 1; i++)
+            {
+                Assert.Equal(5f, Vector3.Distance(positions[i], positions[i - 1]), 0);
+            }
+            Assert.Equal(new Vector3(100f, 40f, 0f), positions[positions.Count - 1]);
+            Assert.Equal(4f, normals[1].magnitude, 2);
+            Assert.Equal(6f, normals[normals.Count - 1].magnitude, 2);
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // J35 Visual states: post-process volumes and their controllers follow what the game raises.
+    public class J35VisualStateTests : IDisposable
+    {
+        public J35VisualStateTests()
+        {
+            PlayerLoop.Reset();
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        [Fact]
+        public void Focusing_a_room_desaturates_the_view_outside_it_and_leaving_restores_it()
+        {
+            GameObject go = new GameObject("Desaturate");
+            Volume volume = go.AddComponent<Volume>();
+            volume.weight = 0f;
+            go.AddComponent<DesaturateOutsideControler>().desaturateVolume = volume;
+
+            Base.Events.Generic.Visual.OnDesaturateViewOn.Invoke(new Vector3(10f, 0f, 20f), 8f);
+            PlayerLoop.RunSeconds(0.25f);
+            Assert.InRange(volume.weight, 0.3f, 0.7f);
+            PlayerLoop.RunSeconds(0.5f);
+            Assert.Equal(1f, volume.weight);
+
+            Base.Events.Generic.Visual.OnDesaturateViewOff.Invoke();
+            PlayerLoop.RunSeconds(1f);
+            Assert.Equal(0f, volume.weight);
+        }
+
+        [Fact]
+        public void The_fog_of_war_lifts_in_a_custom_camera_state_and_returns_on_the_battlefield()
+        {
+            GameObject world = J33TimeWeatherTests.BuildWorld();
+            world.SetActive(true);
+            PlayerLoop.Frame();
+            VolumeProfile sky = PlayerLoop.GetField<Volume>(DayTimeController.Instance, "skyFogVolume").profile;
+            sky.TryGet(out global::FogOfWar fog);
+
+            Base.Events.Generic.Camera.OnCameraCustomStateChange.Invoke("Interior");
+            Assert.False(fog.active);
+            Base.Events.Generic.Camera.OnCameraCustomStateChange.Invoke("");
+            Assert.True(fog.active);
+        }
+    
+        [Fact]
+        public void A_wounded_unit_shows_blood_and_mud_on_its_renderers_and_loses_them_when_clean()
+        {
+            GameObject unit = new GameObject("Soldier");
+            MeshRenderer body = unit.AddComponent<MeshRenderer>();
+            UnitDirt dirt = unit.AddComponent<UnitDirt>();
+            dirt.renderers = new Renderer[] { body };
+
+            dirt.ShowBlood(true);
+            PlayerLoop.Frame();
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            body.GetPropertyBlock(block);
+            Assert.Equal(new Vector4(1f, 0f, 0f, 0f), block.GetVector(Shader.PropertyToID("_DirtOpacity")));
+
+            dirt.ShowMud(true);
+            dirt.ShowBlood(false);
+            PlayerLoop.Frame();
+            body.GetPropertyBlock(block);
+            Assert.Equal(new Vector4(0f, 1f, 0f, 0f), block.GetVector(Shader.PropertyToID("_DirtOpacity")));
+
+            dirt.ShowMud(false);
+            PlayerLoop.Frame();
+            Assert.False(body.HasPropertyBlock());
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using Base;
+using FieldHospital;
+using FMODUnity;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // J36 Audio: the scene's audio manager with its music triggers and 2D sound emitters, as a level scene holds them.
+    public class J36AudioTests : IDisposable
+    {
+        private readonly StudioEventEmitter _calm;
+        private readonly StudioEventEmitter _battle;
+        private readonly StudioEventEmitter _siren;
+        private readonly FMODMusicTrigger _battleTrigger;
+
+        public J36AudioTests()
+        {
+            PlayerLoop.Reset();
+            GameObject root = new GameObject("SceneAudio");
+            root.SetActive(false);
+            SceneAudioManager manager = root.AddComponent<SceneAudioManager>();
+            PlayerLoop.SetField(manager, "musicMinimalDuration", 10f);
+            PlayerLoop.SetField(manager, "musicTriggerDelay", 2f);
+            _calm = Music(root, "Music_Calm", true, out _);
+            _battle = Music(root, "Music_Battle", false, out _battleTrigger);
+            GameObject siren = new GameObject("FB_Siren");
+            siren.transform.SetParent(root.transform);
+            _siren = siren.AddComponent<StudioEventEmitter>();
+            _siren.Event = "event:/SFX/Siren";
+            root.SetActive(true);
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        private static StudioEventEmitter Music(GameObject root, string name, bool isDefault, out FMODMusicTrigger trigger)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(root.transform);
+            trigger = go.AddComponent<FMODMusicTrigger>();
+            PlayerLoop.SetField(trigger, "isDefaultMusic", isDefault);
+            StudioEventEmitter emitter = go.GetComponent<StudioEventEmitter>();
+            emitter.Event = "event:/Music/" + name;
+            return emitter;
+        }
+
+        [Fact]
+        public void Default_music_plays_and_a_zone_switches_it_after_the_minimum_duration()
+        {
+            Assert.True(_calm.IsPlaying());
+
+            SceneAudioManager.TriggerMusic(_battleTrigger);
+            PlayerLoop.RunSeconds(5f);
+            Assert.True(_calm.IsPlaying());
+            Assert.False(_battle.IsPlaying());
+
+            PlayerLoop.RunSeconds(6f);
+            Assert.False(_calm.IsPlaying());
+            Assert.True(_battle.IsPlaying());
+        }
+
+        [Fact]
+        public void Priority_music_silences_the_current_track_and_hands_it_back()
+        {
+            SceneAudioManager.PlayPriorityMusic("Music_Battle");
+            Assert.True(_battle.IsPlaying());
+            Assert.False(_calm.IsPlaying());
+
+            SceneAudioManager.StopPriorityMusic("Music_Calm");
+            Assert.True(_battle.IsPlaying());
+
+            SceneAudioManager.StopPriorityMusic("Music_Battle");
+            Assert.False(_battle.IsPlaying());
+            Assert.True(_calm.IsPlaying());
+        }
+
+        [Fact]
+        public void Two_d_sounds_play_and_stop_by_name_through_the_sound_events()
+        {
+            Base.Events.Generic.Sounds.OnPlay2DSound.Invoke("FB_Siren");
+            Assert.True(_siren.IsPlaying());
+            Base.Events.Generic.Sounds.OnPlay2DSound.Invoke("FB_Unknown");
+            Base.Events.Generic.Sounds.OnStop2DSound.Invoke("FB_Siren");
+            Assert.False(_siren.IsPlaying());
+        }
+    
+        [Fact]
+        public void A_patient_model_voices_a_verse_of_its_injury_when_its_animation_speaks()
+        {
+            VOSoundVerse voice = new GameObject("VO").AddComponent<VOSoundVerse>();
+            GameObject patient = new GameObject("Patient");
+            DummyActor model = patient.AddComponent<DummyActor>();
+            model.voiceType = 1;
+            string[] verses = Singleton<ActorVerseManager>.Instance.GetRandomVerse("chemical", 2, true);
+            model.SetVerses(verses);
+            SFXAnimationEventFH speaker = patient.AddComponent<SFXAnimationEventFH>();
+            speaker.dummyActor = model;
+
+            speaker.Play("VO_Patient");
+            Assert.Contains(voice.CurrentVerse, verses);
+
+            VOSoundVerse.StopDialogue();
+            Assert.Null(voice.CurrentVerse);
+        }
+    }
+}
