@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Base;
+using FieldHospital;
+using Melravex.Vegetation;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    internal static class J31World
+    {
+        public static PlayerHuman Start()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            Debug.unityLogger.logEnabled = true;
+            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" })
+            {
+                Preset(preset);
+            }
+            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
+            PlayerLoop.SetField(generator, "presets", presetList.ToArray());
+            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            foreach (string pool in new[] { "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Medic_A", "Medic_B", "Engineer_A", "Soldier_A", "Soldier_B" })
+            {
+                HumanPrefab(pool);
+            }
+            VehiclePrefab("Ambulance");
+            GameObject dead = new GameObject("DeadBody");
+            dead.SetActive(false);
+            new GameObject("Model").AddComponent<Animator>().transform.SetParent(dead.transform);
+            ObjectPool.RegisterPrefab("DeadBody", dead);
+            ActorModelsContainer models = ScriptableObject.CreateInstance<ActorModelsContainer>();
+            PlayerLoop.SetField(models, "deadModelData", "DeadBody");
+            PlayerLoop.RegisterAsset("ActorModelsContainer", models);
+            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
+            PlayerHuman player = new GameObject("Human").AddComponent<PlayerHuman>();
+            player.Initialize("Human", 0, Color.white);
+            PlayersManager.AddPlayer(player);
+            // Every level has a pharmacy, an engineering depot and the staff lodging: the workers manager looks them up each tick.
+            J31Scene.Place(J31Scene.Building("StaffLodging", "staff_lodging", BehaviourType.RestingPlaceLoop, new Vector3(-20, 0, 60), 4, sceneID: 92));
+            J31Scene.Place(J31Scene.Building("Pharmacy", "pharmacy", BehaviourType.ProductionBuilding, new Vector3(0, 0, 60), sceneID: 90));
+            J31Scene.Place(J31Scene.Building("Depot", "engineering_depot", BehaviourType.ProductionBuilding, new Vector3(20, 0, 60), sceneID: 91));
+            return player;
+        }
+
+        private static readonly List<ActorPreset> presetList = new List<ActorPreset>();
+
+        private static void Preset(string name)
+        {
+            ActorPreset preset = ScriptableObject.CreateInstance<ActorPreset>();
+            preset.name = name;
+            PlayerLoop.SetField(preset, "ageRange", new Vector2Int(20, 40));
+            PlayerLoop.SetField(preset, "icons", new[] { Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero) });
+            PlayerLoop.SetField(preset, "availableNames", new[] { "John", "Arthur" });
+            PlayerLoop.SetField(preset, "availableSurnames", new[] { "Smith", "Brown" });
+            presetList.RemoveAll(p => p == null || p.name == name);
+            presetList.Add(preset);
+        }
+
+        // A vehicle prefab: the vehicle actor, its holder and the driver's seat.
+        public static void VehiclePrefab(string pool)
+        {
+            GameObject go = new GameObject(pool);
+            go.SetActive(false);
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<NavMeshAgent>();
+            go.AddComponent<ActorHolder>();
+            GameObject seat = new GameObject("DriverSeat");
+            seat.transform.SetParent(go.transform);
+            HolderSlot slot = seat.AddComponent<HolderSlot>();
+            PlayerLoop.SetField(slot, "type", SlotType.Worker);
+            PlayerLoop.SetField(slot, "maxCap", 1);
+            go.AddComponent<ActorVehicle>();
+            ObjectPool.RegisterPrefab(pool, go);
+        }
+
+        public static GameObject HumanPrefab(string pool)
+        {
+            GameObject go = new GameObject(pool);
+            go.SetActive(false);
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<NavMeshAgent>();
+            if (pool.StartsWith("Medic"))
+            {
+                go.AddComponent<ActorSideDataMedicTeam>();
+            }
+            else
+            {
+                go.AddComponent<ActorSideDataWorker>();
+            }
+            GameObject model = new GameObject("Model");
+            model.transform.SetParent(go.transform);
+            model.AddComponent<Animator>();
+            go.AddComponent<ActorHuman>();
+            ObjectPool.RegisterPrefab(pool, go);
+            return go;
+        }
+    }
+
+    internal static class J31Scene
+    {
+        public static ActorBuilding Building(string name, string buildingID, BehaviourType loop, Vector3 at, int workerSlots = 2, int sceneID = 1)
+        {
+            GameObject root = new GameObject(name);
+            root.SetActive(false);
+            root.transform.position = at;
+            root.AddComponent<BoxCollider>();
+            root.AddComponent<ActorHolder>();
+            ActorBuilding building = root.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            PlayerLoop.SetField(building, "buildingSceneID", sceneID);
+            PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = loop == BehaviourType.Null ? ActorBuilding.BuildingBehaviour.Type.None : ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop });
+            if (buildingID == "cemetery")
+            {
+                root.AddComponent<ActorSideDataGraveyard>();
+            }
+
+            GameObject roomGo = new GameObject("Room");
+            roomGo.transform.SetParent(root.transform, false);
+            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
+            HolderSlot[] slots = new HolderSlot[workerSlots];
+            for (int i = 0; i < workerSlots; i++)
+            {
+                GameObject slotGo = new GameObject("Slot" + i);
+                slotGo.transform.SetParent(roomGo.transform, false);
+                slotGo.transform.localPosition = new Vector3(i, 0, 0);
+                slots[i] = slotGo.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(slots[i], "type", SlotType.Worker);
+                PlayerLoop.SetField(slots[i], "maxCap", 1);
+                PlayerLoop.SetField(slots[i], "enterDistance", 1f);
+            }
+            PlayerLoop.SetField(room, "buildingID", buildingID);
+            PlayerLoop.SetField(room, "slots", slots);
+            PlayerLoop.SetField(building, "mainRoom", room);
+
+            GameObject doorGo = new GameObject("Door");
+            doorGo.transform.SetParent(root.transform, false);
+            doorGo.transform.localPosition = new Vector3(0, 0, -3);
+            HolderDoor door = doorGo.AddComponent<HolderDoor>();
+            PlayerLoop.SetField(door, "areaSize", new Vector2(2, 2));
+            return building;
+        }
+
+        // GameManager.InitializeLevel: enable the building, then InitializeAutoOwner.
+        public static ActorBuilding Place(ActorBuilding building)
+        {
+            building.gameObject.SetActive(true);
+            building.InitializeAutoOwner();
+            return building;
+        }
+    }
+
+    // The level's artillery pieces: the controller (with its gas controller), one trench area, the camera, the pools.
+    internal static class J31Artillery
+    {
+        public static ArtilleryAttackController Controller(Vector3 areaAt, Vector3 areaSize)
+        {
+            GameObject cam = new GameObject("MainCamera");
+            cam.tag = "MainCamera";
+            cam.AddComponent<Camera>();
+            foreach (string pool in new[] { "Explosion", "MAP_Crater" })
+            {
+                GameObject prefab = new GameObject(pool);
+                prefab.SetActive(false);
+                ObjectPool.RegisterPrefab(pool, prefab);
+            }
+            new GameObject("Vegetation").AddComponent<VegetationSystem>();
+            GameObject areaGo = new GameObject("TrenchArea");
+            areaGo.SetActive(false);
+            areaGo.transform.position = areaAt;
+            BoxCollider box = areaGo.AddComponent<BoxCollider>();
+            box.size = areaSize;
+            ArtilleryArea area = areaGo.AddComponent<ArtilleryArea>();
+            PlayerLoop.SetField(area, "type", ArtilleryArea.ArtilleryAreaType.trenches);
+            PlayerLoop.SetField(area, "affectedArea", box);
+            areaGo.SetActive(true);
+            GameObject go = new GameObject("Artillery");
+            go.SetActive(false);
+            go.AddComponent<GasAttackController>();
+            ArtilleryAttackController controller = go.AddComponent<ArtilleryAttackController>();
+            PlayerLoop.SetField(controller, "missileDelays", new[] { new Vector2(2, 3) });
+            PlayerLoop.SetField(controller, "explosionEffect", "Explosion");
+            PlayerLoop.SetField(controller, "impact", go.AddComponent<FMODUnity.StudioEventEmitter>());
+            PlayerLoop.SetField(controller, "artilleryAreas", new[] { area });
+            go.SetActive(true);
+            return controller;
+        }
+
+        public static int Taken(string pool) => UnityEngine.Object.FindObjectsOfType<PoolableObject>(true).Count(p => p.Taken && p.name.StartsWith(pool));
+    }
+
+    // J31 Combat: artillery strikes an area, makes craters and wounds; enemy assaults and defence; gas.
+    public class J31CombatTests : IDisposable
+    {
+        private readonly PlayerHuman player;
+
+        public J31CombatTests()
+        {
+            player = J31World.Start();
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+        }
+
+        [Fact]
+        public void Artillery_attack_strikes_soldiers_in_the_trenches_makes_craters_and_wounds()
+        {
+            ArtilleryAttackController artillery = J31Artillery.Controller(new Vector3(100, 0, 0), new Vector3(20, 2, 20));
+            ActorHuman a = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            ActorHuman b = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            ActorHuman outside = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            a.transform.position = new Vector3(95, 0, 0);
+            b.transform.position = new Vector3(105, 0, 5);
+            outside.transform.position = new Vector3(-100, 0, 0);
+            player.Metadata["needCombatPower"] = 0;
+            bool finished = false;
+            Action onFinished = () => finished = true;
+            Events.Gameplay.Map.OnArtilleryFinished += onFinished;
+            artillery.InitializeAtrilleryAttack(ArtilleryArea.ArtilleryAreaType.trenches, 10, 20f, 2, 1, 5f);
+            Assert.Equal(1, (int)player.Metadata["artilleryAttack"]);
+            PlayerLoop.RunSeconds(30f);
+            Events.Gameplay.Map.OnArtilleryFinished -= onFinished;
+            foreach (ActorHuman s in new[] { a, b, outside })
+            {
+                Debug.Log("[J31] soldier at " + s.transform.position + " hp " + s.Health + " states " + string.Join(",", s.States.Select(x => x.StateID)));
+            }
+            Debug.Log("[J31] craters " + J31Artillery.Taken("MAP_Crater") + " explosions " + J31Artillery.Taken("Explosion") + " finished " + finished);
+            Assert.True(finished);
+            Assert.True(J31Artillery.Taken("MAP_Crater") >= 2);
+            Assert.True(a.States.Count() > 0 || a.Health == 0);
+            Assert.True(b.States.Count() > 0 || b.Health == 0);
+            Assert.Equal(outside.HealthMax, outside.Health);
+        }
+    }
+}
