@@ -4,6 +4,8 @@ using Base;
 using FieldHospital;
 using UnityEngine;
 using UnityEngine.StandIn;
+using TMPro;
+using UnityEngine.UI;
 using Xunit;
 
 namespace FieldHospital.Tests
@@ -11,21 +13,114 @@ namespace FieldHospital.Tests
     // The global map as the level scene holds it: the manager with a root region and one more region, each with segments.
     internal static class J30Map
     {
-        public static GlobalMapManager Build()
+        public static GlobalMapManager Build(params ActorBuilding[] dummyDestinations)
         {
             GameObject root = new GameObject("GlobalMap");
             root.SetActive(false);
-            Region(root, "Camp", ("Root", true));
-            Region(root, "North", ("Farm", false), ("Mill", false));
+            GlobalMapRegionSegment camp = Region(root, "Camp", Vector3.zero, ("Root", true))[0];
+            GlobalMapRegionSegment[] north = Region(root, "North", new Vector3(0, 0, 1), ("Farm", false), ("Mill", false));
+            Link(camp, north[0]);
+            Link(north[0], north[1]);
             GlobalMapManager manager = root.AddComponent<GlobalMapManager>();
+            Type destination = typeof(GlobalMapManager).GetNestedType("DummyDestination", System.Reflection.BindingFlags.NonPublic);
+            Array destinations = Array.CreateInstance(destination, dummyDestinations.Length);
+            for (int i = 0; i < dummyDestinations.Length; i++)
+            {
+                object d = Activator.CreateInstance(destination);
+                destination.GetField("building").SetValue(d, dummyDestinations[i]);
+                destinations.SetValue(d, i);
+            }
+            PlayerLoop.SetField(manager, "dummyDestinations", destinations);
             root.SetActive(true);
             return manager;
         }
 
-        private static void Region(GameObject map, string name, params (string name, bool root)[] segments)
+        // The level HUD's side quest list with its pooled quest and objective prefabs.
+        public static RectTransform QuestList()
+        {
+            ObjectPool.RegisterPrefab("UI_Quest", QuestPrefab());
+            foreach (string pool in new[] { "UI_QuestObjective", "UI_QuestFailCondition" })
+            {
+                GameObject objective = new GameObject(pool);
+                objective.SetActive(false);
+                HUDQuestObjective hud = objective.AddComponent<HUDQuestObjective>();
+                GameObject name = Child(objective, "Name");
+                name.AddComponent<TextMeshProUGUI>();
+                PlayerLoop.SetField(hud, "objectiveNameText", name.AddComponent<TextFormattable>());
+                PlayerLoop.SetField(hud, "objectiveCompleteObject", Child(objective, "Complete"));
+                PlayerLoop.SetField(hud, "objectiveFailedObject", Child(objective, "Failed"));
+                ObjectPool.RegisterPrefab(pool, objective);
+            }
+            GameObject side = new GameObject("HUDQuests");
+            side.SetActive(false);
+            HUDQuestManager manager = side.AddComponent<HUDQuestManager>();
+            RectTransform list = Child(side, "List").AddComponent<RectTransform>();
+            PlayerLoop.SetField(manager, "questList", list);
+            PlayerLoop.SetField(manager, "questDummyList", Child(side, "Dummies").AddComponent<RectTransform>());
+            PlayerLoop.SetField(manager, "hoverSlide", side.AddComponent<HUDHoverSlide>());
+            side.SetActive(true);
+            return list;
+        }
+
+        private static GameObject QuestPrefab()
+        {
+            GameObject quest = new GameObject("UI_Quest");
+            quest.SetActive(false);
+            quest.AddComponent<RectTransform>();
+            HUDQuest hud = quest.AddComponent<HUDQuest>();
+            hud.QuestDummy = Child(quest, "Dummy");
+            hud.QuestDummy.AddComponent<RectTransform>();
+            PlayerLoop.SetField(hud, "questAnimator", quest.AddComponent<Animator>());
+            foreach (string image in new[] { "questIcon", "questProgress", "questFailProgress", "questTitleImage", "questIconBack" })
+            {
+                PlayerLoop.SetField(hud, image, Child(quest, image).AddComponent<Image>());
+            }
+            foreach (string text in new[] { "questTimeText", "questTimeHiddenText", "questNameText" })
+            {
+                PlayerLoop.SetField(hud, text, Child(quest, text).AddComponent<TextMeshProUGUI>());
+            }
+            GameObject description = Child(quest, "Description");
+            description.AddComponent<TextMeshProUGUI>();
+            PlayerLoop.SetField(hud, "questDescriptionText", description.AddComponent<TextFormattable>());
+            PlayerLoop.SetField(hud, "questDescription", description);
+            PlayerLoop.SetField(hud, "questTitle", Child(quest, "Title"));
+            PlayerLoop.SetField(hud, "questOutcome", new[] { Child(quest, "Success"), Child(quest, "Fail") });
+            GameObject objectives = Child(quest, "Objectives");
+            PlayerLoop.SetField(hud, "questObjectivesBg", objectives.AddComponent<RectTransform>());
+            PlayerLoop.SetField(hud, "questObjectives", objectives.transform);
+            GameObject location = Child(quest, "Location");
+            location.AddComponent<Button>();
+            PlayerLoop.SetField(hud, "questLocationButton", location.AddComponent<HUDButton>());
+            return quest;
+        }
+
+        private static GameObject Child(GameObject parent, string name)
         {
             GameObject go = new GameObject(name);
+            go.transform.SetParent(parent.transform);
+            return go;
+        }
+
+        private static void Link(GlobalMapRegionSegment a, GlobalMapRegionSegment b)
+        {
+            foreach ((GlobalMapRegionSegment from, GlobalMapRegionSegment to) in new[] { (a, b), (b, a) })
+            {
+                var list = (System.Collections.Generic.List<GlobalMapRegionSegment>)typeof(GlobalMapRegionSegment).GetField("neighbors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(from);
+                if (list == null)
+                {
+                    list = new System.Collections.Generic.List<GlobalMapRegionSegment>();
+                    PlayerLoop.SetField(from, "neighbors", list);
+                }
+                list.Add(to);
+            }
+        }
+
+        private static GlobalMapRegionSegment[] Region(GameObject map, string name, Vector3 at, params (string name, bool root)[] segments)
+        {
+            var made = new System.Collections.Generic.List<GlobalMapRegionSegment>();
+            GameObject go = new GameObject(name);
             go.transform.SetParent(map.transform);
+            go.transform.position = at;
             go.AddComponent<BoxCollider>();
             go.AddComponent<GlobalMapRegion>();
             foreach ((string seg, bool isRoot) in segments)
@@ -35,7 +130,10 @@ namespace FieldHospital.Tests
                 s.AddComponent<BoxCollider>();
                 GlobalMapRegionSegment segment = s.AddComponent<GlobalMapRegionSegment>();
                 PlayerLoop.SetField(segment, "isRoot", isRoot);
+                s.transform.position = at + new Vector3(made.Count, 0, 0);
+                made.Add(segment);
             }
+            return made.ToArray();
         }
     }
 
@@ -95,6 +193,38 @@ namespace FieldHospital.Tests
             Assert.False(GlobalMapManager.TryFindDepotIn("North", "Mill", out _));
             Assert.False(GlobalMapManager.TryFindLootIn("North", "Farm", out _));
             PlayerLoop.Run(2);
+        }
+
+        [Fact]
+        public void A_scout_sent_on_a_mission_moves_waits_and_finishes_it()
+        {
+            J31World.HumanPrefab("Scout_A");
+            ActorBuilding tent = J31Scene.Place(J31Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
+            J31Scene.Place(J31Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
+            ActorBuilding spot = J31Scene.Place(J31Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
+            J30Map.QuestList();
+            J30Map.Build(spot);
+            ActorHuman scout = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            PlayerLoop.RunSeconds(2f);
+            string started = null, finished = null;
+            Action<AIBehaviourScout> onStart = b => started = b.Mission;
+            Action<string> onFinish = m => finished = m;
+            Events.Gameplay.Scouting.OnStart += onStart;
+            Events.Gameplay.Scouting.OnFinish += onFinish;
+            GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest("farm_scout", "loc_farm", "desc_farm", 1, false, "North", "Farm", 1));
+            AIBehaviourScoutingLoop loop = GlobalMapManager.Instance.Scouting;
+            Debug.Log("[J30] tent behaviour " + tent.CurrentBehaviour?.Type + ", loop " + (loop != null));
+            loop.SendToMission("farm_scout", scout);
+            for (int s = 0; s < 30 && finished == null; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J30] t=" + (s * 10) + " scout behaviour " + scout.CurrentBehaviour?.Type + " part " + scout.CurrentBehaviour?.CurrentPartName + " in progress " + GlobalMapManager.IsMissionInProgress("farm_scout"));
+            }
+            Events.Gameplay.Scouting.OnStart -= onStart;
+            Events.Gameplay.Scouting.OnFinish -= onFinish;
+            Debug.Log("[J30] OnStart last " + Events.Gameplay.Scouting.OnStart.lastParam?.Mission + ", finished " + GlobalMapManager.IsMissionFinished("farm_scout"));
+            Assert.Equal("farm_scout", started);
+            Assert.Equal("farm_scout", finished);
         }
     }
 }

@@ -89,6 +89,10 @@ namespace FieldHospital.Tests
             {
                 go.AddComponent<ActorSideDataMedicTeam>();
             }
+            else if (pool.StartsWith("Scout"))
+            {
+                go.AddComponent<ActorSideDataScout>();
+            }
             else
             {
                 go.AddComponent<ActorSideDataWorker>();
