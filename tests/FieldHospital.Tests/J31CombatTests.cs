@@ -18,7 +18,7 @@ namespace FieldHospital.Tests
             PlayerLoop.Reset();
             PlayersManager.FlushPlayers();
             Debug.unityLogger.logEnabled = true;
-            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" })
+            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry", "german_infantry" })
             {
                 Preset(preset);
             }
@@ -92,6 +92,18 @@ namespace FieldHospital.Tests
             else if (pool.StartsWith("Scout"))
             {
                 go.AddComponent<ActorSideDataScout>();
+            }
+            else if (pool.Contains("Soldier"))
+            {
+                go.AddComponent<Melravex.Graphic.LineOfFire>();
+                ActorSideDataWeapon weapon = go.AddComponent<ActorSideDataWeapon>();
+                PlayerLoop.SetField(weapon, "weaponName", "Rifle");
+                foreach ((string field, string holder) in new[] { ("shootingWeaponHolder", "shoot"), ("standingWeaponHolder", "hand"), ("runningWeaponHolder", "runningHand") })
+                {
+                    GameObject h = new GameObject(holder);
+                    h.transform.SetParent(go.transform);
+                    PlayerLoop.SetField(weapon, field, h.transform);
+                }
             }
             else
             {
@@ -242,6 +254,54 @@ namespace FieldHospital.Tests
             Assert.True(a.States.Count() > 0 || a.Health == 0);
             Assert.True(b.States.Count() > 0 || b.Health == 0);
             Assert.Equal(outside.HealthMax, outside.Health);
+        }
+
+        [Fact]
+        public void An_enemy_assault_on_unmanned_trenches_spawns_attackers_and_the_defence_is_lost_when_its_time_runs_out()
+        {
+            foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
+            {
+                J31World.HumanPrefab(pool);
+            }
+            GameObject rifle = new GameObject("Rifle");
+            rifle.SetActive(false);
+            GameObject tip = new GameObject("Tip");
+            tip.transform.SetParent(rifle.transform);
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
+            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
+            PlayerEnemy enemy = new GameObject("Enemy").AddComponent<PlayerEnemy>();
+            enemy.Initialize("Enemy", 1, Color.red);
+            PlayersManager.AddPlayer(enemy);
+            enemy.InitializeControllers();
+            foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
+            {
+                new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
+            }
+            ActorBuilding cover = J31Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
+            PlayerLoop.SetField(cover, "autoOwner", 2);
+            J31Scene.Place(cover);
+            int attacks = 0, complete = 0, lost = 0;
+            Action onAttack = () => attacks++, onComplete = () => complete++, onLost = () => lost++;
+            Events.Gameplay.Combat.OnAttack += onAttack;
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            enemy.EnemyController.InitializeAttack(5, 2, 1, 50, 0.5f, false, new System.Collections.Generic.List<string> { "SpawnNorth", "SpawnEast" });
+            var attackers = enemy.Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            Debug.Log("[J31] attackers " + attackers.Count + " at " + string.Join(" ", attackers.Select(a => a.transform.position)) + " dummies " + attackers.Count(a => a.GetParam("DummyAttacker") > 0));
+            for (int s = 0; s < 12 && complete + lost == 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] t=" + (s * 10) + " " + string.Join(" | ", enemy.Actors.GetAllActors().OfType<ActorHuman>().Select(a => a.CurrentBehaviour?.Type + "/" + a.CurrentBehaviour?.CurrentPartName + " hp " + a.Health)));
+            }
+            Events.Gameplay.Combat.OnAttack -= onAttack;
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Debug.Log("[J31] attacks " + attacks + " complete " + complete + " lost " + lost);
+            Assert.Equal(7, attackers.Count);
+            Assert.Equal(1, attacks);
+            Assert.Equal(0, complete);
+            Assert.Equal(1, lost);
         }
     }
 }

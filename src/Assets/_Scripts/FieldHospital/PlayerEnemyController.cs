@@ -443,7 +443,7 @@ namespace FieldHospital
 
 			int previousTimeRemainingAsInt = (int)timeRemaining;
 			timeRemaining -= DayTimeController.TimeFlowDeltaTime;
-			if (previousTimeRemainingAsInt == (int)timeRemaining)
+			if (previousTimeRemainingAsInt == (int)timeRemaining && timeRemaining > 0f)
 				return;
 
 			if (nextStrikeAtPlayer > 0) nextStrikeAtPlayer--;
