@@ -207,6 +207,34 @@ namespace FieldHospital.Tests
             return controller;
         }
 
+        // The gas point prefab: its fog box and its visual effect.
+        public static void GasPointPrefab()
+        {
+            GameObject gas = new GameObject("MAP_GasPoint");
+            gas.SetActive(false);
+            BoxCollider box = gas.AddComponent<BoxCollider>();
+            box.size = new Vector3(50, 5, 50);
+            GasPointEffect effect = gas.AddComponent<GasPointEffect>();
+            effect.effect = gas.AddComponent<UnityEngine.VFX.VisualEffect>();
+            GasPoint point = gas.AddComponent<GasPoint>();
+            PlayerLoop.SetField(point, "affectedArea", box);
+            PlayerLoop.SetField(point, "gasEffect", effect);
+            ObjectPool.RegisterPrefab("MAP_GasPoint", gas);
+        }
+
+        // The enemy and the dummy players GameManager adds after the human one.
+        public static PlayerEnemy OtherPlayers()
+        {
+            PlayerEnemy enemy = new GameObject("Enemy").AddComponent<PlayerEnemy>();
+            enemy.Initialize("Enemy", 1, Color.red);
+            PlayersManager.AddPlayer(enemy);
+            enemy.InitializeControllers();
+            PlayerDummy dummy = new GameObject("Dummy").AddComponent<PlayerDummy>();
+            dummy.Initialize("Dummy", 2, Color.gray);
+            PlayersManager.AddPlayer(dummy);
+            return enemy;
+        }
+
         public static int Taken(string pool) => UnityEngine.Object.FindObjectsOfType<PoolableObject>(true).Count(p => p.Taken && p.name.StartsWith(pool));
     }
 
@@ -270,10 +298,7 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
             ObjectPool.RegisterPrefab("Rifle", rifle);
             new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
-            PlayerEnemy enemy = new GameObject("Enemy").AddComponent<PlayerEnemy>();
-            enemy.Initialize("Enemy", 1, Color.red);
-            PlayersManager.AddPlayer(enemy);
-            enemy.InitializeControllers();
+            PlayerEnemy enemy = J31Artillery.OtherPlayers();
             foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
             {
                 new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
@@ -302,6 +327,33 @@ namespace FieldHospital.Tests
             Assert.Equal(1, attacks);
             Assert.Equal(0, complete);
             Assert.Equal(1, lost);
+        }
+    
+        [Fact]
+        public void A_gas_attack_fires_gas_shells_whose_fog_wounds_the_soldiers_in_it_and_then_ends()
+        {
+            J31Artillery.Controller(new Vector3(100, 0, 0), new Vector3(20, 2, 20));
+            J31Artillery.GasPointPrefab();
+            J31Artillery.OtherPlayers();
+            ActorHuman a = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            ActorHuman b = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            a.transform.position = new Vector3(95, 0, 0);
+            b.transform.position = new Vector3(105, 0, 5);
+            int finished = 0;
+            Action onFinished = () => finished++;
+            Events.Gameplay.Map.OnGasAttackFinished += onFinished;
+            GasAttackController.InitializeAttack(ArtilleryArea.ArtilleryAreaType.trenches, new WoundedWeights(), 10, false, 40f, 15f, 20f, 2, 2);
+            Assert.True(GasAttackController.IsAttackInProgress);
+            Assert.Equal(1, (int)player.Metadata["gasAttack"]);
+            for (int s = 0; s < 6; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] gas t=" + (s * 10) + " points " + J31Artillery.Taken("MAP_GasPoint") + " in progress " + GasAttackController.IsAttackInProgress + " a " + string.Join(",", a.States.Select(x => x.StateID)) + " b " + string.Join(",", b.States.Select(x => x.StateID)));
+            }
+            Events.Gameplay.Map.OnGasAttackFinished -= onFinished;
+            Assert.Equal(1, finished);
+            Assert.False(GasAttackController.IsAttackInProgress);
+            Assert.True(a.States.Any() && b.States.Any());
         }
     }
 }

@@ -196,7 +196,10 @@ namespace UnityEngine
             Component c;
             try
             {
-                c = (Component)Activator.CreateInstance(componentType, true);
+                // Unity builds a component without a parameterless constructor without running one.
+                c = componentType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null
+                    ? (Component)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(componentType)
+                    : (Component)Activator.CreateInstance(componentType, true);
             }
             catch (TargetInvocationException e)
             {
