@@ -354,6 +354,10 @@ namespace FieldHospital.Tests
             Assert.Equal(1, finished);
             Assert.False(GasAttackController.IsAttackInProgress);
             Assert.True(a.States.Any() && b.States.Any());
+            // A gas shell after the attack ended (a later barrage's stray) no longer feeds the finished attack's fog.
+            Events.Gameplay.Map.OnArtilleryStrike.Invoke(new Vector3(100, 0, 0), null, 0, ArtilleryAttackController.StrikeType.gasPoint);
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(0, J31Artillery.Taken("MAP_GasPoint"));
         }
     }
 }

@@ -88,6 +88,7 @@ namespace FieldHospital
 			{
 				if (_attacks[i].ShouldBeFinished)
 				{
+					_attacks[i].AttackFinished();
 					_attacks.RemoveAt(i);
 
 					if (_attacks.Count == 0)
