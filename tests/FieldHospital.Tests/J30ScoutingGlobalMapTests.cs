@@ -196,35 +196,41 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_scout_sent_on_a_mission_moves_waits_and_finishes_it()
+        public void Scouts_sent_on_missions_move_wait_and_finish_them_and_a_blocked_scout_keeps_its_mission()
         {
             J31World.HumanPrefab("Scout_A");
-            ActorBuilding tent = J31Scene.Place(J31Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
+            J31Scene.Place(J31Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
             J31Scene.Place(J31Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
             ActorBuilding spot = J31Scene.Place(J31Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
             J30Map.QuestList();
             J30Map.Build(spot);
-            ActorHuman scout = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
             PlayerLoop.RunSeconds(2f);
-            string started = null, finished = null;
-            Action<AIBehaviourScout> onStart = b => started = b.Mission;
-            Action<string> onFinish = m => finished = m;
+            var started = new System.Collections.Generic.List<string>();
+            var finished = new System.Collections.Generic.List<string>();
+            Action<AIBehaviourScout> onStart = b => started.Add(b.Mission);
+            Action<string> onFinish = m => finished.Add(m);
             Events.Gameplay.Scouting.OnStart += onStart;
             Events.Gameplay.Scouting.OnFinish += onFinish;
             GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest("farm_scout", "loc_farm", "desc_farm", 1, false, "North", "Farm", 1));
+            GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest("mill_scout", "loc_mill", "desc_mill", 1, false, "North", "Mill", 20));
             AIBehaviourScoutingLoop loop = GlobalMapManager.Instance.Scouting;
-            Debug.Log("[J30] tent behaviour " + tent.CurrentBehaviour?.Type + ", loop " + (loop != null));
-            loop.SendToMission("farm_scout", scout);
-            for (int s = 0; s < 30 && finished == null; s++)
+            loop.SendToMission("farm_scout", first);
+            loop.SendToMission("mill_scout", second, cancelBlocked: true);
+            loop.SendToMission("farm_scout", second); // the blocked scout can't be taken off its mission
+            Assert.Equal(new[] { "farm_scout", "mill_scout" }, started);
+            Assert.Equal("mill_scout", second.GetSideData<ActorSideDataScout>().CurrentMission);
+            for (int s = 0; s < 30 && finished.Count < 2; s++)
             {
                 PlayerLoop.RunSeconds(10f);
-                Debug.Log("[J30] t=" + (s * 10) + " scout behaviour " + scout.CurrentBehaviour?.Type + " part " + scout.CurrentBehaviour?.CurrentPartName + " in progress " + GlobalMapManager.IsMissionInProgress("farm_scout"));
+                Debug.Log("[J30] t=" + (s * 10) + " first " + first.CurrentBehaviour?.Type + "/" + first.CurrentBehaviour?.CurrentPartName + ", second " + second.CurrentBehaviour?.Type + "/" + second.CurrentBehaviour?.CurrentPartName + "; finished " + string.Join(",", finished));
             }
             Events.Gameplay.Scouting.OnStart -= onStart;
             Events.Gameplay.Scouting.OnFinish -= onFinish;
-            Debug.Log("[J30] OnStart last " + Events.Gameplay.Scouting.OnStart.lastParam?.Mission + ", finished " + GlobalMapManager.IsMissionFinished("farm_scout"));
-            Assert.Equal("farm_scout", started);
-            Assert.Equal("farm_scout", finished);
+            Assert.Equal(new[] { "farm_scout", "mill_scout" }, finished);
+            Assert.True(GlobalMapManager.IsMissionFinished("farm_scout") && GlobalMapManager.IsMissionFinished("mill_scout"));
+            Assert.False(second.GetSideData<ActorSideDataScout>().Uncancellable);
         }
     }
 }
