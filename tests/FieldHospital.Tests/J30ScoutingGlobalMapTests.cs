@@ -4,6 +4,7 @@ using Base;
 using FieldHospital;
 using UnityEngine;
 using UnityEngine.StandIn;
+using FSM;
 using TMPro;
 using UnityEngine.UI;
 using Xunit;
@@ -231,6 +232,53 @@ namespace FieldHospital.Tests
             Assert.Equal(new[] { "farm_scout", "mill_scout" }, finished);
             Assert.True(GlobalMapManager.IsMissionFinished("farm_scout") && GlobalMapManager.IsMissionFinished("mill_scout"));
             Assert.False(second.GetSideData<ActorSideDataScout>().Uncancellable);
+        }
+
+        // A level graph: a scout node unlocks a mission; when the squad reaches it, the squad gets scouts and dogs (more than allowed: clamped).
+        private const string ScoutGraph = @"{
+  ""nodes"": [
+    { ""type"": ""ScoutQuestNode"", ""name"": ""farm_q"", ""values"": [ { ""key"": ""title"", ""value"": ""loc_farm"" }, { ""key"": ""description"", ""value"": ""desc_farm"" }, { ""key"": ""minScouts"", ""value"": ""1"" }, { ""key"": ""region"", ""value"": ""North"" }, { ""key"": ""segment"", ""value"": ""Farm"" } ] },
+    { ""type"": ""SetSquadScoutCountNode"", ""name"": ""more_scouts"", ""values"": [ { ""key"": ""EnumValue"", ""value"": ""0"" }, { ""key"": ""count"", ""value"": ""9"" } ] },
+    { ""type"": ""SetSquadDogCountNode"", ""name"": ""dogs"", ""values"": [ { ""key"": ""EnumValue"", ""value"": ""1"" }, { ""key"": ""count"", ""value"": ""1"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""farm_q"", ""output"": ""OnDestinationReached"", ""to"": ""more_scouts"", ""input"": ""in"" },
+    { ""from"": ""more_scouts"", ""output"": ""out"", ""to"": ""dogs"", ""input"": ""in"" },
+    { ""from"": ""farm_q"", ""output"": """", ""to"": ""more_scouts"", ""input"": ""squad"" },
+    { ""from"": ""farm_q"", ""output"": """", ""to"": ""dogs"", ""input"": ""squad"" }
+  ],
+  ""start"": [ ""farm_q"" ]
+}";
+
+        [Fact]
+        public void A_scout_node_unlocks_its_mission_and_when_the_squad_reaches_it_the_squad_counts_change()
+        {
+            J31World.HumanPrefab("Scout_A");
+            J31Scene.Place(J31Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
+            J31Scene.Place(J31Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
+            ActorBuilding spot = J31Scene.Place(J31Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
+            J30Map.QuestList();
+            J30Map.Build(spot);
+            ActorHuman scout = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            PlayerLoop.RunSeconds(2f);
+            ScriptableParentNode graph = ScriptableObject.CreateInstance<ScriptableParentNode>();
+            JsonUtility.FromJsonOverwrite(ScoutGraph, graph);
+            graph.name = "J30Scouting";
+            ParentNode node = graph.GetNode();
+            NodeThread.GetThread().FireThreadByName(node, "farm_q");
+            string mission = GlobalMapManager.GetUnlockedMissions().Single().id;
+            Debug.Log("[J30] node unlocked " + mission + " in " + GlobalMapManager.GetMissionDetails(mission).region + "/" + GlobalMapManager.GetMissionDetails(mission).segment + "; scouts " + scout.GetParam("ScoutsCount") + " dogs " + scout.GetParam("DogsCount"));
+            Assert.Equal("Farm", GlobalMapManager.GetMissionDetails(mission).segment);
+            GlobalMapManager.Instance.Scouting.SendToMission(mission, scout);
+            for (int s = 0; s < 20 && !GlobalMapManager.IsMissionFinished(mission); s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+            }
+            PlayerLoop.RunSeconds(1f);
+            Debug.Log("[J30] finished " + GlobalMapManager.IsMissionFinished(mission) + "; scouts " + scout.GetParam("ScoutsCount") + " dogs " + scout.GetParam("DogsCount"));
+            Assert.True(GlobalMapManager.IsMissionFinished(mission));
+            Assert.Equal(GameData.Etc.scouting.max_scout_count_int, (int)scout.GetParam("ScoutsCount"));
+            Assert.Equal(1, (int)scout.GetParam("DogsCount"));
         }
     }
 }
