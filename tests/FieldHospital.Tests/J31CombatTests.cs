@@ -279,6 +279,9 @@ namespace FieldHospital.Tests
             Debug.Log("[J31] craters " + J31Artillery.Taken("MAP_Crater") + " explosions " + J31Artillery.Taken("Explosion") + " finished " + finished);
             Assert.True(finished);
             Assert.True(J31Artillery.Taken("MAP_Crater") >= 2);
+            // Each impact queues its circle of vegetation to hide.
+            int hidden = new[] { "objectsToHide", "objectsToHidePending" }.Sum(f => ((System.Collections.IDictionary)typeof(VegetationSystem).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(VegetationSystem.Instance)).Count);
+            Assert.Equal(J31Artillery.Taken("MAP_Crater"), hidden);
             Assert.True(a.States.Count() > 0 || a.Health == 0);
             Assert.True(b.States.Count() > 0 || b.Health == 0);
             Assert.Equal(outside.HealthMax, outside.Health);
