@@ -285,6 +285,13 @@ namespace FieldHospital.Tests
             Assert.True(a.States.Count() > 0 || a.Health == 0);
             Assert.True(b.States.Count() > 0 || b.Health == 0);
             Assert.Equal(outside.HealthMax, outside.Health);
+            // A strike from a cannon the level has no delay or sound for still lands, after the default delay.
+            int craters = J31Artillery.Taken("MAP_Crater");
+            Events.Gameplay.Map.OnArtilleryStrike.Invoke(new Vector3(50, 0, 50), null, 5, ArtilleryAttackController.StrikeType.strike);
+            PlayerLoop.RunSeconds(9f);
+            Assert.Equal(craters, J31Artillery.Taken("MAP_Crater"));
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(craters + 1, J31Artillery.Taken("MAP_Crater"));
         }
 
         [Fact]
