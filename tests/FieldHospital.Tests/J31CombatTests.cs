@@ -18,7 +18,7 @@ namespace FieldHospital.Tests
             PlayerLoop.Reset();
             PlayersManager.FlushPlayers();
             Debug.unityLogger.logEnabled = true;
-            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" })
+            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry", "german_infantry" })
             {
                 Preset(preset);
             }
@@ -88,6 +88,22 @@ namespace FieldHospital.Tests
             if (pool.StartsWith("Medic"))
             {
                 go.AddComponent<ActorSideDataMedicTeam>();
+            }
+            else if (pool.StartsWith("Scout"))
+            {
+                go.AddComponent<ActorSideDataScout>();
+            }
+            else if (pool.Contains("Soldier"))
+            {
+                go.AddComponent<Melravex.Graphic.LineOfFire>();
+                ActorSideDataWeapon weapon = go.AddComponent<ActorSideDataWeapon>();
+                PlayerLoop.SetField(weapon, "weaponName", "Rifle");
+                foreach ((string field, string holder) in new[] { ("shootingWeaponHolder", "shoot"), ("standingWeaponHolder", "hand"), ("runningWeaponHolder", "runningHand") })
+                {
+                    GameObject h = new GameObject(holder);
+                    h.transform.SetParent(go.transform);
+                    PlayerLoop.SetField(weapon, field, h.transform);
+                }
             }
             else
             {
@@ -191,6 +207,34 @@ namespace FieldHospital.Tests
             return controller;
         }
 
+        // The gas point prefab: its fog box and its visual effect.
+        public static void GasPointPrefab()
+        {
+            GameObject gas = new GameObject("MAP_GasPoint");
+            gas.SetActive(false);
+            BoxCollider box = gas.AddComponent<BoxCollider>();
+            box.size = new Vector3(50, 5, 50);
+            GasPointEffect effect = gas.AddComponent<GasPointEffect>();
+            effect.effect = gas.AddComponent<UnityEngine.VFX.VisualEffect>();
+            GasPoint point = gas.AddComponent<GasPoint>();
+            PlayerLoop.SetField(point, "affectedArea", box);
+            PlayerLoop.SetField(point, "gasEffect", effect);
+            ObjectPool.RegisterPrefab("MAP_GasPoint", gas);
+        }
+
+        // The enemy and the dummy players GameManager adds after the human one.
+        public static PlayerEnemy OtherPlayers()
+        {
+            PlayerEnemy enemy = new GameObject("Enemy").AddComponent<PlayerEnemy>();
+            enemy.Initialize("Enemy", 1, Color.red);
+            PlayersManager.AddPlayer(enemy);
+            enemy.InitializeControllers();
+            PlayerDummy dummy = new GameObject("Dummy").AddComponent<PlayerDummy>();
+            dummy.Initialize("Dummy", 2, Color.gray);
+            PlayersManager.AddPlayer(dummy);
+            return enemy;
+        }
+
         public static int Taken(string pool) => UnityEngine.Object.FindObjectsOfType<PoolableObject>(true).Count(p => p.Taken && p.name.StartsWith(pool));
     }
 
@@ -235,9 +279,95 @@ namespace FieldHospital.Tests
             Debug.Log("[J31] craters " + J31Artillery.Taken("MAP_Crater") + " explosions " + J31Artillery.Taken("Explosion") + " finished " + finished);
             Assert.True(finished);
             Assert.True(J31Artillery.Taken("MAP_Crater") >= 2);
+            // Each impact queues its circle of vegetation to hide.
+            int hidden = new[] { "objectsToHide", "objectsToHidePending" }.Sum(f => ((System.Collections.IDictionary)typeof(VegetationSystem).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(VegetationSystem.Instance)).Count);
+            Assert.Equal(J31Artillery.Taken("MAP_Crater"), hidden);
             Assert.True(a.States.Count() > 0 || a.Health == 0);
             Assert.True(b.States.Count() > 0 || b.Health == 0);
             Assert.Equal(outside.HealthMax, outside.Health);
+            // A strike from a cannon the level has no delay or sound for still lands, after the default delay.
+            int craters = J31Artillery.Taken("MAP_Crater");
+            Events.Gameplay.Map.OnArtilleryStrike.Invoke(new Vector3(50, 0, 50), null, 5, ArtilleryAttackController.StrikeType.strike);
+            PlayerLoop.RunSeconds(9f);
+            Assert.Equal(craters, J31Artillery.Taken("MAP_Crater"));
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(craters + 1, J31Artillery.Taken("MAP_Crater"));
+        }
+
+        [Fact]
+        public void An_enemy_assault_on_unmanned_trenches_spawns_attackers_and_the_defence_is_lost_when_its_time_runs_out()
+        {
+            foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
+            {
+                J31World.HumanPrefab(pool);
+            }
+            GameObject rifle = new GameObject("Rifle");
+            rifle.SetActive(false);
+            GameObject tip = new GameObject("Tip");
+            tip.transform.SetParent(rifle.transform);
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
+            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
+            PlayerEnemy enemy = J31Artillery.OtherPlayers();
+            foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
+            {
+                new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
+            }
+            ActorBuilding cover = J31Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
+            PlayerLoop.SetField(cover, "autoOwner", 2);
+            J31Scene.Place(cover);
+            int attacks = 0, complete = 0, lost = 0;
+            Action onAttack = () => attacks++, onComplete = () => complete++, onLost = () => lost++;
+            Events.Gameplay.Combat.OnAttack += onAttack;
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            enemy.EnemyController.InitializeAttack(5, 2, 1, 50, 0.5f, false, new System.Collections.Generic.List<string> { "SpawnNorth", "SpawnEast" });
+            var attackers = enemy.Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            Debug.Log("[J31] attackers " + attackers.Count + " at " + string.Join(" ", attackers.Select(a => a.transform.position)) + " dummies " + attackers.Count(a => a.GetParam("DummyAttacker") > 0));
+            for (int s = 0; s < 12 && complete + lost == 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] t=" + (s * 10) + " " + string.Join(" | ", enemy.Actors.GetAllActors().OfType<ActorHuman>().Select(a => a.CurrentBehaviour?.Type + "/" + a.CurrentBehaviour?.CurrentPartName + " hp " + a.Health)));
+            }
+            Events.Gameplay.Combat.OnAttack -= onAttack;
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Debug.Log("[J31] attacks " + attacks + " complete " + complete + " lost " + lost);
+            Assert.Equal(7, attackers.Count);
+            Assert.Equal(1, attacks);
+            Assert.Equal(0, complete);
+            Assert.Equal(1, lost);
+        }
+    
+        [Fact]
+        public void A_gas_attack_fires_gas_shells_whose_fog_wounds_the_soldiers_in_it_and_then_ends()
+        {
+            J31Artillery.Controller(new Vector3(100, 0, 0), new Vector3(20, 2, 20));
+            J31Artillery.GasPointPrefab();
+            J31Artillery.OtherPlayers();
+            ActorHuman a = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            ActorHuman b = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            a.transform.position = new Vector3(95, 0, 0);
+            b.transform.position = new Vector3(105, 0, 5);
+            int finished = 0;
+            Action onFinished = () => finished++;
+            Events.Gameplay.Map.OnGasAttackFinished += onFinished;
+            GasAttackController.InitializeAttack(ArtilleryArea.ArtilleryAreaType.trenches, new WoundedWeights(), 10, false, 40f, 15f, 20f, 2, 2);
+            Assert.True(GasAttackController.IsAttackInProgress);
+            Assert.Equal(1, (int)player.Metadata["gasAttack"]);
+            for (int s = 0; s < 6; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] gas t=" + (s * 10) + " points " + J31Artillery.Taken("MAP_GasPoint") + " in progress " + GasAttackController.IsAttackInProgress + " a " + string.Join(",", a.States.Select(x => x.StateID)) + " b " + string.Join(",", b.States.Select(x => x.StateID)));
+            }
+            Events.Gameplay.Map.OnGasAttackFinished -= onFinished;
+            Assert.Equal(1, finished);
+            Assert.False(GasAttackController.IsAttackInProgress);
+            Assert.True(a.States.Any() && b.States.Any());
+            // A gas shell after the attack ended (a later barrage's stray) no longer feeds the finished attack's fog.
+            Events.Gameplay.Map.OnArtilleryStrike.Invoke(new Vector3(100, 0, 0), null, 0, ArtilleryAttackController.StrikeType.gasPoint);
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(0, J31Artillery.Taken("MAP_GasPoint"));
         }
     }
 }
