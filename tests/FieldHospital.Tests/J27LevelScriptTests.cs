@@ -171,5 +171,71 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(20f);
             Assert.True(Scene.Shown(hint));
         }
+
+        // A quest node with two success conditions linked into its one "conditions" port.
+        private const string TwoConditionQuest = @"{
+  ""nodes"": [
+    { ""type"": ""QuestNode"", ""name"": ""Q_Two"" },
+    { ""type"": ""TriggerNode"", ""name"": ""three_minutes"", ""values"": [ { ""key"": ""TriggerType"", ""value"": ""14"" }, { ""key"": ""count"", ""value"": ""3"" } ] },
+    { ""type"": ""TriggerNode"", ""name"": ""five_minutes"", ""values"": [ { ""key"": ""TriggerType"", ""value"": ""14"" }, { ""key"": ""count"", ""value"": ""5"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""three_minutes"", ""output"": """", ""to"": ""Q_Two"", ""input"": ""conditions"" },
+    { ""from"": ""five_minutes"", ""output"": """", ""to"": ""Q_Two"", ""input"": ""conditions"" }
+  ],
+  ""start"": [ ""Q_Two"" ]
+}";
+
+        [Fact]
+        public void Several_links_into_one_port_reach_the_node_as_one_condition_each()
+        {
+            J28EventsQuestsTests.Scene.Event("J27_Two", "J27Level", Scene.Graph("J27_Two", TwoConditionQuest),
+                J28EventsQuestsTests.Scene.Trigger(GameEvent.TriggerType.OnTime, ("hour", 8, null), ("minute", 0, null)));
+            GameFlowManager flow = J28EventsQuestsTests.Scene.Level("J27Level", Scene.Graph("J27Level", @"{ ""nodes"": [] }"));
+
+            J28EventsQuestsTests.Scene.Minutes(8, 0, 1);
+            flow.GetQuestDataForSave(out LevelGameSaveContainer.QuestData[] saved);
+            Assert.Equal(2, Array.Find(saved, d => d.qst == "Q_Two").prg.Length);
+        }
+
+        // A node that waits for a pad button: B (Cancel) goes on to the next node.
+        private const string WaitForCancel = @"{
+  ""nodes"": [
+    { ""type"": ""OnGamepadInputActionNode"", ""name"": ""wait_b"", ""values"": [ { ""key"": ""EnumValue"", ""value"": ""1"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""next"", ""values"": [ { ""key"": ""scenario"", ""value"": ""pressed"" } ] }
+  ],
+  ""links"": [ { ""from"": ""wait_b"", ""output"": ""out"", ""to"": ""next"", ""input"": ""in"" } ],
+  ""start"": [ ""wait_b"" ]
+}";
+
+        private static void Press(string actionName)
+        {
+            UnityEngine.InputSystem.InputAction action = new UnityEngine.InputSystem.InputAction(actionName);
+            action.performed += context => Events.UI.Input.OnAction.Invoke(actionName, context);
+            action.Enable();
+            action.Trigger();
+            action.Release();
+        }
+
+        [Fact]
+        public void A_waiting_node_goes_on_only_on_its_own_input_and_a_forced_end_stops_the_thread()
+        {
+            NodeThread waiting = NodeThread.GetThread();
+            waiting.FireThread(Scene.Graph("WaitB", WaitForCancel).GetNode());
+            Press("Action");
+            PlayerLoop.Frame();
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            Press("Cancel");
+            Assert.Equal("pressed", TempData.GetString("LevelToLoad"));
+
+            TempData.Clear();
+            NodeThread stopped = NodeThread.GetThread();
+            stopped.FireThread(Scene.Graph("WaitB", WaitForCancel).GetNode());
+            Assert.Contains(stopped, NodeTicker.Instance.ActiveThreads);
+            stopped.ForceEndThread(true);
+            Press("Cancel");
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            Assert.DoesNotContain(stopped, NodeTicker.Instance.ActiveThreads);
+        }
     }
 }
