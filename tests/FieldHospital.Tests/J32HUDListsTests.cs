@@ -88,5 +88,105 @@ namespace FieldHospital.Tests
             Assert.False(doctorIcon.Poolable.Taken);
             Assert.Same(nurseIcon, icons.FindHandle(nurse));
         }
+            private static TextLocalised Localised(string name, Transform parent)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent);
+            go.AddComponent<TMPro.TextMeshProUGUI>();
+            return go.AddComponent<TextLocalised>();
+        }
+
+        // A compendium page as the prefab holds it: header, key, main text and an image.
+        private static HUDCompendiumEntry Entry(string key, Transform parent)
+        {
+            GameObject go = J07Rig.Inactive(key, parent);
+            go.AddComponent<RectTransform>();
+            HUDCompendiumEntry entry = go.AddComponent<HUDCompendiumEntry>();
+            PlayerLoop.SetField(entry, "header", Localised("Header", go.transform));
+            PlayerLoop.SetField(entry, "entryKey", key);
+            PlayerLoop.SetField(entry, "mainContent", key + "_desc");
+            Sprite sprite = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
+            sprite.name = key;
+            PlayerLoop.SetField(entry, "contentImage", sprite);
+            return entry;
+        }
+
+        [Fact]
+        public void A_stacked_compendium_popup_opens_its_entries_pages_on_and_closes_with_all_of_them()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            HUDCompendiumDescription popup = J07Rig.View<HUDCompendiumDescription>("CompendiumPopup", hud.transform);
+            Transform t = popup.transform;
+            GameObject gfx = new GameObject("Gfx", typeof(RectTransform));
+            gfx.transform.SetParent(t);
+            PlayerLoop.SetField(popup, "gfxParent", gfx);
+            PlayerLoop.SetField(popup, "image", new GameObject("Image", typeof(RectTransform)).AddComponent<Image>());
+            PlayerLoop.SetField(popup, "videoImage", new GameObject("Video", typeof(RectTransform)).AddComponent<RawImage>());
+            PlayerLoop.SetField(popup, "videoPlayer", new GameObject("VideoPlayer").AddComponent<UnityEngine.Video.VideoPlayer>());
+            TextLocalised header = Localised("EntryHeader", t);
+            TextLocalised content = Localised("MainContent", t);
+            PlayerLoop.SetField(popup, "entryHeader", header);
+            PlayerLoop.SetField(popup, "mainContent", content);
+            GameObject sub = new GameObject("Subcontent", typeof(RectTransform));
+            sub.transform.SetParent(t);
+            HUDCompendiumSubconent subcontent = sub.AddComponent<HUDCompendiumSubconent>();
+            PlayerLoop.SetField(subcontent, "text", Localised("Text", sub.transform));
+            PlayerLoop.SetField(popup, "subcontent", subcontent);
+            PlayerLoop.SetField(popup, "contentRect", (RectTransform)sub.transform);
+            GameObject scroll = new GameObject("Scroll", typeof(RectTransform));
+            scroll.transform.SetParent(t);
+            PlayerLoop.SetField(popup, "descriptionScroll", scroll.AddComponent<ScrollRect>());
+            GameObject[] buttons = new GameObject[5];
+            string[] names = { "listButtons", "closeButtons", "nextButton", "previousButton", "backgroundLocker" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                buttons[i] = new GameObject(names[i]);
+                buttons[i].transform.SetParent(t);
+                PlayerLoop.SetField(popup, names[i], buttons[i]);
+            }
+            PlayerLoop.SetField(popup, "skipFill", new GameObject("SkipFill").AddComponent<Image>());
+            GameObject skip = new GameObject("Skip");
+            skip.AddComponent<Button>();
+            PlayerLoop.SetField(popup, "skipButton", skip.AddComponent<HUDButton>());
+            HUDCompendiumEntry triage = Entry("ADM_U1", t);
+            HUDCompendiumEntry surgery = Entry("ADM_U2", t);
+            PlayerLoop.SetField(triage, "subcontent", Array.CreateInstance(typeof(HUDCompendiumEntry).GetNestedType("SubContentElement", System.Reflection.BindingFlags.NonPublic), 0));
+            PlayerLoop.SetField(surgery, "subcontent", Array.CreateInstance(typeof(HUDCompendiumEntry).GetNestedType("SubContentElement", System.Reflection.BindingFlags.NonPublic), 0));
+            PlayerLoop.Frame();
+
+            List<string> pages = new List<string>();
+            List<string> closed = new List<string>();
+            Action<HUDCompendiumEntry> onPage = e => pages.Add(e.Entry);
+            Action<List<HUDCompendiumEntry>> onClose = l => closed.AddRange(l.ConvertAll(e => e.Entry));
+            Events.UI.Other.OnCompendiumSwitchPage += onPage;
+            Events.UI.Other.OnCompendiumClose += onClose;
+            Events.UI.Other.OnCompendiumShow.Invoke(triage, true);
+            PlayerLoop.Frame();
+            Events.UI.Other.OnCompendiumShow.Invoke(surgery, true);
+            PlayerLoop.Frame();
+            Assert.Same(popup, HUDView.Current);
+            Assert.Equal("Admission tent upgrade 1", header.GetComponent<TMPro.TMP_Text>().text);
+            Assert.True(buttons[0].activeSelf);
+            Assert.True(buttons[2].activeSelf);
+            Assert.False(buttons[3].activeSelf);
+            Assert.True(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.nestedMenus));
+
+            // A press right after opening is held back; one later pages on.
+            J07Rig.Press("UI", "Action");
+            Assert.Empty(pages);
+            PlayerLoop.RunSeconds(0.5f);
+            J07Rig.Press("UI", "Action");
+            Assert.Equal(new[] { "ADM_U1" }, pages);
+            Assert.Equal("ADM_U2", PlayerLoop.GetField<string>(header, "key"));
+            Assert.False(buttons[2].activeSelf);
+            Assert.True(buttons[3].activeSelf);
+
+            J07Rig.Press("UI", "Cancel");
+            PlayerLoop.Frame();
+            Assert.Equal(new[] { "ADM_U1", "ADM_U2" }, closed);
+            Assert.Null(HUDView.Current);
+            Assert.False(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.nestedMenus));
+        }
     }
 }
