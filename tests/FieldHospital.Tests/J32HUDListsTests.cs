@@ -188,5 +188,88 @@ namespace FieldHospital.Tests
             Assert.Null(HUDView.Current);
             Assert.False(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.nestedMenus));
         }
+            private static T Ui<T>(string name, Transform parent) where T : Component
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent);
+            return go.AddComponent<T>();
+        }
+
+        // One tab of the staff screen: its scroll list filled from the player's actors of one job.
+        private static CUIStaffListSubview StaffTab(string job, Transform parent)
+        {
+            CUIStaffListSubview tab = J07Rig.View<CUIStaffListSubview>("Staff_" + job, parent);
+            Transform t = tab.transform;
+            ScrollRect rect = Ui<ScrollRect>("Scroll", t);
+            rect.content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+            rect.content.SetParent(rect.transform);
+            PlayerLoop.SetField(tab, "scrollView", rect.gameObject.AddComponent<HUDScrollView>());
+            PlayerLoop.SetField(tab, "job", job);
+            PlayerLoop.SetField(tab, "elementPool", "CUI_StaffElement");
+            PlayerLoop.SetField(tab, "counter", Ui<TMPro.TextMeshProUGUI>("Counter", t));
+            PlayerLoop.SetField(tab, "counterRect", (RectTransform)t.Find("Counter"));
+            PlayerLoop.SetField(tab, "infoParent", Ui<RectTransform>("Info", t).gameObject);
+            PlayerLoop.SetField(tab, "status", Ui<TMPro.TextMeshProUGUI>("Status", t));
+            PlayerLoop.SetField(tab, "progressBar", Ui<RectTransform>("Bar", t).gameObject);
+            PlayerLoop.SetField(tab, "progressFill", Ui<Image>("Fill", t));
+            return tab;
+        }
+
+        private static void StaffElementPrefab()
+        {
+            GameObject go = J07Rig.Inactive("CUI_StaffElement");
+            go.AddComponent<RectTransform>();
+            go.AddComponent<Button>();
+            go.AddComponent<HUDButton>();
+            CUIStaffScollElement element = go.AddComponent<CUIStaffScollElement>();
+            foreach (string text in new[] { "actorName", "assignment", "partner", "mainDescription", "descriptionOnBar" })
+            {
+                PlayerLoop.SetField(element, text, Ui<TMPro.TextMeshProUGUI>(text, Ui<RectTransform>(text + "Parent", go.transform).transform));
+            }
+            PlayerLoop.SetField(element, "progressBar", Ui<RectTransform>("Bar", go.transform).gameObject);
+            PlayerLoop.SetField(element, "progressFill", Ui<Image>("Fill", go.transform));
+            PlayerLoop.SetField(element, "selectionMarker", Ui<RectTransform>("Marker", go.transform).gameObject);
+            ObjectPool.RegisterPrefab("CUI_StaffElement", go);
+        }
+
+        private static string[] Names(CUIStaffListSubview tab)
+        {
+            List<string> names = new List<string>();
+            foreach (HUDScrollElement e in PlayerLoop.GetField<HUDScrollView>(tab, "scrollView").Elements)
+            {
+                names.Add(PlayerLoop.GetField<TMPro.TMP_Text>(e, "actorName").text);
+            }
+            return names.ToArray();
+        }
+
+        [Fact]
+        public void The_staff_screen_lists_the_players_staff_of_each_tab_as_cards_from_the_pool()
+        {
+            PlayerHuman player = J09World.Start();
+            ActorHuman[] nurses = { player.Actors.CreateRandomActor("nurse_t1"), player.Actors.CreateRandomActor("nurse_t1") };
+            ActorHuman doctor = player.Actors.CreateRandomActor("doctor_t1");
+            StaffElementPrefab();
+            GameObject hud = J07Rig.HudRoot();
+            CUIStaffList staff = J07Rig.View<CUIStaffList>("StaffList", hud.transform);
+            CUIStaffListSubview nurseTab = StaffTab("nurse", staff.transform);
+            CUIStaffListSubview doctorTab = StaffTab("doctor", staff.transform);
+            PlayerLoop.SetField(staff, "subViews", new HUDView[] { nurseTab, doctorTab });
+            PlayerLoop.SetField(staff, "mainSubViews", 2);
+            PlayerLoop.SetField(staff, "childviewTabs", new[] { new GameObject("NurseTab"), new GameObject("DoctorTab") });
+            PlayerLoop.Frame();
+
+            staff.Activate();
+            PlayerLoop.Frame();
+            Assert.True(nurseTab.gameObject.activeSelf);
+            Assert.Equal(new[] { nurses[0].ToStringShort(), nurses[1].ToStringShort() }, Names(nurseTab));
+            Debug.Log("[J32] nurse tab: " + string.Join(", ", Names(nurseTab)) + " status " + PlayerLoop.GetField<TMPro.TMP_Text>(PlayerLoop.GetField<HUDScrollView>(nurseTab, "scrollView").First, "mainDescription").text);
+            Assert.Equal("2", PlayerLoop.GetField<TMPro.TMP_Text>(nurseTab, "counter").text);
+
+            staff.ActivateChildView(1);
+            PlayerLoop.Frame();
+            Assert.False(nurseTab.gameObject.activeSelf);
+            Assert.Equal(new[] { doctor.ToStringShort() }, Names(doctorTab));
+            Assert.Equal(0, PlayerLoop.GetField<HUDScrollView>(nurseTab, "scrollView").ElementsCount);
+        }
     }
 }
