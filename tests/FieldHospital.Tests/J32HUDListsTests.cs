@@ -271,5 +271,48 @@ namespace FieldHospital.Tests
             Assert.Equal(new[] { doctor.ToStringShort() }, Names(doctorTab));
             Assert.Equal(0, PlayerLoop.GetField<HUDScrollView>(nurseTab, "scrollView").ElementsCount);
         }
+    
+        // The HUD's communicates log: CustomCommunicatesHolder and its timed notification prefab in the "UI_Communicate" pool.
+        private static Transform Communicates()
+        {
+            GameObject prefab = J07Rig.Inactive("UI_Communicate");
+            prefab.AddComponent<RectTransform>();
+            TimedCommunicateInstance instance = prefab.AddComponent<TimedCommunicateInstance>();
+            PlayerLoop.SetField(instance, "text", Ui<TMPro.TextMeshProUGUI>("Text", prefab.transform));
+            PlayerLoop.SetField(instance, "timer", Ui<TMPro.TextMeshProUGUI>("Time", prefab.transform));
+            PlayerLoop.SetField(instance, "icon", Ui<Image>("Icon", prefab.transform));
+            ObjectPool.RegisterPrefab("UI_Communicate", prefab);
+            GameObject go = J07Rig.Inactive("Communicates");
+            go.AddComponent<CanvasGroup>();
+            CustomCommunicatesHolder holder = go.AddComponent<CustomCommunicatesHolder>();
+            Transform container = new GameObject("Container", typeof(RectTransform)).transform;
+            PlayerLoop.SetField(holder, "container", container);
+            go.SetActive(true);
+            return container;
+        }
+
+        [Fact]
+        public void A_finished_construction_shows_its_notification_in_the_log_until_its_timer_runs_out()
+        {
+            J03Level.ResetWorld();
+            J03Level.Build();
+            Transform log = Communicates();
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(2);
+            BuildingRoom warehouse = (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuildingRoom("warehouse", true);
+
+            warehouse.BeginConstruction("WH_U1");
+            warehouse.FinishConstruction("WH_U1");
+            CommunicateInstance[] shown = log.GetComponentsInChildren<CommunicateInstance>();
+            Assert.Single(shown);
+            string text = PlayerLoop.GetField<TMPro.TMP_Text>(shown[0], "text").text;
+            Debug.Log("[J32] notification: " + text + " at " + PlayerLoop.GetField<TMPro.TMP_Text>(shown[0], "timer").text);
+            Assert.Contains(GameData.Lang["WH_U1"], text);
+            Assert.Same(warehouse, shown[0].Target);
+
+            PlayerLoop.RunSeconds(3.5f);
+            Assert.Empty(log.GetComponentsInChildren<CommunicateInstance>());
+            J03Level.ResetWorld();
+        }
     }
 }
