@@ -108,15 +108,17 @@ namespace FieldHospital.Tests
             Sprite sprite = Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero);
             sprite.name = key;
             PlayerLoop.SetField(entry, "contentImage", sprite);
+            NoSubcontent(entry);
+            go.AddComponent<Button>();
+            go.AddComponent<HUDButton>();
             return entry;
         }
 
-        [Fact]
-        public void A_stacked_compendium_popup_opens_its_entries_pages_on_and_closes_with_all_of_them()
+        // The compendium's description panel: the popup of stacked entries, or the page beside the compendium's list.
+        private static HUDCompendiumDescription Description(string name, Transform parent, out GameObject[] buttons, bool isList = false)
         {
-            J07Rig.Players();
-            GameObject hud = J07Rig.HudRoot();
-            HUDCompendiumDescription popup = J07Rig.View<HUDCompendiumDescription>("CompendiumPopup", hud.transform);
+            HUDCompendiumDescription popup = J07Rig.View<HUDCompendiumDescription>(name, parent);
+            PlayerLoop.SetField(popup, "isListDescription", isList);
             Transform t = popup.transform;
             GameObject gfx = new GameObject("Gfx", typeof(RectTransform));
             gfx.transform.SetParent(t);
@@ -137,7 +139,7 @@ namespace FieldHospital.Tests
             GameObject scroll = new GameObject("Scroll", typeof(RectTransform));
             scroll.transform.SetParent(t);
             PlayerLoop.SetField(popup, "descriptionScroll", scroll.AddComponent<ScrollRect>());
-            GameObject[] buttons = new GameObject[5];
+            buttons = new GameObject[5];
             string[] names = { "listButtons", "closeButtons", "nextButton", "previousButton", "backgroundLocker" };
             for (int i = 0; i < names.Length; i++)
             {
@@ -149,10 +151,29 @@ namespace FieldHospital.Tests
             GameObject skip = new GameObject("Skip");
             skip.AddComponent<Button>();
             PlayerLoop.SetField(popup, "skipButton", skip.AddComponent<HUDButton>());
+            return popup;
+        }
+
+        private static TextLocalised Header(HUDCompendiumDescription description)
+        {
+            return PlayerLoop.GetField<TextLocalised>(description, "entryHeader");
+        }
+
+        private static void NoSubcontent(HUDCompendiumEntry entry)
+        {
+            PlayerLoop.SetField(entry, "subcontent", Array.CreateInstance(typeof(HUDCompendiumEntry).GetNestedType("SubContentElement", System.Reflection.BindingFlags.NonPublic), 0));
+        }
+
+        [Fact]
+        public void A_stacked_compendium_popup_opens_its_entries_pages_on_and_closes_with_all_of_them()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            HUDCompendiumDescription popup = Description("CompendiumPopup", hud.transform, out GameObject[] buttons);
+            Transform t = popup.transform;
+            TextLocalised header = Header(popup);
             HUDCompendiumEntry triage = Entry("ADM_U1", t);
             HUDCompendiumEntry surgery = Entry("ADM_U2", t);
-            PlayerLoop.SetField(triage, "subcontent", Array.CreateInstance(typeof(HUDCompendiumEntry).GetNestedType("SubContentElement", System.Reflection.BindingFlags.NonPublic), 0));
-            PlayerLoop.SetField(surgery, "subcontent", Array.CreateInstance(typeof(HUDCompendiumEntry).GetNestedType("SubContentElement", System.Reflection.BindingFlags.NonPublic), 0));
             PlayerLoop.Frame();
 
             List<string> pages = new List<string>();
@@ -313,6 +334,52 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(3.5f);
             Assert.Empty(log.GetComponentsInChildren<CommunicateInstance>());
             J03Level.ResetWorld();
+        }
+            [Fact]
+        public void A_compendium_call_opens_the_in_game_menu_on_the_compendium_with_that_entry_shown()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            HUDEmpty main = J07Rig.View<HUDEmpty>("Main", null);
+            HUDCompendium compendium = J07Rig.View<HUDCompendium>("Compendium", null);
+            HUDIGM igm = J07Rig.View<HUDIGM>("IGM", hud.transform, main, compendium);
+            HUDCompendiumDescription page = Description("Page", compendium.transform, out GameObject[] buttons, true);
+            PlayerLoop.SetField(compendium, "description", page);
+            PlayerLoop.SetField(compendium, "subcontent", PlayerLoop.GetField<HUDCompendiumSubconent>(page, "subcontent"));
+            ScrollRect list = Ui<ScrollRect>("List", compendium.transform);
+            list.content = Ui<RectTransform>("Content", list.transform);
+            list.content.gameObject.AddComponent<VerticalLayoutGroup>();
+            HUDScrollView scrollView = list.gameObject.AddComponent<HUDScrollView>();
+            PlayerLoop.SetField(scrollView, "fetchElementsAutomatically", true);
+            PlayerLoop.SetField(compendium, "scrollView", scrollView);
+            HUDCompendiumEntry[] entries = { Entry("ADM_U1", list.content), Entry("ADM_U2", list.content), Entry("PHA_U1", list.content) };
+            foreach (HUDCompendiumEntry entry in entries)
+            {
+                entry.gameObject.SetActive(true);
+            }
+            // As with the choice prompt, the prefab holds the menu and its compendium active when the HUD initializes them: the compendium gathers its entries then.
+            compendium.gameObject.SetActive(true);
+            igm.gameObject.SetActive(true);
+            PlayerLoop.Frame();
+
+            Events.UI.Other.OnCompendiumCall.Invoke("ADM_U2");
+            PlayerLoop.Frame();
+            Assert.Same(igm, HUDView.Current);
+            Assert.True(compendium.gameObject.activeSelf);
+            Assert.False(main.gameObject.activeSelf);
+            Assert.True(page.gameObject.activeSelf);
+            Assert.Equal("Admission tent upgrade 2", Header(page).GetComponent<TMPro.TMP_Text>().text);
+            Assert.False(buttons[1].activeSelf);
+            Assert.True(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.UI));
+
+            // Picking another entry of the list shows it; cancel closes the menu opened for the compendium.
+            entries[2].OnClick();
+            Assert.Equal("Pharmacy upgrade 1", Header(page).GetComponent<TMPro.TMP_Text>().text);
+            PlayerLoop.RunSeconds(0.5f);
+            J07Rig.Press("UI", "Cancel");
+            PlayerLoop.Frame();
+            Assert.Null(HUDView.Current);
+            Assert.False(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.UI));
         }
     }
 }
