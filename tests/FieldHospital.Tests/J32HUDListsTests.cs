@@ -409,5 +409,73 @@ namespace FieldHospital.Tests
             Assert.Equal("01/04", counter.text);
             level.Dispose();
         }
+            private static CUIPatientsList.DataMarker Marks()
+        {
+            CUIPatientsList.DataMarker marker = new CUIPatientsList.DataMarker { container = new GameObject("Marks") };
+            object boxed = marker;
+            typeof(CUIPatientsList.DataMarker).GetField("marks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(boxed, new Image[0]);
+            return (CUIPatientsList.DataMarker)boxed;
+        }
+
+        [Fact]
+        public void The_patients_screen_lists_the_wounded_as_cards_and_a_picked_card_fills_the_record()
+        {
+            J12Level level = new J12Level();
+            ActorHuman[] wounded = { level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1"), level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2") };
+            ActorHuman healthy = level.Human.Actors.CreateRandomActor("soldier");
+            CUIPatientScrollElement card = J12Level.Card<CUIPatientScrollElement>("CUI_PatientElement");
+            PlayerLoop.SetField(card, "progressBar", Ui<Slider>("Progress", card.transform));
+            PlayerLoop.SetField(card, "data", new CUIPatientScrollElement.StateBackdropData[] { new CUIPatientScrollElement.StateBackdropData { type = CUIPatientsList.PatientCategory.Outside, color = Color.red } });
+            card.gameObject.AddComponent<Button>();
+            card.gameObject.AddComponent<HUDButton>();
+            card.gameObject.SetActive(false);
+            ObjectPool.RegisterPrefab("CUI_PatientElement", card.gameObject);
+            GameObject hud = J07Rig.HudRoot();
+            CUIPatientsList list = J07Rig.View<CUIPatientsList>("Patients", hud.transform);
+            Transform t = list.transform;
+            ScrollRect rect = Ui<ScrollRect>("Scroll", t);
+            rect.content = Ui<RectTransform>("Content", rect.transform);
+            rect.content.gameObject.AddComponent<VerticalLayoutGroup>();
+            PlayerLoop.SetField(list, "scrollView", rect.gameObject.AddComponent<HUDScrollView>());
+            PlayerLoop.SetField(list, "patientElementPool", "CUI_PatientElement");
+            foreach (string text in new[] { "recordsCount", "actorName", "actorJob", "actorAdditionalInfo", "actorState", "progressTime", "description_1" })
+            {
+                PlayerLoop.SetField(list, text, Ui<TMPro.TextMeshProUGUI>(text, t));
+            }
+            PlayerLoop.SetField(list, "actorFace", Ui<Image>("Face", t));
+            PlayerLoop.SetField(list, "actorFrame", Ui<Image>("Frame", t));
+            PlayerLoop.SetField(list, "actorProgress", Ui<Slider>("Progress", t));
+            PlayerLoop.SetField(list, "emergencyDispatchButton", new GameObject("Emergency"));
+            PlayerLoop.SetField(list, "emergencyView", J07Rig.Inactive("EmergencyView", t).AddComponent<HUDEmergencyMeasureView>());
+            PlayerLoop.SetField(list, "energyMarks", Marks());
+            PlayerLoop.SetField(list, "chanceMarks", Marks());
+            PlayerLoop.SetField(list, "informationScrollbar", Ui<Scrollbar>("Scrollbar", t));
+            PlayerLoop.SetField(list, "recordsCounterRect", Ui<RectTransform>("RecordsRect", t));
+            // The prefab holds the screen active when the HUD initializes it: its scroll view finds its layout then.
+            list.gameObject.SetActive(true);
+            PlayerLoop.Frame();
+
+            list.Activate();
+            PlayerLoop.Frame();
+            HUDScrollView scroll = PlayerLoop.GetField<HUDScrollView>(list, "scrollView");
+            List<ActorHuman> listed = new List<ActorHuman>();
+            foreach (HUDScrollElement e in scroll.Elements)
+            {
+                listed.Add(((CUIPatientScrollElement)e).Human);
+            }
+            CUIPatientScrollElement first = (CUIPatientScrollElement)scroll.First;
+            Debug.Log("[J32] patients: " + PlayerLoop.GetField<TMPro.TMP_Text>(list, "recordsCount").text + " records, first card " + PlayerLoop.GetField<TMPro.TMP_Text>(first, "actorName").text + " / " + PlayerLoop.GetField<TMPro.TMP_Text>(first, "actorState").text + " / " + PlayerLoop.GetField<TMPro.TMP_Text>(first, "description").text);
+            Assert.Equal(2, listed.Count);
+            Assert.Contains(wounded[0], listed);
+            Assert.Contains(wounded[1], listed);
+            Assert.DoesNotContain(healthy, listed);
+            Assert.Equal("Outside the hospital", PlayerLoop.GetField<TMPro.TMP_Text>(first, "actorState").text);
+            Assert.Equal(Color.red, PlayerLoop.GetField<Image>(first, "actorStateBackdrop").color);
+
+            first.OnSelect(true);
+            Assert.Equal(first.Human.ToStringShort(), PlayerLoop.GetField<TMPro.TMP_Text>(list, "actorName").text);
+            Assert.True(PlayerLoop.GetField<GameObject>(first, "selectionMarker").activeSelf);
+            level.Dispose();
+        }
     }
 }
