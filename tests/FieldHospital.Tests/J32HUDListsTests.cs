@@ -73,7 +73,10 @@ namespace FieldHospital.Tests
 
             ActorHuman doctor = player.Actors.CreateRandomActor("doctor_t1");
             ActorHuman nurse = player.Actors.CreateRandomActor("nurse_t1");
+            ActorHuman engineer = player.Actors.CreateRandomActor("engineer_t1");
             PlayerLoop.Frame();
+            // A job whose icon the project's icon asset lacks gets none.
+            Assert.Null(icons.FindHandle(engineer));
             HUDIconInstance doctorIcon = icons.FindHandle(doctor);
             HUDIconInstance nurseIcon = icons.FindHandle(nurse);
             Assert.NotNull(doctorIcon);
