@@ -211,6 +211,14 @@ namespace FieldHospital.Tests
             Assert.Equal(new[] { "ADM_U1", "ADM_U2" }, closed);
             Assert.Null(HUDView.Current);
             Assert.False(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.nestedMenus));
+
+            // With tutorials switched off in the options, a popup entry does not open.
+            GameOptions.SetBoolOption("Tutorials", false);
+            Events.UI.Other.OnCompendiumShow.Invoke(triage, true);
+            PlayerLoop.Frame();
+            Assert.Null(HUDView.Current);
+            Assert.False(popup.gameObject.activeSelf);
+            GameOptions.SetBoolOption("Tutorials", true);
         }
             private static T Ui<T>(string name, Transform parent) where T : Component
         {
