@@ -77,5 +77,34 @@ namespace FieldHospital.Tests
             PlayerLoop.Frame();
             Assert.False(body.HasPropertyBlock());
         }
+
+        [Fact]
+        public void Hovering_outlines_a_selectable_a_forced_workload_colour_holds_until_released_and_a_blocked_outline_stays_off()
+        {
+            GameObject tent = new GameObject("Tent");
+            tent.SetActive(false);
+            Selection selection = tent.AddComponent<Selection>();
+            GameObject mesh = new GameObject("Mesh");
+            mesh.transform.SetParent(tent.transform);
+            EPOOutline.Outlinable outline = mesh.AddComponent<EPOOutline.Outlinable>();
+            outline.OutlineParameters.Color = Color.white;
+            outline.enabled = false;
+            tent.SetActive(true);
+
+            selection.ForceOutline(Color.red);
+            selection.Hover();
+            selection.Dehover();
+            Assert.True(outline.enabled);
+            Assert.Equal(Color.red, outline.OutlineParameters.Color);
+
+            selection.Hover();
+            selection.RemoveForcedOutline();
+            Assert.True(outline.enabled);
+            Assert.Equal(Color.white, outline.OutlineParameters.Color);
+
+            selection.BlockOutline = true;
+            selection.Hover();
+            Assert.False(outline.enabled);
+        }
     }
 }
