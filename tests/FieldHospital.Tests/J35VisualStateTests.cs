@@ -106,5 +106,40 @@ namespace FieldHospital.Tests
             selection.Hover();
             Assert.False(outline.enabled);
         }
+
+        [Fact]
+        public void A_hit_splatters_blood_decals_in_view_up_to_their_pool_and_each_fades_out_after_its_duration()
+        {
+            GameObject cam = new GameObject("Main Camera");
+            cam.tag = "MainCamera";
+            cam.AddComponent<Camera>();
+            GameObject decal = new GameObject("BloodDecal");
+            decal.SetActive(false);
+            VfxSplatterDecal blood = decal.AddComponent<VfxSplatterDecal>();
+            blood.decalProjector = decal.AddComponent<UnityEngine.Rendering.HighDefinition.DecalProjector>();
+            blood.decalProjector.material = new Material(Shader.Find("HDRP/Decal"));
+            blood.sizeOverLifetime = AnimationCurve.Linear(0f, 1f, 1f, 2f);
+            blood.colorOverLifetime = new Gradient();
+            blood.duration = 2f;
+            GameObject vfx = new GameObject("VFX_Splatter");
+            vfx.SetActive(false);
+            VfxSplatter splatter = vfx.AddComponent<VfxSplatter>();
+            splatter.splatters = new VfxSplatter.ParticleSplatter[0];
+            splatter.decalSplatters = new[] { new VfxSplatter.DecalSplatters { name = "BloodDecal01", prefab = decal, maxCount = 2 } };
+            vfx.SetActive(true);
+            VfxSplatterDecal[] pool = vfx.GetComponentsInChildren<VfxSplatterDecal>(true);
+
+            VfxSplatter.Play("BloodDecal01", new Vector3(0f, 0f, -10f));
+            Assert.DoesNotContain(pool, d => d.IsPlaying());
+            VfxSplatter.Play("BloodDecal01", new System.Collections.Generic.List<Vector3> { new Vector3(0f, 0f, 10f), new Vector3(1f, 0f, 12f), new Vector3(0f, 0f, 14f) });
+            Assert.All(pool, d => Assert.True(d.IsPlaying()));
+            Assert.Equal(new Vector3(1f, 5f, 12f), pool[1].transform.position);
+            Assert.Equal(1f, pool[0].decalProjector.size.x);
+
+            PlayerLoop.RunSeconds(1f);
+            Assert.InRange(pool[0].decalProjector.size.x, 1.4f, 1.6f);
+            PlayerLoop.RunSeconds(1.1f);
+            Assert.DoesNotContain(pool, d => d.IsPlaying());
+        }
     }
 }
