@@ -141,5 +141,55 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(1.1f);
             Assert.DoesNotContain(pool, d => d.IsPlaying());
         }
+
+        [Fact]
+        public void A_building_shows_the_model_of_its_tier_its_damaged_and_working_states_and_an_upgrade_mends_it()
+        {
+            using J21to25Level level = new J21to25Level();
+            GameObject go = new GameObject("pharmacy");
+            go.SetActive(false);
+            go.AddComponent<ActorHolder>();
+            ActorBuilding building = go.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(building, "autoOwner", 0);
+            GameObject roomGo = new GameObject("pharmacy_room");
+            roomGo.transform.SetParent(go.transform);
+            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
+            PlayerLoop.SetField(room, "buildingID", "pharmacy");
+            PlayerLoop.SetField(building, "mainRoom", room);
+            DamageStateObject[] tiers = new DamageStateObject[2];
+            for (int i = 0; i < tiers.Length; i++)
+            {
+                tiers[i] = new DamageStateObject { state = BuildingVisualState.Tier_1 + i, colliders = new System.Collections.Generic.List<Collider>() };
+                foreach (string part in new[] { "parent", "damage_state_parent", "working_state_parent" })
+                {
+                    GameObject model = new GameObject("T" + (i + 1) + "_" + part);
+                    model.transform.SetParent(roomGo.transform);
+                    typeof(DamageStateObject).GetField(part).SetValue(tiers[i], model);
+                }
+            }
+            PlayerLoop.SetField(room, "visualStateParents", tiers);
+            go.SetActive(true);
+            building.InitializeAutoOwner();
+            PlayerLoop.Frame();
+            room.SetUpgradeTier(0);
+            Assert.True(tiers[0].parent.activeSelf);
+            Assert.False(tiers[1].parent.activeSelf);
+            Assert.False(tiers[0].damage_state_parent.activeSelf);
+
+            building.SetDamageState(BuildingDamageState.Damaged);
+            Assert.True(tiers[0].damage_state_parent.activeSelf);
+            Assert.False(tiers[0].parent.activeSelf);
+
+            building.SetRoomVisualState(-1, BuildingEffectState.Working);
+            Assert.True(tiers[0].working_state_parent.activeSelf);
+            Assert.False(tiers[0].damage_state_parent.activeSelf);
+            building.SetRoomVisualState(-1, BuildingEffectState.None);
+
+            room.SetUpgradeTier(1);
+            Assert.True(tiers[1].parent.activeSelf);
+            Assert.False(tiers[0].parent.activeSelf);
+            Assert.False(tiers[0].damage_state_parent.activeSelf);
+            Assert.Equal(BuildingDamageState.Normal, room.DamageState);
+        }
     }
 }
