@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.StandIn;
@@ -190,6 +191,41 @@ namespace FieldHospital.Tests
             Assert.False(tiers[0].parent.activeSelf);
             Assert.False(tiers[0].damage_state_parent.activeSelf);
             Assert.Equal(BuildingDamageState.Normal, room.DamageState);
+        }
+
+        [Fact]
+        public void A_gas_flag_thickens_the_gas_fog_and_starts_half_its_clouds_and_clearing_the_flag_stops_them()
+        {
+            GameObject go = new GameObject("GasFog");
+            go.SetActive(false);
+            DensityVolumeManager manager = go.AddComponent<DensityVolumeManager>();
+            manager.densityVolume = go.AddComponent<UnityEngine.Rendering.HighDefinition.LocalVolumetricFog>();
+            manager.densityVolume.parameters.meanFreePath = 100f;
+            PlayerLoop.SetField(manager, "minFogDistance", 20f);
+            PlayerLoop.SetField(manager, "maxFogDistance", 100f);
+            PlayerLoop.SetField(manager, "fogChangeSpeed", 10f);
+            UnityEngine.VFX.VisualEffect[] clouds = new UnityEngine.VFX.VisualEffect[4];
+            for (int i = 0; i < clouds.Length; i++)
+            {
+                GameObject cloud = new GameObject("GasPoint" + i);
+                cloud.transform.SetParent(go.transform);
+                clouds[i] = cloud.AddComponent<UnityEngine.VFX.VisualEffect>();
+                clouds[i].Play();
+                cloud.AddComponent<GasPointEffect>().effect = clouds[i];
+            }
+            go.SetActive(true);
+            PlayerLoop.Frame();
+            Assert.DoesNotContain(clouds, c => c.isPlaying);
+
+            J21to25Level.Node<GasFlagNode>(("GasEnabled", true)).Begin();
+            PlayerLoop.RunSeconds(3f);
+            Assert.InRange(clouds.Count(c => c.isPlaying), 1, 2);
+            Assert.False(clouds[3].isPlaying);
+            Assert.InRange(manager.densityVolume.parameters.meanFreePath, 65f, 75f);
+
+            J21to25Level.Node<GasFlagNode>(("GasEnabled", false)).Begin();
+            PlayerLoop.Frame();
+            Assert.DoesNotContain(clouds, c => c.isPlaying);
         }
     }
 }
