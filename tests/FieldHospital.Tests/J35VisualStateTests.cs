@@ -227,5 +227,29 @@ namespace FieldHospital.Tests
             PlayerLoop.Frame();
             Assert.DoesNotContain(clouds, c => c.isPlaying);
         }
+
+        [Fact]
+        public void Open_blur_panels_show_the_stored_blur_texture_follow_its_reallocation_and_the_blur_runs_only_while_one_is_open()
+        {
+            Texture first = new RenderTexture(64, 64, 0);
+            Shader.SetGlobalTexture(PlayerEffects.Blur.SHADER_StoreBlurTexture, first);
+            UnityEngine.UI.RawImage menu = new GameObject("MenuBlur").AddComponent<UnityEngine.UI.RawImage>();
+            menu.gameObject.AddComponent<RawImageFullscreenBlur>();
+            UnityEngine.UI.RawImage popup = new GameObject("PopupBlur").AddComponent<UnityEngine.UI.RawImage>();
+            popup.gameObject.AddComponent<RawImageFullscreenBlur>();
+            Assert.Same(first, menu.texture);
+            Assert.True(RawImageFullscreenBlur.HasInstances);
+
+            Texture resized = new RenderTexture(128, 128, 0);
+            Shader.SetGlobalTexture(PlayerEffects.Blur.SHADER_StoreBlurTexture, resized);
+            popup.gameObject.SetActive(false);
+            RawImageFullscreenBlur.TextureUpdate();
+            Assert.Same(resized, menu.texture);
+            Assert.Same(first, popup.texture);
+            Assert.True(RawImageFullscreenBlur.HasInstances);
+
+            menu.gameObject.SetActive(false);
+            Assert.False(RawImageFullscreenBlur.HasInstances);
+        }
     }
 }
