@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using Base;
 using UnityEngine.Rendering;
 using UnityEngine.StandIn;
 using Xunit;
@@ -250,6 +251,41 @@ namespace FieldHospital.Tests
 
             menu.gameObject.SetActive(false);
             Assert.False(RawImageFullscreenBlur.HasInstances);
+        }
+
+        [Fact]
+        public void Rain_occluders_are_drawn_around_the_game_camera_when_one_appears_or_goes()
+        {
+            GameObject world = J33TimeWeatherTests.BuildWorld();
+            Camera occluderCamera = new GameObject("RainOccluderCamera").AddComponent<Camera>();
+            occluderCamera.orthographicSize = 50f;
+            occluderCamera.enabled = false;
+            world.GetComponentInChildren<DayTimeController>(true).rainOccluderCamera = occluderCamera;
+            world.SetActive(true);
+            RTSCameraFH rig = J07Rig.CameraRig();
+            PlayerLoop.Frame();
+            Vector3 view = rig.cam.transform.position;
+            Vector3 cell = new Vector3(Mathf.Round(view.x), 55f, Mathf.Round(view.z));
+            GameObject roof = new GameObject("TentRoof");
+            roof.AddComponent<ProceduralRainOccluder>();
+            new GameObject("StationRoof").AddComponent<ProceduralRainOccluder>();
+
+            PlayerLoop.Frame();
+            Assert.Equal(cell, occluderCamera.transform.position);
+            Assert.Equal(new Vector4(cell.x - 50f, cell.z - 50f, 100f, 100f), Shader.GetGlobalVector(Shader.PropertyToID("_RainOccluderPosition")));
+            Assert.Same(occluderCamera.targetTexture, Shader.GetGlobalTexture("_RainOccluder"));
+            Assert.Equal(1, occluderCamera.renderCount);
+            Assert.False(occluderCamera.enabled);
+
+            RTSCamera.TeleportTo(rig.transform.position + new Vector3(30f, 0f, 0f), 0f, 0f, true);
+            PlayerLoop.Run(2);
+            Assert.Equal(cell + new Vector3(30f, 0f, 0f), occluderCamera.transform.position);
+            Assert.Equal(1, occluderCamera.renderCount);
+
+            roof.SetActive(false);
+            PlayerLoop.Frame();
+            Assert.Equal(2, occluderCamera.renderCount);
+            Assert.Equal(new Vector4(cell.x - 20f, cell.z - 50f, 100f, 100f), Shader.GetGlobalVector(Shader.PropertyToID("_RainOccluderPosition")));
         }
     }
 }
