@@ -107,5 +107,43 @@ namespace FieldHospital.Tests
             VOSoundVerse.StopDialogue();
             Assert.Null(voice.CurrentVerse);
         }
+
+        [Fact]
+        public void A_walking_doctor_steps_on_the_surface_of_the_navmesh_area_under_him_turned_to_mud_by_rain_and_snow_outside()
+        {
+            using J21to25Level level = new J21to25Level();
+            J21to25Level.Prefabs("doctor_t1");
+            foreach (ActorHuman prefab in UnityEngine.Object.FindObjectsOfType<ActorHuman>(true))
+            {
+                GameObject feet = new GameObject("Footsteps");
+                feet.transform.SetParent(prefab.transform);
+                feet.AddComponent<StudioEventEmitter>().Event = "event:/SFX/Footsteps";
+                ActorFootstepSoundsController steps = feet.AddComponent<ActorFootstepSoundsController>();
+                PlayerLoop.SetField(steps, "footstepDelayInitial", 0.2f);
+                PlayerLoop.SetField(steps, "footstepDelayLoop", 0.3f);
+            }
+            Unity.AI.Navigation.NavMeshModifierVolume road = new GameObject("Road").AddComponent<Unity.AI.Navigation.NavMeshModifierVolume>();
+            road.size = new Vector3(20f, 4f, 40f);
+            road.area = 7;
+            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor_t1", false, "", null);
+            StudioEventEmitter emitter = doctor.GetComponentInChildren<ActorFootstepSoundsController>().GetComponent<StudioEventEmitter>();
+            float Surface()
+            {
+                doctor.Movement.MoveTo(doctor.transform.position + new Vector3(0f, 0f, 50f));
+                PlayerLoop.RunSeconds(1f);
+                emitter.EventInstance.getParameterByName("FootstepSurface", out float surface);
+                return surface;
+            }
+
+            doctor.Movement.Warp(new Vector3(0f, 0f, 0f));
+            Assert.Equal(8f, Surface());
+            Assert.True(emitter.IsPlaying());
+            doctor.Movement.Warp(new Vector3(0f, 0f, 40f));
+            Assert.Equal(1f, Surface());
+            DayTimeController.SetRain(DayTimeController.RainStates.Heavy);
+            Assert.Equal(2f, Surface());
+            DayTimeController.SetSnow(DayTimeController.RainStates.Light);
+            Assert.Equal(6f, Surface());
+        }
     }
 }

@@ -66,7 +66,17 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1, hit = true };
+            // The navmesh's area at a point is the one a modifier volume over it was baked with, else Walkable.
+            int area = 0;
+            foreach (Unity.AI.Navigation.NavMeshModifierVolume volume in Object.FindObjectsOfType<Unity.AI.Navigation.NavMeshModifierVolume>())
+            {
+                Vector3 local = volume.transform.InverseTransformPoint(sourcePosition) - volume.center;
+                if (Mathf.Abs(local.x) <= volume.size.x / 2f && Mathf.Abs(local.y) <= volume.size.y / 2f && Mathf.Abs(local.z) <= volume.size.z / 2f)
+                {
+                    area = volume.area;
+                }
+            }
+            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1 << area, hit = true };
             return true;
         }
 
@@ -220,5 +230,16 @@ namespace UnityEngine.AI
         public float height { get; set; } = 1f;
         public bool carving { get; set; }
         public bool carveOnlyStationary { get; set; } = true;
+    }
+}
+
+namespace Unity.AI.Navigation
+{
+    // Stand-in for the AI Navigation package's modifier volume: a box (center and size in its own space) whose navmesh is baked with its area.
+    public class NavMeshModifierVolume : UnityEngine.MonoBehaviour
+    {
+        public UnityEngine.Vector3 center { get; set; }
+        public UnityEngine.Vector3 size { get; set; } = new UnityEngine.Vector3(4f, 3f, 4f);
+        public int area { get; set; }
     }
 }
