@@ -4,6 +4,7 @@ using FieldHospital;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.Video;
 using Xunit;
 
 namespace FieldHospital.Tests
@@ -144,6 +145,47 @@ namespace FieldHospital.Tests
             Assert.Equal(2f, Surface());
             DayTimeController.SetSnow(DayTimeController.RainStates.Light);
             Assert.Equal(6f, Surface());
+        }
+
+        [Fact]
+        public void A_compendium_entry_shown_in_play_prepares_and_plays_its_video_and_a_second_one_waits_its_turn()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            HUDCompendiumDescription view = J21to25Level.View<HUDCompendiumDescription>("Compendium", hud.transform, v =>
+            {
+                GameObject image = new GameObject("videoImage", typeof(RectTransform));
+                image.transform.SetParent(v.transform);
+                PlayerLoop.SetField(v, "videoImage", image.AddComponent<UnityEngine.UI.RawImage>());
+                GameObject scroll = new GameObject("descriptionScroll", typeof(RectTransform));
+                scroll.transform.SetParent(v.transform);
+                PlayerLoop.SetField(v, "descriptionScroll", scroll.AddComponent<UnityEngine.UI.ScrollRect>());
+            });
+            PlayerLoop.Frame();
+            VideoPlayer player = PlayerLoop.GetField<VideoPlayer>(view, "videoPlayer");
+            GameObject loading = PlayerLoop.GetField<GameObject>(view, "videoLoadingOverlay");
+            HUDCompendiumEntry Entry(string key, VideoClip clip)
+            {
+                HUDCompendiumEntry entry = new GameObject(key).AddComponent<HUDCompendiumEntry>();
+                PlayerLoop.SetField(entry, "entryKey", key);
+                PlayerLoop.SetField(entry, "contentGif", clip);
+                System.Reflection.FieldInfo subcontent = typeof(HUDCompendiumEntry).GetField("subcontent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                subcontent.SetValue(entry, Array.CreateInstance(subcontent.FieldType.GetElementType(), 0));
+                return entry;
+            }
+            VideoClip triage = new VideoClip(4.0, 1280, 720);
+            VideoClip stretcher = new VideoClip(6.0, 1280, 720);
+            GameOptions.SetBoolOption("Tutorials", true);
+
+            FieldHospital.Events.UI.Other.OnCompendiumShow.Invoke(Entry("compendium_triage", triage), true);
+            view.OnEntryPicked(Entry("compendium_stretcher", stretcher));
+            Assert.True(loading.activeSelf);
+            Assert.False(player.isPlaying);
+            Assert.Same(triage, player.clip);
+            PlayerLoop.Run(3);
+            Assert.Same(stretcher, player.clip);
+            Assert.True(player.isPlaying);
+            Assert.False(loading.activeSelf);
         }
     }
 }
