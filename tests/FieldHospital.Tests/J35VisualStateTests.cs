@@ -287,5 +287,26 @@ namespace FieldHospital.Tests
             Assert.Equal(2, occluderCamera.renderCount);
             Assert.Equal(new Vector4(cell.x - 20f, cell.z - 50f, 100f, 100f), Shader.GetGlobalVector(Shader.PropertyToID("_RainOccluderPosition")));
         }
+
+        [Fact]
+        public void A_unit_outline_takes_its_base_colour_a_reappearing_unit_is_outlined_in_its_colour_and_returns_to_the_base()
+        {
+            GameObject unit = new GameObject("Soldier");
+            unit.SetActive(false);
+            UnitOutline outline = unit.AddComponent<UnitOutline>();
+            outline.outlinable = unit.AddComponent<EPOOutline.Outlinable>();
+            PlayerLoop.SetField(outline, "baseColor", new Color(0f, 0.5f, 1f, 1f));
+            unit.SetActive(true);
+            PlayerLoop.Frame();
+            int fill = Shader.PropertyToID("_PublicColor");
+            Assert.Equal(new Color(0f, 0.5f, 1f, 1f), outline.outlinable.BackParameters.Color);
+            Assert.Equal(new Color(0f, 0.125f, 0.25f, 1f), outline.outlinable.FrontParameters.Color);
+            Assert.Equal(new Color(0f, 0.5f, 1f, 0.02f), outline.outlinable.BackParameters.FillPass.GetColor(fill));
+
+            outline.ForceOutline(Color.red);
+            Assert.Equal(Color.red, outline.outlinable.BackParameters.Color);
+            outline.RemovedForcedOutline();
+            Assert.Equal(new Color(0f, 0.5f, 1f, 1f), outline.outlinable.BackParameters.Color);
+        }
     }
 }
