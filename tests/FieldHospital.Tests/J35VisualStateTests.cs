@@ -308,5 +308,30 @@ namespace FieldHospital.Tests
             outline.RemovedForcedOutline();
             Assert.Equal(new Color(0f, 0.5f, 1f, 1f), outline.outlinable.BackParameters.Color);
         }
+
+        [Fact]
+        public void The_rehab_tent_is_outlined_in_the_colour_of_its_waiting_load_and_released_when_none_waits()
+        {
+            J17HospitalLevel.Build();
+            ActorBuilding rehab = J17HospitalLevel.Building("rehab_tent", SlotType.Patient, SlotType.Patient, SlotType.Patient, SlotType.Patient);
+            rehab.gameObject.AddComponent<BuildingHelperHighlightRehab>();
+            ActorHuman Waiting()
+            {
+                ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
+                patient.RemoveState("physical_1");
+                patient.AddState("rehab", 30);
+                rehab.Holder.ActorEnter(patient, rehab.Holder.FindEmptySlot(patient, SlotType.Patient));
+                return patient;
+            }
+
+            ActorHuman first = Waiting();
+            Assert.True(PlayerLoop.GetField<bool>(rehab.Selection, "_outlineForced"));
+            ActorHuman second = Waiting();
+            first.SetParamModifier("PostRehabDecision", 1);
+            second.SetParamModifier("PostRehabDecision", 2);
+            Assert.True(PlayerLoop.GetField<bool>(rehab.Selection, "_outlineForced"));
+            PlayerLoop.RunSeconds(10.5f);
+            Assert.False(PlayerLoop.GetField<bool>(rehab.Selection, "_outlineForced"));
+        }
     }
 }
