@@ -4,6 +4,7 @@ using FieldHospital;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.Video;
 using Xunit;
 
 namespace FieldHospital.Tests
@@ -106,6 +107,85 @@ namespace FieldHospital.Tests
 
             VOSoundVerse.StopDialogue();
             Assert.Null(voice.CurrentVerse);
+        }
+
+        [Fact]
+        public void A_walking_doctor_steps_on_the_surface_of_the_navmesh_area_under_him_turned_to_mud_by_rain_and_snow_outside()
+        {
+            using J21to25Level level = new J21to25Level();
+            J21to25Level.Prefabs("doctor_t1");
+            foreach (ActorHuman prefab in UnityEngine.Object.FindObjectsOfType<ActorHuman>(true))
+            {
+                GameObject feet = new GameObject("Footsteps");
+                feet.transform.SetParent(prefab.transform);
+                feet.AddComponent<StudioEventEmitter>().Event = "event:/SFX/Footsteps";
+                ActorFootstepSoundsController steps = feet.AddComponent<ActorFootstepSoundsController>();
+                PlayerLoop.SetField(steps, "footstepDelayInitial", 0.2f);
+                PlayerLoop.SetField(steps, "footstepDelayLoop", 0.3f);
+            }
+            Unity.AI.Navigation.NavMeshModifierVolume road = new GameObject("Road").AddComponent<Unity.AI.Navigation.NavMeshModifierVolume>();
+            road.size = new Vector3(20f, 4f, 40f);
+            road.area = 7;
+            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor_t1", false, "", null);
+            StudioEventEmitter emitter = doctor.GetComponentInChildren<ActorFootstepSoundsController>().GetComponent<StudioEventEmitter>();
+            float Surface()
+            {
+                doctor.Movement.MoveTo(doctor.transform.position + new Vector3(0f, 0f, 50f));
+                PlayerLoop.RunSeconds(1f);
+                emitter.EventInstance.getParameterByName("FootstepSurface", out float surface);
+                return surface;
+            }
+
+            doctor.Movement.Warp(new Vector3(0f, 0f, 0f));
+            Assert.Equal(8f, Surface());
+            Assert.True(emitter.IsPlaying());
+            doctor.Movement.Warp(new Vector3(0f, 0f, 40f));
+            Assert.Equal(1f, Surface());
+            DayTimeController.SetRain(DayTimeController.RainStates.Heavy);
+            Assert.Equal(2f, Surface());
+            DayTimeController.SetSnow(DayTimeController.RainStates.Light);
+            Assert.Equal(6f, Surface());
+        }
+
+        [Fact]
+        public void A_compendium_entry_shown_in_play_prepares_and_plays_its_video_and_a_second_one_waits_its_turn()
+        {
+            J07Rig.Players();
+            GameObject hud = J07Rig.HudRoot();
+            HUDCompendiumDescription view = J21to25Level.View<HUDCompendiumDescription>("Compendium", hud.transform, v =>
+            {
+                GameObject image = new GameObject("videoImage", typeof(RectTransform));
+                image.transform.SetParent(v.transform);
+                PlayerLoop.SetField(v, "videoImage", image.AddComponent<UnityEngine.UI.RawImage>());
+                GameObject scroll = new GameObject("descriptionScroll", typeof(RectTransform));
+                scroll.transform.SetParent(v.transform);
+                PlayerLoop.SetField(v, "descriptionScroll", scroll.AddComponent<UnityEngine.UI.ScrollRect>());
+            });
+            PlayerLoop.Frame();
+            VideoPlayer player = PlayerLoop.GetField<VideoPlayer>(view, "videoPlayer");
+            GameObject loading = PlayerLoop.GetField<GameObject>(view, "videoLoadingOverlay");
+            HUDCompendiumEntry Entry(string key, VideoClip clip)
+            {
+                HUDCompendiumEntry entry = new GameObject(key).AddComponent<HUDCompendiumEntry>();
+                PlayerLoop.SetField(entry, "entryKey", key);
+                PlayerLoop.SetField(entry, "contentGif", clip);
+                System.Reflection.FieldInfo subcontent = typeof(HUDCompendiumEntry).GetField("subcontent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                subcontent.SetValue(entry, Array.CreateInstance(subcontent.FieldType.GetElementType(), 0));
+                return entry;
+            }
+            VideoClip triage = new VideoClip(4.0, 1280, 720);
+            VideoClip stretcher = new VideoClip(6.0, 1280, 720);
+            GameOptions.SetBoolOption("Tutorials", true);
+
+            FieldHospital.Events.UI.Other.OnCompendiumShow.Invoke(Entry("compendium_triage", triage), true);
+            view.OnEntryPicked(Entry("compendium_stretcher", stretcher));
+            Assert.True(loading.activeSelf);
+            Assert.False(player.isPlaying);
+            Assert.Same(triage, player.clip);
+            PlayerLoop.Run(3);
+            Assert.Same(stretcher, player.clip);
+            Assert.True(player.isPlaying);
+            Assert.False(loading.activeSelf);
         }
     }
 }
