@@ -9,6 +9,7 @@ using FieldHospital;
 using FSM;
 using TMPro;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
@@ -84,6 +85,24 @@ namespace FieldHospitalHost
                     DayTimeController.DaySinceStart, DayTimeController.Hour, DayTimeController.Minutes, DayTimeController.timeOfYear,
                     DayTimeController.Instance.CurrentWeather, buildings, PlayersManager.PlayersCount, GameObject.Find("Intro_Chapter_1_content") != null,
                     GameObject.Find("Hint_Chapter_1_content") != null));
+                // The level's people: what each of the staff does and where, and where the wounded are.
+                var staff = new System.Collections.Generic.List<string>();
+                int wounded = 0, admitted = 0;
+                var where = new System.Collections.Generic.List<string>();
+                foreach (ActorHuman actor in UnityEngine.Object.FindObjectsOfType<ActorHuman>())
+                {
+                    if (actor.Job.StartsWith("soldier"))
+                    {
+                        wounded++;
+                        where.Add(actor.name + " " + (actor.CurrentBehaviour != null ? actor.CurrentBehaviour.Type.ToString() : "idle") + " in " + (actor.ActorContaining != null ? actor.ActorContaining.name : "the open") + " at " + actor.transform.position);
+                        admitted += actor.ActorContaining != null && actor.ActorContaining.name == "admission_tent" ? 1 : 0;
+                        continue;
+                    }
+                    staff.Add(string.Format(CultureInfo.InvariantCulture, "{0} ({1}) {2} in {3}, energy {4:0.00} at {5}", actor.name, actor.Job,
+                        actor.CurrentBehaviour != null ? actor.CurrentBehaviour.Type.ToString() : "idle", actor.ActorContaining != null ? actor.ActorContaining.name : "the open", actor.EnergyPercentage, actor.transform.position));
+                }
+                Debug.Log("[host]   staff: " + string.Join("; ", staff));
+                Debug.Log("[host]   wounded: " + wounded + ", in the admission tent: " + admitted + ": " + string.Join("; ", where));
             }
             foreach (string id in LevelBuildings)
             {
@@ -205,6 +224,34 @@ namespace FieldHospitalHost
         // holders and the level's event objects; GameManager initializes it when the load finishes.
         private static void BuildLevelScene()
         {
+            // The pooled prefabs the level spawns its people and its ambulance from (the Units sheet's pool names).
+            foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B", "Civilian_Male_A", "Civilian_Female_A" })
+            {
+                ObjectPool.RegisterPrefab(prefab, UnitPrefab(prefab));
+            }
+            ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
+            // The ActorGenerator asset with the presets of the staff's nationality: names and a face each.
+            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
+            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
+            ActorPreset[] presets = new ActorPreset[presetNames.Length];
+            for (int i = 0; i < presets.Length; i++)
+            {
+                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
+                presets[i].name = presetNames[i];
+                Texture2D face = new Texture2D(8, 8);
+                face.name = presetNames[i] + "_face";
+                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
+                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(face, new Rect(0, 0, 8, 8), Vector2.zero) });
+                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas", "William", "Arthur" });
+                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown", "Taylor", "Evans" });
+            }
+            PlayerLoop.SetField(generator, "presets", presets);
+            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
+            // The road the ambulances come in by to the admission tent and leave by.
+            Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
+            Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
+
             GameObject cameraPrefab = Inactive("CAM_MainCamera_prefab");
             GameObject cam = new GameObject("Main Camera");
             cam.tag = "MainCamera";
@@ -230,9 +277,40 @@ namespace FieldHospitalHost
                 PlayerLoop.SetField(actor, "buildingSceneID", sceneID++);
                 PlayerLoop.SetField(actor, "autoOwner", 1);
                 PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[sceneID - 2] });
-                PlayerLoop.SetField(Child<BuildingRoom>(building.transform, id + "_room"), "buildingID", id);
+                BuildingRoom room = Child<BuildingRoom>(building.transform, id + "_room");
+                PlayerLoop.SetField(room, "buildingID", id);
+                // Its slots (four for staff, four for patients where it takes patients) and its door in front.
+                int workers = id == "staff_lodging" ? 8 : 4;
+                int patients = id == "admission_tent" || id == "hospital_surgical_ward" ? 4 : 0;
+                HolderSlot[] slots = new HolderSlot[workers + patients];
+                for (int i = 0; i < slots.Length; i++)
+                {
+                    slots[i] = Child<HolderSlot>(room.transform, "slot" + i);
+                    slots[i].transform.localPosition = new Vector3(i, 0f, 2f);
+                    PlayerLoop.SetField(slots[i], "type", i < workers ? SlotType.Worker : SlotType.Patient);
+                }
+                PlayerLoop.SetField(room, "slots", slots);
+                PlayerLoop.SetField(actor, "mainRoom", room);
+                Door(building.transform);
+                building.transform.position = new Vector3(20f * sceneID - 100f, 0f, 20f);
             }
             buildings.SetActive(true);
+            // The rooms a fresh chapter starts built: a room with tier upgrades in the data starts unbuilt (tier -1) and only a
+            // chapter save (BuildingGameSaveContainer) or the debug console sets its tier; Chapter_1 has no save, so the host
+            // stands in for it once the level is initialized.
+            Action built = null;
+            built = () =>
+            {
+                Events.Player.State.OnLevelInitialized -= built;
+                foreach (BuildingRoom room in buildings.GetComponentsInChildren<BuildingRoom>(true))
+                {
+                    if (room.UpgradeTier < 0)
+                    {
+                        room.SetUpgradeTier(0);
+                    }
+                }
+            };
+            Events.Player.State.OnLevelInitialized += built;
             foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
             {
                 GameObject eventObject = new GameObject(marker);
@@ -281,13 +359,113 @@ namespace FieldHospitalHost
             GameManager manager = gameManager.AddComponent<GameManager>();
             PlayerLoop.SetField(manager, "players", new[]
             {
-                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = new GameObject("HumanHouse").AddComponent<BoxCollider>() },
+                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = HouseVolume("HumanHouse") },
                 new GameManager.PlayerData { name = "Enemy", color = Color.red, allies = new int[0], houseVolume = new GameObject("EnemyHouse").AddComponent<BoxCollider>() },
                 new GameManager.PlayerData { name = "Dummy", color = Color.gray, allies = new[] { 0 }, houseVolume = new GameObject("DummyHouse").AddComponent<BoxCollider>() }
             });
             PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
             PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
             gameManager.SetActive(true);
+        }
+
+        // A player's house volume: the area of the level its people work in.
+        private static BoxCollider HouseVolume(string name)
+        {
+            BoxCollider volume = new GameObject(name).AddComponent<BoxCollider>();
+            volume.size = new Vector3(400f, 50f, 400f);
+            return volume;
+        }
+
+        // A straight road spline of the scene.
+        private static void Road(string name, Vector3 from, Vector3 to)
+        {
+            BezierSpline4Point spline = new GameObject(name).AddComponent<BezierSpline4Point>();
+            PlayerLoop.SetField(spline, "parts", new[] { new BezierSpline4Point.BezierPart
+            {
+                start = new Vector4(from.x, from.y, from.z, 0f), startTangent = Vector3.Lerp(from, to, 0.3f),
+                endTangent = Vector3.Lerp(from, to, 0.7f), end = new Vector4(to.x, to.y, to.z, 0f)
+            } });
+        }
+
+        // A holder's door: its entry point in front of the holder.
+        private static void Door(Transform parent)
+        {
+            HolderDoor door = Child<HolderDoor>(parent, "Door");
+            door.transform.localPosition = new Vector3(0f, 0f, -3f);
+            PlayerLoop.SetField(door, "entryPoint", door.transform);
+            PlayerLoop.SetField(door, "areaSize", new Vector2(3f, 3f));
+        }
+
+        // A unit prefab: its agent, collider and pool marker, its side data (a medic team's stretcher with its helper and
+        // carried slots, a worker's data), the human actor and its model.
+        private static GameObject UnitPrefab(string name)
+        {
+            GameObject go = Inactive(name);
+            go.AddComponent<NavMeshAgent>();
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<PoolableObject>();
+            bool medic = name.StartsWith("Medic");
+            if (medic)
+            {
+                go.AddComponent<ActorSideDataMedicTeam>();
+                go.AddComponent<ActorHolder>();
+            }
+            else if (!name.StartsWith("Civilian"))
+            {
+                go.AddComponent<ActorSideDataWorker>();
+            }
+            go.AddComponent<ActorHuman>();
+            Transform model = Child<Animator>(go.transform, "Model").transform;
+            if (medic)
+            {
+                HolderSlot helper = Child<HolderSlot>(go.transform, "HelperSlot");
+                helper.transform.localPosition = new Vector3(0f, 0f, -1.5f);
+                PlayerLoop.SetField(helper, "type", SlotType.Worker);
+                PlayerLoop.SetField(helper, "isOutside", true);
+                HolderSlot carried = Child<HolderSlot>(go.transform, "CarriedSlot");
+                carried.transform.localPosition = new Vector3(0f, 0f, -0.75f);
+                PlayerLoop.SetField(carried, "type", SlotType.Patient);
+                PlayerLoop.SetField(carried, "isOutside", true);
+                ActorHumanCarrier carrier = go.AddComponent<ActorHumanCarrier>();
+                PlayerLoop.SetField(carrier, "helperSlot", helper);
+                PlayerLoop.SetField(carrier, "carriedSlot", carried);
+                PlayerLoop.SetField(carrier, "actorModel", model);
+                PlayerLoop.SetField(carrier, "modelHandsPivot", model);
+                PlayerLoop.SetField(carrier, "helperHandsPivot", helper.transform);
+                Transform stretcher = new GameObject("Stretcher").transform;
+                stretcher.SetParent(go.transform);
+                Transform tip = new GameObject("StretcherTip").transform;
+                tip.SetParent(stretcher);
+                tip.localPosition = new Vector3(0f, 0f, 1.5f);
+                PlayerLoop.SetField(carrier, "holdBaseModel", stretcher);
+                PlayerLoop.SetField(carrier, "holdBaseModelTip", tip);
+            }
+            return go;
+        }
+
+        // The ambulance prefab: a vehicle holding its driver and two stretchers, with a door at the back.
+        private static GameObject AmbulancePrefab()
+        {
+            GameObject go = Inactive("Ambulance");
+            go.AddComponent<NavMeshAgent>();
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<PoolableObject>();
+            go.AddComponent<ActorHolder>();
+            SlotType[] types = { SlotType.Worker, SlotType.Patient, SlotType.Patient };
+            for (int i = 0; i < types.Length; i++)
+            {
+                PlayerLoop.SetField(Child<HolderSlot>(go.transform, "Seat" + i), "type", types[i]);
+            }
+            Door(go.transform);
+            ActorVehicle vehicle = go.AddComponent<ActorVehicle>();
+            Transform model = new GameObject("Model").transform;
+            model.SetParent(go.transform, false);
+            PlayerLoop.SetField(vehicle, "model", model);
+            foreach (string sound in new[] { "engineStart", "engineStop", "engineLoop" })
+            {
+                PlayerLoop.SetField(vehicle, sound, Child<FMODUnity.StudioEventEmitter>(go.transform, sound));
+            }
+            return go;
         }
 
         // The render holders a scene object points at (lights, volumes, particles, probes): one child object each.
