@@ -101,6 +101,11 @@ namespace FieldHospitalHost
                     staff.Add(string.Format(CultureInfo.InvariantCulture, "{0} ({1}) {2} in {3}, energy {4:0.00} at {5}", actor.name, actor.Job,
                         actor.CurrentBehaviour != null ? actor.CurrentBehaviour.Type.ToString() : "idle", actor.ActorContaining != null ? actor.ActorContaining.name : "the open", actor.EnergyPercentage, actor.transform.position));
                 }
+                foreach (ActorVehicle vehicle in UnityEngine.Object.FindObjectsOfType<ActorVehicle>())
+                {
+                    staff.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1} at {2}, carrying {3}", vehicle.name,
+                        vehicle.CurrentBehaviour != null ? vehicle.CurrentBehaviour.Type.ToString() : vehicle.MovingBySpline ? "on the road" : "idle", vehicle.transform.position, vehicle.Holder.ActorsInsideCount));
+                }
                 Debug.Log("[host]   staff: " + string.Join("; ", staff));
                 Debug.Log("[host]   wounded: " + wounded + ", in the admission tent: " + admitted + ": " + string.Join("; ", where));
             }
@@ -379,12 +384,14 @@ namespace FieldHospitalHost
         // A straight road spline of the scene.
         private static void Road(string name, Vector3 from, Vector3 to)
         {
-            BezierSpline4Point spline = new GameObject(name).AddComponent<BezierSpline4Point>();
+            GameObject road = Inactive(name);
+            BezierSpline4Point spline = road.AddComponent<BezierSpline4Point>();
             PlayerLoop.SetField(spline, "parts", new[] { new BezierSpline4Point.BezierPart
             {
                 start = new Vector4(from.x, from.y, from.z, 0f), startTangent = Vector3.Lerp(from, to, 0.3f),
                 endTangent = Vector3.Lerp(from, to, 0.7f), end = new Vector4(to.x, to.y, to.z, 0f)
             } });
+            road.SetActive(true);
         }
 
         // A holder's door: its entry point in front of the holder.
