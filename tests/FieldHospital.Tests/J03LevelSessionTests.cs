@@ -77,7 +77,7 @@ namespace FieldHospital.Tests
             }
         }
 
-        public static GameManager Build(string level = "Chapter_1")
+        public static GameManager Build(string level = "Chapter_1", Action<GameObject, BuildingRoom> furnish = null)
         {
             TempData.SetString("LevelToLoad", level);
             GameObject cameraPrefab = Inactive("CAM_MainCamera_prefab");
@@ -109,7 +109,9 @@ namespace FieldHospital.Tests
                 PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[sceneID - 2] });
                 GameObject room = new GameObject(id + "_room");
                 room.transform.SetParent(building.transform);
-                PlayerLoop.SetField(room.AddComponent<BuildingRoom>(), "buildingID", id);
+                BuildingRoom buildingRoom = room.AddComponent<BuildingRoom>();
+                PlayerLoop.SetField(buildingRoom, "buildingID", id);
+                furnish?.Invoke(building, buildingRoom);
             }
             // The buildings stay off until the level enables them.
             buildings.SetActive(true);

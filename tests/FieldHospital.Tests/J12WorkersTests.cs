@@ -112,7 +112,7 @@ namespace FieldHospital.Tests
         }
 
         // The ambulance: a vehicle holding its driver and its stretchers, with a door at the back.
-        private static GameObject AmbulancePrefab()
+        internal static GameObject AmbulancePrefab()
         {
             GameObject go = new GameObject("Ambulance");
             go.SetActive(false);
@@ -140,7 +140,7 @@ namespace FieldHospital.Tests
             return go;
         }
 
-        private static GameObject UnitPrefab(string name)
+        internal static GameObject UnitPrefab(string name)
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Base;
+using FieldHospital;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FieldHospital.Tests
+{
+    // The level scene's people, as the host's level scene holds them: the unit and ambulance prefabs under the Units
+    // sheet's pool names, the staff presets, the staff's start position and the ambulance's roads, and buildings with
+    // their slots and door (rooms built once the level is initialized, as the host stands in for a chapter save).
+    internal static class J03People
+    {
+        public static void Build()
+        {
+            foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B" })
+            {
+                ObjectPool.RegisterPrefab(prefab, J12Level.UnitPrefab(prefab));
+            }
+            GameObject ambulance = J12Level.AmbulancePrefab();
+            foreach (string sound in new[] { "engineStart", "engineStop", "engineLoop" })
+            {
+                GameObject emitter = new GameObject(sound);
+                emitter.transform.SetParent(ambulance.transform);
+                PlayerLoop.SetField(ambulance.GetComponent<ActorVehicle>(), sound, emitter.AddComponent<FMODUnity.StudioEventEmitter>());
+            }
+            ObjectPool.RegisterPrefab("Ambulance", ambulance);
+            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
+            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
+            ActorPreset[] presets = new ActorPreset[presetNames.Length];
+            for (int i = 0; i < presets.Length; i++)
+            {
+                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
+                presets[i].name = presetNames[i];
+                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
+                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero) });
+                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas" });
+                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown" });
+            }
+            PlayerLoop.SetField(generator, "presets", presets);
+            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
+            Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
+            Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
+            Action built = null;
+            built = () =>
+            {
+                Events.Player.State.OnLevelInitialized -= built;
+                foreach (BuildingRoom room in UnityEngine.Object.FindObjectsOfType<BuildingRoom>())
+                {
+                    if (room.UpgradeTier < 0) room.SetUpgradeTier(0);
+                }
+            };
+            Events.Player.State.OnLevelInitialized += built;
+            int index = 0;
+            J03Level.Build(furnish: (building, room) =>
+            {
+                int workers = room.BuildingID == "staff_lodging" ? 8 : 4;
+                int patients = room.BuildingID == "admission_tent" || room.BuildingID == "hospital_surgical_ward" ? 4 : 0;
+                HolderSlot[] slots = new HolderSlot[workers + patients];
+                for (int i = 0; i < slots.Length; i++)
+                {
+                    GameObject slot = new GameObject("slot" + i);
+                    slot.transform.SetParent(room.transform, false);
+                    slots[i] = slot.AddComponent<HolderSlot>();
+                    slots[i].transform.localPosition = new Vector3(i, 0f, 2f);
+                    PlayerLoop.SetField(slots[i], "type", i < workers ? SlotType.Worker : SlotType.Patient);
+                }
+                PlayerLoop.SetField(room, "slots", slots);
+                PlayerLoop.SetField(building.GetComponent<ActorBuilding>(), "mainRoom", room);
+                GameObject doorObject = new GameObject("Door");
+                doorObject.transform.SetParent(building.transform, false);
+                HolderDoor door = doorObject.AddComponent<HolderDoor>();
+                door.transform.localPosition = new Vector3(0f, 0f, -3f);
+                PlayerLoop.SetField(door, "entryPoint", door.transform);
+                PlayerLoop.SetField(door, "areaSize", new Vector2(3f, 3f));
+                building.transform.position = new Vector3(20f * index++ - 60f, 0f, 20f);
+            });
+            GameObject.Find("HumanHouse").GetComponent<BoxCollider>().size = new Vector3(400f, 50f, 400f);
+        }
+
+        private static void Road(string name, Vector3 from, Vector3 to)
+        {
+            GameObject road = J03Level.Inactive(name);
+            PlayerLoop.SetField(road.AddComponent<BezierSpline4Point>(), "parts", new[] { new BezierSpline4Point.BezierPart
+            {
+                start = new Vector4(from.x, from.y, from.z, 0f), startTangent = Vector3.Lerp(from, to, 0.3f),
+                endTangent = Vector3.Lerp(from, to, 0.7f), end = new Vector4(to.x, to.y, to.z, 0f)
+            } });
+            road.SetActive(true);
+        }
+
+        public static List<ActorHuman> People() => UnityEngine.Object.FindObjectsOfType<ActorHuman>().ToList();
+    }
+
+    public class J03LevelStaffTests : IDisposable
+    {
+        private readonly Xunit.Abstractions.ITestOutputHelper output;
+
+        public J03LevelStaffTests(Xunit.Abstractions.ITestOutputHelper output)
+        {
+            this.output = output;
+            J03Level.ResetWorld();
+            Debug.unityLogger.logEnabled = true;
+        }
+
+        public void Dispose()
+        {
+            J03Level.ResetWorld();
+        }
+
+        [Fact]
+        public void Chapter_1_spawns_its_staff_at_their_start_and_an_ambulance_whose_wounded_are_carried_to_admission()
+        {
+            J03People.Build();
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(3);
+            List<ActorHuman> staff = J03People.People();
+            Assert.Equal(new[] { "doctor_t1", "medic_t1", "medic_t1", "nurse_t1" }, staff.Select(a => a.Job).OrderBy(j => j));
+            ActorHuman medic = staff.First(a => a.FirstName == "Tom");
+            Assert.Equal("Reed", medic.LastName);
+            Assert.NotNull(medic.GetSideData<ActorSideDataMedicTeam>().Partner);
+            Assert.Contains(staff, a => a.Job == "doctor_t1" && a.FirstName == "John" && a.LastName == "Watson");
+
+            // Ten seconds in, the ambulance comes up its road with two wounded; the medics carry them into the admission tent.
+            ActorBuilding admission = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.FindBuilding("admission_tent");
+            List<ActorHuman> wounded = null;
+            for (int second = 0; second < 600 && (wounded == null || wounded.Any(w => w.ActorContaining != admission)); second += 10)
+            {
+                PlayerLoop.Run(30, 1f / 3f);
+                wounded = J03People.People().Where(a => a.Job == "soldier_t1").ToList();
+                output.WriteLine(second + ": " + string.Join("; ", J03People.People().Select(a => $"{a.name} {a.CurrentBehaviour?.Type}:{a.CurrentBehaviour?.CurrentPart} in {a.ActorContaining?.name} at {a.transform.position} e {a.EnergyPercentage}")));
+            }
+            Assert.Equal(2, wounded.Count);
+            Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
+            Assert.All(wounded, w => Assert.Equal(1f, w.GetParam("wound_identified")));
+        }
+    }
+}
