@@ -138,5 +138,23 @@ namespace FieldHospital.Tests
             Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
             Assert.All(wounded, w => Assert.Equal(1f, w.GetParam("wound_identified")));
         }
+
+        [Fact]
+        public void A_spawn_node_naming_a_position_the_level_lacks_reports_it_and_removes_the_actor_it_created()
+        {
+            J03People.Build();
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(3);
+            const string json = @"{ ""nodes"": [ { ""type"": ""FieldHospital.SpawnActorSpecificAtPosNode"", ""name"": ""lost_doctor"", ""values"": [
+                { ""key"": ""jobTier"", ""value"": ""doctor_t1"" }, { ""key"": ""name"", ""value"": ""Lost"" }, { ""key"": ""pos"", ""value"": ""Nowhere"" } ] } ],
+                ""links"": [], ""start"": [ ""lost_doctor"" ] }";
+            string log = J27LevelScriptTests.Scene.Log(() => FSM.NodeThread.GetThread().FireThread(J27LevelScriptTests.Scene.Graph("Lost", json).GetNode()));
+            PlayerLoop.Run(3);
+            output.WriteLine(log);
+            Assert.Contains("Found no event position Nowhere", log);
+            Assert.Contains("failed to create actor doctor_t1", log);
+            ActorHuman lost = J03People.People().Find(a => a.FirstName == "Lost");
+            Assert.Equal(0, lost.Health);
+        }
     }
 }

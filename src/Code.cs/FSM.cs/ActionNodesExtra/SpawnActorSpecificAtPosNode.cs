@@ -53,7 +53,7 @@ namespace FieldHospital
             string pos = GetLinkedString("pos");
 
             ActorHuman actor = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.CreateActor(jobName, name, surname, face, description, ActorHuman.Race.Unknown);
-            Transform idleBuilding = EventPosition.GetPosition(pos).transform;
+            Transform idleBuilding = EventPosition.GetPosition(pos)?.transform;
             if (idleBuilding)
             {
                 for (int i = 0; i < _count; i++)
