@@ -266,6 +266,79 @@ namespace FieldHospital.Tests
             Assert.Contains(NodeTicker.Instance.ActiveThreads, t => t.ToString() == "Chapter_1" && !PlayerLoop.GetField<bool>(t, "IsIdle"));
         }
 
+        [Fact]
+        public void A_level_building_saved_to_a_slot_loads_back_its_room_tier_and_upgrade_params()
+        {
+            // the level scene with a surgical ward under its buildings parent, as GameManager.InitializeLevel enables it
+            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
+            PlayerLoop.RegisterScene("Level", () =>
+            {
+                GameObject parent = new GameObject("Buildings");
+                // every level holds a pharmacy and an engineering depot, which the workers' manager looks up each tick
+                Building(parent, "engineering_depot", BehaviourType.Null);
+                Building(parent, "pharmacy", BehaviourType.ProductionBuilding, SlotType.Worker, SlotType.Worker);
+                Building(parent, "hospital_surgical_ward", BehaviourType.Null);
+                J05Level.Build();
+                PlayerLoop.SetField(UnityEngine.Object.FindObjectOfType<GameManager>(), "buildingsParents", new[] { parent });
+            });
+            TempData.SetString("LevelToLoad", "Chapter_1");
+            SceneLoader.LoadScene("Level");
+            PlayerLoop.Run(5);
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding building = human.Actors.FindBuilding("hospital_surgical_ward");
+            BuildingRoom ward = building.GetRoom(0, true);
+            ward.SetUpgradeTier(0);
+            ward.BeginConstruction("HSW_U1");
+            ward.FinishConstruction("HSW_U1");
+            _out.WriteLine("saved: tier " + ward.UpgradeTier + " params " + ward.HasParam("HSW_U1"));
+            Assert.Equal(1, ward.UpgradeTier);
+            GameSave.SaveGameState("state1");
+
+            ward.SetUpgradeTier(0);
+            GameSave.LoadGameState("state1");
+            J05Level.RunWhile(() => GameSave.LoadPending);
+
+            building = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.FindBuilding("hospital_surgical_ward");
+            BuildingRoom loaded = building.GetRoom(0, true);
+            _out.WriteLine("loaded: tier " + loaded.UpgradeTier + " params " + loaded.HasParam("HSW_U1"));
+            Assert.NotSame(ward, loaded);
+            Assert.Equal(1, loaded.UpgradeTier);
+            Assert.True(loaded.HasParam("HSW_U1"));
+        }
+
+        // A building of the level scene as J21to25Level.Building builds it, left inactive under the scene's buildings parent for GameManager.InitializeLevel.
+        private static void Building(GameObject parent, string buildingID, BehaviourType loop, params SlotType[] slots)
+        {
+            GameObject go = new GameObject(buildingID);
+            go.SetActive(false);
+            go.transform.SetParent(parent.transform);
+            go.AddComponent<ActorHolder>();
+            ActorBuilding building = go.AddComponent<ActorBuilding>();
+            ActorBuilding.BuildingBehaviour behaviour = new ActorBuilding.BuildingBehaviour();
+            if (loop != BehaviourType.Null)
+            {
+                behaviour.type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour;
+                behaviour.behaviourParam = loop;
+            }
+            PlayerLoop.SetField(building, "behaviour", behaviour);
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            // the scene's own id of each building, which its actor index is made from
+            PlayerLoop.SetField(building, "buildingSceneID", parent.transform.childCount);
+            GameObject roomGo = new GameObject(buildingID + "_room");
+            roomGo.transform.SetParent(go.transform);
+            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
+            PlayerLoop.SetField(room, "buildingID", buildingID);
+            PlayerLoop.SetField(room, "slots", slots.Select((type, i) =>
+            {
+                GameObject slotGo = new GameObject(buildingID + "_slot" + i);
+                slotGo.transform.SetParent(roomGo.transform);
+                HolderSlot slot = slotGo.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(slot, "type", type);
+                return slot;
+            }).ToArray());
+            PlayerLoop.SetField(building, "mainRoom", room);
+        }
+
         private static HUDSaveLoadScrollElement Slot(HUDSaveLoad hud, string state)
         {
             return PlayerLoop.GetField<HUDScrollView>(hud, "slotsParent").Elements.Cast<HUDSaveLoadScrollElement>().FirstOrDefault(e => e.State == state);
