@@ -269,21 +269,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_level_building_saved_to_a_slot_loads_back_its_room_tier_and_upgrade_params()
         {
-            // the level scene with a surgical ward under its buildings parent, as GameManager.InitializeLevel enables it
-            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
-            PlayerLoop.RegisterScene("Level", () =>
-            {
-                GameObject parent = new GameObject("Buildings");
-                // every level holds a pharmacy and an engineering depot, which the workers' manager looks up each tick
-                Building(parent, "engineering_depot", BehaviourType.Null);
-                Building(parent, "pharmacy", BehaviourType.ProductionBuilding, SlotType.Worker, SlotType.Worker);
-                Building(parent, "hospital_surgical_ward", BehaviourType.Null);
-                J05Level.Build();
-                PlayerLoop.SetField(UnityEngine.Object.FindObjectOfType<GameManager>(), "buildingsParents", new[] { parent });
-            });
-            TempData.SetString("LevelToLoad", "Chapter_1");
-            SceneLoader.LoadScene("Level");
-            PlayerLoop.Run(5);
+            StartWithBuildings();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             ActorBuilding building = human.Actors.FindBuilding("hospital_surgical_ward");
             BuildingRoom ward = building.GetRoom(0, true);
@@ -304,6 +290,51 @@ namespace FieldHospital.Tests
             Assert.NotSame(ward, loaded);
             Assert.Equal(1, loaded.UpgradeTier);
             Assert.True(loaded.HasParam("HSW_U1"));
+        }
+
+        [Fact]
+        public void An_actor_in_a_building_slot_saved_to_a_slot_loads_back_into_the_same_building_slot()
+        {
+            J05Level.RegisterActorPrefabs("soldier");
+            StartWithBuildings();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding pharmacy = human.Actors.FindBuilding("pharmacy");
+            ActorHuman soldier = human.Actors.CreateRandomActor("soldier");
+            HolderSlot slot = pharmacy.Holder.GetSlotByID(1);
+            pharmacy.Holder.ActorEnter(soldier, slot);
+            PlayerLoop.Run(2);
+            Assert.Same(slot, pharmacy.Holder.GetActorsSlot(soldier));
+            GameSave.SaveGameState("state1");
+
+            GameSave.LoadGameState("state1");
+            J05Level.RunWhile(() => GameSave.LoadPending);
+
+            human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            pharmacy = human.Actors.FindBuilding("pharmacy");
+            ActorHuman loaded = (ActorHuman)human.Actors.FindActorByIndex(soldier.Index);
+            HolderSlot loadedSlot = pharmacy.Holder.GetActorsSlot(loaded);
+            _out.WriteLine("loaded " + loaded + " in " + (loadedSlot ? loadedSlot.name : "no slot"));
+            Assert.NotSame(soldier, loaded);
+            Assert.Same(pharmacy.Holder.GetSlotByID(1), loadedSlot);
+        }
+
+        // The level scene with its buildings under the buildings parent, as GameManager.InitializeLevel enables them.
+        private static void StartWithBuildings()
+        {
+            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
+            PlayerLoop.RegisterScene("Level", () =>
+            {
+                GameObject parent = new GameObject("Buildings");
+                // every level holds a pharmacy and an engineering depot, which the workers' manager looks up each tick
+                Building(parent, "engineering_depot", BehaviourType.Null);
+                Building(parent, "pharmacy", BehaviourType.ProductionBuilding, SlotType.Worker, SlotType.Worker);
+                Building(parent, "hospital_surgical_ward", BehaviourType.Null);
+                J05Level.Build();
+                PlayerLoop.SetField(UnityEngine.Object.FindObjectOfType<GameManager>(), "buildingsParents", new[] { parent });
+            });
+            TempData.SetString("LevelToLoad", "Chapter_1");
+            SceneLoader.LoadScene("Level");
+            PlayerLoop.Run(5);
         }
 
         // A building of the level scene as J21to25Level.Building builds it, left inactive under the scene's buildings parent for GameManager.InitializeLevel.
