@@ -133,20 +133,6 @@ namespace UnityEngine.InputSystem
     }
 }
 
-namespace UnityEngine.StandIn
-{
-    public static partial class PlayerLoop
-    {
-        // A new session starts with a mouse and a keyboard with nothing held, and no gamepad.
-        static partial void ResetModules()
-        {
-            new UnityEngine.InputSystem.Mouse().MakeCurrent();
-            new UnityEngine.InputSystem.Keyboard().MakeCurrent();
-            UnityEngine.InputSystem.Gamepad.Unplug();
-        }
-    }
-}
-
 namespace UnityEngine.InputSystem.DualShock
 {
     public class DualShockGamepad : Gamepad

@@ -353,3 +353,18 @@ namespace UnityEngine.StandIn
         }
     }
 }
+
+namespace UnityEngine.StandIn
+{
+    public static partial class PlayerLoop
+    {
+        // A new session starts with the log on, a mouse and a keyboard with nothing held, and no gamepad.
+        static partial void ResetModules()
+        {
+            Debug.unityLogger.logEnabled = true;
+            new UnityEngine.InputSystem.Mouse().MakeCurrent();
+            new UnityEngine.InputSystem.Keyboard().MakeCurrent();
+            UnityEngine.InputSystem.Gamepad.Unplug();
+        }
+    }
+}
