@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Base
 {
-    /// <summary>Game dates are whole minutes counted from 1 January of year 1.</summary>
+    /// <summary>Game dates are whole minutes counted from 1 January 1900 (small enough that the game's float dates stay exact, to 1931).</summary>
     public static class RealTimeUtility
     {
         public enum StampBuilderType
@@ -24,15 +24,17 @@ namespace Base
 
         public static bool UseTimeOfDayStamp;
 
-        private static DateTime ToDateTime(int date) => DateTime.MinValue.AddMinutes(Math.Max(0, date));
+        private static readonly DateTime Epoch = new DateTime(1900, 1, 1);
+
+        private static DateTime ToDateTime(int date) => Epoch.AddMinutes(Math.Max(0, date));
 
         public static int CreateDate(int year, int month, int day, int hour, int minutes)
         {
-            year = Mathf.Clamp(year, 1, 9999);
+            year = Mathf.Clamp(year, Epoch.Year, 9999);
             month = Mathf.Clamp(month, 1, 12);
             day = Mathf.Clamp(day, 1, DateTime.DaysInMonth(year, month));
             var dateTime = new DateTime(year, month, day);
-            return (int)((dateTime - DateTime.MinValue).TotalMinutes) + hour * 60 + minutes;
+            return (int)((dateTime - Epoch).TotalMinutes) + hour * 60 + minutes;
         }
 
         public static int GetYear(this int date, bool full = true) => ToDateTime(date).Year;
