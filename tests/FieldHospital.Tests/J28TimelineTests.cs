@@ -106,5 +106,32 @@ namespace FieldHospital.Tests
             Assert.False(marker.gameObject.activeSelf);
             Assert.Equal(0f, _level.Human.Metadata["AttacksHappenedLately"]);
         }
+
+        [Fact]
+        public void At_midnight_the_passed_day_leaves_the_timeline_a_new_day_joins_its_end_and_the_clock_shows_the_new_date()
+        {
+            GameObject world = J33TimeWeatherTests.BuildWorld();
+            world.SetActive(true);
+            DayTimeController.ForceDate(1916, 7, 1);
+            HUDTimeline timeline = Timeline();
+            GameObject clock = new GameObject("HUDTime", typeof(RectTransform));
+            clock.SetActive(false);
+            HUDTime time = clock.AddComponent<HUDTime>();
+            TMP_Text dayText = Child(clock, "Day").AddComponent<TextMeshProUGUI>(), hourText = Child(clock, "Hour").AddComponent<TextMeshProUGUI>();
+            PlayerLoop.SetField(time, "dayText", dayText);
+            PlayerLoop.SetField(time, "hourText", hourText);
+            clock.SetActive(true);
+            PlayerLoop.Frame();
+            DayTimeController.ForceHour(23, 58);
+            Transform days = PlayerLoop.GetField<Transform>(timeline, "daySeparators");
+            string Labels() => string.Join(",", Array.ConvertAll(days.GetComponentsInChildren<HUDTimelineDaySeparator>(), d => d.HoldingDay.ToString()));
+            Assert.Equal("1,2,3,4,5,6", Labels());
+
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(2, DayTimeController.Day);
+            Assert.Equal("2,3,4,5,6,7", Labels());
+            Assert.StartsWith("00:0", hourText.text);
+            Assert.Equal("2 July", dayText.text);
+        }
     }
 }
