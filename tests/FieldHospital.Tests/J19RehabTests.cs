@@ -64,6 +64,70 @@ namespace FieldHospital.Tests
             Assert.Contains(decided.History, h => h.entryKey == "actor_medical_history_sending_trenches");
         }
 
+        // The rehab tent interior's table (RehabTableManager) with its four boxes and the card pool, as its prefab holds them.
+        private static RehabTableManager RehabTable()
+        {
+            GameObject card = new GameObject("RHB_PatientCard");
+            card.SetActive(false);
+            card.AddComponent<BoxCollider>();
+            card.AddComponent<Selection>();
+            card.AddComponent<Rigidbody>();
+            J17HospitalLevel.Wire(card.AddComponent<RehabPatientCardDrag>(), true);
+            GameObject cardFace = new GameObject("Card");
+            cardFace.transform.SetParent(card.transform);
+            J17HospitalLevel.Wire(cardFace.AddComponent<RehabPatientCard>(), true);
+            ObjectPool.RegisterPrefab("RHB_PatientCard", card);
+
+            GameObject go = new GameObject("RehabTable");
+            go.SetActive(false);
+            RehabTableManager table = go.AddComponent<RehabTableManager>();
+            foreach (var (field, type) in new[] { ("pendingBox", RehabTableManager.CardBoxType.Pending), ("trenchesBox", RehabTableManager.CardBoxType.Trenches), ("hqBox", RehabTableManager.CardBoxType.HQ), ("releaseBox", RehabTableManager.CardBoxType.ReleaseFromDuty) })
+            {
+                GameObject boxObject = new GameObject(field);
+                boxObject.transform.SetParent(go.transform);
+                boxObject.AddComponent<BoxCollider>();
+                boxObject.AddComponent<Selection>();
+                RehabPatientCardBox box = J17HospitalLevel.Wire(boxObject.AddComponent<RehabPatientCardBox>(), true);
+                PlayerLoop.SetField(box, "type", type);
+                PlayerLoop.SetField(table, field, box);
+            }
+            GameObject inspect = new GameObject("Inspect");
+            inspect.transform.SetParent(go.transform);
+            PlayerLoop.SetField(table, "patientCardPool", "RHB_PatientCard");
+            PlayerLoop.SetField(table, "topCardPosition", new GameObject("Top").transform);
+            PlayerLoop.SetField(table, "bottomCardPosition", new GameObject("Bottom").transform);
+            PlayerLoop.SetField(table, "inspect", J17HospitalLevel.Wire(inspect.AddComponent<PatientInspectRehab>(), true));
+            go.SetActive(true);
+            PlayerLoop.Frame();
+            return table;
+        }
+
+        [Fact]
+        public void The_rehab_table_sorts_the_patients_into_boxes_and_the_confirmed_decision_is_carried_out()
+        {
+            AddNurse();
+            ActorHuman toTrenches = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
+            ActorHuman undecided = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
+            J17HospitalLevel.AdmissionTable(); // the level scene holds both interiors; the rehab cards lay out with the admission table's SetRandomPosition
+            RehabTableManager table = RehabTable();
+            table.Activate();
+            PlayerLoop.Frame();
+            _out.WriteLine($"pending {table.PendingBox.Cards.Count}, trenches {table.TrenchesBox.Cards.Count}");
+            Assert.Equal(2, table.PendingBox.Cards.Count);
+
+            PatientCard card = table.PendingBox.Cards.Find(c => c.Patient == toTrenches);
+            Assert.True(card.TryAssignBox(table.TrenchesBox, false));
+            table.Deactivate();
+            _out.WriteLine($"decisions {toTrenches.GetParam("PostRehabDecision")} {undecided.GetParam("PostRehabDecision")}");
+            Assert.Equal((float)RehabTableManager.CardBoxType.Trenches, toTrenches.GetParam("PostRehabDecision"));
+            Assert.Equal(0f, undecided.GetParam("PostRehabDecision"));
+
+            J17HospitalLevel.RunUntil(() => !toTrenches.HasState("rehab"), 200f);
+            _out.WriteLine($"decided: {J17HospitalLevel.States(toTrenches)}; undecided: {J17HospitalLevel.States(undecided)}");
+            Assert.Contains(toTrenches.History, h => h.entryKey == "actor_medical_history_sending_trenches");
+            Assert.True(undecided.HasState("rehab"));
+        }
+
         [Fact]
         public void Without_a_nurse_the_rehab_does_not_progress()
         {
