@@ -42,6 +42,7 @@ namespace FieldHospital.Tests
         private void AddNurse()
         {
             ActorHuman nurse = J17HospitalLevel.Staff("nurse");
+            nurse.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
             _rehab.Holder.ActorEnter(nurse, _rehab.Holder.FindEmptySlot(nurse, SlotType.Worker));
         }
 
@@ -105,6 +106,10 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_rehab_table_sorts_the_patients_into_boxes_and_the_confirmed_decision_is_carried_out()
         {
+            J17HospitalLevel.Building("pharmacy");
+            J17HospitalLevel.Building("engineering_depot");
+            J17HospitalLevel.Building("staff_lodging", SlotType.Worker, SlotType.Worker);
+            ActorBuilding front = J17HospitalLevel.Building("includingPlace", SlotType.Idle, SlotType.Idle);
             AddNurse();
             ActorHuman toTrenches = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
             ActorHuman undecided = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
@@ -116,16 +121,27 @@ namespace FieldHospital.Tests
             Assert.Equal(2, table.PendingBox.Cards.Count);
 
             PatientCard card = table.PendingBox.Cards.Find(c => c.Patient == toTrenches);
-            Assert.True(card.TryAssignBox(table.TrenchesBox, false));
+            table.SetSelected(table.PendingBox);
+            table.OnAction();
+            table.PendingBox.SelectCard(card);
+            table.OnAction();
+            table.SetSelected(table.TrenchesBox);
+            table.OnAction();
+            _out.WriteLine($"after the move: pending {table.PendingBox.Cards.Count}, trenches {table.TrenchesBox.Cards.Count}, picked {table.IsCardPickedUp}");
+            Assert.Same(table.TrenchesBox, card.CurrentBox);
             table.Deactivate();
             _out.WriteLine($"decisions {toTrenches.GetParam("PostRehabDecision")} {undecided.GetParam("PostRehabDecision")}");
             Assert.Equal((float)RehabTableManager.CardBoxType.Trenches, toTrenches.GetParam("PostRehabDecision"));
             Assert.Equal(0f, undecided.GetParam("PostRehabDecision"));
 
             J17HospitalLevel.RunUntil(() => !toTrenches.HasState("rehab"), 200f);
-            _out.WriteLine($"decided: {J17HospitalLevel.States(toTrenches)}; undecided: {J17HospitalLevel.States(undecided)}");
+            _out.WriteLine($"decided: {J17HospitalLevel.States(toTrenches)} in {toTrenches.ActorContaining} doing {toTrenches.CurrentBehaviour?.GetType().Name}; undecided: {J17HospitalLevel.States(undecided)}");
+            J17HospitalLevel.RunUntil(() => toTrenches.ActorContaining == front, 120f);
+            _out.WriteLine($"later: {(bool)toTrenches} in {toTrenches.ActorContaining} doing {toTrenches.CurrentBehaviour?.GetType().Name} to {(toTrenches.CurrentBehaviour as AIBehaviourLeaveEnterHolder)?.Building} at {toTrenches.transform.position} history {string.Join(",", System.Linq.Enumerable.Select(toTrenches.History, h => h.entryKey))}");
             Assert.Contains(toTrenches.History, h => h.entryKey == "actor_medical_history_sending_trenches");
             Assert.True(undecided.HasState("rehab"));
+            Assert.NotSame(_rehab, toTrenches.ActorContaining);
+            Assert.Same(_rehab, undecided.ActorContaining);
         }
 
         [Fact]
