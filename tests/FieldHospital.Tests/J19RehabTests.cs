@@ -136,11 +136,14 @@ namespace FieldHospital.Tests
 
             J17HospitalLevel.RunUntil(() => !toTrenches.HasState("rehab"), 200f);
             _out.WriteLine($"decided: {J17HospitalLevel.States(toTrenches)} in {toTrenches.ActorContaining} doing {toTrenches.CurrentBehaviour?.GetType().Name}; undecided: {J17HospitalLevel.States(undecided)}");
-            J17HospitalLevel.RunUntil(() => toTrenches.ActorContaining == front, 120f);
-            _out.WriteLine($"later: {(bool)toTrenches} in {toTrenches.ActorContaining} doing {toTrenches.CurrentBehaviour?.GetType().Name} to {(toTrenches.CurrentBehaviour as AIBehaviourLeaveEnterHolder)?.Building} at {toTrenches.transform.position} history {string.Join(",", System.Linq.Enumerable.Select(toTrenches.History, h => h.entryKey))}");
+            // WorkerActorsManager carries the decision out: the soldier sent to the trenches walks to the front (the level's "includingPlace").
+            J17HospitalLevel.RunUntil(() => toTrenches.CurrentBehaviour is AIBehaviourLeaveEnterHolder, 30f);
+            AIBehaviour walking = toTrenches.CurrentBehaviour;
+            _out.WriteLine($"then: {walking?.GetType().Name} to {string.Join(",", System.Linq.Enumerable.Select(walking?.SideTargets ?? new Actor[0], a => a.name))}, history {string.Join(",", System.Linq.Enumerable.Select(toTrenches.History, h => h.entryKey))}");
             Assert.Contains(toTrenches.History, h => h.entryKey == "actor_medical_history_sending_trenches");
             Assert.True(undecided.HasState("rehab"));
             Assert.NotSame(_rehab, toTrenches.ActorContaining);
+            Assert.Contains(front, walking.SideTargets);
             Assert.Same(_rehab, undecided.ActorContaining);
         }
 
