@@ -410,5 +410,49 @@ namespace FieldHospital.Tests
             Assert.Equal(1000f, RTSCamera.GameCamera.farClipPlane);
             Assert.Equal(new[] { true, false }, mapToggles);
         }
+            [Fact]
+        public void Going_inside_the_admission_tent_switches_to_its_interior_camera_and_lays_out_the_cards()
+        {
+            J17HospitalLevel.Build();
+            ActorBuilding tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient);
+            J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
+            tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
+            patient.SetParamModifier("wound_identified", 1);
+            AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
+            J07Rig.CameraRig();
+            GameObject interior = J07Rig.Inactive("AdmissionInterior");
+            Transform pivot = new GameObject("Pivot").transform;
+            pivot.position = new Vector3(0f, 2f, 0f);
+            Transform look = new GameObject("Default").transform;
+            look.position = new Vector3(0f, 2f, 1f);
+            AdmissionInteriorFPCamera state = new AdmissionInteriorFPCamera();
+            PlayerLoop.SetField(state, "pivot", pivot);
+            PlayerLoop.SetField(state, "defaultPivotTarget", look);
+            PlayerLoop.SetField(state, "patientInspectPivot", look);
+            PlayerLoop.SetField(state, "doctorLineupPivot", look);
+            AdmissionTentInteriorCameraController controller = interior.AddComponent<AdmissionTentInteriorCameraController>();
+            PlayerLoop.SetField(controller, "stateName", "AdmissionInterior");
+            PlayerLoop.SetField(controller, "cameraState", state);
+            PlayerLoop.SetField(controller, "toRefreshOnAwake", new GameObject("Refresh"));
+            interior.SetActive(true);
+            HUDBuildingAdmissionView view = J07Rig.View<HUDBuildingAdmissionView>("BuildingAdmission", J07Rig.HudRoot().transform);
+            PlayerLoop.Frame();
+
+            view.GoInside();
+            PlayerLoop.Frame();
+            Assert.Equal("AdmissionInterior", RTSCamera.CurrentCustomState);
+            Assert.Equal(25f, RTSCamera.GameCamera.farClipPlane);
+            Assert.Equal(look.position, RTSCamera.GameCamera.transform.position);
+            Assert.Single(table.PendingBox.Cards);
+            Assert.True(Events.UI.Other.OnInteriorOpen.lastParam2);
+
+            view.GoInside();
+            PlayerLoop.Frame();
+            Assert.Equal("", RTSCamera.CurrentCustomState);
+            Assert.Equal(1000f, RTSCamera.GameCamera.farClipPlane);
+            Assert.Equal("admission", Events.UI.Other.OnInteriorOpen.lastParam1);
+            Assert.False(Events.UI.Other.OnInteriorOpen.lastParam2);
+        }
     }
 }
