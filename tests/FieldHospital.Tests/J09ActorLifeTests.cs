@@ -18,7 +18,7 @@ namespace FieldHospital.Tests
             PlayerLoop.Reset();
             PlayersManager.FlushPlayers();
             Debug.unityLogger.logEnabled = true;
-            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" })
+            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry", "german_infantry" })
             {
                 Preset(preset);
             }
@@ -88,6 +88,22 @@ namespace FieldHospital.Tests
             if (pool.StartsWith("Medic"))
             {
                 go.AddComponent<ActorSideDataMedicTeam>();
+            }
+            else if (pool.StartsWith("Scout"))
+            {
+                go.AddComponent<ActorSideDataScout>();
+            }
+            else if (pool.Contains("Soldier"))
+            {
+                go.AddComponent<Melravex.Graphic.LineOfFire>();
+                ActorSideDataWeapon weapon = go.AddComponent<ActorSideDataWeapon>();
+                PlayerLoop.SetField(weapon, "weaponName", "Rifle");
+                foreach ((string field, string holder) in new[] { ("shootingWeaponHolder", "shoot"), ("standingWeaponHolder", "hand"), ("runningWeaponHolder", "runningHand") })
+                {
+                    GameObject h = new GameObject(holder);
+                    h.transform.SetParent(go.transform);
+                    PlayerLoop.SetField(weapon, field, h.transform);
+                }
             }
             else
             {

@@ -36,72 +36,6 @@ namespace FieldHospital.Tests
             return manager;
         }
 
-        // The level HUD's side quest list with its pooled quest and objective prefabs.
-        public static RectTransform QuestList()
-        {
-            ObjectPool.RegisterPrefab("UI_Quest", QuestPrefab());
-            foreach (string pool in new[] { "UI_QuestObjective", "UI_QuestFailCondition" })
-            {
-                GameObject objective = new GameObject(pool);
-                objective.SetActive(false);
-                HUDQuestObjective hud = objective.AddComponent<HUDQuestObjective>();
-                GameObject name = Child(objective, "Name");
-                name.AddComponent<TextMeshProUGUI>();
-                PlayerLoop.SetField(hud, "objectiveNameText", name.AddComponent<TextFormattable>());
-                PlayerLoop.SetField(hud, "objectiveCompleteObject", Child(objective, "Complete"));
-                PlayerLoop.SetField(hud, "objectiveFailedObject", Child(objective, "Failed"));
-                ObjectPool.RegisterPrefab(pool, objective);
-            }
-            GameObject side = new GameObject("HUDQuests");
-            side.SetActive(false);
-            HUDQuestManager manager = side.AddComponent<HUDQuestManager>();
-            RectTransform list = Child(side, "List").AddComponent<RectTransform>();
-            PlayerLoop.SetField(manager, "questList", list);
-            PlayerLoop.SetField(manager, "questDummyList", Child(side, "Dummies").AddComponent<RectTransform>());
-            PlayerLoop.SetField(manager, "hoverSlide", side.AddComponent<HUDHoverSlide>());
-            side.SetActive(true);
-            return list;
-        }
-
-        private static GameObject QuestPrefab()
-        {
-            GameObject quest = new GameObject("UI_Quest");
-            quest.SetActive(false);
-            quest.AddComponent<RectTransform>();
-            HUDQuest hud = quest.AddComponent<HUDQuest>();
-            hud.QuestDummy = Child(quest, "Dummy");
-            hud.QuestDummy.AddComponent<RectTransform>();
-            PlayerLoop.SetField(hud, "questAnimator", quest.AddComponent<Animator>());
-            foreach (string image in new[] { "questIcon", "questProgress", "questFailProgress", "questTitleImage", "questIconBack" })
-            {
-                PlayerLoop.SetField(hud, image, Child(quest, image).AddComponent<Image>());
-            }
-            foreach (string text in new[] { "questTimeText", "questTimeHiddenText", "questNameText" })
-            {
-                PlayerLoop.SetField(hud, text, Child(quest, text).AddComponent<TextMeshProUGUI>());
-            }
-            GameObject description = Child(quest, "Description");
-            description.AddComponent<TextMeshProUGUI>();
-            PlayerLoop.SetField(hud, "questDescriptionText", description.AddComponent<TextFormattable>());
-            PlayerLoop.SetField(hud, "questDescription", description);
-            PlayerLoop.SetField(hud, "questTitle", Child(quest, "Title"));
-            PlayerLoop.SetField(hud, "questOutcome", new[] { Child(quest, "Success"), Child(quest, "Fail") });
-            GameObject objectives = Child(quest, "Objectives");
-            PlayerLoop.SetField(hud, "questObjectivesBg", objectives.AddComponent<RectTransform>());
-            PlayerLoop.SetField(hud, "questObjectives", objectives.transform);
-            GameObject location = Child(quest, "Location");
-            location.AddComponent<Button>();
-            PlayerLoop.SetField(hud, "questLocationButton", location.AddComponent<HUDButton>());
-            return quest;
-        }
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent.transform);
-            return go;
-        }
-
         private static void Link(GlobalMapRegionSegment a, GlobalMapRegionSegment b)
         {
             foreach ((GlobalMapRegionSegment from, GlobalMapRegionSegment to) in new[] { (a, b), (b, a) })
@@ -145,7 +79,7 @@ namespace FieldHospital.Tests
 
         public J30ScoutingGlobalMapTests()
         {
-            player = J31World.Start();
+            player = J09World.Start();
         }
 
         public void Dispose()
@@ -199,11 +133,11 @@ namespace FieldHospital.Tests
         [Fact]
         public void Scouts_sent_on_missions_move_wait_and_finish_them_and_a_blocked_scout_keeps_its_mission()
         {
-            J31World.HumanPrefab("Scout_A");
-            J31Scene.Place(J31Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
-            J31Scene.Place(J31Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
-            ActorBuilding spot = J31Scene.Place(J31Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
-            J30Map.QuestList();
+            J09World.HumanPrefab("Scout_A");
+            J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
+            J11Scene.Place(J11Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
+            ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
+            J28EventsQuestsTests.Scene.QuestList();
             J30Map.Build(spot);
             ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
@@ -253,11 +187,11 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_scout_node_unlocks_its_mission_and_when_the_squad_reaches_it_the_squad_counts_change()
         {
-            J31World.HumanPrefab("Scout_A");
-            J31Scene.Place(J31Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
-            J31Scene.Place(J31Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
-            ActorBuilding spot = J31Scene.Place(J31Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
-            J30Map.QuestList();
+            J09World.HumanPrefab("Scout_A");
+            J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
+            J11Scene.Place(J11Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
+            ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
+            J28EventsQuestsTests.Scene.QuestList();
             J30Map.Build(spot);
             ActorHuman scout = player.Actors.CreateActor("scout_t1", null, null, null, "");
             PlayerLoop.RunSeconds(2f);

@@ -11,167 +11,6 @@ using Xunit;
 
 namespace FieldHospital.Tests
 {
-    internal static class J31World
-    {
-        public static PlayerHuman Start()
-        {
-            PlayerLoop.Reset();
-            PlayersManager.FlushPlayers();
-            Debug.unityLogger.logEnabled = true;
-            foreach (string preset in new[] { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry", "german_infantry" })
-            {
-                Preset(preset);
-            }
-            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            PlayerLoop.SetField(generator, "presets", presetList.ToArray());
-            PlayerLoop.RegisterAsset("ActorGenerator", generator);
-            foreach (string pool in new[] { "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Medic_A", "Medic_B", "Engineer_A", "Soldier_A", "Soldier_B" })
-            {
-                HumanPrefab(pool);
-            }
-            VehiclePrefab("Ambulance");
-            GameObject dead = new GameObject("DeadBody");
-            dead.SetActive(false);
-            new GameObject("Model").AddComponent<Animator>().transform.SetParent(dead.transform);
-            ObjectPool.RegisterPrefab("DeadBody", dead);
-            ActorModelsContainer models = ScriptableObject.CreateInstance<ActorModelsContainer>();
-            PlayerLoop.SetField(models, "deadModelData", "DeadBody");
-            PlayerLoop.RegisterAsset("ActorModelsContainer", models);
-            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
-            PlayerHuman player = new GameObject("Human").AddComponent<PlayerHuman>();
-            player.Initialize("Human", 0, Color.white);
-            PlayersManager.AddPlayer(player);
-            // Every level has a pharmacy, an engineering depot and the staff lodging: the workers manager looks them up each tick.
-            J31Scene.Place(J31Scene.Building("StaffLodging", "staff_lodging", BehaviourType.RestingPlaceLoop, new Vector3(-20, 0, 60), 4, sceneID: 92));
-            J31Scene.Place(J31Scene.Building("Pharmacy", "pharmacy", BehaviourType.ProductionBuilding, new Vector3(0, 0, 60), sceneID: 90));
-            J31Scene.Place(J31Scene.Building("Depot", "engineering_depot", BehaviourType.ProductionBuilding, new Vector3(20, 0, 60), sceneID: 91));
-            return player;
-        }
-
-        private static readonly List<ActorPreset> presetList = new List<ActorPreset>();
-
-        private static void Preset(string name)
-        {
-            ActorPreset preset = ScriptableObject.CreateInstance<ActorPreset>();
-            preset.name = name;
-            PlayerLoop.SetField(preset, "ageRange", new Vector2Int(20, 40));
-            PlayerLoop.SetField(preset, "icons", new[] { Sprite.Create(null, new Rect(0, 0, 1, 1), Vector2.zero) });
-            PlayerLoop.SetField(preset, "availableNames", new[] { "John", "Arthur" });
-            PlayerLoop.SetField(preset, "availableSurnames", new[] { "Smith", "Brown" });
-            presetList.RemoveAll(p => p == null || p.name == name);
-            presetList.Add(preset);
-        }
-
-        // A vehicle prefab: the vehicle actor, its holder and the driver's seat.
-        public static void VehiclePrefab(string pool)
-        {
-            GameObject go = new GameObject(pool);
-            go.SetActive(false);
-            go.AddComponent<BoxCollider>();
-            go.AddComponent<NavMeshAgent>();
-            go.AddComponent<ActorHolder>();
-            GameObject seat = new GameObject("DriverSeat");
-            seat.transform.SetParent(go.transform);
-            HolderSlot slot = seat.AddComponent<HolderSlot>();
-            PlayerLoop.SetField(slot, "type", SlotType.Worker);
-            PlayerLoop.SetField(slot, "maxCap", 1);
-            go.AddComponent<ActorVehicle>();
-            ObjectPool.RegisterPrefab(pool, go);
-        }
-
-        public static GameObject HumanPrefab(string pool)
-        {
-            GameObject go = new GameObject(pool);
-            go.SetActive(false);
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<NavMeshAgent>();
-            if (pool.StartsWith("Medic"))
-            {
-                go.AddComponent<ActorSideDataMedicTeam>();
-            }
-            else if (pool.StartsWith("Scout"))
-            {
-                go.AddComponent<ActorSideDataScout>();
-            }
-            else if (pool.Contains("Soldier"))
-            {
-                go.AddComponent<Melravex.Graphic.LineOfFire>();
-                ActorSideDataWeapon weapon = go.AddComponent<ActorSideDataWeapon>();
-                PlayerLoop.SetField(weapon, "weaponName", "Rifle");
-                foreach ((string field, string holder) in new[] { ("shootingWeaponHolder", "shoot"), ("standingWeaponHolder", "hand"), ("runningWeaponHolder", "runningHand") })
-                {
-                    GameObject h = new GameObject(holder);
-                    h.transform.SetParent(go.transform);
-                    PlayerLoop.SetField(weapon, field, h.transform);
-                }
-            }
-            else
-            {
-                go.AddComponent<ActorSideDataWorker>();
-            }
-            GameObject model = new GameObject("Model");
-            model.transform.SetParent(go.transform);
-            model.AddComponent<Animator>();
-            go.AddComponent<ActorHuman>();
-            ObjectPool.RegisterPrefab(pool, go);
-            return go;
-        }
-    }
-
-    internal static class J31Scene
-    {
-        public static ActorBuilding Building(string name, string buildingID, BehaviourType loop, Vector3 at, int workerSlots = 2, int sceneID = 1)
-        {
-            GameObject root = new GameObject(name);
-            root.SetActive(false);
-            root.transform.position = at;
-            root.AddComponent<BoxCollider>();
-            root.AddComponent<ActorHolder>();
-            ActorBuilding building = root.AddComponent<ActorBuilding>();
-            PlayerLoop.SetField(building, "autoOwner", 1);
-            PlayerLoop.SetField(building, "buildingSceneID", sceneID);
-            PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = loop == BehaviourType.Null ? ActorBuilding.BuildingBehaviour.Type.None : ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop });
-            if (buildingID == "cemetery")
-            {
-                root.AddComponent<ActorSideDataGraveyard>();
-            }
-
-            GameObject roomGo = new GameObject("Room");
-            roomGo.transform.SetParent(root.transform, false);
-            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
-            HolderSlot[] slots = new HolderSlot[workerSlots];
-            for (int i = 0; i < workerSlots; i++)
-            {
-                GameObject slotGo = new GameObject("Slot" + i);
-                slotGo.transform.SetParent(roomGo.transform, false);
-                slotGo.transform.localPosition = new Vector3(i, 0, 0);
-                slots[i] = slotGo.AddComponent<HolderSlot>();
-                PlayerLoop.SetField(slots[i], "type", SlotType.Worker);
-                PlayerLoop.SetField(slots[i], "maxCap", 1);
-                PlayerLoop.SetField(slots[i], "enterDistance", 1f);
-            }
-            PlayerLoop.SetField(room, "buildingID", buildingID);
-            PlayerLoop.SetField(room, "slots", slots);
-            PlayerLoop.SetField(building, "mainRoom", room);
-
-            GameObject doorGo = new GameObject("Door");
-            doorGo.transform.SetParent(root.transform, false);
-            doorGo.transform.localPosition = new Vector3(0, 0, -3);
-            HolderDoor door = doorGo.AddComponent<HolderDoor>();
-            PlayerLoop.SetField(door, "areaSize", new Vector2(2, 2));
-            return building;
-        }
-
-        // GameManager.InitializeLevel: enable the building, then InitializeAutoOwner.
-        public static ActorBuilding Place(ActorBuilding building)
-        {
-            building.gameObject.SetActive(true);
-            building.InitializeAutoOwner();
-            return building;
-        }
-    }
-
-    // The level's artillery pieces: the controller (with its gas controller), one trench area, the camera, the pools.
     internal static class J31Artillery
     {
         public static ArtilleryAttackController Controller(Vector3 areaAt, Vector3 areaSize)
@@ -245,7 +84,7 @@ namespace FieldHospital.Tests
 
         public J31CombatTests()
         {
-            player = J31World.Start();
+            player = J09World.Start();
         }
 
         public void Dispose()
@@ -299,7 +138,7 @@ namespace FieldHospital.Tests
         {
             foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
             {
-                J31World.HumanPrefab(pool);
+                J09World.HumanPrefab(pool);
             }
             GameObject rifle = new GameObject("Rifle");
             rifle.SetActive(false);
@@ -313,9 +152,9 @@ namespace FieldHospital.Tests
             {
                 new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
             }
-            ActorBuilding cover = J31Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
+            ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
             PlayerLoop.SetField(cover, "autoOwner", 2);
-            J31Scene.Place(cover);
+            J11Scene.Place(cover);
             int attacks = 0, complete = 0, lost = 0;
             Action onAttack = () => attacks++, onComplete = () => complete++, onLost = () => lost++;
             Events.Gameplay.Combat.OnAttack += onAttack;
