@@ -53,8 +53,6 @@ namespace UnityEngine
         public int fullPathHash => m_Name;
         public int tagHash => m_Tag;
         public float length => m_Length;
-        public float normalizedTime => 0f;
-        public bool loop => false;
         public float speed => 1f;
 
         public bool IsName(string name) => Animator.StringToHash(name) == m_Name;
