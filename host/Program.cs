@@ -22,10 +22,10 @@ namespace FieldHospitalHost
 {
     public static class Program
     {
-        private static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot" };
+        public static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot" };
 
         // Each building prefab's default behaviour, in the order of LevelBuildings.
-        private static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding };
+        public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding };
 
         public static void Main(string[] args)
         {
@@ -117,7 +117,7 @@ namespace FieldHospitalHost
         }
 
         // The boot scene: the start manager with its start-sequence graph, the logo screen and the loading screen.
-        private static void BuildStartScene()
+        public static void BuildStartScene()
         {
             GameObject camera = new GameObject("Main Camera");
             camera.tag = "MainCamera";
@@ -147,7 +147,7 @@ namespace FieldHospitalHost
         }
 
         // The menu scene: the main menu view with its buttons and texts, the credits, the menu camera with the intro splash.
-        private static void BuildMenuScene()
+        public static void BuildMenuScene()
         {
             GameObject root = Inactive("MenuCanvas");
             root.AddComponent<HUDInitializer>();
@@ -227,7 +227,7 @@ namespace FieldHospitalHost
 
         // The level scene: the managers, the world controllers, the camera with its bounds, the buildings with their
         // holders and the level's event objects; GameManager initializes it when the load finishes.
-        private static void BuildLevelScene()
+        public static void BuildLevelScene()
         {
             // The pooled prefabs the level spawns its people and its ambulance from (the Units sheet's pool names).
             foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B", "Civilian_Male_A", "Civilian_Female_A" })
@@ -235,23 +235,7 @@ namespace FieldHospitalHost
                 ObjectPool.RegisterPrefab(prefab, UnitPrefab(prefab));
             }
             ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
-            // The ActorGenerator asset with the presets of the staff's nationality: names and a face each.
-            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
-            ActorPreset[] presets = new ActorPreset[presetNames.Length];
-            for (int i = 0; i < presets.Length; i++)
-            {
-                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
-                presets[i].name = presetNames[i];
-                Texture2D face = new Texture2D(8, 8);
-                face.name = presetNames[i] + "_face";
-                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
-                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(face, new Rect(0, 0, 8, 8), Vector2.zero) });
-                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas", "William", "Arthur" });
-                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown", "Taylor", "Evans" });
-            }
-            PlayerLoop.SetField(generator, "presets", presets);
-            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            RegisterActorGenerator();
             new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
             // The road the ambulances come in by to the admission tent and leave by.
             Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
@@ -271,17 +255,8 @@ namespace FieldHospitalHost
             int sceneID = 1;
             foreach (string id in LevelBuildings)
             {
-                GameObject building = Inactive(id, buildings.transform);
-                ActorHolder holder = building.AddComponent<ActorHolder>();
-                PlayerLoop.SetField(holder, "insideArea", building.AddComponent<BoxCollider>());
-                if (id == "cemetery")
-                {
-                    building.AddComponent<ActorSideDataGraveyard>();
-                }
-                ActorBuilding actor = building.AddComponent<ActorBuilding>();
-                PlayerLoop.SetField(actor, "buildingSceneID", sceneID++);
-                PlayerLoop.SetField(actor, "autoOwner", 1);
-                PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[sceneID - 2] });
+                ActorBuilding actor = Building(buildings.transform, id, sceneID++);
+                GameObject building = actor.gameObject;
                 BuildingRoom room = Child<BuildingRoom>(building.transform, id + "_room");
                 PlayerLoop.SetField(room, "buildingID", id);
                 // Its slots (four for staff, four for patients where it takes patients) and its door in front.
@@ -329,6 +304,63 @@ namespace FieldHospitalHost
             managers.AddComponent<AchievementHelper>();
             managers.SetActive(true);
 
+            BuildDayTime();
+
+            GameObject gameManager = Inactive("GameManager");
+            GameManager manager = gameManager.AddComponent<GameManager>();
+            PlayerLoop.SetField(manager, "players", new[]
+            {
+                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = HouseVolume("HumanHouse") },
+                new GameManager.PlayerData { name = "Enemy", color = Color.red, allies = new int[0], houseVolume = new GameObject("EnemyHouse").AddComponent<BoxCollider>() },
+                new GameManager.PlayerData { name = "Dummy", color = Color.gray, allies = new[] { 0 }, houseVolume = new GameObject("DummyHouse").AddComponent<BoxCollider>() }
+            });
+            PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
+            PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
+            gameManager.SetActive(true);
+        }
+
+        // The ActorGenerator asset with the presets of the staff's nationality: names and a face each.
+        public static void RegisterActorGenerator()
+        {
+            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
+            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
+            ActorPreset[] presets = new ActorPreset[presetNames.Length];
+            for (int i = 0; i < presets.Length; i++)
+            {
+                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
+                presets[i].name = presetNames[i];
+                Texture2D face = new Texture2D(8, 8);
+                face.name = presetNames[i] + "_face";
+                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
+                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(face, new Rect(0, 0, 8, 8), Vector2.zero) });
+                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas", "William", "Arthur" });
+                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown", "Taylor", "Evans" });
+            }
+            PlayerLoop.SetField(generator, "presets", presets);
+            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+        }
+
+        // A building of the level (inactive until its parent is enabled): its holder, its actor with its scene ID and its
+        // prefab's default behaviour.
+        public static ActorBuilding Building(Transform parent, string id, int sceneID)
+        {
+            GameObject building = Inactive(id, parent);
+            ActorHolder holder = building.AddComponent<ActorHolder>();
+            PlayerLoop.SetField(holder, "insideArea", building.AddComponent<BoxCollider>());
+            if (id == "cemetery")
+            {
+                building.AddComponent<ActorSideDataGraveyard>();
+            }
+            ActorBuilding actor = building.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(actor, "buildingSceneID", sceneID);
+            PlayerLoop.SetField(actor, "autoOwner", 1);
+            PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[Array.IndexOf(LevelBuildings, id)] });
+            return actor;
+        }
+
+        // The day time controller with its sky and fog volumes, seasons and the weather kinds of the level.
+        public static void BuildDayTime()
+        {
             GameObject time = Inactive("DayTimeController");
             time.AddComponent<Light>();
             time.AddComponent<HDAdditionalLightData>();
@@ -359,18 +391,6 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(weather, "maxDuration", 360);
             PlayerLoop.SetField(weather, "checkInterval", 60);
             time.SetActive(true);
-
-            GameObject gameManager = Inactive("GameManager");
-            GameManager manager = gameManager.AddComponent<GameManager>();
-            PlayerLoop.SetField(manager, "players", new[]
-            {
-                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = HouseVolume("HumanHouse") },
-                new GameManager.PlayerData { name = "Enemy", color = Color.red, allies = new int[0], houseVolume = new GameObject("EnemyHouse").AddComponent<BoxCollider>() },
-                new GameManager.PlayerData { name = "Dummy", color = Color.gray, allies = new[] { 0 }, houseVolume = new GameObject("DummyHouse").AddComponent<BoxCollider>() }
-            });
-            PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
-            PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
-            gameManager.SetActive(true);
         }
 
         // A player's house volume: the area of the level its people work in.
@@ -476,7 +496,7 @@ namespace FieldHospitalHost
         }
 
         // The render holders a scene object points at (lights, volumes, particles, probes): one child object each.
-        private static void FillSceneHolders(Component component)
+        public static void FillSceneHolders(Component component)
         {
             for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
             {
@@ -517,7 +537,7 @@ namespace FieldHospitalHost
             }
         }
 
-        private static T Child<T>(Transform parent, string name) where T : Component
+        public static T Child<T>(Transform parent, string name) where T : Component
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent);
@@ -529,7 +549,7 @@ namespace FieldHospitalHost
             UnityEngine.Object.DontDestroyOnLoad(go);
         }
 
-        private static GameObject Inactive(string name, Transform parent = null)
+        public static GameObject Inactive(string name, Transform parent = null)
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using FSM;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -30,28 +31,13 @@ namespace FieldHospital.Tests
             J03Level.ResetWorld();
         }
 
-        // The boot scene as the host builds it: camera, start manager with the shipped sequence, logo screen.
+        // The boot scene as the host builds it: camera, start manager with the shipped sequence, logo screen, loading screen.
         private void BuildBootScene()
         {
-            new GameObject("Main Camera").AddComponent<Camera>().gameObject.tag = "MainCamera";
-            GameObject screen = J03Level.Inactive("LogoScreen");
-            SimpleLogoScreen logos = screen.AddComponent<SimpleLogoScreen>();
-            _logos = new Image[2];
-            for (int i = 0; i < _logos.Length; i++)
-            {
-                _logos[i] = J03Level.Inactive("Logo" + i, screen.transform).AddComponent<Image>();
-            }
-            PlayerLoop.SetField(logos, "fadeTime", 0.5f);
-            PlayerLoop.SetField(logos, "logos", _logos);
-            screen.SetActive(true);
-            GameObject loader = J03Level.Inactive("SceneLoader");
-            UnityEngine.Object.DontDestroyOnLoad(loader);
-            _loadingBar = J02Menu.Child<Slider>(loader.transform, "Progress");
-            PlayerLoop.SetField(loader.AddComponent<SceneLoaderUI>(), "slider", _loadingBar);
-            loader.SetActive(true);
-            GameObject start = J03Level.Inactive("StartSceneManager");
-            PlayerLoop.SetField(start.AddComponent<StartSceneManager>(), "startSceneSequence", Resources.Load<ScriptableParentNode>("Sequences/StartSceneSequence"));
-            start.SetActive(true);
+            Program.BuildStartScene();
+            Transform screen = GameObject.Find("LogoScreen").transform;
+            _logos = new[] { screen.Find("Logo0").GetComponent<Image>(), screen.Find("Logo1").GetComponent<Image>() };
+            _loadingBar = GameObject.Find("SceneLoader").transform.Find("Progress").GetComponent<Slider>();
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using FSM;
 using TMPro;
 using UnityEngine;
@@ -12,90 +13,24 @@ using Xunit;
 
 namespace FieldHospital.Tests
 {
-    // The menu scene's objects, built as the menu scene file builds them (the host's BuildMenuScene does the same).
+    // The menu scene's objects, as the host builds them.
     internal static class J02Menu
     {
         public static MainMenu Menu;
         public static HUDCredits Credits;
         public static RectTransform CreditsContent;
 
-        public static T Child<T>(Transform parent, string name) where T : Component
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent);
-            return go.AddComponent<T>();
-        }
+        public static T Child<T>(Transform parent, string name) where T : Component => Program.Child<T>(parent, name);
 
-        private static HUDButton Button(Transform parent, string name)
-        {
-            Button button = Child<Button>(parent, name);
-            return button.gameObject.AddComponent<HUDButton>();
-        }
-
+        // The host's menu scene; it opens on the main menu view once its HUD is initialized.
         public static MainMenu Build()
         {
-            GameObject root = J03Level.Inactive("MenuCanvas");
-            root.AddComponent<HUDInitializer>();
-            GameObject menuGo = J03Level.Inactive("MainMenu", root.transform);
-            MainMenu menu = menuGo.AddComponent<MainMenu>();
-            GameObject buttonsGo = J03Level.Inactive("Buttons", menuGo.transform);
-            HUDAutoView buttons = buttonsGo.AddComponent<HUDAutoView>();
-            HUDButton play = Button(buttonsGo.transform, "Play");
-            HUDButton cont = Button(buttonsGo.transform, "Continue");
-            Navigation navigation = cont.Selectable.navigation;
-            navigation.mode = Navigation.Mode.Explicit;
-            navigation.selectOnRight = play.Selectable;
-            cont.Selectable.navigation = navigation;
-
-            GameObject creditsGo = J03Level.Inactive("Credits", menuGo.transform);
-            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
-            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
-            viewPort.sizeDelta = new Vector2(1920f, 1080f);
-            RectTransform content = Child<RectTransform>(viewPort, "Content");
-            content.sizeDelta = new Vector2(1920f, 2000f);
-            content.gameObject.AddComponent<VerticalLayoutGroup>();
-            PlayerLoop.SetField(credits, "viewPort", viewPort);
-            PlayerLoop.SetField(credits, "content", content);
-            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
-            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
-            PlayerLoop.SetField(credits, "maxSpeed", 4f);
-            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
-
-            GameObject cameraGo = new GameObject("MenuCamera");
-            cameraGo.tag = "MainCamera";
-            cameraGo.AddComponent<Camera>();
-            MenuCameraManager cameraManager = cameraGo.AddComponent<MenuCameraManager>();
-            PlayerLoop.SetField(cameraManager, "_menuUI", root.AddComponent<CanvasGroup>());
-            PlayerLoop.SetField(cameraManager, "_splashScreen", Child<CanvasGroup>(root.transform, "Splash"));
-
-            PlayerLoop.SetField(menu, "newGameNode", Resources.Load<ScriptableParentNode>("Sequences/NewGame"));
-            PlayerLoop.SetField(menu, "loadChapterNode", Resources.Load<ScriptableParentNode>("Sequences/LoadChapter"));
-            PlayerLoop.SetField(menu, "subViews", new HUDView[] { buttons, credits });
-            PlayerLoop.SetField(menu, "buttonsParent", buttons);
-            PlayerLoop.SetField(menu, "continueButtonControllable", cont);
-            PlayerLoop.SetField(menu, "playButtonControllable", play);
-            PlayerLoop.SetField(menu, "chapterName", Child<TextMeshProUGUI>(menuGo.transform, "ChapterName"));
-            PlayerLoop.SetField(menu, "inGameDate", Child<TextMeshProUGUI>(menuGo.transform, "InGameDate"));
-            PlayerLoop.SetField(menu, "userID", Child<Text>(menuGo.transform, "UserID"));
-            PlayerLoop.SetField(menu, "userIDScaleDummy", Child<Text>(menuGo.transform, "UserIDDummy"));
-            PlayerLoop.SetField(menu, "userIDNoSave", Child<Text>(menuGo.transform, "UserIDNoSave"));
-            PlayerLoop.SetField(menu, "userIDNoSaveScaleDummy", Child<Text>(menuGo.transform, "UserIDNoSaveDummy"));
-            PlayerLoop.SetField(menu, "userLvl", Child<TextMeshProUGUI>(Child<RectTransform>(menuGo.transform, "UserLevel"), "Level"));
-            PlayerLoop.SetField(menu, "userIconParent", new GameObject("UserIcon"));
-            PlayerLoop.SetField(menu, "userImage", Child<Image>(menuGo.transform, "UserImage"));
-            PlayerLoop.SetField(menu, "newsImage", Child<Image>(menuGo.transform, "NewsImage"));
-            PlayerLoop.SetField(menu, "menuCameraManager", cameraManager);
-            PlayerLoop.SetField(menu, "moddingButton", Child<Button>(menuGo.transform, "Modding").gameObject);
-            PlayerLoop.SetField(menu, "quitButton", Child<Button>(menuGo.transform, "Quit").gameObject);
-            root.SetActive(true);
-            // The menu scene opens on the main menu view once its HUD is initialized.
-            PlayerLoop.Frame();
-            menu.Activate();
-            PlayerLoop.Run(3);
-            Menu = menu;
-            Credits = credits;
-            CreditsContent = content;
-            return menu;
+            Program.BuildMenuScene();
+            PlayerLoop.Run(4);
+            Menu = UnityEngine.Object.FindObjectOfType<MainMenu>();
+            Credits = UnityEngine.Object.FindObjectOfType<HUDCredits>(true);
+            CreditsContent = PlayerLoop.GetField<RectTransform>(Credits, "content");
+            return Menu;
         }
     }
 

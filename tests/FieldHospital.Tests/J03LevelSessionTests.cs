@@ -1,6 +1,7 @@
 using System;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using FSM;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -8,7 +9,8 @@ using Xunit;
 
 namespace FieldHospital.Tests
 {
-    // The level scene's objects, built as the level scene file builds them (the host's BuildLevelScene does the same).
+    // The level scene's objects, built as the level scene file builds them (the host's BuildLevelScene also gives the
+    // buildings their slots and doors and the level its people); the day time, seasons and weather are the host's.
     internal static class J03Level
     {
         // A fresh engine and game clock for each test: the game's speed and pause state are static, like the engine's.
@@ -19,63 +21,15 @@ namespace FieldHospital.Tests
             GameSpeedManager.TimePreset = GameSpeedManager.Preset.NORMAL;
         }
 
-        public static readonly string[] Buildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot" };
+        public static readonly string[] Buildings = Program.LevelBuildings;
 
         // Each building prefab's default behaviour, in the order of Buildings.
-        public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding };
+        public static readonly BehaviourType[] BuildingLoops = Program.BuildingLoops;
 
-        public static GameObject Inactive(string name, Transform parent = null)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            if (parent != null)
-            {
-                go.transform.SetParent(parent);
-            }
-            return go;
-        }
+        public static GameObject Inactive(string name, Transform parent = null) => Program.Inactive(name, parent);
 
         // The render holders a scene object points at (lights, volumes, particles, probes): one child object each.
-        public static void FillSceneHolders(Component component)
-        {
-            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
-            {
-                foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (field.GetValue(component) as UnityEngine.Object != null || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false)))
-                    {
-                        continue;
-                    }
-                    GameObject holder = new GameObject(field.Name);
-                    holder.transform.SetParent(component.transform);
-                    if (field.FieldType == typeof(GameObject))
-                    {
-                        field.SetValue(component, holder);
-                    }
-                    else if (field.FieldType == typeof(Transform))
-                    {
-                        field.SetValue(component, holder.transform);
-                    }
-                    else if (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract)
-                    {
-                        if (field.FieldType == typeof(Light))
-                        {
-                            holder.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
-                        }
-                        Component held = holder.AddComponent(field.FieldType);
-                        field.SetValue(component, held);
-                        if (held is MonoBehaviour && held.GetType().Assembly == component.GetType().Assembly)
-                        {
-                            FillSceneHolders(held);
-                        }
-                    }
-                    else
-                    {
-                        UnityEngine.Object.DestroyImmediate(holder);
-                    }
-                }
-            }
-        }
+        public static void FillSceneHolders(Component component) => Program.FillSceneHolders(component);
 
         public static GameManager Build(string level = "Chapter_1", Action<GameObject, BuildingRoom> furnish = null)
         {
@@ -96,17 +50,7 @@ namespace FieldHospital.Tests
             int sceneID = 1;
             foreach (string id in Buildings)
             {
-                GameObject building = Inactive(id, buildings.transform);
-                ActorHolder holder = building.AddComponent<ActorHolder>();
-                PlayerLoop.SetField(holder, "insideArea", building.AddComponent<BoxCollider>());
-                if (id == "cemetery")
-                {
-                    building.AddComponent<ActorSideDataGraveyard>();
-                }
-                ActorBuilding actor = building.AddComponent<ActorBuilding>();
-                PlayerLoop.SetField(actor, "buildingSceneID", sceneID++);
-                PlayerLoop.SetField(actor, "autoOwner", 1);
-                PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[sceneID - 2] });
+                GameObject building = Program.Building(buildings.transform, id, sceneID++).gameObject;
                 GameObject room = new GameObject(id + "_room");
                 room.transform.SetParent(building.transform);
                 BuildingRoom buildingRoom = room.AddComponent<BuildingRoom>();
@@ -127,36 +71,7 @@ namespace FieldHospital.Tests
             flow.AddComponent<DraftPointQuestsManager>();
             flow.SetActive(true);
 
-            GameObject time = Inactive("DayTimeController");
-            time.AddComponent<Light>();
-            time.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
-            UnityEngine.Rendering.VolumeProfile sky = ScriptableObject.CreateInstance<UnityEngine.Rendering.VolumeProfile>();
-            sky.Add<DayTime>();
-            sky.Add<global::FogOfWar>();
-            time.AddComponent<UnityEngine.Rendering.Volume>().sharedProfile = sky;
-            DayTimeController dayTime = time.AddComponent<DayTimeController>();
-            UnityEngine.Rendering.Volume skyFog = new GameObject("SkyFog").AddComponent<UnityEngine.Rendering.Volume>();
-            skyFog.sharedProfile = sky;
-            PlayerLoop.SetField(dayTime, "skyFogVolume", skyFog);
-            FillSceneHolders(dayTime);
-            FillSceneHolders(time.AddComponent<SeasonsController>());
-            WeatherController weather = time.AddComponent<WeatherController>();
-            FillSceneHolders(weather);
-            Type weatherType = typeof(WeatherController).GetNestedType("WeatherType", System.Reflection.BindingFlags.NonPublic);
-            string[] weathers = { "Sunny", "Cloudy", "Rain", "Fog", "Snow" };
-            Array weatherIDs = Array.CreateInstance(weatherType, weathers.Length);
-            for (int i = 0; i < weathers.Length; i++)
-            {
-                object id = Activator.CreateInstance(weatherType);
-                weatherType.GetField("name").SetValue(id, weathers[i]);
-                weatherType.GetField("tsvName").SetValue(id, weathers[i].ToLowerInvariant());
-                weatherIDs.SetValue(id, i);
-            }
-            PlayerLoop.SetField(weather, "weatherIDs", weatherIDs);
-            PlayerLoop.SetField(weather, "minDuration", 120);
-            PlayerLoop.SetField(weather, "maxDuration", 360);
-            PlayerLoop.SetField(weather, "checkInterval", 60);
-            time.SetActive(true);
+            Program.BuildDayTime();
 
             GameObject go = Inactive("GameManager");
             GameManager manager = go.AddComponent<GameManager>();

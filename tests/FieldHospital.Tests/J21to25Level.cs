@@ -1,6 +1,7 @@
 using System;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using FSM;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -19,23 +20,8 @@ namespace FieldHospital.Tests
             PlayersManager.FlushPlayers();
             TempData.Clear();
             Scene<Camera>("Main Camera").tag = "MainCamera";
-            // The game's ActorGenerator asset: one preset per staff nationality the jobs use, each with a face.
-            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry" };
-            ActorPreset[] presets = new ActorPreset[presetNames.Length];
-            for (int i = 0; i < presets.Length; i++)
-            {
-                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
-                presets[i].name = presetNames[i];
-                Texture2D face = new Texture2D(8, 8);
-                face.name = presetNames[i] + "_face";
-                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
-                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(face, new Rect(0, 0, 8, 8), Vector2.zero) });
-                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas" });
-                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown" });
-            }
-            PlayerLoop.SetField(generator, "presets", presets);
-            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            // The game's ActorGenerator asset: a preset per staff nationality, each with a face.
+            Program.RegisterActorGenerator();
             Scene<DraftPointQuestsManager>("DraftPointQuestsManager");
             GameObject go = new GameObject("Player");
             Human = go.AddComponent<PlayerHuman>();
