@@ -454,5 +454,62 @@ namespace FieldHospital.Tests
             Assert.Equal("admission", Events.UI.Other.OnInteriorOpen.lastParam1);
             Assert.False(Events.UI.Other.OnInteriorOpen.lastParam2);
         }
+
+        [Fact]
+        public void Going_inside_the_rehab_tent_switches_to_its_interior_camera_and_lays_out_the_patients()
+        {
+            PlayerHuman human = J17HospitalLevel.Build();
+            PlayerUI.CreateInstance();
+            human.InitializeControllers();
+            human.SetInputToKeyboardAndMouse();
+            ActorBuilding tent = J17HospitalLevel.Building("rehab_tent", SlotType.Patient, SlotType.Patient);
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
+            patient.RemoveState("physical_1");
+            patient.AddState("rehab", 30);
+            tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
+            J17HospitalLevel.AdmissionTable();
+            RehabTableManager table = J19RehabTests.RehabTable();
+            J07Rig.CameraRig();
+            GameObject interior = J07Rig.Inactive("RehabInterior");
+            Transform pivot = new GameObject("Pivot").transform;
+            pivot.position = new Vector3(50f, 2f, 0f);
+            Transform look = new GameObject("Default").transform;
+            look.position = new Vector3(50f, 2f, 1f);
+            InteriorFPCamera state = new InteriorFPCamera();
+            PlayerLoop.SetField(state, "pivot", pivot);
+            PlayerLoop.SetField(state, "defaultPivotTarget", look);
+            RehabTentInteriorCameraController controller = interior.AddComponent<RehabTentInteriorCameraController>();
+            PlayerLoop.SetField(controller, "stateName", "RehabInterior");
+            PlayerLoop.SetField(controller, "cameraState", state);
+            PlayerLoop.SetField(controller, "toRefreshOnAwake", new GameObject("Refresh"));
+            interior.SetActive(true);
+            GameObject hud = J07Rig.HudRoot();
+            HUDBuildingRehabView view = J07Rig.View<HUDBuildingRehabView>("BuildingRehab", hud.transform);
+            HUDRehabInterior inside = J07Rig.View<HUDRehabInterior>("RehabInterior", hud.transform);
+            PlayerLoop.SetField(inside, "targetBoxControls", new Transform[0]);
+            PlayerLoop.SetField(inside, "emergencyView", J07Rig.Inactive("EmergencyMeasures", inside.transform).AddComponent<HUDEmergencyMeasureView>());
+            inside.gameObject.SetActive(true); // the interior's HUD waits for its camera state from its Awake on
+            PlayerLoop.Frame();
+
+            view.GoInside();
+            PlayerLoop.Frame();
+            Assert.Equal("RehabInterior", RTSCamera.CurrentCustomState);
+            Assert.Equal(25f, RTSCamera.GameCamera.farClipPlane);
+            Assert.Equal(look.position, RTSCamera.GameCamera.transform.position);
+            Assert.True(table.IsActive);
+            Assert.Same(patient, Assert.Single(table.PendingBox.Cards).Patient);
+            Assert.Equal("rehab", Events.UI.Other.OnInteriorOpen.lastParam1);
+            Assert.True(Events.UI.Other.OnInteriorOpen.lastParam2);
+            Assert.Same(inside, HUDView.Current);
+
+            // The player leaves with Cancel: the interior's HUD hands it to the table, which toggles the state off.
+            J07Rig.Press("UI", "Cancel");
+            PlayerLoop.Frame();
+            Assert.Equal("", RTSCamera.CurrentCustomState);
+            Assert.Equal(1000f, RTSCamera.GameCamera.farClipPlane);
+            Assert.False(table.IsActive);
+            Assert.False(inside.gameObject.activeSelf);
+            Assert.False(Events.UI.Other.OnInteriorOpen.lastParam2);
+        }
     }
 }

@@ -66,7 +66,7 @@ namespace FieldHospital.Tests
         }
 
         // The rehab tent interior's table (RehabTableManager) with its four boxes and the card pool, as its prefab holds them.
-        private static RehabTableManager RehabTable()
+        internal static RehabTableManager RehabTable()
         {
             GameObject card = new GameObject("RHB_PatientCard");
             card.SetActive(false);
