@@ -89,5 +89,31 @@ namespace FieldHospital.Tests
             card.ToggleSpecialOperation();
             Assert.Equal(0, (int)patient.GetParam("to_be_disabled"));
         }
+
+        // The inspect key (OtherInput2 in the interior's HUD) opens the focused card's patient file; Cancel closes it.
+        [Fact]
+        public void Inspecting_a_card_shows_the_patients_file_and_cancel_puts_it_away()
+        {
+            ActorHuman patient = Waiting("physical_1");
+            AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
+            J19RehabTests.RehabTable(); // the level scene holds both interiors; the admission inspect asks the rehab table
+            table.Activate();
+            PlayerLoop.Frame();
+            PatientInspectAdmission inspect = (PatientInspectAdmission)table.PatientInspect;
+            GameObject file = PlayerLoop.GetField<GameObject>(inspect, "patientFile");
+
+            table.OnOtherAction2();
+            PlayerLoop.Frame();
+            _out.WriteLine($"inspecting {table.CurrentlyInspecting} {inspect.CurrentlyInspected}, file {file.activeSelf}, number '{PlayerLoop.GetField<TMPro.TMP_Text>(inspect, "documentNumber").text}'");
+            Assert.True(table.CurrentlyInspecting);
+            Assert.Same(patient, inspect.CurrentlyInspected);
+            Assert.True(file.activeSelf);
+            Assert.Same(patient, PlayerLoop.GetField<AdmissionPatientCard.CardDetails>(inspect, "patientCard").Patient);
+
+            table.OnCancel();
+            PlayerLoop.Frame();
+            Assert.False(table.CurrentlyInspecting);
+            Assert.False(file.activeSelf);
+        }
     }
 }
