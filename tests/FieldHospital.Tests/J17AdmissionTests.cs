@@ -90,25 +90,34 @@ namespace FieldHospital.Tests
             Assert.Equal(0, (int)patient.GetParam("to_be_disabled"));
         }
 
-        // The inspect key (OtherInput2 in the interior's HUD) opens the focused card's patient file; Cancel closes it.
+        // The inspect key (OtherInput2 in the interior's HUD) opens the focused card's patient file with its history; Cancel closes it.
         [Fact]
-        public void Inspecting_a_card_shows_the_patients_file_and_cancel_puts_it_away()
+        public void Inspecting_a_denied_card_shows_the_patients_file_and_history_and_cancel_puts_it_away()
         {
             ActorHuman patient = Waiting("physical_1");
+            GameObject historyEntry = new GameObject("HUD_HistoryElement");
+            historyEntry.SetActive(false);
+            J17HospitalLevel.Wire(historyEntry.AddComponent<HistoryElement>(), true);
+            historyEntry.GetComponentInChildren<TextFormattable>(true).gameObject.AddComponent<TMPro.TextMeshProUGUI>(); // the pooled entry's text, as its prefab holds it
+            ObjectPool.RegisterPrefab("HUD_HistoryElement", historyEntry);
             AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
             J19RehabTests.RehabTable(); // the level scene holds both interiors; the admission inspect asks the rehab table
             table.Activate();
             PlayerLoop.Frame();
             PatientInspectAdmission inspect = (PatientInspectAdmission)table.PatientInspect;
             GameObject file = PlayerLoop.GetField<GameObject>(inspect, "patientFile");
+            Assert.True(table.PendingBox.Cards[0].TryAssignBox(table.DeniedBox));
+            table.OnOtherAction1(); // over to the denied box
 
             table.OnOtherAction2();
             PlayerLoop.Frame();
-            _out.WriteLine($"inspecting {table.CurrentlyInspecting} {inspect.CurrentlyInspected}, file {file.activeSelf}, number '{PlayerLoop.GetField<TMPro.TMP_Text>(inspect, "documentNumber").text}'");
+            List<HistoryElement> history = PlayerLoop.GetField<List<HistoryElement>>(inspect, "historyElements");
+            _out.WriteLine($"inspecting {table.CurrentlyInspecting} {inspect.CurrentlyInspected}, file {file.activeSelf}, number '{PlayerLoop.GetField<TMPro.TMP_Text>(inspect, "documentNumber").text}', history '{history[0].Description.text}'");
             Assert.True(table.CurrentlyInspecting);
             Assert.Same(patient, inspect.CurrentlyInspected);
             Assert.True(file.activeSelf);
             Assert.Same(patient, PlayerLoop.GetField<AdmissionPatientCard.CardDetails>(inspect, "patientCard").Patient);
+            Assert.Equal("Actor medical history decision denied", Assert.Single(history).Description.text);
 
             table.OnCancel();
             PlayerLoop.Frame();
