@@ -1,14 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FieldHospital;
 using Melravex.Graphic;
+using Melravex.Vegetation;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace FieldHospital.Tests
 {
-    // J34 Terrain: the level's terrain manager answers ground heights and digs a crater where a shell lands.
+    // J34 Terrain: the level's terrain manager answers ground heights and digs a crater where a shell lands; the vegetation hides where it lands.
     public class J34TerrainTests : IDisposable
     {
         private readonly TerrainManager _manager;
@@ -92,6 +94,72 @@ namespace FieldHospital.Tests
             Assert.Equal(new Vector3(100f, 40f, 0f), positions[positions.Count - 1]);
             Assert.Equal(4f, normals[1].magnitude, 2);
             Assert.Equal(6f, normals[normals.Count - 1].magnitude, 2);
+        }
+
+        // The level's vegetation system over the terrain's trees: a tree prefab with one level of detail, three trees.
+        private VegetationSystem Vegetation()
+        {
+            GameObject tree = new GameObject("Tree");
+            tree.SetActive(false);
+            VegetationInstance veg = tree.AddComponent<VegetationInstance>();
+            Mesh mesh = new Mesh { vertices = new[] { new Vector3(-1f, 0f, -1f), new Vector3(1f, 6f, 1f) } };
+            veg.LodLevels = new[] { new VegetationInstance.LodLevel { Distance = 500f, Mesh = mesh, Materials = new[] { new Material((Shader)null) } } };
+            Terrain terrain = _manager.GetComponent<Terrain>();
+            terrain.terrainData.treePrototypes = new[] { new TreePrototype { prefab = tree } };
+            terrain.terrainData.treeInstances = new[]
+            {
+                new TreeInstance { position = new Vector3(0.5f, 0.5f, 0.5f), widthScale = 1f, heightScale = 1f },
+                new TreeInstance { position = new Vector3(0.53f, 0.5f, 0.5f), widthScale = 1f, heightScale = 1f },
+                new TreeInstance { position = new Vector3(0.2f, 0.5f, 0.2f), widthScale = 1f, heightScale = 1f }
+            };
+            GameObject go = new GameObject("Vegetation");
+            go.SetActive(false);
+            VegetationSystem system = go.AddComponent<VegetationSystem>();
+            system.Terrains = new[] { terrain };
+            go.SetActive(true);
+            PlayerLoop.Frame();
+            return system;
+        }
+
+        private static VegetationSystem.RenderInstance[] Trees(VegetationSystem system)
+        {
+            VegetationSystem.RenderType type = Assert.Single(PlayerLoop.GetField<Dictionary<GameObject, VegetationSystem.RenderType>>(system, "RenderTypes")).Value;
+            return type.RenderPatches[0].InstancesArray.Take(type.RenderPatches[0].Count).OrderBy(t => t.WorldPos.x + t.WorldPos.z).ToArray();
+        }
+
+        [Fact]
+        public void Vegetation_bakes_the_terrain_trees_and_a_shell_hides_those_within_its_radius()
+        {
+            RTSCameraFH rig = J07Rig.CameraRig();
+            rig.GetComponentInChildren<Camera>().transform.position = new Vector3(50f, 60f, 20f);
+            VegetationSystem system = Vegetation();
+            VegetationSystem.RenderInstance[] trees = Trees(system);
+            Assert.Equal(3, trees.Length);
+            Assert.Equal(new Vector3(20f, 10f, 20f), trees[0].WorldPos);
+            Assert.False(_manager.GetComponent<Terrain>().drawTreesAndFoliage);
+
+            system.HideObjects(new Vector3(50f, 0f, 50f), 5f * 1.2f);
+            for (int i = 0; i < 200 && !trees[2].isHidden; i++)
+            {
+                PlayerLoop.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(trees[1].isHidden && trees[2].isHidden);
+            Assert.False(trees[0].isHidden);
+
+            // The level ends and stops the system's thread; the next level's system starts its own and hides again.
+            UnityEngine.Object.Destroy(system.gameObject);
+            PlayerLoop.Frame();
+            system = Vegetation();
+            trees = Trees(system);
+            system.HideObjects(new Vector3(20f, 0f, 20f), 2f);
+            for (int i = 0; i < 200 && !trees[0].isHidden; i++)
+            {
+                PlayerLoop.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(trees[0].isHidden);
+            Assert.False(trees[1].isHidden || trees[2].isHidden);
         }
     }
 }

@@ -1202,7 +1202,7 @@ namespace Melravex.Vegetation
             AllowThread = false;
             if (_t1 != null && _t1.IsAlive)
             {
-                _t1.Abort();
+                _t1.Join();
                 _t1 = null;
             }
         }
