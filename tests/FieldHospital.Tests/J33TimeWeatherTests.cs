@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FieldHospital;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -51,8 +52,13 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(time, "sceneReflectionProbe2", Child("Probe2").AddComponent<HDAdditionalReflectionData>());
             time.planarReflectionProbe = Child("Planar").AddComponent<PlanarReflectionProbe>();
             PlayerLoop.SetField(time, "cloudsObject", Child("Clouds"));
-            PlayerLoop.SetField(time, "rainRenderer", Child("RainRenderer").AddComponent<ProceduralRainRenderer>());
-            PlayerLoop.SetField(time, "snowRenderer", Child("SnowRenderer").AddComponent<ProceduralRainRenderer>());
+            foreach (string renderer in new[] { "rainRenderer", "snowRenderer" })
+            {
+                GameObject go = Child(renderer);
+                ProceduralRainRenderer rain = go.AddComponent<ProceduralRainRenderer>();
+                rain.mr = go.AddComponent<MeshRenderer>();
+                PlayerLoop.SetField(time, renderer, rain);
+            }
             foreach (string volume in new[] { "fogVolume", "rainVolume", "snowVolume", "autumnVolume", "winterVolume", "dayVolume" })
             {
                 Volume v = Child(volume).AddComponent<Volume>();
@@ -126,6 +132,53 @@ namespace FieldHospital.Tests
             DayTimeController.TimeFlow = 3600f;
             PlayerLoop.RunSeconds(2f);
             Assert.True(DayTimeController.Instance.dayLength < 9f, "winter day " + DayTimeController.Instance.dayLength);
+        }
+
+        [Fact]
+        public void Building_windows_light_up_at_nightfall_and_go_out_at_eleven_and_the_lamps_burn_all_night()
+        {
+            GameObject town = new GameObject("BuildingLights");
+            town.SetActive(false);
+            town.transform.SetParent(_world.transform);
+            DayTimeBuildingLights[] windows = new DayTimeBuildingLights[3];
+            for (int i = 0; i < windows.Length; i++)
+            {
+                GameObject house = new GameObject("House" + i);
+                house.transform.SetParent(town.transform);
+                house.AddComponent<MeshRenderer>();
+                windows[i] = house.AddComponent<DayTimeBuildingLights>();
+                PlayerLoop.SetField(windows[i], "_materialIDsToUpdate", new[] { 0 });
+            }
+            town.AddComponent<DayTimeBuildingsLightsController>();
+            GameObject lampGo = new GameObject("Lamp");
+            lampGo.transform.SetParent(_world.transform);
+            lampGo.AddComponent<Light>().intensity = 50f;
+            HDAdditionalLightData lamp = lampGo.AddComponent<HDAdditionalLightData>();
+            lampGo.AddComponent<DayTimeLight>();
+            town.SetActive(true);
+            _world.SetActive(true);
+            DayTimeController.ForceDate(1916, 7, 1);
+            DayTimeController.ForceHour(12, 0);
+            PlayerLoop.RunSeconds(5f, 0.05f);
+            Assert.All(windows, w => Assert.False(w.IsOn));
+            Assert.Equal(0f, lamp.intensity);
+
+            // Ten game minutes a real second: dusk falls near eight in July, the windows light one by one.
+            DayTimeController.TimeFlow = 600f;
+            PlayerLoop.RunSeconds(54f, 0.05f);
+            Assert.Equal(21, DayTimeController.Hour);
+            Assert.False(DayTimeController.IsDay);
+            Assert.All(windows, w => Assert.True(w.IsOn));
+            Assert.Equal(50f, lamp.intensity);
+
+            // At eleven the windows go dark; the lamps burn on until dawn and are out by day.
+            PlayerLoop.RunSeconds(15f, 0.05f);
+            Assert.All(windows, w => Assert.False(w.IsOn));
+            Assert.Equal(50f, lamp.intensity);
+            PlayerLoop.RunSeconds(75f, 0.05f);
+            Assert.Equal(12, DayTimeController.Hour);
+            Assert.All(windows, w => Assert.False(w.IsOn));
+            Assert.Equal(0f, lamp.intensity);
         }
     }
 }
