@@ -144,5 +144,32 @@ namespace FieldHospital.Tests
             Assert.False(GameSpeedManager.CheckPauseMarker(GameSpeedManager.PauseType.Cinematic));
             Assert.Equal("Skipped", SceneManager.GetActiveScene().name);
         }
+
+        [Fact]
+        public void In_the_HUD_video_surface_the_first_skip_press_shows_the_skip_legend_and_the_second_skips()
+        {
+            GameObject hud = J03Level.Inactive("HUDVideo");
+            VideoPlayer hudPlayer = hud.AddComponent<VideoPlayer>();
+            hudPlayer.playOnAwake = false;
+            hud.AddComponent<HUDVideo>();
+            GameObject legend = J03Level.Inactive("SkipLegend", hud.transform);
+            PlayerLoop.SetField(hud.AddComponent<HUDVideoControlsToggle>(), "controllerStateToggle", legend.AddComponent<HUDControllerStateToggle>());
+            hud.SetActive(true);
+
+            Assert.Null(PlaySplash(30.0));
+            Assert.True(hudPlayer.isPlaying);
+            Assert.False(legend.activeSelf);
+
+            Events.Player.Input.OnSkipCinematic.Invoke();
+            PlayerLoop.Run(3);
+            Assert.True(hudPlayer.isPlaying);
+            Assert.True(legend.activeSelf);
+
+            Events.Player.Input.OnSkipCinematic.Invoke();
+            PlayerLoop.Run(3);
+            Assert.False(hudPlayer.isPlaying);
+            Assert.False(legend.activeSelf);
+            Assert.Equal("Skipped", SceneManager.GetActiveScene().name);
+        }
     }
 }
