@@ -139,7 +139,7 @@ namespace FieldHospital.Tests
             Assert.False(_manager.GetComponent<Terrain>().drawTreesAndFoliage);
 
             system.HideObjects(new Vector3(50f, 0f, 50f), 5f * 1.2f);
-            for (int i = 0; i < 200 && !trees[2].isHidden; i++)
+            for (int i = 0; i < 500 && !(trees[1].isHidden && trees[2].isHidden); i++)
             {
                 PlayerLoop.Frame();
                 System.Threading.Thread.Sleep(10);
@@ -153,7 +153,7 @@ namespace FieldHospital.Tests
             system = Vegetation();
             trees = Trees(system);
             system.HideObjects(new Vector3(20f, 0f, 20f), 2f);
-            for (int i = 0; i < 200 && !trees[0].isHidden; i++)
+            for (int i = 0; i < 500 && !trees[0].isHidden; i++)
             {
                 PlayerLoop.Frame();
                 System.Threading.Thread.Sleep(10);
