@@ -237,5 +237,36 @@ namespace FieldHospital.Tests
             Assert.Null(TempData.GetString("LevelToLoad"));
             Assert.DoesNotContain(stopped, NodeTicker.Instance.ActiveThreads);
         }
+
+        // A level script hands its starting nurse to the admission tent on the building's day shift (the first of two twelve-hour shifts; the clock stands at noon).
+        private const string SpawnAndAssign = @"{
+  ""nodes"": [
+    { ""type"": ""SpawnActorSpecificAtPosNode"", ""name"": ""nurse"", ""values"": [ { ""key"": ""jobTier"", ""value"": ""nurse_t1"" }, { ""key"": ""name"", ""value"": ""Mary"" }, { ""key"": ""surname"", ""value"": ""Seacole"" }, { ""key"": ""pos"", ""value"": ""Staff_Start"" } ] },
+    { ""type"": ""AssignJobToActorNode"", ""name"": ""to_admission"", ""values"": [ { ""key"": ""assign"", ""value"": ""tendWounded/ADS"" }, { ""key"": ""shift"", ""value"": ""1"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""nurse"", ""output"": ""out"", ""to"": ""to_admission"", ""input"": ""in"" },
+    { ""from"": ""nurse"", ""output"": ""actor"", ""to"": ""to_admission"", ""input"": ""actor"" }
+  ],
+  ""start"": [ ""nurse"" ]
+}";
+
+        [Fact]
+        public void A_spawned_nurse_assigned_by_the_script_goes_to_her_building_on_its_shift()
+        {
+            using J12Level level = new J12Level();
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 2);
+            admission.GetCurrentBehaviour<AIBehaviourWorkerBuildingBase>(false).CurrentBuildingNursesShiftType = BuildingShiftType.Shift12H;
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Assign", SpawnAndAssign).GetNode());
+            ActorHuman nurse = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            ActorSideDataWorker worker = nurse.GetSideData<ActorSideDataWorker>();
+            Assert.Equal("admission_tent", worker.AssignedBuildingType);
+            Assert.Equal(ActorSideDataWorker.ActorShiftType.Shift12H1, worker.AssignedShiftType);
+            PlayerLoop.RunSeconds(15f);
+            Assert.Same(admission, nurse.ActorContaining);
+        }
     }
 }

@@ -82,7 +82,8 @@ namespace FieldHospital
 
         public override object GetObject(string name = "")
         {
-            return NodeThread.Current.GetObject(Name);
+            Load(out Actor actor);
+            return actor;
         }
     }
 }
