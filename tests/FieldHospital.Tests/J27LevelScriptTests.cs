@@ -268,5 +268,25 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(15f);
             Assert.Same(admission, nurse.ActorContaining);
         }
+
+        [Fact]
+        public void An_engineer_assigned_to_produce_medicine_works_in_the_pharmacy_on_that_product()
+        {
+            using J21to25Level level = new J21to25Level();
+            level.StandardBuildings();
+            J21to25Level.Prefabs("engineer_t1");
+            level.Human.Resources["freight"] = 50;
+            level.Human.Resources["physical_medicine"] = 0;
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(15f, 0f, 0f);
+            string json = SpawnAndAssign.Replace("nurse_t1", "engineer_t1").Replace("tendWounded/ADS", "produce/RedMed");
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Assign", json).GetNode());
+            ActorHuman engineer = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            AIBehaviourProductionBuilding pharmacy = (AIBehaviourProductionBuilding)level.Human.Actors.FindBuilding("pharmacy").CurrentBehaviour;
+            Assert.Equal("physical_medicine", pharmacy.GetResourceBeingCreated(engineer));
+            PlayerLoop.RunSeconds(200f, 0.1f);
+            Assert.Equal("Pharmacy", engineer.ActorContaining.ToString());
+            Assert.True(level.Human.Resources["physical_medicine"] >= 2);
+        }
     }
 }
