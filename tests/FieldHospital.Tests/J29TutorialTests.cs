@@ -240,5 +240,43 @@ namespace FieldHospital.Tests
             thread.FireThreadByCustomAction(graph, typeof(TutorialHUDElementActionNode), "Break", false);
             Assert.False(scene.Overlay.activeSelf);
         }
+
+        // A building named by its id, not forced: hovering it raises onSelect, only selecting it goes on.
+        private const string BuildingGraph = @"{
+  ""nodes"": [
+    { ""type"": ""TutorialHighlightSelectableNode"", ""name"": ""pick_admission"", ""values"": [ { ""key"": ""building"", ""value"": ""admission_tent"" }, { ""key"": ""color"", ""value"": ""1,0.8,0,1"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""hovered"", ""values"": [ { ""key"": ""scenario"", ""value"": ""hovered"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""done"", ""values"": [ { ""key"": ""scenario"", ""value"": ""done"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""pick_admission"", ""output"": ""onSelect"", ""to"": ""hovered"", ""input"": ""in"" },
+    { ""from"": ""pick_admission"", ""output"": ""out"", ""to"": ""done"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""pick_admission"" ]
+}";
+
+        [Fact]
+        public void Tutorial_outlines_a_building_by_its_id_signals_its_hover_and_goes_on_only_when_it_is_selected()
+        {
+            J17HospitalLevel.Build();
+            ActorBuilding admission = J17HospitalLevel.Building("admission_tent", SlotType.Worker);
+            ActorBuilding lodging = J17HospitalLevel.Building("staff_lodging", SlotType.Worker);
+            new Scene();
+            NodeThread.GetThread().FireThread(Graph("BuildingTutorial", BuildingGraph).GetNode());
+            Assert.True(PlayerLoop.GetField<bool>(admission.Selection, "_outlineForced"));
+            Assert.False(TutorialManager.BlocksInputs);
+            Assert.True(TutorialManager.IsSelectableAvailable(lodging));
+
+            PlayerSelection selection = new PlayerSelection(null);
+            selection.SetHover(lodging);
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            selection.SetHover(admission);
+            Assert.Equal("hovered", TempData.GetString("LevelToLoad"));
+            selection.Select(lodging);
+            Assert.Equal("hovered", TempData.GetString("LevelToLoad"));
+            selection.Select(admission);
+            Assert.Equal("done", TempData.GetString("LevelToLoad"));
+            Assert.False(PlayerLoop.GetField<bool>(admission.Selection, "_outlineForced"));
+        }
     }
 }
