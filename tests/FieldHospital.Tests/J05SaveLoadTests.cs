@@ -319,7 +319,7 @@ namespace FieldHospital.Tests
         }
 
         // The level scene with its buildings under the buildings parent, as GameManager.InitializeLevel enables them.
-        private static void StartWithBuildings()
+        internal static void StartWithBuildings()
         {
             Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
             PlayerLoop.RegisterScene("Level", () =>

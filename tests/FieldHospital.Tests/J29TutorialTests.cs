@@ -278,5 +278,37 @@ namespace FieldHospital.Tests
             Assert.Equal("done", TempData.GetString("LevelToLoad"));
             Assert.False(PlayerLoop.GetField<bool>(admission.Selection, "_outlineForced"));
         }
+
+        // Hide (EnumValue 1) or show (0) the interaction of the buildings in the mask (Hospital 16, Pharmacy 64).
+        private static string BuildingsInteraction(int toggle, int mask) => @"{
+  ""nodes"": [ { ""type"": ""TutorialToggleBuildingsInteractionNode"", ""name"": ""toggle"", ""values"": [ { ""key"": ""EnumValue"", ""value"": """ + toggle + @""" }, { ""key"": ""MaskEnumValue"", ""value"": """ + mask + @""" } ] } ],
+  ""start"": [ ""toggle"" ]
+}";
+
+        [Fact]
+        public void Tutorial_hides_the_interaction_of_masked_buildings_through_a_save_and_load_until_it_shows_them()
+        {
+            J05SaveLoadTests.StartWithBuildings();
+            NodeThread.GetThread().FireThread(Graph("Hide", BuildingsInteraction(1, 16 | 64)).GetNode());
+            PlayerActorsContainer actors = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors;
+            ActorBuilding saved = actors.FindBuilding("hospital_surgical_ward");
+            Assert.True(saved.DontShowIcon);
+            Assert.True(actors.FindBuilding("pharmacy").BlockVisualAids);
+            Assert.False(actors.FindBuilding("engineering_depot").BlockVisualAids);
+            GameSave.SaveGameState("j29_hidden");
+
+            GameSave.LoadGameState("j29_hidden");
+            J05Level.RunWhile(() => GameSave.LoadPending);
+            actors = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors;
+            ActorBuilding ward = actors.FindBuilding("hospital_surgical_ward");
+            Assert.NotSame(saved, ward);
+            Assert.True(ward.BlockVisualAids);
+            Assert.False(actors.FindBuilding("engineering_depot").BlockVisualAids);
+
+            NodeThread.GetThread().FireThread(Graph("Show", BuildingsInteraction(0, 16)).GetNode());
+            Assert.False(ward.BlockVisualAids);
+            Assert.Equal(0f, ward.GetRoom().GetParamMod("TutorialHide"));
+            Assert.True(actors.FindBuilding("pharmacy").BlockVisualAids);
+        }
     }
 }
