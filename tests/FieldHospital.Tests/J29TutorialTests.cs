@@ -310,5 +310,47 @@ namespace FieldHospital.Tests
             Assert.Equal(0f, ward.GetRoom().GetParamMod("TutorialHide"));
             Assert.True(actors.FindBuilding("pharmacy").BlockVisualAids);
         }
+
+        // The PC side menu's camera-state entries, each a button of its own with its tutorial marker (HUDRadialPC's prefab).
+        private static HUDRadialInstanceCameraState SideMenuEntry(string context)
+        {
+            GameObject go = new GameObject(context, typeof(RectTransform));
+            go.SetActive(false);
+            HUDRadialInstanceCameraState entry = go.AddComponent<HUDRadialInstanceCameraState>();
+            PlayerLoop.SetField(entry, "optionIcon", new GameObject("Icon").AddComponent<Image>());
+            PlayerLoop.SetField(entry, "cGroup", go.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(entry, "selectionMarker", new GameObject("Marker").AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(entry, "tutorialMarker", new GameObject("Tutorial"));
+            go.AddComponent<Button>().onClick.AddListener(entry.Invoke);
+            entry.Initialize(context);
+            go.SetActive(true);
+            return entry;
+        }
+
+        [Fact]
+        public void Tutorial_forces_a_side_menu_entry_marks_it_and_releases_it_only_when_that_entry_is_clicked()
+        {
+            GameObject menu = new GameObject("HUDRadialPC");
+            menu.SetActive(false);
+            GameObject background = new GameObject("Background");
+            background.SetActive(false);
+            PlayerLoop.SetField(menu.AddComponent<HUDRadialPC>(), "background", background);
+            menu.SetActive(true);
+            HUDRadialInstanceCameraState admission = SideMenuEntry("AdmissionInterior"), rehab = SideMenuEntry("RehabInterior");
+            GameObject marker = PlayerLoop.GetField<GameObject>(admission, "tutorialMarker");
+            NodeThread.GetThread().FireThread(Graph("Radial", @"{ ""nodes"": [ { ""type"": ""TutorialForceRadialNode"", ""name"": ""radial"", ""values"": [ { ""key"": ""radial"", ""value"": ""AdmissionInterior"" } ] } ] }").GetNode());
+
+            Assert.Equal("AdmissionInterior", HUDRadialView.TutorialForcedRadial);
+            Assert.True(marker.activeSelf);
+            Assert.False(PlayerLoop.GetField<GameObject>(rehab, "tutorialMarker").activeSelf);
+            Assert.True(background.activeSelf);
+            Scene.Click(rehab.gameObject);
+            Assert.Equal("AdmissionInterior", HUDRadialView.TutorialForcedRadial);
+            Assert.True(background.activeSelf);
+            Scene.Click(admission.gameObject);
+            Assert.Equal("", HUDRadialView.TutorialForcedRadial);
+            Assert.False(marker.activeSelf);
+            Assert.False(background.activeSelf);
+        }
     }
 }
