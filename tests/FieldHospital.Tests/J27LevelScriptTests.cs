@@ -288,5 +288,49 @@ namespace FieldHospital.Tests
             Assert.Equal("Pharmacy", engineer.ActorContaining.ToString());
             Assert.True(level.Human.Resources["physical_medicine"] >= 2);
         }
+
+        // The script sends its spawned nurse to a spot of the level for a while, then lets her go back to work.
+        private const string SpawnAndSend = @"{
+  ""nodes"": [
+    { ""type"": ""SpawnActorSpecificAtPosNode"", ""name"": ""nurse"", ""values"": [ { ""key"": ""jobTier"", ""value"": ""nurse_t1"" }, { ""key"": ""name"", ""value"": ""Mary"" }, { ""key"": ""surname"", ""value"": ""Seacole"" }, { ""key"": ""pos"", ""value"": ""Staff_Start"" } ] },
+    { ""type"": ""SendToLocationNode"", ""name"": ""to_trench"", ""values"": [ { ""key"": ""Location"", ""value"": ""Trench_Spot"" }, { ""key"": ""Duration"", ""value"": ""10"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""reached"", ""values"": [ { ""key"": ""scenario"", ""value"": ""reached"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""back"", ""values"": [ { ""key"": ""scenario"", ""value"": ""back"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""nurse"", ""output"": ""out"", ""to"": ""to_trench"", ""input"": ""in"" },
+    { ""from"": ""nurse"", ""output"": ""actor"", ""to"": ""to_trench"", ""input"": ""Units"" },
+    { ""from"": ""to_trench"", ""output"": ""OnReachedDestination"", ""to"": ""reached"", ""input"": ""in"" },
+    { ""from"": ""to_trench"", ""output"": ""out"", ""to"": ""back"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""nurse"" ]
+}";
+
+        [Fact]
+        public void A_spawned_nurse_sent_to_a_spot_walks_there_and_goes_back_to_work_when_her_time_is_up()
+        {
+            using J12Level level = new J12Level();
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
+            new GameObject("Trench_Spot").AddComponent<EventPosition>().transform.position = new Vector3(30f, 0f, -30f);
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Send", SpawnAndSend).GetNode());
+            ActorHuman nurse = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            Vector3 spot = new Vector3(30f, 0f, -30f);
+            PlayerLoop.RunSeconds(10f);
+            Assert.Equal(BehaviourType.MoveTo, nurse.CurrentBehaviour.Type);
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            PlayerLoop.RunSeconds(10f);
+            Assert.Equal("reached", TempData.GetString("LevelToLoad"));
+            Assert.True(Vector3.Distance(spot, nurse.transform.position) < 0.5f);
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(BehaviourType.WaitForTime, nurse.CurrentBehaviour.Type);
+            // ten game minutes after she came (about a second each)
+            PlayerLoop.RunSeconds(8f);
+            Assert.Equal("back", TempData.GetString("LevelToLoad"));
+            Assert.Equal("staff_lodging", nurse.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
+            PlayerLoop.RunSeconds(40f);
+            Assert.Same(lodging, nurse.ActorContaining);
+        }
     }
 }
