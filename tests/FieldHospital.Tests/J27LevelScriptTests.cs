@@ -332,5 +332,33 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(40f);
             Assert.Same(lodging, nurse.ActorContaining);
         }
+
+        // The script keeps the admission tent's doctors (a value node lists them) and sends its other staff back to the lodging.
+        private const string KeepDoctors = @"{
+  ""nodes"": [
+    { ""type"": ""GetActorsAssignedToBuildingNode"", ""name"": ""doctors"", ""values"": [ { ""key"": ""building"", ""value"": ""admission_tent"" }, { ""key"": ""job"", ""value"": ""doctor"" } ] },
+    { ""type"": ""UnassignOtherActorsNode"", ""name"": ""unassign"", ""values"": [ { ""key"": ""building"", ""value"": ""admission_tent"" } ] }
+  ],
+  ""links"": [ { ""from"": ""doctors"", ""output"": ""actors"", ""to"": ""unassign"", ""input"": ""actors"" } ],
+  ""start"": [ ""unassign"" ]
+}";
+
+        [Fact]
+        public void The_script_unassigns_all_but_the_listed_actors_of_a_building()
+        {
+            using J12Level level = new J12Level();
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 2);
+            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor");
+            ActorHuman[] nurses = { level.Human.Actors.CreateRandomActor("nurse"), level.Human.Actors.CreateRandomActor("nurse") };
+            ActorHuman elsewhere = level.Human.Actors.CreateRandomActor("nurse");
+            elsewhere.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
+            foreach (ActorHuman actor in new[] { doctor, nurses[0], nurses[1] }) actor.GetSideData<ActorSideDataWorker>().AssignBuilding("admission_tent");
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Unassign", KeepDoctors).GetNode());
+            Assert.Equal("admission_tent", doctor.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
+            Assert.All(nurses, n => Assert.Equal("staff_lodging", n.GetSideData<ActorSideDataWorker>().AssignedBuildingType));
+            Assert.Equal("rehab_tent", elsewhere.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
+        }
     }
 }
