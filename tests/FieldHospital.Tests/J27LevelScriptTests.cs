@@ -237,5 +237,128 @@ namespace FieldHospital.Tests
             Assert.Null(TempData.GetString("LevelToLoad"));
             Assert.DoesNotContain(stopped, NodeTicker.Instance.ActiveThreads);
         }
+
+        // A level script hands its starting nurse to the admission tent on the building's day shift (the first of two twelve-hour shifts; the clock stands at noon).
+        private const string SpawnAndAssign = @"{
+  ""nodes"": [
+    { ""type"": ""SpawnActorSpecificAtPosNode"", ""name"": ""nurse"", ""values"": [ { ""key"": ""jobTier"", ""value"": ""nurse_t1"" }, { ""key"": ""name"", ""value"": ""Mary"" }, { ""key"": ""surname"", ""value"": ""Seacole"" }, { ""key"": ""pos"", ""value"": ""Staff_Start"" } ] },
+    { ""type"": ""AssignJobToActorNode"", ""name"": ""to_admission"", ""values"": [ { ""key"": ""assign"", ""value"": ""tendWounded/ADS"" }, { ""key"": ""shift"", ""value"": ""1"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""nurse"", ""output"": ""out"", ""to"": ""to_admission"", ""input"": ""in"" },
+    { ""from"": ""nurse"", ""output"": ""actor"", ""to"": ""to_admission"", ""input"": ""actor"" }
+  ],
+  ""start"": [ ""nurse"" ]
+}";
+
+        [Fact]
+        public void A_spawned_nurse_assigned_by_the_script_goes_to_her_building_on_its_shift()
+        {
+            using J12Level level = new J12Level();
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 2);
+            admission.GetCurrentBehaviour<AIBehaviourWorkerBuildingBase>(false).CurrentBuildingNursesShiftType = BuildingShiftType.Shift12H;
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Assign", SpawnAndAssign).GetNode());
+            ActorHuman nurse = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            ActorSideDataWorker worker = nurse.GetSideData<ActorSideDataWorker>();
+            Assert.Equal("admission_tent", worker.AssignedBuildingType);
+            Assert.Equal(ActorSideDataWorker.ActorShiftType.Shift12H1, worker.AssignedShiftType);
+            PlayerLoop.RunSeconds(15f);
+            Assert.Same(admission, nurse.ActorContaining);
+        }
+
+        [Fact]
+        public void An_engineer_assigned_to_produce_medicine_works_in_the_pharmacy_on_that_product()
+        {
+            using J21to25Level level = new J21to25Level();
+            level.StandardBuildings();
+            J21to25Level.Prefabs("engineer_t1");
+            level.Human.Resources["freight"] = 50;
+            level.Human.Resources["physical_medicine"] = 0;
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(15f, 0f, 0f);
+            string json = SpawnAndAssign.Replace("nurse_t1", "engineer_t1").Replace("tendWounded/ADS", "produce/RedMed");
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Assign", json).GetNode());
+            ActorHuman engineer = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            AIBehaviourProductionBuilding pharmacy = (AIBehaviourProductionBuilding)level.Human.Actors.FindBuilding("pharmacy").CurrentBehaviour;
+            Assert.Equal("physical_medicine", pharmacy.GetResourceBeingCreated(engineer));
+            PlayerLoop.RunSeconds(200f, 0.1f);
+            Assert.Equal("Pharmacy", engineer.ActorContaining.ToString());
+            Assert.True(level.Human.Resources["physical_medicine"] >= 2);
+        }
+
+        // The script sends its spawned nurse to a spot of the level for a while, then lets her go back to work.
+        private const string SpawnAndSend = @"{
+  ""nodes"": [
+    { ""type"": ""SpawnActorSpecificAtPosNode"", ""name"": ""nurse"", ""values"": [ { ""key"": ""jobTier"", ""value"": ""nurse_t1"" }, { ""key"": ""name"", ""value"": ""Mary"" }, { ""key"": ""surname"", ""value"": ""Seacole"" }, { ""key"": ""pos"", ""value"": ""Staff_Start"" } ] },
+    { ""type"": ""SendToLocationNode"", ""name"": ""to_trench"", ""values"": [ { ""key"": ""Location"", ""value"": ""Trench_Spot"" }, { ""key"": ""Duration"", ""value"": ""10"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""reached"", ""values"": [ { ""key"": ""scenario"", ""value"": ""reached"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""back"", ""values"": [ { ""key"": ""scenario"", ""value"": ""back"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""nurse"", ""output"": ""out"", ""to"": ""to_trench"", ""input"": ""in"" },
+    { ""from"": ""nurse"", ""output"": ""actor"", ""to"": ""to_trench"", ""input"": ""Units"" },
+    { ""from"": ""to_trench"", ""output"": ""OnReachedDestination"", ""to"": ""reached"", ""input"": ""in"" },
+    { ""from"": ""to_trench"", ""output"": ""out"", ""to"": ""back"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""nurse"" ]
+}";
+
+        [Fact]
+        public void A_spawned_nurse_sent_to_a_spot_walks_there_and_goes_back_to_work_when_her_time_is_up()
+        {
+            using J12Level level = new J12Level();
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
+            new GameObject("Trench_Spot").AddComponent<EventPosition>().transform.position = new Vector3(30f, 0f, -30f);
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Send", SpawnAndSend).GetNode());
+            ActorHuman nurse = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            Vector3 spot = new Vector3(30f, 0f, -30f);
+            PlayerLoop.RunSeconds(10f);
+            Assert.Equal(BehaviourType.MoveTo, nurse.CurrentBehaviour.Type);
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            PlayerLoop.RunSeconds(10f);
+            Assert.Equal("reached", TempData.GetString("LevelToLoad"));
+            Assert.True(Vector3.Distance(spot, nurse.transform.position) < 0.5f);
+            PlayerLoop.RunSeconds(5f);
+            Assert.Equal(BehaviourType.WaitForTime, nurse.CurrentBehaviour.Type);
+            // ten game minutes after she came (about a second each)
+            PlayerLoop.RunSeconds(8f);
+            Assert.Equal("back", TempData.GetString("LevelToLoad"));
+            Assert.Equal("staff_lodging", nurse.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
+            PlayerLoop.RunSeconds(40f);
+            Assert.Same(lodging, nurse.ActorContaining);
+        }
+
+        // The script keeps the admission tent's doctors (a value node lists them) and sends its other staff back to the lodging.
+        private const string KeepDoctors = @"{
+  ""nodes"": [
+    { ""type"": ""GetActorsAssignedToBuildingNode"", ""name"": ""doctors"", ""values"": [ { ""key"": ""building"", ""value"": ""admission_tent"" }, { ""key"": ""job"", ""value"": ""doctor"" } ] },
+    { ""type"": ""UnassignOtherActorsNode"", ""name"": ""unassign"", ""values"": [ { ""key"": ""building"", ""value"": ""admission_tent"" } ] }
+  ],
+  ""links"": [ { ""from"": ""doctors"", ""output"": ""actors"", ""to"": ""unassign"", ""input"": ""actors"" } ],
+  ""start"": [ ""unassign"" ]
+}";
+
+        [Fact]
+        public void The_script_unassigns_all_but_the_listed_actors_of_a_building()
+        {
+            using J12Level level = new J12Level();
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 2);
+            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor");
+            ActorHuman[] nurses = { level.Human.Actors.CreateRandomActor("nurse"), level.Human.Actors.CreateRandomActor("nurse") };
+            ActorHuman elsewhere = level.Human.Actors.CreateRandomActor("nurse");
+            elsewhere.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
+            foreach (ActorHuman actor in new[] { doctor, nurses[0], nurses[1] }) actor.GetSideData<ActorSideDataWorker>().AssignBuilding("admission_tent");
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Unassign", KeepDoctors).GetNode());
+            Assert.Equal("admission_tent", doctor.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
+            Assert.All(nurses, n => Assert.Equal("staff_lodging", n.GetSideData<ActorSideDataWorker>().AssignedBuildingType));
+            Assert.Equal("rehab_tent", elsewhere.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
+        }
     }
 }

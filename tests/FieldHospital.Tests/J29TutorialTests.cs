@@ -240,5 +240,117 @@ namespace FieldHospital.Tests
             thread.FireThreadByCustomAction(graph, typeof(TutorialHUDElementActionNode), "Break", false);
             Assert.False(scene.Overlay.activeSelf);
         }
+
+        // A building named by its id, not forced: hovering it raises onSelect, only selecting it goes on.
+        private const string BuildingGraph = @"{
+  ""nodes"": [
+    { ""type"": ""TutorialHighlightSelectableNode"", ""name"": ""pick_admission"", ""values"": [ { ""key"": ""building"", ""value"": ""admission_tent"" }, { ""key"": ""color"", ""value"": ""1,0.8,0,1"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""hovered"", ""values"": [ { ""key"": ""scenario"", ""value"": ""hovered"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""done"", ""values"": [ { ""key"": ""scenario"", ""value"": ""done"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""pick_admission"", ""output"": ""onSelect"", ""to"": ""hovered"", ""input"": ""in"" },
+    { ""from"": ""pick_admission"", ""output"": ""out"", ""to"": ""done"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""pick_admission"" ]
+}";
+
+        [Fact]
+        public void Tutorial_outlines_a_building_by_its_id_signals_its_hover_and_goes_on_only_when_it_is_selected()
+        {
+            J17HospitalLevel.Build();
+            ActorBuilding admission = J17HospitalLevel.Building("admission_tent", SlotType.Worker);
+            ActorBuilding lodging = J17HospitalLevel.Building("staff_lodging", SlotType.Worker);
+            new Scene();
+            NodeThread.GetThread().FireThread(Graph("BuildingTutorial", BuildingGraph).GetNode());
+            Assert.True(PlayerLoop.GetField<bool>(admission.Selection, "_outlineForced"));
+            Assert.False(TutorialManager.BlocksInputs);
+            Assert.True(TutorialManager.IsSelectableAvailable(lodging));
+
+            PlayerSelection selection = new PlayerSelection(null);
+            selection.SetHover(lodging);
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            selection.SetHover(admission);
+            Assert.Equal("hovered", TempData.GetString("LevelToLoad"));
+            selection.Select(lodging);
+            Assert.Equal("hovered", TempData.GetString("LevelToLoad"));
+            selection.Select(admission);
+            Assert.Equal("done", TempData.GetString("LevelToLoad"));
+            Assert.False(PlayerLoop.GetField<bool>(admission.Selection, "_outlineForced"));
+        }
+
+        // Hide (EnumValue 1) or show (0) the interaction of the buildings in the mask (Hospital 16, Pharmacy 64).
+        private static string BuildingsInteraction(int toggle, int mask) => @"{
+  ""nodes"": [ { ""type"": ""TutorialToggleBuildingsInteractionNode"", ""name"": ""toggle"", ""values"": [ { ""key"": ""EnumValue"", ""value"": """ + toggle + @""" }, { ""key"": ""MaskEnumValue"", ""value"": """ + mask + @""" } ] } ],
+  ""start"": [ ""toggle"" ]
+}";
+
+        [Fact]
+        public void Tutorial_hides_the_interaction_of_masked_buildings_through_a_save_and_load_until_it_shows_them()
+        {
+            J05SaveLoadTests.StartWithBuildings();
+            NodeThread.GetThread().FireThread(Graph("Hide", BuildingsInteraction(1, 16 | 64)).GetNode());
+            PlayerActorsContainer actors = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors;
+            ActorBuilding saved = actors.FindBuilding("hospital_surgical_ward");
+            Assert.True(saved.DontShowIcon);
+            Assert.True(actors.FindBuilding("pharmacy").BlockVisualAids);
+            Assert.False(actors.FindBuilding("engineering_depot").BlockVisualAids);
+            GameSave.SaveGameState("j29_hidden");
+
+            GameSave.LoadGameState("j29_hidden");
+            J05Level.RunWhile(() => GameSave.LoadPending);
+            actors = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors;
+            ActorBuilding ward = actors.FindBuilding("hospital_surgical_ward");
+            Assert.NotSame(saved, ward);
+            Assert.True(ward.BlockVisualAids);
+            Assert.False(actors.FindBuilding("engineering_depot").BlockVisualAids);
+
+            NodeThread.GetThread().FireThread(Graph("Show", BuildingsInteraction(0, 16)).GetNode());
+            Assert.False(ward.BlockVisualAids);
+            Assert.Equal(0f, ward.GetRoom().GetParamMod("TutorialHide"));
+            Assert.True(actors.FindBuilding("pharmacy").BlockVisualAids);
+        }
+
+        // The PC side menu's camera-state entries, each a button of its own with its tutorial marker (HUDRadialPC's prefab).
+        private static HUDRadialInstanceCameraState SideMenuEntry(string context)
+        {
+            GameObject go = new GameObject(context, typeof(RectTransform));
+            go.SetActive(false);
+            HUDRadialInstanceCameraState entry = go.AddComponent<HUDRadialInstanceCameraState>();
+            PlayerLoop.SetField(entry, "optionIcon", new GameObject("Icon").AddComponent<Image>());
+            PlayerLoop.SetField(entry, "cGroup", go.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(entry, "selectionMarker", new GameObject("Marker").AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(entry, "tutorialMarker", new GameObject("Tutorial"));
+            go.AddComponent<Button>().onClick.AddListener(entry.Invoke);
+            entry.Initialize(context);
+            go.SetActive(true);
+            return entry;
+        }
+
+        [Fact]
+        public void Tutorial_forces_a_side_menu_entry_marks_it_and_releases_it_only_when_that_entry_is_clicked()
+        {
+            GameObject menu = new GameObject("HUDRadialPC");
+            menu.SetActive(false);
+            GameObject background = new GameObject("Background");
+            background.SetActive(false);
+            PlayerLoop.SetField(menu.AddComponent<HUDRadialPC>(), "background", background);
+            menu.SetActive(true);
+            HUDRadialInstanceCameraState admission = SideMenuEntry("AdmissionInterior"), rehab = SideMenuEntry("RehabInterior");
+            GameObject marker = PlayerLoop.GetField<GameObject>(admission, "tutorialMarker");
+            NodeThread.GetThread().FireThread(Graph("Radial", @"{ ""nodes"": [ { ""type"": ""TutorialForceRadialNode"", ""name"": ""radial"", ""values"": [ { ""key"": ""radial"", ""value"": ""AdmissionInterior"" } ] } ] }").GetNode());
+
+            Assert.Equal("AdmissionInterior", HUDRadialView.TutorialForcedRadial);
+            Assert.True(marker.activeSelf);
+            Assert.False(PlayerLoop.GetField<GameObject>(rehab, "tutorialMarker").activeSelf);
+            Assert.True(background.activeSelf);
+            Scene.Click(rehab.gameObject);
+            Assert.Equal("AdmissionInterior", HUDRadialView.TutorialForcedRadial);
+            Assert.True(background.activeSelf);
+            Scene.Click(admission.gameObject);
+            Assert.Equal("", HUDRadialView.TutorialForcedRadial);
+            Assert.False(marker.activeSelf);
+            Assert.False(background.activeSelf);
+        }
     }
 }
