@@ -352,5 +352,40 @@ namespace FieldHospital.Tests
             Assert.False(marker.activeSelf);
             Assert.False(background.activeSelf);
         }
+
+        // Force the admission table's choice: None 0, Operate 1, Deny 2, Cancel 3.
+        private static string ForceOperationChoice(int force) => @"{
+  ""nodes"": [ { ""type"": ""TutorialForceOperationChoiceNode"", ""name"": ""force"", ""values"": [ { ""key"": ""EnumValue"", ""value"": """ + force + @""" } ] } ],
+  ""start"": [ ""force"" ]
+}";
+
+        [Fact]
+        public void Forcing_the_operation_choice_leaves_only_the_forced_box_open_until_the_force_is_reset()
+        {
+            J17HospitalLevel.Build();
+            ActorBuilding tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient);
+            ActorBuilding hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker);
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
+            hospital.Holder.ActorEnter(doctor, hospital.Holder.FindEmptySlot(doctor, SlotType.Worker));
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
+            tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
+            patient.SetParamModifier("wound_identified", 1);
+            new Scene();
+            PlayerLoop.Frame();
+            AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
+            table.Activate();
+            PlayerLoop.Frame();
+            PatientCard card = table.PendingBox.Cards[0];
+            DoctorRow row = PlayerLoop.GetField<DoctorRow[]>(table, "doctorLines")[0];
+
+            NodeThread.GetThread().FireThread(Graph("Deny", ForceOperationChoice(2)).GetNode());
+            Assert.False(card.TryAssignBox(row));
+            Assert.True(card.TryAssignBox(table.DeniedBox));
+            NodeThread.GetThread().FireThread(Graph("Operate", ForceOperationChoice(1)).GetNode());
+            Assert.False(card.TryAssignBox(table.DeniedBox));
+            Assert.True(card.TryAssignBox(row));
+            NodeThread.GetThread().FireThread(Graph("Free", ForceOperationChoice(0)).GetNode());
+            Assert.True(card.TryAssignBox(table.DeniedBox));
+        }
     }
 }

@@ -266,10 +266,12 @@ namespace FieldHospital
         public static void TutorialForceBoxType(CardBoxType type)
         {
             _forcedBoxType = (int)type;
+            TutorialManager.SetTutorialValue("OperationDecisionBlock", type == CardBoxType.DoctorBox ? 6 : type == CardBoxType.Denied ? 3 : 7);
         }
         public static void TutorialResetForce()
         {
             _forcedBoxType = -1;
+            TutorialManager.SetTutorialValue("OperationDecisionBlock", 0);
         }
 
         public override void OnDestroy()
