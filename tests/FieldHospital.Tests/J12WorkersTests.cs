@@ -305,6 +305,58 @@ namespace FieldHospital.Tests
             Assert.Contains(nurse, started);
         }
 
+        // A road of the scene between the clearing station and the hospital, as the level's ccs_in / ccs_out splines.
+        private static BezierSpline4PointWide Road(string name, Vector3 from, Vector3 to)
+        {
+            BezierSpline4PointWide road = new GameObject(name).AddComponent<BezierSpline4PointWide>();
+            road.CopyFrom(new[] { new BezierSpline4Point.BezierPart { start = from, startTangent = Vector3.Lerp(from, to, 0.3f), endTangent = Vector3.Lerp(from, to, 0.7f), end = to } });
+            return road;
+        }
+
+        [Fact]
+        public void The_clearing_station_ambulance_is_loaded_drives_the_wounded_to_the_hospital_and_returns()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 4);
+            ActorBuilding ccs = level.Building("casualty_clearing_station", 5, new Vector3(0f, 0f, -60f), BehaviourType.Null, 4, SlotType.Worker, 2);
+            Road("ccs_in", new Vector3(8f, 0f, -50f), new Vector3(8f, 0f, 10f));
+            Road("ccs_out", new Vector3(12f, 0f, 10f), new Vector3(12f, 0f, -50f));
+            ActorHuman admissionMedic = null;
+            ActorHuman ccsMedic = level.Human.Actors.CreateRandomActor("medic");
+            ccsMedic.GetSideData<ActorSideDataMedicTeam>().AssignBuilding("casualty_clearing_station");
+            ccsMedic.GetSideData<ActorSideDataMedicTeam>().Partner.GetSideData<ActorSideDataMedicTeam>().AssignBuilding("casualty_clearing_station");
+            // The admission tent's ambulance upgrade is finished: the clearing station gets its ambulances.
+            Events.Building.Upgrade.OnFinish.Invoke(admission.GetRoom(), "AMB_U1");
+            List<Actor> ambulances = new List<Actor>();
+            level.Human.Actors.FindVehicles("ambulance", ref ambulances);
+            ActorHuman wounded = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1");
+            ccs.Holder.ActorEnter(wounded, SlotType.Patient);
+            ActorVehicle ambulance = null;
+            var states = new List<float>();
+            for (int t = 0; t < 60 && !(states.Count > 0 && states[states.Count - 1] == 2f && admission.Holder.IsActorInside(wounded)); t++)
+            {
+                for (int second = 0; second < 5; second++)
+                {
+                    PlayerLoop.RunSeconds(1f);
+                    Events.Gameplay.Time.OnMinutePass.Invoke(DayTimeController.Hour, 5 * t + second);   // the level clock's game minute
+                }
+                ambulance = ambulance ?? wounded.ActorContaining as ActorVehicle;
+                float state = ambulance == null ? 0f : ambulance.GetParam("ccs_state");
+                if (state == 5f && admissionMedic == null)
+                {
+                    admissionMedic = level.Human.Actors.CreateRandomActor("medic");   // a rested admission team takes the shift (one waiting all along would have gone to rest)
+                }
+                if (ambulance != null && (states.Count == 0 || states[states.Count - 1] != state)) states.Add(state);
+                output.WriteLine($"t={5 * t + 5}: ambulance state {state} {ambulance?.CurrentBehaviour?.Type} at {ambulance?.transform.position}; wounded in {wounded.ActorContaining?.name} {wounded.CurrentBehaviour?.Type}; ccs medic {ccsMedic.CurrentBehaviour?.Type}; admission medic {admissionMedic?.CurrentBehaviour?.Type}");
+            }
+            output.WriteLine("ambulance states " + string.Join(",", states));
+            Assert.Equal(2, ambulances.Count);
+            Assert.Same(admission, wounded.ActorContaining);
+            // loaded (waits its 5 minutes), drives in, waits until emptied, drives back and waits for the next wounded
+            Assert.Equal(new[] { 3f, 4f, 5f, 2f }, states);
+            Assert.True(Vector3.Distance(ambulance.transform.position, new Vector3(12f, 0f, -50f)) < 15f);
+        }
+
         [Fact]
         public void A_nurse_on_shift_in_the_admission_tent_tires()
         {
