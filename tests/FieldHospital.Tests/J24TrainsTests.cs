@@ -201,5 +201,35 @@ namespace FieldHospital.Tests
             }
             Assert.Equal(20, _level.Human.Resources["food"], 3);
         }
+
+        // J13: a train with wounded arrives; the station's porters bring them off the train and the hospital's medics carry them to admission.
+        [Fact]
+        public void Wounded_brought_by_train_are_carried_from_the_station_to_admission()
+        {
+            ActorBuilding admission = _level.Building("admission_tent", BehaviourType.AdmissionTentLoop, false, null, SlotType.Worker, SlotType.Worker, SlotType.Patient, SlotType.Patient, SlotType.Patient);
+            foreach (string prefab in GameData.Units["medic_t1"].prefab_name_cell)
+            {
+                ObjectPool.RegisterPrefab(prefab, J12Level.UnitPrefab(prefab));   // medics with their stretcher
+            }
+            J21to25Level.Prefabs("soldier_t1");
+            var arrived = new List<ActorHuman>();
+            Events.Gameplay.Train.OnWoundedActorCome += (actor, track) => arrived.Add((ActorHuman)actor);
+            DayTimeController.ForceHour(8, 0);
+            TrainController.CallToGiveWounded(2, 0, "physical_1");
+            int arrival = TrainController.GetNextArrivalTime(0, true);
+            while (DayTimeController.FullDate < arrival - 10)
+            {
+                RunMinutes(10);
+            }
+            ActorHuman medic = _level.Human.Actors.CreateRandomActor("medic");   // the admission team on its shift as the train comes
+            while (DayTimeController.FullDate < arrival + 120 && !(arrived.Count == 2 && arrived.TrueForAll(w => w.ActorContaining == admission)))
+            {
+                RunMinutes(5);
+                _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " " + string.Join("; ", arrived.ConvertAll(w => w.name + " in " + w.ActorContaining?.name + " " + w.CurrentBehaviour?.Type)) + "; medic " + medic.CurrentBehaviour?.Type + " in " + medic.ActorContaining?.name + " energy " + medic.EnergyPercentage);
+            }
+            Assert.Equal(2, arrived.Count);
+            Assert.All(arrived, w => Assert.Same(admission, w.ActorContaining));
+            Assert.All(arrived, w => Assert.Equal(1f, w.GetParam("wound_identified")));
+        }
     }
 }
