@@ -147,6 +147,7 @@ namespace FieldHospital.Tests
             go.AddComponent<NavMeshAgent>();
             go.AddComponent<CapsuleCollider>();
             go.AddComponent<PoolableObject>();
+            go.AddComponent<UnitOutline>().outlinable = go.AddComponent<EPOOutline.Outlinable>();
             bool medic = name.StartsWith("Medic");
             if (medic)
                 go.AddComponent<ActorSideDataMedicTeam>();

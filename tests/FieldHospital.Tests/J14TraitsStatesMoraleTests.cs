@@ -125,5 +125,106 @@ namespace FieldHospital.Tests
             Assert.True(heavy0 - heavy.Health > light0 - light.Health);
             Assert.Equal(healthy0, healthy.Health);
         }
+            [Fact]
+        public void A_nurse_in_the_admission_tent_holds_back_the_waiting_patients_bleeding_while_she_is_there()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 2);
+            ActorHuman nurse = level.Human.Actors.CreateRandomActor("nurse");
+            nurse.GetSideData<ActorSideDataWorker>().AssignBuilding("admission_tent");
+            PlayerLoop.RunSeconds(15f);
+            Assert.Same(admission, nurse.ActorContaining);
+            ActorHuman tended = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2");
+            admission.Holder.ActorEnter(tended, SlotType.Patient);
+            ActorHuman outside = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2");
+            outside.transform.position = new Vector3(150f, 0f, 0f);   // beyond the hospital: nobody carries him
+            PlayerLoop.RunSeconds(2f);
+            int tended0 = tended.Health, outside0 = outside.Health;
+            PlayerLoop.RunSeconds(6f, 1f / 3f);
+            output.WriteLine($"nurse state {tended.HasState("nurse")}, resistance {tended.GetParam("nurse_hp_depletion_resistance")}; health tended {tended0}->{tended.Health}, outside {outside0}->{outside.Health}");
+            Assert.True(tended.HasState("nurse"));
+            Assert.False(outside.HasState("nurse"));
+            Assert.Equal(tended0, tended.Health);   // a nurse's care outweighs the bleeding of a tier 2 wound
+            Assert.True(outside.Health < outside0);
+
+            // Her shift wears her out: she goes to rest and the patient bleeds again.
+            for (int t = 0; t < 12 && nurse.ActorContaining == admission; t++)
+            {
+                PlayerLoop.RunSeconds(5f, 1f / 3f);
+            }
+            int left = tended.Health;
+            PlayerLoop.RunSeconds(6f, 1f / 3f);
+            output.WriteLine($"nurse in {nurse.ActorContaining?.name}: resistance {tended.GetParam("nurse_hp_depletion_resistance")}, health {left}->{tended.Health}");
+            Assert.NotSame(admission, nurse.ActorContaining);
+            Assert.True(tended.Health < left);
+        }
+
+        // AIBehaviourOperate, healing a psychological wound: the trauma may come back.
+        private static void AddTraumaReappear(ActorHuman soldier, string healed)
+        {
+            soldier.AddState("reappear_trauma", 24 * 60, paramOverride: new List<string> { "100", healed });
+        }
+
+        [Fact]
+        public void A_trauma_reappearing_after_a_defence_brings_back_the_wound_or_self_harm_and_only_to_that_soldier()
+        {
+            UnityEngine.Random.InitState(3);
+            var soldiers = new List<ActorHuman>();
+            for (int i = 0; i < 12; i++)
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", includeTraits: false);
+                AddTraumaReappear(soldier, "psychological_2");
+                soldiers.Add(soldier);
+            }
+            ActorHuman bystander = soldiers[11];
+            // AIBehaviourDefensivePointLoop.CheckSoldiersOutOfBattle: the trauma returns to a healthy soldier after the fight.
+            for (int i = 0; i < 11; i++)
+            {
+                Events.Actors.States.OnReappearTrauma.Invoke(soldiers[i]);
+            }
+            var outcomes = new HashSet<string>();
+            for (int i = 0; i < 11; i++)
+            {
+                ActorHuman soldier = soldiers[i];
+                string wound = soldier.GetFirstHealableState()?.StateID;
+                output.WriteLine($"{soldier.name}: wound {wound}, trauma state {soldier.HasState("reappear_trauma")}");
+                Assert.Contains(wound, new[] { "psychological_2", "psychological_3", "physical_2" });
+                if (wound == "physical_2")
+                {
+                    Assert.True(soldier.HasState("reappear_trauma"));   // self-harm: the trauma stays to come back again
+                }
+                outcomes.Add(wound);
+            }
+            Assert.True(outcomes.Count > 1);
+            Assert.True(bystander.IsHealthy());
+        }
+
+        [Fact]
+        public void Rehab_ending_in_a_release_clears_the_trauma_that_a_soldier_sent_back_to_the_trenches_keeps()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding rehab = level.Building("rehab_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.Rehab, 1, SlotType.Worker, 2);
+            ActorHuman nurse = level.Human.Actors.CreateRandomActor("nurse");
+            nurse.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
+            var patients = new List<ActorHuman>();
+            foreach (RehabTableManager.CardBoxType decision in new[] { RehabTableManager.CardBoxType.Trenches, RehabTableManager.CardBoxType.ReleaseFromDuty })
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", includeTraits: false);
+                soldier.AddState("rehab", 20);
+                AddTraumaReappear(soldier, "psychological_1");
+                soldier.SetParamModifier("PostRehabDecision", (int)decision);
+                rehab.Holder.ActorEnter(soldier, SlotType.Patient);
+                patients.Add(soldier);
+            }
+            for (int t = 0; t < 20 && patients.Exists(p => p.HasState("rehab")); t++)
+            {
+                PlayerLoop.RunSeconds(10f);
+            }
+            foreach (ActorHuman p in patients) output.WriteLine($"{p.name}: decision {p.GetParam("PostRehabDecision")}, rehab {p.HasState("rehab")}, trauma {p.HasState("reappear_trauma")}, healthy {p.IsHealthy()}");
+            Assert.All(patients, p => Assert.False(p.HasState("rehab")));
+            Assert.True(patients[0].HasState("reappear_trauma"));
+            Assert.False(patients[1].HasState("reappear_trauma"));
+            Assert.True(patients[1].IsHealthy());
+        }
     }
 }
