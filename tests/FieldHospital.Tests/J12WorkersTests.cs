@@ -306,6 +306,16 @@ namespace FieldHospital.Tests
             Assert.Contains(nurse, started);
         }
 
+        // Game minutes as the level's clock (DayTimeController) passes them: a second each, raising OnMinutePass.
+        private static void RunMinutes(int minutes, float frame = 1f / 60f)
+        {
+            for (int i = 0; i < minutes; i++)
+            {
+                PlayerLoop.RunSeconds(1f, frame);
+                Events.Gameplay.Time.OnMinutePass.Invoke(DayTimeController.Hour, i % 60);
+            }
+        }
+
         // A road of the scene between the clearing station and the hospital, as the level's ccs_in / ccs_out splines.
         private static BezierSpline4PointWide Road(string name, Vector3 from, Vector3 to)
         {
@@ -336,11 +346,7 @@ namespace FieldHospital.Tests
             var states = new List<float>();
             for (int t = 0; t < 60 && !(states.Count > 0 && states[states.Count - 1] == 2f && admission.Holder.IsActorInside(wounded)); t++)
             {
-                for (int second = 0; second < 5; second++)
-                {
-                    PlayerLoop.RunSeconds(1f);
-                    Events.Gameplay.Time.OnMinutePass.Invoke(DayTimeController.Hour, 5 * t + second);   // the level clock's game minute
-                }
+                RunMinutes(5);
                 ambulance = ambulance ?? wounded.ActorContaining as ActorVehicle;
                 float state = ambulance == null ? 0f : ambulance.GetParam("ccs_state");
                 if (state == 5f && admissionMedic == null)
@@ -356,6 +362,44 @@ namespace FieldHospital.Tests
             // loaded (waits its 5 minutes), drives in, waits until emptied, drives back and waits for the next wounded
             Assert.Equal(new[] { 3f, 4f, 5f, 2f }, states);
             Assert.True(Vector3.Distance(ambulance.transform.position, new Vector3(12f, 0f, -50f)) < 15f);
+        }
+
+        [Fact]
+        public void An_engineer_worn_out_at_his_upgrade_takes_a_break_in_the_lodging_and_returns_to_it_rested()
+        {
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding kitchen = level.Building("field_kitchen", 6, new Vector3(20f, 0f, 20f), BehaviourType.KitchenLoop, 2, SlotType.Repair);
+            BuildingRoom room = kitchen.GetRoom();
+            ActorHuman engineer = level.Human.Actors.CreateRandomActor("engineer");
+            ActorSideDataWorker worker = engineer.GetSideData<ActorSideDataWorker>();
+            // HUDTaskViewPreparedWorkers.AcceptTask: the upgrade begins and the prepared engineer is put on it.
+            room.BeginConstruction("FKT_U3", true);
+            worker.AssignBuilding("engineering_depot", true);
+            worker.AssignShift(ActorSideDataWorker.ActorShiftType.Shift24H);
+            Events.Gameplay.Workers.OnWorkerAssignedToTask.Invoke(engineer, "FKT_U3");
+            worker.AssignTask("FKT_U3", false);
+            var places = new List<string>();
+            float progressBeforeBreak = 0f;
+            bool BackAfterRest() { int r = places.FindIndex(p => p.StartsWith("staff_lodging")); return r >= 0 && places.FindLastIndex(p => p == "field_kitchen/UpgradeRoom/") > r; }
+            for (int t = 0; t < 100 && !BackAfterRest(); t++)
+            {
+                float progress = room.GetUpgradeProgressPercent("FKT_U3");
+                RunMinutes(5, 0.5f);
+                string place = $"{engineer.ActorContaining?.name}/{engineer.CurrentBehaviour?.Type}/{(engineer.HasState("breakTime_resting") ? "break" : "")}";
+                if (places.Count == 0 || places[places.Count - 1] != place)
+                {
+                    if (place.StartsWith("staff_lodging") && progressBeforeBreak == 0f) progressBeforeBreak = progress;
+                    places.Add(place);
+                    output.WriteLine($"t={5 * t + 5} min: {place} energy {engineer.EnergyPercentage} progress {room.GetUpgradeProgressPercent("FKT_U3")}");
+                }
+            }
+            int rest = places.FindIndex(p => p.StartsWith("staff_lodging/RestingPlaceLoop/break"));
+            Assert.True(rest > 0);
+            Assert.Equal("field_kitchen/UpgradeRoom/", places[rest - 2]);   // worked, then walked off worn out
+            Assert.Equal("field_kitchen/UpgradeRoom/", places[places.Count - 1]);   // rested, back on the same upgrade
+            Assert.Equal(1f, engineer.EnergyPercentage, 1);
+            Assert.True(progressBeforeBreak > 0f);
+            Assert.True(room.IsCurrentlyUpgrading("FKT_U3"));
         }
 
         [Fact]
