@@ -403,6 +403,41 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
+        public void Soldiers_out_of_rehab_sent_to_headquarters_leave_by_train_for_drafts_and_released_ones_become_civilians()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding rehab = level.Building("rehab_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.Rehab, 1, SlotType.Worker, 2);
+            ActorBuilding station = level.Building("train_station", 7, new Vector3(40f, 0f, -20f), BehaviourType.Null, 0, SlotType.Worker, 2);
+            level.Human.Actors.CreateRandomActor("nurse").GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
+            var soldiers = new List<ActorHuman>();
+            foreach (RehabTableManager.CardBoxType decision in new[] { RehabTableManager.CardBoxType.HQ, RehabTableManager.CardBoxType.ReleaseFromDuty })
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", includeTraits: false);
+                soldier.AddState("rehab", 10);
+                soldier.SetParamModifier("PostRehabDecision", (int)decision);
+                rehab.Holder.ActorEnter(soldier, SlotType.Patient);
+                soldiers.Add(soldier);
+            }
+            ActorHuman toHQ = soldiers[0], released = soldiers[1];
+            int cpHQ = Mathf.Clamp((int)toHQ.GetParam("CombatPower"), 1, GameData.Etc.combat_power.upgrade_max_int);
+            int cpReleased = Mathf.Clamp((int)released.GetParam("CombatPower"), 1, GameData.Etc.combat_power.upgrade_max_int);
+            level.Human.Metadata["globalMorale"] = 500;
+            int draftsForRelease = 0;
+            Events.Gameplay.Workers.OnResourceCreationProgress += (resource, amount) => { if (resource == "military_drafts") draftsForRelease += (int)amount; };
+            for (int t = 0; t < 12 && toHQ.Health > 0; t++)
+            {
+                RunMinutes(5);
+                output.WriteLine($"t={5 * t + 5} min: " + string.Join("; ", soldiers.ConvertAll(x => $"{x.name} rehab {x.HasState("rehab")} {x.CurrentBehaviour?.Type} in {x.ActorContaining?.name} at {x.transform.position} health {x.Health} civilian {x.ConsideredCivilian}")) + $"; drafts {draftsForRelease} morale {level.Human.Metadata["globalMorale"]}");
+            }
+            Assert.True(toHQ.Health <= 0);   // gone with the train from the station
+            Assert.True(Vector3.Distance(toHQ.transform.position, station.transform.position) < 6f);
+            Assert.Equal(cpHQ * GameData.Etc.sending_soldiers.drafts_per_cp_int, draftsForRelease);
+            Assert.True(released.ConsideredCivilian);
+            Assert.True(released.Health > 0);
+            Assert.Equal(500 + cpReleased * GameData.Etc.sending_soldiers.morale_per_cp_int, level.Human.Metadata["globalMorale"]);
+        }
+
+        [Fact]
         public void A_nurse_on_shift_in_the_admission_tent_tires()
         {
             level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
