@@ -367,7 +367,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_engineer_worn_out_at_his_upgrade_takes_a_break_in_the_lodging_and_returns_to_it_rested()
         {
-            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
             ActorBuilding kitchen = level.Building("field_kitchen", 6, new Vector3(20f, 0f, 20f), BehaviourType.KitchenLoop, 2, SlotType.Repair);
             BuildingRoom room = kitchen.GetRoom();
             ActorHuman engineer = level.Human.Actors.CreateRandomActor("engineer");
