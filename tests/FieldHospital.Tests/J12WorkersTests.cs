@@ -147,6 +147,7 @@ namespace FieldHospital.Tests
             go.AddComponent<NavMeshAgent>();
             go.AddComponent<CapsuleCollider>();
             go.AddComponent<PoolableObject>();
+            go.AddComponent<UnitOutline>().outlinable = go.AddComponent<EPOOutline.Outlinable>();
             bool medic = name.StartsWith("Medic");
             if (medic)
                 go.AddComponent<ActorSideDataMedicTeam>();
@@ -303,6 +304,137 @@ namespace FieldHospital.Tests
             output.WriteLine($"day shift: on shift {worker.IsOnShift()}, inside {nurse.ActorContaining?.name}, shift started {started.Count}");
             Assert.Same(rehab, nurse.ActorContaining);
             Assert.Contains(nurse, started);
+        }
+
+        // Game minutes as the level's clock (DayTimeController) passes them: a second each, raising OnMinutePass.
+        private static void RunMinutes(int minutes, float frame = 1f / 60f)
+        {
+            for (int i = 0; i < minutes; i++)
+            {
+                PlayerLoop.RunSeconds(1f, frame);
+                Events.Gameplay.Time.OnMinutePass.Invoke(DayTimeController.Hour, i % 60);
+            }
+        }
+
+        // A road of the scene between the clearing station and the hospital, as the level's ccs_in / ccs_out splines.
+        private static BezierSpline4PointWide Road(string name, Vector3 from, Vector3 to)
+        {
+            BezierSpline4PointWide road = new GameObject(name).AddComponent<BezierSpline4PointWide>();
+            road.CopyFrom(new[] { new BezierSpline4Point.BezierPart { start = from, startTangent = Vector3.Lerp(from, to, 0.3f), endTangent = Vector3.Lerp(from, to, 0.7f), end = to } });
+            return road;
+        }
+
+        [Fact]
+        public void The_clearing_station_ambulance_is_loaded_drives_the_wounded_to_the_hospital_and_returns()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 4);
+            ActorBuilding ccs = level.Building("casualty_clearing_station", 5, new Vector3(0f, 0f, -60f), BehaviourType.Null, 4, SlotType.Worker, 2);
+            Road("ccs_in", new Vector3(8f, 0f, -50f), new Vector3(8f, 0f, 10f));
+            Road("ccs_out", new Vector3(12f, 0f, 10f), new Vector3(12f, 0f, -50f));
+            ActorHuman admissionMedic = null;
+            ActorHuman ccsMedic = level.Human.Actors.CreateRandomActor("medic");
+            ccsMedic.GetSideData<ActorSideDataMedicTeam>().AssignBuilding("casualty_clearing_station");
+            ccsMedic.GetSideData<ActorSideDataMedicTeam>().Partner.GetSideData<ActorSideDataMedicTeam>().AssignBuilding("casualty_clearing_station");
+            // The admission tent's ambulance upgrade is finished: the clearing station gets its ambulances.
+            Events.Building.Upgrade.OnFinish.Invoke(admission.GetRoom(), "AMB_U1");
+            List<Actor> ambulances = new List<Actor>();
+            level.Human.Actors.FindVehicles("ambulance", ref ambulances);
+            ActorHuman wounded = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1");
+            ccs.Holder.ActorEnter(wounded, SlotType.Patient);
+            ActorVehicle ambulance = null;
+            var states = new List<float>();
+            for (int t = 0; t < 60 && !(states.Count > 0 && states[states.Count - 1] == 2f && admission.Holder.IsActorInside(wounded)); t++)
+            {
+                RunMinutes(5);
+                ambulance = ambulance ?? wounded.ActorContaining as ActorVehicle;
+                float state = ambulance == null ? 0f : ambulance.GetParam("ccs_state");
+                if (state == 5f && admissionMedic == null)
+                {
+                    admissionMedic = level.Human.Actors.CreateRandomActor("medic");   // a rested admission team takes the shift (one waiting all along would have gone to rest)
+                }
+                if (ambulance != null && (states.Count == 0 || states[states.Count - 1] != state)) states.Add(state);
+                output.WriteLine($"t={5 * t + 5}: ambulance state {state} {ambulance?.CurrentBehaviour?.Type} at {ambulance?.transform.position}; wounded in {wounded.ActorContaining?.name} {wounded.CurrentBehaviour?.Type}; ccs medic {ccsMedic.CurrentBehaviour?.Type}; admission medic {admissionMedic?.CurrentBehaviour?.Type}");
+            }
+            output.WriteLine("ambulance states " + string.Join(",", states));
+            Assert.Equal(2, ambulances.Count);
+            Assert.Same(admission, wounded.ActorContaining);
+            // loaded (waits its 5 minutes), drives in, waits until emptied, drives back and waits for the next wounded
+            Assert.Equal(new[] { 3f, 4f, 5f, 2f }, states);
+            Assert.True(Vector3.Distance(ambulance.transform.position, new Vector3(12f, 0f, -50f)) < 15f);
+        }
+
+        [Fact]
+        public void An_engineer_worn_out_at_his_upgrade_takes_a_break_in_the_lodging_and_returns_to_it_rested()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding kitchen = level.Building("field_kitchen", 6, new Vector3(20f, 0f, 20f), BehaviourType.KitchenLoop, 2, SlotType.Repair);
+            BuildingRoom room = kitchen.GetRoom();
+            ActorHuman engineer = level.Human.Actors.CreateRandomActor("engineer");
+            ActorSideDataWorker worker = engineer.GetSideData<ActorSideDataWorker>();
+            // HUDTaskViewPreparedWorkers.AcceptTask: the upgrade begins and the prepared engineer is put on it.
+            room.BeginConstruction("FKT_U3", true);
+            worker.AssignBuilding("engineering_depot", true);
+            worker.AssignShift(ActorSideDataWorker.ActorShiftType.Shift24H);
+            Events.Gameplay.Workers.OnWorkerAssignedToTask.Invoke(engineer, "FKT_U3");
+            worker.AssignTask("FKT_U3", false);
+            var places = new List<string>();
+            float progressBeforeBreak = 0f;
+            bool BackAfterRest() { int r = places.FindIndex(p => p.StartsWith("staff_lodging")); return r >= 0 && places.FindLastIndex(p => p == "field_kitchen/UpgradeRoom/") > r; }
+            for (int t = 0; t < 100 && !BackAfterRest(); t++)
+            {
+                float progress = room.GetUpgradeProgressPercent("FKT_U3");
+                RunMinutes(5, 0.5f);
+                string place = $"{engineer.ActorContaining?.name}/{engineer.CurrentBehaviour?.Type}/{(engineer.HasState("breakTime_resting") ? "break" : "")}";
+                if (places.Count == 0 || places[places.Count - 1] != place)
+                {
+                    if (place.StartsWith("staff_lodging") && progressBeforeBreak == 0f) progressBeforeBreak = progress;
+                    places.Add(place);
+                    output.WriteLine($"t={5 * t + 5} min: {place} energy {engineer.EnergyPercentage} progress {room.GetUpgradeProgressPercent("FKT_U3")}");
+                }
+            }
+            int rest = places.FindIndex(p => p.StartsWith("staff_lodging/RestingPlaceLoop/break"));
+            Assert.True(rest > 0);
+            Assert.Equal("field_kitchen/UpgradeRoom/", places[rest - 2]);   // worked, then walked off worn out
+            Assert.Equal("field_kitchen/UpgradeRoom/", places[places.Count - 1]);   // rested, back on the same upgrade
+            Assert.Equal(1f, engineer.EnergyPercentage, 1);
+            Assert.True(progressBeforeBreak > 0f);
+            Assert.True(room.IsCurrentlyUpgrading("FKT_U3"));
+        }
+
+        [Fact]
+        public void Soldiers_out_of_rehab_sent_to_headquarters_leave_by_train_for_drafts_and_released_ones_become_civilians()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding rehab = level.Building("rehab_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.Rehab, 1, SlotType.Worker, 2);
+            ActorBuilding station = level.Building("train_station", 7, new Vector3(40f, 0f, -20f), BehaviourType.Null, 0, SlotType.Worker, 2);
+            level.Human.Actors.CreateRandomActor("nurse").GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
+            var soldiers = new List<ActorHuman>();
+            foreach (RehabTableManager.CardBoxType decision in new[] { RehabTableManager.CardBoxType.HQ, RehabTableManager.CardBoxType.ReleaseFromDuty })
+            {
+                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", includeTraits: false);
+                soldier.AddState("rehab", 10);
+                soldier.SetParamModifier("PostRehabDecision", (int)decision);
+                rehab.Holder.ActorEnter(soldier, SlotType.Patient);
+                soldiers.Add(soldier);
+            }
+            ActorHuman toHQ = soldiers[0], released = soldiers[1];
+            int cpHQ = Mathf.Clamp((int)toHQ.GetParam("CombatPower"), 1, GameData.Etc.combat_power.upgrade_max_int);
+            int cpReleased = Mathf.Clamp((int)released.GetParam("CombatPower"), 1, GameData.Etc.combat_power.upgrade_max_int);
+            level.Human.Metadata["globalMorale"] = 500;
+            int draftsForRelease = 0;
+            Events.Gameplay.Workers.OnResourceCreationProgress += (resource, amount) => { if (resource == "military_drafts") draftsForRelease += (int)amount; };
+            for (int t = 0; t < 12 && toHQ.Health > 0; t++)
+            {
+                RunMinutes(5);
+                output.WriteLine($"t={5 * t + 5} min: " + string.Join("; ", soldiers.ConvertAll(x => $"{x.name} rehab {x.HasState("rehab")} {x.CurrentBehaviour?.Type} in {x.ActorContaining?.name} at {x.transform.position} health {x.Health} civilian {x.ConsideredCivilian}")) + $"; drafts {draftsForRelease} morale {level.Human.Metadata["globalMorale"]}");
+            }
+            Assert.True(toHQ.Health <= 0);   // gone with the train from the station
+            Assert.True(Vector3.Distance(toHQ.transform.position, station.transform.position) < 6f);
+            Assert.Equal(cpHQ * GameData.Etc.sending_soldiers.drafts_per_cp_int, draftsForRelease);
+            Assert.True(released.ConsideredCivilian);
+            Assert.True(released.Health > 0);
+            Assert.Equal(500 + cpReleased * GameData.Etc.sending_soldiers.morale_per_cp_int, level.Human.Metadata["globalMorale"]);
         }
 
         [Fact]
