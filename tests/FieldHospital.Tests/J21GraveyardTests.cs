@@ -116,5 +116,75 @@ namespace FieldHospital.Tests
             J21to25Level.Node<ToggleMemorialStoneNode>(("toggle", false)).Begin();
             Assert.Equal(0, _level.Human.Metadata["MemorialUnlocked"]);
         }
+
+        // The burial tab of the cemetery's building view, as the HUD prefab holds it, opened by selecting the cemetery.
+        private HUDGraveyardBurialView OpenBurialView()
+        {
+            GameObject hud = J07Rig.HudRoot();
+            HUDBurialCard card = J21to25Level.View<HUDBurialCard>("HUD_BurialCard", null, c => c.gameObject.AddComponent<RectTransform>());
+            card.gameObject.AddComponent<UnityEngine.UI.Button>();
+            card.gameObject.SetActive(false);
+            ObjectPool.RegisterPrefab("HUD_BurialCard", card.gameObject);
+            HUDGraveyardBurialView burial = J21to25Level.View<HUDGraveyardBurialView>("Burial", null, v =>
+            {
+                PlayerLoop.SetField(v, "cardsPool", "HUD_BurialCard");
+                GameObject cards = new GameObject("Cards");
+                cards.transform.SetParent(v.transform);
+                PlayerLoop.SetField(v, "cardsParent", cards.AddComponent<RectTransform>());
+            });
+            burial.gameObject.SetActive(false);
+            HUDGraveyardView view = J07Rig.View<HUDGraveyardView>("GraveyardView", hud.transform, burial);
+            PlayerLoop.SetField(view, "mainSubViews", 0);
+            PlayerLoop.SetField(view, "buildingType", "cemetery");
+            PlayerLoop.Frame();
+            _level.Human.Selection.Select(_cemetery);
+            PlayerLoop.Frame();
+            view.ActivateSubView(0, true);
+            PlayerLoop.Frame();
+            return burial;
+        }
+
+        [Fact]
+        public void The_burial_view_lists_the_bodies_and_its_salvo_has_the_soldiers_in_the_barracks_fire()
+        {
+            foreach (string pool in new[] { "Soldier_A", "Soldier_B" })
+            {
+                J09World.HumanPrefab(pool);
+            }
+            // The rifle prefab and its muzzle flash.
+            GameObject rifle = new GameObject("Rifle");
+            rifle.SetActive(false);
+            GameObject tip = new GameObject("Tip");
+            tip.transform.SetParent(rifle.transform);
+            tip.AddComponent<ParticleSystem>();
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
+            Camera.main.transform.position = new Vector3(0f, 20f, -40f);
+            Camera.main.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -20f, 40f));
+            ActorBuilding barracks = _level.Building("barracks", BehaviourType.BarracksLoop, false, null, SlotType.Worker, SlotType.Worker);
+            ActorHuman[] dead = DieInTheWardAndAreCarriedToTheCemetery("nurse_t1", "doctor_t1");
+            HUDGraveyardBurialView burial = OpenBurialView();
+            _out.WriteLine("cards: " + string.Join(", ", System.Linq.Enumerable.Select(burial.Cards, c => ((HUDBurialCard)c).Human.ToStringShort())));
+            Assert.Equal(dead, System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(burial.Cards, c => ((HUDBurialCard)c).Human), h => Array.IndexOf(dead, h)));
+
+            // No soldier in the barracks: the salvo button stays off and holding the action fires nothing.
+            UnityEngine.UI.Button salvo = (UnityEngine.UI.Button)typeof(HUDGraveyardBurialView).GetField("salvoButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(burial);
+            ActorHuman soldier = _level.Human.Actors.CreateActor("soldier_t1", "John", "Smith", null, "");
+            ActorSideDataWeapon weapon = soldier.GetSideData<ActorSideDataWeapon>();
+            PlayerLoop.Frame();
+            Assert.False(salvo.interactable);
+            burial.TryInvokeInput(HUDViewBase.INPT_Action_Hold, J17HospitalLevel.Performed());
+            PlayerLoop.Frame();
+            Assert.False(weapon.IsShooting);
+
+            barracks.Holder.ActorEnter(soldier, SlotType.Worker);
+            PlayerLoop.Frame();
+            Assert.True(salvo.interactable);
+            burial.TryInvokeInput(HUDViewBase.INPT_Action_Hold, J17HospitalLevel.Performed());
+            PlayerLoop.Frame();
+            _out.WriteLine("salvo: soldier shooting " + weapon.IsShooting + ", muzzle flash " + (weapon.Weapon != null && tip.GetComponent<ParticleSystem>() != null));
+            Assert.True(weapon.IsShooting);
+            Assert.True(weapon.Weapon.GetComponentInChildren<ParticleSystem>(true).isPlaying);
+        }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine.StandIn;
 namespace FieldHospital.Tests
 {
     // Shared setup for J21-J25: the human player as GameManager.InitializeLevel creates it, and buildings
-    // built as a level scene holds them (ActorBuilding + ActorHolder, a child BuildingRoom with its fields).
+    // built as a level scene holds them (ActorBuilding + ActorHolder + Selection, a child BuildingRoom with its fields and camera focus).
     public sealed class J21to25Level : IDisposable
     {
         public PlayerHuman Human { get; private set; }
@@ -65,6 +65,7 @@ namespace FieldHospital.Tests
             GameObject go = new GameObject(buildingID);
             go.SetActive(false);
             go.AddComponent<ActorHolder>();
+            go.AddComponent<Selection>();
             if (sideData != null)
             {
                 go.AddComponent(sideData);
@@ -92,6 +93,9 @@ namespace FieldHospital.Tests
                 PlayerLoop.SetField(holderSlots[i], "type", slots[i]);
             }
             PlayerLoop.SetField(room, "slots", holderSlots);
+            GameObject focus = new GameObject(buildingID + "_focus");
+            focus.transform.SetParent(roomGo.transform);
+            PlayerLoop.SetField(room, "cameraFociOther", new System.Collections.Generic.List<CutsceneCamera> { focus.AddComponent<CutsceneCamera>() });
             // The building's door, a little way off its centre, where actors enter.
             GameObject doorGo = new GameObject(buildingID + "_door");
             doorGo.transform.SetParent(roomGo.transform);

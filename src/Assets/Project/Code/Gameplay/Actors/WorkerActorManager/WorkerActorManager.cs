@@ -752,6 +752,20 @@ namespace FieldHospital
 				ProcessIdleSoldiers();
 				refreshQueued = false;
             }
+
+            if (_queuedSalvo)
+            {
+                // the barracks' soldiers fire the requested salvo of honour
+                _queuedSalvo = false;
+                List<ActorHuman> soldiers = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+                _player.Actors.FindBuilding("barracks").Holder.FetchActorsInsideWithJob("soldier", ref soldiers, SlotType.Worker, false);
+                foreach (ActorHuman soldier in soldiers)
+                {
+                    Events.Actors.Equipment.OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.shootingHolder);
+                    Events.Actors.Equipment.OnWeaponShot.Invoke(soldier, null);
+                }
+                ObjectPool.ReturnToGenericPool(soldiers);
+            }
         }
         #endregion
 
