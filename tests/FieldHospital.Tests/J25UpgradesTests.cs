@@ -118,5 +118,96 @@ namespace FieldHospital.Tests
             Assert.Equal(1, _level.Human.Metadata["WH_U1"]);
             Assert.Equal(350, _level.Human.Resources.GetCurrentCap("food"));
         }
+
+        // A prefab of the HUD's pools: the component with the children its fields hold.
+        private static T PooledPrefab<T>(string pool) where T : Component
+        {
+            GameObject go = new GameObject(pool, typeof(RectTransform));
+            go.SetActive(false);
+            T component = J17HospitalLevel.Wire(go.AddComponent<T>());
+            ObjectPool.RegisterPrefab(pool, go);
+            return component;
+        }
+
+        // The picker button of a workers' holder: a UI button with its label.
+        private static void PickerButton(CUIWorkersAssignmentHolder holder)
+        {
+            GameObject go = new GameObject("Picker", typeof(RectTransform));
+            go.transform.SetParent(holder.transform);
+            new GameObject("Label", typeof(RectTransform)).transform.SetParent(go.transform);
+            go.AddComponent<UnityEngine.UI.Button>();
+            PlayerLoop.SetField(holder, "pickerButton", go.AddComponent<HUDButton>());
+        }
+
+        // The task view of the HUD, which picks the engineers for an upgrade, and the upgrades screen with one upgrade button.
+        private (CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) UpgradesScreen(string upgrade)
+        {
+            GameObject hud = J07Rig.HudRoot();
+            hud.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+            PooledPrefab<CUIWorkersAssignmentWorker>("HUD_CUI_WorkerSlot");
+            PickerButton(PooledPrefab<HUDTaskViewElement>("HUD_WorkersInPlace"));
+            PooledPrefab<HUDResourceCostElement>("HUD_ResourceCost");
+            HUDTaskViewPreparedWorkers prepared = null;
+            HUDTaskView taskView = J21to25Level.View<HUDTaskView>("HUDTaskView", hud.transform, v =>
+            {
+                GameObject go = new GameObject("PreparedWorkers", typeof(RectTransform));
+                go.transform.SetParent(v.transform);
+                prepared = J17HospitalLevel.Wire(go.AddComponent<HUDTaskViewPreparedWorkers>());
+                PickerButton(prepared);
+                PlayerLoop.SetField(v, "preparedWorkersView", prepared);
+            });
+            taskView.gameObject.SetActive(false);
+            GameObject screen = J07Rig.Inactive("CUI_Upgrades", hud.transform);
+            GameObject buttonGo = new GameObject(upgrade, typeof(RectTransform));
+            buttonGo.transform.SetParent(screen.transform);
+            buttonGo.AddComponent<HUDButton>();
+            CUIUpgradeButton button = J17HospitalLevel.Wire(buttonGo.AddComponent<CUIUpgradeButton>());
+            PlayerLoop.SetField(button, "upgradeKey", upgrade);
+            CUIUpgrades upgrades = J17HospitalLevel.Wire(screen.AddComponent<CUIUpgrades>());
+            PlayerLoop.SetField(upgrades, "resourceMarkerPool", "HUD_ResourceCost");
+            PlayerLoop.SetField(upgrades, "upgradeBonuses", new GameObject("Bonuses", typeof(RectTransform)).AddComponent<TextFormattable>());
+            GameObject buy = (GameObject)typeof(CUIUpgrades).GetField("buyUpgradeButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(upgrades);
+            PlayerLoop.SetField(upgrades, "buyUpgradeButtonButton", buy.AddComponent<HUDButton>());
+            PlayerLoop.SetField(upgrades, "gamepadButton", buy.AddComponent<HUDDummyControlHelper>());
+            PlayerLoop.Frame();
+            upgrades.Activate();
+            PlayerLoop.Frame();
+            return (upgrades, button, taskView);
+        }
+
+        [Fact]
+        public void An_upgrade_bought_on_the_upgrades_screen_opens_the_task_view_whose_engineer_builds_it()
+        {
+            _level.Human.Resources["food"] = 10;
+            (CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) = UpgradesScreen("FKT_U3");
+            HUDButton buy = (HUDButton)typeof(CUIUpgrades).GetField("buyUpgradeButtonButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(upgrades);
+            // Picked without the food it costs, the buy button stays off.
+            button.OnSelect();
+            Assert.False(buy.Interactable);
+            // With the food, the player picks the upgrade and presses the buy button.
+            _level.Human.Resources["food"] = 100;
+            _level.Human.Resources["freight"] = 50;
+            button.OnSelect();
+            Assert.True(buy.Interactable);
+            upgrades.PrepareUpgrade();
+            PlayerLoop.Frame();
+            _out.WriteLine("task view " + taskView.isActiveAndEnabled + " type " + taskView.Type + ", current " + HUDView.Current);
+            Assert.True(taskView.isActiveAndEnabled);
+            Assert.Equal(HUDTaskView.TaskType.engineeringTask, taskView.Type);
+            Assert.False(_room.IsCurrentlyUpgrading("FKT_U3"));
+
+            // The engineer's card is picked and the assignment accepted: the upgrade is paid and its task raised.
+            taskView.TryInvokeOnAction(J17HospitalLevel.Performed());
+            taskView.TryInvokeInput(HUDViewBase.INPT_OtherInput1, J17HospitalLevel.Performed());
+            Log("accepted");
+            Assert.False(taskView.isActiveAndEnabled);
+            Assert.True(_room.IsCurrentlyUpgrading("FKT_U3"));
+            Assert.Equal(80, _level.Human.Resources["food"], 3);
+            Assert.Equal(40, _level.Human.Resources["freight"], 1);
+            Assert.Equal("FKT_U3", _engineer.GetSideData<ActorSideDataWorker>().AssignedTaskType);
+            RunUntil(() => _engineer.CurrentBehaviour is AIBehaviourUpgradeRoom, 60f);
+            Log("arrived");
+            Assert.Equal(_kitchen, _engineer.ActorContaining);
+        }
     }
 }
