@@ -158,8 +158,10 @@ namespace FieldHospital.Tests
             });
             taskView.gameObject.SetActive(false);
             GameObject screen = J07Rig.Inactive("CUI_Upgrades", hud.transform);
+            // The kitchen's tree: a subview of the screen holding the upgrade's button.
+            CUIUpgradeView tree = J07Rig.Inactive("KitchenTree", screen.transform).AddComponent<CUIUpgradeView>();
             GameObject buttonGo = new GameObject(upgrade, typeof(RectTransform));
-            buttonGo.transform.SetParent(screen.transform);
+            buttonGo.transform.SetParent(tree.transform);
             buttonGo.AddComponent<HUDButton>();
             CUIUpgradeButton button = J17HospitalLevel.Wire(buttonGo.AddComponent<CUIUpgradeButton>());
             PlayerLoop.SetField(button, "upgradeKey", upgrade);
@@ -169,6 +171,14 @@ namespace FieldHospital.Tests
             GameObject buy = (GameObject)typeof(CUIUpgrades).GetField("buyUpgradeButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(upgrades);
             PlayerLoop.SetField(upgrades, "buyUpgradeButtonButton", buy.AddComponent<HUDButton>());
             PlayerLoop.SetField(upgrades, "gamepadButton", buy.AddComponent<HUDDummyControlHelper>());
+            PlayerLoop.SetField(upgrades, "subViews", new HUDView[] { tree });
+            GameObject category = new GameObject("KitchenCategory", typeof(RectTransform));
+            category.transform.SetParent(screen.transform);
+            category.AddComponent<UnityEngine.UI.Button>();
+            PlayerLoop.SetField(upgrades, "upgradeViews", new List<CUIUpgrades.UpgradeView>
+            {
+                new CUIUpgrades.UpgradeView { view = tree, categoryButton = category.AddComponent<HUDButton>(), relatedBuildings = new List<string> { "field_kitchen" } },
+            });
             PlayerLoop.Frame();
             upgrades.Activate();
             PlayerLoop.Frame();
@@ -178,8 +188,12 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_upgrade_bought_on_the_upgrades_screen_opens_the_task_view_whose_engineer_builds_it()
         {
+            // The kitchen's first tier is built; its nutritious rations rest on it.
+            _room.BeginConstruction("FKT_U1", true);
+            _room.FinishConstruction("FKT_U1");
             _level.Human.Resources["food"] = 10;
             (CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) = UpgradesScreen("FKT_U3");
+            Assert.True(button.AvailableToBuy);
             HUDButton buy = (HUDButton)typeof(CUIUpgrades).GetField("buyUpgradeButtonButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(upgrades);
             // Picked without the food it costs, the buy button stays off.
             button.OnSelect();
@@ -188,6 +202,7 @@ namespace FieldHospital.Tests
             _level.Human.Resources["food"] = 100;
             _level.Human.Resources["freight"] = 50;
             button.OnSelect();
+            Assert.True(buy.gameObject.activeSelf);
             Assert.True(buy.Interactable);
             upgrades.PrepareUpgrade();
             PlayerLoop.Frame();
@@ -208,6 +223,67 @@ namespace FieldHospital.Tests
             RunUntil(() => _engineer.CurrentBehaviour is AIBehaviourUpgradeRoom, 60f);
             Log("arrived");
             Assert.Equal(_kitchen, _engineer.ActorContaining);
+        }
+
+        // The kitchen's building view and its upgrades tab, as the HUD prefab holds them: one tree row with the upgrade's button.
+        private HUDBuildingUpgradeButton UpgradesTab(string upgrade)
+        {
+            GameObject hud = J07Rig.HudRoot();
+            GameObject tabGo = J07Rig.Inactive("Upgrades", null);
+            GameObject rowGo = new GameObject("Row", typeof(RectTransform));
+            rowGo.transform.SetParent(tabGo.transform);
+            GameObject buttonGo = new GameObject(upgrade, typeof(RectTransform));
+            buttonGo.transform.SetParent(rowGo.transform);
+            buttonGo.AddComponent<UnityEngine.UI.Button>();
+            buttonGo.AddComponent<HUDButton>();
+            HUDBuildingUpgradeButton button = J17HospitalLevel.Wire(buttonGo.AddComponent<HUDBuildingUpgradeButton>());
+            PlayerLoop.SetField(button, "upgradeKey", upgrade);
+            PlayerLoop.SetField(rowGo.AddComponent<HUDBuildingUpgradeRow>(), "upgrades", new[] { button });
+            HUDBuildingUpgradesView tab = J17HospitalLevel.Wire(tabGo.AddComponent<HUDBuildingUpgradesView>());
+            HUDBuildingUpgradesView.BuildingRoomUpgradesHolder holder = new HUDBuildingUpgradesView.BuildingRoomUpgradesHolder();
+            PlayerLoop.SetField(holder, "roomID", "field_kitchen");
+            PlayerLoop.SetField(holder, "parent", tabGo);
+            PlayerLoop.SetField(holder, "rows", new[] { rowGo.GetComponent<HUDBuildingUpgradeRow>() });
+            PlayerLoop.SetField(holder, "connections", new HUDBuildingUpgradeConnection[0]);
+            PlayerLoop.SetField(holder, "uptierParent", new GameObject("Uptier"));
+            PlayerLoop.SetField(holder, "uptierButtons", new HUDBuildingUpgradeButton[0]);
+            PlayerLoop.SetField(holder, "connectionsActive", new GameObject[0]);
+            PlayerLoop.SetField(holder, "connectionsInactive", new GameObject[0]);
+            PlayerLoop.SetField(tab, "roomUpgrades", new[] { holder });
+            HUDBuildingView view = J07Rig.View<HUDBuildingView>("KitchenView", hud.transform, tab);
+            PlayerLoop.SetField(view, "mainSubViews", 0);
+            PlayerLoop.SetField(view, "buildingType", "field_kitchen");
+            PlayerLoop.Frame();
+            _level.Human.Selection.Select(_kitchen);
+            PlayerLoop.Frame();
+            view.ActivateSubView(0, true);
+            PlayerLoop.Frame();
+            return button;
+        }
+
+        [Fact]
+        public void The_upgrades_tab_of_a_building_pays_and_begins_an_upgrade_once_and_refuses_it_unpaid()
+        {
+            // The kitchen's first tier is built; its nutritious rations rest on it.
+            _room.BeginConstruction("FKT_U1", true);
+            _room.FinishConstruction("FKT_U1");
+            HUDBuildingUpgradeButton button = UpgradesTab("FKT_U3");
+            _level.Human.Resources["food"] = 10;
+            _level.Human.Resources["freight"] = 50;
+            button.OnClick();
+            Log("clicked unpaid");
+            Assert.False(_room.IsCurrentlyUpgrading("FKT_U3"));
+            Assert.Equal(10, _level.Human.Resources["food"], 3);
+
+            _level.Human.Resources["food"] = 100;
+            button.OnClick();
+            Log("clicked");
+            Assert.True(_room.IsCurrentlyUpgrading("FKT_U3"));
+            Assert.True(_level.Human.Workers.CheckIfTaskExists(_room, "upgrade", "FKT_U3"));
+            Assert.Equal(80, _level.Human.Resources["food"], 3);
+            // A second click on an upgrade under way costs nothing more.
+            button.OnClick();
+            Assert.Equal(80, _level.Human.Resources["food"], 3);
         }
     }
 }
