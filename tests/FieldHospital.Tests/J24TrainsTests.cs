@@ -201,5 +201,107 @@ namespace FieldHospital.Tests
             }
             Assert.Equal(20, _level.Human.Resources["food"], 3);
         }
+
+        // The train station screen as the HUD prefab holds it: the schedule tab and the staff shop tab with its nurses' element.
+        private (CUITrainStation station, HUDTrainStationScheduleView schedule, HUDShopView shop, HUDShopPersonelElement nurses) StationScreen()
+        {
+            J21to25Level.Scene<UnityEngine.EventSystems.EventSystem>("EventSystem");
+            GameObject hud = J07Rig.HudRoot();
+            GameObject entryGo = new GameObject("HUD_TrainScheduleEntry", typeof(RectTransform));
+            entryGo.SetActive(false);
+            entryGo.AddComponent<UnityEngine.UI.Button>();
+            HUDTrainStationScheduleEntry entry = J17HospitalLevel.Wire(entryGo.AddComponent<HUDTrainStationScheduleEntry>());
+            GameObject nurseIcon = new GameObject("NurseIcon", typeof(RectTransform));
+            nurseIcon.transform.SetParent(entryGo.transform);
+            GameObject nurseExtra = new GameObject("NurseExtra", typeof(RectTransform));
+            nurseExtra.transform.SetParent(nurseIcon.transform);
+            PlayerLoop.SetField(entry, "items", new[]
+            {
+                new HUDTrainStationScheduleEntry.CargoItem
+                {
+                    id = "nurse_t1", icon = nurseIcon.AddComponent<UnityEngine.UI.Image>(), additionalIcon = nurseExtra.AddComponent<UnityEngine.UI.Image>(),
+                    count = nurseIcon.AddComponent<TMPro.TextMeshProUGUI>(), additionalCount = nurseExtra.AddComponent<TMPro.TextMeshProUGUI>(),
+                },
+            });
+            ObjectPool.RegisterPrefab("HUD_TrainScheduleEntry", entryGo);
+            GameObject orderGo = new GameObject("HUD_TrainOrderEntry", typeof(RectTransform));
+            orderGo.SetActive(false);
+            J17HospitalLevel.Wire(orderGo.AddComponent<HUDTrainOrderEntry>());
+            ObjectPool.RegisterPrefab("HUD_TrainOrderEntry", orderGo);
+
+            HUDTrainStationScheduleView schedule = J17HospitalLevel.Wire(J07Rig.Inactive("Schedule").AddComponent<HUDTrainStationScheduleView>());
+            PlayerLoop.SetField(schedule, "entryPool", "HUD_TrainScheduleEntry");
+            PlayerLoop.SetField(schedule, "scrollView", J20WardsTests.ScrollView(schedule.transform));
+            HUDShopView shop = J17HospitalLevel.Wire(J07Rig.Inactive("StaffShop").AddComponent<HUDShopView>());
+            PlayerLoop.SetField(shop, "summaryResourceLockit", "hiring_pts");
+            PlayerLoop.SetField(shop, "maxSummaryListCount", 3);
+            PlayerLoop.SetField(shop, "targetTracks", 1);
+            HUDShopPersonelElement nurses = J21to25Level.View<HUDShopPersonelElement>("Nurses", shop.transform, e =>
+            {
+                e.gameObject.AddComponent<UnityEngine.UI.Button>();
+                PlayerLoop.SetField(e, "unit", "nurse_t1");
+            });
+            PlayerLoop.SetField(shop, "shopElements", new HUDShopElement[] { nurses });
+            CUITrainStation station = J07Rig.View<CUITrainStation>("CUI_TrainStation", hud.transform, schedule, shop);
+            PlayerLoop.SetField(station, "childviewTabs", new[] { new GameObject("ScheduleTab"), new GameObject("ShopTab") });
+            PlayerLoop.Frame();
+            return (station, schedule, shop, nurses);
+        }
+
+        [Fact]
+        public void Staff_ordered_in_the_station_shop_are_paid_in_hiring_points_listed_in_the_schedule_and_brought_by_train()
+        {
+            // The ward's three nurse places cap the nurses the shop sells.
+            ActorBuilding ward = _level.Building("hospital_surgical_ward", BehaviourType.HospitalLoop, false, null, SlotType.Worker, SlotType.Worker, SlotType.Worker);
+            foreach (HolderSlot slot in ward.GetComponentsInChildren<HolderSlot>())
+            {
+                PlayerLoop.SetField(slot, "job", "nurse");
+            }
+            J21to25Level.Prefabs("nurse_t1");
+            // The level's flow manager, whose level name seeds the trains' names and numbers.
+            PlayerLoop.SetField(J21to25Level.Scene<GameFlowManager>("GameFlowManager"), "Level", "Chapter_1");
+            DayTimeController.ForceHour(8, 0);
+            _level.Human.Resources["hiring_pts"] = 10;
+            (CUITrainStation station, HUDTrainStationScheduleView schedule, HUDShopView shop, HUDShopPersonelElement nurses) = StationScreen();
+            station.Activate();
+            PlayerLoop.Frame();
+            station.TryInvokeInput(HUDViewBase.INPT_Switch2Right, J17HospitalLevel.Performed());
+            PlayerLoop.Frame();
+            Assert.True(shop.isActiveAndEnabled);
+            // Two nurses picked with the right arrow: 8 hiring points each.
+            shop.Select(nurses);
+            nurses.OnNavigate(Vector2.right);
+            nurses.OnNavigate(Vector2.right);
+            Assert.Equal(16, nurses.TotalCost);
+            // Ten points do not pay for them: the summary shows, the order is refused.
+            shop.TryInvokeOnAction(J17HospitalLevel.Performed());
+            Assert.True(shop.SummaryActive);
+            shop.TryInvokeOnAction(J17HospitalLevel.Performed());
+            Assert.Empty(TrainController.AllEvents);
+            _level.Human.Resources["hiring_pts"] = 20;
+            shop.TryInvokeOnAction(J17HospitalLevel.Performed());
+            _out.WriteLine("ordered: hiring points left " + _level.Human.Resources["hiring_pts"] + ", summary " + shop.SummaryActive);
+            Assert.False(shop.SummaryActive);
+            Assert.Equal(4, _level.Human.Resources["hiring_pts"], 0);
+            Assert.Equal(0, nurses.PickedCount);
+
+            // The schedule tab lists the train with its two nurses.
+            station.TryInvokeInput(HUDViewBase.INPT_Switch2Left, J17HospitalLevel.Performed());
+            PlayerLoop.Frame();
+            HUDScrollView list = PlayerLoop.GetField<HUDScrollView>(schedule, "scrollView");
+            HUDTrainStationScheduleEntry entry = (HUDTrainStationScheduleEntry)System.Linq.Enumerable.Single(list.Elements);
+            HUDTrainStationScheduleEntry.CargoItem item = PlayerLoop.GetField<HUDTrainStationScheduleEntry.CargoItem[]>(entry, "items")[0];
+            _out.WriteLine("schedule: train at " + entry.Time + " carries " + item.count.text + " nurses");
+            Assert.Equal(TrainController.GetNextArrivalTime(1, true), entry.Time);
+            Assert.Equal("2", item.count.text);
+
+            int before = _level.Human.Actors.CountActors("nurse");
+            while (DayTimeController.FullDate < entry.Time + 10)
+            {
+                RunMinutes(10);
+            }
+            _out.WriteLine("nurses " + before + " -> " + _level.Human.Actors.CountActors("nurse"));
+            Assert.Equal(before + 2, _level.Human.Actors.CountActors("nurse"));
+        }
     }
 }
