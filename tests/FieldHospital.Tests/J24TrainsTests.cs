@@ -303,5 +303,52 @@ namespace FieldHospital.Tests
             _out.WriteLine("nurses " + before + " -> " + _level.Human.Actors.CountActors("nurse"));
             Assert.Equal(before + 2, _level.Human.Actors.CountActors("nurse"));
         }
+
+        [Fact]
+        public void The_station_building_view_lists_each_coming_train_once_with_the_kind_of_its_cargo()
+        {
+            J21to25Level.Prefabs("nurse_t1");
+            PlayerLoop.SetField(J21to25Level.Scene<GameFlowManager>("GameFlowManager"), "Level", "Chapter_1");
+            DayTimeController.ForceHour(8, 0);
+            // The station's building view and its schedule subview, opened by selecting the station.
+            GameObject hud = J07Rig.HudRoot();
+            GameObject elementGo = new GameObject("HUD_TrainScheduleElement", typeof(RectTransform));
+            elementGo.SetActive(false);
+            J17HospitalLevel.Wire(elementGo.AddComponent<HUDTrainStationScheduleElement>());
+            ObjectPool.RegisterPrefab("HUD_TrainScheduleElement", elementGo);
+            HUDBuildingTrainStationView schedule = J17HospitalLevel.Wire(J07Rig.Inactive("StationSchedule").AddComponent<HUDBuildingTrainStationView>());
+            PlayerLoop.SetField(schedule, "elementPool", "HUD_TrainScheduleElement");
+            HUDBuildingView view = J07Rig.View<HUDBuildingView>("TrainStationView", hud.transform, schedule);
+            PlayerLoop.SetField(view, "mainSubViews", 0);
+            PlayerLoop.SetField(view, "buildingType", "train_station");
+            PlayerLoop.Frame();
+            List<HUDTrainStationScheduleElement> Open()
+            {
+                _level.Human.Selection.ClearSelection();
+                PlayerLoop.Frame();
+                _level.Human.Selection.Select(_level.Human.Actors.FindBuilding("train_station"));
+                PlayerLoop.Frame();
+                view.ActivateSubView(0, true);
+                PlayerLoop.Frame();
+                List<HUDTrainStationScheduleElement> listed = PlayerLoop.GetField<List<HUDTrainStationScheduleElement>>(schedule, "trainScheduleList");
+                foreach (HUDTrainStationScheduleElement element in listed)
+                {
+                    _out.WriteLine("listed: train at " + element.Time + " " + PlayerLoop.GetField<TMPro.TMP_Text>(element, "trainType").text);
+                }
+                return listed;
+            }
+
+            // Food and alcohol come on one cargo train.
+            TrainController.CallToGiveResources(20, 0, "food");
+            TrainController.CallToGiveResources(10, 0, "alcohol");
+            List<HUDTrainStationScheduleElement> trains = Open();
+            HUDTrainStationScheduleElement train = Assert.Single(trains);
+            Assert.Equal(System.Linq.Enumerable.First(TrainController.AllEvents).ArrivalTime, train.Time);
+            Assert.Equal(GameData.Lang["HUD_TrainStation_TrainType_Cargo"], PlayerLoop.GetField<TMPro.TMP_Text>(train, "trainType").text);
+            // Nurses hired for the same hour ride with them: still one train, now a mixed one.
+            TrainController.CallToGivePersonel(2, 0, "nurse_t1");
+            train = Assert.Single(Open());
+            Assert.Equal(GameData.Lang["HUD_TrainStation_TrainType_Mixed"], PlayerLoop.GetField<TMPro.TMP_Text>(train, "trainType").text);
+        }
     }
 }
