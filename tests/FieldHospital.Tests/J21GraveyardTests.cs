@@ -168,7 +168,7 @@ namespace FieldHospital.Tests
             Assert.Equal(dead, System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(burial.Cards, c => ((HUDBurialCard)c).Human), h => Array.IndexOf(dead, h)));
 
             // No soldier in the barracks: the salvo button stays off and holding the action fires nothing.
-            UnityEngine.UI.Button salvo = (UnityEngine.UI.Button)typeof(HUDGraveyardBurialView).GetField("salvoButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(burial);
+            UnityEngine.UI.Button salvo = PlayerLoop.GetField<UnityEngine.UI.Button>(burial, "salvoButton");
             ActorHuman soldier = _level.Human.Actors.CreateActor("soldier_t1", "John", "Smith", null, "");
             ActorSideDataWeapon weapon = soldier.GetSideData<ActorSideDataWeapon>();
             PlayerLoop.Frame();
@@ -182,9 +182,10 @@ namespace FieldHospital.Tests
             Assert.True(salvo.interactable);
             burial.TryInvokeInput(HUDViewBase.INPT_Action_Hold, J17HospitalLevel.Performed());
             PlayerLoop.Frame();
-            _out.WriteLine("salvo: soldier shooting " + weapon.IsShooting + ", muzzle flash " + (weapon.Weapon != null && tip.GetComponent<ParticleSystem>() != null));
+            ParticleSystem flash = weapon.Weapon.GetComponentInChildren<ParticleSystem>(true);
+            _out.WriteLine("salvo: soldier shooting " + weapon.IsShooting + ", muzzle flash playing " + flash.isPlaying);
             Assert.True(weapon.IsShooting);
-            Assert.True(weapon.Weapon.GetComponentInChildren<ParticleSystem>(true).isPlaying);
+            Assert.True(flash.isPlaying);
         }
     }
 }

@@ -147,12 +147,11 @@ namespace FieldHospital.Tests
             PooledPrefab<CUIWorkersAssignmentWorker>("HUD_CUI_WorkerSlot");
             PickerButton(PooledPrefab<HUDTaskViewElement>("HUD_WorkersInPlace"));
             PooledPrefab<HUDResourceCostElement>("HUD_ResourceCost");
-            HUDTaskViewPreparedWorkers prepared = null;
             HUDTaskView taskView = J21to25Level.View<HUDTaskView>("HUDTaskView", hud.transform, v =>
             {
                 GameObject go = new GameObject("PreparedWorkers", typeof(RectTransform));
                 go.transform.SetParent(v.transform);
-                prepared = J17HospitalLevel.Wire(go.AddComponent<HUDTaskViewPreparedWorkers>());
+                HUDTaskViewPreparedWorkers prepared = J17HospitalLevel.Wire(go.AddComponent<HUDTaskViewPreparedWorkers>());
                 PickerButton(prepared);
                 PlayerLoop.SetField(v, "preparedWorkersView", prepared);
             });
@@ -168,7 +167,7 @@ namespace FieldHospital.Tests
             CUIUpgrades upgrades = J17HospitalLevel.Wire(screen.AddComponent<CUIUpgrades>());
             PlayerLoop.SetField(upgrades, "resourceMarkerPool", "HUD_ResourceCost");
             PlayerLoop.SetField(upgrades, "upgradeBonuses", new GameObject("Bonuses", typeof(RectTransform)).AddComponent<TextFormattable>());
-            GameObject buy = (GameObject)typeof(CUIUpgrades).GetField("buyUpgradeButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(upgrades);
+            GameObject buy = PlayerLoop.GetField<GameObject>(upgrades, "buyUpgradeButton");
             PlayerLoop.SetField(upgrades, "buyUpgradeButtonButton", buy.AddComponent<HUDButton>());
             PlayerLoop.SetField(upgrades, "gamepadButton", buy.AddComponent<HUDDummyControlHelper>());
             PlayerLoop.SetField(upgrades, "subViews", new HUDView[] { tree });
@@ -194,7 +193,7 @@ namespace FieldHospital.Tests
             _level.Human.Resources["food"] = 10;
             (CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) = UpgradesScreen("FKT_U3");
             Assert.True(button.AvailableToBuy);
-            HUDButton buy = (HUDButton)typeof(CUIUpgrades).GetField("buyUpgradeButtonButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(upgrades);
+            HUDButton buy = PlayerLoop.GetField<HUDButton>(upgrades, "buyUpgradeButtonButton");
             // Picked without the food it costs, the buy button stays off.
             button.OnSelect();
             Assert.False(buy.Interactable);
