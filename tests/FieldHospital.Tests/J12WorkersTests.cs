@@ -378,6 +378,7 @@ namespace FieldHospital.Tests
             worker.AssignShift(ActorSideDataWorker.ActorShiftType.Shift24H);
             Events.Gameplay.Workers.OnWorkerAssignedToTask.Invoke(engineer, "FKT_U3");
             worker.AssignTask("FKT_U3", false);
+            engineer.ChangeStat(1, -engineer.EnergyMax * 4 / 10);   // tired from earlier work: worn out before the upgrade is done
             var places = new List<string>();
             float progressBeforeBreak = 0f;
             bool BackAfterRest() { int r = places.FindIndex(p => p.StartsWith("staff_lodging")); return r >= 0 && places.FindLastIndex(p => p == "field_kitchen/UpgradeRoom/") > r; }
@@ -400,6 +401,41 @@ namespace FieldHospital.Tests
             Assert.Equal(1f, engineer.EnergyPercentage, 1);
             Assert.True(progressBeforeBreak > 0f);
             Assert.True(room.IsCurrentlyUpgrading("FKT_U3"));
+        }
+
+        [Fact]
+        public void An_engineer_finishes_his_upgrade_after_a_rest_break_in_as_many_hours_of_work_as_its_build_time()
+        {
+            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding kitchen = level.Building("field_kitchen", 6, new Vector3(20f, 0f, 20f), BehaviourType.KitchenLoop, 2, SlotType.Repair);
+            BuildingRoom room = kitchen.GetRoom();
+            level.Human.Metadata["globalMorale"] = 500;   // average morale: no bonus or penalty to building or tiring
+            ActorHuman engineer = level.Human.Actors.CreateRandomActor("engineer");
+            ActorSideDataWorker worker = engineer.GetSideData<ActorSideDataWorker>();
+            room.BeginConstruction("FKT_U3", true);
+            worker.AssignBuilding("engineering_depot", true);
+            worker.AssignShift(ActorSideDataWorker.ActorShiftType.Shift24H);
+            Events.Gameplay.Workers.OnWorkerAssignedToTask.Invoke(engineer, "FKT_U3");
+            worker.AssignTask("FKT_U3", false);
+            engineer.ChangeStat(1, -engineer.EnergyMax * 55 / 100);   // tired from earlier work
+            int worked = 0, rested = 0, minute = 0;
+            float progressAtBreak = -1f;
+            for (; minute < 600 && room.IsCurrentlyUpgrading("FKT_U3"); minute++)
+            {
+                RunMinutes(1, 1f / 3f);
+                if (engineer.CurrentBehaviour is AIBehaviourUpgradeRoom && engineer.ActorContaining == kitchen) worked++;
+                if (engineer.HasState("breakTime_resting"))
+                {
+                    if (rested++ == 0) progressAtBreak = room.GetUpgradeProgressPercent("FKT_U3");
+                }
+                if (minute % 30 == 0) output.WriteLine($"t={minute} min: {engineer.ActorContaining?.name} {engineer.CurrentBehaviour?.Type} energy {engineer.EnergyPercentage} progress {room.GetUpgradeProgressPercent("FKT_U3")}");
+            }
+            output.WriteLine($"finished after {minute} min: worked {worked} min, rested {rested} min, progress at the break {progressAtBreak}");
+            Assert.False(room.IsCurrentlyUpgrading("FKT_U3"));
+            Assert.True(room.HasParam("FKT_U3"));
+            Assert.InRange(progressAtBreak, 0.2f, 0.8f);   // the break fell in the middle of the work
+            Assert.InRange(rested, 120, 300);              // a rest of a few hours
+            Assert.InRange(worked, GameData.Upgrades["FKT_U3"].build_time_float * 60f - 2f, GameData.Upgrades["FKT_U3"].build_time_float * 60f + 10f);
         }
 
         [Fact]

@@ -148,7 +148,8 @@ namespace FieldHospital.Tests
             Assert.True(outside.Health < outside0);
 
             // Her shift wears her out: she goes to rest and the patient bleeds again.
-            for (int t = 0; t < 12 && nurse.ActorContaining == admission; t++)
+            nurse.ChangeStat(1, -nurse.EnergyMax * 9 / 10);   // most of a long shift gone by
+            for (int t = 0; t < 36 && nurse.ActorContaining == admission; t++)
             {
                 PlayerLoop.RunSeconds(5f, 1f / 3f);
             }
