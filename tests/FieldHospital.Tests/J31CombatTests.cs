@@ -75,6 +75,72 @@ namespace FieldHospital.Tests
         }
 
         public static int Taken(string pool) => UnityEngine.Object.FindObjectsOfType<PoolableObject>(true).Count(p => p.Taken && p.name.StartsWith(pool));
+
+        // The front of a trench level: enemy soldier and rifle prefabs, the trench entry, two spawners and the attackers' covers.
+        public static PlayerEnemy Front()
+        {
+            foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
+            {
+                J09World.HumanPrefab(pool);
+            }
+            GameObject rifle = new GameObject("Rifle");
+            rifle.SetActive(false);
+            GameObject tip = new GameObject("Tip");
+            tip.transform.SetParent(rifle.transform);
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
+            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
+            PlayerEnemy enemy = OtherPlayers();
+            foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
+            {
+                new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
+            }
+            ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
+            PlayerLoop.SetField(cover, "autoOwner", 2);
+            J11Scene.Place(cover);
+            return enemy;
+        }
+
+        // A defensive point (poi) of the player: its side data, one nest facing the front with defender slots.
+        public static ActorBuilding DefensivePoint(Vector3 at, int slots)
+        {
+            GameObject root = new GameObject("POI");
+            root.SetActive(false);
+            root.transform.position = at;
+            root.AddComponent<BoxCollider>();
+            root.AddComponent<ActorHolder>();
+            ActorSideDataPOI data = root.AddComponent<ActorSideDataPOI>();
+            ActorBuilding building = root.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            PlayerLoop.SetField(building, "buildingSceneID", 70);
+            PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BehaviourType.DefensivePointLoop });
+            GameObject nestGo = new GameObject("Nest");
+            nestGo.transform.SetParent(root.transform, false);
+            POINest nest = nestGo.AddComponent<POINest>();
+            HolderSlot[] holderSlots = new HolderSlot[slots];
+            for (int i = 0; i < slots; i++)
+            {
+                GameObject slotGo = new GameObject("Slot" + i);
+                slotGo.transform.SetParent(nestGo.transform, false);
+                slotGo.transform.localPosition = new Vector3(i * 2, 0, 0);
+                holderSlots[i] = slotGo.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(holderSlots[i], "type", SlotType.Worker);
+                PlayerLoop.SetField(holderSlots[i], "maxCap", 1);
+                PlayerLoop.SetField(holderSlots[i], "enterDistance", 1f);
+            }
+            PlayerLoop.SetField(nest, "buildingID", "poi");
+            PlayerLoop.SetField(nest, "slots", holderSlots);
+            PlayerLoop.SetField(building, "mainRoom", nest);
+            PlayerLoop.SetField(data, "nests", new List<POINest> { nest });
+            PlayerLoop.SetField(data, "adjacentPOIs", new List<ActorSideDataPOI>());
+            PlayerLoop.SetField(data, "fitToTerrainParents", new Transform[0]);
+            PlayerLoop.SetField(data, "ownerElements", new GameObject[0]);
+            GameObject doorGo = new GameObject("Door");
+            doorGo.transform.SetParent(root.transform, false);
+            doorGo.transform.localPosition = new Vector3(0, 0, -3);
+            PlayerLoop.SetField(doorGo.AddComponent<HolderDoor>(), "areaSize", new Vector2(2, 2));
+            return J11Scene.Place(building);
+        }
     }
 
     // J31 Combat: artillery strikes an area, makes craters and wounds; enemy assaults and defence; gas.
@@ -136,25 +202,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_enemy_assault_on_unmanned_trenches_spawns_attackers_and_the_defence_is_lost_when_its_time_runs_out()
         {
-            foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
-            {
-                J09World.HumanPrefab(pool);
-            }
-            GameObject rifle = new GameObject("Rifle");
-            rifle.SetActive(false);
-            GameObject tip = new GameObject("Tip");
-            tip.transform.SetParent(rifle.transform);
-            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
-            ObjectPool.RegisterPrefab("Rifle", rifle);
-            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
-            PlayerEnemy enemy = J31Artillery.OtherPlayers();
-            foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
-            {
-                new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
-            }
-            ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
-            PlayerLoop.SetField(cover, "autoOwner", 2);
-            J11Scene.Place(cover);
+            PlayerEnemy enemy = J31Artillery.Front();
             int attacks = 0, complete = 0, lost = 0;
             Action onAttack = () => attacks++, onComplete = () => complete++, onLost = () => lost++;
             Events.Gameplay.Combat.OnAttack += onAttack;
@@ -207,6 +255,48 @@ namespace FieldHospital.Tests
             Events.Gameplay.Map.OnArtilleryStrike.Invoke(new Vector3(100, 0, 0), null, 0, ArtilleryAttackController.StrikeType.gasPoint);
             PlayerLoop.RunSeconds(5f);
             Assert.Equal(0, J31Artillery.Taken("MAP_GasPoint"));
+        }
+
+        [Fact]
+        public void Soldiers_sent_to_a_defensive_point_man_its_nest_fire_at_the_attackers_they_see_and_win_the_defence()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
+            var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
+            var defenders = new List<ActorHuman>();
+            for (int i = 0; i < 3; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                soldier.transform.position = new Vector3(i * 3, 0, 40);
+                loop.AddTarget(soldier);
+                defenders.Add(soldier);
+            }
+            PlayerLoop.RunSeconds(20f);
+            Debug.Log("[J31] defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type + " in " + d.ActorContaining?.name + " at " + d.transform.position)));
+            int complete = 0, lost = 0, shots = 0;
+            Action onComplete = () => complete++, onLost = () => lost++;
+            Action<ActorHuman, Transform> onShot = (a, t) => { if (a.Owner == 0) shots++; };
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            Events.Actors.Equipment.OnWeaponShot += onShot;
+            enemy.EnemyController.InitializeAttack(4, 0, 0, 50, 0.5f, false, new List<string> { "SpawnNorth" });
+            var attackers = enemy.Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            for (int s = 0; s < 18 && complete + lost == 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] t=" + (s * 10) + " attackers " + string.Join(" | ", attackers.Select(a => a.CurrentBehaviour?.Type + "/" + a.CurrentBehaviour?.CurrentPartName + " " + a.transform.position + " det " + a.IsDetected + " hp " + a.Health + " " + string.Join(",", a.States.Select(x => x.StateID)))) + "; defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type.ToString())) + "; shots " + shots);
+            }
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Events.Actors.Equipment.OnWeaponShot -= onShot;
+            Debug.Log("[J31] complete " + complete + " lost " + lost + " shots " + shots);
+            Assert.Equal(1, complete);
+            Assert.Equal(0, lost);
+            Assert.True(shots > 0);
+            // Morale breaks at half of the four attackers: two are hit, the others flee; no defender was to be lost.
+            Assert.Equal(2, attackers.Count(a => !a.IsHealthy()));
+            Assert.All(attackers.Where(a => a.IsHealthy()), a => Assert.Equal(BehaviourType.EnemyFlee, a.CurrentBehaviour.Type));
+            Assert.All(defenders, d => Assert.True(d.IsHealthy() && d.ActorContaining == poi));
         }
     }
 }
