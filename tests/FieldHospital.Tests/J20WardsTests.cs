@@ -29,7 +29,7 @@ namespace FieldHospital.Tests
             PlayerLoop.Reset();
         }
 
-        private static HUDScrollView ScrollView(Transform parent)
+        internal static HUDScrollView ScrollView(Transform parent)
         {
             GameObject go = new GameObject("Scroll");
             go.transform.SetParent(parent);

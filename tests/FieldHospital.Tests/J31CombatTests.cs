@@ -6,6 +6,7 @@ using FieldHospital;
 using Melravex.Vegetation;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.UI;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -83,12 +84,7 @@ namespace FieldHospital.Tests
             {
                 J09World.HumanPrefab(pool);
             }
-            GameObject rifle = new GameObject("Rifle");
-            rifle.SetActive(false);
-            GameObject tip = new GameObject("Tip");
-            tip.transform.SetParent(rifle.transform);
-            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
-            ObjectPool.RegisterPrefab("Rifle", rifle);
+            RiflePrefab();
             new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
             PlayerEnemy enemy = OtherPlayers();
             foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
@@ -99,6 +95,17 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(cover, "autoOwner", 2);
             J11Scene.Place(cover);
             return enemy;
+        }
+
+        // The rifle the soldiers' weapon side data takes from its pool.
+        public static void RiflePrefab()
+        {
+            GameObject rifle = new GameObject("Rifle");
+            rifle.SetActive(false);
+            GameObject tip = new GameObject("Tip");
+            tip.transform.SetParent(rifle.transform);
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
         }
 
         // A defensive point (poi) of the player: its side data, one nest facing the front with defender slots.
@@ -297,6 +304,59 @@ namespace FieldHospital.Tests
             Assert.Equal(2, attackers.Count(a => !a.IsHealthy()));
             Assert.All(attackers.Where(a => a.IsHealthy()), a => Assert.Equal(BehaviourType.EnemyFlee, a.CurrentBehaviour.Type));
             Assert.All(defenders, d => Assert.True(d.IsHealthy() && d.ActorContaining == poi));
+        }
+
+        [Fact]
+        public void The_barracks_view_lists_the_idle_soldiers_of_the_barracks_and_those_at_the_defensive_points()
+        {
+            J31Artillery.RiflePrefab();
+            J31Artillery.OtherPlayers();
+            ActorBuilding barracks = J11Scene.Building("Barracks", "barracks", BehaviourType.BarracksLoop, new Vector3(-40, 0, 0), 3, sceneID: 80);
+            barracks.gameObject.AddComponent<Selection>();
+            BuildingRoom room = barracks.GetComponentInChildren<BuildingRoom>(true);
+            PlayerLoop.SetField(room, "cameraFociOther", new List<CutsceneCamera> { J07Rig.Inactive("Focus", room.transform).AddComponent<CutsceneCamera>() });
+            J11Scene.Place(barracks);
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 2);
+            var inBarracks = new List<ActorHuman>();
+            for (int i = 0; i < 3; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                barracks.Holder.ActorEnter(soldier, barracks.Holder.FindEmptySlot(soldier, SlotType.Worker));
+                inBarracks.Add(soldier);
+            }
+            // One leaves on an order: no longer idle in the barracks, it is not listed.
+            player.Orders.CreateBehaviour(BehaviourType.WaitForTime, inBarracks[2]);
+            ActorHuman defender = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            defender.transform.position = new Vector3(0, 0, 60);
+            ((AIBehaviourDefensivePointLoop)poi.CurrentBehaviour).AddTarget(defender);
+            ActorHuman elsewhere = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            PlayerLoop.RunSeconds(10f);
+
+            GameObject element = new GameObject("HUD_BarracksSoldier", typeof(RectTransform));
+            element.SetActive(false);
+            element.AddComponent<Button>();
+            element.AddComponent<HUDButton>();
+            J17HospitalLevel.Wire(element.AddComponent<HUDBarracksSoldierElement>());
+            PlayerLoop.SetField(element.GetComponent<HUDBarracksSoldierElement>(), "statSliders", new[] { "Health", "Energy", "Morale" }.Select(n => J07Rig.Inactive(n, element.transform).AddComponent<Slider>()).ToArray());
+            ObjectPool.RegisterPrefab("HUD_BarracksSoldier", element);
+            GameObject hud = J07Rig.HudRoot();
+            HUDBarracksSoldierSubview soldiers = J07Rig.Inactive("Soldiers").AddComponent<HUDBarracksSoldierSubview>();
+            PlayerLoop.SetField(soldiers, "scrollView", J20WardsTests.ScrollView(soldiers.transform));
+            PlayerLoop.SetField(soldiers, "personelElementPool", "HUD_BarracksSoldier");
+            HUDBarracksSquads squads = J07Rig.Inactive("Squads").AddComponent<HUDBarracksSquads>();
+            HUDBarracksView view = J07Rig.View<HUDBarracksView>("BarracksView", hud.transform, soldiers, squads);
+            PlayerLoop.SetField(view, "buildingType", "barracks");
+            PlayerLoop.SetField(view, "mainSubViews", 0); // buildings have no subselections: their tabs are the view's own
+            PlayerLoop.Frame();
+
+            player.Selection.Select(barracks);
+            PlayerLoop.Frame();
+            HUDScrollView scroll = soldiers.ScrollView;
+            var listed = scroll.Elements.Cast<HUDBarracksSoldierElement>().Select(e => e.Human).ToList();
+            Debug.Log("[J31] barracks view " + (HUDView.Current == view) + " lists " + string.Join(", ", listed.Select(h => h.ToStringShort() + " in " + h.ActorContaining?.name)));
+            Assert.Same(view, HUDView.Current);
+            Assert.Equal(new[] { inBarracks[0], inBarracks[1], defender }, listed);
+            Assert.Equal(inBarracks[0].ToStringShort(), PlayerLoop.GetField<TMPro.TMP_Text>(scroll.First, "actorName").text);
         }
     }
 }
