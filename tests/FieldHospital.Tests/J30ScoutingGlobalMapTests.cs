@@ -32,6 +32,13 @@ namespace FieldHospital.Tests
                 destinations.SetValue(d, i);
             }
             PlayerLoop.SetField(manager, "dummyDestinations", destinations);
+            // The squads' figures on the open map.
+            GameObject handle = new GameObject("MAP_ScoutHandle");
+            handle.SetActive(false);
+            handle.AddComponent<BoxCollider>();
+            J17HospitalLevel.Wire(handle.AddComponent<GlobalMapScoutHandle>());
+            ObjectPool.RegisterPrefab("MAP_ScoutHandle", handle);
+            PlayerLoop.SetField(manager, "scoutHandlePool", "MAP_ScoutHandle");
             root.SetActive(true);
             return manager;
         }
@@ -57,6 +64,7 @@ namespace FieldHospital.Tests
             go.transform.SetParent(map.transform);
             go.transform.position = at;
             go.AddComponent<BoxCollider>();
+            go.AddComponent<Selection>();
             go.AddComponent<GlobalMapRegion>();
             foreach ((string seg, bool isRoot) in segments)
             {
@@ -213,6 +221,111 @@ namespace FieldHospital.Tests
             Assert.True(GlobalMapManager.IsMissionFinished(mission));
             Assert.Equal(GameData.Etc.scouting.max_scout_count_int, (int)scout.GetParam("ScoutsCount"));
             Assert.Equal(1, (int)scout.GetParam("DogsCount"));
+        }
+
+        [Fact]
+        public void Opening_the_global_map_and_picking_a_mission_marker_lists_the_idle_squads_and_assigns_the_chosen_one()
+        {
+            J09World.HumanPrefab("Scout_A");
+            J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
+            J11Scene.Place(J11Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
+            ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
+            J28EventsQuestsTests.Scene.QuestList();
+            J30Map.Build(spot);
+            ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            ActorHuman alone = player.Actors.CreateActor("scout_t1", null, null, null, "");
+            // Members have joined the first two squads; the third has none and is below the mission's minimum.
+            first.SetParamModifier("ScoutsCount", 1);
+            second.SetParamModifier("ScoutsCount", 2);
+            J07Rig.CameraRig();
+            GameObject mapCamera = J07Rig.Inactive("GlobalMapCamera");
+            PlayerLoop.SetField(mapCamera.AddComponent<GlobalMapController>(), "stateName", "GlobalMap");
+            mapCamera.SetActive(true);
+
+            // The HUD's scouting view: the missions list, the squad assignment, the depot and the looting location.
+            GameObject entry = new GameObject("HUD_ScoutEntry", typeof(RectTransform));
+            entry.SetActive(false);
+            entry.AddComponent<Button>();
+            entry.AddComponent<HUDButton>();
+            J17HospitalLevel.Wire(entry.AddComponent<HUDScoutingActorEntry>());
+            ObjectPool.RegisterPrefab("HUD_ScoutEntry", entry);
+            GameObject missionEntry = new GameObject("HUD_ScoutMission", typeof(RectTransform));
+            missionEntry.SetActive(false);
+            missionEntry.AddComponent<Button>();
+            missionEntry.AddComponent<HUDButton>();
+            J17HospitalLevel.Wire(missionEntry.AddComponent<HUDScrollElementScoutingMission>(), deep: true);
+            ObjectPool.RegisterPrefab("HUD_ScoutMission", missionEntry);
+            GameObject regionEntry = new GameObject("HUD_ScoutRegion", typeof(RectTransform));
+            regionEntry.SetActive(false);
+            J17HospitalLevel.Wire(regionEntry.AddComponent<HUDScrollElementScoutingRegion>(), deep: true);
+            ObjectPool.RegisterPrefab("HUD_ScoutRegion", regionEntry);
+            HUDIcons icons = J32HUDListsTests.Icons();
+            J32HUDListsTests.IconPrefab("HUD_MapMarker");
+            GameObject path = new GameObject("HUD_IconConnectionMapMarkerPath", typeof(RectTransform));
+            path.SetActive(false);
+            path.AddComponent<RawImage>();
+            path.AddComponent<HUDMapMarkerConnection>();
+            ObjectPool.RegisterPrefab("HUD_IconConnectionMapMarkerPath", path);
+            GameObject hud = J07Rig.HudRoot();
+            HUDScoutingMissionsView missions = J07Rig.Inactive("Missions").AddComponent<HUDScoutingMissionsView>();
+            PlayerLoop.SetField(missions, "scrollView", J20WardsTests.ScrollView(missions.transform));
+            PlayerLoop.SetField(missions, "elementPool", "HUD_ScoutMission");
+            PlayerLoop.SetField(missions, "regionsPool", "HUD_ScoutRegion");
+            J17HospitalLevel.Wire(missions, deep: true);
+            HUDScoutingMissionAssignView assign = J07Rig.Inactive("Assign").AddComponent<HUDScoutingMissionAssignView>();
+            PlayerLoop.SetField(assign, "scrollView", J20WardsTests.ScrollView(assign.transform));
+            PlayerLoop.SetField(assign, "personelElementPool", "HUD_ScoutEntry");
+            J17HospitalLevel.Wire(assign, deep: true);
+            HUDScoutingDepotView depot = J17HospitalLevel.Wire(J07Rig.Inactive("Depot").AddComponent<HUDScoutingDepotView>(), deep: true);
+            HUDScoutingLootingLocationView looting = J17HospitalLevel.Wire(J07Rig.Inactive("Looting").AddComponent<HUDScoutingLootingLocationView>(), deep: true);
+            HUDScoutingView scouting = J07Rig.View<HUDScoutingView>("ScoutingView", hud.transform, missions, assign, depot, looting);
+            PlayerLoop.SetField(scouting, "missionsView", missions);
+            PlayerLoop.SetField(scouting, "missionView", assign);
+            PlayerLoop.SetField(scouting, "depotView", depot);
+            PlayerLoop.SetField(scouting, "lootingLocationView", looting);
+            // The HUD prefab loads with its views shown; they are initialized, then hidden until opened.
+            HUDView[] views = { scouting, missions, assign, depot, looting };
+            Array.ForEach(views, v => v.gameObject.SetActive(true));
+            PlayerLoop.Frame();
+            Array.ForEach(views, v => v.gameObject.SetActive(false));
+            PlayerLoop.RunSeconds(30f);
+
+            GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest("farm_scout", "loc_farm", "desc_farm", 1, false, "North", "Farm", 30));
+            RTSCamera.ToggleCustomState("GlobalMap");
+            PlayerLoop.Run(3);
+            GlobalMapRegionSegment farm = GlobalMapManager.FindSegment("North", "Farm");
+            Debug.Log("[J30] map open " + GlobalMapManager.IsActive + ", farm shown " + farm.gameObject.activeSelf + " marker " + farm.MarkerType);
+            Assert.True(GlobalMapManager.IsActive);
+            Assert.Equal(MarkerType.Mission, farm.MarkerType);
+
+            farm.OnSelect();
+            PlayerLoop.Frame();
+            var entries = assign.ScrollView.Elements.Cast<HUDScoutingActorEntry>().ToList();
+            Debug.Log("[J30] assign view " + assign.gameObject.activeSelf + " mission " + assign.Mission + " lists " + string.Join(", ", entries.Select(e => e.Human.ToStringShort() + " " + PlayerLoop.GetField<TMP_Text>(e, "walkTime").text)));
+            Assert.Equal("farm_scout", assign.Mission);
+            Assert.Equal(new[] { first, second }.OrderBy(h => h.Index), entries.Select(e => e.Human).OrderBy(h => h.Index));
+            Assert.Same(entries[0].Human, assign.Actor);
+
+            // The player clicks the other squad than the first listed, then the assign button.
+            HUDScoutingActorEntry picked = entries.Single(e => e.Human == second);
+            picked.OnSelect();
+            assign.OnPersonelClick(picked);
+            Assert.Same(second, assign.Actor);
+            Transform drawn = icons.customCameraStateParent.connections;
+            Assert.Equal(1, drawn.Cast<Transform>().Count(t => t.gameObject.activeSelf)); // the camp to the farm
+            assign.AssignMission();
+            PlayerLoop.Frame();
+            Debug.Log("[J30] second on " + second.GetSideData<ActorSideDataScout>().CurrentMission + ", first on " + first.GetSideData<ActorSideDataScout>().CurrentMission + "; missions view " + missions.gameObject.activeSelf);
+            Assert.Equal("farm_scout", second.GetSideData<ActorSideDataScout>().CurrentMission);
+            Assert.True(string.IsNullOrEmpty(first.GetSideData<ActorSideDataScout>().CurrentMission));
+            Assert.True(string.IsNullOrEmpty(alone.GetSideData<ActorSideDataScout>().CurrentMission));
+            Assert.True(GlobalMapManager.IsMissionInProgress("farm_scout"));
+            Assert.False(assign.gameObject.activeSelf);
+
+            RTSCamera.ToggleCustomState("GlobalMap");
+            PlayerLoop.Frame();
+            Assert.False(GlobalMapManager.IsActive);
         }
     }
 }

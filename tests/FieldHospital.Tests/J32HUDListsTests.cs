@@ -19,7 +19,7 @@ namespace FieldHospital.Tests
         }
 
         // The icon layer of the HUD canvas: HUDIcons with its standard and custom-camera parents.
-        private static HUDIcons Icons()
+        internal static HUDIcons Icons()
         {
             GameObject hud = new GameObject("HUD", typeof(RectTransform));
             hud.AddComponent<Canvas>();
@@ -42,7 +42,7 @@ namespace FieldHospital.Tests
             return icons;
         }
 
-        private static void IconPrefab(string pool)
+        internal static void IconPrefab(string pool)
         {
             GameObject go = new GameObject(pool, typeof(RectTransform));
             go.SetActive(false);

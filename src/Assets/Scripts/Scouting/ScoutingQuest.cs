@@ -241,6 +241,7 @@ namespace FieldHospital
             Events.Gameplay.Scouting.OnDepotTruckArrived += OnDepotTruckArrived;
             Events.Gameplay.Scouting.OnDepotTruckReturned += OnDepotTruckReturned;
             Events.Gameplay.Scouting.OnLocationReached += OnLocationReached;
+            Events.Gameplay.Map.OnGlobalMapToggle += Toggle;
 
             Events.Actors.States.OnBecomeIdle += OnActorIdle;
             Events.Actors.States.OnDeath += OnActorDeath;
@@ -258,6 +259,7 @@ namespace FieldHospital
             Events.Gameplay.Scouting.OnDepotTruckArrived -= OnDepotTruckArrived;
             Events.Gameplay.Scouting.OnDepotTruckReturned -= OnDepotTruckReturned;
             Events.Gameplay.Scouting.OnLocationReached -= OnLocationReached;
+            Events.Gameplay.Map.OnGlobalMapToggle -= Toggle;
 
             Events.Actors.States.OnBecomeIdle -= OnActorIdle;
             Events.Actors.States.OnDeath -= OnActorDeath;
