@@ -358,5 +358,26 @@ namespace FieldHospital.Tests
             Assert.Equal(new[] { inBarracks[0], inBarracks[1], defender }, listed);
             Assert.Equal(inBarracks[0].ToStringShort(), PlayerLoop.GetField<TMPro.TMP_Text>(scroll.First, "actorName").text);
         }
+
+        [Fact]
+        public void A_soldier_back_from_rehab_reports_at_the_including_place_and_is_sent_to_the_defensive_point_with_most_free_places()
+        {
+            J31Artillery.RiflePrefab();
+            J31Artillery.OtherPlayers();
+            ActorBuilding including = J11Scene.Place(J11Scene.Building("IncludingPlace", "includingPlace", BehaviourType.Null, new Vector3(-30, 0, 40), 2, sceneID: 81));
+            ActorBuilding small = J31Artillery.DefensivePoint(new Vector3(-20, 0, 75), 1);
+            ActorBuilding large = J31Artillery.DefensivePoint(new Vector3(20, 0, 75), 3);
+            ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            // The rehab's decision sends him back to combat; he becomes idle when his last minute there ends.
+            soldier.SetParamModifier("PostRehabDecision", 1);
+            ((AIBehaviourWaitForTime)player.Orders.CreateBehaviour(BehaviourType.WaitForTime, soldier)).WaitTimeInMinutes = 1;
+            for (int s = 0; s < 10 && soldier.ActorContaining != large; s++)
+            {
+                PlayerLoop.RunSeconds(5f);
+                Debug.Log("[J31] t=" + (s * 5) + " soldier " + soldier.CurrentBehaviour?.Type + " in " + soldier.ActorContaining?.name + " at " + soldier.transform.position);
+            }
+            Assert.Same(large, soldier.ActorContaining);
+            Assert.True(soldier.HasBehaviourOfType(BehaviourType.DefensivePointLoop, true));
+        }
     }
 }
