@@ -108,6 +108,20 @@ namespace FieldHospital.Tests
             ObjectPool.RegisterPrefab("Rifle", rifle);
         }
 
+        // Soldiers carry the wounded off the line: their prefabs hold the one carried, as a stretcher does.
+        public static void CarryingSoldierPrefabs()
+        {
+            foreach (string pool in new[] { "Soldier_A", "Soldier_B" })
+            {
+                GameObject go = J09World.HumanPrefab(pool);
+                go.AddComponent<ActorHolder>();
+                HolderSlot carried = new GameObject("CarriedSlot").AddComponent<HolderSlot>();
+                carried.transform.SetParent(go.transform);
+                PlayerLoop.SetField(carried, "type", SlotType.Patient);
+                PlayerLoop.SetField(carried, "isOutside", true);
+            }
+        }
+
         // A defensive point (poi) of the player: its side data, one nest facing the front with defender slots.
         public static ActorBuilding DefensivePoint(Vector3 at, int slots)
         {
@@ -131,7 +145,7 @@ namespace FieldHospital.Tests
                 slotGo.transform.SetParent(nestGo.transform, false);
                 slotGo.transform.localPosition = new Vector3(i * 2, 0, 0);
                 holderSlots[i] = slotGo.AddComponent<HolderSlot>();
-                PlayerLoop.SetField(holderSlots[i], "type", SlotType.Worker);
+                PlayerLoop.SetField(holderSlots[i], "type", SlotType.Worker | SlotType.DefenderSlot);
                 PlayerLoop.SetField(holderSlots[i], "maxCap", 1);
                 PlayerLoop.SetField(holderSlots[i], "enterDistance", 1f);
             }
@@ -378,6 +392,60 @@ namespace FieldHospital.Tests
             }
             Assert.Same(large, soldier.ActorContaining);
             Assert.True(soldier.HasBehaviourOfType(BehaviourType.DefensivePointLoop, true));
+        }
+
+        [Fact]
+        public void A_defender_the_enemy_is_to_strike_is_wounded_and_carried_off_to_the_aggregation_point_when_the_defence_is_won()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            J31Artillery.CarryingSoldierPrefabs();
+            ActorBuilding aggregation = J11Scene.Building("WoundedAggregation", "wounded_aggregation", BehaviourType.Null, new Vector3(0, 0, 30), 2, sceneID: 71);
+            foreach (HolderSlot slot in aggregation.GetComponentsInChildren<HolderSlot>(true))
+            {
+                PlayerLoop.SetField(slot, "type", SlotType.Patient | SlotType.Aftermath);
+            }
+            J11Scene.Place(aggregation);
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
+            PlayerLoop.SetField(poi.GetSideData<ActorSideDataPOI>(), "woundedAggregationPoint", aggregation.Holder);
+            var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
+            var defenders = new List<ActorHuman>();
+            for (int i = 0; i < 3; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                soldier.transform.position = new Vector3(i * 3, 0, 40);
+                loop.AddTarget(soldier);
+                defenders.Add(soldier);
+            }
+            PlayerLoop.RunSeconds(20f);
+            // The level asks for one defender's combat power: one defender is to be struck before the enemy breaks.
+            player.Metadata["needCombatPower"] = 1;
+            int complete = 0, lost = 0, defenderLost = 0;
+            Action onComplete = () => complete++, onLost = () => lost++, onDefenderLost = () => defenderLost++;
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            Events.Gameplay.Combat.OnDefenderLost += onDefenderLost;
+            enemy.EnemyController.InitializeAttack(4, 0, 1, 50, 0.5f, false, new List<string> { "SpawnNorth" });
+            var attackers = enemy.Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            for (int s = 0; s < 24 && complete + lost == 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] t=" + (s * 10) + " attackers " + string.Join(" | ", attackers.Select(a => a.CurrentBehaviour?.Type + " " + a.transform.position + " " + string.Join(",", a.States.Select(x => x.StateID)))) + "; defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type + " in " + d.ActorContaining?.name + " " + string.Join(",", d.States.Select(x => x.StateID)))));
+            }
+            ActorHuman wounded = defenders.FirstOrDefault(d => !d.IsHealthy());
+            for (int s = 0; s < 12 && wounded != null && wounded.ActorContaining != aggregation; s++)
+            {
+                PlayerLoop.RunSeconds(5f);
+            }
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Events.Gameplay.Combat.OnDefenderLost -= onDefenderLost;
+            Debug.Log("[J31] complete " + complete + " lost " + lost + " defenders lost " + defenderLost + "; wounded " + wounded?.ToStringShort() + " in " + wounded?.ActorContaining?.name + " " + string.Join(",", wounded?.States.Select(x => x.StateID) ?? new string[0]));
+            Assert.Equal(1, complete);
+            Assert.Equal(0, lost);
+            Assert.Equal(1, defenderLost);
+            Assert.Single(defenders, d => !d.IsHealthy());
+            Assert.Same(aggregation, wounded.ActorContaining);
+            Assert.True(attackers.Count(a => !a.IsHealthy()) >= 2); // the enemy breaks at half of them
         }
     }
 }

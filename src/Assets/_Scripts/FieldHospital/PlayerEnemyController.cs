@@ -451,7 +451,7 @@ namespace FieldHospital
 
 			if (timeRemaining <= 0f && defendersToStrike > 0 &&
 			    (Base.PlayersManager.GetPlayerAgent() as PlayerHuman).Actors.CountActorsWithBehaviour(
-				    BehaviourType.DefensivePointLoop) == 0)
+				    BehaviourType.DefensivePointLoop, true) == 0)
 			{
 				ProcessEnemyWin();
 			}
