@@ -447,5 +447,38 @@ namespace FieldHospital.Tests
             Assert.Same(aggregation, wounded.ActorContaining);
             Assert.True(attackers.Count(a => !a.IsHealthy()) >= 2); // the enemy breaks at half of them
         }
+
+        [Fact]
+        public void An_attack_whose_time_runs_out_while_the_defenders_fire_from_their_nest_is_not_lost()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            new GameObject("SpawnNear").AddComponent<ActorSpawner>().transform.position = new Vector3(0, 0, 112);
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 2);
+            var defenders = new List<ActorHuman>();
+            for (int i = 0; i < 2; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                soldier.transform.position = new Vector3(i * 3, 0, 60);
+                ((AIBehaviourDefensivePointLoop)poi.CurrentBehaviour).AddTarget(soldier);
+                defenders.Add(soldier);
+            }
+            PlayerLoop.RunSeconds(10f);
+            int lost = 0;
+            Action onLost = () => lost++;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            // Three defenders are to be struck, more than the nest holds: the enemy is not broken when the time runs out.
+            enemy.EnemyController.InitializeAttack(2, 0, 3, 100, 0.2f, false, new List<string> { "SpawnNear" });
+            string firing = "";
+            for (int s = 0; s < 40 && PlayerLoop.GetField<float>(enemy.EnemyController, "timeRemaining") > 0f; s++)
+            {
+                PlayerLoop.RunSeconds(0.5f);
+                firing = string.Join(",", defenders.Select(d => d.CurrentBehaviour?.Type));
+            }
+            Debug.Log("[J31] time out with defenders " + firing + "; lost " + lost);
+            PlayerLoop.RunSeconds(1f);
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Assert.True(PlayerLoop.GetField<float>(enemy.EnemyController, "timeRemaining") <= 0f);
+            Assert.Equal(0, lost);
+        }
     }
 }
