@@ -6,6 +6,7 @@ using FieldHospital;
 using Melravex.Vegetation;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.UI;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -75,6 +76,92 @@ namespace FieldHospital.Tests
         }
 
         public static int Taken(string pool) => UnityEngine.Object.FindObjectsOfType<PoolableObject>(true).Count(p => p.Taken && p.name.StartsWith(pool));
+
+        // The front of a trench level: enemy soldier and rifle prefabs, the trench entry, two spawners and the attackers' covers.
+        public static PlayerEnemy Front()
+        {
+            foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
+            {
+                J09World.HumanPrefab(pool);
+            }
+            RiflePrefab();
+            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
+            PlayerEnemy enemy = OtherPlayers();
+            foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
+            {
+                new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
+            }
+            ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
+            PlayerLoop.SetField(cover, "autoOwner", 2);
+            J11Scene.Place(cover);
+            return enemy;
+        }
+
+        // The rifle the soldiers' weapon side data takes from its pool.
+        public static void RiflePrefab()
+        {
+            GameObject rifle = new GameObject("Rifle");
+            rifle.SetActive(false);
+            GameObject tip = new GameObject("Tip");
+            tip.transform.SetParent(rifle.transform);
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
+        }
+
+        // Soldiers carry the wounded off the line: their prefabs hold the one carried, as a stretcher does.
+        public static void CarryingSoldierPrefabs()
+        {
+            foreach (string pool in new[] { "Soldier_A", "Soldier_B" })
+            {
+                GameObject go = J09World.HumanPrefab(pool);
+                go.AddComponent<ActorHolder>();
+                HolderSlot carried = new GameObject("CarriedSlot").AddComponent<HolderSlot>();
+                carried.transform.SetParent(go.transform);
+                PlayerLoop.SetField(carried, "type", SlotType.Patient);
+                PlayerLoop.SetField(carried, "isOutside", true);
+            }
+        }
+
+        // A defensive point (poi) of the player: its side data, one nest facing the front with defender slots.
+        public static ActorBuilding DefensivePoint(Vector3 at, int slots)
+        {
+            GameObject root = new GameObject("POI");
+            root.SetActive(false);
+            root.transform.position = at;
+            root.AddComponent<BoxCollider>();
+            root.AddComponent<ActorHolder>();
+            ActorSideDataPOI data = root.AddComponent<ActorSideDataPOI>();
+            ActorBuilding building = root.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            PlayerLoop.SetField(building, "buildingSceneID", 70);
+            PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BehaviourType.DefensivePointLoop });
+            GameObject nestGo = new GameObject("Nest");
+            nestGo.transform.SetParent(root.transform, false);
+            POINest nest = nestGo.AddComponent<POINest>();
+            HolderSlot[] holderSlots = new HolderSlot[slots];
+            for (int i = 0; i < slots; i++)
+            {
+                GameObject slotGo = new GameObject("Slot" + i);
+                slotGo.transform.SetParent(nestGo.transform, false);
+                slotGo.transform.localPosition = new Vector3(i * 2, 0, 0);
+                holderSlots[i] = slotGo.AddComponent<HolderSlot>();
+                PlayerLoop.SetField(holderSlots[i], "type", SlotType.Worker | SlotType.DefenderSlot);
+                PlayerLoop.SetField(holderSlots[i], "maxCap", 1);
+                PlayerLoop.SetField(holderSlots[i], "enterDistance", 1f);
+            }
+            PlayerLoop.SetField(nest, "buildingID", "poi");
+            PlayerLoop.SetField(nest, "slots", holderSlots);
+            PlayerLoop.SetField(building, "mainRoom", nest);
+            PlayerLoop.SetField(data, "nests", new List<POINest> { nest });
+            PlayerLoop.SetField(data, "adjacentPOIs", new List<ActorSideDataPOI>());
+            PlayerLoop.SetField(data, "fitToTerrainParents", new Transform[0]);
+            PlayerLoop.SetField(data, "ownerElements", new GameObject[0]);
+            GameObject doorGo = new GameObject("Door");
+            doorGo.transform.SetParent(root.transform, false);
+            doorGo.transform.localPosition = new Vector3(0, 0, -3);
+            PlayerLoop.SetField(doorGo.AddComponent<HolderDoor>(), "areaSize", new Vector2(2, 2));
+            return J11Scene.Place(building);
+        }
     }
 
     // J31 Combat: artillery strikes an area, makes craters and wounds; enemy assaults and defence; gas.
@@ -136,25 +223,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_enemy_assault_on_unmanned_trenches_spawns_attackers_and_the_defence_is_lost_when_its_time_runs_out()
         {
-            foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
-            {
-                J09World.HumanPrefab(pool);
-            }
-            GameObject rifle = new GameObject("Rifle");
-            rifle.SetActive(false);
-            GameObject tip = new GameObject("Tip");
-            tip.transform.SetParent(rifle.transform);
-            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
-            ObjectPool.RegisterPrefab("Rifle", rifle);
-            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
-            PlayerEnemy enemy = J31Artillery.OtherPlayers();
-            foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
-            {
-                new GameObject(name).AddComponent<ActorSpawner>().transform.position = at;
-            }
-            ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
-            PlayerLoop.SetField(cover, "autoOwner", 2);
-            J11Scene.Place(cover);
+            PlayerEnemy enemy = J31Artillery.Front();
             int attacks = 0, complete = 0, lost = 0;
             Action onAttack = () => attacks++, onComplete = () => complete++, onLost = () => lost++;
             Events.Gameplay.Combat.OnAttack += onAttack;
@@ -207,6 +276,209 @@ namespace FieldHospital.Tests
             Events.Gameplay.Map.OnArtilleryStrike.Invoke(new Vector3(100, 0, 0), null, 0, ArtilleryAttackController.StrikeType.gasPoint);
             PlayerLoop.RunSeconds(5f);
             Assert.Equal(0, J31Artillery.Taken("MAP_GasPoint"));
+        }
+
+        [Fact]
+        public void Soldiers_sent_to_a_defensive_point_man_its_nest_fire_at_the_attackers_they_see_and_win_the_defence()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
+            var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
+            var defenders = new List<ActorHuman>();
+            for (int i = 0; i < 3; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                soldier.transform.position = new Vector3(i * 3, 0, 40);
+                loop.AddTarget(soldier);
+                defenders.Add(soldier);
+            }
+            PlayerLoop.RunSeconds(20f);
+            Debug.Log("[J31] defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type + " in " + d.ActorContaining?.name + " at " + d.transform.position)));
+            int complete = 0, lost = 0, shots = 0;
+            Action onComplete = () => complete++, onLost = () => lost++;
+            Action<ActorHuman, Transform> onShot = (a, t) => { if (a.Owner == 0) shots++; };
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            Events.Actors.Equipment.OnWeaponShot += onShot;
+            enemy.EnemyController.InitializeAttack(4, 0, 0, 50, 0.5f, false, new List<string> { "SpawnNorth" });
+            var attackers = enemy.Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            for (int s = 0; s < 18 && complete + lost == 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] t=" + (s * 10) + " attackers " + string.Join(" | ", attackers.Select(a => a.CurrentBehaviour?.Type + "/" + a.CurrentBehaviour?.CurrentPartName + " " + a.transform.position + " det " + a.IsDetected + " hp " + a.Health + " " + string.Join(",", a.States.Select(x => x.StateID)))) + "; defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type.ToString())) + "; shots " + shots);
+            }
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Events.Actors.Equipment.OnWeaponShot -= onShot;
+            Debug.Log("[J31] complete " + complete + " lost " + lost + " shots " + shots);
+            Assert.Equal(1, complete);
+            Assert.Equal(0, lost);
+            Assert.True(shots > 0);
+            // Morale breaks at half of the four attackers: two are hit, the others flee (and may be shot fleeing); no defender was to be lost.
+            Assert.True(attackers.Count(a => !a.IsHealthy()) >= 2);
+            Assert.All(attackers.Where(a => a.IsHealthy()), a => Assert.Equal(BehaviourType.EnemyFlee, a.CurrentBehaviour.Type));
+            Assert.All(defenders, d => Assert.True(d.IsHealthy() && d.ActorContaining == poi));
+        }
+
+        [Fact]
+        public void The_barracks_view_lists_the_idle_soldiers_of_the_barracks_and_those_at_the_defensive_points()
+        {
+            J31Artillery.RiflePrefab();
+            J31Artillery.OtherPlayers();
+            ActorBuilding barracks = J11Scene.Building("Barracks", "barracks", BehaviourType.BarracksLoop, new Vector3(-40, 0, 0), 3, sceneID: 80);
+            barracks.gameObject.AddComponent<Selection>();
+            BuildingRoom room = barracks.GetComponentInChildren<BuildingRoom>(true);
+            PlayerLoop.SetField(room, "cameraFociOther", new List<CutsceneCamera> { J07Rig.Inactive("Focus", room.transform).AddComponent<CutsceneCamera>() });
+            J11Scene.Place(barracks);
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 2);
+            var inBarracks = new List<ActorHuman>();
+            for (int i = 0; i < 3; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                barracks.Holder.ActorEnter(soldier, barracks.Holder.FindEmptySlot(soldier, SlotType.Worker));
+                inBarracks.Add(soldier);
+            }
+            // One leaves on an order: no longer idle in the barracks, it is not listed.
+            player.Orders.CreateBehaviour(BehaviourType.WaitForTime, inBarracks[2]);
+            ActorHuman defender = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            defender.transform.position = new Vector3(0, 0, 60);
+            ((AIBehaviourDefensivePointLoop)poi.CurrentBehaviour).AddTarget(defender);
+            ActorHuman elsewhere = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            PlayerLoop.RunSeconds(10f);
+
+            GameObject element = new GameObject("HUD_BarracksSoldier", typeof(RectTransform));
+            element.SetActive(false);
+            element.AddComponent<Button>();
+            element.AddComponent<HUDButton>();
+            J17HospitalLevel.Wire(element.AddComponent<HUDBarracksSoldierElement>());
+            PlayerLoop.SetField(element.GetComponent<HUDBarracksSoldierElement>(), "statSliders", new[] { "Health", "Energy", "Morale" }.Select(n => J07Rig.Inactive(n, element.transform).AddComponent<Slider>()).ToArray());
+            ObjectPool.RegisterPrefab("HUD_BarracksSoldier", element);
+            GameObject hud = J07Rig.HudRoot();
+            HUDBarracksSoldierSubview soldiers = J07Rig.Inactive("Soldiers").AddComponent<HUDBarracksSoldierSubview>();
+            PlayerLoop.SetField(soldiers, "scrollView", J20WardsTests.ScrollView(soldiers.transform));
+            PlayerLoop.SetField(soldiers, "personelElementPool", "HUD_BarracksSoldier");
+            HUDBarracksSquads squads = J07Rig.Inactive("Squads").AddComponent<HUDBarracksSquads>();
+            HUDBarracksView view = J07Rig.View<HUDBarracksView>("BarracksView", hud.transform, soldiers, squads);
+            PlayerLoop.SetField(view, "buildingType", "barracks");
+            PlayerLoop.SetField(view, "mainSubViews", 0); // buildings have no subselections: their tabs are the view's own
+            PlayerLoop.Frame();
+
+            player.Selection.Select(barracks);
+            PlayerLoop.Frame();
+            HUDScrollView scroll = soldiers.ScrollView;
+            var listed = scroll.Elements.Cast<HUDBarracksSoldierElement>().Select(e => e.Human).ToList();
+            Debug.Log("[J31] barracks view " + (HUDView.Current == view) + " lists " + string.Join(", ", listed.Select(h => h.ToStringShort() + " in " + h.ActorContaining?.name)));
+            Assert.Same(view, HUDView.Current);
+            Assert.Equal(new[] { inBarracks[0], inBarracks[1], defender }, listed);
+            Assert.Equal(inBarracks[0].ToStringShort(), PlayerLoop.GetField<TMPro.TMP_Text>(scroll.First, "actorName").text);
+        }
+
+        [Fact]
+        public void A_soldier_back_from_rehab_reports_at_the_including_place_and_is_sent_to_the_defensive_point_with_most_free_places()
+        {
+            J31Artillery.RiflePrefab();
+            J31Artillery.OtherPlayers();
+            ActorBuilding including = J11Scene.Place(J11Scene.Building("IncludingPlace", "includingPlace", BehaviourType.Null, new Vector3(-30, 0, 40), 2, sceneID: 81));
+            ActorBuilding small = J31Artillery.DefensivePoint(new Vector3(-20, 0, 75), 1);
+            ActorBuilding large = J31Artillery.DefensivePoint(new Vector3(20, 0, 75), 3);
+            ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            // The rehab's decision sends him back to combat; he becomes idle when his last minute there ends.
+            soldier.SetParamModifier("PostRehabDecision", 1);
+            ((AIBehaviourWaitForTime)player.Orders.CreateBehaviour(BehaviourType.WaitForTime, soldier)).WaitTimeInMinutes = 1;
+            for (int s = 0; s < 10 && soldier.ActorContaining != large; s++)
+            {
+                PlayerLoop.RunSeconds(5f);
+                Debug.Log("[J31] t=" + (s * 5) + " soldier " + soldier.CurrentBehaviour?.Type + " in " + soldier.ActorContaining?.name + " at " + soldier.transform.position);
+            }
+            Assert.Same(large, soldier.ActorContaining);
+            Assert.True(soldier.HasBehaviourOfType(BehaviourType.DefensivePointLoop, true));
+        }
+
+        [Fact]
+        public void A_defender_the_enemy_is_to_strike_is_wounded_and_carried_off_to_the_aggregation_point_when_the_defence_is_won()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            J31Artillery.CarryingSoldierPrefabs();
+            ActorBuilding aggregation = J11Scene.Building("WoundedAggregation", "wounded_aggregation", BehaviourType.Null, new Vector3(0, 0, 30), 2, sceneID: 71);
+            foreach (HolderSlot slot in aggregation.GetComponentsInChildren<HolderSlot>(true))
+            {
+                PlayerLoop.SetField(slot, "type", SlotType.Patient | SlotType.Aftermath);
+            }
+            J11Scene.Place(aggregation);
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
+            PlayerLoop.SetField(poi.GetSideData<ActorSideDataPOI>(), "woundedAggregationPoint", aggregation.Holder);
+            var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
+            var defenders = new List<ActorHuman>();
+            for (int i = 0; i < 3; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                soldier.transform.position = new Vector3(i * 3, 0, 40);
+                loop.AddTarget(soldier);
+                defenders.Add(soldier);
+            }
+            PlayerLoop.RunSeconds(20f);
+            // The level asks for one defender's combat power: one defender is to be struck before the enemy breaks.
+            player.Metadata["needCombatPower"] = 1;
+            int complete = 0, lost = 0, defenderLost = 0;
+            Action onComplete = () => complete++, onLost = () => lost++, onDefenderLost = () => defenderLost++;
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            Events.Gameplay.Combat.OnDefenderLost += onDefenderLost;
+            enemy.EnemyController.InitializeAttack(4, 0, 1, 50, 0.5f, false, new List<string> { "SpawnNorth" });
+            var attackers = enemy.Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            for (int s = 0; s < 24 && complete + lost == 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+                Debug.Log("[J31] t=" + (s * 10) + " attackers " + string.Join(" | ", attackers.Select(a => a.CurrentBehaviour?.Type + " " + a.transform.position + " " + string.Join(",", a.States.Select(x => x.StateID)))) + "; defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type + " in " + d.ActorContaining?.name + " " + string.Join(",", d.States.Select(x => x.StateID)))));
+            }
+            ActorHuman wounded = defenders.FirstOrDefault(d => !d.IsHealthy());
+            for (int s = 0; s < 12 && wounded != null && wounded.ActorContaining != aggregation; s++)
+            {
+                PlayerLoop.RunSeconds(5f);
+            }
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Events.Gameplay.Combat.OnDefenderLost -= onDefenderLost;
+            Debug.Log("[J31] complete " + complete + " lost " + lost + " defenders lost " + defenderLost + "; wounded " + wounded?.ToStringShort() + " in " + wounded?.ActorContaining?.name + " " + string.Join(",", wounded?.States.Select(x => x.StateID) ?? new string[0]));
+            Assert.Equal(1, complete);
+            Assert.Equal(0, lost);
+            Assert.Equal(1, defenderLost);
+            Assert.Single(defenders, d => !d.IsHealthy());
+            Assert.Same(aggregation, wounded.ActorContaining);
+            Assert.True(attackers.Count(a => !a.IsHealthy()) >= 2); // the enemy breaks at half of them
+        }
+
+        [Fact]
+        public void An_attack_whose_time_runs_out_while_the_defenders_fire_from_their_nest_is_not_lost()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            new GameObject("SpawnNear").AddComponent<ActorSpawner>().transform.position = new Vector3(0, 0, 112);
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 2);
+            var defenders = new List<ActorHuman>();
+            for (int i = 0; i < 2; i++)
+            {
+                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                soldier.transform.position = new Vector3(i * 3, 0, 60);
+                ((AIBehaviourDefensivePointLoop)poi.CurrentBehaviour).AddTarget(soldier);
+                defenders.Add(soldier);
+            }
+            PlayerLoop.RunSeconds(10f);
+            int lost = 0;
+            Action onLost = () => lost++;
+            Events.Gameplay.Combat.OnDefenseLost += onLost;
+            // Three defenders are to be struck, more than the nest holds: the enemy is not broken when the time runs out.
+            enemy.EnemyController.InitializeAttack(2, 0, 3, 100, 0.2f, false, new List<string> { "SpawnNear" });
+            string firing = "";
+            for (int s = 0; s < 40 && PlayerLoop.GetField<float>(enemy.EnemyController, "timeRemaining") > 0f; s++)
+            {
+                PlayerLoop.RunSeconds(0.5f);
+                firing = string.Join(",", defenders.Select(d => d.CurrentBehaviour?.Type));
+            }
+            Debug.Log("[J31] time out with defenders " + firing + "; lost " + lost);
+            PlayerLoop.RunSeconds(1f);
+            Events.Gameplay.Combat.OnDefenseLost -= onLost;
+            Assert.True(PlayerLoop.GetField<float>(enemy.EnemyController, "timeRemaining") <= 0f);
+            Assert.Equal(0, lost);
         }
     }
 }
