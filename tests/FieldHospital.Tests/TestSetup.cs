@@ -55,6 +55,13 @@ namespace FieldHospital.Tests
             }
         }
 
+        // Each session draws the same random numbers (the engine seeds them from the clock), so a test's outcome
+        // does not hang on the moment it starts.
+        public override void Before(MethodInfo methodUnderTest)
+        {
+            UnityEngine.Random.InitState(1);
+        }
+
         public override void After(MethodInfo methodUnderTest)
         {
             PlayerLoop.Reset();
