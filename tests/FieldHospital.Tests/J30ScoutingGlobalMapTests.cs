@@ -141,12 +141,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void Scouts_sent_on_missions_move_wait_and_finish_them_and_a_blocked_scout_keeps_its_mission()
         {
-            J09World.HumanPrefab("Scout_A");
-            J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
-            J11Scene.Place(J11Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
-            ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
-            J28EventsQuestsTests.Scene.QuestList();
-            J30Map.Build(spot);
+            ScoutScene();
             ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
             PlayerLoop.RunSeconds(2f);
@@ -192,8 +187,8 @@ namespace FieldHospital.Tests
   ""start"": [ ""farm_q"" ]
 }";
 
-        [Fact]
-        public void A_scout_node_unlocks_its_mission_and_when_the_squad_reaches_it_the_squad_counts_change()
+        // The scout tent, the admission tent, the scouts' spot and the global map over them.
+        private static void ScoutScene()
         {
             J09World.HumanPrefab("Scout_A");
             J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
@@ -201,6 +196,12 @@ namespace FieldHospital.Tests
             ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
             J28EventsQuestsTests.Scene.QuestList();
             J30Map.Build(spot);
+        }
+
+        [Fact]
+        public void A_scout_node_unlocks_its_mission_and_when_the_squad_reaches_it_the_squad_counts_change()
+        {
+            ScoutScene();
             ActorHuman scout = player.Actors.CreateActor("scout_t1", null, null, null, "");
             PlayerLoop.RunSeconds(2f);
             ScriptableParentNode graph = ScriptableObject.CreateInstance<ScriptableParentNode>();
@@ -226,12 +227,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void Opening_the_global_map_and_picking_a_mission_marker_lists_the_idle_squads_and_assigns_the_chosen_one()
         {
-            J09World.HumanPrefab("Scout_A");
-            J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
-            J11Scene.Place(J11Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
-            ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
-            J28EventsQuestsTests.Scene.QuestList();
-            J30Map.Build(spot);
+            ScoutScene();
             ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman alone = player.Actors.CreateActor("scout_t1", null, null, null, "");

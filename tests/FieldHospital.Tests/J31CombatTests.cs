@@ -278,12 +278,9 @@ namespace FieldHospital.Tests
             Assert.Equal(0, J31Artillery.Taken("MAP_GasPoint"));
         }
 
-        [Fact]
-        public void Soldiers_sent_to_a_defensive_point_man_its_nest_fire_at_the_attackers_they_see_and_win_the_defence()
+        // Three soldiers handed to a defensive point's loop, as the level's order node and the workers manager do.
+        private List<ActorHuman> Defenders(AIBehaviourDefensivePointLoop loop)
         {
-            PlayerEnemy enemy = J31Artillery.Front();
-            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
-            var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
             var defenders = new List<ActorHuman>();
             for (int i = 0; i < 3; i++)
             {
@@ -292,6 +289,16 @@ namespace FieldHospital.Tests
                 loop.AddTarget(soldier);
                 defenders.Add(soldier);
             }
+            return defenders;
+        }
+
+        [Fact]
+        public void Soldiers_sent_to_a_defensive_point_man_its_nest_fire_at_the_attackers_they_see_and_win_the_defence()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
+            var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
+            List<ActorHuman> defenders = Defenders(loop);
             PlayerLoop.RunSeconds(20f);
             Debug.Log("[J31] defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type + " in " + d.ActorContaining?.name + " at " + d.transform.position)));
             int complete = 0, lost = 0, shots = 0;
@@ -408,14 +415,7 @@ namespace FieldHospital.Tests
             ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
             PlayerLoop.SetField(poi.GetSideData<ActorSideDataPOI>(), "woundedAggregationPoint", aggregation.Holder);
             var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
-            var defenders = new List<ActorHuman>();
-            for (int i = 0; i < 3; i++)
-            {
-                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
-                soldier.transform.position = new Vector3(i * 3, 0, 40);
-                loop.AddTarget(soldier);
-                defenders.Add(soldier);
-            }
+            List<ActorHuman> defenders = Defenders(loop);
             PlayerLoop.RunSeconds(20f);
             // The level asks for one defender's combat power: one defender is to be struck before the enemy breaks.
             player.Metadata["needCombatPower"] = 1;
