@@ -235,6 +235,11 @@ namespace FieldHospitalHost
                 ObjectPool.RegisterPrefab(prefab, UnitPrefab(prefab));
             }
             ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
+            // The model a body takes where it lies in a building or vehicle (ActorModelsContainer's dead model): a blank placeholder.
+            GameObject deadBody = Inactive("DeadBody");
+            deadBody.AddComponent<PoolableObject>();
+            Child<Animator>(deadBody.transform, "Model");
+            ObjectPool.RegisterPrefab("DeadBody", deadBody);
             RegisterActorGenerator();
             new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
             // The road the ambulances come in by to the admission tent and leave by.

@@ -33,10 +33,7 @@ namespace FieldHospital.Tests
             GameObject dead = new GameObject("DeadBody");
             dead.SetActive(false);
             new GameObject("Model").AddComponent<Animator>().transform.SetParent(dead.transform);
-            ObjectPool.RegisterPrefab("DeadBody", dead);
-            ActorModelsContainer models = ScriptableObject.CreateInstance<ActorModelsContainer>();
-            PlayerLoop.SetField(models, "deadModelData", "DeadBody");
-            PlayerLoop.RegisterAsset("ActorModelsContainer", models);
+            ObjectPool.RegisterPrefab("DeadBody", dead);   // the shipped ActorModelsContainer's dead model
             new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
             PlayerHuman player = new GameObject("Human").AddComponent<PlayerHuman>();
             player.Initialize("Human", 0, Color.white);
