@@ -19,7 +19,7 @@ namespace FieldHospital.Tests
             PlayerLoop.Reset();
             PlayersManager.FlushPlayers();
             TempData.Clear();
-            Scene<Camera>("Main Camera").tag = "MainCamera";
+            Scene<Camera>("Main Camera").gameObject.tag = "MainCamera";
             // The game's ActorGenerator asset: a preset per staff nationality, each with a face.
             Program.RegisterActorGenerator();
             Scene<DraftPointQuestsManager>("DraftPointQuestsManager");

@@ -13,7 +13,7 @@ namespace UnityEngine
         private const int MaxDepth = 10;
         private static readonly Dictionary<Type, List<FieldInfo>> s_Fields = new Dictionary<Type, List<FieldInfo>>();
 
-        internal static Object Instantiate(Object original, Transform parent, bool worldStays, bool hasPose, Vector3 position, Quaternion rotation)
+        internal static Object Instantiate(Object original, Transform parent)
         {
             if ((object)original == null || original.m_Destroyed)
             {
@@ -37,23 +37,9 @@ namespace UnityEngine
                 CopyFields(pair.Key, pair.Value, pair.Key.GetType(), map, 0);
             }
             Transform t = clone.m_Transform;
-            if (hasPose)
-            {
-                if (parent != null)
-                {
-                    t.SetParentRaw(parent);
-                }
-                t.position = position;
-                t.rotation = rotation;
-            }
-            else if (parent != null)
+            if (parent != null)
             {
                 t.SetParentRaw(parent);
-                if (worldStays)
-                {
-                    t.position = source.m_Transform.position;
-                    t.rotation = source.m_Transform.rotation;
-                }
             }
             else
             {

@@ -29,19 +29,15 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly List<IEnumerator> m_Stack = new List<IEnumerator>();
         internal object m_Wait;
         internal double m_ResumeTime;
         internal int m_LastStepFrame = -1;
         internal bool m_Done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Root = routine;
-            m_MethodName = methodName;
             m_Stack.Add(routine);
         }
     }
@@ -60,10 +56,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -75,6 +67,7 @@ namespace UnityEngine
             return keepWaiting;
         }
 
+        // Nothing to rewind: the loop asks keepWaiting afresh each frame.
         public virtual void Reset()
         {
         }
@@ -107,11 +100,6 @@ namespace UnityEngine
                 return wait;
             }
         }
-
-        public override void Reset()
-        {
-            m_WaitUntilTime = -1f;
-        }
     }
 
     public sealed class WaitUntil : CustomYieldInstruction
@@ -124,17 +112,5 @@ namespace UnityEngine
         }
 
         public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting { get { return m_Predicate(); } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity player loop (the engine host): own class, not a Unity API. Runs frames, lifecycle methods, coroutines, Invoke and Destroy.
+// Stand-in for the Unity player loop (the engine host): own class, not a Unity API. Runs frames, lifecycle methods, coroutines and Destroy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,17 +10,8 @@ namespace UnityEngine.StandIn
     {
         private enum Phase
         {
-            Fixed,
             Normal,
             EndOfFrame
-        }
-
-        private sealed class InvokeEntry
-        {
-            internal MonoBehaviour owner;
-            internal string method;
-            internal double time;
-            internal float repeat;
         }
 
         internal static readonly List<GameObject> s_GameObjects = new List<GameObject>();
@@ -29,7 +20,6 @@ namespace UnityEngine.StandIn
         internal static readonly List<ScriptableObject> s_Scriptables = new List<ScriptableObject>();
         internal static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<KeyValuePair<Object, double>> s_DestroyQueue = new List<KeyValuePair<Object, double>>();
-        private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         private static readonly HashSet<object> s_InDestroy = new HashSet<object>(ReferenceEqualityComparer.Instance);
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_Methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
@@ -41,7 +31,6 @@ namespace UnityEngine.StandIn
             Time.s_UnscaledTime += deltaTime;
             Time.s_DeltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
             Time.s_Time += Time.s_DeltaTime;
-            Time.s_SmoothDeltaTime = Time.frameCount == 1 ? Time.s_DeltaTime : Time.s_SmoothDeltaTime * 0.8f + Time.s_DeltaTime * 0.2f;
             Prune();
             RunStarts();
             while (Time.fixedDeltaTime > 0f && Time.s_FixedTime + Time.fixedDeltaTime <= Time.s_Time + 1E-06)
@@ -51,7 +40,6 @@ namespace UnityEngine.StandIn
                 try
                 {
                     RunPhase("FixedUpdate");
-                    RunCoroutines(Phase.Fixed);
                 }
                 finally
                 {
@@ -60,7 +48,6 @@ namespace UnityEngine.StandIn
             }
             RunStarts();
             RunPhase("Update");
-            RunInvokes();
             RunCoroutines(Phase.Normal);
             RunPhase("LateUpdate");
             ProcessDestroys();
@@ -142,7 +129,6 @@ namespace UnityEngine.StandIn
             s_Scriptables.Clear();
             s_Coroutines.Clear();
             s_DestroyQueue.Clear();
-            s_Invokes.Clear();
             s_InDestroy.Clear();
             Time.ResetClock();
             ResetModules();
@@ -150,17 +136,6 @@ namespace UnityEngine.StandIn
 
         // Other stand-in modules clear their own state here (scenes, registered assets...).
         static partial void ResetModules();
-
-        // A prefab-like object: kept out of the scene (no lifecycle, not found by Find), still cloneable by Instantiate.
-        internal static void MakeAsset(Object asset)
-        {
-            GameObject go = asset as GameObject;
-            if (go != null && !go.m_Asset)
-            {
-                go.m_Asset = true;
-                RefreshTree(go);
-            }
-        }
 
         // Live root objects of the running scene, in hierarchy order.
         internal static List<GameObject> SceneRoots()
@@ -368,31 +343,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static object CallByName(MonoBehaviour target, string name, object argument)
-        {
-            MethodInfo m = FindMethod(target.GetType(), name, 0);
-            object[] args = null;
-            if (m == null)
-            {
-                m = FindMethod(target.GetType(), name, 1);
-                args = new[] { argument };
-            }
-            if (m == null)
-            {
-                Console.Error.WriteLine("Trying to call method " + target.GetType().Name + "." + name + " that does not exist.");
-                return null;
-            }
-            try
-            {
-                return m.Invoke(target, args);
-            }
-            catch (TargetInvocationException e)
-            {
-                LogException(e);
-                return null;
-            }
-        }
-
         internal static void RefreshTree(GameObject go)
         {
             foreach (Component c in go.m_Components.ToArray())
@@ -467,7 +417,7 @@ namespace UnityEngine.StandIn
                     IEnumerator routine = Call(b, "Start") as IEnumerator;
                     if (routine != null && b is MonoBehaviour mb)
                     {
-                        StartCoroutine(mb, routine, "Start");
+                        StartCoroutine(mb, routine);
                     }
                 }
             }
@@ -649,7 +599,7 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null)
             {
@@ -660,7 +610,7 @@ namespace UnityEngine.StandIn
                 Console.Error.WriteLine("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
                 return null;
             }
-            Coroutine co = new Coroutine(owner, routine, methodName);
+            Coroutine co = new Coroutine(owner, routine);
             s_Coroutines.Add(co);
             Step(co);
             return co;
@@ -747,15 +697,11 @@ namespace UnityEngine.StandIn
         private static bool IsReady(Coroutine co, Phase phase)
         {
             object wait = co.m_Wait;
-            if (phase == Phase.Fixed)
-            {
-                return wait is WaitForFixedUpdate;
-            }
             if (phase == Phase.EndOfFrame)
             {
                 return wait is WaitForEndOfFrame;
             }
-            if (wait is WaitForFixedUpdate || wait is WaitForEndOfFrame || co.m_LastStepFrame == Time.frameCount)
+            if (wait is WaitForEndOfFrame || co.m_LastStepFrame == Time.frameCount)
             {
                 return false;
             }
@@ -797,50 +743,6 @@ namespace UnityEngine.StandIn
                 }
             }
             s_Coroutines.RemoveAll(c => c.m_Done);
-        }
-
-        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { owner = owner, method = method, time = Time.s_Time + time, repeat = repeat });
-        }
-
-        internal static void CancelInvokes(MonoBehaviour owner, string method)
-        {
-            s_Invokes.RemoveAll(e => e.owner == (object)owner && (method == null || e.method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            return s_Invokes.Exists(e => e.owner == (object)owner && (method == null || e.method == method));
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_Invokes.ToArray())
-            {
-                if (!s_Invokes.Contains(e))
-                {
-                    continue;
-                }
-                if (e.owner.m_Destroyed)
-                {
-                    s_Invokes.Remove(e);
-                    continue;
-                }
-                if (Time.s_Time < e.time)
-                {
-                    continue;
-                }
-                if (e.repeat > 0f)
-                {
-                    e.time += e.repeat;
-                }
-                else
-                {
-                    s_Invokes.Remove(e);
-                }
-                CallByName(e.owner, e.method, null);
-            }
         }
     }
 }

@@ -6,27 +6,19 @@ namespace UnityEngine
         internal static double s_Time;
         internal static double s_UnscaledTime;
         internal static double s_FixedTime;
-        internal static double s_LevelLoadTime;
         internal static float s_DeltaTime;
         internal static float s_UnscaledDeltaTime;
-        internal static float s_SmoothDeltaTime;
         internal static bool s_InFixedStep;
         // True while PlayerLoop.Frame runs: input given between frames is read by the next frame, as Unity processes it.
         internal static bool s_InFrame;
         private static float s_TimeScale = 1f;
 
         public static float time { get { return s_InFixedStep ? (float)s_FixedTime : (float)s_Time; } }
-        public static double timeAsDouble { get { return s_Time; } }
         public static float unscaledTime { get { return (float)s_UnscaledTime; } }
         public static float realtimeSinceStartup { get { return (float)s_UnscaledTime; } }
         public static double realtimeSinceStartupAsDouble { get { return s_UnscaledTime; } }
-        public static float timeSinceLevelLoad { get { return (float)(s_Time - s_LevelLoadTime); } }
         public static float deltaTime { get { return s_InFixedStep ? fixedDeltaTime : s_DeltaTime; } }
         public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
-        public static float smoothDeltaTime { get { return s_SmoothDeltaTime; } }
-        public static float fixedTime { get { return (float)s_FixedTime; } }
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static bool inFixedTimeStep { get { return s_InFixedStep; } }
         public static int frameCount { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
@@ -46,10 +38,8 @@ namespace UnityEngine
             s_Time = 0.0;
             s_UnscaledTime = 0.0;
             s_FixedTime = 0.0;
-            s_LevelLoadTime = 0.0;
             s_DeltaTime = 0f;
             s_UnscaledDeltaTime = 0f;
-            s_SmoothDeltaTime = 0f;
             s_InFixedStep = false;
             s_InFrame = false;
             s_TimeScale = 1f;
