@@ -106,7 +106,7 @@ namespace FieldHospital.Tests
 
             public static void Accept()
             {
-                InputAction accept = PlayerAgent.Input.SimpleAcceptDecline.Get().FindAction("Accept");
+                InputAction accept = PlayerAgent.Input.asset.FindAction("SimpleAcceptDecline/Accept", true);
                 accept.Trigger();
                 accept.Release();
             }

@@ -25,7 +25,6 @@ namespace FieldHospital
         private static NavigationConfig _current;
 
         [SerializeField] private float defaultSampleDistance = 2f;
-        [SerializeField] private AreaCost areaCost;
 
         public static NavigationConfig Current
         {
@@ -42,8 +41,6 @@ namespace FieldHospital
                 return _current;
             }
         }
-
-        public AreaCost AreaCost => areaCost;
 
         public bool SamplePosition(ref Vector3 position, int areaMask, float maxDistance = -1f)
         {
@@ -72,20 +69,10 @@ namespace FieldHospital
         }
     }
 
-    // Props an actor holds during animations (called from animation events), hidden together when the actor is culled or dies.
+    // Props an actor holds during animations, hidden together when the actor is culled or dies.
     public class AnimationObjectToggler : MonoBehaviour
     {
         [SerializeField] private GameObject[] objects = new GameObject[0];
-
-        public void EnableObject(string objectName)
-        {
-            Toggle(objectName, true);
-        }
-
-        public void DisableObject(string objectName)
-        {
-            Toggle(objectName, false);
-        }
 
         public void DisableAll()
         {
@@ -97,49 +84,35 @@ namespace FieldHospital
                 }
             }
         }
-
-        private void Toggle(string objectName, bool state)
-        {
-            foreach (GameObject obj in objects)
-            {
-                if (obj != null && obj.name == objectName)
-                {
-                    obj.SetActive(state);
-                }
-            }
-        }
     }
 
     // Moves a transform to the position set for the screen aspect closest to the current one.
     [Serializable]
     public class PerAspectTransformContainer
     {
-        [Serializable]
-        public struct AspectPosition
-        {
-            public float aspect;
-            public Vector3 localPosition;
-        }
-
         [SerializeField] private Transform target;
-        [SerializeField] private AspectPosition[] positions = new AspectPosition[0];
+        [SerializeField] private Vector3 position1609;
+        [SerializeField] private Vector3 position1610;
+        [SerializeField] private Vector3 position2109;
 
         public void UpdatePosition()
         {
-            if (target == null || positions.Length == 0 || Screen.height == 0)
+            if (target == null)
             {
                 return;
             }
-            float aspect = (float)Screen.width / Screen.height;
-            AspectPosition best = positions[0];
-            foreach (AspectPosition position in positions)
+            switch (CanvasUtility.GetClosestScreenAspect())
             {
-                if (Mathf.Abs(position.aspect - aspect) < Mathf.Abs(best.aspect - aspect))
-                {
-                    best = position;
-                }
+                case CanvasUtility.ScreenAspect.SixteenToNine:
+                    target.localPosition = position1609;
+                    break;
+                case CanvasUtility.ScreenAspect.SixteenToTen:
+                    target.localPosition = position1610;
+                    break;
+                case CanvasUtility.ScreenAspect.TwentyOneToNine:
+                    target.localPosition = position2109;
+                    break;
             }
-            target.localPosition = best.localPosition;
         }
     }
 

@@ -128,7 +128,6 @@ namespace FieldHospital
     {
         public const int Human = 0;
         public const int Enemy = 1;
-        public const int Dummy = 2;
     }
 }
 

@@ -214,7 +214,6 @@ namespace FieldHospital
         private Vector3 _startPosition;
 
         public virtual bool IsDraggable => true;
-        public bool IsDragging => _dragging;
 
         public override void Activate()
         {

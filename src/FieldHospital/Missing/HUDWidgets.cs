@@ -51,6 +51,7 @@ namespace FieldHospital
 
         public void Deactivate()
         {
+            // Nothing to release: the buttons keep their listeners for the next activation.
         }
 
         // Sets the range and the current value without raising OnValueChanged; showRange writes "value/max".

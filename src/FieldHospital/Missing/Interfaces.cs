@@ -45,19 +45,14 @@ namespace FieldHospital
         CutsceneCamera CutsceneCamera { get; }
     }
 
+    // Actor and DummyActor declare it; no caller goes through the interface, so it names no members.
     public interface IReplacableModel
     {
-        Animator Animator { get; }
-        Animator ReplacementAnimator { get; }
-        PoolableObject ReplacementModel { get; }
-        void ReplaceModel(PoolableObject newModelPoolable);
-        void RestoreOriginalModel();
-        void CopyAnimatorParameters(Animator targetAnimator);
     }
 
+    // ActorHuman and POINest declare it; no caller goes through the interface, so it names no members.
     public interface ILineOfSight
     {
-        LineOfSight LineOfSight { get; }
     }
 
     public interface INavAgent

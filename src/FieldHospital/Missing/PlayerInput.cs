@@ -35,16 +35,6 @@ namespace FieldHospital
             SimpleAcceptDecline = new SimpleAcceptDeclineActions(asset.FindActionMap("SimpleAcceptDecline", true));
         }
 
-        public void Enable()
-        {
-            asset.Enable();
-        }
-
-        public void Disable()
-        {
-            asset.Disable();
-        }
-
         private static readonly string[] Maps =
         {
             "UI Action Action_Mouse Action_Hold Action_Mouse_Hold OtherAction_Mouse OtherAction_Mouse_Hold MouseMiddle Cancel OtherInput1 OtherInput1_Hold OtherInput2 OtherInput2_Hold SwitchLeft SwitchRight Switch2Left Switch2Right Scroll1:Value Scroll2:Value MousePos:Value ScrollMouse:Value Navigate:Value Select Start SkipDialogue SkipCinematic OnEmergencyInput ScrollCredits UI_Quit",
@@ -85,11 +75,6 @@ namespace FieldHospital
             }
 
             public bool enabled => _map.enabled;
-
-            public InputActionMap Get()
-            {
-                return _map;
-            }
 
             public void Enable()
             {
