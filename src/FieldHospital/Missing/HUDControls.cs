@@ -217,6 +217,7 @@ namespace FieldHospital
 
         public override void Activate()
         {
+            // Nothing of its own to show: subclasses fill in their content.
         }
 
         public override void Deactivate()
@@ -226,14 +227,17 @@ namespace FieldHospital
 
         public override void Refresh()
         {
+            // Nothing of its own to refresh: subclasses fill in their content.
         }
 
         public override void OnAction(InputAction.CallbackContext context)
         {
+            // Dragging is done with the pointer (OnPointerDown/Up); a pad action means nothing to the element itself.
         }
 
         public override void OnInput(string id, InputAction.CallbackContext context)
         {
+            // Same: no registered input of its own.
         }
 
         public virtual void OnPointerDown(PointerEventData eventData)

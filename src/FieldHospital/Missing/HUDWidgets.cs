@@ -167,6 +167,7 @@ namespace FieldHospital
 
         public override void Deactivate()
         {
+            // Nothing to release: GameOptions holds the value as soon as it changes.
         }
 
         public override void Refresh()
@@ -184,6 +185,7 @@ namespace FieldHospital
 
         public override void OnInput(string id, InputAction.CallbackContext context)
         {
+            // An option answers only the action and left/right navigation.
         }
 
         public override void OnNavigate(Vector2 delta, bool dPad)
@@ -280,6 +282,7 @@ namespace FieldHospital
     {
         public override void Deselect()
         {
+            // Selecting it shows no helper, so there is nothing to hide.
         }
 
         public override void OnAction(string id)

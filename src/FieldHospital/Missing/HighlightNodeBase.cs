@@ -63,7 +63,7 @@ namespace FieldHospital
             End();
         }
 
-        public void OnGameSave() { }
+        public void OnGameSave() { } // the highlight is set up again from the game's state on load
 
         public void OnGameLoaded()
         {

@@ -37,6 +37,7 @@ namespace FieldHospital
             RaiseEvent(output);
         }
 
+        // The node waits only while the chapter save it asked for loads: nothing of it is saved or restored.
         public void OnGameSave()
         {
         }

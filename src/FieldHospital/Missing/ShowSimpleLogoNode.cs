@@ -70,6 +70,7 @@ namespace FieldHospital
             End();
         }
 
+        // The logos play in the boot scene only, before any game is saved or loaded: nothing to keep.
         public void OnGameSave()
         {
         }

@@ -132,6 +132,7 @@ namespace FieldHospital
 
         public void OnGameSave()
         {
+            // Nothing to keep: OnGameLoaded opens the prompt again from the node's links.
         }
 
         public void OnGameLoaded()
