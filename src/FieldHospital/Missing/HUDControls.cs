@@ -33,9 +33,9 @@ namespace FieldHospital
         public Action onDeselect;
         public Action onDehover;
 
-        public HUDView ParentView => _parentView != null ? _parentView : (_parentView = FindInParents<HUDView>(transform));
+        public HUDView ParentView => _parentView != null ? _parentView : (_parentView = GetComponentInParent<HUDView>(true));
         public Selectable Selectable => _selectable != null ? _selectable : (_selectable = GetComponent<Selectable>());
-        public HUDScrollElement ScrollElement => _scrollElement != null ? _scrollElement : (_scrollElement = FindInParents<HUDScrollElement>(transform));
+        public HUDScrollElement ScrollElement => _scrollElement != null ? _scrollElement : (_scrollElement = GetComponentInParent<HUDScrollElement>(true));
         public bool IsSelected => _isSelected;
 
         public RectTransform ControlPos => controlPosition != null ? controlPosition : transform as RectTransform;
@@ -191,19 +191,6 @@ namespace FieldHospital
         protected bool InputValid(string input)
         {
             return !string.IsNullOrEmpty(input) && input != "---";
-        }
-
-        private static T FindInParents<T>(Transform start) where T : Component
-        {
-            for (Transform t = start; t != null; t = t.parent)
-            {
-                T found = t.GetComponent<T>();
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
         }
     }
 
