@@ -33,9 +33,9 @@ namespace FieldHospital
         public Action onDeselect;
         public Action onDehover;
 
-        public HUDView ParentView => _parentView != null ? _parentView : (_parentView = FindInParents<HUDView>(transform));
+        public HUDView ParentView => _parentView != null ? _parentView : (_parentView = GetComponentInParent<HUDView>(true));
         public Selectable Selectable => _selectable != null ? _selectable : (_selectable = GetComponent<Selectable>());
-        public HUDScrollElement ScrollElement => _scrollElement != null ? _scrollElement : (_scrollElement = FindInParents<HUDScrollElement>(transform));
+        public HUDScrollElement ScrollElement => _scrollElement != null ? _scrollElement : (_scrollElement = GetComponentInParent<HUDScrollElement>(true));
         public bool IsSelected => _isSelected;
 
         public RectTransform ControlPos => controlPosition != null ? controlPosition : transform as RectTransform;
@@ -192,19 +192,6 @@ namespace FieldHospital
         {
             return !string.IsNullOrEmpty(input) && input != "---";
         }
-
-        private static T FindInParents<T>(Transform start) where T : Component
-        {
-            for (Transform t = start; t != null; t = t.parent)
-            {
-                T found = t.GetComponent<T>();
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
-        }
     }
 
     // An element the mouse can drag over its view (press, move, release); the view decides what a drop means from the pointer position.
@@ -214,10 +201,10 @@ namespace FieldHospital
         private Vector3 _startPosition;
 
         public virtual bool IsDraggable => true;
-        public bool IsDragging => _dragging;
 
         public override void Activate()
         {
+            // Nothing of its own to show: subclasses fill in their content.
         }
 
         public override void Deactivate()
@@ -227,14 +214,17 @@ namespace FieldHospital
 
         public override void Refresh()
         {
+            // Nothing of its own to refresh: subclasses fill in their content.
         }
 
         public override void OnAction(InputAction.CallbackContext context)
         {
+            // Dragging is done with the pointer (OnPointerDown/Up); a pad action means nothing to the element itself.
         }
 
         public override void OnInput(string id, InputAction.CallbackContext context)
         {
+            // Same: no registered input of its own.
         }
 
         public virtual void OnPointerDown(PointerEventData eventData)
