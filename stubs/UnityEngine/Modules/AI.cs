@@ -13,38 +13,8 @@ namespace UnityEngine.AI
         public bool hit { get; set; }
     }
 
-    public enum NavMeshPathStatus
-    {
-        PathComplete = 0,
-        PathPartial = 1,
-        PathInvalid = 2
-    }
-
-    public sealed class NavMeshPath
-    {
-        internal Vector3[] m_Corners = Array.Empty<Vector3>();
-
-        public Vector3[] corners => (Vector3[])m_Corners.Clone();
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int count = Math.Min(results.Length, m_Corners.Length);
-            Array.Copy(m_Corners, results, count);
-            return count;
-        }
-
-        public void ClearCorners()
-        {
-            m_Corners = Array.Empty<Vector3>();
-            status = NavMeshPathStatus.PathInvalid;
-        }
-    }
-
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         private static readonly List<string> Areas = new List<string> { "Walkable", "Not Walkable", "Jump" };
 
         public static int pathfindingIterationsPerFrame { get; set; } = 100;
@@ -79,13 +49,6 @@ namespace UnityEngine.AI
             hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1 << area, hit = true };
             return true;
         }
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
-        {
-            path.m_Corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
-        }
     }
 
     public sealed class NavMeshAgent : Behaviour
@@ -95,15 +58,10 @@ namespace UnityEngine.AI
         private bool m_HasPath;
 
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
         public int areaMask { get; set; } = -1;
-        public int avoidancePriority { get; set; } = 50;
-        public bool autoBraking { get; set; } = true;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
@@ -113,30 +71,6 @@ namespace UnityEngine.AI
         public bool isOnOffMeshLink => false;
         public bool pathPending => false;
         public bool hasPath => m_HasPath;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
-
-        public Vector3 destination
-        {
-            get => m_HasPath ? m_Destination : transform.position;
-            set => SetDestination(value);
-        }
-
-        public float remainingDistance => m_HasPath ? Vector3.Distance(transform.position, m_Destination) : 0f;
-
-        public Vector3 steeringTarget => destination;
-
-        public NavMeshPath path
-        {
-            get
-            {
-                NavMeshPath p = new NavMeshPath();
-                if (m_HasPath)
-                {
-                    NavMesh.CalculatePath(transform.position, m_Destination, areaMask, p);
-                }
-                return p;
-            }
-        }
 
         public bool SetDestination(Vector3 target)
         {
@@ -149,20 +83,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public bool SetPath(NavMeshPath path)
-        {
-            Vector3[] corners = path.corners;
-            return corners.Length > 0 && SetDestination(corners[corners.Length - 1]);
-        }
-
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
-
-        public void ResetPath()
-        {
-            m_HasPath = false;
-            velocity = Vector3.zero;
-        }
-
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
@@ -171,14 +91,7 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void Move(Vector3 offset)
-        {
-            transform.position += offset;
-        }
-
         public void SetAreaCost(int areaIndex, float areaCost) => areaCosts[areaIndex] = areaCost;
-
-        public float GetAreaCost(int areaIndex) => areaCosts.TryGetValue(areaIndex, out float cost) ? cost : 1f;
 
         private void Update()
         {
@@ -227,9 +140,7 @@ namespace UnityEngine.AI
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 1f;
         public bool carving { get; set; }
-        public bool carveOnlyStationary { get; set; } = true;
     }
 }
 

@@ -20,13 +20,6 @@ namespace UnityEngine
         UnscaledTime = 2
     }
 
-    public enum AnimatorCullingMode
-    {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
-    }
-
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = string.Empty;
@@ -47,13 +40,8 @@ namespace UnityEngine
     {
         internal int m_Name;
         internal int m_Tag;
-        internal float m_Length;
 
         public int shortNameHash => m_Name;
-        public int fullPathHash => m_Name;
-        public int tagHash => m_Tag;
-        public float length => m_Length;
-        public float speed => 1f;
 
         public bool IsName(string name) => Animator.StringToHash(name) == m_Name;
 
@@ -79,9 +67,6 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
         public AnimatorUpdateMode updateMode { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public bool applyRootMotion { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -184,12 +169,7 @@ namespace UnityEngine
             }
             return p;
         }
-
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => Get(id, AnimatorControllerParameterType.Float, true).value = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => Get(id, AnimatorControllerParameterType.Int, true).value = value;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Get(id, AnimatorControllerParameterType.Bool, true).value = value ? 1f : 0f;
@@ -235,25 +215,12 @@ namespace UnityEngine
 
         // The state played is current at once; its tag is its own name.
         public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
-        public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, 0f);
-        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash) => Play(stateNameHash, -1, 0f);
-        public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, 0f);
 
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
             m_State.m_Name = stateNameHash;
             m_State.m_Tag = stateNameHash;
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration) => Play(stateHashName);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => Play(stateName);
-
-        public void Rebind()
-        {
-            m_InTriggerState = false;
-            Play(DefaultState);
         }
     }
 
@@ -274,9 +241,6 @@ namespace UnityEngine
     public struct ParticleCollisionEvent
     {
         public Vector3 intersection { get; set; }
-        public Vector3 normal { get; set; }
-        public Vector3 velocity { get; set; }
-        public Component colliderComponent { get; set; }
     }
 
     public class ParticleSystem : Component
@@ -286,10 +250,6 @@ namespace UnityEngine
         private int m_ParticleCount;
 
         internal float m_Rate = 10f;
-        internal float m_Duration = 5f;
-        internal bool m_Loop = true;
-        internal Color m_StartColor = Color.white;
-        internal bool m_EmissionEnabled = true;
 
         public struct MinMaxCurve
         {
@@ -306,30 +266,12 @@ namespace UnityEngine
                 constantMax = constant;
             }
 
-            public float Evaluate(float time) => constant;
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        }
-
-        public struct MinMaxGradient
-        {
-            public Color color { get; set; }
-
-            public MinMaxGradient(Color color)
-            {
-                this.color = color;
-            }
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         public struct EmitParams
         {
             public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
-            public float startSize { get; set; }
-            public float startLifetime { get; set; }
-            public Color32 startColor { get; set; }
         }
 
         // Modules are views on their system, as in Unity: setting a property on a copy changes the system.
@@ -337,56 +279,16 @@ namespace UnityEngine
         {
             internal ParticleSystem m_System;
 
-            public bool enabled
-            {
-                get => m_System.m_EmissionEnabled;
-                set => m_System.m_EmissionEnabled = value;
-            }
-
             public MinMaxCurve rateOverTime
             {
                 get => new MinMaxCurve(m_System.m_Rate);
                 set => m_System.m_Rate = value.constant;
             }
-
-            public float rateOverTimeMultiplier
-            {
-                get => m_System.m_Rate;
-                set => m_System.m_Rate = value;
-            }
-        }
-
-        public struct MainModule
-        {
-            internal ParticleSystem m_System;
-
-            public float duration
-            {
-                get => m_System.m_Duration;
-                set => m_System.m_Duration = value;
-            }
-
-            public bool loop
-            {
-                get => m_System.m_Loop;
-                set => m_System.m_Loop = value;
-            }
-
-            public MinMaxGradient startColor
-            {
-                get => new MinMaxGradient(m_System.m_StartColor);
-                set => m_System.m_StartColor = value.color;
-            }
         }
 
         public EmissionModule emission => new EmissionModule { m_System = this };
-        public MainModule main => new MainModule { m_System = this };
 
         public bool isPlaying => m_Playing && !m_Paused;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing;
-        public bool isEmitting => m_Playing && !m_Paused && m_EmissionEnabled;
-        public int particleCount => m_ParticleCount;
         public float time { get; set; }
 
         private IEnumerable<ParticleSystem> Family(bool withChildren)
@@ -415,19 +317,7 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem p in Family(withChildren))
-            {
-                p.m_Paused = true;
-            }
-        }
-
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -440,16 +330,6 @@ namespace UnityEngine
                 {
                     p.m_ParticleCount = 0;
                 }
-            }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem p in Family(withChildren))
-            {
-                p.m_ParticleCount = 0;
             }
         }
 
@@ -473,12 +353,6 @@ namespace UnityEngine
         {
             position = pos;
             radius = rad;
-        }
-
-        public BoundingSphere(Vector4 packedSphere)
-        {
-            position = new Vector3(packedSphere.x, packedSphere.y, packedSphere.z);
-            radius = packedSphere.w;
         }
     }
 
@@ -558,20 +432,10 @@ namespace UnityEngine
             m_Distances = distances ?? Array.Empty<float>();
         }
 
-        public void SetDistanceReferencePoint(Vector3 point)
-        {
-            m_Reference = point;
-            m_ReferenceTransform = null;
-        }
-
         public void SetDistanceReferencePoint(Transform transform)
         {
             m_ReferenceTransform = transform;
         }
-
-        public bool IsVisible(int index) => index < m_States.Length && (m_States[index] & 128) != 0;
-
-        public int GetDistance(int index) => index < m_States.Length ? m_States[index] & 127 : 0;
 
         private void Update()
         {
@@ -659,11 +523,6 @@ namespace UnityEngine
     public static class GUI
     {
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static Color color { get; set; } = Color.white;
-
-        public static void Label(Rect position, string text)
-        {
-        }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {

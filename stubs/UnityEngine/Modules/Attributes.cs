@@ -7,13 +7,8 @@ namespace UnityEngine
     {
     }
 
-    public sealed class SerializeReference : Attribute
-    {
-    }
-
     public abstract class PropertyAttribute : Attribute
     {
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
@@ -83,11 +78,6 @@ namespace UnityEngine
         {
             lines = 3;
         }
-
-        public MultilineAttribute(int lines)
-        {
-            this.lines = lines;
-        }
     }
 
     public sealed class TextAreaAttribute : PropertyAttribute
@@ -100,23 +90,12 @@ namespace UnityEngine
             minLines = 3;
             maxLines = 3;
         }
-
-        public TextAreaAttribute(int minLines, int maxLines)
-        {
-            this.minLines = minLines;
-            this.maxLines = maxLines;
-        }
     }
 
     public sealed class ColorUsageAttribute : PropertyAttribute
     {
         public readonly bool showAlpha;
         public readonly bool hdr;
-
-        public ColorUsageAttribute(bool showAlpha)
-        {
-            this.showAlpha = showAlpha;
-        }
 
         public ColorUsageAttribute(bool showAlpha, bool hdr)
         {
@@ -133,25 +112,10 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
 
         public RequireComponent(Type requiredComponent)
         {
             m_Type0 = requiredComponent;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
         }
     }
 
@@ -181,49 +145,8 @@ namespace UnityEngine
         }
     }
 
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
-
     public sealed class PreferBinarySerialization : Attribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public class ContextMenuItemAttribute : PropertyAttribute
-    {
-        public readonly string name;
-        public readonly string function;
-
-        public ContextMenuItemAttribute(string name, string function)
-        {
-            this.name = name;
-            this.function = function;
-        }
-    }
-
-    public sealed class AddComponentMenu : Attribute
-    {
-        public AddComponentMenu(string menuName)
-        {
-            componentMenu = menuName;
-        }
-
-        public string componentMenu { get; }
-    }
-
-    public class SelectionBaseAttribute : Attribute
-    {
-    }
-
-    public class DefaultExecutionOrder : Attribute
-    {
-        public DefaultExecutionOrder(int order)
-        {
-            this.order = order;
-        }
-
-        public int order { get; }
     }
 
     public enum RuntimeInitializeLoadType
@@ -239,11 +162,6 @@ namespace UnityEngine
     {
         public RuntimeInitializeOnLoadMethodAttribute()
         {
-        }
-
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
-        {
-            this.loadType = loadType;
         }
 
         public RuntimeInitializeLoadType loadType { get; }
@@ -264,6 +182,7 @@ namespace UnityEngine.Serialization
     }
 }
 
+// The game imports this namespace but uses none of its types: one is kept so the import resolves.
 namespace UnityEngine.Scripting
 {
     public class PreserveAttribute : Attribute

@@ -5,15 +5,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
-    }
-
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
@@ -24,8 +15,6 @@ namespace UnityEngine
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public int renderCount { get; private set; }
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
@@ -93,11 +82,6 @@ namespace UnityEngine
             return new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            return new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
-        }
-
         public Ray ViewportPointToRay(Vector3 position)
         {
             if (orthographic)
@@ -115,34 +99,11 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType
-    {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3
-    }
-
-    public enum LightShadows
-    {
-        None = 0,
-        Hard = 1,
-        Soft = 2
-    }
-
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float bounceIntensity { get; set; } = 1f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public class Renderer : Component
@@ -157,16 +118,9 @@ namespace UnityEngine
             get => m_Enabled;
             set => m_Enabled = value;
         }
-
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
 
         public Material sharedMaterial
         {
@@ -306,14 +260,10 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public SkinQuality quality { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = Array.Empty<Transform>();
 
         public override Bounds bounds => sharedMesh != null ? TransformBounds(sharedMesh.bounds) : base.bounds;
 
         public void SetBlendShapeWeight(int index, float value) => weights[index] = value;
-
-        public float GetBlendShapeWeight(int index) => weights.TryGetValue(index, out float w) ? w : 0f;
     }
 
     public class LineRenderer : Renderer
@@ -322,24 +272,8 @@ namespace UnityEngine
 
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public bool useWorldSpace { get; set; } = true;
-
-        public int positionCount
-        {
-            get => m_Positions.Length;
-            set => Array.Resize(ref m_Positions, Math.Max(0, value));
-        }
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            m_Positions = (Vector3[])positions.Clone();
-        }
     }
 
     public sealed class MeshFilter : Component
@@ -355,32 +289,6 @@ namespace UnityEngine
                 m_Mesh = value;
                 m_Instanced = false;
             }
-        }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_Instanced && m_Mesh != null)
-                {
-                    Mesh copy = new Mesh();
-                    copy.name = m_Mesh.name + " Instance";
-                    copy.vertices = m_Mesh.vertices;
-                    copy.normals = m_Mesh.normals;
-                    copy.tangents = m_Mesh.tangents;
-                    copy.uv = m_Mesh.uv;
-                    copy.subMeshCount = m_Mesh.subMeshCount;
-                    for (int i = 0; i < m_Mesh.subMeshCount; i++)
-                    {
-                        copy.SetIndices(m_Mesh.GetIndices(i), MeshTopology.Triangles, i, false);
-                    }
-                    copy.bounds = m_Mesh.bounds;
-                    m_Mesh = copy;
-                    m_Instanced = true;
-                }
-                return m_Mesh;
-            }
-            set => sharedMesh = value;
         }
     }
 

@@ -28,8 +28,6 @@ namespace UnityEngine
         {
         }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public Vector2 position
         {
             get => new Vector2(x, y);
@@ -47,9 +45,6 @@ namespace UnityEngine
             get => new Vector2(x + width / 2f, y + height / 2f);
             set { x = value.x - width / 2f; y = value.y - height / 2f; }
         }
-
-        public Vector2 min => new Vector2(xMin, yMin);
-        public Vector2 max => new Vector2(xMax, yMax);
 
         public float xMin
         {
@@ -80,8 +75,6 @@ namespace UnityEngine
             return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         }
 
-        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
         public bool Overlaps(Rect other)
         {
             return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
@@ -93,30 +86,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Rect r && this == r;
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
-    }
-
-    [Serializable]
-    public struct RectInt
-    {
-        public int x;
-        public int y;
-        public int width;
-        public int height;
-
-        public RectInt(int x, int y, int width, int height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
-
-        public int xMin => Math.Min(x, x + width);
-        public int yMin => Math.Min(y, y + height);
-        public int xMax => Math.Max(x, x + width);
-        public int yMax => Math.Max(y, y + height);
-
-        public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
     }
 
     [Serializable]
@@ -174,22 +143,6 @@ namespace UnityEngine
             SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         }
 
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
-        }
-
-        public void Expand(float amount)
-        {
-            m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-        }
-
-        public void Expand(Vector3 amount)
-        {
-            m_Extents += amount * 0.5f;
-        }
-
         public bool Contains(Vector3 point)
         {
             Vector3 mn = min;
@@ -197,26 +150,11 @@ namespace UnityEngine
             return point.x >= mn.x && point.y >= mn.y && point.z >= mn.z && point.x <= mx.x && point.y <= mx.y && point.z <= mx.z;
         }
 
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 mn = min;
-            Vector3 mx = max;
-            Vector3 bmn = bounds.min;
-            Vector3 bmx = bounds.max;
-            return mn.x <= bmx.x && mx.x >= bmn.x && mn.y <= bmx.y && mx.y >= bmn.y && mn.z <= bmx.z && mx.z >= bmn.z;
-        }
-
         public Vector3 ClosestPoint(Vector3 point)
         {
             Vector3 mn = min;
             Vector3 mx = max;
             return new Vector3(Math.Clamp(point.x, mn.x, mx.x), Math.Clamp(point.y, mn.y, mx.y), Math.Clamp(point.z, mn.z, mx.z));
-        }
-
-        public float SqrDistance(Vector3 point)
-        {
-            Vector3 d = ClosestPoint(point) - point;
-            return d.x * d.x + d.y * d.y + d.z * d.z;
         }
 
         // Slab test; distance is along the ray direction as given.
@@ -263,8 +201,6 @@ namespace UnityEngine
             distance = tMin < 0f ? 0f : tMin;
             return true;
         }
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
 
         // World bounds of a local box: the box around its eight transformed corners.
         internal static Bounds Transformed(Transform transform, Bounds local)
@@ -329,38 +265,6 @@ namespace UnityEngine
             m_Distance = d;
         }
 
-        public Plane(Vector3 inNormal, Vector3 inPoint)
-        {
-            m_Normal = inNormal.normalized;
-            m_Distance = -Vector3.Dot(m_Normal, inPoint);
-        }
-
-        public Plane(Vector3 a, Vector3 b, Vector3 c)
-        {
-            m_Normal = Vector3.Cross(b - a, c - a).normalized;
-            m_Distance = -Vector3.Dot(m_Normal, a);
-        }
-
-        public Vector3 normal
-        {
-            get => m_Normal;
-            set => m_Normal = value;
-        }
-
-        public float distance
-        {
-            get => m_Distance;
-            set => m_Distance = value;
-        }
-
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-
-        public bool SameSide(Vector3 inPt0, Vector3 inPt1) => GetSide(inPt0) == GetSide(inPt1);
-
-        public Vector3 ClosestPointOnPlane(Vector3 point) => point - m_Normal * GetDistanceToPoint(point);
-
         public bool Raycast(Ray ray, out float enter)
         {
             float vdot = Vector3.Dot(ray.direction, m_Normal);
@@ -382,23 +286,6 @@ namespace UnityEngine
         {
             "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI"
         };
-
-        private int m_Mask;
-
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask mask = default;
-            mask.m_Mask = intVal;
-            return mask;
-        }
 
         // Layers are numbered in the order their names are first asked for, after Unity's built-in ones.
         public static int NameToLayer(string layerName)
@@ -427,14 +314,6 @@ namespace UnityEngine
                 }
                 Layers.Add(layerName);
                 return Layers.Count - 1;
-            }
-        }
-
-        public static string LayerToName(int layer)
-        {
-            lock (Layers)
-            {
-                return layer >= 0 && layer < Layers.Count ? Layers[layer] ?? string.Empty : string.Empty;
             }
         }
 
@@ -472,8 +351,6 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public struct Resolution

@@ -36,9 +36,6 @@ namespace UnityEngine.Video
         public double length { get; set; }
         public uint width { get; set; } = 1920;
         public uint height { get; set; } = 1080;
-        public double frameRate { get; set; } = 30.0;
-        public ulong frameCount => (ulong)Math.Round(length * frameRate);
-        public string originalPath { get; set; } = string.Empty;
     }
 
     public sealed class VideoPlayer : Behaviour
@@ -59,13 +56,9 @@ namespace UnityEngine.Video
 
         public VideoSource source { get; set; }
         public VideoRenderMode renderMode { get; set; }
-        public Camera targetCamera { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public float targetCameraAlpha { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
         public bool isLooping { get; set; }
-        public bool skipOnDrop { get; set; } = true;
         public float playbackSpeed { get; set; } = 1f;
         public double time { get; set; }
         public bool isPrepared { get; private set; }
@@ -87,19 +80,7 @@ namespace UnityEngine.Video
             }
         }
 
-        public string url
-        {
-            get => m_Url;
-            set
-            {
-                m_Url = value ?? string.Empty;
-                source = VideoSource.Url;
-                Reset();
-            }
-        }
-
         public double length => source == VideoSource.VideoClip && m_Clip != null ? m_Clip.length : 0.0;
-        public long frame => (long)(time * (m_Clip != null ? m_Clip.frameRate : 30.0));
 
         private bool HasSource => source == VideoSource.VideoClip ? m_Clip != null : !string.IsNullOrEmpty(m_Url);
 
@@ -224,7 +205,6 @@ namespace UnityEngine.Playables
     public class PlayableDirector : Behaviour
     {
         public event Action<PlayableDirector> played;
-        public event Action<PlayableDirector> paused;
         public event Action<PlayableDirector> stopped;
 
         public PlayState state { get; private set; }
@@ -239,17 +219,6 @@ namespace UnityEngine.Playables
         {
             state = PlayState.Playing;
             played?.Invoke(this);
-        }
-
-        public void Pause()
-        {
-            state = PlayState.Paused;
-            paused?.Invoke(this);
-        }
-
-        public void Resume()
-        {
-            state = PlayState.Playing;
         }
 
         public void Stop()
@@ -302,10 +271,6 @@ namespace UnityEngine.VFX
 {
     public class VisualEffect : Behaviour
     {
-        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
-
-        public bool pause { get; set; }
-        public float playRate { get; set; } = 1f;
         public int aliveParticleCount { get; private set; }
         public bool isPlaying { get; private set; }
 
@@ -318,19 +283,5 @@ namespace UnityEngine.VFX
         {
             isPlaying = false;
         }
-
-        public void Reinit()
-        {
-            aliveParticleCount = 0;
-        }
-
-        public void SetFloat(string name, float f) => values[Shader.PropertyToID(name)] = f;
-        public void SetFloat(int nameID, float f) => values[nameID] = f;
-        public void SetInt(string name, int i) => values[Shader.PropertyToID(name)] = i;
-        public void SetBool(string name, bool b) => values[Shader.PropertyToID(name)] = b;
-        public void SetVector3(string name, Vector3 v) => values[Shader.PropertyToID(name)] = v;
-        public void SetVector4(string name, Vector4 v) => values[Shader.PropertyToID(name)] = v;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
-        public bool HasFloat(string name) => values.ContainsKey(Shader.PropertyToID(name));
     }
 }

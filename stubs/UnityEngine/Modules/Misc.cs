@@ -7,7 +7,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         public string text { get; internal set; } = string.Empty;
-        public byte[] data => System.Text.Encoding.UTF8.GetBytes(text);
 
         public void Dispose()
         {
@@ -41,8 +40,6 @@ namespace UnityEngine.Networking
         public string method { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
-        public bool isDone => result != Result.InProgress;
         public DownloadHandler downloadHandler { get; set; } = new DownloadHandler();
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET");
@@ -56,10 +53,6 @@ namespace UnityEngine.Networking
             return operation;
         }
 
-        public void Abort()
-        {
-        }
-
         public void Dispose()
         {
             downloadHandler?.Dispose();
@@ -67,22 +60,11 @@ namespace UnityEngine.Networking
     }
 }
 
+// The game imports the namespaces below but calls none of their members: each keeps one type so the imports resolve.
 namespace UnityEngine.Assertions
 {
     public static class Assert
     {
-        public static void IsTrue(bool condition)
-        {
-            IsTrue(condition, null);
-        }
-
-        public static void IsTrue(bool condition, string message)
-        {
-            if (!condition)
-            {
-                Debug.LogError("Assertion failed. " + message);
-            }
-        }
     }
 }
 
@@ -97,14 +79,5 @@ namespace UnityEngine.Pool
 {
     public static class ListPool<T>
     {
-        private static readonly Stack<List<T>> Free = new Stack<List<T>>();
-
-        public static List<T> Get() => Free.Count > 0 ? Free.Pop() : new List<T>();
-
-        public static void Release(List<T> toRelease)
-        {
-            toRelease.Clear();
-            Free.Push(toRelease);
-        }
     }
 }

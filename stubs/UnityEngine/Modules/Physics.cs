@@ -11,21 +11,8 @@ namespace UnityEngine
         Collide = 2
     }
 
-    public enum PhysicMaterialCombine
-    {
-        Average = 0,
-        Minimum = 2,
-        Multiply = 1,
-        Maximum = 3
-    }
-
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicMaterialCombine frictionCombine { get; set; }
-        public PhysicMaterialCombine bounceCombine { get; set; }
     }
 
     public struct RaycastHit
@@ -37,7 +24,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -52,26 +38,11 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
-
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The shape in the collider's local space, as a box; subclasses with other shapes refine the tests.
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
 
         public virtual Bounds bounds => Bounds.Transformed(transform, LocalBox);
-
-        public virtual Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformPoint(position);
-            return transform.TransformPoint(LocalBox.ClosestPoint(local));
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -174,14 +145,6 @@ namespace UnityEngine
 
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (WorldRadius * 2f));
 
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            Vector3 offset = position - c;
-            float r = WorldRadius;
-            return offset.sqrMagnitude <= r * r ? position : c + offset.normalized * r;
-        }
-
         internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
         {
             Vector3 c = transform.TransformPoint(center);
@@ -231,7 +194,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : base.LocalBox;
     }
@@ -337,50 +299,18 @@ namespace UnityEngine
         }
     }
 
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
-    }
-
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
         public void MovePosition(Vector3 position) => transform.position = position;
 
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void AddForce(Vector3 force) => velocity += force / mass;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {

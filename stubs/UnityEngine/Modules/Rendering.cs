@@ -41,13 +41,6 @@ namespace UnityEngine
         MirrorOnce = 3
     }
 
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
-    }
-
     public enum MeshTopology
     {
         Triangles = 0,
@@ -105,16 +98,12 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) => Globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
-        public static void SetGlobalInt(int nameID, int value) => Globals[nameID] = (float)value;
         public static void SetGlobalVector(string name, Vector4 value) => Globals[PropertyToID(name)] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
         public static void SetGlobalColor(string name, Color value) => Globals[PropertyToID(name)] = value;
-        public static void SetGlobalColor(int nameID, Color value) => Globals[nameID] = value;
         public static void SetGlobalTexture(string name, Texture value) => Globals[PropertyToID(name)] = value;
         public static void SetGlobalTexture(int nameID, Texture value) => Globals[nameID] = value;
-        public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
         public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out object v) && v is Vector4 f ? f : default;
-        public static Color GetGlobalColor(int nameID) => Globals.TryGetValue(nameID, out object v) && v is Color c ? c : default;
         public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
         public static Texture GetGlobalTexture(int nameID) => Globals.TryGetValue(nameID, out object v) ? v as Texture : null;
     }
@@ -157,37 +146,14 @@ namespace UnityEngine
             set => m_RenderQueue = value;
         }
 
-        public string[] shaderKeywords
-        {
-            get => new List<string>(keywords).ToArray();
-            set
-            {
-                keywords.Clear();
-                if (value != null)
-                {
-                    keywords.UnionWith(value);
-                }
-            }
-        }
-
-        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
-
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public Color GetColor(int nameID)
@@ -206,30 +172,10 @@ namespace UnityEngine
             return default;
         }
 
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-
-        public Vector4 GetVector(int nameID)
-        {
-            if (values.TryGetValue(nameID, out object v))
-            {
-                if (v is Vector4 vec)
-                {
-                    return vec;
-                }
-                if (v is Color c)
-                {
-                    return c;
-                }
-            }
-            return default;
-        }
-
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -253,30 +199,15 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        public bool isEmpty => values.Count == 0;
-
         public void Clear() => values.Clear();
-
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public void SetFloatArray(int nameID, float[] values) => this.values[nameID] = (float[])values.Clone();
-        public void SetFloatArray(int nameID, List<float> values) => this.values[nameID] = values.ToArray();
         public void SetVectorArray(int nameID, Vector4[] values) => this.values[nameID] = (Vector4[])values.Clone();
-        public void SetVectorArray(int nameID, List<Vector4> values) => this.values[nameID] = values.ToArray();
-
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
         public Vector4 GetVector(int nameID) => values.TryGetValue(nameID, out object v) && v is Vector4 f ? f : default;
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
 
         public void CopySHCoefficientArraysFrom(SphericalHarmonicsL2[] lightProbes, int sourceStart, int destStart, int count)
         {
@@ -314,8 +245,6 @@ namespace UnityEngine
         }
 
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -323,10 +252,6 @@ namespace UnityEngine
         private Color[] pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
-        {
-        }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false)
         {
         }
 
@@ -347,24 +272,6 @@ namespace UnityEngine
                 pixels[y * m_Width + x] = color;
             }
         }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0)
-            {
-                return default;
-            }
-            x = Math.Clamp(x, 0, m_Width - 1);
-            y = Math.Clamp(y, 0, m_Height - 1);
-            return pixels[y * m_Width + x];
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         // Reads RGBA32 (or RGB24/Alpha8) bytes row by row, as Unity lays them out.
         public void LoadRawTextureData(byte[] data)
@@ -391,18 +298,6 @@ namespace UnityEngine
         public void Apply()
         {
         }
-
-        public void Apply(bool updateMipmaps)
-        {
-        }
-
-        public bool Reinitialize(int width, int height)
-        {
-            m_Width = width;
-            m_Height = height;
-            pixels = new Color[width * height];
-            return true;
-        }
     }
 
     public class RenderTexture : Texture
@@ -427,9 +322,6 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool enableRandomWrite { get; set; }
-
-        public static RenderTexture active { get; set; }
 
         public bool IsCreated() => created;
 
@@ -437,11 +329,6 @@ namespace UnityEngine
         {
             created = true;
             return true;
-        }
-
-        public void Release()
-        {
-            created = false;
         }
     }
 
@@ -451,7 +338,6 @@ namespace UnityEngine
         {
         }
 
-        public Material material { get; set; }
         public int updateCount { get; private set; }
 
         public void Update()
@@ -462,10 +348,6 @@ namespace UnityEngine
         public void Update(int count)
         {
             updateCount += count;
-        }
-
-        public void Initialize()
-        {
         }
     }
 
@@ -482,14 +364,10 @@ namespace UnityEngine
 
         public Texture2D texture { get; }
         public Rect rect { get; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; }
         public float pixelsPerUnit { get; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite(texture, rect, pivot, 100f);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite(texture, rect, pivot, pixelsPerUnit);
     }
 
     public sealed class Mesh : Object
@@ -498,7 +376,6 @@ namespace UnityEngine
         private Vector3[] m_Normals = Array.Empty<Vector3>();
         private Vector4[] m_Tangents = Array.Empty<Vector4>();
         private Vector2[] m_UV = Array.Empty<Vector2>();
-        private Color[] m_Colors = Array.Empty<Color>();
         private List<int[]> m_SubMeshes = new List<int[]> { Array.Empty<int>() };
         private Bounds m_Bounds;
 
@@ -506,8 +383,6 @@ namespace UnityEngine
         {
             name = string.Empty;
         }
-
-        public int vertexCount => m_Vertices.Length;
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
 
@@ -539,12 +414,6 @@ namespace UnityEngine
         {
             get => (Vector2[])m_UV.Clone();
             set => m_UV = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone();
-        }
-
-        public Color[] colors
-        {
-            get => (Color[])m_Colors.Clone();
-            set => m_Colors = (Color[])(value ?? Array.Empty<Color>()).Clone();
         }
 
         public int[] triangles
@@ -587,11 +456,8 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
@@ -600,19 +466,6 @@ namespace UnityEngine
                 uv = uvs.ToArray();
             }
         }
-
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            if (channel == 0)
-            {
-                uv = uvs;
-            }
-        }
-
-        public int[] GetIndices(int submesh) => (int[])m_SubMeshes[submesh].Clone();
-        public int[] GetTriangles(int submesh) => GetIndices(submesh);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
@@ -625,20 +478,6 @@ namespace UnityEngine
         }
 
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds);
-
-        public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, true);
-
-        public void Clear()
-        {
-            m_Vertices = Array.Empty<Vector3>();
-            m_Normals = Array.Empty<Vector3>();
-            m_Tangents = Array.Empty<Vector4>();
-            m_UV = Array.Empty<Vector2>();
-            m_Colors = Array.Empty<Color>();
-            m_SubMeshes = new List<int[]> { Array.Empty<int>() };
-            m_Bounds = default;
-        }
 
         public void RecalculateBounds()
         {
@@ -658,47 +497,11 @@ namespace UnityEngine
             b.SetMinMax(min, max);
             m_Bounds = b;
         }
-
-        // Area-weighted vertex normals from the triangles.
-        public void RecalculateNormals()
-        {
-            Vector3[] result = new Vector3[m_Vertices.Length];
-            foreach (int[] sub in m_SubMeshes)
-            {
-                for (int i = 0; i + 2 < sub.Length; i += 3)
-                {
-                    int a = sub[i];
-                    int b = sub[i + 1];
-                    int c = sub[i + 2];
-                    Vector3 n = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                    result[a] += n;
-                    result[b] += n;
-                    result[c] += n;
-                }
-            }
-            for (int i = 0; i < result.Length; i++)
-            {
-                result[i] = result[i].normalized;
-            }
-            m_Normals = result;
-        }
     }
 
     public static class Graphics
     {
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices)
-        {
-        }
-
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes, LightProbeProxyVolume lightProbeProxyVolume = null)
-        {
-        }
-
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices, MaterialPropertyBlock properties = null)
-        {
-        }
-
-        public static void Blit(Texture source, RenderTexture dest)
         {
         }
 
@@ -733,10 +536,6 @@ namespace UnityEngine
         }
 
         public static void DrawWireSphere(Vector3 center, float radius)
-        {
-        }
-
-        public static void DrawSphere(Vector3 center, float radius)
         {
         }
     }

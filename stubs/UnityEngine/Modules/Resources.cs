@@ -30,10 +30,6 @@ namespace UnityEngine
 
         public string text => m_Text ??= Encoding.UTF8.GetString(m_Bytes);
 
-        public byte[] bytes => m_Bytes;
-
-        public long dataSize => m_Bytes.Length;
-
         public override string ToString() => text;
     }
 
@@ -49,8 +45,6 @@ namespace UnityEngine
         private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         private static string Normalize(string path) => (path ?? string.Empty).Replace('\\', '/').Trim('/');
-
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
@@ -137,13 +131,6 @@ namespace UnityEngine
             {
                 Loaded.Remove(key);
             }
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            AsyncOperation operation = new AsyncOperation();
-            operation.Complete();
-            return operation;
         }
 
         // A .json file is a ScriptableObject when the type asked for is one, or when it names its type in "$type"; any text file is also a TextAsset.

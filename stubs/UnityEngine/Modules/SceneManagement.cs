@@ -12,22 +12,6 @@ namespace UnityEngine
         public bool isDone { get; private set; }
         public float progress { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        // Like Unity, a handler added after completion is called at once.
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone)
-                {
-                    value?.Invoke(this);
-                    return;
-                }
-                m_Completed += value;
-            }
-            remove => m_Completed -= value;
-        }
 
         internal void Complete()
         {
@@ -52,12 +36,6 @@ namespace UnityEngine.SceneManagement
         Additive = 1
     }
 
-    public enum UnloadSceneOptions
-    {
-        None = 0,
-        UnloadAllEmbeddedSceneObjects = 1
-    }
-
     public struct Scene : IEquatable<Scene>
     {
         internal int m_Handle;
@@ -66,26 +44,7 @@ namespace UnityEngine.SceneManagement
         {
             m_Handle = handle;
         }
-
-        public int handle => m_Handle;
         public string name => SceneManager.Info(this)?.name;
-        public string path => SceneManager.Info(this) == null ? null : "Assets/Scenes/" + name + ".unity";
-        public int buildIndex => SceneManager.Info(this)?.buildIndex ?? -1;
-        public bool isLoaded => SceneManager.Info(this)?.loaded ?? false;
-        public int rootCount => GetRootGameObjects().Length;
-
-        public bool IsValid() => SceneManager.Info(this) != null;
-
-        public GameObject[] GetRootGameObjects() => SceneManager.RootsOf(this).ToArray();
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(SceneManager.RootsOf(this));
-        }
-
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
@@ -122,9 +81,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => Loaded.Count == 0 ? 1 : Loaded.Count;
-        public static int sceneCountInBuildSettings => Registered.Count;
 
         internal static void Register(string sceneName, Action build)
         {
@@ -198,36 +154,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(Active.handle);
 
-        public static Scene GetSceneAt(int index) => new Scene((Loaded.Count == 0 ? Active : Loaded[index]).handle);
-
-        public static Scene GetSceneByName(string name)
-        {
-            SceneInfo info = Loaded.Find(s => s.name == name);
-            return new Scene(info?.handle ?? 0);
-        }
-
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            SceneInfo info = Loaded.Find(s => s.buildIndex == buildIndex);
-            return new Scene(info?.handle ?? 0);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneInfo info = Info(scene);
-            if (info == null || !info.loaded)
-            {
-                return false;
-            }
-            SceneInfo old = Active;
-            active = info;
-            if (old != info)
-            {
-                activeSceneChanged?.Invoke(new Scene(old.handle), scene);
-            }
-            return true;
-        }
-
         private static SceneInfo Find(string sceneName)
         {
             SceneInfo info = Registered.Find(s => s.name == sceneName || s.name.EndsWith("/" + sceneName, StringComparison.Ordinal));
@@ -238,50 +164,14 @@ namespace UnityEngine.SceneManagement
             return info;
         }
 
-        private static SceneInfo Find(int sceneBuildIndex)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= Registered.Count)
-            {
-                Debug.LogError("Cannot load scene: Invalid scene build index " + sceneBuildIndex);
-                return null;
-            }
-            return Registered[sceneBuildIndex];
-        }
-
         // As in Unity, a scene asked for with LoadScene is loaded during the next frame.
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Enqueue(Find(sceneName), mode, false, 1);
 
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Enqueue(Find(sceneBuildIndex), mode, false, 1);
-
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Enqueue(Find(sceneName), mode, false, 0);
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Enqueue(Find(sceneBuildIndex), mode, false, 0);
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            SceneInfo info = Loaded.Find(s => s.name == sceneName);
-            return info == null ? null : Enqueue(info, LoadSceneMode.Additive, true, 1);
-        }
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            SceneInfo info = Info(scene);
-            return info == null || !info.loaded ? null : Enqueue(info, LoadSceneMode.Additive, true, 1);
-        }
-
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex)
-        {
-            SceneInfo info = Loaded.Find(s => s.buildIndex == sceneBuildIndex);
-            return info == null ? null : Enqueue(info, LoadSceneMode.Additive, true, 1);
-        }
 
         private static AsyncOperation Enqueue(SceneInfo scene, LoadSceneMode mode, bool unload, int steps)
         {

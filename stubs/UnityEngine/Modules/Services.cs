@@ -19,7 +19,6 @@ namespace UnityEngine
     public class Logger
     {
         public bool logEnabled { get; set; } = true;
-        public LogType filterLogType { get; set; } = LogType.Log;
 
         // Writes one message to the console as Unity's player log would.
         public void Log(LogType logType, object message, Object context)
@@ -50,8 +49,6 @@ namespace UnityEngine
     {
         public static Logger unityLogger { get; } = new Logger();
 
-        public static bool isDebugBuild => true;
-
         public static void Log(object message) => unityLogger.Log(LogType.Log, message, null);
         public static void Log(object message, Object context) => unityLogger.Log(LogType.Log, message, context);
         public static void LogWarning(object message) => unityLogger.Log(LogType.Warning, message, null);
@@ -59,49 +56,6 @@ namespace UnityEngine
         public static void LogError(object message) => unityLogger.Log(LogType.Error, message, null);
         public static void LogError(object message, Object context) => unityLogger.Log(LogType.Error, message, context);
         public static void LogException(Exception exception) => unityLogger.Log(LogType.Exception, exception, null);
-        public static void LogException(Exception exception, Object context) => unityLogger.Log(LogType.Exception, exception, context);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(CultureInfo.InvariantCulture, format, args));
-
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                unityLogger.Log(LogType.Assert, "Assertion failed", null);
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                unityLogger.Log(LogType.Assert, message, null);
-            }
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end)
-        {
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f)
-        {
-        }
-    }
-
-    public enum RuntimePlatform
-    {
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        LinuxPlayer = 13
     }
 
     public static class Application
@@ -109,25 +63,7 @@ namespace UnityEngine
         private static string persistentPath;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isFocused { get; private set; } = true;
-
-        public static RuntimePlatform platform
-        {
-            get
-            {
-                if (OperatingSystem.IsWindows())
-                {
-                    return RuntimePlatform.WindowsPlayer;
-                }
-                return OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-            }
-        }
-
-        public static string version => "1.0";
-        public static string productName => "Field Hospital";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
 
         public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
@@ -168,10 +104,6 @@ namespace UnityEngine
             StandIn.PlayerLoop.ExitCode = exitCode;
             quitting?.Invoke();
             PlayerPrefs.SaveIfLoaded();
-        }
-
-        public static void OpenURL(string url)
-        {
         }
 
         internal static void SetFocus(bool focus)
@@ -291,17 +223,11 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => Values[key] = value;
 
-        public static void SetFloat(string key, float value) => Values[key] = value;
-
         public static void SetString(string key, string value) => Values[key] = value ?? string.Empty;
 
         public static int GetInt(string key) => GetInt(key, 0);
 
         public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-
-        public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
 
         public static string GetString(string key) => GetString(key, string.Empty);
 
@@ -312,30 +238,11 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static float dpi => 96f;
-
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
-    }
-
-    public enum CursorLockMode
-    {
-        None = 0,
-        Locked = 1,
-        Confined = 2
     }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 }
 

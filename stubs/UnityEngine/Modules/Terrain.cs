@@ -13,7 +13,6 @@ namespace UnityEngine
         public float metallic { get; set; }
         public float smoothness { get; set; }
         public float normalScale { get; set; } = 1f;
-        public Vector4 diffuseRemapMin { get; set; }
         public Vector4 diffuseRemapMax { get; set; } = Vector4.one;
         public Vector4 maskMapRemapMin { get; set; }
         public Vector4 maskMapRemapMax { get; set; } = Vector4.one;
@@ -25,15 +24,12 @@ namespace UnityEngine
         public float widthScale;
         public float heightScale;
         public float rotation;
-        public Color32 color;
-        public Color32 lightmapColor;
         public int prototypeIndex;
     }
 
     public sealed class TreePrototype
     {
         public GameObject prefab { get; set; }
-        public float bendFactor { get; set; }
     }
 
     // Heights are held normalised (0..1 of size.y) in a [z, x] grid, as Unity's GetHeights returns them.
@@ -58,8 +54,6 @@ namespace UnityEngine
             get => m_Size;
             set => m_Size = value;
         }
-
-        public Vector3 heightmapScale => new Vector3(m_Size.x / (m_Resolution - 1), m_Size.y, m_Size.z / (m_Resolution - 1));
 
         public TerrainLayer[] terrainLayers { get; set; } = Array.Empty<TerrainLayer>();
         public Texture2D[] alphamapTextures { get; set; } = Array.Empty<Texture2D>();
@@ -129,11 +123,6 @@ namespace UnityEngine
             Vector3 n = new Vector3((hL - hR) / (2f * dx * m_Size.x), 1f, (hD - hU) / (2f * dx * m_Size.z));
             return n.normalized;
         }
-
-        public float GetSteepness(float x, float y)
-        {
-            return Vector3.Angle(Vector3.up, GetInterpolatedNormal(x, y));
-        }
     }
 
     public sealed class Terrain : Behaviour
@@ -145,20 +134,6 @@ namespace UnityEngine
         public bool drawInstanced { get; set; }
         public bool drawTreesAndFoliage { get; set; } = true;
         public Texture normalmapTexture { get; set; }
-
-        public static Terrain activeTerrain
-        {
-            get
-            {
-                foreach (Terrain t in FindObjectsOfType<Terrain>())
-                {
-                    return t;
-                }
-                return null;
-            }
-        }
-
-        public static Terrain[] activeTerrains => FindObjectsOfType<Terrain>();
 
         public Vector3 GetPosition() => transform.position;
 
@@ -180,10 +155,6 @@ namespace UnityEngine
         {
             m_SplatBlock = new MaterialPropertyBlock();
             m_SplatBlock.CopyFrom(properties);
-        }
-
-        public void Flush()
-        {
         }
     }
 }
