@@ -7,10 +7,7 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
         public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public static class NavMesh
@@ -46,7 +43,7 @@ namespace UnityEngine.AI
                     area = volume.area;
                 }
             }
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = 1 << area, hit = true };
+            hit = new NavMeshHit { position = sourcePosition, mask = 1 << area };
             return true;
         }
     }

@@ -230,14 +230,6 @@ namespace UnityEngine
         StopEmitting = 1
     }
 
-    public enum ParticleSystemCurveMode
-    {
-        Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
-        TwoConstants = 3
-    }
-
     public struct ParticleCollisionEvent
     {
         public Vector3 intersection { get; set; }
@@ -246,24 +238,16 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         private bool m_Playing;
-        private bool m_Paused;
-        private int m_ParticleCount;
 
         internal float m_Rate = 10f;
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
 
             public MinMaxCurve(float constant)
             {
-                mode = ParticleSystemCurveMode.Constant;
                 this.constant = constant;
-                constantMin = constant;
-                constantMax = constant;
             }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -288,8 +272,7 @@ namespace UnityEngine
 
         public EmissionModule emission => new EmissionModule { m_System = this };
 
-        public bool isPlaying => m_Playing && !m_Paused;
-        public float time { get; set; }
+        public bool isPlaying => m_Playing;
 
         private IEnumerable<ParticleSystem> Family(bool withChildren)
         {
@@ -313,7 +296,6 @@ namespace UnityEngine
             foreach (ParticleSystem p in Family(withChildren))
             {
                 p.m_Playing = true;
-                p.m_Paused = false;
             }
         }
 
@@ -324,18 +306,13 @@ namespace UnityEngine
             foreach (ParticleSystem p in Family(withChildren))
             {
                 p.m_Playing = false;
-                p.m_Paused = false;
-                p.time = 0f;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-                {
-                    p.m_ParticleCount = 0;
-                }
             }
         }
 
-        public void Emit(int count) => m_ParticleCount += Math.Max(0, count);
-
-        public void Emit(EmitParams emitParams, int count) => Emit(count);
+        // No particles are simulated: what is emitted is nothing the game reads back.
+        public void Emit(EmitParams emitParams, int count)
+        {
+        }
 
         public int GetCollisionEvents(GameObject go, List<ParticleCollisionEvent> collisionEvents)
         {

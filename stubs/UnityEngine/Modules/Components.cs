@@ -279,16 +279,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh m_Mesh;
-        private bool m_Instanced;
 
         public Mesh sharedMesh
         {
             get => m_Mesh;
-            set
-            {
-                m_Mesh = value;
-                m_Instanced = false;
-            }
+            set => m_Mesh = value;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity engine core): Rect, RectInt, RectOffset, Bounds, Plane, Ray, LayerMask and Resolution values.
+// Stand-in for UnityEngine (Unity engine core): Rect, RectOffset, Bounds, Plane, Ray, LayerMask and Resolution values.
 using System;
 using System.Collections.Generic;
 
@@ -342,15 +342,11 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom)
         {
             this.left = left;
-            this.right = right;
             this.top = top;
-            this.bottom = bottom;
         }
 
         public int left { get; set; }
-        public int right { get; set; }
         public int top { get; set; }
-        public int bottom { get; set; }
     }
 
     public struct Resolution

@@ -15,7 +15,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     // There is no network: every request completes at once with a connection error.
@@ -30,25 +29,15 @@ namespace UnityEngine.Networking
             DataProcessingError = 4
         }
 
-        public UnityWebRequest(string url, string method)
-        {
-            this.url = url;
-            this.method = method;
-        }
-
-        public string url { get; set; }
-        public string method { get; set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
         public DownloadHandler downloadHandler { get; set; } = new DownloadHandler();
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET");
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest();
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             result = Result.ConnectionError;
-            error = "Cannot connect to destination host";
-            UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation();
             operation.Complete();
             return operation;
         }

@@ -316,12 +316,7 @@ namespace UnityEngine
         {
             m_Width = width;
             m_Height = height;
-            this.depth = depth;
-            this.format = format;
         }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
 
         public bool IsCreated() => created;
 
@@ -353,21 +348,15 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        private Sprite(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        private Sprite(Texture2D texture)
         {
             this.texture = texture;
-            this.rect = rect;
-            this.pivot = pivot;
-            this.pixelsPerUnit = pixelsPerUnit;
             name = texture == null ? "Sprite" : texture.name;
         }
 
         public Texture2D texture { get; }
-        public Rect rect { get; }
-        public Vector2 pivot { get; }
-        public float pixelsPerUnit { get; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite(texture);
     }
 
     public sealed class Mesh : Object

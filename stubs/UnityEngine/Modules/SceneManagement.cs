@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public class AsyncOperation : YieldInstruction
     {
-        private Action<AsyncOperation> m_Completed;
-
         public bool isDone { get; private set; }
         public float progress { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
@@ -21,9 +19,6 @@ namespace UnityEngine
             }
             progress = 1f;
             isDone = true;
-            Action<AsyncOperation> handlers = m_Completed;
-            m_Completed = null;
-            handlers?.Invoke(this);
         }
     }
 }
@@ -56,7 +51,6 @@ namespace UnityEngine.SceneManagement
         {
             public int handle;
             public string name;
-            public int buildIndex;
             public Action build;
             public bool loaded;
             public readonly List<GameObject> roots = new List<GameObject>();
@@ -87,7 +81,7 @@ namespace UnityEngine.SceneManagement
             SceneInfo info = Registered.Find(s => s.name == sceneName);
             if (info == null)
             {
-                info = new SceneInfo { handle = ++nextHandle, name = sceneName, buildIndex = Registered.Count };
+                info = new SceneInfo { handle = ++nextHandle, name = sceneName };
                 Registered.Add(info);
             }
             info.build = build;
@@ -145,7 +139,7 @@ namespace UnityEngine.SceneManagement
                 if (active == null)
                 {
                     // Before any scene is loaded the objects the host builds live in an untitled scene.
-                    active = new SceneInfo { handle = ++nextHandle, name = string.Empty, buildIndex = -1, loaded = true };
+                    active = new SceneInfo { handle = ++nextHandle, name = string.Empty, loaded = true };
                     Loaded.Add(active);
                 }
                 return active;
@@ -314,7 +308,7 @@ namespace UnityEngine.SceneManagement
                     foreach (System.Reflection.MethodInfo method in type.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
                     {
                         RuntimeInitializeOnLoadMethodAttribute attribute = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(method, typeof(RuntimeInitializeOnLoadMethodAttribute));
-                        if (attribute != null && attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad && method.GetParameters().Length == 0)
+                        if (attribute != null && method.GetParameters().Length == 0)
                         {
                             method.Invoke(null, null);
                         }

@@ -91,17 +91,11 @@ namespace UnityEngine
 
         public static void Quit()
         {
-            Quit(0);
-        }
-
-        public static void Quit(int exitCode)
-        {
             if (StandIn.PlayerLoop.QuitRequested)
             {
                 return;
             }
             StandIn.PlayerLoop.QuitRequested = true;
-            StandIn.PlayerLoop.ExitCode = exitCode;
             quitting?.Invoke();
             PlayerPrefs.SaveIfLoaded();
         }
@@ -252,7 +246,6 @@ namespace UnityEngine.StandIn
     {
         // Set by Application.Quit; the host stops running frames when it sees it.
         public static bool QuitRequested { get; set; }
-        public static int ExitCode { get; set; }
 
         public static void SetApplicationFocus(bool focus)
         {
