@@ -13,12 +13,6 @@ namespace UnityEngine.Video
         APIOnly = 4
     }
 
-    public enum VideoSource
-    {
-        VideoClip = 0,
-        Url = 1
-    }
-
     public sealed class VideoClip : Object
     {
         public VideoClip()
@@ -40,21 +34,14 @@ namespace UnityEngine.Video
 
     public sealed class VideoPlayer : Behaviour
     {
-        public delegate void EventHandler(VideoPlayer source);
-
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
 
         private VideoClip m_Clip;
-        private string m_Url = string.Empty;
         private bool m_Preparing;
         private bool m_Playing;
 
-        public event EventHandler prepareCompleted;
-        public event EventHandler started;
-        public event EventHandler loopPointReached;
         public event ErrorEventHandler errorReceived;
 
-        public VideoSource source { get; set; }
         public VideoRenderMode renderMode { get; set; }
         public float targetCameraAlpha { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
@@ -75,14 +62,13 @@ namespace UnityEngine.Video
                     return;
                 }
                 m_Clip = value;
-                source = VideoSource.VideoClip;
                 Reset();
             }
         }
 
-        public double length => source == VideoSource.VideoClip && m_Clip != null ? m_Clip.length : 0.0;
+        public double length => m_Clip != null ? m_Clip.length : 0.0;
 
-        private bool HasSource => source == VideoSource.VideoClip ? m_Clip != null : !string.IsNullOrEmpty(m_Url);
+        private bool HasSource => m_Clip != null;
 
         private void Reset()
         {
@@ -105,20 +91,15 @@ namespace UnityEngine.Video
         {
             if (!HasSource)
             {
-                errorReceived?.Invoke(this, "No video clip or url to play.");
+                errorReceived?.Invoke(this, "No video clip to play.");
                 return;
             }
             if (!isPrepared)
             {
                 m_Preparing = true;
             }
-            bool resumed = m_Playing && isPaused;
             m_Playing = true;
             isPaused = false;
-            if (!resumed && isPrepared)
-            {
-                started?.Invoke(this);
-            }
         }
 
         public void Pause()
@@ -158,11 +139,6 @@ namespace UnityEngine.Video
             {
                 m_Preparing = false;
                 isPrepared = true;
-                prepareCompleted?.Invoke(this);
-                if (m_Playing)
-                {
-                    started?.Invoke(this);
-                }
                 return;
             }
             if (!m_Playing || isPaused || !isPrepared)
@@ -181,7 +157,6 @@ namespace UnityEngine.Video
                     time = length;
                     m_Playing = false;
                 }
-                loopPointReached?.Invoke(this);
             }
         }
     }
@@ -204,9 +179,6 @@ namespace UnityEngine.Playables
 
     public class PlayableDirector : Behaviour
     {
-        public event Action<PlayableDirector> played;
-        public event Action<PlayableDirector> stopped;
-
         public PlayState state { get; private set; }
         public bool playOnAwake { get; set; } = true;
         public DirectorWrapMode extrapolationMode { get; set; } = DirectorWrapMode.None;
@@ -218,18 +190,12 @@ namespace UnityEngine.Playables
         public void Play()
         {
             state = PlayState.Playing;
-            played?.Invoke(this);
         }
 
         public void Stop()
         {
-            bool wasPlaying = state == PlayState.Playing;
             state = PlayState.Paused;
             time = 0.0;
-            if (wasPlaying)
-            {
-                stopped?.Invoke(this);
-            }
         }
 
         private void OnEnable()

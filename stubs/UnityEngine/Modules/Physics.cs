@@ -20,7 +20,6 @@ namespace UnityEngine
         internal Collider m_Collider;
 
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
@@ -47,19 +46,18 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!IntersectRay(ray, maxDistance, out float distance, out Vector3 normal))
+            if (!IntersectRay(ray, maxDistance, out float distance))
             {
                 return false;
             }
             hitInfo.m_Collider = this;
             hitInfo.distance = distance;
             hitInfo.point = ray.GetPoint(distance);
-            hitInfo.normal = normal;
             return true;
         }
 
         // Slab test against the local box: local points are affine in t, so t stays a world distance.
-        internal virtual bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal virtual bool IntersectRay(Ray ray, float maxDistance, out float distance)
         {
             Vector3 o = transform.InverseTransformPoint(ray.origin);
             Vector3 d = transform.InverseTransformPoint(ray.origin + ray.direction) - o;
@@ -68,10 +66,7 @@ namespace UnityEngine
             Vector3 mx = box.max;
             float tMin = 0f;
             float tMax = maxDistance;
-            int axis = -1;
-            float sign = 0f;
             distance = 0f;
-            normal = Vector3.zero;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-9f)
@@ -84,20 +79,13 @@ namespace UnityEngine
                 }
                 float t1 = (mn[i] - o[i]) / d[i];
                 float t2 = (mx[i] - o[i]) / d[i];
-                float s = -1f;
                 if (t1 > t2)
                 {
                     float tmp = t1;
                     t1 = t2;
                     t2 = tmp;
-                    s = 1f;
                 }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    axis = i;
-                    sign = s;
-                }
+                tMin = Math.Max(tMin, t1);
                 tMax = Math.Min(tMax, t2);
                 if (tMin > tMax)
                 {
@@ -105,16 +93,6 @@ namespace UnityEngine
                 }
             }
             distance = tMin;
-            Vector3 localNormal = Vector3.zero;
-            if (axis >= 0)
-            {
-                localNormal[axis] = sign;
-                normal = transform.TransformDirection(localNormal).normalized;
-            }
-            else
-            {
-                normal = -ray.direction;
-            }
             return true;
         }
     }
@@ -145,7 +123,7 @@ namespace UnityEngine
 
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (WorldRadius * 2f));
 
-        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance)
         {
             Vector3 c = transform.TransformPoint(center);
             float r = WorldRadius;
@@ -153,7 +131,6 @@ namespace UnityEngine
             float b = Vector3.Dot(m, ray.direction);
             float cc = Vector3.Dot(m, m) - r * r;
             distance = 0f;
-            normal = Vector3.zero;
             if (cc > 0f && b > 0f)
             {
                 return false;
@@ -168,7 +145,6 @@ namespace UnityEngine
             {
                 return false;
             }
-            normal = (ray.GetPoint(distance) - c).normalized;
             return true;
         }
     }
@@ -223,10 +199,9 @@ namespace UnityEngine
         }
 
         // Marches along the ray above the heightfield, then bisects the step where it goes below.
-        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance)
         {
             distance = 0f;
-            normal = Vector3.up;
             TerrainData data = Data;
             if (data == null)
             {
@@ -245,7 +220,6 @@ namespace UnityEngine
             if (prevAbove <= 0f && box.Contains(ray.GetPoint(prev)) && Inside(data, origin, ray.GetPoint(prev)))
             {
                 distance = prev;
-                normal = data.GetInterpolatedNormal((ray.origin.x - origin.x) / data.size.x, (ray.origin.z - origin.z) / data.size.z);
                 return true;
             }
             for (float t = prev + step; t <= end + step; t += step)
@@ -274,8 +248,6 @@ namespace UnityEngine
                         }
                     }
                     distance = hi;
-                    Vector3 hit = ray.GetPoint(hi);
-                    normal = data.GetInterpolatedNormal((hit.x - origin.x) / data.size.x, (hit.z - origin.z) / data.size.z);
                     return true;
                 }
                 prev = tt;

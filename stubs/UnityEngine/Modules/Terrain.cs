@@ -112,17 +112,6 @@ namespace UnityEngine
             float h1 = GetHeight(x0, y1) + (GetHeight(x1, y1) - GetHeight(x0, y1)) * tx;
             return h0 + (h1 - h0) * ty;
         }
-
-        public Vector3 GetInterpolatedNormal(float x, float y)
-        {
-            float dx = 1f / (m_Resolution - 1);
-            float hL = GetInterpolatedHeight(x - dx, y);
-            float hR = GetInterpolatedHeight(x + dx, y);
-            float hD = GetInterpolatedHeight(x, y - dx);
-            float hU = GetInterpolatedHeight(x, y + dx);
-            Vector3 n = new Vector3((hL - hR) / (2f * dx * m_Size.x), 1f, (hD - hU) / (2f * dx * m_Size.z));
-            return n.normalized;
-        }
     }
 
     public sealed class Terrain : Behaviour
