@@ -237,8 +237,10 @@ namespace UnityEngine.VFX
 {
     public class VisualEffect : Behaviour
     {
-        public int aliveParticleCount { get; private set; }
         public bool isPlaying { get; private set; }
+
+        // No particles are simulated: a playing effect has particles alive, a stopped one has none left (they die at once).
+        public int aliveParticleCount => isPlaying ? 1 : 0;
 
         public void Play()
         {
