@@ -13,12 +13,6 @@ namespace UnityEngine.Video
         APIOnly = 4
     }
 
-    public enum VideoSource
-    {
-        VideoClip = 0,
-        Url = 1
-    }
-
     public sealed class VideoClip : Object
     {
         public VideoClip()
@@ -36,36 +30,22 @@ namespace UnityEngine.Video
         public double length { get; set; }
         public uint width { get; set; } = 1920;
         public uint height { get; set; } = 1080;
-        public double frameRate { get; set; } = 30.0;
-        public ulong frameCount => (ulong)Math.Round(length * frameRate);
-        public string originalPath { get; set; } = string.Empty;
     }
 
     public sealed class VideoPlayer : Behaviour
     {
-        public delegate void EventHandler(VideoPlayer source);
-
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
 
         private VideoClip m_Clip;
-        private string m_Url = string.Empty;
         private bool m_Preparing;
         private bool m_Playing;
 
-        public event EventHandler prepareCompleted;
-        public event EventHandler started;
-        public event EventHandler loopPointReached;
         public event ErrorEventHandler errorReceived;
 
-        public VideoSource source { get; set; }
         public VideoRenderMode renderMode { get; set; }
-        public Camera targetCamera { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public float targetCameraAlpha { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
         public bool isLooping { get; set; }
-        public bool skipOnDrop { get; set; } = true;
         public float playbackSpeed { get; set; } = 1f;
         public double time { get; set; }
         public bool isPrepared { get; private set; }
@@ -82,26 +62,13 @@ namespace UnityEngine.Video
                     return;
                 }
                 m_Clip = value;
-                source = VideoSource.VideoClip;
                 Reset();
             }
         }
 
-        public string url
-        {
-            get => m_Url;
-            set
-            {
-                m_Url = value ?? string.Empty;
-                source = VideoSource.Url;
-                Reset();
-            }
-        }
+        public double length => m_Clip != null ? m_Clip.length : 0.0;
 
-        public double length => source == VideoSource.VideoClip && m_Clip != null ? m_Clip.length : 0.0;
-        public long frame => (long)(time * (m_Clip != null ? m_Clip.frameRate : 30.0));
-
-        private bool HasSource => source == VideoSource.VideoClip ? m_Clip != null : !string.IsNullOrEmpty(m_Url);
+        private bool HasSource => m_Clip != null;
 
         private void Reset()
         {
@@ -124,20 +91,15 @@ namespace UnityEngine.Video
         {
             if (!HasSource)
             {
-                errorReceived?.Invoke(this, "No video clip or url to play.");
+                errorReceived?.Invoke(this, "No video clip to play.");
                 return;
             }
             if (!isPrepared)
             {
                 m_Preparing = true;
             }
-            bool resumed = m_Playing && isPaused;
             m_Playing = true;
             isPaused = false;
-            if (!resumed && isPrepared)
-            {
-                started?.Invoke(this);
-            }
         }
 
         public void Pause()
@@ -177,11 +139,6 @@ namespace UnityEngine.Video
             {
                 m_Preparing = false;
                 isPrepared = true;
-                prepareCompleted?.Invoke(this);
-                if (m_Playing)
-                {
-                    started?.Invoke(this);
-                }
                 return;
             }
             if (!m_Playing || isPaused || !isPrepared)
@@ -200,7 +157,6 @@ namespace UnityEngine.Video
                     time = length;
                     m_Playing = false;
                 }
-                loopPointReached?.Invoke(this);
             }
         }
     }
@@ -223,10 +179,6 @@ namespace UnityEngine.Playables
 
     public class PlayableDirector : Behaviour
     {
-        public event Action<PlayableDirector> played;
-        public event Action<PlayableDirector> paused;
-        public event Action<PlayableDirector> stopped;
-
         public PlayState state { get; private set; }
         public bool playOnAwake { get; set; } = true;
         public DirectorWrapMode extrapolationMode { get; set; } = DirectorWrapMode.None;
@@ -238,29 +190,12 @@ namespace UnityEngine.Playables
         public void Play()
         {
             state = PlayState.Playing;
-            played?.Invoke(this);
-        }
-
-        public void Pause()
-        {
-            state = PlayState.Paused;
-            paused?.Invoke(this);
-        }
-
-        public void Resume()
-        {
-            state = PlayState.Playing;
         }
 
         public void Stop()
         {
-            bool wasPlaying = state == PlayState.Playing;
             state = PlayState.Paused;
             time = 0.0;
-            if (wasPlaying)
-            {
-                stopped?.Invoke(this);
-            }
         }
 
         private void OnEnable()
@@ -302,12 +237,10 @@ namespace UnityEngine.VFX
 {
     public class VisualEffect : Behaviour
     {
-        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
-
-        public bool pause { get; set; }
-        public float playRate { get; set; } = 1f;
-        public int aliveParticleCount { get; private set; }
         public bool isPlaying { get; private set; }
+
+        // No particles are simulated: a playing effect has particles alive, a stopped one has none left (they die at once).
+        public int aliveParticleCount => isPlaying ? 1 : 0;
 
         public void Play()
         {
@@ -318,19 +251,5 @@ namespace UnityEngine.VFX
         {
             isPlaying = false;
         }
-
-        public void Reinit()
-        {
-            aliveParticleCount = 0;
-        }
-
-        public void SetFloat(string name, float f) => values[Shader.PropertyToID(name)] = f;
-        public void SetFloat(int nameID, float f) => values[nameID] = f;
-        public void SetInt(string name, int i) => values[Shader.PropertyToID(name)] = i;
-        public void SetBool(string name, bool b) => values[Shader.PropertyToID(name)] = b;
-        public void SetVector3(string name, Vector3 v) => values[Shader.PropertyToID(name)] = v;
-        public void SetVector4(string name, Vector4 v) => values[Shader.PropertyToID(name)] = v;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
-        public bool HasFloat(string name) => values.ContainsKey(Shader.PropertyToID(name));
     }
 }

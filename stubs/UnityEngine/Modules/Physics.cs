@@ -11,21 +11,8 @@ namespace UnityEngine
         Collide = 2
     }
 
-    public enum PhysicMaterialCombine
-    {
-        Average = 0,
-        Minimum = 2,
-        Multiply = 1,
-        Maximum = 3
-    }
-
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicMaterialCombine frictionCombine { get; set; }
-        public PhysicMaterialCombine bounceCombine { get; set; }
     }
 
     public struct RaycastHit
@@ -33,11 +20,9 @@ namespace UnityEngine
         internal Collider m_Collider;
 
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -52,43 +37,27 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
-
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The shape in the collider's local space, as a box; subclasses with other shapes refine the tests.
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
 
         public virtual Bounds bounds => Bounds.Transformed(transform, LocalBox);
 
-        public virtual Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformPoint(position);
-            return transform.TransformPoint(LocalBox.ClosestPoint(local));
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!IntersectRay(ray, maxDistance, out float distance, out Vector3 normal))
+            if (!IntersectRay(ray, maxDistance, out float distance))
             {
                 return false;
             }
             hitInfo.m_Collider = this;
             hitInfo.distance = distance;
             hitInfo.point = ray.GetPoint(distance);
-            hitInfo.normal = normal;
             return true;
         }
 
         // Slab test against the local box: local points are affine in t, so t stays a world distance.
-        internal virtual bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal virtual bool IntersectRay(Ray ray, float maxDistance, out float distance)
         {
             Vector3 o = transform.InverseTransformPoint(ray.origin);
             Vector3 d = transform.InverseTransformPoint(ray.origin + ray.direction) - o;
@@ -97,10 +66,7 @@ namespace UnityEngine
             Vector3 mx = box.max;
             float tMin = 0f;
             float tMax = maxDistance;
-            int axis = -1;
-            float sign = 0f;
             distance = 0f;
-            normal = Vector3.zero;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-9f)
@@ -113,20 +79,13 @@ namespace UnityEngine
                 }
                 float t1 = (mn[i] - o[i]) / d[i];
                 float t2 = (mx[i] - o[i]) / d[i];
-                float s = -1f;
                 if (t1 > t2)
                 {
                     float tmp = t1;
                     t1 = t2;
                     t2 = tmp;
-                    s = 1f;
                 }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    axis = i;
-                    sign = s;
-                }
+                tMin = Math.Max(tMin, t1);
                 tMax = Math.Min(tMax, t2);
                 if (tMin > tMax)
                 {
@@ -134,16 +93,6 @@ namespace UnityEngine
                 }
             }
             distance = tMin;
-            Vector3 localNormal = Vector3.zero;
-            if (axis >= 0)
-            {
-                localNormal[axis] = sign;
-                normal = transform.TransformDirection(localNormal).normalized;
-            }
-            else
-            {
-                normal = -ray.direction;
-            }
             return true;
         }
     }
@@ -174,15 +123,7 @@ namespace UnityEngine
 
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (WorldRadius * 2f));
 
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            Vector3 offset = position - c;
-            float r = WorldRadius;
-            return offset.sqrMagnitude <= r * r ? position : c + offset.normalized * r;
-        }
-
-        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance)
         {
             Vector3 c = transform.TransformPoint(center);
             float r = WorldRadius;
@@ -190,7 +131,6 @@ namespace UnityEngine
             float b = Vector3.Dot(m, ray.direction);
             float cc = Vector3.Dot(m, m) - r * r;
             distance = 0f;
-            normal = Vector3.zero;
             if (cc > 0f && b > 0f)
             {
                 return false;
@@ -205,7 +145,6 @@ namespace UnityEngine
             {
                 return false;
             }
-            normal = (ray.GetPoint(distance) - c).normalized;
             return true;
         }
     }
@@ -231,7 +170,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : base.LocalBox;
     }
@@ -261,10 +199,9 @@ namespace UnityEngine
         }
 
         // Marches along the ray above the heightfield, then bisects the step where it goes below.
-        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool IntersectRay(Ray ray, float maxDistance, out float distance)
         {
             distance = 0f;
-            normal = Vector3.up;
             TerrainData data = Data;
             if (data == null)
             {
@@ -283,7 +220,6 @@ namespace UnityEngine
             if (prevAbove <= 0f && box.Contains(ray.GetPoint(prev)) && Inside(data, origin, ray.GetPoint(prev)))
             {
                 distance = prev;
-                normal = data.GetInterpolatedNormal((ray.origin.x - origin.x) / data.size.x, (ray.origin.z - origin.z) / data.size.z);
                 return true;
             }
             for (float t = prev + step; t <= end + step; t += step)
@@ -312,8 +248,6 @@ namespace UnityEngine
                         }
                     }
                     distance = hi;
-                    Vector3 hit = ray.GetPoint(hi);
-                    normal = data.GetInterpolatedNormal((hit.x - origin.x) / data.size.x, (hit.z - origin.z) / data.size.z);
                     return true;
                 }
                 prev = tt;
@@ -337,50 +271,18 @@ namespace UnityEngine
         }
     }
 
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
-    }
-
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
         public void MovePosition(Vector3 position) => transform.position = position;
 
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void AddForce(Vector3 force) => velocity += force / mass;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
