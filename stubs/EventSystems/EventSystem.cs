@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine.EventSystems (Unity UI package): the event system's selection and pointer state; nothing is polled from hardware.
-using System.Collections.Generic;
-
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
@@ -9,15 +7,6 @@ namespace UnityEngine.EventSystems
         {
             return isActiveAndEnabled;
         }
-    }
-
-    public abstract class BaseInputModule : UIBehaviour
-    {
-    }
-
-    public abstract class BaseRaycaster : UIBehaviour
-    {
-        public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
     }
 
     public class EventSystem : UIBehaviour
@@ -49,36 +38,16 @@ namespace UnityEngine.EventSystems
             return pointerOverGameObject;
         }
 
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            return pointerOverGameObject;
-        }
-
         public void SetSelectedGameObject(GameObject selected)
-        {
-            SetSelectedGameObject(selected, new BaseEventData(this));
-        }
-
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {
             if (selected == _selected)
             {
                 return;
             }
-            GameObject previous = _selected;
             _selected = selected;
-            if (previous != null)
+            if (selected != null)
             {
-                foreach (Component component in previous.GetComponents<Component>())
-                {
-                    if (component is IDeselectHandler handler)
-                    {
-                        handler.OnDeselect(pointer);
-                    }
-                }
-            }
-            if (selected != null && _selected == selected)
-            {
+                BaseEventData pointer = new BaseEventData(this);
                 foreach (Component component in selected.GetComponents<Component>())
                 {
                     if (component is ISelectHandler handler)

@@ -107,22 +107,11 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getPaused(out bool paused)
-        {
-            paused = isValid() && state.paused;
-            return isValid() ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
-        }
-
         public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
         {
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
             state.parameters[name] = value;
             return RESULT.OK;
-        }
-
-        public RESULT setParameterByID(PARAMETER_ID id, float value, bool ignoreseekspeed = false)
-        {
-            return setParameterByName(System.NameOf(id), value, ignoreseekspeed);
         }
 
         public RESULT getParameterByName(string name, out float value)
@@ -181,11 +170,6 @@ namespace FMOD.Studio
             }
             values[name] = value;
             return RESULT.OK;
-        }
-
-        public RESULT getParameterByName(string name, out float value)
-        {
-            return values.TryGetValue(name, out value) ? RESULT.OK : RESULT.ERR_EVENT_NOTFOUND;
         }
     }
 }

@@ -306,11 +306,6 @@ namespace UnityEngine.Rendering
         private readonly Dictionary<Type, VolumeComponent> m_Components = new Dictionary<Type, VolumeComponent>();
         private readonly Dictionary<Type, VolumeComponent> m_Defaults = new Dictionary<Type, VolumeComponent>();
 
-        public T GetComponent<T>() where T : VolumeComponent
-        {
-            return (T)GetComponent(typeof(T));
-        }
-
         internal VolumeComponent GetComponent(Type type)
         {
             if (!m_Components.TryGetValue(type, out VolumeComponent component))

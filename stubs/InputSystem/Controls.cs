@@ -22,8 +22,6 @@ namespace UnityEngine.InputSystem
 
         public InputDevice device { get; }
 
-        public abstract object ReadValueAsObject();
-
         // Stand-in's own: sets the state from a boxed value of the control's type (used when an action is triggered through this control).
         internal abstract void SetValueFromObject(object value);
     }
@@ -37,11 +35,6 @@ namespace UnityEngine.InputSystem
         }
 
         public TValue ReadValue()
-        {
-            return m_Value;
-        }
-
-        public override object ReadValueAsObject()
         {
             return m_Value;
         }

@@ -28,11 +28,6 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public override object ReadValueAsObject()
-        {
-            return null;
-        }
-
         internal override void SetValueFromObject(object value)
         {
         }
@@ -57,19 +52,13 @@ namespace UnityEngine.InputSystem
 
         public Mouse() : base("Mouse")
         {
-            scroll = new Vector2Control("scroll", "Scroll", this);
             leftButton = new ButtonControl("leftButton", "Left Button", this);
             rightButton = new ButtonControl("rightButton", "Right Button", this);
-            middleButton = new ButtonControl("middleButton", "Middle Button", this);
         }
-
-        public Vector2Control scroll { get; }
 
         public ButtonControl leftButton { get; }
 
         public ButtonControl rightButton { get; }
-
-        public ButtonControl middleButton { get; }
 
         public override void MakeCurrent()
         {

@@ -45,8 +45,6 @@ namespace UnityEngine.InputSystem
 
             public InputAction action => _action;
 
-            public InputActionPhase phase => _phase;
-
             public bool started => _phase == InputActionPhase.Started;
 
             public bool performed => _phase == InputActionPhase.Performed;
@@ -55,25 +53,11 @@ namespace UnityEngine.InputSystem
 
             public InputControl control => _control;
 
-            public double time => _time;
-
-            public double startTime => _startTime;
-
             public double duration => _time - _startTime;
 
             public TValue ReadValue<TValue>() where TValue : struct
             {
                 return Convert<TValue>(_value);
-            }
-
-            public bool ReadValueAsButton()
-            {
-                return _value is float f ? f >= 0.5f : _value is bool b && b;
-            }
-
-            public object ReadValueAsObject()
-            {
-                return _value;
             }
         }
 
@@ -106,8 +90,6 @@ namespace UnityEngine.InputSystem
 
         public InputActionType type { get; }
 
-        public InputActionMap actionMap { get; internal set; }
-
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(_bindings.ToArray());
 
         // Every control the bindings' paths name on the devices present now (Mouse, Keyboard, Gamepad), plus the controls the stand-in actuated.
@@ -134,8 +116,6 @@ namespace UnityEngine.InputSystem
         public bool enabled => phase != InputActionPhase.Disabled;
 
         public InputActionPhase phase { get; private set; }
-
-        public bool triggered => _performFrame == Time.frameCount;
 
         internal void AddBinding(InputBinding binding)
         {
@@ -164,26 +144,6 @@ namespace UnityEngine.InputSystem
         public TValue ReadValue<TValue>() where TValue : struct
         {
             return Convert<TValue>(_value);
-        }
-
-        public bool IsPressed()
-        {
-            return phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
-        }
-
-        public bool WasPressedThisFrame()
-        {
-            return _pressFrame == Time.frameCount;
-        }
-
-        public bool WasReleasedThisFrame()
-        {
-            return _releaseFrame == Time.frameCount;
-        }
-
-        public bool WasPerformedThisFrame()
-        {
-            return _performFrame == Time.frameCount;
         }
 
         public string GetBindingDisplayString(int bindingIndex, out string deviceLayoutName, out string controlPath, InputBinding.DisplayStringOptions options = default)

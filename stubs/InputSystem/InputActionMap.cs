@@ -17,13 +17,9 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
 
-        public InputActionAsset asset { get; internal set; }
-
         public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(_actions.ToArray());
 
         public bool enabled => _actions.Exists(a => a.enabled);
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
         {
@@ -32,7 +28,6 @@ namespace UnityEngine.InputSystem
                 throw new InvalidOperationException("Cannot add action '" + name + "' twice to map '" + this.name + "'");
             }
             InputAction action = new InputAction(name, type, binding);
-            action.actionMap = this;
             _actions.Add(action);
             return action;
         }
@@ -62,16 +57,11 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputActionMap> _maps = new List<InputActionMap>();
 
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(_maps.ToArray());
-
         public InputBinding? bindingMask { get; set; }
-
-        public bool enabled => _maps.Exists(m => m.enabled);
 
         public InputActionMap AddActionMap(string name)
         {
             InputActionMap map = new InputActionMap(name);
-            map.asset = this;
             _maps.Add(map);
             return map;
         }
@@ -167,9 +157,10 @@ namespace UnityEngine.InputSystem
     }
 }
 
+// The game imports this namespace in one file but uses none of its types.
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
+    public class InputSystemUIInputModule : UnityEngine.EventSystems.UIBehaviour
     {
     }
 }

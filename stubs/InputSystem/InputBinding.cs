@@ -20,13 +20,11 @@ namespace UnityEngine.InputSystem
 
         public string path { get; set; }
 
-        public string overridePath { get; set; }
-
         public string groups { get; set; }
 
         public string action { get; set; }
 
-        public string effectivePath => overridePath ?? path;
+        public string effectivePath => path;
 
         public static InputBinding MaskByGroup(string group)
         {

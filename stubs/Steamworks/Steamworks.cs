@@ -9,8 +9,6 @@ namespace Steamworks
         {
             m_SteamID = id;
         }
-
-        public override string ToString() => m_SteamID.ToString();
     }
 
     public struct AppId_t
@@ -27,22 +25,11 @@ namespace Steamworks
 
     public struct DownloadItemResult_t
     {
-        public AppId_t m_unAppID;
     }
 
     public static class SteamAPI
     {
         public static bool Init() => false;
-
-        public static bool IsSteamRunning() => false;
-
-        public static void RunCallbacks()
-        {
-        }
-
-        public static void Shutdown()
-        {
-        }
     }
 
     public static class SteamUser
@@ -74,15 +61,8 @@ namespace Steamworks
         public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize) => false;
     }
 
+    // No callback is ever registered with (or fired by) a Steam client that is not there.
     public sealed class Callback<T>
     {
-        public delegate void DispatchDelegate(T param);
-
-        private Callback(DispatchDelegate func)
-        {
-        }
-
-        // The callback is registered with a Steam client that is not there, so it never fires.
-        public static Callback<T> Create(DispatchDelegate func) => new Callback<T>(func);
     }
 }

@@ -80,30 +80,10 @@ namespace TMPro
             }
         }
 
-        public float fontSize
-        {
-            get => m_fontSize;
-            set
-            {
-                m_fontSize = value;
-                havePropertiesChanged = true;
-            }
-        }
-
         public TextAlignmentOptions alignment
         {
             get => m_textAlignment;
             set => m_textAlignment = value;
-        }
-
-        public bool richText
-        {
-            get => m_isRichText;
-            set
-            {
-                m_isRichText = value;
-                havePropertiesChanged = true;
-            }
         }
 
         public int maxVisibleCharacters
@@ -165,21 +145,6 @@ namespace TMPro
         public void SetText(string sourceText, float arg0, float arg1)
         {
             text = Format(sourceText, arg0, arg1, 0f);
-        }
-
-        public void SetText(string sourceText, float arg0, float arg1, float arg2)
-        {
-            text = Format(sourceText, arg0, arg1, arg2);
-        }
-
-        public void SetCharArray(char[] sourceText)
-        {
-            text = sourceText == null ? "" : new string(sourceText);
-        }
-
-        public void SetCharArray(char[] sourceText, int start, int length)
-        {
-            text = sourceText == null ? "" : new string(sourceText, start, length);
         }
 
         // TMP's own format: {n} puts argument n rounded to a whole number, {n:d} with d decimals.
@@ -288,10 +253,6 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text
-    {
-    }
-
-    public class TextMeshPro : TMP_Text
     {
     }
 }

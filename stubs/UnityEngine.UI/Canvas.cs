@@ -55,10 +55,10 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public class GraphicRaycaster : BaseRaycaster
+    public class GraphicRaycaster : UIBehaviour
     {
         // Hits every raycast-target graphic under this canvas whose rectangle (position, rect and scale, no rotation) holds the pointer; topmost (last drawn) first.
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        public void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             Graphic[] graphics = GetComponentsInChildren<Graphic>();
             Vector2 point = eventData.position;
@@ -77,7 +77,7 @@ namespace UnityEngine.UI
                 Vector2 max = origin + new Vector2(rect.xMax * scale.x, rect.yMax * scale.y);
                 if (point.x >= Mathf.Min(min.x, max.x) && point.x <= Mathf.Max(min.x, max.x) && point.y >= Mathf.Min(min.y, max.y) && point.y <= Mathf.Max(min.y, max.y))
                 {
-                    resultAppendList.Add(new RaycastResult { gameObject = graphic.gameObject, module = this, depth = i, screenPosition = point });
+                    resultAppendList.Add(new RaycastResult { gameObject = graphic.gameObject });
                 }
             }
         }

@@ -1,24 +1,15 @@
 // Stand-in for UnityEngine.UI (Unity UI package): a scroll view holding its normalized position; setting it moves the content inside the viewport.
-using System;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public class ScrollRect : UIBehaviour, IScrollHandler
     {
-        [Serializable]
-        public class ScrollRectEvent : UnityEvent<Vector2>
-        {
-        }
-
         [SerializeField] private RectTransform m_Content;
         [SerializeField] private RectTransform m_Viewport;
-        [SerializeField] private Scrollbar m_HorizontalScrollbar;
         [SerializeField] private Scrollbar m_VerticalScrollbar;
         [SerializeField] private float m_DecelerationRate = 0.135f;
         [SerializeField] private float m_ScrollSensitivity = 1f;
-        [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
         private Vector2 m_NormalizedPosition = new Vector2(0f, 1f);
 
         public RectTransform content
@@ -31,12 +22,6 @@ namespace UnityEngine.UI
         {
             get => m_Viewport;
             set => m_Viewport = value;
-        }
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set => m_HorizontalScrollbar = value;
         }
 
         public Scrollbar verticalScrollbar
@@ -57,35 +42,16 @@ namespace UnityEngine.UI
             set => m_ScrollSensitivity = value;
         }
 
-        public Vector2 velocity { get; set; }
-
-        public ScrollRectEvent onValueChanged
-        {
-            get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
-        }
-
         public Vector2 normalizedPosition
         {
             get => m_NormalizedPosition;
             set => SetNormalized(new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y)));
         }
 
-        public float horizontalNormalizedPosition
-        {
-            get => m_NormalizedPosition.x;
-            set => SetNormalized(new Vector2(Mathf.Clamp01(value), m_NormalizedPosition.y));
-        }
-
         public float verticalNormalizedPosition
         {
             get => m_NormalizedPosition.y;
             set => SetNormalized(new Vector2(m_NormalizedPosition.x, Mathf.Clamp01(value)));
-        }
-
-        public void StopMovement()
-        {
-            velocity = Vector2.zero;
         }
 
         // The wheel moves the content by scrollDelta * scrollSensitivity units: up shows what is above.
@@ -133,15 +99,10 @@ namespace UnityEngine.UI
                 }
                 m_Content.anchoredPosition = anchored;
             }
-            if (m_HorizontalScrollbar != null)
-            {
-                m_HorizontalScrollbar.SetValueWithoutNotify(position.x);
-            }
             if (m_VerticalScrollbar != null)
             {
-                m_VerticalScrollbar.SetValueWithoutNotify(position.y);
+                m_VerticalScrollbar.value = position.y;
             }
-            m_OnValueChanged.Invoke(position);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace UnityEngine.UI
         public Selectable selectOnRight { get; set; }
     }
 
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour
     {
         [SerializeField] private Navigation m_Navigation = new Navigation { mode = Navigation.Mode.Automatic };
         [SerializeField] private bool m_Interactable = true;
@@ -47,43 +47,10 @@ namespace UnityEngine.UI
             set => m_Interactable = value;
         }
 
-        public Graphic targetGraphic
-        {
-            get => m_TargetGraphic;
-            set => m_TargetGraphic = value;
-        }
-
         public Image image
         {
             get => m_TargetGraphic as Image;
             set => m_TargetGraphic = value;
-        }
-
-        // Interactable unless a parent CanvasGroup says otherwise, as in Unity.
-        public virtual bool IsInteractable()
-        {
-            if (!m_Interactable)
-            {
-                return false;
-            }
-            Transform t = transform;
-            while (t != null)
-            {
-                CanvasGroup group = t.GetComponent<CanvasGroup>();
-                if (group != null && group.enabled)
-                {
-                    if (!group.interactable)
-                    {
-                        return false;
-                    }
-                    if (group.ignoreParentGroups)
-                    {
-                        break;
-                    }
-                }
-                t = t.parent;
-            }
-            return true;
         }
 
         public virtual void Select()
@@ -95,36 +62,13 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void OnSelect(BaseEventData eventData)
-        {
-        }
-
+        // Unity only moves the selectable's visual state here; nothing is drawn.
         public virtual void OnDeselect(BaseEventData eventData)
-        {
-        }
-
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (IsActive() && IsInteractable())
-            {
-                Select();
-            }
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData)
-        {
-        }
-
-        public virtual void OnPointerExit(PointerEventData eventData)
         {
         }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent
@@ -137,27 +81,6 @@ namespace UnityEngine.UI
         {
             get => m_OnClick;
             set => m_OnClick = value;
-        }
-
-        private void Press()
-        {
-            if (IsActive() && IsInteractable())
-            {
-                m_OnClick.Invoke();
-            }
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData == null || eventData.button == PointerEventData.InputButton.Left)
-            {
-                Press();
-            }
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Press();
         }
     }
 
@@ -180,7 +103,7 @@ namespace UnityEngine.UI
             set
             {
                 m_MinValue = value;
-                Set(m_Value, true);
+                Set(m_Value);
             }
         }
 
@@ -190,30 +113,14 @@ namespace UnityEngine.UI
             set
             {
                 m_MaxValue = value;
-                Set(m_Value, true);
-            }
-        }
-
-        public bool wholeNumbers
-        {
-            get => m_WholeNumbers;
-            set
-            {
-                m_WholeNumbers = value;
-                Set(m_Value, true);
+                Set(m_Value);
             }
         }
 
         public virtual float value
         {
             get => m_Value;
-            set => Set(value, true);
-        }
-
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
+            set => Set(value);
         }
 
         public SliderEvent onValueChanged
@@ -222,12 +129,7 @@ namespace UnityEngine.UI
             set => m_OnValueChanged = value;
         }
 
-        public virtual void SetValueWithoutNotify(float input)
-        {
-            Set(input, false);
-        }
-
-        protected virtual void Set(float input, bool sendCallback)
+        protected virtual void Set(float input)
         {
             float clamped = m_MinValue <= m_MaxValue ? Mathf.Clamp(input, m_MinValue, m_MaxValue) : Mathf.Clamp(input, m_MaxValue, m_MinValue);
             if (m_WholeNumbers)
@@ -239,59 +141,25 @@ namespace UnityEngine.UI
                 return;
             }
             m_Value = clamped;
-            if (sendCallback)
-            {
-                m_OnValueChanged.Invoke(clamped);
-            }
+            m_OnValueChanged.Invoke(clamped);
         }
     }
 
     public class Scrollbar : Selectable
     {
-        [Serializable]
-        public class ScrollEvent : UnityEvent<float>
-        {
-        }
-
         [SerializeField] private float m_Value;
         [SerializeField] private float m_Size = 0.2f;
-        [SerializeField] private ScrollEvent m_OnValueChanged = new ScrollEvent();
 
         public float value
         {
             get => m_Value;
-            set => Set(value, true);
+            set => m_Value = Mathf.Clamp01(value);
         }
 
         public float size
         {
             get => m_Size;
             set => m_Size = Mathf.Clamp01(value);
-        }
-
-        public ScrollEvent onValueChanged
-        {
-            get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
-        }
-
-        public virtual void SetValueWithoutNotify(float input)
-        {
-            Set(input, false);
-        }
-
-        private void Set(float input, bool sendCallback)
-        {
-            float clamped = Mathf.Clamp01(input);
-            if (m_Value == clamped)
-            {
-                return;
-            }
-            m_Value = clamped;
-            if (sendCallback)
-            {
-                m_OnValueChanged.Invoke(clamped);
-            }
         }
     }
 }
