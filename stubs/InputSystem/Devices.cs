@@ -38,12 +38,9 @@ namespace UnityEngine.InputSystem
         protected Pointer(string name) : base(name)
         {
             position = new Vector2Control("position", "Position", this);
-            delta = new Vector2Control("delta", "Delta", this);
         }
 
         public Vector2Control position { get; }
-
-        public Vector2Control delta { get; }
     }
 
     public class Mouse : Pointer

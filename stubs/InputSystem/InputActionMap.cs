@@ -17,8 +17,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
 
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(_actions.ToArray());
-
         public bool enabled => _actions.Exists(a => a.enabled);
 
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI (Unity UI package): selectables keep their interactable state and navigation links; clicks and value changes fire their events.
+// Stand-in for UnityEngine.UI (Unity UI package): selectables keep their interactable state and navigation links; a button's onClick and a slider's value changes fire their events.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
