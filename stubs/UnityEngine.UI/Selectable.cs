@@ -47,12 +47,6 @@ namespace UnityEngine.UI
             set => m_Interactable = value;
         }
 
-        public Image image
-        {
-            get => m_TargetGraphic as Image;
-            set => m_TargetGraphic = value;
-        }
-
         public virtual void Select()
         {
             EventSystem system = EventSystem.current;
