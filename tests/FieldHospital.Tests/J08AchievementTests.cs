@@ -33,6 +33,11 @@ namespace FieldHospital.Tests
             typeof(AchievementManager).GetField("_unlocked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         }
 
+        private static bool IsUnlocked(string name)
+        {
+            return Array.IndexOf(PlayerPrefs.GetString("Achievements", "").Split(';'), name) >= 0;
+        }
+
         private static BuildingRoom Room(string building)
         {
             return (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuildingRoom(building, true);
@@ -49,13 +54,13 @@ namespace FieldHospital.Tests
         public void Finishing_the_red_warehouse_upgrade_unlocks_its_achievement()
         {
             Upgrade("warehouse", "WH_U1");
-            Assert.False(AchievementManager.IsUnlocked("achievement_25"));
+            Assert.False(IsUnlocked("achievement_25"));
 
             Upgrade("warehouse", "RWH_U3");
-            Assert.True(AchievementManager.IsUnlocked("achievement_25"));
+            Assert.True(IsUnlocked("achievement_25"));
             Assert.Contains("achievement_25", PlayerPrefs.GetString("Achievements").Split(';'));
             // Scouting has an upgrade (SCT_U1) that is not built yet: no scouting achievement.
-            Assert.False(AchievementManager.IsUnlocked("achievement_28"));
+            Assert.False(IsUnlocked("achievement_28"));
         }
 
         [Fact]
@@ -67,11 +72,11 @@ namespace FieldHospital.Tests
             {
                 AchievementManager.UnlockAchievement("achievement_" + i);
             }
-            Assert.False(AchievementManager.IsUnlocked("achievement_1"));
+            Assert.False(IsUnlocked("achievement_1"));
 
             AchievementManager.UnlockAchievement("achievement_29");
             AchievementManager.UnlockAchievement("achievement_29");
-            Assert.True(AchievementManager.IsUnlocked("achievement_1"));
+            Assert.True(IsUnlocked("achievement_1"));
             Assert.Equal(AchievementManager.GetTotalAchievementsCount(), AchievementManager.CountUnlockedAchievements());
             Assert.Equal(AchievementManager.GetTotalAchievementsCount(), raised);
         }

@@ -71,7 +71,7 @@ namespace FSM
                 string[] parts = new string[numbers.Count];
                 for (int i = 0; i < parts.Length; i++)
                 {
-                    parts[i] = numbers[i].ToString("R", CultureInfo.InvariantCulture);
+                    parts[i] = FormatFloat(numbers[i]);
                 }
                 rawData = "LNUM::" + string.Join("_", parts);
                 return true;

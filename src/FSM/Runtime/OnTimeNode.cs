@@ -47,6 +47,7 @@ namespace FSM
             End();
         }
 
+        // The elapsed time is a value saved in the thread, which the game save keeps: nothing more to do.
         public void OnGameSave()
         {
         }

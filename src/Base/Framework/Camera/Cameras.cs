@@ -214,11 +214,7 @@ namespace Base
 
         private static CutsceneCamera _cutscene;
 
-        private static float _filterStrength;
-
         private static Vector3 _audioListenerPos;
-
-        private static float _heightAudioParameter;
 
         [SerializeField]
         public Camera cam;
@@ -270,10 +266,6 @@ namespace Base
         public static Quaternion Rotation => GameCamera != null ? GameCamera.transform.rotation : Quaternion.identity;
 
         public static Vector3 AudioListenerPos => _audioListenerPos;
-
-        public static float FilterStrength => _filterStrength;
-
-        public static float HeightAudioParameter => _heightAudioParameter;
 
         public override void Awake()
         {
@@ -455,7 +447,7 @@ namespace Base
 
         public static void SetFilterStrength(float strength)
         {
-            _filterStrength = Mathf.Clamp01(strength);
+            // The real one fades a screen filter in or out: nothing is drawn in the stand-in host.
         }
 
         public static void SetAudioListener(Vector3 position, Quaternion rotation)
@@ -465,7 +457,7 @@ namespace Base
 
         public static void SetCameraHeightAudioParameter(float value)
         {
-            _heightAudioParameter = value;
+            // The real one feeds the camera's height to the sound mix: nothing is heard in the stand-in host.
         }
 
         internal static void SetCutsceneCamera(CutsceneCamera cutscene, bool reset)

@@ -31,8 +31,6 @@ public class VirtualTransform
         set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
     }
 
-    public Vector3 forward => rotation * Vector3.forward;
-
     public Vector3 TransformPoint(Vector3 point)
     {
         return position + rotation * Vector3.Scale(point, localScale);

@@ -52,13 +52,9 @@ namespace Base
 
         public float Timer { get; private set; }
 
-        public TimerEndEffect EndEffect { get; private set; }
-
         public bool AutoEnd { get; private set; } = true;
 
         public NotificationFormat Notification { get; private set; }
-
-        public bool StayOnTop { get; private set; }
 
         public Action OnRemove { get; private set; }
 
@@ -76,10 +72,8 @@ namespace Base
             Hides = hides ?? new List<int>();
             Icon = icon;
             Timer = timer;
-            EndEffect = endEffect;
             AutoEnd = autoEnd;
             Notification = format;
-            StayOnTop = stayOnTop;
             OnRemove = onRemove;
         }
     }
@@ -286,10 +280,6 @@ namespace Base.GenericEvents
 
             public Sprite Image;
 
-            public bool Pause;
-
-            public bool DontHideHUD;
-
             public float Lifetime;
 
             public string VoiceOver;
@@ -300,8 +290,6 @@ namespace Base.GenericEvents
                 Subheader = subheader;
                 Body = body;
                 Image = image;
-                Pause = pause;
-                DontHideHUD = dontHideHUD;
                 Lifetime = lifetime;
                 VoiceOver = voiceOver;
             }

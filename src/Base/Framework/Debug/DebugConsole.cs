@@ -56,25 +56,10 @@ namespace Base
             return value == "1" || value == "true" || value == "on" || value == "yes" || value == "t" || value == "y";
         }
 
-        [DebugCommand("Lists the commands", false)]
-        private void Help()
-        {
-            foreach (var command in _console.ListCommands())
-            {
-                _console.AddLine(command);
-            }
-        }
-
         [DebugCommand("Adds a command line to a macro: MAdd <macro> <command line>", false)]
         private void MAdd(string sMacro, string sCommand)
         {
             _console.AddToMacro(sMacro, sCommand);
-        }
-
-        [DebugCommand("Removes a macro", false)]
-        private void MClear(string sMacro)
-        {
-            _console.ClearMacro(sMacro);
         }
     }
 
@@ -219,24 +204,6 @@ namespace Base
             PlayerPrefs.SetString(key, string.IsNullOrEmpty(current) ? commandLine : current + "\n" + commandLine);
             PlayerPrefs.SetInt(macro, 1);
             AddLine("Macro " + macro + ": " + commandLine);
-        }
-
-        public void ClearMacro(string macro)
-        {
-            PlayerPrefs.DeleteKey(MacroPrefix + macro);
-            PlayerPrefs.DeleteKey(macro);
-        }
-
-        public IEnumerable<string> ListCommands()
-        {
-            foreach (var set in commands)
-            {
-                foreach (var (method, attribute) in CommandMethods(set.GetType()))
-                {
-                    var parameters = method.GetParameters().Skip(attribute.UsesSelection ? 1 : 0).Select(p => p.Name);
-                    yield return method.Name + " " + string.Join(" ", parameters) + " - " + attribute.Description;
-                }
-            }
         }
 
         private static IEnumerable<(MethodInfo, DebugCommandAttribute)> CommandMethods(Type type)

@@ -270,8 +270,6 @@ namespace Base.Events
 
         public T3 lastParam3;
 
-        public T4 lastParam4;
-
         public void Subscribe(Action<T1, T2, T3, T4> callback) => _subscribers.Add(callback);
 
         public void Subscribe(T1 key, Action<T1, T2, T3, T4> callback) => _subscribers.Add(key, callback);
@@ -285,7 +283,6 @@ namespace Base.Events
             lastParam1 = arg1;
             lastParam2 = arg2;
             lastParam3 = arg3;
-            lastParam4 = arg4;
             foreach (var callback in _subscribers.Matching(arg1))
             {
                 callback(arg1, arg2, arg3, arg4);

@@ -116,8 +116,6 @@ namespace Base
             Generic.OnAchievementUnlocked.Invoke(name);
         }
 
-        public static bool IsUnlocked(string name) => Unlocked.Contains(name);
-
         public static int CountUnlockedAchievements() => Unlocked.Count;
 
         public static int GetTotalAchievementsCount() => TotalAchievements;
@@ -257,7 +255,6 @@ namespace Base
         {
             Add(new BoolOptionInstance("Tutorials", true));
             Add(new IntOptionInstance("ShadowQuality", 2));
-            Add(new IntOptionInstance("Language", 0));
             Add(new FloatOptionInstance("MasterVolume", 1f));
             Add(new FloatOptionInstance("MusicVolume", 0.8f));
             Add(new FloatOptionInstance("SFXVolume", 0.8f));

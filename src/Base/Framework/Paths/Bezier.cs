@@ -28,11 +28,7 @@ namespace Base
 
         public static Vector5 operator +(Vector5 a, Vector5 b) => new Vector5(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w, a.u + b.u);
 
-        public static Vector5 operator -(Vector5 a, Vector5 b) => new Vector5(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w, a.u - b.u);
-
         public static Vector5 operator *(float f, Vector5 a) => new Vector5(a.x * f, a.y * f, a.z * f, a.w * f, a.u * f);
-
-        public static Vector5 operator *(Vector5 a, float f) => f * a;
 
         public static explicit operator Vector3(Vector5 v) => new Vector3(v.x, v.y, v.z);
 
@@ -95,8 +91,6 @@ namespace Base
 
         [NonSerialized]
         private float[][] _lookups;
-
-        public BezierPart[] Parts => parts;
 
         private float[] Lookup(int index)
         {

@@ -102,16 +102,9 @@ namespace Base
             }
         }
 
-        public bool IsAlly(int player) => _allies.Contains(player);
-
         public void SetObject(string key, object value)
         {
             _objects[key] = value;
-        }
-
-        public T GetObject<T>(string key) where T : class
-        {
-            return _objects.TryGetValue(key, out var value) ? value as T : null;
         }
 
         /// <summary>Whether a key or the pad's south button went down this frame.</summary>

@@ -104,16 +104,6 @@ namespace Base
             return dictionary;
         }
 
-        public static Dictionary<string, float> ToDictionary(this StringFloatPair[] pairs)
-        {
-            var dictionary = new Dictionary<string, float>();
-            foreach (var pair in pairs ?? new StringFloatPair[0])
-            {
-                dictionary[pair.key] = pair.value;
-            }
-            return dictionary;
-        }
-
         public static Dictionary<string, double> ToDictionary(this StringDoublePair[] pairs)
         {
             var dictionary = new Dictionary<string, double>();
@@ -136,8 +126,6 @@ namespace Base
         {
             _items = new List<T>(items);
         }
-
-        public int Count => _items.Count;
 
         public T Next()
         {
@@ -181,8 +169,6 @@ namespace Base
         {
             _probability = probability;
         }
-
-        public float Probability => _probability;
 
         public void UpdateProbability(float probability)
         {
@@ -236,8 +222,6 @@ namespace Base
         {
             _rebuildOnQuery = rebuildOnQuery;
         }
-
-        public int Count => _items.Count;
 
         public void Add(T item)
         {

@@ -19,7 +19,7 @@ namespace Base
 
         public static bool IsSameAs(this Vector3 a, Vector3 b, float tolerance = 0.01f)
         {
-            return (a - b).sqrMagnitude <= tolerance * tolerance;
+            return a.IsApproximately(b, tolerance);
         }
     }
 

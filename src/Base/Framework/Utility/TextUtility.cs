@@ -61,8 +61,6 @@ namespace Base
             this.key = key;
         }
 
-        public string Key => key;
-
         public string Value => string.IsNullOrEmpty(key) ? "" : GameData.Lang[key];
 
         /// <summary>One of the key's numbered variants (key_1, key_2...), or the key itself.</summary>
@@ -149,22 +147,12 @@ namespace Base
         }
     }
 
-    /// <summary>Fonts per language: a text gets the font asset registered for the current language, if any.</summary>
+    /// <summary>Fonts per language.</summary>
     public static class FontsManager
     {
-        private static readonly Dictionary<string, TMP_FontAsset> _fonts = new Dictionary<string, TMP_FontAsset>();
-
-        public static void RegisterFont(string language, TMP_FontAsset font)
-        {
-            _fonts[language] = font;
-        }
-
         public static void RefreshFonts(TMP_Text text)
         {
-            if (text != null && _fonts.TryGetValue(GameData.CurrentLanguage, out var font) && font != null)
-            {
-                text.font = font;
-            }
+            // The real one swaps in the current language's font asset: nothing is drawn in the stand-in host.
         }
     }
 }
