@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using Base;
 using UnityEngine;
 
@@ -71,7 +70,7 @@ namespace FSM
                 string[] parts = new string[numbers.Count];
                 for (int i = 0; i < parts.Length; i++)
                 {
-                    parts[i] = FormatFloat(numbers[i]);
+                    parts[i] = SerializationHelper.SerializeFloat(numbers[i]);
                 }
                 rawData = "LNUM::" + string.Join("_", parts);
                 return true;
@@ -92,7 +91,7 @@ namespace FSM
                 List<float> numbers = new List<float>();
                 foreach (string part in rawData.Substring(6).Split('_'))
                 {
-                    numbers.Add(ParseFloat(part));
+                    numbers.Add(SerializationHelper.DeserializeFloat(part));
                 }
                 list = numbers;
                 return true;
@@ -107,7 +106,7 @@ namespace FSM
             Elements.Clear();
             Data temp = new Data { thr = TEMP_DATA_THREAD, nod = "" };
             temp.str = ToPairs(TempData.Strings, v => v);
-            temp.num = ToPairs(TempData.Numbers, FormatFloat);
+            temp.num = ToPairs(TempData.Numbers, SerializationHelper.SerializeFloat);
             temp.flg = ToPairs(TempData.Flags, v => v ? "1" : "0");
             Elements.Add(temp);
 
@@ -126,7 +125,7 @@ namespace FSM
                 Data threadData = new Data { thr = thread.ThreadID, nod = "", st = thread.AutoCollect ? AUTO_COLLECT : 0 };
                 threadData.grp = thread.ToString();
                 threadData.str = ToPairs(thread.StringVariables, v => v);
-                threadData.num = ToPairs(thread.NumberVariables, FormatFloat);
+                threadData.num = ToPairs(thread.NumberVariables, SerializationHelper.SerializeFloat);
                 WriteObjects(threadData, thread.ObjectVariables);
                 Elements.Add(threadData);
 
@@ -150,7 +149,7 @@ namespace FSM
                 {
                     Data nodeData = pair.Value;
                     nodeData.str = ToPairs(Get(values, NodeThread.ValueKind.String, pair.Key), v => v as string);
-                    nodeData.num = ToPairs(Get(values, NodeThread.ValueKind.Number, pair.Key), v => FormatFloat((float)v));
+                    nodeData.num = ToPairs(Get(values, NodeThread.ValueKind.Number, pair.Key), v => SerializationHelper.SerializeFloat((float)v));
                     nodeData.flg = ToPairs(Get(values, NodeThread.ValueKind.Flag, pair.Key), v => (bool)v ? "1" : "0");
                     nodeData.vec = ToPairs(Get(values, NodeThread.ValueKind.Vector, pair.Key), v => FormatVector((Vector3)v));
                     WriteObjects(nodeData, Get(values, NodeThread.ValueKind.Object, pair.Key));
@@ -237,7 +236,7 @@ namespace FSM
                 {
                     TempData.Clear();
                     ForEach(data.str, p => TempData.SetString(p.key, p.value));
-                    ForEach(data.num, p => TempData.SetNumber(p.key, ParseFloat(p.value)));
+                    ForEach(data.num, p => TempData.SetNumber(p.key, SerializationHelper.DeserializeFloat(p.value)));
                     ForEach(data.flg, p => TempData.SetFlag(p.key, p.value == "1"));
                 }
             }
@@ -276,11 +275,11 @@ namespace FSM
                         thread.SetGraphName(data.grp);
                     }
                     ForEach(data.str, p => thread.SetString(p.key, p.value));
-                    ForEach(data.num, p => thread.SetNumber(p.key, ParseFloat(p.value)));
+                    ForEach(data.num, p => thread.SetNumber(p.key, SerializationHelper.DeserializeFloat(p.value)));
                     continue;
                 }
                 ForEach(data.str, p => thread.SaveValue(NodeThread.ValueKind.String, data.nod + "|" + p.key, p.value));
-                ForEach(data.num, p => thread.SaveValue(NodeThread.ValueKind.Number, data.nod + "|" + p.key, ParseFloat(p.value)));
+                ForEach(data.num, p => thread.SaveValue(NodeThread.ValueKind.Number, data.nod + "|" + p.key, SerializationHelper.DeserializeFloat(p.value)));
                 ForEach(data.flg, p => thread.SaveValue(NodeThread.ValueKind.Flag, data.nod + "|" + p.key, p.value == "1"));
                 ForEach(data.vec, p => thread.SaveValue(NodeThread.ValueKind.Vector, data.nod + "|" + p.key, ParseVector(p.value)));
             }
@@ -377,26 +376,15 @@ namespace FSM
         }
         #endregion
 
-        private static string FormatFloat(float value)
-        {
-            return value.ToString("R", CultureInfo.InvariantCulture);
-        }
-
-        private static float ParseFloat(string value)
-        {
-            float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float result);
-            return result;
-        }
-
         private static string FormatVector(Vector3 v)
         {
-            return FormatFloat(v.x) + "," + FormatFloat(v.y) + "," + FormatFloat(v.z);
+            return SerializationHelper.SerializeFloat(v.x) + "," + SerializationHelper.SerializeFloat(v.y) + "," + SerializationHelper.SerializeFloat(v.z);
         }
 
         private static Vector3 ParseVector(string value)
         {
             string[] parts = value.Split(',');
-            return new Vector3(ParseFloat(parts[0]), parts.Length > 1 ? ParseFloat(parts[1]) : 0f, parts.Length > 2 ? ParseFloat(parts[2]) : 0f);
+            return new Vector3(SerializationHelper.DeserializeFloat(parts[0]), parts.Length > 1 ? SerializationHelper.DeserializeFloat(parts[1]) : 0f, parts.Length > 2 ? SerializationHelper.DeserializeFloat(parts[2]) : 0f);
         }
     }
 }

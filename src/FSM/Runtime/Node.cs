@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 
 namespace FSM
@@ -359,20 +358,6 @@ namespace FSM
             }
         }
         #endregion
-
-        // The editor metadata (private static InConnectors/OutConnectors) of a node class.
-        internal static List<KeyValuePair<string, Type>> GetConnectors(Type nodeType, bool outputs)
-        {
-            for (Type t = nodeType; t != null && t != typeof(object); t = t.BaseType)
-            {
-                PropertyInfo property = t.GetProperty(outputs ? "OutConnectors" : "InConnectors", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (property != null)
-                {
-                    return property.GetValue(null) as List<KeyValuePair<string, Type>>;
-                }
-            }
-            return new List<KeyValuePair<string, Type>>();
-        }
 
         public override string ToString()
         {

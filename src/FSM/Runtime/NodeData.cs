@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Base;
 using UnityEngine;
 
 namespace FSM
@@ -44,8 +45,7 @@ namespace FSM
 
         public float GetFloat(string key)
         {
-            float.TryParse(GetString(key), NumberStyles.Float, CultureInfo.InvariantCulture, out float result);
-            return result;
+            return SerializationHelper.DeserializeFloat(GetString(key));
         }
 
         public int GetInt(string key)

@@ -43,7 +43,7 @@ namespace Base
 
         protected static float GetFloatValue(string value)
         {
-            return float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float result) ? result : 0f;
+            return SerializationHelper.DeserializeFloat(value);
         }
 
         protected static bool GetBoolValue(string value)

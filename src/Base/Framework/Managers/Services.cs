@@ -70,11 +70,9 @@ namespace Base
 
     public static class SceneTerrain
     {
-        public static ISceneTerrain Current { get; private set; }
-
         public static void AssignSceneTerrain(ISceneTerrain terrain)
         {
-            Current = terrain;
+            // The real one hands the level's terrain to the framework; no line of the game reads it back.
         }
     }
 

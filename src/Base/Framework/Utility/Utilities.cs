@@ -236,7 +236,7 @@ namespace Base
 
         public static float Float(string name)
         {
-            return float.TryParse(Get(name), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : 0f;
+            return SerializationHelper.DeserializeFloat(Get(name));
         }
     }
 
