@@ -9,8 +9,6 @@ namespace Base
 
         public static T Instance => _instance ?? Create();
 
-        public static bool Exists => _instance != null;
-
         public static T Create()
         {
             if (_instance == null)
