@@ -70,11 +70,9 @@ namespace Base
 
     public static class SceneTerrain
     {
-        public static ISceneTerrain Current { get; private set; }
-
         public static void AssignSceneTerrain(ISceneTerrain terrain)
         {
-            Current = terrain;
+            // The real one hands the level's terrain to the framework; no line of the game reads it back.
         }
     }
 
@@ -115,8 +113,6 @@ namespace Base
             Debug.Log("Achievement unlocked: " + name);
             Generic.OnAchievementUnlocked.Invoke(name);
         }
-
-        public static bool IsUnlocked(string name) => Unlocked.Contains(name);
 
         public static int CountUnlockedAchievements() => Unlocked.Count;
 
@@ -257,7 +253,6 @@ namespace Base
         {
             Add(new BoolOptionInstance("Tutorials", true));
             Add(new IntOptionInstance("ShadowQuality", 2));
-            Add(new IntOptionInstance("Language", 0));
             Add(new FloatOptionInstance("MasterVolume", 1f));
             Add(new FloatOptionInstance("MusicVolume", 0.8f));
             Add(new FloatOptionInstance("SFXVolume", 0.8f));
