@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Base;
+using static FieldHospital.Events;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -71,7 +72,7 @@ namespace FieldHospital
 				rehab = player.Actors.FindBuildingRoom("rehab_tent");
 			}
 
-			Events.Gameplay.Emergency.OnEmergencyMeasures += OnEmergencyMeasures;
+			Gameplay.Emergency.OnEmergencyMeasures += OnEmergencyMeasures;
 		}
 
 		protected override void PostActivate()
@@ -177,7 +178,7 @@ namespace FieldHospital
 		protected override void OnDeactivate()
 		{
 			alreadyWarned = false;
-			Events.Gameplay.Emergency.OnEmergencyMeasures -= OnEmergencyMeasures;
+			Gameplay.Emergency.OnEmergencyMeasures -= OnEmergencyMeasures;
 		}
 
 		private void OnEmergencyMeasures(PlayerActorsContainer.EmergencyType emergencyType)
@@ -275,7 +276,7 @@ namespace FieldHospital
 
 		public void AcceptEmergency()
 		{
-			Events.Gameplay.Emergency.OnEmergencyMeasures.Invoke(preparedEmergency);
+			Gameplay.Emergency.OnEmergencyMeasures.Invoke(preparedEmergency);
 			ToggleWarning(false);
 		}
 	}

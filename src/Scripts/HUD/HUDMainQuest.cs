@@ -67,7 +67,7 @@ namespace FieldHospital
 
         public void Dispose()
         {
-            base.Dispose();
+            
         }
     }
 }

@@ -18,9 +18,8 @@ public class HUDRehabPatientsSubview : HUDCardView
 
 	private ActorBuilding RehabTent => (SubParent as HUDBuildingView).Building;
 
-	public override void Awake()
+	private void Awake()
 	{
-		base.Awake();
 		_bedBuilder = new StringBuilder(5);
 		_bedBuilder.Append("00/00");
 	}

@@ -1,4 +1,5 @@
 using Base;
+using static FieldHospital.Events;
 
 namespace FieldHospital
 {
@@ -8,14 +9,14 @@ namespace FieldHospital
         {
             RTSCamera.GameCamera.farClipPlane = 100f;
             DayTimeController.ToggleClouds(false);
-            Events.Gameplay.Map.OnGlobalMapToggle.Invoke(true);
+            Gameplay.Map.OnGlobalMapToggle.Invoke(true);
         }
 
         protected override void OnDeactivate()
         {
             RTSCamera.GameCamera.farClipPlane = 1000f;
             DayTimeController.ToggleClouds(true);
-            Events.Gameplay.Map.OnGlobalMapToggle.Invoke(false);
+            Gameplay.Map.OnGlobalMapToggle.Invoke(false);
         }
     }
 }

@@ -219,9 +219,8 @@ namespace FieldHospital
         /// <summary>
         /// If the object is destroyed in any way, this needs to be as well.
         /// </summary>
-        public override void OnDestroy()
+        private void OnDestroy()
         {
-            base.OnDestroy();
             Dispose();
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using static FieldHospital.Events;
 
 namespace FieldHospital
 {
@@ -16,7 +17,7 @@ namespace FieldHospital
 
         protected override void OnFire(List<string> parameters)
         {
-            Events.UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Building, "emergency");
+            UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Building, "emergency");
         }
 
         protected override void OnDispose()
@@ -31,7 +32,7 @@ namespace FieldHospital
         public override void ApplyCustomSerializationData(Dictionary<string, string> container)
         {
             base.ApplyCustomSerializationData(container);
-            Events.UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Building, "emergency");
+            UI.Timeline.OnAddActorState.Invoke(HUDTimeline.TimelineMarkerType.rehabEnd, Building, "emergency");
         }
 
     }

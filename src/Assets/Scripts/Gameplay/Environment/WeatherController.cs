@@ -146,7 +146,6 @@ namespace FieldHospital
 
         public override void OnDestroy()
         {
-            base.OnDestroy();
             foreach (IDictionary<WeatherType, WeatherTransition> dic in mapping.Values) {
                 ObjectPool.ReturnToGenericPool(dic);
             }

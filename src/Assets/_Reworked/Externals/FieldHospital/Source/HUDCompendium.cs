@@ -45,7 +45,6 @@ namespace FieldHospital
 
 		protected override void OnDestroy()
 		{
-			base.OnDestroy();
 			_elements = null;
 		}
 

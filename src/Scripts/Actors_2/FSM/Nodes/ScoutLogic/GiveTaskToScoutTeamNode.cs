@@ -26,6 +26,7 @@ namespace FieldHospital
 		protected override void CreateEvents()
 		{
 			base.CreateEvents();
+			_events["OnTimerEnd"] = new List<Action>();
 			_events["OnFinish"] = new List<Action>();
 			_events["OnCancel"] = new List<Action>();
 		}

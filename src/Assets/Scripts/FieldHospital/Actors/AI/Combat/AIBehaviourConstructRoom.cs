@@ -3,6 +3,7 @@ using Base.Serialization;
 using System.Collections.Generic;
 using UnityEngine;
 
+using static FieldHospital.Events;
 namespace FieldHospital
 {
     public class AIBehaviourConstructRoom : AIBehaviourEngineeringTaskBase

@@ -24,9 +24,8 @@ namespace FieldHospital
 
         private ActorHuman actor;
 
-        public override void Awake()
+        private void Awake()
         {
-            base.Awake();
             hudElements = GetComponentsInChildren<IViewElement<ActorHuman>>(true);
             governingHelper = this.GetComponent<HUDGoverningHelper>();
             governingFile = this.GetComponentInChildren<HUDGoverningFile>();
