@@ -1200,7 +1200,7 @@ namespace Melravex.Vegetation
         private void StopThread()
         {
             AllowThread = false;
-            if (_t1 != null && _t1.IsAlive)
+            if (_t1 != null)
             {
                 _t1.Join();
                 _t1 = null;
