@@ -328,7 +328,7 @@ namespace FieldHospitalHost
         public static void RegisterActorGenerator()
         {
             ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
+            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry", "german_infantry", "french_civilian_male", "french_civilian_female" };
             ActorPreset[] presets = new ActorPreset[presetNames.Length];
             for (int i = 0; i < presets.Length; i++)
             {
@@ -345,8 +345,8 @@ namespace FieldHospitalHost
             PlayerLoop.RegisterAsset("ActorGenerator", generator);
         }
 
-        // A building of the level (inactive until its parent is enabled): its holder, its actor with its scene ID and its
-        // prefab's default behaviour.
+        // A building of the level (inactive until its parent is enabled): its holder, its selection with its outline (off),
+        // its actor with its scene ID and its prefab's default behaviour.
         public static ActorBuilding Building(Transform parent, string id, int sceneID)
         {
             GameObject building = Inactive(id, parent);
@@ -356,6 +356,8 @@ namespace FieldHospitalHost
             {
                 building.AddComponent<ActorSideDataGraveyard>();
             }
+            building.AddComponent<Selection>();
+            Child<EPOOutline.Outlinable>(building.transform, "Outline").enabled = false;
             ActorBuilding actor = building.AddComponent<ActorBuilding>();
             PlayerLoop.SetField(actor, "buildingSceneID", sceneID);
             PlayerLoop.SetField(actor, "autoOwner", 1);

@@ -247,6 +247,44 @@ namespace FieldHospital.Tests
             Assert.Equal(1, lost);
         }
     
+        // The host's level with a trench front: its graph starts an assault from the two spawners linked to it, the attackers
+        // shared between them.
+        [Fact]
+        public void A_level_graph_starts_an_enemy_assault_from_the_spawners_it_links()
+        {
+            int attacks = 0;
+            Events.Gameplay.Combat.OnAttack += () => attacks++;
+            J03Level.Host("Test_Assault", @"{
+  ""nodes"": [
+    { ""type"": ""FSM.ValueNode"", ""name"": ""north"", ""values"": [ { ""key"": ""spawner"", ""value"": ""SpawnNorth"" } ] },
+    { ""type"": ""FSM.ValueNode"", ""name"": ""east"", ""values"": [ { ""key"": ""spawner"", ""value"": ""SpawnEast"" } ] },
+    { ""type"": ""FieldHospital.AttackPlayerNode"", ""name"": ""assault"", ""values"": [ { ""key"": ""attackersCount"", ""value"": ""4"" }, { ""key"": ""defendersKilled"", ""value"": ""1"" }, { ""key"": ""moraleBreak"", ""value"": ""50"" }, { ""key"": ""combatTime"", ""value"": ""0.5"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""north"", ""output"": ""spawner"", ""to"": ""assault"", ""input"": ""spawners"" },
+    { ""from"": ""east"", ""output"": ""spawner"", ""to"": ""assault"", ""input"": ""spawners"" }
+  ],
+  ""start"": [ ""assault"" ]
+}", () =>
+            {
+                foreach (string pool in new[] { "EnemySoldier_A", "EnemySoldier_B" })
+                {
+                    J09World.HumanPrefab(pool);
+                }
+                J31Artillery.RiflePrefab();
+                new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
+                new GameObject("SpawnNorth").AddComponent<ActorSpawner>().transform.position = new Vector3(0, 0, 200);
+                new GameObject("SpawnEast").AddComponent<ActorSpawner>().transform.position = new Vector3(200, 0, 0);
+                ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
+                PlayerLoop.SetField(cover, "autoOwner", 2);
+                cover.transform.SetParent(GameObject.Find("Buildings").transform);
+            });
+            List<ActorHuman> attackers = PlayersManager.GetPlayerAgent<PlayerEnemy>(1).Actors.GetAllActors().OfType<ActorHuman>().ToList();
+            Assert.Equal(1, attacks);
+            Assert.Equal(2, attackers.Count(a => a.transform.position.z > 150));
+            Assert.Equal(2, attackers.Count(a => a.transform.position.x > 150));
+        }
+
         [Fact]
         public void A_gas_attack_fires_gas_shells_whose_fog_wounds_the_soldiers_in_it_and_then_ends()
         {

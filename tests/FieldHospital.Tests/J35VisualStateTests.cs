@@ -194,6 +194,29 @@ namespace FieldHospital.Tests
             Assert.Equal(BuildingDamageState.Normal, room.DamageState);
         }
 
+        // J29: a level graph (a tutorial step) outlines the ward its FindBuildingNode finds, in the colour the graph gives.
+        [Fact]
+        public void A_level_graph_outlines_the_building_it_finds()
+        {
+            J03Level.Host("Test_Outline", @"{
+  ""nodes"": [
+    { ""type"": ""FieldHospital.FindBuildingNode"", ""name"": ""ward"", ""values"": [ { ""key"": ""building"", ""value"": ""hospital_surgical_ward"" } ] },
+    { ""type"": ""FSM.OnTimeNode"", ""name"": ""later"", ""values"": [ { ""key"": ""time"", ""value"": ""2"" } ] },
+    { ""type"": ""FieldHospital.ToggleBuildingOutlineNode"", ""name"": ""outline"", ""values"": [ { ""key"": ""state"", ""value"": ""true"" }, { ""key"": ""color"", ""value"": ""1,0,0,1"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""later"", ""output"": ""out"", ""to"": ""outline"", ""input"": ""in"" },
+    { ""from"": ""ward"", ""output"": ""output"", ""to"": ""outline"", ""input"": ""building"" }
+  ],
+  ""start"": [ ""later"" ]
+}");
+            EPOOutline.Outlinable outline = GameObject.Find("hospital_surgical_ward").GetComponentInChildren<EPOOutline.Outlinable>(true);
+            Assert.False(outline.enabled);
+            PlayerLoop.RunSeconds(3f);
+            Assert.True(outline.enabled);
+            Assert.Equal(Color.red, outline.OutlineParameters.Color);
+        }
+
         [Fact]
         public void A_gas_flag_thickens_the_gas_fog_and_starts_half_its_clouds_and_clearing_the_flag_stops_them()
         {

@@ -175,7 +175,7 @@ namespace FSM
             return value is Color c ? c : _data.GetColor(input);
         }
 
-        // Several links into one port come as a List<object>, one entry per link.
+        // Several links into one port come as a List<object>, one entry per link (a List<string> when all are strings).
         public object GetLinkedObject(string input)
         {
             if (TryGetCached(input, out object cached))
@@ -194,6 +194,10 @@ namespace FSM
             for (int i = 0; i < links.Count; i++)
             {
                 all.Add(links[i].Key.ReadOutput().GetObject(links[i].Value));
+            }
+            if (all.TrueForAll(value => value is string))
+            {
+                return all.ConvertAll(value => (string)value);
             }
             return all;
         }

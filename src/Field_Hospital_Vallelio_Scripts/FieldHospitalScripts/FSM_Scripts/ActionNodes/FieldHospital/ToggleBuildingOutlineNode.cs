@@ -26,7 +26,7 @@ namespace FieldHospital
         public override void Begin()
         {
             base.Begin();
-            var actorBuilding = GetLinkedObject("building") as ActorBuilding;
+            var actorBuilding = GetLinkedObject("building") as ActorBuilding ?? (GetLinkedObject("building") as BuildingRoom)?.Building;
             bool state = GetLinkedFlag("state");
             Color color = GetLinkedColor("color");
             if (actorBuilding)
