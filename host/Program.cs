@@ -266,7 +266,7 @@ namespace FieldHospitalHost
                 PlayerLoop.SetField(room, "buildingID", id);
                 // Its slots (four for staff, four for patients where it takes patients) and its door in front.
                 int workers = id == "staff_lodging" ? 8 : 4;
-                int patients = id == "admission_tent" || id == "hospital_surgical_ward" ? 4 : 0;
+                int patients = id == "admission_tent" || id == "hospital_surgical_ward" || id == "train_station" ? 4 : 0;
                 HolderSlot[] slots = new HolderSlot[workers + patients];
                 for (int i = 0; i < slots.Length; i++)
                 {
@@ -280,6 +280,7 @@ namespace FieldHospitalHost
                 building.transform.position = new Vector3(20f * sceneID - 100f, 0f, 20f);
             }
             buildings.SetActive(true);
+            Trains(buildings.transform.Find("train_station").GetComponent<ActorBuilding>());
             // The rooms a fresh chapter starts built: a room with tier upgrades in the data starts unbuilt (tier -1) and only a
             // chapter save (BuildingGameSaveContainer) or the debug console sets its tier; Chapter_1 has no save, so the host
             // stands in for it once the level is initialized.
@@ -398,6 +399,62 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(weather, "maxDuration", 360);
             PlayerLoop.SetField(weather, "checkInterval", 60);
             time.SetActive(true);
+        }
+
+        // The level's train controller with its home and front tracks and its locomotive and wagon pools, unloading at "station"
+        // (the scene holds the station's holder, set before the level enables its buildings).
+        public static TrainController Trains(ActorBuilding station)
+        {
+            foreach (string pool in new[] { "TRN_Locomotive", "TRN_Wagon" })
+            {
+                GameObject prefab = new GameObject(pool);
+                prefab.SetActive(false);
+                new GameObject("Attachment").transform.SetParent(prefab.transform);
+                prefab.AddComponent<ActorHolder>();
+                for (int i = 0; i < 4; i++)
+                {
+                    GameObject slot = new GameObject("CargoSlot" + i);
+                    slot.transform.SetParent(prefab.transform);
+                    PlayerLoop.SetField(slot.AddComponent<HolderSlot>(), "type", SlotType.Special);
+                }
+                TrainCart cart = prefab.AddComponent<TrainCart>();
+                PlayerLoop.SetField(cart, "previousCartAttachment", prefab.transform.GetChild(0));
+                PlayerLoop.SetField(cart, "wagonsCount", new Vector2Int(2, 2));
+                ObjectPool.RegisterPrefab(pool, prefab);
+            }
+            GameObject go = new GameObject("TrainController");
+            go.SetActive(false);
+            TrainController trains = go.AddComponent<TrainController>();
+            PlayerLoop.SetField(trains, "tracksHome", Tracks("Home", 0f));
+            PlayerLoop.SetField(trains, "tracksFront", Tracks("Front", 30f));
+            foreach (string field in new[] { "personnelLocomotivePool", "resourceLocomotivePool" })
+                PlayerLoop.SetField(trains, field, "TRN_Locomotive");
+            foreach (string field in new[] { "personnelWagonPool", "resourceWagonPool" })
+                PlayerLoop.SetField(trains, field, "TRN_Wagon");
+            PlayerLoop.SetField(trains, "resourcesDeposit", station);
+            PlayerLoop.SetField(trains, "woundedHolder", station.GetComponent<ActorHolder>());
+            PlayerLoop.SetField(trains, "personelHolder", station.GetComponent<ActorHolder>());
+            PlayerLoop.SetField(trains, "trainMaxSpeed", 20f);
+            PlayerLoop.SetField(trains, "trainAcceleration", 5f);
+            PlayerLoop.SetField(trains, "trainDecceleration", 5f);
+            go.SetActive(true);
+            return trains;
+        }
+
+        // A track of the scene: a straight spline through the station and the point where trains rest.
+        private static TrainController.TrainTracks Tracks(string name, float z)
+        {
+            GameObject splineGo = new GameObject("Tracks" + name);
+            BezierSpline4Point spline = splineGo.AddComponent<BezierSpline4Point>();
+            BezierSpline4Point.BezierPart part = new BezierSpline4Point.BezierPart
+            {
+                start = new Vector4(-300f, 0f, z, 0f), startTangent = new Vector3(-100f, 0f, z),
+                endTangent = new Vector3(100f, 0f, z), end = new Vector4(300f, 0f, z, 0f),
+            };
+            PlayerLoop.SetField(spline, "parts", new[] { part });
+            GameObject rest = new GameObject("Rest" + name);
+            rest.transform.position = new Vector3(0f, 0f, z);
+            return new TrainController.TrainTracks { spline = spline, restPoint = rest.transform };
         }
 
         // A player's house volume: the area of the level its people work in.

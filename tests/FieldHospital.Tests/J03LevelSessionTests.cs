@@ -78,6 +78,7 @@ namespace FieldHospital.Tests
             }
             // The buildings stay off until the level enables them.
             buildings.SetActive(true);
+            Program.Trains(buildings.transform.Find("train_station").GetComponent<ActorBuilding>());
             foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
             {
                 GameObject eventObject = new GameObject(marker);

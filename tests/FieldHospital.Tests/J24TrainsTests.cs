@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using FSM;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -24,56 +25,8 @@ namespace FieldHospital.Tests
             _level.StandardBuildings();
             _level.Building("warehouse", BehaviourType.Warehouse);
             ActorBuilding station = _level.Building("train_station", BehaviourType.TrainStation, false, null, SlotType.Patient, SlotType.Patient, SlotType.Worker, SlotType.Worker);
-            foreach (string pool in new[] { "TRN_Locomotive", "TRN_Wagon" })
-            {
-                GameObject prefab = new GameObject(pool);
-                prefab.SetActive(false);
-                new GameObject("Attachment").transform.SetParent(prefab.transform);
-                prefab.AddComponent<ActorHolder>();
-                for (int i = 0; i < 4; i++)
-                {
-                    GameObject slot = new GameObject("CargoSlot" + i);
-                    slot.transform.SetParent(prefab.transform);
-                    PlayerLoop.SetField(slot.AddComponent<HolderSlot>(), "type", SlotType.Special);
-                }
-                TrainCart cart = prefab.AddComponent<TrainCart>();
-                PlayerLoop.SetField(cart, "previousCartAttachment", prefab.transform.GetChild(0));
-                PlayerLoop.SetField(cart, "wagonsCount", new Vector2Int(2, 2));
-                ObjectPool.RegisterPrefab(pool, prefab);
-            }
             J21to25Level.Prefabs("engineer_t1");
-            GameObject go = new GameObject("TrainController");
-            go.SetActive(false);
-            _trains = go.AddComponent<TrainController>();
-            PlayerLoop.SetField(_trains, "tracksHome", Tracks("Home", 0f));
-            PlayerLoop.SetField(_trains, "tracksFront", Tracks("Front", 30f));
-            foreach (string field in new[] { "personnelLocomotivePool", "resourceLocomotivePool" })
-                PlayerLoop.SetField(_trains, field, "TRN_Locomotive");
-            foreach (string field in new[] { "personnelWagonPool", "resourceWagonPool" })
-                PlayerLoop.SetField(_trains, field, "TRN_Wagon");
-            PlayerLoop.SetField(_trains, "resourcesDeposit", station);
-            PlayerLoop.SetField(_trains, "woundedHolder", station.Holder);
-            PlayerLoop.SetField(_trains, "personelHolder", station.Holder);
-            PlayerLoop.SetField(_trains, "trainMaxSpeed", 20f);
-            PlayerLoop.SetField(_trains, "trainAcceleration", 5f);
-            PlayerLoop.SetField(_trains, "trainDecceleration", 5f);
-            go.SetActive(true);
-        }
-
-        // A track of the scene: a straight spline through the station and the point where trains rest.
-        private static TrainController.TrainTracks Tracks(string name, float z)
-        {
-            GameObject splineGo = new GameObject("Tracks" + name);
-            BezierSpline4Point spline = splineGo.AddComponent<BezierSpline4Point>();
-            BezierSpline4Point.BezierPart part = new BezierSpline4Point.BezierPart
-            {
-                start = new Vector4(-300f, 0f, z, 0f), startTangent = new Vector3(-100f, 0f, z),
-                endTangent = new Vector3(100f, 0f, z), end = new Vector4(300f, 0f, z, 0f),
-            };
-            PlayerLoop.SetField(spline, "parts", new[] { part });
-            GameObject rest = new GameObject("Rest" + name);
-            rest.transform.position = new Vector3(0f, 0f, z);
-            return new TrainController.TrainTracks { spline = spline, restPoint = rest.transform };
+            _trains = Program.Trains(station);
         }
 
         public void Dispose() { _level.Dispose(); }
@@ -225,11 +178,37 @@ namespace FieldHospital.Tests
             while (DayTimeController.FullDate < arrival + 120 && !(arrived.Count == 2 && arrived.TrueForAll(w => w.ActorContaining == admission)))
             {
                 RunMinutes(5);
-                _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " " + string.Join("; ", arrived.ConvertAll(w => w.name + " in " + w.ActorContaining?.name + " " + w.CurrentBehaviour?.Type)) + "; medic " + medic.CurrentBehaviour?.Type + " in " + medic.ActorContaining?.name + " energy " + medic.EnergyPercentage);
+            _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " " + string.Join("; ", arrived.ConvertAll(w => w.name + " in " + w.ActorContaining?.name + " " + w.CurrentBehaviour?.Type)) + "; medic " + medic.CurrentBehaviour?.Type + " in " + medic.ActorContaining?.name + " energy " + medic.EnergyPercentage);
             }
             Assert.Equal(2, arrived.Count);
             Assert.All(arrived, w => Assert.Same(admission, w.ActorContaining));
             Assert.All(arrived, w => Assert.Equal(1f, w.GetParam("wound_identified")));
+        }
+
+        // J13: the host's first chapter calls a train of wounded by its graph; the train brings them at its time and the
+        // station's porters and the hospital's medics carry them to admission.
+        [Fact]
+        public void The_chapter_graph_calls_a_train_whose_wounded_are_carried_to_admission()
+        {
+            var arrived = new List<ActorHuman>();
+            Events.Gameplay.Train.OnWoundedActorCome += (actor, track) => arrived.Add((ActorHuman)actor);
+            J03Level.Host();
+            ActorBuilding admission = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.FindBuilding("admission_tent");
+            int arrival = TrainController.GetNextArrivalTime(0, true);
+            Assert.True(arrival > DayTimeController.FullDate);
+            GameSpeedManager.TimePreset = GameSpeedManager.Preset.FASTEST;
+            while (DayTimeController.FullDate < arrival - 1)
+            {
+                PlayerLoop.Frame(1f / 3f);
+            }
+            Assert.Empty(arrived);
+            while (DayTimeController.FullDate < arrival + 300 && !(arrived.Count == 2 && arrived.TrueForAll(w => w.ActorContaining == admission)))
+            {
+                PlayerLoop.Frame(1f / 3f);
+            }
+            _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " " + string.Join("; ", arrived.ConvertAll(w => w.name + " in " + w.ActorContaining?.name + " " + w.CurrentBehaviour?.Type)));
+            Assert.Equal(2, arrived.Count);
+            Assert.All(arrived, w => Assert.Same(admission, w.ActorContaining));
         }
 
         // The train station screen as the HUD prefab holds it: the schedule tab and the staff shop tab with its nurses' element.
