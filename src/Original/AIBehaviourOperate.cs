@@ -130,10 +130,10 @@ namespace FieldHospital
                 progress = 0;
                 awaitingEmergencyReaction = false;
 
-                // The 2D and governing screens stamp the amputation as "operation_amputation"; the operation reads "to_be_disabled".
+                // The 2D and governing screens stamp the amputation (disability 1) as "operation_amputation"; the operation reads "to_be_disabled".
                 if (Patient.GetParam("operation_amputation") > 0 && (int)Patient.GetParam("to_be_disabled") == 0)
                 {
-                    Patient.SetParamModifier("to_be_disabled", (GameData.Injuries[Injury.StateID].type == "chemical" ? 2 : 1) + 0.1f);
+                    Patient.SetParamModifier("to_be_disabled", 1.1f);
                 }
 
                 PlayerHuman playerAgent = PlayersManager.GetPlayerAgent(0) as PlayerHuman;

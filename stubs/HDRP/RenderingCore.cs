@@ -93,16 +93,13 @@ namespace UnityEngine.Rendering
 
     public static class RTHandles
     {
-        // Reference size the scaled handles are measured against (the screen).
-        public static int maxWidth = 1920;
-        public static int maxHeight = 1080;
-
         public static RTHandleProperties rtHandleProperties => new RTHandleProperties { rtHandleScale = new Vector4(1f, 1f, 1f, 1f) };
 
         public static RTHandle Alloc(Vector2 scaleFactor, int slices = 1, TextureDimension dimension = TextureDimension.Tex2D, GraphicsFormat colorFormat = GraphicsFormat.R8G8B8A8_UNorm, bool useDynamicScale = false, string name = "")
         {
-            int width = Mathf.Max(1, Mathf.RoundToInt(maxWidth * scaleFactor.x));
-            int height = Mathf.Max(1, Mathf.RoundToInt(maxHeight * scaleFactor.y));
+            // A scaled handle is measured against the screen.
+            int width = Mathf.Max(1, Mathf.RoundToInt(Screen.width * scaleFactor.x));
+            int height = Mathf.Max(1, Mathf.RoundToInt(Screen.height * scaleFactor.y));
             RenderTexture rt = new RenderTexture(width, height, 0);
             rt.name = name;
             return new RTHandle { m_RT = rt };

@@ -144,15 +144,9 @@ namespace UnityEngine.Rendering
     [Serializable]
     public class ColorParameter : VolumeParameter<Color>
     {
-        public bool hdr;
-        public bool showAlpha = true;
-        public bool showEyeDropper = true;
-
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState)
+        // The flags only tell the inspector how to show the colour.
+        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper) : base(value)
         {
-            this.hdr = hdr;
-            this.showAlpha = showAlpha;
-            this.showEyeDropper = showEyeDropper;
         }
 
         public override void Interp(Color from, Color to, float t)

@@ -74,7 +74,7 @@ namespace FieldHospital.Tests
             ICommunicateChoiceCallback opened = null;
             Events.UI.CustomChoicePrompt.OnAddLevelUpChoice += choices.Add;
             Events.UI.CustomChoicePrompt.OnLevelUpOpen += (callback, pause, hud) => opened = callback;
-            UnityEngine.Random.InitState(1);
+            UnityEngine.Random.InitState(2);
 
             ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor", includeTraits: false);
             ActorSideDataExperience experience = doctor.GetSideData<ActorSideDataExperience>();

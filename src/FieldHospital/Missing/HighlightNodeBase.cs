@@ -8,7 +8,10 @@ namespace FieldHospital
     // A tutorial step that highlights something and waits: "onSelect" fires when the player selects it, the flow goes on once the player acts on it.
     public abstract class HighlightNodeBase : ActionNode, IEventNode
     {
-        protected HighlightNodeBase(NodeData data) : base(data) { }
+        protected HighlightNodeBase(NodeData data)
+            : base(data)
+        {
+        }
 
         protected abstract EventBase evSelect { get; }
         protected abstract EventBase evAction { get; }
@@ -63,7 +66,10 @@ namespace FieldHospital
             End();
         }
 
-        public void OnGameSave() { } // the highlight is set up again from the game's state on load
+        // The highlight is set up again from the game's state on load.
+        public void OnGameSave()
+        {
+        }
 
         public void OnGameLoaded()
         {
@@ -74,6 +80,9 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> OutConnectors => new() { new("onSelect", typeof(Action)) };
+        private static List<KeyValuePair<string, Type>> OutConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("onSelect", typeof(Action))
+        };
     }
 }

@@ -237,141 +237,91 @@ namespace FieldHospital
         }
     }
 
-    public class PlayerEnemy : PlayerGameAgent
+    // A player that one controller of its own runs.
+    public abstract class PlayerControlledAgent<T, TController> : PlayerGameAgent where T : PlayerAgent where TController : PlayerController<T>
     {
-        public PlayerEnemyController EnemyController { get; private set; }
+        protected TController Controller { get; private set; }
+
+        protected abstract TController CreateController();
+
+        protected abstract void TickController();
 
         public override void Initialize(string name, int id, Color playerColor)
         {
             base.Initialize(name, id, playerColor);
-            EnemyController = new PlayerEnemyController(this);
-            EnemyController.Initialize();
+            Controller = CreateController();
+            Controller.Initialize();
         }
+
+        protected override void EnableAllControllers()
+        {
+            base.EnableAllControllers();
+            Controller.Enable();
+        }
+
+        protected override void DisableAllControllers()
+        {
+            base.DisableAllControllers();
+            Controller.Disable();
+        }
+
+        protected override void OnUpdate()
+        {
+            base.OnUpdate();
+            if (Controller != null && Controller.Enabled)
+            {
+                TickController();
+            }
+        }
+
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            Controller?.Dispose();
+        }
+    }
+
+    public class PlayerEnemy : PlayerControlledAgent<PlayerEnemy, PlayerEnemyController>
+    {
+        public PlayerEnemyController EnemyController => Controller;
+
+        protected override PlayerEnemyController CreateController() => new PlayerEnemyController(this);
+
+        protected override void TickController() => Controller.Tick();
 
         public override void GetCustomDataForSerialization(Dictionary<string, string> buffor)
         {
-            EnemyController.GetCustomDataForSerialization(buffor);
+            Controller.GetCustomDataForSerialization(buffor);
         }
 
         public override void ApplyCustomDataForSerialization(Dictionary<string, string> buffor)
         {
-            EnemyController.ApplyCustomDataForSerialization(buffor);
-        }
-
-        protected override void EnableAllControllers()
-        {
-            base.EnableAllControllers();
-            EnemyController.Enable();
-        }
-
-        protected override void DisableAllControllers()
-        {
-            base.DisableAllControllers();
-            EnemyController.Disable();
-        }
-
-        protected override void OnUpdate()
-        {
-            base.OnUpdate();
-            if (EnemyController != null && EnemyController.Enabled)
-            {
-                EnemyController.Tick();
-            }
-        }
-
-        protected override void OnDestroy()
-        {
-            base.OnDestroy();
-            EnemyController?.Dispose();
+            Controller.ApplyCustomDataForSerialization(buffor);
         }
     }
 
-    public class PlayerDummy : PlayerGameAgent
+    public class PlayerDummy : PlayerControlledAgent<PlayerDummy, PlayerDummyController>
     {
-        private PlayerDummyController _controller;
+        protected override PlayerDummyController CreateController() => new PlayerDummyController(this);
 
-        public override void Initialize(string name, int id, Color playerColor)
-        {
-            base.Initialize(name, id, playerColor);
-            _controller = new PlayerDummyController(this);
-            _controller.Initialize();
-        }
-
-        protected override void EnableAllControllers()
-        {
-            base.EnableAllControllers();
-            _controller.Enable();
-        }
-
-        protected override void DisableAllControllers()
-        {
-            base.DisableAllControllers();
-            _controller.Disable();
-        }
-
-        protected override void OnUpdate()
-        {
-            base.OnUpdate();
-            if (_controller != null && _controller.Enabled)
-            {
-                _controller.Tick();
-            }
-        }
-
-        protected override void OnDestroy()
-        {
-            base.OnDestroy();
-            _controller?.Dispose();
-        }
+        protected override void TickController() => Controller.Tick();
     }
 
     // The main menu's player: placed in the menu scene, it registers itself and keeps a few medics busy.
-    public class PlayerMenuDummy : PlayerGameAgent
+    public class PlayerMenuDummy : PlayerControlledAgent<PlayerMenuDummy, PlayerDummyMedicsController>
     {
         [SerializeField] private int medicsCount = 5;
 
-        private PlayerDummyMedicsController _controller;
+        protected override PlayerDummyMedicsController CreateController() => new PlayerDummyMedicsController(this);
 
-        public override void Initialize(string name, int id, Color playerColor)
-        {
-            base.Initialize(name, id, playerColor);
-            _controller = new PlayerDummyMedicsController(this);
-            _controller.Initialize();
-        }
+        protected override void TickController() => Controller.Tick();
 
         private void Start()
         {
             Initialize(name, PlayersManager.PlayersCount, Color.white);
             PlayersManager.AddPlayer(this);
             InitializeControllers();
-            _controller.InitializeMedics(medicsCount);
-        }
-
-        protected override void EnableAllControllers()
-        {
-            base.EnableAllControllers();
-            _controller.Enable();
-        }
-
-        protected override void DisableAllControllers()
-        {
-            base.DisableAllControllers();
-            _controller.Disable();
-        }
-
-        protected override void OnUpdate()
-        {
-            base.OnUpdate();
-            if (_controller != null && _controller.Enabled)
-            {
-                _controller.Tick();
-            }
-        }
-
-        protected override void OnDestroy()
-        {
-            base.OnDestroy();
-            _controller?.Dispose();
+            Controller.InitializeMedics(medicsCount);
         }
     }
 }

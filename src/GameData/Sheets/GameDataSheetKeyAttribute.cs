@@ -6,14 +6,8 @@ namespace Base
     [AttributeUsage(AttributeTargets.Field)]
     public class GameDataSheetKeyAttribute : Attribute
     {
-        public string Sheet { get; }
-
-        public string[] Filter { get; }
-
         public GameDataSheetKeyAttribute(string sheet, params string[] filter)
         {
-            Sheet = sheet;
-            Filter = filter;
         }
     }
 }

@@ -1,60 +1,30 @@
-// Stand-in for UnityEngine (Unity engine core): Random, a seedable xorshift128 generator.
-using System;
-
+// Stand-in for UnityEngine (Unity engine core): Random, seedable and repeatable, over .NET's own generator.
 namespace UnityEngine
 {
     public static class Random
     {
-        [Serializable]
+        // The generator in use: InitState starts a new one, so a state taken before goes on where it stopped once set back.
         public struct State
         {
-            internal uint s0;
-            internal uint s1;
-            internal uint s2;
-            internal uint s3;
+            internal System.Random generator;
         }
 
-        private static State s_State = Seeded(Environment.TickCount);
+        private static System.Random s_Generator = new System.Random();
 
         public static State state
         {
-            get { return s_State; }
-            set { s_State = value; }
+            get { return new State { generator = s_Generator }; }
+            set { s_Generator = value.generator; }
         }
 
         public static void InitState(int seed)
         {
-            s_State = Seeded(seed);
+            s_Generator = new System.Random(seed);
         }
 
-        private static State Seeded(int seed)
-        {
-            State s = new State();
-            s.s0 = (uint)seed;
-            s.s1 = s.s0 * 1812433253u + 1u;
-            s.s2 = s.s1 * 1812433253u + 1u;
-            s.s3 = s.s2 * 1812433253u + 1u;
-            if ((s.s0 | s.s1 | s.s2 | s.s3) == 0u)
-            {
-                s.s3 = 1u;
-            }
-            return s;
-        }
-
-        private static uint Next()
-        {
-            uint t = s_State.s0 ^ (s_State.s0 << 11);
-            s_State.s0 = s_State.s1;
-            s_State.s1 = s_State.s2;
-            s_State.s2 = s_State.s3;
-            s_State.s3 = s_State.s3 ^ (s_State.s3 >> 19) ^ t ^ (t >> 8);
-            return s_State.s3;
-        }
-
-        // In [0, 1], both ends included.
         public static float value
         {
-            get { return (Next() & 0x7FFFFFu) / (float)0x7FFFFFu; }
+            get { return (float)s_Generator.NextDouble(); }
         }
 
         public static float Range(float minInclusive, float maxInclusive)
@@ -68,7 +38,7 @@ namespace UnityEngine
             {
                 return minInclusive;
             }
-            return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
+            return s_Generator.Next(minInclusive, maxExclusive);
         }
 
         public static Vector2 insideUnitCircle

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.AI (Unity navigation module): the whole ground is walkable; agents move straight to their destination at their speed each frame.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.AI
@@ -56,11 +55,8 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
-        public float stoppingDistance { get; set; }
         public float radius { get; set; } = 0.5f;
         public int areaMask { get; set; } = -1;
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
 
@@ -101,24 +97,18 @@ namespace UnityEngine.AI
             Vector3 offset = m_Destination - position;
             float distance = offset.magnitude;
             float step = speed * Time.deltaTime;
-            if (distance <= Math.Max(stoppingDistance, 1e-4f) || step >= distance)
+            if (distance <= 1e-4f || step >= distance)
             {
-                if (updatePosition)
-                {
-                    transform.position = distance <= stoppingDistance ? position : m_Destination;
-                }
+                transform.position = m_Destination;
                 velocity = Vector3.zero;
                 m_HasPath = false;
                 return;
             }
             Vector3 direction = offset / distance;
             velocity = direction * speed;
-            if (updatePosition)
-            {
-                transform.position = position + direction * step;
-            }
+            transform.position = position + direction * step;
             Vector3 flat = new Vector3(direction.x, 0f, direction.z);
-            if (updateRotation && flat.sqrMagnitude > 1e-6f)
+            if (flat.sqrMagnitude > 1e-6f)
             {
                 transform.rotation = Quaternion.LookRotation(flat);
             }

@@ -480,14 +480,12 @@ namespace UnityEngine
             }
             fontSize = other.fontSize;
             alignment = other.alignment;
-            wordWrap = other.wordWrap;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
         }
 
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool wordWrap { get; set; }
     }
 
     public sealed class GUISkin : Object

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity engine core): Rect, RectOffset, Bounds, Plane, Ray, LayerMask and Resolution values.
+// Stand-in for UnityEngine (Unity engine core): Rect, RectOffset, Bounds, Plane, Ray and LayerMask values.
 using System;
 using System.Collections.Generic;
 
@@ -347,14 +347,5 @@ namespace UnityEngine
 
         public int left { get; set; }
         public int top { get; set; }
-    }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
     }
 }

@@ -45,8 +45,6 @@ namespace UnityEngine.Video
         public VideoRenderMode renderMode { get; set; }
         public float targetCameraAlpha { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
-        public bool isLooping { get; set; }
-        public float playbackSpeed { get; set; } = 1f;
         public double time { get; set; }
         public bool isPrepared { get; private set; }
         public bool isPaused { get; private set; }
@@ -132,7 +130,7 @@ namespace UnityEngine.Video
             Reset();
         }
 
-        // Preparing takes a frame; a playing clip ends (or loops) once its length has run.
+        // Preparing takes a frame; a playing clip ends once its length has run.
         private void Update()
         {
             if (m_Preparing)
@@ -145,18 +143,11 @@ namespace UnityEngine.Video
             {
                 return;
             }
-            time += Time.unscaledDeltaTime * playbackSpeed;
+            time += Time.unscaledDeltaTime;
             if (time >= length)
             {
-                if (isLooping)
-                {
-                    time = length > 0.0 ? time % length : 0.0;
-                }
-                else
-                {
-                    time = length;
-                    m_Playing = false;
-                }
+                time = length;
+                m_Playing = false;
             }
         }
     }
@@ -170,18 +161,10 @@ namespace UnityEngine.Playables
         Playing = 1
     }
 
-    public enum DirectorWrapMode
-    {
-        Hold = 0,
-        Loop = 1,
-        None = 2
-    }
-
     public class PlayableDirector : Behaviour
     {
         public PlayState state { get; private set; }
         public bool playOnAwake { get; set; } = true;
-        public DirectorWrapMode extrapolationMode { get; set; } = DirectorWrapMode.None;
         public double time { get; set; }
 
         // Unity reads it from the timeline asset; here it is set by whoever builds the director.
@@ -213,19 +196,7 @@ namespace UnityEngine.Playables
                 return;
             }
             time += Time.deltaTime;
-            if (time < duration)
-            {
-                return;
-            }
-            if (extrapolationMode == DirectorWrapMode.Loop && duration > 0.0)
-            {
-                time %= duration;
-            }
-            else if (extrapolationMode == DirectorWrapMode.Hold)
-            {
-                time = duration;
-            }
-            else
+            if (time >= duration)
             {
                 Stop();
             }

@@ -282,8 +282,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
-        public static bool queriesHitTriggers { get; set; } = true;
-
         private static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
             List<RaycastHit> hits = new List<RaycastHit>();
@@ -291,7 +289,8 @@ namespace UnityEngine
             {
                 return hits;
             }
-            bool triggers = query == QueryTriggerInteraction.Collide || query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            // The global setting, as Unity's default, hits triggers.
+            bool triggers = query != QueryTriggerInteraction.Ignore;
             foreach (Collider collider in Object.FindObjectsOfType<Collider>())
             {
                 if (!collider.enabled || collider.isTrigger && !triggers || (layerMask & (1 << collider.gameObject.layer)) == 0)

@@ -333,16 +333,9 @@ namespace UnityEngine
         {
         }
 
-        public int updateCount { get; private set; }
-
+        // Nothing is drawn: an update has nothing to render.
         public void Update()
         {
-            Update(1);
-        }
-
-        public void Update(int count)
-        {
-            updateCount += count;
         }
     }
 

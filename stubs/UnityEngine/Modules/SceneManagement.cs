@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement (Unity scene manager) and AsyncOperation: scenes are built by code the host registers; loading destroys the previous scene's objects and fires the events.
+// Stand-in for UnityEngine.SceneManagement (Unity scene manager) and AsyncOperation: scenes are built by code the host registers; loading destroys the previous scene's objects.
 using System;
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
@@ -25,13 +25,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode
-    {
-        Single = 0,
-        Additive = 1
-    }
-
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal int m_Handle;
 
@@ -40,9 +34,6 @@ namespace UnityEngine.SceneManagement
             m_Handle = handle;
         }
         public string name => SceneManager.Info(this)?.name;
-        public bool Equals(Scene other) => m_Handle == other.m_Handle;
-        public override bool Equals(object other) => other is Scene s && Equals(s);
-        public override int GetHashCode() => m_Handle;
     }
 
     public static class SceneManager
@@ -52,29 +43,20 @@ namespace UnityEngine.SceneManagement
             public int handle;
             public string name;
             public Action build;
-            public bool loaded;
-            public readonly List<GameObject> roots = new List<GameObject>();
         }
 
         private sealed class Pending
         {
             public SceneInfo scene;
-            public LoadSceneMode mode;
-            public bool unload;
             public AsyncOperation operation;
             public int steps;
         }
 
         private static readonly List<SceneInfo> Registered = new List<SceneInfo>();
-        private static readonly List<SceneInfo> Loaded = new List<SceneInfo>();
         private static readonly List<Pending> Queue = new List<Pending>();
         private static SceneInfo active;
         private static int nextHandle;
         private static GameObject runner;
-
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         internal static void Register(string sceneName, Action build)
         {
@@ -103,30 +85,6 @@ namespace UnityEngine.SceneManagement
             return active != null && active.handle == scene.m_Handle ? active : null;
         }
 
-        // The objects of the running scene not listed under another loaded scene, nor kept by DontDestroyOnLoad.
-        internal static List<GameObject> RootsOf(Scene scene)
-        {
-            List<GameObject> result = new List<GameObject>();
-            SceneInfo info = Info(scene);
-            if (info == null || !info.loaded)
-            {
-                return result;
-            }
-            foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
-            {
-                if (go.m_DontDestroyOnLoad || go == runner)
-                {
-                    continue;
-                }
-                SceneInfo owner = Loaded.Find(s => s.roots.Contains(go));
-                if (owner == info || owner == null && info == Active)
-                {
-                    result.Add(go);
-                }
-            }
-            return result;
-        }
-
         private static SceneInfo Active
         {
             get
@@ -139,8 +97,7 @@ namespace UnityEngine.SceneManagement
                 if (active == null)
                 {
                     // Before any scene is loaded the objects the host builds live in an untitled scene.
-                    active = new SceneInfo { handle = ++nextHandle, name = string.Empty, loaded = true };
-                    Loaded.Add(active);
+                    active = new SceneInfo { handle = ++nextHandle, name = string.Empty };
                 }
                 return active;
             }
@@ -159,15 +116,11 @@ namespace UnityEngine.SceneManagement
         }
 
         // As in Unity, a scene asked for with LoadScene is loaded during the next frame.
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName) => Enqueue(Find(sceneName), 1);
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Enqueue(Find(sceneName), mode, false, 1);
+        public static AsyncOperation LoadSceneAsync(string sceneName) => Enqueue(Find(sceneName), 0);
 
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Enqueue(Find(sceneName), mode, false, 0);
-
-        private static AsyncOperation Enqueue(SceneInfo scene, LoadSceneMode mode, bool unload, int steps)
+        private static AsyncOperation Enqueue(SceneInfo scene, int steps)
         {
             if (scene == null)
             {
@@ -178,7 +131,7 @@ namespace UnityEngine.SceneManagement
                 runner = ModuleRunner.Ensure();
             }
             AsyncOperation operation = new AsyncOperation();
-            Queue.Add(new Pending { scene = scene, mode = mode, unload = unload, operation = operation, steps = steps });
+            Queue.Add(new Pending { scene = scene, operation = operation, steps = steps });
             return operation;
         }
 
@@ -194,76 +147,26 @@ namespace UnityEngine.SceneManagement
                     p.operation.progress = 0.9f;
                     return;
                 }
-                if (!p.unload && !p.operation.allowSceneActivation)
+                if (!p.operation.allowSceneActivation)
                 {
                     return;
                 }
                 Queue.RemoveAt(0);
-                if (p.unload)
-                {
-                    Unload(p.scene);
-                }
-                else
-                {
-                    Load(p.scene, p.mode);
-                }
+                Load(p.scene);
                 p.operation.Complete();
             }
         }
 
-        private static void Unload(SceneInfo info)
+        private static void Load(SceneInfo info)
         {
-            foreach (GameObject go in RootsOf(new Scene(info.handle)))
+            foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
             {
-                Object.DestroyImmediate(go);
-            }
-            info.roots.Clear();
-            info.loaded = false;
-            Loaded.Remove(info);
-            if (active == info)
-            {
-                SceneInfo old = info;
-                active = Loaded.Count > 0 ? Loaded[0] : null;
-                if (active != null)
+                if (!go.m_DontDestroyOnLoad && go != runner)
                 {
-                    activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(active.handle));
+                    Object.DestroyImmediate(go);
                 }
             }
-            sceneUnloaded?.Invoke(new Scene(info.handle));
-        }
-
-        private static void Load(SceneInfo info, LoadSceneMode mode)
-        {
-            SceneInfo old = Active;
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
-                {
-                    if (!go.m_DontDestroyOnLoad && go != runner)
-                    {
-                        Object.DestroyImmediate(go);
-                    }
-                }
-                foreach (SceneInfo s in Loaded.ToArray())
-                {
-                    s.roots.Clear();
-                    s.loaded = false;
-                    Loaded.Remove(s);
-                    sceneUnloaded?.Invoke(new Scene(s.handle));
-                }
-            }
-            else if (info.loaded)
-            {
-                Unload(info);
-            }
-            HashSet<GameObject> before = new HashSet<GameObject>(StandIn.PlayerLoop.SceneRoots());
-            info.loaded = true;
-            info.roots.Clear();
-            Loaded.Add(info);
-            if (mode == LoadSceneMode.Single)
-            {
-                active = info;
-            }
+            active = info;
             try
             {
                 info.build?.Invoke();
@@ -271,19 +174,6 @@ namespace UnityEngine.SceneManagement
             catch (Exception e)
             {
                 Debug.LogException(e);
-            }
-            foreach (GameObject go in StandIn.PlayerLoop.SceneRoots())
-            {
-                if (!before.Contains(go) && !go.m_DontDestroyOnLoad)
-                {
-                    info.roots.Add(go);
-                }
-            }
-            Scene scene = new Scene(info.handle);
-            sceneLoaded?.Invoke(scene, mode);
-            if (mode == LoadSceneMode.Single && old != info)
-            {
-                activeSceneChanged?.Invoke(new Scene(old.handle), scene);
             }
             if (!runtimeInitialized)
             {
@@ -320,12 +210,6 @@ namespace UnityEngine.SceneManagement
         private static void Reset()
         {
             Queue.Clear();
-            Loaded.Clear();
-            foreach (SceneInfo s in Registered)
-            {
-                s.loaded = false;
-                s.roots.Clear();
-            }
             active = null;
             runner = null;
             runtimeInitialized = false;

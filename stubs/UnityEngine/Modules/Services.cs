@@ -86,9 +86,6 @@ namespace UnityEngine
             }
         }
 
-        public static event Action quitting;
-        public static event Action<bool> focusChanged;
-
         public static void Quit()
         {
             if (StandIn.PlayerLoop.QuitRequested)
@@ -96,7 +93,6 @@ namespace UnityEngine
                 return;
             }
             StandIn.PlayerLoop.QuitRequested = true;
-            quitting?.Invoke();
             PlayerPrefs.SaveIfLoaded();
         }
 
@@ -107,7 +103,6 @@ namespace UnityEngine
                 return;
             }
             isFocused = focus;
-            focusChanged?.Invoke(focus);
             StandIn.PlayerLoop.SendToAll("OnApplicationFocus", focus);
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 namespace Base
 {
@@ -382,31 +381,16 @@ namespace Base
     [AttributeUsage(AttributeTargets.Field)]
     public class CustomVector2Attribute : PropertyAttribute
     {
-        public string Label { get; }
-
-        public string XLabel { get; }
-
-        public string YLabel { get; }
-
         public CustomVector2Attribute(string label, string xLabel, string yLabel)
         {
-            Label = label;
-            XLabel = xLabel;
-            YLabel = yLabel;
         }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public class OneLinePairAttribute : PropertyAttribute
     {
-        public string First { get; }
-
-        public string Second { get; }
-
         public OneLinePairAttribute(string first, string second)
         {
-            First = first;
-            Second = second;
         }
     }
 
@@ -418,29 +402,5 @@ namespace Base
     [AttributeUsage(AttributeTargets.Field)]
     public class NonEditableAttribute : PropertyAttribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class PlayerOwnerAttribute : PropertyAttribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class LevelToLoadAttribute : PropertyAttribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class InputMappingAttribute : PropertyAttribute
-    {
-        public string Map { get; }
-
-        public InputActionType[] Types { get; }
-
-        public InputMappingAttribute(string map, InputActionType[] types)
-        {
-            Map = map;
-            Types = types;
-        }
     }
 }

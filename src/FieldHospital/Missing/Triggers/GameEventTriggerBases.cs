@@ -125,6 +125,10 @@ namespace FieldHospital
             return Base.PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.CountActors(job, false, true, false);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("job", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("job", typeof(string))
+        };
     }
 }

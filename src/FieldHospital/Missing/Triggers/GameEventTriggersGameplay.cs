@@ -31,7 +31,11 @@ namespace FieldHospital
             ChangeProgress(1);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("mission", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("mission", typeof(string))
+        };
     }
 
     // Progress is the value of a meta param of the player.
@@ -64,7 +68,11 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("param", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("param", typeof(string))
+        };
     }
 
     // Counts game minutes since the trigger started.
@@ -88,7 +96,10 @@ namespace FieldHospital
             ChangeProgress(1);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int))
+        };
     }
 
     // Counts each time the clock reaches hour:minute.
@@ -120,7 +131,12 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("hour", typeof(int)), new("minute", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("hour", typeof(int)),
+            new KeyValuePair<string, Type>("minute", typeof(int))
+        };
     }
 
     // Counts actors (of a job, if given) entering a building of a type.
@@ -161,7 +177,12 @@ namespace FieldHospital
             ChangeProgress(1);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("building", typeof(string)), new("actor", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("building", typeof(string)),
+            new KeyValuePair<string, Type>("actor", typeof(string))
+        };
     }
 
     // Progress is the number of the player's actors of a job assigned to a building type.
@@ -205,14 +226,24 @@ namespace FieldHospital
             ForceProgress(CountAssigned());
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("building", typeof(string)), new("job", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("building", typeof(string)),
+            new KeyValuePair<string, Type>("job", typeof(string))
+        };
     }
 
     public class GameEventTriggerUnitCountAssignedEvent : GameEventTriggerUnitCountAssignedQuest
     {
         public override GameEvent.TriggerType EnumType => GameEvent.TriggerType.UnitCountAssignedEvent;
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("building", typeof(string)), new("job", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("building", typeof(string)),
+            new KeyValuePair<string, Type>("job", typeof(string))
+        };
     }
 
     // Holds while the shared morale is at a level (PlayerMetadataContainer.MoraleTreshold), for "timer" minutes.
@@ -254,7 +285,11 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("timer", typeof(int)), new("treshold", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("timer", typeof(int)),
+            new KeyValuePair<string, Type>("treshold", typeof(int))
+        };
     }
 
     // Progress is the shared morale value.
@@ -287,7 +322,10 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("morale", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("morale", typeof(int))
+        };
     }
 
     // Counts train arrivals (of one arrival id, if given) within the timer.
@@ -318,7 +356,12 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)), new("arrival", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int)),
+            new KeyValuePair<string, Type>("arrival", typeof(string))
+        };
     }
 
     public class GameEventTriggerNutritiousRationsTime : GameEventTriggerRationsBase
@@ -327,7 +370,10 @@ namespace FieldHospital
 
         protected override string RationsType => "nutritious_rations";
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("timer", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("timer", typeof(int))
+        };
     }
 
     // Counts meals eaten within the timer.
@@ -352,7 +398,11 @@ namespace FieldHospital
             RegisterSnapshot(human);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int))
+        };
     }
 
     // Counts openings of a HUD view within the timer.
@@ -383,7 +433,12 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)), new("view", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int)),
+            new KeyValuePair<string, Type>("view", typeof(string))
+        };
     }
 
     // Counts personnel ordered by train (of a job tier, if given).
@@ -413,7 +468,11 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("jobTier", typeof(string)), new("count", typeof(float)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("jobTier", typeof(string)),
+            new KeyValuePair<string, Type>("count", typeof(float))
+        };
     }
 
     // Counts resources ordered by train (of one resource, if given).
@@ -443,6 +502,10 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("resource", typeof(string)), new("count", typeof(float)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("resource", typeof(string)),
+            new KeyValuePair<string, Type>("count", typeof(float))
+        };
     }
 }

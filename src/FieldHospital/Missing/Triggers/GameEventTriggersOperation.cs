@@ -24,57 +24,53 @@ namespace FieldHospital
             ChangeProgress(1);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int))
+        };
     }
 
-    // Counts successful operations within the timer.
-    public class GameEventTriggerOperationSuccess : GameEventTriggerTimeCounter
+    // Counts operations within the timer that end as its event tells.
+    public abstract class GameEventTriggerOperationOutcome : GameEventTriggerTimeCounter
+    {
+        protected abstract Base.Events.Event<AIBehaviourOperate> Outcome { get; }
+
+        protected override void InitializeInner(ITriggerSource source)
+        {
+            base.InitializeInner(source);
+            Outcome.Subscribe(OnOperation);
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            Outcome.Unsubscribe(OnOperation);
+        }
+
+        private void OnOperation(AIBehaviourOperate operation)
+        {
+            RegisterSnapshot(operation);
+        }
+
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int))
+        };
+    }
+
+    public class GameEventTriggerOperationSuccess : GameEventTriggerOperationOutcome
     {
         public override GameEvent.TriggerType EnumType => GameEvent.TriggerType.OperationSuccess;
 
-        protected override void InitializeInner(ITriggerSource source)
-        {
-            base.InitializeInner(source);
-            Events.Gameplay.Operation.OnFinish += OnOperation;
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Events.Gameplay.Operation.OnFinish -= OnOperation;
-        }
-
-        private void OnOperation(AIBehaviourOperate operation)
-        {
-            RegisterSnapshot(operation);
-        }
-
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)) };
+        protected override Base.Events.Event<AIBehaviourOperate> Outcome => Events.Gameplay.Operation.OnFinish;
     }
 
-    // Counts failed operations within the timer.
-    public class GameEventTriggerOperationFail : GameEventTriggerTimeCounter
+    public class GameEventTriggerOperationFail : GameEventTriggerOperationOutcome
     {
         public override GameEvent.TriggerType EnumType => GameEvent.TriggerType.OperationFail;
 
-        protected override void InitializeInner(ITriggerSource source)
-        {
-            base.InitializeInner(source);
-            Events.Gameplay.Operation.OnFail += OnOperation;
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Events.Gameplay.Operation.OnFail -= OnOperation;
-        }
-
-        private void OnOperation(AIBehaviourOperate operation)
-        {
-            RegisterSnapshot(operation);
-        }
-
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)) };
+        protected override Base.Events.Event<AIBehaviourOperate> Outcome => Events.Gameplay.Operation.OnFail;
     }
 
     // Counts emergencies during operations, optionally of one emergency id.
@@ -105,7 +101,11 @@ namespace FieldHospital
             ChangeProgress(1);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("emergency", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("emergency", typeof(string))
+        };
     }
 
     // Counts emergency prompts shown to the player within the timer.
@@ -130,7 +130,11 @@ namespace FieldHospital
             RegisterSnapshot(callback);
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int))
+        };
     }
 
     // Holds while at least "count" wounded wait for a decision, for "timer" minutes.
@@ -179,7 +183,11 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int))
+        };
     }
 
     // Counts medicine spent within the timer: a high upkeep reaches "count".
@@ -211,6 +219,10 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int))
+        };
     }
 }

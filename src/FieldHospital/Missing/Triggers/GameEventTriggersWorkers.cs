@@ -45,7 +45,11 @@ namespace FieldHospital
             ForceProgress(CountWithTrait());
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("trait", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("trait", typeof(string))
+        };
     }
 
     // Counts shift changes of the player's workers (of a job, if given).
@@ -75,7 +79,11 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("job", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("job", typeof(string))
+        };
     }
 
     // Progress is the number of workers whose assigned shift is the one they prefer.
@@ -119,7 +127,10 @@ namespace FieldHospital
             return count;
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int))
+        };
     }
 
     // Holds while at least "count" workers (of a job, if given) are on shift, for "timer" minutes.
@@ -173,6 +184,11 @@ namespace FieldHospital
             }
         }
 
-        private static List<KeyValuePair<string, Type>> InConnectors => new() { new("count", typeof(int)), new("timer", typeof(int)), new("job", typeof(string)) };
+        private static List<KeyValuePair<string, Type>> InConnectors => new List<KeyValuePair<string, Type>>
+        {
+            new KeyValuePair<string, Type>("count", typeof(int)),
+            new KeyValuePair<string, Type>("timer", typeof(int)),
+            new KeyValuePair<string, Type>("job", typeof(string))
+        };
     }
 }
