@@ -407,7 +407,7 @@ namespace FieldHospitalHost
         }
 
         // A straight road spline of the scene.
-        private static void Road(string name, Vector3 from, Vector3 to)
+        public static void Road(string name, Vector3 from, Vector3 to)
         {
             GameObject road = Inactive(name);
             BezierSpline4Point spline = road.AddComponent<BezierSpline4Point>();
@@ -476,7 +476,7 @@ namespace FieldHospitalHost
         }
 
         // The ambulance prefab: a vehicle holding its driver and two stretchers, with a door at the back.
-        private static GameObject AmbulancePrefab()
+        public static GameObject AmbulancePrefab()
         {
             GameObject go = Inactive("Ambulance");
             go.AddComponent<NavMeshAgent>();

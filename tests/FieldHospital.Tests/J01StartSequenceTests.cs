@@ -45,6 +45,7 @@ namespace FieldHospital.Tests
         {
             BuildBootScene();
             PlayerLoop.RunSeconds(1.5f);
+            Assert.IsType<FHGameSaveWorker>(PlayerLoop.GetField<GameSaveWorker>(Singleton<GameSave>.Instance, "_worker"));
             Assert.True(_logos[0].gameObject.activeSelf);
             Assert.False(_logos[1].gameObject.activeSelf);
             Assert.Equal(1f, _logos[0].color.a, 2);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -20,31 +21,11 @@ namespace FieldHospital.Tests
             {
                 ObjectPool.RegisterPrefab(prefab, J12Level.UnitPrefab(prefab));
             }
-            GameObject ambulance = J12Level.AmbulancePrefab();
-            foreach (string sound in new[] { "engineStart", "engineStop", "engineLoop" })
-            {
-                GameObject emitter = new GameObject(sound);
-                emitter.transform.SetParent(ambulance.transform);
-                PlayerLoop.SetField(ambulance.GetComponent<ActorVehicle>(), sound, emitter.AddComponent<FMODUnity.StudioEventEmitter>());
-            }
-            ObjectPool.RegisterPrefab("Ambulance", ambulance);
-            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
-            ActorPreset[] presets = new ActorPreset[presetNames.Length];
-            for (int i = 0; i < presets.Length; i++)
-            {
-                presets[i] = ScriptableObject.CreateInstance<ActorPreset>();
-                presets[i].name = presetNames[i];
-                PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
-                PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero) });
-                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas" });
-                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown" });
-            }
-            PlayerLoop.SetField(generator, "presets", presets);
-            PlayerLoop.RegisterAsset("ActorGenerator", generator);
+            ObjectPool.RegisterPrefab("Ambulance", Program.AmbulancePrefab());
+            Program.RegisterActorGenerator();
             new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
-            Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
-            Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
+            Program.Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
+            Program.Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
             Action built = null;
             built = () =>
             {
@@ -80,17 +61,6 @@ namespace FieldHospital.Tests
                 building.transform.position = new Vector3(20f * index++ - 60f, 0f, 20f);
             });
             GameObject.Find("HumanHouse").GetComponent<BoxCollider>().size = new Vector3(400f, 50f, 400f);
-        }
-
-        private static void Road(string name, Vector3 from, Vector3 to)
-        {
-            GameObject road = J03Level.Inactive(name);
-            PlayerLoop.SetField(road.AddComponent<BezierSpline4Point>(), "parts", new[] { new BezierSpline4Point.BezierPart
-            {
-                start = new Vector4(from.x, from.y, from.z, 0f), startTangent = Vector3.Lerp(from, to, 0.3f),
-                endTangent = Vector3.Lerp(from, to, 0.7f), end = new Vector4(to.x, to.y, to.z, 0f)
-            } });
-            road.SetActive(true);
         }
 
         public static List<ActorHuman> People() => UnityEngine.Object.FindObjectsOfType<ActorHuman>().ToList();
