@@ -150,6 +150,7 @@ namespace FieldHospitalHost
         public static void BuildMenuScene()
         {
             GameObject root = Inactive("MenuCanvas");
+            root.AddComponent<Canvas>();
             root.AddComponent<HUDInitializer>();
             GameObject menuGo = Inactive("MainMenu", root.transform);
             MainMenu menu = menuGo.AddComponent<MainMenu>();
@@ -182,6 +183,37 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(credits, "maxSpeed", 4f);
             PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
 
+            // The chapter select: a level button a chapter in a grid, where the mod levels' buttons go too.
+            GameObject chaptersGo = Inactive("ChaptersUI", menuGo.transform);
+            ChaptersUI chapters = chaptersGo.AddComponent<ChaptersUI>();
+            RectTransform grid = Child<RectTransform>(chaptersGo.transform, "Grid");
+            grid.sizeDelta = new Vector2(1600f, 800f);
+            PlayerLoop.SetField(chapters, "buttonsParent", grid.gameObject.AddComponent<GridLayoutGroup>());
+            PlayerLoop.SetField(chapters, "baseButtonSize", new Vector2(480f, 270f));
+            PlayerLoop.SetField(chapters, "customLevelButtonPrefab", CustomLevelButtonPrefab());
+            foreach (string chapter in new[] { "Chapter_1", "Chapter_2", "Chapter_3" })
+            {
+                LevelButton level = Child<RectTransform>(grid, chapter).gameObject.AddComponent<LevelButton>();
+                PlayerLoop.SetField(level, "level", chapter);
+                MenuClick(level.gameObject.AddComponent<HUDButton>(), level.OnButtonClick);
+            }
+
+            // The custom levels: a button a mod level, and the way back.
+            GameObject customGo = Inactive("CustomLevelsUI", menuGo.transform);
+            CustomLevelsUI customLevels = customGo.AddComponent<CustomLevelsUI>();
+            PlayerLoop.SetField(customLevels, "customLevelButtonPrefab", CustomLevelButtonPrefab());
+            Button exit = Child<Button>(customGo.transform, "Exit");
+            exit.onClick.AddListener(() => menu.ActivateSubView(buttons));
+            PlayerLoop.SetField(customLevels, "exitButton", exit);
+            MenuClick(Child<Button>(buttonsGo.transform, "ChapterSelect").gameObject.AddComponent<HUDButton>(), () => menu.ActivateSubView(chapters));
+            MenuClick(Child<Button>(buttonsGo.transform, "CustomLevels").gameObject.AddComponent<HUDButton>(), () => menu.ActivateSubView(customLevels));
+            // Cancel in a sub-view goes back to the menu's buttons; on the buttons it does not close the menu.
+            foreach (HUDView subView in new HUDView[] { credits, chapters, customLevels })
+            {
+                PlayerLoop.SetField(subView, "nestedSubviewParent", buttons);
+            }
+            PlayerLoop.SetField(menu, "blockBackButtonDeactivation", true);
+
             GameObject cameraGo = new GameObject("MenuCamera");
             cameraGo.tag = "MainCamera";
             cameraGo.AddComponent<Camera>();
@@ -191,7 +223,7 @@ namespace FieldHospitalHost
 
             PlayerLoop.SetField(menu, "newGameNode", Resources.Load<ScriptableParentNode>("Sequences/NewGame"));
             PlayerLoop.SetField(menu, "loadChapterNode", Resources.Load<ScriptableParentNode>("Sequences/LoadChapter"));
-            PlayerLoop.SetField(menu, "subViews", new HUDView[] { buttons, credits });
+            PlayerLoop.SetField(menu, "subViews", new HUDView[] { buttons, credits, chapters, customLevels });
             PlayerLoop.SetField(menu, "buttonsParent", buttons);
             PlayerLoop.SetField(menu, "continueButtonControllable", cont);
             PlayerLoop.SetField(menu, "playButtonControllable", play);
@@ -211,6 +243,24 @@ namespace FieldHospitalHost
             root.SetActive(true);
             // The menu scene opens on the main menu view once its HUD is initialized.
             root.AddComponent<MenuOpener>().View = menu;
+        }
+
+        // A menu button's click, as the scene's button calls it.
+        private static void MenuClick(HUDButton button, UnityAction click)
+        {
+            UnityEvent onClick = new UnityEvent();
+            onClick.AddListener(click);
+            PlayerLoop.SetField(button, "onClick", onClick);
+        }
+
+        // The custom level button prefab: a HUD button with the level's name. An asset is out of the scene, so the prefab
+        // sits under an inactive holder and wakes only where it is instantiated.
+        private static GameObject CustomLevelButtonPrefab()
+        {
+            GameObject go = Child<RectTransform>(Inactive("CustomLevelButtonPrefab").transform, "CustomLevelButton").gameObject;
+            go.AddComponent<HUDButton>();
+            PlayerLoop.SetField(go.AddComponent<CustomLevelButton>(), "levelName", Child<TextMeshProUGUI>(go.transform, "LevelName"));
+            return go;
         }
 
         // Opens a view once the HUD under it is initialized (its first frame), as the menu scene does on load.

@@ -32,6 +32,29 @@ namespace FieldHospital.Tests
             CreditsContent = PlayerLoop.GetField<RectTransform>(Credits, "content");
             return Menu;
         }
+
+        // The player presses a key: the intro splash closes.
+        public static void CloseIntro()
+        {
+            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(true);
+            PlayerLoop.RunSeconds(2f);
+            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(false);
+        }
+
+        public static void Press(string action)
+        {
+            UnityEngine.InputSystem.InputAction input = PlayerAgent.Input.asset.FindAction(action, true);
+            input.Trigger();
+            PlayerLoop.Run(2);
+            input.Release();
+            PlayerLoop.Run(2);
+        }
+
+        public static void Click(string button)
+        {
+            GameObject.Find(button).GetComponent<HUDButton>().SimulateClick();
+            PlayerLoop.Run(3);
+        }
     }
 
     public class J02MainMenuTests : IDisposable
@@ -114,24 +137,70 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_chapter_unlocks_once_the_previous_chapter_is_saved_and_loads_through_the_chapter_graph()
+        public void Cancel_does_not_close_the_main_menu()
         {
             MainMenu menu = J02Menu.Build();
-            Assert.True(MainMenu.IsChapterUnlocked("Chapter_1"));
-            Assert.False(MainMenu.IsChapterUnlocked("Chapter_2"));
-            menu.LoadChapterButton("Chapter_2");
-            PlayerLoop.Run(3);
+            J02Menu.CloseIntro();
+            J02Menu.Press("UI/Cancel");
+            Assert.True(menu.gameObject.activeSelf);
+            Assert.Same(menu, HUDView.Current);
+            Assert.True(PlayerLoop.GetField<HUDView>(menu, "buttonsParent").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void A_chapter_unlocks_once_the_previous_chapter_is_saved_and_loads_from_the_chapter_select()
+        {
+            J02Menu.Build();
+            J02Menu.CloseIntro();
+            J02Menu.Click("ChapterSelect");
+            ChaptersUI chapters = UnityEngine.Object.FindObjectOfType<ChaptersUI>();
+            Assert.NotNull(chapters);
+            Assert.True(GameObject.Find("Chapter_1").GetComponent<Button>().interactable);
+            Assert.False(GameObject.Find("Chapter_2").GetComponent<Button>().interactable);
+            J02Menu.Click("Chapter_2");
             Assert.NotEqual("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
 
+            // Chapter 1 saved; Cancel goes back to the menu's buttons, which look the saves up again.
             GameSave.Save("Chapter_1", "{}", null);
-            menu.RefreshMostRecentSaveFile();
-            PlayerLoop.Run(3);
+            J02Menu.Press("UI/Cancel");
+            Assert.False(chapters.gameObject.activeSelf);
             Assert.True(MainMenu.IsChapterUnlocked("Chapter_2"));
             Assert.False(MainMenu.IsChapterUnlocked("Chapter_3"));
-            menu.LoadChapterButton("Chapter_2");
-            PlayerLoop.Run(3);
+            J02Menu.Click("ChapterSelect");
+            J02Menu.Click("Chapter_2");
             Assert.Equal("Chapter_2", TempData.GetString("LevelToLoad"));
             Assert.Equal("Field_Hospital_Main_Scene", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void A_mod_level_is_listed_and_started_from_its_button()
+        {
+            string name = "TestMod" + Environment.ProcessId;
+            string folder = Path.Combine(Application.streamingAssetsPath, "Mods", name);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name + ".mod"), "{ \"nodes\": [ { \"type\": \"FieldHospital.SpawnActorSpecificAtPosNode\", \"name\": \"surgeon\", \"values\": ["
+                + " { \"key\": \"jobTier\", \"value\": \"doctor_t1\" }, { \"key\": \"name\", \"value\": \"Joseph\" }, { \"key\": \"surname\", \"value\": \"Lister\" },"
+                + " { \"key\": \"pos\", \"value\": \"Staff_Start\" } ] } ], \"links\": [], \"start\": [ \"surgeon\" ] }");
+            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", Program.BuildLevelScene);
+            try
+            {
+                J02Menu.Build();
+                J02Menu.CloseIntro();
+                J02Menu.Click("CustomLevels");
+                CustomLevelButton button = UnityEngine.Object.FindObjectOfType<CustomLevelsUI>().GetComponentInChildren<CustomLevelButton>();
+                Assert.Equal(name, button.GetComponentInChildren<TMP_Text>().text);
+
+                button.GetComponent<HUDButton>().ForceSelect();
+                J02Menu.Press("UI/Action");
+                Assert.Equal("MOD" + Path.DirectorySeparatorChar + name, TempData.GetString("LevelToLoad"));
+                PlayerLoop.Run(10);
+                Assert.Equal("MOD" + Path.DirectorySeparatorChar + name, GameFlowManager.Instance.Level);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), actor => actor.Job.StartsWith("doctor"));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
@@ -163,9 +232,7 @@ namespace FieldHospital.Tests
             MainMenu menu = J02Menu.Build();
             MenuCameraManager cameraManager = PlayerLoop.GetField<MenuCameraManager>(menu, "menuCameraManager");
             Assert.True(cameraManager.SplashscreenOn);
-            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(true);
-            PlayerLoop.RunSeconds(2f);
-            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(false);
+            J02Menu.CloseIntro();
             Assert.True(cameraManager.FirstInputPressed);
             Assert.False(cameraManager.SplashscreenOn);
 

@@ -1,3 +1,4 @@
+using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -27,6 +28,16 @@ namespace FieldHospital
 
         private void InitializeButtons()
         {
+            string mods = Path.Combine(Application.streamingAssetsPath, "Mods");
+            if (!Directory.Exists(mods) || GetComponentInChildren<CustomLevelButton>(true) != null)
+            {
+                return;
+            }
+
+            foreach (string mod in Directory.GetDirectories(mods))
+            {
+                Instantiate(customLevelButtonPrefab, transform).GetComponent<CustomLevelButton>().AssignLevel(Path.GetFileName(mod));
+            }
         }
     }
 }

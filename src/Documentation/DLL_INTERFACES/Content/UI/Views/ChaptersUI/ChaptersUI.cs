@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -36,6 +37,16 @@ namespace FieldHospital
 
         private void TryAddModButtons()
         {
+            string mods = Path.Combine(Application.streamingAssetsPath, "Mods");
+            if (!Directory.Exists(mods) || buttonsParent.GetComponentInChildren<CustomLevelButton>(true) != null)
+            {
+                return;
+            }
+
+            foreach (string mod in Directory.GetDirectories(mods))
+            {
+                Instantiate(customLevelButtonPrefab, buttonsParent.transform).GetComponent<CustomLevelButton>().AssignLevel(Path.GetFileName(mod));
+            }
         }
 
         private void RefreshButtonsSizes()
