@@ -186,6 +186,9 @@ namespace FieldHospital.Tests
             {
                 J02Menu.Build();
                 J02Menu.CloseIntro();
+                J02Menu.Click("ChapterSelect");
+                Assert.Equal(name, UnityEngine.Object.FindObjectOfType<ChaptersUI>().GetComponentInChildren<CustomLevelButton>().GetComponentInChildren<TMP_Text>().text);
+                J02Menu.Press("UI/Cancel");
                 J02Menu.Click("CustomLevels");
                 CustomLevelButton button = UnityEngine.Object.FindObjectOfType<CustomLevelsUI>().GetComponentInChildren<CustomLevelButton>();
                 Assert.Equal(name, button.GetComponentInChildren<TMP_Text>().text);
