@@ -22,10 +22,13 @@ namespace FieldHospitalHost
 {
     public static class Program
     {
-        public static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot" };
+        public static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot", "rehab_tent", "barracks", "scout_tent", "emergency_waiting_place" };
+
+        // The level's places with no loop of their own: the soldiers' including place at the front and the village's spots.
+        public static readonly string[] LevelPlaces = { "includingPlace", "civilian_house", "meeting_spot" };
 
         // Each building prefab's default behaviour, in the order of LevelBuildings.
-        public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding };
+        public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding, BehaviourType.Rehab, BehaviourType.BarracksLoop, BehaviourType.ScoutingLoop, BehaviourType.EmergencyMeasure };
 
         public static void Main(string[] args)
         {
@@ -230,11 +233,21 @@ namespace FieldHospitalHost
         public static void BuildLevelScene()
         {
             // The pooled prefabs the level spawns its people and its ambulance from (the Units sheet's pool names).
-            foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B", "Civilian_Male_A", "Civilian_Female_A" })
+            foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B", "Civilian_Male_A", "Civilian_Female_A", "EnemySoldier_A", "EnemySoldier_B", "Scout_A", "Scout_B" })
             {
                 ObjectPool.RegisterPrefab(prefab, UnitPrefab(prefab));
             }
             ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
+            // The rifle the soldiers' weapon side data takes from its pool, and the trains' locomotive and wagon.
+            GameObject rifle = Inactive("Rifle");
+            Transform tip = new GameObject("Tip").transform;
+            tip.SetParent(rifle.transform);
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
+            foreach (string pool in new[] { "TRN_Locomotive", "TRN_Wagon" })
+            {
+                ObjectPool.RegisterPrefab(pool, TrainPrefab(pool));
+            }
             // The model a body takes where it lies in a building or vehicle (ActorModelsContainer's dead model): a blank placeholder.
             GameObject deadBody = Inactive("DeadBody");
             deadBody.AddComponent<PoolableObject>();
@@ -250,7 +263,8 @@ namespace FieldHospitalHost
             GameObject cam = new GameObject("Main Camera");
             cam.tag = "MainCamera";
             cam.transform.SetParent(cameraPrefab.transform);
-            PlayerLoop.SetField(cameraPrefab.AddComponent<RTSCamera>(), "cam", cam.AddComponent<Camera>());
+            PlayerLoop.SetField(cameraPrefab.AddComponent<RTSCameraFH>(), "cam", cam.AddComponent<Camera>());
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             ObjectPool.RegisterPrefab("CAM_MainCamera", cameraPrefab);
             CameraBounds bounds = new GameObject("CameraBounds").AddComponent<CameraBounds>();
             Transform cameraRoot = new GameObject("CameraRoot").transform;
@@ -258,27 +272,29 @@ namespace FieldHospitalHost
 
             GameObject buildings = Inactive("Buildings");
             int sceneID = 1;
-            foreach (string id in LevelBuildings)
+            foreach (string id in System.Linq.Enumerable.Concat(LevelBuildings, LevelPlaces))
             {
                 ActorBuilding actor = Building(buildings.transform, id, sceneID++);
                 GameObject building = actor.gameObject;
                 BuildingRoom room = Child<BuildingRoom>(building.transform, id + "_room");
                 PlayerLoop.SetField(room, "buildingID", id);
-                // Its slots (four for staff, four for patients where it takes patients) and its door in front.
-                int workers = id == "staff_lodging" ? 8 : 4;
-                int patients = id == "admission_tent" || id == "hospital_surgical_ward" ? 4 : 0;
-                HolderSlot[] slots = new HolderSlot[workers + patients];
-                for (int i = 0; i < slots.Length; i++)
-                {
-                    slots[i] = Child<HolderSlot>(room.transform, "slot" + i);
-                    slots[i].transform.localPosition = new Vector3(i, 0f, 2f);
-                    PlayerLoop.SetField(slots[i], "type", i < workers ? SlotType.Worker : SlotType.Patient);
-                }
-                PlayerLoop.SetField(room, "slots", slots);
+                // Its slots, the camera's focus on its first tier and its door in front.
+                PlayerLoop.SetField(room, "slots", RoomSlots(room.transform, id));
+                Child<CutsceneCamera>(room.transform, "CameraFocus_T1");
                 PlayerLoop.SetField(actor, "mainRoom", room);
                 Door(building.transform);
-                building.transform.position = new Vector3(20f * sceneID - 100f, 0f, 20f);
+                building.transform.position = new Vector3(20f * ((sceneID - 2) % 9) - 60f, 0f, 20f + 40f * ((sceneID - 2) / 9));
             }
+            // The village's path the civilians walk between their houses and the meeting spot.
+            CivilianSplinesHolder village = Inactive("CivilianSplinesHolder").AddComponent<CivilianSplinesHolder>();
+            Vector3 house = buildings.transform.Find("civilian_house").position, spot = buildings.transform.Find("meeting_spot").position;
+            BezierSpline4PointWide path = new GameObject("VillagePath").AddComponent<BezierSpline4PointWide>();
+            PlayerLoop.SetField(path, "parts", new[] { new BezierSpline4PointWide.BezierPartWide((Vector5)house, Vector3.Lerp(house, spot, 0.3f), Vector3.Lerp(house, spot, 0.7f), (Vector5)spot) });
+            village.pathsWithPoints.Add(new CivilianSplinesHolder.PathWithStartAndEnd
+            {
+                startPoint = buildings.transform.Find("civilian_house").GetComponent<ActorBuilding>(), spline = path, endPoint = buildings.transform.Find("meeting_spot").GetComponent<ActorBuilding>()
+            });
+            village.gameObject.SetActive(true);
             buildings.SetActive(true);
             // The rooms a fresh chapter starts built: a room with tier upgrades in the data starts unbuilt (tier -1) and only a
             // chapter save (BuildingGameSaveContainer) or the debug console sets its tier; Chapter_1 has no save, so the host
@@ -307,6 +323,26 @@ namespace FieldHospitalHost
             managers.AddComponent<GameFlowManager>();
             managers.AddComponent<DraftPointQuestsManager>();
             managers.AddComponent<AchievementHelper>();
+            // The trains: the two tracks by the station, the station's holder for the wounded and staff they bring, the warehouse for their goods.
+            TrainController trains = managers.AddComponent<TrainController>();
+            ActorBuilding station = buildings.transform.Find("train_station").GetComponent<ActorBuilding>();
+            Vector3 stop = station.transform.position;
+            foreach ((string tracks, float z) in new[] { ("tracksHome", -10f), ("tracksFront", -20f) })
+            {
+                Transform rest = new GameObject(tracks + "_rest").transform;
+                rest.position = new Vector3(stop.x, 0f, z);
+                PlayerLoop.SetField(trains, tracks, new TrainController.TrainTracks { spline = Road(tracks, new Vector3(-300f, 0f, z), new Vector3(300f, 0f, z)), restPoint = rest });
+            }
+            foreach (string field in new[] { "personnelLocomotivePool", "resourceLocomotivePool", "personnelWagonPool", "resourceWagonPool" })
+            {
+                PlayerLoop.SetField(trains, field, field.Contains("Locomotive") ? "TRN_Locomotive" : "TRN_Wagon");
+            }
+            PlayerLoop.SetField(trains, "woundedHolder", station.Holder);
+            PlayerLoop.SetField(trains, "personelHolder", station.Holder);
+            PlayerLoop.SetField(trains, "resourcesDeposit", buildings.transform.Find("warehouse").GetComponent<ActorBuilding>());
+            PlayerLoop.SetField(trains, "trainMaxSpeed", 20f);
+            PlayerLoop.SetField(trains, "trainAcceleration", 5f);
+            PlayerLoop.SetField(trains, "trainDecceleration", 5f);
             managers.SetActive(true);
 
             BuildDayTime();
@@ -328,7 +364,7 @@ namespace FieldHospitalHost
         public static void RegisterActorGenerator()
         {
             ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry" };
+            string[] presetNames = { "british_doctor", "british_nurse", "british_medic", "british_engineer", "british_infantry", "scottish_infantry", "british_officer", "german_infantry", "french_civilian_male", "french_civilian_female" };
             ActorPreset[] presets = new ActorPreset[presetNames.Length];
             for (int i = 0; i < presets.Length; i++)
             {
@@ -338,8 +374,9 @@ namespace FieldHospitalHost
                 face.name = presetNames[i] + "_face";
                 PlayerLoop.SetField(presets[i], "ageRange", new Vector2Int(20, 40));
                 PlayerLoop.SetField(presets[i], "icons", new[] { Sprite.Create(face, new Rect(0, 0, 8, 8), Vector2.zero) });
-                PlayerLoop.SetField(presets[i], "availableNames", new[] { "John", "Thomas", "William", "Arthur" });
-                PlayerLoop.SetField(presets[i], "availableSurnames", new[] { "Smith", "Brown", "Taylor", "Evans" });
+                bool german = presetNames[i].StartsWith("german"), french = presetNames[i].StartsWith("french");
+                PlayerLoop.SetField(presets[i], "availableNames", german ? new[] { "Hans", "Karl" } : french ? new[] { "Jean", "Marie" } : new[] { "John", "Thomas", "William", "Arthur" });
+                PlayerLoop.SetField(presets[i], "availableSurnames", german ? new[] { "Müller", "Schmidt" } : french ? new[] { "Martin", "Bernard" } : new[] { "Smith", "Brown", "Taylor", "Evans" });
             }
             PlayerLoop.SetField(generator, "presets", presets);
             PlayerLoop.RegisterAsset("ActorGenerator", generator);
@@ -351,15 +388,23 @@ namespace FieldHospitalHost
         {
             GameObject building = Inactive(id, parent);
             ActorHolder holder = building.AddComponent<ActorHolder>();
-            PlayerLoop.SetField(holder, "insideArea", building.AddComponent<BoxCollider>());
+            BoxCollider area = building.AddComponent<BoxCollider>();
+            area.size = new Vector3(10f, 4f, 10f);
+            PlayerLoop.SetField(holder, "insideArea", area);
+            building.AddComponent<Selection>();
             if (id == "cemetery")
             {
                 building.AddComponent<ActorSideDataGraveyard>();
             }
+            else if (id == "civilian_house" || id == "meeting_spot")
+            {
+                PlayerLoop.SetField(building.AddComponent<CivilianPathSpot>(), "placeCategory", id == "meeting_spot" ? CivilianPathSpot.Category.meetingSpot : CivilianPathSpot.Category.building);
+            }
             ActorBuilding actor = building.AddComponent<ActorBuilding>();
             PlayerLoop.SetField(actor, "buildingSceneID", sceneID);
             PlayerLoop.SetField(actor, "autoOwner", 1);
-            PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BuildingLoops[Array.IndexOf(LevelBuildings, id)] });
+            int loop = Array.IndexOf(LevelBuildings, id);
+            PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = loop < 0 ? ActorBuilding.BuildingBehaviour.Type.None : ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop < 0 ? BehaviourType.Null : BuildingLoops[loop] });
             return actor;
         }
 
@@ -407,7 +452,7 @@ namespace FieldHospitalHost
         }
 
         // A straight road spline of the scene.
-        private static void Road(string name, Vector3 from, Vector3 to)
+        private static BezierSpline4Point Road(string name, Vector3 from, Vector3 to)
         {
             GameObject road = Inactive(name);
             BezierSpline4Point spline = road.AddComponent<BezierSpline4Point>();
@@ -417,6 +462,7 @@ namespace FieldHospitalHost
                 endTangent = Vector3.Lerp(from, to, 0.7f), end = new Vector4(to.x, to.y, to.z, 0f)
             } });
             road.SetActive(true);
+            return spline;
         }
 
         // A holder's door: its entry point in front of the holder.
@@ -428,6 +474,97 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(door, "areaSize", new Vector2(3f, 3f));
         }
 
+        // A room's slots as its prefab holds them, a slot a place with the job it takes (the data's tier 1 counts; a medic team
+        // takes two places): the patients', the dead's and the staff's places; the surgical ward's doctor place is linked to its
+        // operating bed, the admission tent has its overflow area outside, a village spot takes any number of civilians.
+        private static HolderSlot[] RoomSlots(Transform room, string id)
+        {
+            System.Collections.Generic.List<HolderSlot> slots = new System.Collections.Generic.List<HolderSlot>();
+            Func<SlotType, string, int, HolderSlot> add = (type, job, count) =>
+            {
+                HolderSlot slot = null;
+                for (int i = 0; i < count; i++)
+                {
+                    slot = Child<HolderSlot>(room, "slot" + slots.Count);
+                    slot.transform.localPosition = new Vector3(slots.Count, 0f, 2f);
+                    PlayerLoop.SetField(slot, "type", type);
+                    PlayerLoop.SetField(slot, "job", job);
+                    slots.Add(slot);
+                }
+                return slot;
+            };
+            switch (id)
+            {
+                case "admission_tent":
+                    add(SlotType.Patient, "", 6);
+                    add(SlotType.Worker, "medic", 4);
+                    add(SlotType.Worker, "nurse", 2);
+                    HolderSlot overflow = add(SlotType.HolderCapacityOverflow, "", 1);
+                    overflow.transform.localPosition = new Vector3(4f, 0f, -6f);
+                    PlayerLoop.SetField(overflow, "isOutside", true);
+                    PlayerLoop.SetField(overflow, "maxCap", -1);
+                    break;
+                case "hospital_surgical_ward":
+                    PlayerLoop.SetField(add(SlotType.Worker, "doctor", 1), "linkedSlot", add(SlotType.Special, "", 1));
+                    add(SlotType.Worker, "nurse", 2);
+                    add(SlotType.Patient, "", 2);
+                    break;
+                case "cemetery":
+                    add(SlotType.Dead, "", 8);
+                    add(SlotType.Worker, "medic", 2);
+                    break;
+                case "train_station":
+                    add(SlotType.Patient, "", 4);
+                    add(SlotType.Worker, "medic", 4);
+                    break;
+                case "staff_lodging":
+                    add(SlotType.Worker, "doctor", 2);
+                    add(SlotType.Worker, "nurse", 4);
+                    add(SlotType.Worker, "medic", 4);
+                    add(SlotType.Worker, "engineer", 4);
+                    break;
+                case "rehab_tent":
+                    add(SlotType.Patient, "", 6);
+                    add(SlotType.Worker, "nurse", 2);
+                    break;
+                case "barracks":
+                case "includingPlace":
+                    add(SlotType.Worker, "soldier", id == "barracks" ? 10 : 4);
+                    break;
+                case "scout_tent":
+                    add(SlotType.Worker, "scout", 4);
+                    break;
+                case "emergency_waiting_place":
+                    add(SlotType.Patient, "", 4);
+                    break;
+                case "civilian_house":
+                case "meeting_spot":
+                    PlayerLoop.SetField(add(SlotType.Idle, "", 1), "maxCap", -1);
+                    break;
+                default:
+                    add(SlotType.Worker, "engineer", id == "field_kitchen" || id == "warehouse" ? 2 : 4);
+                    break;
+            }
+            return slots.ToArray();
+        }
+
+        // A train's locomotive or wagon: its holder with the cargo places and the attachment the next cart hangs on.
+        private static GameObject TrainPrefab(string name)
+        {
+            GameObject go = Inactive(name);
+            Transform attachment = new GameObject("Attachment").transform;
+            attachment.SetParent(go.transform);
+            go.AddComponent<ActorHolder>();
+            for (int i = 0; i < 4; i++)
+            {
+                PlayerLoop.SetField(Child<HolderSlot>(go.transform, "CargoSlot" + i), "type", SlotType.Special);
+            }
+            TrainCart cart = go.AddComponent<TrainCart>();
+            PlayerLoop.SetField(cart, "previousCartAttachment", attachment);
+            PlayerLoop.SetField(cart, "wagonsCount", new Vector2Int(2, 2));
+            return go;
+        }
+
         // A unit prefab: its agent, collider and pool marker, its side data (a medic team's stretcher with its helper and
         // carried slots, a worker's data), the human actor and its model.
         private static GameObject UnitPrefab(string name)
@@ -436,11 +573,30 @@ namespace FieldHospitalHost
             go.AddComponent<NavMeshAgent>();
             go.AddComponent<CapsuleCollider>();
             go.AddComponent<PoolableObject>();
+            go.AddComponent<Selection>();
+            go.AddComponent<UnitOutline>().outlinable = go.AddComponent<EPOOutline.Outlinable>();
             bool medic = name.StartsWith("Medic");
             if (medic)
             {
                 go.AddComponent<ActorSideDataMedicTeam>();
                 go.AddComponent<ActorHolder>();
+            }
+            else if (name.StartsWith("Scout"))
+            {
+                go.AddComponent<ActorSideDataScout>();
+            }
+            else if (name.Contains("Soldier"))
+            {
+                // A soldier's rifle: where he holds it standing, running and shooting.
+                go.AddComponent<Melravex.Graphic.LineOfFire>();
+                ActorSideDataWeapon weapon = go.AddComponent<ActorSideDataWeapon>();
+                PlayerLoop.SetField(weapon, "weaponName", "Rifle");
+                foreach (string holder in new[] { "shootingWeaponHolder", "standingWeaponHolder", "runningWeaponHolder" })
+                {
+                    Transform hand = new GameObject(holder).transform;
+                    hand.SetParent(go.transform);
+                    PlayerLoop.SetField(weapon, holder, hand);
+                }
             }
             else if (!name.StartsWith("Civilian"))
             {
@@ -488,6 +644,8 @@ namespace FieldHospitalHost
             {
                 PlayerLoop.SetField(Child<HolderSlot>(go.transform, "Seat" + i), "type", types[i]);
             }
+            // The driver's seat is the engineer's, so it is no place for the wounded.
+            PlayerLoop.SetField(go.transform.Find("Seat0").GetComponent<HolderSlot>(), "job", "engineer");
             Door(go.transform);
             ActorVehicle vehicle = go.AddComponent<ActorVehicle>();
             Transform model = new GameObject("Model").transform;
