@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using FSM;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -12,7 +13,7 @@ using Xunit.Abstractions;
 
 namespace FieldHospital.Tests
 {
-    // Shared setup for J05/J06: a level scene built as the scene file builds it, started as the game starts it.
+    // Shared setup for J05/J06: the host's level scene, started as the game starts it.
     public static class J05Level
     {
         // Saves and prefs of a test run go to a folder of its own, set before anything reads Application.persistentDataPath.
@@ -28,42 +29,6 @@ namespace FieldHospital.Tests
                     Directory.Delete(folder, true);
                 }
             };
-        }
-
-        public static void Build()
-        {
-            GameObject camera = new GameObject("CAM_MainCamera");
-            camera.tag = "MainCamera";
-            camera.AddComponent<Camera>();
-            ObjectPool.RegisterPrefab("CAM_MainCamera", camera);
-
-            GameObject level = new GameObject("Level");
-            level.SetActive(false);
-            GameManager manager = level.AddComponent<GameManager>();
-            PlayerLoop.SetField(manager, "buildingsParents", new GameObject[0]);
-            PlayerLoop.SetField(manager, "cameraSpaces", new GameManager.CameraSpaceData[0]);
-            PlayerLoop.SetField(manager, "players", new[]
-            {
-                new GameManager.PlayerData { name = "Human", allies = new[] { 2 }, color = Color.white },
-                new GameManager.PlayerData { name = "Enemy", allies = new int[0], color = Color.red },
-                new GameManager.PlayerData { name = "Dummy", allies = new[] { 0 }, color = Color.grey },
-            });
-            level.AddComponent<GameFlowManager>();
-            level.AddComponent<DraftPointQuestsManager>();
-            Fill(level.AddComponent<TrainController>());
-            GameObject seasons = new GameObject("Seasons");
-            seasons.transform.SetParent(level.transform);
-            seasons.AddComponent<UnityEngine.Rendering.Volume>().profile.Add<DayTime>();
-            Fill(seasons.AddComponent<SeasonsController>());
-            GameObject sky = new GameObject("SkyFog");
-            sky.transform.SetParent(level.transform);
-            UnityEngine.Rendering.Volume skyFog = sky.AddComponent<UnityEngine.Rendering.Volume>();
-            skyFog.profile.Add<DayTime>();
-            skyFog.profile.Add<global::FogOfWar>();
-            DayTimeController dayTime = level.AddComponent<DayTimeController>();
-            PlayerLoop.SetField(dayTime, "skyFogVolume", skyFog);
-            Fill(dayTime);
-            level.SetActive(true);
         }
 
         // What the scene file references: every empty serialized object field gets an object of its type under the component.
@@ -154,44 +119,10 @@ namespace FieldHospital.Tests
             }
         }
 
-        // The actor prefabs of a job, as the scene's pool settings list them: a plain actor the pool fills from.
-        public static void RegisterActorPrefabs(params string[] jobs)
-        {
-            // The ActorGenerator asset with the jobs' presets: names and a face each.
-            var presets = new System.Collections.Generic.List<ActorPreset>();
-            foreach (string presetName in jobs.SelectMany(job => GameData.Units[job + "_t1"].preset_cell))
-            {
-                ActorPreset preset = ScriptableObject.CreateInstance<ActorPreset>();
-                preset.name = presetName;
-                Sprite face = Sprite.Create(null, new Rect(0, 0, 8, 8), Vector2.zero);
-                face.name = presetName + "_face";
-                PlayerLoop.SetField(preset, "ageRange", new Vector2Int(18, 40));
-                PlayerLoop.SetField(preset, "icons", new[] { face });
-                PlayerLoop.SetField(preset, "availableNames", new[] { "Tom", "Will" });
-                PlayerLoop.SetField(preset, "availableSurnames", new[] { "Hart", "Lowe" });
-                presets.Add(preset);
-            }
-            ActorGenerator generator = ScriptableObject.CreateInstance<ActorGenerator>();
-            PlayerLoop.SetField(generator, "presets", presets.ToArray());
-            PlayerLoop.RegisterAsset("ActorGenerator", generator);
-            foreach (string prefabName in jobs.SelectMany(job => GameData.Units[job + "_t1"].prefab_name_cell))
-            {
-                GameObject prefab = new GameObject(prefabName);
-                prefab.SetActive(false);
-                prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
-                GameObject model = new GameObject("Model");
-                model.transform.SetParent(prefab.transform);
-                model.AddComponent<Animator>();
-                prefab.AddComponent<ActorHuman>();
-                UnityEngine.Object.DontDestroyOnLoad(prefab);
-                ObjectPool.RegisterPrefab(prefabName, prefab);
-            }
-        }
-
         public static void Start(string levelName = "Chapter_1")
         {
             Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
-            PlayerLoop.RegisterScene("Level", Build);
+            PlayerLoop.RegisterScene("Level", Program.BuildLevelScene);
             TempData.SetString("LevelToLoad", levelName);
             SceneLoader.LoadScene("Level");
             PlayerLoop.Run(5);
@@ -220,7 +151,6 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_running_level_saved_to_a_slot_loads_back_its_time_resources_metadata_actors_and_fsm_threads()
         {
-            J05Level.RegisterActorPrefabs("soldier");
             J05Level.Start();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             ActorHuman healthy = human.Actors.CreateRandomActor("soldier");
@@ -235,6 +165,7 @@ namespace FieldHospital.Tests
             human.Resources.SetAmount("freight", 120);
             human.Metadata["morale"] = 42;
             DayTimeController.ForceHour(17, 30);
+            int actors = human.Actors.GetAllActors().Count();
             GameSave.SaveGameState("state1");
             Assert.StartsWith("Chapter_1#", File.ReadAllText(Path.Combine(GameSave.SaveDirectory, "state1.sav")));
 
@@ -258,7 +189,7 @@ namespace FieldHospital.Tests
             // the walker goes on with its order from where it was, toward the saved target
             Assert.Equal(BehaviourType.MoveTo, walker.CurrentBehaviour.Type);
             Assert.InRange(walker.transform.position.x, walkedTo.x, 40f);
-            Assert.Equal(2, human.Actors.GetAllActors().Count());
+            Assert.Equal(actors, human.Actors.GetAllActors().Count());
             Assert.Equal(woundedName, loaded.FirstName + " " + loaded.LastName);
             Assert.Equal(woundedStates, loaded.States.Select(st => st.StateID).ToArray());
             Assert.Equal(woundedHealth, loaded.Health);
@@ -269,7 +200,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_level_building_saved_to_a_slot_loads_back_its_room_tier_and_upgrade_params()
         {
-            StartWithBuildings();
+            J05Level.Start();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             ActorBuilding building = human.Actors.FindBuilding("hospital_surgical_ward");
             BuildingRoom ward = building.GetRoom(0, true);
@@ -295,8 +226,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_actor_in_a_building_slot_saved_to_a_slot_loads_back_into_the_same_building_slot()
         {
-            J05Level.RegisterActorPrefabs("soldier");
-            StartWithBuildings();
+            J05Level.Start();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             ActorBuilding pharmacy = human.Actors.FindBuilding("pharmacy");
             ActorHuman soldier = human.Actors.CreateRandomActor("soldier");
@@ -316,58 +246,6 @@ namespace FieldHospital.Tests
             _out.WriteLine("loaded " + loaded + " in " + (loadedSlot ? loadedSlot.name : "no slot"));
             Assert.NotSame(soldier, loaded);
             Assert.Same(pharmacy.Holder.GetSlotByID(1), loadedSlot);
-        }
-
-        // The level scene with its buildings under the buildings parent, as GameManager.InitializeLevel enables them.
-        internal static void StartWithBuildings()
-        {
-            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
-            PlayerLoop.RegisterScene("Level", () =>
-            {
-                GameObject parent = new GameObject("Buildings");
-                // every level holds a pharmacy and an engineering depot, which the workers' manager looks up each tick
-                Building(parent, "engineering_depot", BehaviourType.Null);
-                Building(parent, "pharmacy", BehaviourType.ProductionBuilding, SlotType.Worker, SlotType.Worker);
-                Building(parent, "hospital_surgical_ward", BehaviourType.Null);
-                J05Level.Build();
-                PlayerLoop.SetField(UnityEngine.Object.FindObjectOfType<GameManager>(), "buildingsParents", new[] { parent });
-            });
-            TempData.SetString("LevelToLoad", "Chapter_1");
-            SceneLoader.LoadScene("Level");
-            PlayerLoop.Run(5);
-        }
-
-        // A building of the level scene as J21to25Level.Building builds it, left inactive under the scene's buildings parent for GameManager.InitializeLevel.
-        private static void Building(GameObject parent, string buildingID, BehaviourType loop, params SlotType[] slots)
-        {
-            GameObject go = new GameObject(buildingID);
-            go.SetActive(false);
-            go.transform.SetParent(parent.transform);
-            go.AddComponent<ActorHolder>();
-            ActorBuilding building = go.AddComponent<ActorBuilding>();
-            ActorBuilding.BuildingBehaviour behaviour = new ActorBuilding.BuildingBehaviour();
-            if (loop != BehaviourType.Null)
-            {
-                behaviour.type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour;
-                behaviour.behaviourParam = loop;
-            }
-            PlayerLoop.SetField(building, "behaviour", behaviour);
-            PlayerLoop.SetField(building, "autoOwner", 1);
-            // the scene's own id of each building, which its actor index is made from
-            PlayerLoop.SetField(building, "buildingSceneID", parent.transform.childCount);
-            GameObject roomGo = new GameObject(buildingID + "_room");
-            roomGo.transform.SetParent(go.transform);
-            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
-            PlayerLoop.SetField(room, "buildingID", buildingID);
-            PlayerLoop.SetField(room, "slots", slots.Select((type, i) =>
-            {
-                GameObject slotGo = new GameObject(buildingID + "_slot" + i);
-                slotGo.transform.SetParent(roomGo.transform);
-                HolderSlot slot = slotGo.AddComponent<HolderSlot>();
-                PlayerLoop.SetField(slot, "type", type);
-                return slot;
-            }).ToArray());
-            PlayerLoop.SetField(building, "mainRoom", room);
         }
 
         private static HUDSaveLoadScrollElement Slot(HUDSaveLoad hud, string state)
@@ -472,7 +350,6 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_chapter_saved_at_its_end_carries_staff_resources_and_metadata_into_the_next_chapter()
         {
-            J05Level.RegisterActorPrefabs("nurse", "soldier");
             J05Level.Start();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             ActorHuman[] nurses = { human.Actors.CreateRandomActor("nurse"), human.Actors.CreateRandomActor("nurse") };
@@ -499,8 +376,8 @@ namespace FieldHospital.Tests
             human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             Assert.Equal("Chapter_2", GameFlowManager.Instance.Level);
             _out.WriteLine("chapter 2 staff: " + string.Join(" / ", human.Actors.GetAllActors()));
-            // the staff come along under their own indices; the soldier stays behind
-            Assert.Equal(2, human.Actors.GetAllActors().Count());
+            // the staff come along under their own indices; the soldiers stay behind
+            Assert.DoesNotContain(human.Actors.GetAllActors(), a => a is ActorHuman h && h.IsJob("soldier"));
             for (int i = 0; i < indices.Length; i++)
             {
                 ActorHuman carried = (ActorHuman)human.Actors.FindActorByIndex(indices[i]);

@@ -31,7 +31,6 @@ namespace FieldHospital.Tests
         [Fact]
         public void Typed_lines_reach_their_commands_and_act_on_the_live_level()
         {
-            J05Level.RegisterActorPrefabs("soldier");
             J05Level.Start();
             DebugConsole console = DebugConsole.Instance;
             Assert.IsType<DebugConsoleFH>(console);

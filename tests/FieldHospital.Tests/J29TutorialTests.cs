@@ -288,7 +288,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void Tutorial_hides_the_interaction_of_masked_buildings_through_a_save_and_load_until_it_shows_them()
         {
-            J05SaveLoadTests.StartWithBuildings();
+            J05Level.Start();
             NodeThread.GetThread().FireThread(Graph("Hide", BuildingsInteraction(1, 16 | 64)).GetNode());
             PlayerActorsContainer actors = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors;
             ActorBuilding saved = actors.FindBuilding("hospital_surgical_ward");
