@@ -9,21 +9,13 @@ using Xunit;
 
 namespace FieldHospital.Tests
 {
-    // Builds the level's players as GameManager.InitializeLevel does and a HUD root as the level's HUD prefab holds it.
+    // Starts the host's level (its players, camera rig, event system and buildings) and builds a HUD root as the level's HUD prefab holds it.
     internal static class J07Rig
     {
         public static PlayerHuman Players()
         {
-            PlayersManager.FlushPlayers();
-            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
-            PlayerHuman human = new GameObject("Player").AddComponent<PlayerHuman>();
-            human.Initialize("Player", 0, Color.white);
-            PlayersManager.AddPlayer(human);
-            PlayerUI.CreateInstance();
-            human.InitializeControllers();
-            human.SetInputToKeyboardAndMouse();
-            CameraRig();
-            return human;
+            J05Level.Start();
+            return PlayersManager.GetPlayerAgent<PlayerHuman>(0);
         }
 
         public static InputAction Action(string map, string name)
@@ -83,28 +75,6 @@ namespace FieldHospital.Tests
             RTSCameraFH camera = rig.AddComponent<RTSCameraFH>();
             rig.SetActive(true);
             return camera;
-        }
-
-        // A building as the level holds it: collider, Selection, holder and one room of the given type.
-        public static ActorBuilding Building(string name, string buildingId, Vector3 position)
-        {
-            GameObject go = Inactive(name);
-            go.transform.position = position;
-            go.AddComponent<BoxCollider>().size = new Vector3(10f, 4f, 10f);
-            go.AddComponent<Selection>();
-            go.AddComponent<ActorHolder>();
-            GameObject roomGo = new GameObject(name + "Room");
-            roomGo.transform.SetParent(go.transform);
-            BuildingRoom room = roomGo.AddComponent<BuildingRoom>();
-            PlayerLoop.SetField(room, "buildingID", buildingId);
-            GameObject focus = new GameObject(name + "Focus");
-            focus.transform.SetParent(roomGo.transform);
-            PlayerLoop.SetField(room, "cameraFociOther", new List<CutsceneCamera> { focus.AddComponent<CutsceneCamera>() });
-            ActorBuilding building = go.AddComponent<ActorBuilding>();
-            PlayerLoop.SetField(building, "autoOwner", 1);
-            go.SetActive(true);
-            building.InitializeAutoOwner();
-            return building;
         }
 
         public static void Reset()
@@ -289,8 +259,9 @@ namespace FieldHospital.Tests
         public void Cursor_hovers_and_selects_a_building_under_the_mouse()
         {
             PlayerHuman human = J07Rig.Players();
-            ActorBuilding kitchen = J07Rig.Building("Kitchen", "field_kitchen", Vector3.zero);
-            ActorBuilding far = J07Rig.Building("Far", "field_kitchen", new Vector3(500f, 0f, 500f));
+            ActorBuilding kitchen = human.Actors.FindBuilding("field_kitchen");
+            ActorBuilding far = human.Actors.FindBuilding("cemetery");
+            RTSCamera.TeleportTo(kitchen.transform.position, 0f, 0f, true);
             List<ISelectable> selected = new List<ISelectable>();
             Events.Player.Selection.OnSelect.Subscribe(s => selected.Add(s));
             PlayerLoop.Frame();
@@ -331,18 +302,15 @@ namespace FieldHospital.Tests
         {
             J07Rig.Players();
             RTSCameraFH camera = (RTSCameraFH)RTSCamera.Instance;
-            CameraBounds bounds = new GameObject("Bounds").AddComponent<CameraBounds>();
-            PlayerLoop.SetField(bounds, "size", new Vector2(40f, 40f));
-            RTSCamera.AddBounds(bounds, Vector3.zero);
-            RTSCamera.ApplyCameraBounds(RTSCamera.BoundsCount - 1);
             PlayerLoop.Frame();
             Transform cam = RTSCamera.GameCamera.transform;
             float startDistance = Vector3.Distance(cam.position, camera.transform.position);
 
+            // The level's bounds reach 100 to each side of its camera root at x 40.
             J07Rig.Action("Camera", "Pan").Trigger(new Vector2(1f, 0f));
-            PlayerLoop.RunSeconds(3f);
+            PlayerLoop.RunSeconds(20f);
             J07Rig.Action("Camera", "Pan").Release();
-            Assert.Equal(20f, camera.transform.position.x, 3);
+            Assert.Equal(140f, camera.transform.position.x, 3);
 
             J07Rig.Action("Camera", "Zoom").Trigger(1f);
             PlayerLoop.RunSeconds(0.5f);
@@ -359,21 +327,17 @@ namespace FieldHospital.Tests
             Assert.Equal(zoomed, Vector3.Distance(cam.position, camera.transform.position), 3);
 
             // The next level builds its own camera and bounds: its first bounds are index 0.
-            UnityEngine.Object.Destroy(camera.gameObject);
-            PlayerLoop.Frame();
-            RTSCameraFH next = J07Rig.CameraRig();
-            RTSCamera.AddBounds(new GameObject("NextBounds").AddComponent<CameraBounds>(), new Vector3(100f, 0f, 0f));
-            RTSCamera.ApplyCameraBounds(0);
-            PlayerLoop.Frame();
+            J05Level.Start();
+            Assert.NotSame(camera, RTSCamera.Instance);
             Assert.Equal(1, RTSCamera.BoundsCount);
-            Assert.Equal(100f, next.transform.position.x, 3);
+            Assert.Equal(40f, RTSCamera.Instance.transform.position.x, 3);
         }
 
         [Fact]
         public void Camera_enters_and_leaves_the_global_map_state_and_ignores_an_unknown_state()
         {
             PlayerHuman human = J07Rig.Players();
-            ActorBuilding kitchen = J07Rig.Building("Kitchen", "field_kitchen", Vector3.zero);
+            ActorBuilding kitchen = human.Actors.FindBuilding("field_kitchen");
             GameObject mapGo = J07Rig.Inactive("GlobalMap");
             GlobalMapController map = mapGo.AddComponent<GlobalMapController>();
             GlobalMapFirstPersonStatic state = new GlobalMapFirstPersonStatic();

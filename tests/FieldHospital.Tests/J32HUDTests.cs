@@ -91,7 +91,7 @@ namespace FieldHospital.Tests
             PlayerHuman human = J07Rig.Players();
             human.SetInputToGamepad();
             RTSCameraFH camera = (RTSCameraFH)RTSCamera.Instance;
-            foreach (Vector3 root in new[] { Vector3.zero, new Vector3(300f, 0f, 0f) })
+            foreach (Vector3 root in new[] { new Vector3(300f, 0f, 0f) })
             {
                 RTSCamera.AddBounds(new GameObject("Bounds").AddComponent<CameraBounds>(), root);
             }
@@ -163,7 +163,8 @@ namespace FieldHospital.Tests
             PlayerHuman human = J07Rig.Players();
             GameObject hud = J07Rig.HudRoot();
             TooltipManager tooltips = Tooltips(hud.transform);
-            ActorBuilding cemetery = J07Rig.Building("Cemetery", "cemetery", Vector3.zero);
+            ActorBuilding cemetery = human.Actors.FindBuilding("cemetery");
+            RTSCamera.TeleportTo(cemetery.transform.position, 0f, 0f, true);
             TooltipComponent onBuilding = cemetery.gameObject.AddComponent<TooltipComponent>();
             PlayerLoop.SetField(onBuilding, "tooltipKey", "T_ward_red");
             GameObject label = new GameObject("RationsLabel", typeof(RectTransform));
@@ -401,7 +402,7 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(kitchenView, "buildingType", "cemetery");
             HUDBuildingView otherView = J07Rig.View<HUDBuildingView>("BarracksView", hud.transform);
             PlayerLoop.SetField(otherView, "buildingType", "barracks");
-            ActorBuilding kitchen = J07Rig.Building("Cemetery", "cemetery", Vector3.zero);
+            ActorBuilding kitchen = human.Actors.FindBuilding("cemetery");
             PlayerLoop.Frame();
 
             human.Selection.Select(kitchen);
