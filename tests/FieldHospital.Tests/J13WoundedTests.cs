@@ -10,28 +10,37 @@ using Xunit.Abstractions;
 namespace FieldHospital.Tests
 {
     // J13: wounded are carried to admission by idle medic teams, identified there and queued for a decision.
+    // On the host's level, under a graph that spawns nobody: each test brings its medics and wounded.
     public class J13WoundedTests : IDisposable
     {
-        private readonly J12Level level = new J12Level();
         private readonly ITestOutputHelper output;
-        public J13WoundedTests(ITestOutputHelper output) { this.output = output; }
-        public void Dispose() => level.Dispose();
+        private readonly PlayerHuman human;
+        private readonly ActorBuilding admission;
+
+        public J13WoundedTests(ITestOutputHelper output)
+        {
+            this.output = output;
+            J05Level.Graph("J13", "{'nodes':[],'links':[],'start':[]}");
+            J05Level.Start("J13");
+            human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            admission = human.Actors.FindBuilding("admission_tent");
+        }
+
+        public void Dispose() => PlayerLoop.Reset();
 
         [Fact]
         public void Medics_carry_the_wounded_to_admission_where_they_are_identified_and_queued()
         {
-            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
-            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 4, SlotType.Worker, 4);
-            ActorHuman medic1 = level.Human.Actors.CreateRandomActor("medic");
+            ActorHuman medic1 = human.Actors.CreateRandomActor("medic");
             ActorHuman medic2 = medic1.GetSideData<ActorSideDataMedicTeam>().Partner;
             var wounded = new List<ActorHuman>();
             for (int i = 0; i < 2; i++)
             {
-                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1");
-                soldier.transform.position = new Vector3(10f + 3f * i, 0f, -10f);
+                ActorHuman soldier = human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1");
+                soldier.transform.position = admission.transform.position + new Vector3(10f + 3f * i, 0f, -30f);
                 wounded.Add(soldier);
             }
-            for (int t = 0; t < 5; t++)
+            for (int t = 0; t < 15 && !wounded.TrueForAll(w => w.ActorContaining == admission); t++)
             {
                 PlayerLoop.RunSeconds(10f);
                 output.WriteLine($"t={10 * (t + 1)}s medics {medic1.name}@{medic1.transform.position} {medic1.CurrentBehaviour?.Type}:{medic1.CurrentBehaviour?.CurrentPart} in {medic1.ActorContaining?.name} / {medic2?.name}@{medic2?.transform.position} {medic2?.CurrentBehaviour?.Type} in {medic2?.ActorContaining?.name} partner {medic1.GetSideData<ActorSideDataMedicTeam>().Partner?.name}; " +
@@ -39,28 +48,31 @@ namespace FieldHospital.Tests
             }
             Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
             Assert.All(wounded, w => Assert.Equal(1f, w.GetParam("wound_identified")));
-            Assert.Contains(level.Human.WoundedActors.GetFirstWoundedForDecision(), wounded);
-            Assert.Equal(2, new List<ActorHuman>(level.Human.WoundedActors.Container).FindAll(wounded.Contains).Count);
+            Assert.Contains(human.WoundedActors.GetFirstWoundedForDecision(), wounded);
+            Assert.Equal(2, new List<ActorHuman>(human.WoundedActors.Container).FindAll(wounded.Contains).Count);
         }
 
         [Fact]
         public void A_full_admission_tent_raises_the_overflow_and_puts_the_next_wounded_in_its_overflow_area_but_leaves_one_beyond_the_hospital()
         {
-            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
-            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 1, overflow: true);
-            level.Human.Actors.CreateRandomActor("medic");
-            level.Human.Actors.CreateRandomActor("medic");
+            // The tent's places but one are taken.
+            for (int i = 1; i < admission.Holder.GetAvailableSlotsCount("", true, SlotType.Patient); i = 1)
+            {
+                admission.Holder.ActorEnter(human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1"), SlotType.Patient);
+            }
+            human.Actors.CreateRandomActor("medic");
+            human.Actors.CreateRandomActor("medic");
             int overflows = 0;
             Events.Gameplay.Wounded.OnAdmissionOverflow += () => overflows++;
             var near = new List<ActorHuman>();
             for (int i = 0; i < 2; i++)
             {
-                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2");
-                soldier.transform.position = new Vector3(3f * i, 0f, 0f);
+                ActorHuman soldier = human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2");
+                soldier.transform.position = admission.transform.position + new Vector3(3f * i, 0f, -20f);
                 near.Add(soldier);
             }
-            ActorHuman far = level.Human.Actors.CreateRandomActor("soldier");
-            far.transform.position = new Vector3(150f, 0f, 0f);   // wounded beyond the hospital's house volume
+            ActorHuman far = human.Actors.CreateRandomActor("soldier");
+            far.transform.position = new Vector3(300f, 0f, 0f);   // wounded beyond the hospital's house volume
             far.AddState("chemical_1");
             for (int t = 0; t < 6; t++)
             {
@@ -81,20 +93,18 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_ambulance_waiting_at_the_hospital_is_emptied_into_admission()
         {
-            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
-            ActorBuilding admission = level.Building("admission_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.AdmissionTentLoop, 2, SlotType.Worker, 4);
-            level.Human.Actors.CreateRandomActor("medic");
-            ActorVehicle ambulance = level.Human.Actors.CreateVehicle("ambulance", "engineer");
-            ambulance.transform.position = new Vector3(10f, 0f, 0f);
+            human.Actors.CreateRandomActor("medic");
+            ActorVehicle ambulance = human.Actors.CreateVehicle("ambulance", "engineer");
+            ambulance.transform.position = admission.transform.position + new Vector3(10f, 0f, -20f);
             var wounded = new List<ActorHuman>();
             foreach (string wound in new[] { "physical_1", "chemical_2" })
             {
-                ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", forcedWound: wound);
+                ActorHuman soldier = human.Actors.CreateRandomActor("soldier", forcedWound: wound);
                 ambulance.Holder.ActorEnter(soldier, SlotType.Patient);
                 wounded.Add(soldier);
             }
             // Reached the hospital (SpawnAmbulanceNode's end of the entry spline): it waits until it is empty.
-            level.Human.Orders.CreateBehaviour(BehaviourType.WaitUntillEmpty, ambulance);
+            human.Orders.CreateBehaviour(BehaviourType.WaitUntillEmpty, ambulance);
             for (int t = 0; t < 3; t++)
             {
                 PlayerLoop.RunSeconds(15f);
