@@ -23,10 +23,10 @@ namespace FieldHospital.Tests
             _out = output;
             _level.Clock();
             _level.StandardBuildings();
-            _level.Building("warehouse", BehaviourType.Warehouse);
+            ActorBuilding warehouse = _level.Building("warehouse", BehaviourType.Warehouse);
             ActorBuilding station = _level.Building("train_station", BehaviourType.TrainStation, false, null, SlotType.Patient, SlotType.Patient, SlotType.Worker, SlotType.Worker);
             J21to25Level.Prefabs("engineer_t1");
-            _trains = Program.Trains(station);
+            _trains = Program.Trains(station, warehouse);
         }
 
         public void Dispose() { _level.Dispose(); }
