@@ -39,7 +39,9 @@ namespace FieldHospitalHost
             Events.Gameplay.Time.OnDayStart += day => Debug.Log("[host] day starts: " + day);
             Events.Gameplay.Map.OnWeatherChanged += weather => Debug.Log("[host] weather: " + weather);
             Events.UI.Other.OnShowSimpleLogo += (id, time) => Debug.Log("[host] logo " + id + " for " + time + "s");
-            Base.Events.Generic.Cinematics.OnCinematicStarted += player => Debug.Log("[host] intro cinematic starts (clip: " + (player.clip != null) + ")");
+            Base.Events.Generic.Cinematics.OnCinematicStarted += player => Debug.Log("[host] intro cinematic starts (clip: " + (player.clip != null ? player.clip.name + ", " + player.clip.length + "s" : "none") + ")");
+            Events.Gameplay.Flow.OnEventTriggered += name => Debug.Log("[host] event fires: " + name);
+            Events.Gameplay.Quest.OnStart += quest => Debug.Log("[host] quest starts: " + quest.QuestName);
 
             // Boot: the release build turns its own log off in StartSceneManager.Start; the host prints it.
             PlayerLoop.LoadSceneNow("StartScene");
@@ -52,6 +54,15 @@ namespace FieldHospitalHost
                 PlayerLoop.RunSeconds(1f);
                 Debug.Log(string.Format(CultureInfo.InvariantCulture, "[host] t={0:0}s first logo alpha {1:0.00} active {2}, time scale {3}",
                     Time.unscaledTime, logo.color.a, logo.gameObject.activeSelf, Time.timeScale));
+                // The player presses a key during the intro cinematic to skip it.
+                UnityEngine.Video.VideoPlayer intro = UnityEngine.Object.FindObjectOfType<UnityEngine.Video.VideoPlayer>();
+                if (intro != null && intro.isPlaying)
+                {
+                    Debug.Log("[host] the player presses a key at " + intro.time + "s of the intro");
+                    Keyboard.current.leftShiftKey.SetPressed(true);
+                    PlayerLoop.Frame();
+                    Keyboard.current.leftShiftKey.SetPressed(false);
+                }
             }
             Debug.Log("[host] loading bar showed " + loadingBar.value);
 

@@ -55,7 +55,7 @@ namespace FieldHospital.Tests
 
             List<float> progress = new List<float>();
             Base.Events.Scene.OnLoadProgress += progress.Add;
-            PlayerLoop.RunSeconds(3f);
+            PlayerLoop.RunSeconds(6f); // the second logo's end, then the intro's clip (4 s)
             Assert.Equal("Menu", SceneManager.GetActiveScene().name);
             Assert.NotNull(GameObject.Find("MenuMarker"));
             Assert.Equal(1f, progress[progress.Count - 1]);
@@ -63,7 +63,7 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_skip_cuts_the_logos_short_and_goes_on_to_the_menu()
+        public void A_skip_cuts_the_logos_short_then_the_intro_plays_its_clip_until_a_second_skip()
         {
             BuildBootScene();
             PlayerLoop.RunSeconds(1f);
@@ -74,6 +74,18 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(1f);
             Assert.False(_logos[0].gameObject.activeSelf);
             Assert.False(_logos[1].gameObject.activeSelf);
+            // The intro node names the shipped clip: it plays with its music until a key skips it.
+            GameObject camera = GameObject.Find("Main Camera");
+            VideoPlayer intro = camera.GetComponent<VideoPlayer>();
+            Assert.Equal("Intro", intro.clip.name);
+            Assert.True(intro.isPlaying);
+            Assert.Equal("event:/Music/Intro", camera.GetComponent<FMODUnity.StudioEventEmitter>().Event);
+            Assert.True(camera.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
+            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(true);
+            PlayerLoop.Frame();
+            UnityEngine.InputSystem.Keyboard.current.leftShiftKey.SetPressed(false);
+            PlayerLoop.RunSeconds(1f);
+            Assert.False(intro.isPlaying);
             Assert.Equal("Menu", SceneManager.GetActiveScene().name);
         }
 

@@ -125,7 +125,19 @@ namespace FSM
             {
                 return base.GetObject(name);
             }
-            return NodeThread.Current.GetObject(name) ?? Data.GetString(name);
+            object value = NodeThread.Current.GetObject(name);
+            if (value != null)
+            {
+                return value;
+            }
+            // A value naming an asset of Resources hands back that asset, as an object field of the graph editor holds one.
+            string authored = Data.GetString(name);
+            UnityEngine.Object asset = string.IsNullOrEmpty(authored) ? null : UnityEngine.Resources.Load(authored, typeof(UnityEngine.Object));
+            if (asset != null)
+            {
+                return asset;
+            }
+            return authored;
         }
     }
 

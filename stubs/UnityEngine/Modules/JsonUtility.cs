@@ -254,10 +254,6 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (typeof(Object).IsAssignableFrom(f.FieldType))
-                {
-                    continue;
-                }
                 object current = f.GetValue(obj);
                 if (TryReadValue(value, f.FieldType, current, depth + 1, out object result))
                 {
@@ -271,6 +267,12 @@ namespace UnityEngine
             result = null;
             try
             {
+                // An asset reference: a data file of Resources names the asset by its path there (a reference that ToJson wrote is not read back).
+                if (typeof(Object).IsAssignableFrom(type))
+                {
+                    result = node is JsonValue path && path.GetValueKind() == JsonValueKind.String ? Resources.Load(path.GetValue<string>(), type) : null;
+                    return result != null;
+                }
                 if (type == typeof(string))
                 {
                     result = node is JsonValue sv && sv.GetValueKind() == JsonValueKind.String ? sv.GetValue<string>() : node.ToJsonString();
@@ -322,7 +324,7 @@ namespace UnityEngine
                     for (int i = 0; i < array.Count; i++)
                     {
                         object item = null;
-                        if (array[i] != null && !typeof(Object).IsAssignableFrom(element))
+                        if (array[i] != null)
                         {
                             TryReadValue(array[i], element, null, depth + 1, out item);
                         }

@@ -1,10 +1,12 @@
-// Stand-in for UnityEngine (Unity engine core): Resources and TextAsset, loading from the Resources folder of the build output.
+// Stand-in for UnityEngine (Unity engine core): Resources and TextAsset, loading from the Resources folder of the build output:
+// a .json file is a ScriptableObject (a field of an asset type names that asset by its path), a .png a Texture2D or Sprite, an .mp4 a VideoClip, any text file a TextAsset.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using UnityEngine.Video;
 
 namespace UnityEngine
 {
@@ -156,6 +158,45 @@ namespace UnityEngine
                     return asset;
                 }
             }
+            if (extension == ".png" && (type.IsAssignableFrom(typeof(Texture2D)) || type == typeof(Sprite)))
+            {
+                Type imageType = type == typeof(Sprite) ? type : typeof(Texture2D);
+                string key = assetPath + "|" + imageType.FullName;
+                if (Loaded.TryGetValue(key, out Object cached) && cached != null)
+                {
+                    return cached;
+                }
+                Object image;
+                if (imageType == typeof(Sprite))
+                {
+                    Texture2D texture = (Texture2D)LoadFile(file, assetPath, typeof(Texture2D));
+                    image = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                }
+                else
+                {
+                    // Its size from the PNG header; the pixels are not decoded, as nothing is drawn.
+                    byte[] png = File.ReadAllBytes(file);
+                    image = new Texture2D((int)BigEndian(png, 16, 4), (int)BigEndian(png, 20, 4)) { name = name };
+                }
+                Loaded[key] = image;
+                return image;
+            }
+            if (extension == ".mp4" && type.IsAssignableFrom(typeof(VideoClip)))
+            {
+                string key = assetPath + "|" + typeof(VideoClip).FullName;
+                if (Loaded.TryGetValue(key, out Object cached) && cached != null)
+                {
+                    return cached;
+                }
+                // Its length from the movie header box ("mvhd": version, flags, two times, the time scale, the duration); no frame is decoded.
+                byte[] video = File.ReadAllBytes(file);
+                int box = Encoding.ASCII.GetString(video).IndexOf("mvhd", StringComparison.Ordinal) + 4;
+                int wide = video[box] == 1 ? 8 : 4;
+                int scale = box + 4 + 2 * wide;
+                VideoClip clip = new VideoClip { name = name, length = BigEndian(video, scale + 4, wide) / (double)BigEndian(video, scale, 4) };
+                Loaded[key] = clip;
+                return clip;
+            }
             if (type.IsAssignableFrom(typeof(TextAsset)) && TextExtensions.Contains(extension))
             {
                 string key = assetPath + "|" + typeof(TextAsset).FullName;
@@ -169,6 +210,16 @@ namespace UnityEngine
                 return asset;
             }
             return null;
+        }
+
+        private static long BigEndian(byte[] bytes, int offset, int count)
+        {
+            long value = 0;
+            for (int i = 0; i < count; i++)
+            {
+                value = (value << 8) | bytes[offset + i];
+            }
+            return value;
         }
 
         private static Type DeclaredType(string json)
