@@ -15,19 +15,6 @@ namespace FieldHospital.Tests
         public static PlayerHuman Build()
         {
             PlayerLoop.Reset();
-            // The project's icon asset: the sprite of an unknown wound stands for every wound icon here.
-            IconContainer icons = ScriptableObject.CreateInstance<IconContainer>();
-            PlayerLoop.SetField(icons, "woundUnknown", Face());
-            List<Sprite> iconSprites = new List<Sprite>();
-            foreach (string icon in new[] { "Surgical_Medicine", "Chemical_Medicine", "Psychiatric_Medicine" })
-            {
-                Sprite sprite = Face();
-                sprite.name = icon;
-                iconSprites.Add(sprite);
-            }
-            PlayerLoop.SetField(icons, "icons", iconSprites.ToArray());
-            PlayerLoop.RegisterAsset("IconContainer", icons);
-            typeof(ScriptableSingleton<IconContainer>).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             foreach (string prefab in new[] { "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Soldier_A", "Soldier_B", "Medic_A", "Medic_B" })
             {
                 GameObject go = new GameObject(prefab);
