@@ -257,6 +257,24 @@ namespace FieldHospital.Tests
             Assert.Equal("won", TempData.GetString("LevelToLoad"));
         }
 
+        // Chapter_1's shipped triage event, on the host's level: its trigger is the first two wounded brought into the admission tent.
+        [Fact]
+        public void Chapter_1s_triage_event_fires_when_its_wounded_reach_the_admission_tent_and_gives_its_quest()
+        {
+            TempData.SetString("LevelToLoad", "Chapter_1");
+            FieldHospitalHost.Program.BuildLevelScene();
+            int inTent = 0;
+            Func<int> woundedInTent = () => Array.FindAll(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.Job.StartsWith("soldier") && a.ActorContaining != null && a.ActorContaining.name == "admission_tent").Length;
+            List<string> started = Scene.Quests(Events.Gameplay.Quest.OnStart, q => inTent = woundedInTent());
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(3);
+            Assert.Empty(started);
+
+            J17HospitalLevel.RunUntil(() => started.Count > 0, 180f);
+            Assert.Equal(new[] { "Q_Chapter_1_Triage" }, started);
+            Assert.Equal(2, inTent);
+        }
+
         [Fact]
         public void A_raid_event_firing_fails_the_quest_and_later_minutes_do_not_win_it()
         {
