@@ -126,3 +126,45 @@ namespace FieldHospital.Tests
         }
     }
 }
+
+namespace FieldHospital.Tests
+{
+    // J17 on the host's level: the wounded that Chapter_1's ambulance brings to the admission tent, laid out on the table with the shipped icons.
+    public class J17AdmissionHostLevelTests : IDisposable
+    {
+        public J17AdmissionHostLevelTests()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            FSM.TempData.Clear();
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+        }
+
+        [Fact]
+        public void The_table_lays_out_the_wounded_the_chapters_ambulance_brought_with_the_shipped_icons()
+        {
+            FSM.TempData.SetString("LevelToLoad", "Chapter_1");
+            FieldHospitalHost.Program.BuildLevelScene();
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding tent = human.Actors.FindBuilding("admission_tent");
+            J17HospitalLevel.RunUntil(() => new List<ActorHuman>(human.WoundedActors.Container).FindAll(w => w.ActorContaining == tent).Count == 2, 180f);
+
+            AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
+            table.Activate();
+            PlayerLoop.Frame();
+            Assert.Equal(2, table.PendingBox.Cards.Count);
+            // The shipped asset has a medicine icon per ward; its unknown wound stands for each wound, having no sprites per wound tier.
+            foreach (PatientCard card in table.PendingBox.Cards)
+            {
+                AdmissionPatientCard.CardDetails details = PlayerLoop.GetField<AdmissionPatientCard.CardDetails>(card, "unassignedDetails");
+                Assert.EndsWith("_Medicine", PlayerLoop.GetField<MeshRenderer>(details, "resourceIcon").material.mainTexture.name);
+                Assert.Equal("Wound_Unknown", PlayerLoop.GetField<MeshRenderer>(details, "woundIcon").material.mainTexture.name);
+            }
+        }
+    }
+}
