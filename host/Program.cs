@@ -58,7 +58,7 @@ namespace FieldHospitalHost
                 UnityEngine.Video.VideoPlayer intro = UnityEngine.Object.FindObjectOfType<UnityEngine.Video.VideoPlayer>();
                 if (intro != null && intro.isPlaying)
                 {
-                    Debug.Log("[host] the player presses a key at " + intro.time + "s of the intro");
+                    Debug.Log(string.Format(CultureInfo.InvariantCulture, "[host] the player presses a key {0:0.0}s into the intro", intro.time));
                     Keyboard.current.leftShiftKey.SetPressed(true);
                     PlayerLoop.Frame();
                     Keyboard.current.leftShiftKey.SetPressed(false);
