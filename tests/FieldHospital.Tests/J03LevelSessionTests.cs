@@ -87,6 +87,18 @@ namespace FieldHospital.Tests
             go.SetActive(true);
             return manager;
         }
+
+        // The host's level scene, loaded as the menu's New game loads it, its chapter's graph running.
+        public static PlayerHuman Host()
+        {
+            ResetWorld();
+            PlayersManager.FlushPlayers();
+            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", Program.BuildLevelScene);
+            TempData.SetString("LevelToLoad", "Chapter_1");
+            SceneLoader.LoadScene("Field_Hospital_Main_Scene");
+            PlayerLoop.Run(5);
+            return PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+        }
     }
 
     public class J03LevelSessionTests : IDisposable

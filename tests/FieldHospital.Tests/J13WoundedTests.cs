@@ -103,5 +103,24 @@ namespace FieldHospital.Tests
             Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
             Assert.True(ambulance.IsIdle);
         }
+
+        [Fact]
+        public void The_chapter_ambulance_leaves_by_its_road_and_goes_back_to_its_pool_with_its_driver()
+        {
+            ActorVehicle ambulance = null;
+            Events.Gameplay.Wounded.OnAmbulanceSpawned += spawned => ambulance = spawned;
+            PlayerHuman human = J03Level.Host();
+            PlayerLoop.Run(60, 1f / 3f);   // the chapter's graph sends it ten game minutes in
+            var inside = new List<ActorHuman>();
+            ambulance.Holder.FetchActorsInsideWithJob("engineer", ref inside);
+            ActorHuman driver = inside[0];
+            // Three game hours: the medics empty it at the admission tent and it drives off by the exit road.
+            PlayerLoop.Run(543, 1f / 3f);
+            output.WriteLine($"ambulance taken {ambulance.Poolable.Taken} active {ambulance.gameObject.activeSelf}; driver taken {driver.Poolable.Taken} cadaver {driver.HasState("cadaver")}");
+            Assert.False(ambulance.Poolable.Taken);
+            Assert.False(driver.Poolable.Taken);
+            Assert.False(driver.HasState("cadaver"));
+            Assert.DoesNotContain(driver, human.Actors.GetAllActors());
+        }
     }
 }

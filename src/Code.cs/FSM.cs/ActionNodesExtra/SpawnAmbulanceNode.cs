@@ -181,7 +181,7 @@ namespace FieldHospital
                         spline.RemoveActor(ambulance);
 
                     NodeThread.Current.StopTicking(this);
-                    ambulance.KillActor();
+                    ambulance.KillActor(true);
                     ClearSavedObject();
                     RaiseEvent("onDespawn");
                     break;
