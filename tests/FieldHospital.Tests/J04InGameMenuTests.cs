@@ -17,6 +17,7 @@ namespace FieldHospital.Tests
         private readonly HUDOptions _options;
         private readonly Slider _music;
         private readonly HUDIGMMainSubview _main;
+        private readonly HUDSaveLoad _saveLoad;
 
         public J04InGameMenuTests()
         {
@@ -56,7 +57,9 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(_main, "quitGameButton", J02Menu.Child<Button>(main.transform, "Quit").gameObject.AddComponent<HUDButton>());
             PlayerLoop.SetField(_main, "confirmationParent", J03Level.Inactive("Confirmation", main.transform));
             PlayerLoop.SetField(_main, "confirmationText", J02Menu.Child<TextMeshProUGUI>(main.transform, "ConfirmationText"));
-            PlayerLoop.SetField(_igm, "subViews", new HUDView[] { _main, _options });
+            _saveLoad = J05Level.SaveLoadView(igm.transform);
+            PlayerLoop.SetField(_main, "saveLoadSubview", _saveLoad);
+            PlayerLoop.SetField(_igm, "subViews", new HUDView[] { _main, _options, _saveLoad });
             hud.SetActive(true);
             Base.Events.Scene.OnLoadPreFinish.Invoke();
             PlayerLoop.Run(2);
@@ -109,6 +112,16 @@ namespace FieldHospital.Tests
             _music.value = 1.7f;
             Assert.Equal(1f, GameOptions.GetFloatOption("MusicVolume"));
             Press("UI/Start");
+        }
+
+        [Fact]
+        public void Save_in_the_menu_opens_the_slots_screen_on_its_first_slot()
+        {
+            Press("UI/Start");
+            _main.OnSaveButton();
+            PlayerLoop.Run(2);
+            Assert.True(_saveLoad.gameObject.activeInHierarchy);
+            Assert.True(PlayerLoop.GetField<HUDScrollView>(_saveLoad, "slotsParent").First.GetComponent<HUDButton>().IsSelected);
         }
 
         [Fact]

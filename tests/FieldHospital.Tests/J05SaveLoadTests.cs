@@ -99,8 +99,23 @@ namespace FieldHospital.Tests
             }
         }
 
-        // The save/load screen as its prefab holds it: a slot prefab with its two texts and the scroll view the slots go into.
+        // The save/load screen as its prefab holds it, hidden under a HUD root with its initializer, then opened.
         public static HUDSaveLoad BuildSaveLoadView(bool loading)
+        {
+            GameObject root = new GameObject("HUD");
+            root.SetActive(false);
+            root.AddComponent<HUDInitializer>();
+            HUDSaveLoad hud = SaveLoadView(root.transform);
+            root.SetActive(true);
+            PlayerLoop.Run(2);
+            hud.IsLoading = loading;
+            hud.Activate();
+            PlayerLoop.Run(3);
+            return hud;
+        }
+
+        // The save/load screen's prefab: a slot prefab with its two texts and the scroll view the slots go into.
+        public static HUDSaveLoad SaveLoadView(Transform parent)
         {
             GameObject slotPrefab = new GameObject("SaveSlot");
             slotPrefab.SetActive(false);
@@ -113,6 +128,7 @@ namespace FieldHospital.Tests
 
             GameObject view = new GameObject("HUDSaveLoad");
             view.SetActive(false);
+            view.transform.SetParent(parent);
             view.AddComponent<RectTransform>();
             GameObject scroll = new GameObject("Slots");
             scroll.AddComponent<RectTransform>();
@@ -128,11 +144,6 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(hud, "slotsParent", slots);
             PlayerLoop.SetField(hud, "loadConfirmation", true);
             Fill(hud, false);
-            view.SetActive(true);
-            hud.Initialize();
-            hud.IsLoading = loading;
-            hud.Activate();
-            PlayerLoop.Run(3);
             return hud;
         }
 

@@ -300,11 +300,29 @@ namespace FieldHospital
         }
     }
 
-    // Put on the HUD root: initializes every view and element below it (active or not) once, after their Awake.
+    // Put on the HUD root: initializes every view and element below it (active or not) once, after their Awake. As in
+    // Unity, a view initializes with its object active (what it looks up below itself, a layout group, is found only
+    // there): a hidden view or element is shown for its initialization and hidden again after.
     public class HUDInitializer : MonoBehaviour
     {
         private void Start()
         {
+            System.Collections.Generic.List<GameObject> shown = new System.Collections.Generic.List<GameObject>();
+            foreach (Component component in GetComponentsInChildren<Component>(true))
+            {
+                if (!(component is IHUDInitializable) && !(component is HUDControllableElement))
+                {
+                    continue;
+                }
+                for (Transform t = component.transform; !t.gameObject.activeInHierarchy; t = t.parent)
+                {
+                    if (!t.gameObject.activeSelf)
+                    {
+                        shown.Add(t.gameObject);
+                        t.gameObject.SetActive(true);
+                    }
+                }
+            }
             foreach (IHUDInitializable initializable in GetComponentsInChildren<IHUDInitializable>(true))
             {
                 if (!initializable.DontInitialize)
@@ -315,6 +333,10 @@ namespace FieldHospital
             foreach (HUDControllableElement element in GetComponentsInChildren<HUDControllableElement>(true))
             {
                 element.TryInitialize();
+            }
+            foreach (GameObject hidden in shown)
+            {
+                hidden.SetActive(false);
             }
         }
     }
