@@ -187,5 +187,12 @@ namespace FieldHospital.Tests
             Assert.True(weapon.IsShooting);
             Assert.True(flash.isPlaying);
         }
+
+        [Fact]
+        public void A_salvo_asked_for_in_a_level_without_barracks_fires_nothing_and_the_workers_tick_goes_on()
+        {
+            WorkerActorsManager.RequestSalvoOfHonor();   // as the burial view's salvo button asks
+            _level.Human.Workers.Tick();
+        }
     }
 }

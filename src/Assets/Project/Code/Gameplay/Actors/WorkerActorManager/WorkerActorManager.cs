@@ -758,7 +758,7 @@ namespace FieldHospital
                 // the barracks' soldiers fire the requested salvo of honour
                 _queuedSalvo = false;
                 List<ActorHuman> soldiers = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-                _player.Actors.FindBuilding("barracks").Holder.FetchActorsInsideWithJob("soldier", ref soldiers, SlotType.Worker, false);
+                _player.Actors.FindBuilding("barracks")?.Holder.FetchActorsInsideWithJob("soldier", ref soldiers, SlotType.Worker, false);
                 foreach (ActorHuman soldier in soldiers)
                 {
                     Events.Actors.Equipment.OnWeaponEquip.Invoke(soldier, ActorSideDataWeapon.shootingHolder);
