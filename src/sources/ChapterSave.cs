@@ -23,6 +23,7 @@ namespace FieldHospital
 			{
 				wrappedData.memorialUnlocked = pl.Metadata["MemorialUnlocked"];
 				wrappedData.HR = pl.Metadata["H_R"];
+				FSM.TempData.SetNumber("H_R", wrappedData.HR);
 				wrappedData.civiliansInitialized = pl.Actors.CiviliansCount;
 				wrappedData.civilianMeetingChance = pl.Metadata["civilianMeetingChance"];
 				wrappedData.civilianMeetingTimeMin = pl.Metadata["civilianMeetingTimeMin"];

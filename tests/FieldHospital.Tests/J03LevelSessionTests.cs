@@ -190,6 +190,38 @@ namespace FieldHospital.Tests
             Assert.Equal("0", view.transform.Find("Civilians").GetComponent<TMPro.TMP_Text>().text.Trim());
         }
 
+        // The chapter's end report scene: the report view with its stamp under one initialized HUD.
+        private static void BuildHQReportScene()
+        {
+            GameObject root = J03Level.Inactive("HQReportCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject view = new GameObject("HQReport");
+            view.transform.SetParent(root.transform);
+            EndRaport report = view.AddComponent<EndRaport>();
+            J05Level.Fill(report);
+            HUDHQReport hq = view.AddComponent<HUDHQReport>();
+            PlayerLoop.SetField(hq, "endRaport", report);
+            PlayerLoop.SetField(hq, "nextLevelButton", J03Level.Inactive("NextLevel", view.transform));
+            PlayerLoop.SetField(hq, "chapterTitle", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Title"));
+            PlayerLoop.SetField(hq, "stamp", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Stamp"));
+            root.SetActive(true);
+        }
+
+        [Fact]
+        public void The_chapter_report_stamps_the_humane_choices_the_chapter_saved()
+        {
+            PlayerLoop.RegisterScene("HQReport", BuildHQReportScene);
+            J03Level.Host();
+            // The chapter's end: a humane choice, then its graph saves the chapter state.
+            NodeThread.GetThread().FireThread(J05Level.Graph("Chapter_1_End", "{'nodes':[{'type':'FieldHospital.ChangeMetaParamNode','name':'humane','values':[{'key':'metaParam','value':'H_R'},{'key':'value','value':'2'}]},"
+                + "{'type':'FieldHospital.SaveChapterStateNode','name':'save','values':[{'key':'levelName','value':'Chapter_1'}]}],'links':[{'from':'humane','output':'out','to':'save','input':'in'}],'start':['humane']}").GetNode());
+            PlayerLoop.Run(2);
+            SceneLoader.LoadSceneSimple("HQReport");
+            PlayerLoop.Run(5);
+            TMPro.TMP_Text stamp = GameObject.Find("HQReport").transform.Find("Stamp").GetComponent<TMPro.TMP_Text>();
+            Assert.StartsWith(GameData.Lang["ENDUI_eval_humanitarian"], stamp.text);
+        }
+
         [Fact]
         public void A_level_without_a_graph_is_reported_and_not_started()
         {
