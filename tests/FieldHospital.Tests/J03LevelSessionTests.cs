@@ -31,6 +31,25 @@ namespace FieldHospital.Tests
         // The render holders a scene object points at (lights, volumes, particles, probes): one child object each.
         public static void FillSceneHolders(Component component) => Program.FillSceneHolders(component);
 
+        // The host's level scene loaded as the game loads it, with the level graph "level" (or the test's own graph, given
+        // as JSON); "furnish" adds what the test's case needs to the scene before the level is initialized.
+        public static void Host(string level = "Chapter_1", string graph = null, Action furnish = null)
+        {
+            ResetWorld();
+            PlayersManager.FlushPlayers();
+            if (graph != null)
+            {
+                ScriptableParentNode node = ScriptableObject.CreateInstance<ScriptableParentNode>();
+                JsonUtility.FromJsonOverwrite(graph, node);
+                PlayerLoop.RegisterAsset("Levels/" + level, node);
+            }
+            TempData.SetString("LevelToLoad", level);
+            Program.BuildLevelScene();
+            furnish?.Invoke();
+            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            PlayerLoop.Run(3);
+        }
+
         public static GameManager Build(string level = "Chapter_1", Action<GameObject, BuildingRoom> furnish = null)
         {
             TempData.SetString("LevelToLoad", level);
@@ -86,18 +105,6 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
             go.SetActive(true);
             return manager;
-        }
-
-        // The host's level scene, loaded as the menu's New game loads it, its chapter's graph running.
-        public static PlayerHuman Host()
-        {
-            ResetWorld();
-            PlayersManager.FlushPlayers();
-            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", Program.BuildLevelScene);
-            TempData.SetString("LevelToLoad", "Chapter_1");
-            SceneLoader.LoadScene("Field_Hospital_Main_Scene");
-            PlayerLoop.Run(5);
-            return PlayersManager.GetPlayerAgent<PlayerHuman>(0);
         }
     }
 

@@ -109,7 +109,8 @@ namespace FieldHospital.Tests
         {
             ActorVehicle ambulance = null;
             Events.Gameplay.Wounded.OnAmbulanceSpawned += spawned => ambulance = spawned;
-            PlayerHuman human = J03Level.Host();
+            J03Level.Host();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             PlayerLoop.Run(60, 1f / 3f);   // the chapter's graph sends it ten game minutes in
             var inside = new List<ActorHuman>();
             ambulance.Holder.FetchActorsInsideWithJob("engineer", ref inside);
