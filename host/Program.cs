@@ -602,6 +602,8 @@ namespace FieldHospitalHost
                     overflow.transform.localPosition = new Vector3(4f, 0f, -6f);
                     PlayerLoop.SetField(overflow, "isOutside", true);
                     PlayerLoop.SetField(overflow, "maxCap", -1);
+                    // the tent's place for the bodies of those who die there, out of the patients' line
+                    PlayerLoop.SetField(add(SlotType.Dead, "", 1), "isNotUsableByHolder", true);
                     break;
                 case "hospital_surgical_ward":
                     PlayerLoop.SetField(add(SlotType.Worker, "doctor", 1), "linkedSlot", add(SlotType.Special, "", 1));

@@ -72,44 +72,13 @@ namespace FieldHospital.Tests
             Assert.Equal(near.startPoint, near.transform.position);
         }
 
-        // A village spot of the level (a house or a meeting place): an idle slot taking any number of civilians and a door.
-        private static ActorBuilding VillageSpot(string id, int sceneID, Vector3 at, CivilianPathSpot.Category category)
-        {
-            GameObject go = FieldHospitalHost.Program.Inactive(id, GameObject.Find("Buildings").transform);
-            go.AddComponent<ActorHolder>();
-            PlayerLoop.SetField(go.AddComponent<CivilianPathSpot>(), "placeCategory", category);
-            BuildingRoom room = FieldHospitalHost.Program.Child<BuildingRoom>(go.transform, id + "_room");
-            PlayerLoop.SetField(room, "buildingID", id);
-            HolderSlot slot = FieldHospitalHost.Program.Child<HolderSlot>(room.transform, "slot");
-            PlayerLoop.SetField(slot, "type", SlotType.Idle);
-            PlayerLoop.SetField(slot, "maxCap", -1);
-            PlayerLoop.SetField(room, "slots", new[] { slot });
-            HolderDoor door = FieldHospitalHost.Program.Child<HolderDoor>(go.transform, "Door");
-            PlayerLoop.SetField(door, "entryPoint", door.transform);
-            ActorBuilding building = go.AddComponent<ActorBuilding>();
-            PlayerLoop.SetField(building, "mainRoom", room);
-            PlayerLoop.SetField(building, "buildingSceneID", sceneID);
-            PlayerLoop.SetField(building, "autoOwner", 1);
-            go.transform.position = at;
-            return building;
-        }
-
-        // The host's first chapter, with a house and a meeting place joined by a path: its graph starts the village.
+        // The host's first chapter, with its house and meeting place joined by a path: its graph starts the village.
         [Fact]
         public void A_fresh_chapter_spawns_its_civilians_at_the_village_spots_and_they_walk_between_them()
         {
-            var spots = new List<ActorBuilding>();
-            J03Level.Host(furnish: () =>
-            {
-                spots.Add(VillageSpot("civilian_house", 50, new Vector3(-60f, 0f, -40f), CivilianPathSpot.Category.building));
-                spots.Add(VillageSpot("meeting_spot", 51, new Vector3(-20f, 0f, -40f), CivilianPathSpot.Category.meetingSpot));
-                CivilianSplinesHolder paths = CivilianSplinesHolder.Instance ?? new GameObject("CivilianPaths").AddComponent<CivilianSplinesHolder>();
-                BezierSpline4PointWide spline = new GameObject("VillagePath").AddComponent<BezierSpline4PointWide>();
-                spline.CopyFrom(new[] { new BezierSpline4Point.BezierPart { start = new Vector3(-60f, 0f, -43f), startTangent = new Vector3(-48f, 0f, -43f), endTangent = new Vector3(-32f, 0f, -43f), end = new Vector3(-20f, 0f, -43f) } });
-                paths.pathsWithPoints = paths.pathsWithPoints ?? new List<CivilianSplinesHolder.PathWithStartAndEnd>();
-                paths.pathsWithPoints.Add(new CivilianSplinesHolder.PathWithStartAndEnd { startPoint = spots[0], spline = spline, endPoint = spots[1] });
-            });
+            J03Level.Host();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            var spots = new List<Actor> { human.Actors.FindBuilding("civilian_house"), human.Actors.FindBuilding("meeting_spot") };
             var civilians = new List<ActorHuman>();
             human.Actors.GetAllActorsWithJob("civilian", ref civilians);
             Assert.Equal(6, civilians.Count);

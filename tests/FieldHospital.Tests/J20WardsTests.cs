@@ -42,6 +42,24 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
+        public void A_patient_who_dies_in_his_doctors_line_leaves_it_for_the_tents_dead_and_the_ward_goes_on()
+        {
+            J03Level.Host();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            PlayerLoop.Run(300, 1f / 3f);   // the chapter's ambulance brings its wounded to the admission tent
+            ActorBuilding admission = human.Actors.FindBuilding("admission_tent");
+            List<ActorHuman> patients = new List<ActorHuman>();
+            admission.Holder.FetchActorsInsideWithJob(null, ref patients, SlotType.Patient);
+            ActorHuman doctor = human.Actors.GetAllActors().OfType<ActorHuman>().First(a => a.IsJob("doctor"));
+            // the admission table puts him in the doctor's line (DoctorRow), then he dies waiting
+            patients[0].SetParamModifier("ready_for_operation", 1);
+            patients[0].SetParamModifier("DoctorToOperate", doctor.Index + 1.1f);
+            patients[0].KillActor();
+            PlayerLoop.Run(600, 1f / 3f);
+            Assert.Equal(SlotType.Dead, admission.Holder.GetActorsSlot(patients[0]).Type);
+        }
+
+        [Fact]
         public void The_ward_loop_tires_the_nurses_on_shift_but_not_the_doctors()
         {
             ActorBuilding ward = J17HospitalLevel.Building("hospital_surgical_ward", BehaviourType.HospitalLoop, SlotType.Worker, SlotType.Worker, SlotType.Patient);
