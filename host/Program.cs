@@ -280,22 +280,6 @@ namespace FieldHospitalHost
                 building.transform.position = new Vector3(20f * sceneID - 100f, 0f, 20f);
             }
             buildings.SetActive(true);
-            // The rooms a fresh chapter starts built: a room with tier upgrades in the data starts unbuilt (tier -1) and only a
-            // chapter save (BuildingGameSaveContainer) or the debug console sets its tier; Chapter_1 has no save, so the host
-            // stands in for it once the level is initialized.
-            Action built = null;
-            built = () =>
-            {
-                Events.Player.State.OnLevelInitialized -= built;
-                foreach (BuildingRoom room in buildings.GetComponentsInChildren<BuildingRoom>(true))
-                {
-                    if (room.UpgradeTier < 0)
-                    {
-                        room.SetUpgradeTier(0);
-                    }
-                }
-            };
-            Events.Player.State.OnLevelInitialized += built;
             foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
             {
                 GameObject eventObject = new GameObject(marker);

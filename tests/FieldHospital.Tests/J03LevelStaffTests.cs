@@ -11,7 +11,7 @@ namespace FieldHospital.Tests
 {
     // The level scene's people, as the host's level scene holds them: the unit and ambulance prefabs under the Units
     // sheet's pool names, the staff presets, the staff's start position and the ambulance's roads, and buildings with
-    // their slots and door (rooms built once the level is initialized, as the host stands in for a chapter save).
+    // their slots and door (the chapter's graph builds their rooms).
     internal static class J03People
     {
         public static void Build()
@@ -45,16 +45,6 @@ namespace FieldHospital.Tests
             new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
             Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
             Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
-            Action built = null;
-            built = () =>
-            {
-                Events.Player.State.OnLevelInitialized -= built;
-                foreach (BuildingRoom room in UnityEngine.Object.FindObjectsOfType<BuildingRoom>())
-                {
-                    if (room.UpgradeTier < 0) room.SetUpgradeTier(0);
-                }
-            };
-            Events.Player.State.OnLevelInitialized += built;
             int index = 0;
             J03Level.Build(furnish: (building, room) =>
             {

@@ -106,7 +106,8 @@ namespace FieldHospital.Tests
             PlayerLoop.Frame();
             if (room.UpgradeTier < 0 && !requiresConstruction)
             {
-                room.SetUpgradeTier(0);   // built before the level starts, as a chapter save or the debug console builds it
+                // built as a chapter's graph builds it (SetBuildingUpgradeNode): its first tier's construction is set
+                room.FinishConstruction(System.Linq.Enumerable.First(GameData.Upgrades.Keys, k => GameData.Upgrades[k].related_buildings == id && BuildingRoom.IsTierUpgrade(k, out int tier) && tier == 0), true);
             }
             return building;
         }

@@ -34,7 +34,6 @@ namespace FieldHospital.Tests
         private ActorHuman Patient(string injury, string force)
         {
             ActorHuman patient = J17HospitalLevel.Wounded(injury);
-            patient.SetParamModifier("op_time", 0.01f);
             patient.SetParamModifier(force, 1);
             patient.SetParamModifier("operation_force_noEvent", 1);
             return patient;
@@ -52,7 +51,9 @@ namespace FieldHospital.Tests
                 ActorHuman patient = Patient(injury, "operation_force_success");
                 AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
                 _out.WriteLine($"{injury}: medicine left {_player.Resources["physical_medicine"]}, time {operation.OperationTime}");
-                J17HospitalLevel.RunUntil(() => !patient.HasState(injury));
+                // the shipped op_time is in hours: physical_1 takes 90 game minutes, physical_2 120
+                Assert.Equal((int)(GameData.Injuries[injury].op_time_float * 60f), operation.OperationTime);
+                J17HospitalLevel.RunUntil(() => !patient.HasState(injury), 400f);
                 _out.WriteLine($"{injury}: states after {J17HospitalLevel.States(patient)}, doctor energy {doctor.Energy}");
                 Assert.True(patient.HasState("rehab"));
                 Assert.False(patient.HasState(injury));
@@ -75,7 +76,7 @@ namespace FieldHospital.Tests
 
             AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
             Assert.Equal(50 - Mathf.RoundToInt(fullCost * 0.5f), (int)_player.Resources["physical_medicine"]);
-            J17HospitalLevel.RunUntil(() => !patient.HasState("physical_2"));
+            J17HospitalLevel.RunUntil(() => !patient.HasState("physical_2"), 400f);
             _out.WriteLine($"states {J17HospitalLevel.States(patient)} disability_type {patient.GetParam("disability_type")}");
 
             Assert.True(patient.HasState("disability"));
@@ -105,7 +106,6 @@ namespace FieldHospital.Tests
         {
             ActorHuman doctor = J17HospitalLevel.Staff("doctor");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_2");
-            patient.SetParamModifier("op_time", 0.02f);
             patient.SetParamModifier("operation_force_success", 1);
             FSM.TempData.SetString("forced_emergency", "em_bleeding");
             bool emergency = false;
@@ -124,9 +124,9 @@ namespace FieldHospital.Tests
             double medicine = _player.Resources["physical_medicine"];
             operation.ExecuteEmergency(0); // first choice: ev_op_longer 20, ev_op_more_cost 25
             _out.WriteLine($"time {time} -> {operation.OperationTime}, medicine {medicine} -> {_player.Resources["physical_medicine"]}");
-            Assert.Equal(time + (int)(time * 0.2f), operation.OperationTime);
+            Assert.Equal(time + (int)(time * 0.01f * 20), operation.OperationTime);
             Assert.True(_player.Resources["physical_medicine"] < medicine);
-            J17HospitalLevel.RunUntil(() => patient.HasState("rehab"), 300f);
+            J17HospitalLevel.RunUntil(() => patient.HasState("rehab"), 400f);
             Assert.True(patient.HasState("rehab"));
         }
 
@@ -158,7 +158,6 @@ namespace FieldHospital.Tests
 
             ActorHuman doctor = J17HospitalLevel.Staff("doctor");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_2");
-            patient.SetParamModifier("op_time", 0.02f);
             patient.SetParamModifier("operation_force_success", 1);
             FSM.TempData.SetString("forced_emergency", "em_bleeding");
             AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);

@@ -96,8 +96,8 @@ namespace FieldHospital.Tests
             PlayerLoop.Frame();
             if (room.UpgradeTier < 0 && !requiresConstruction)
             {
-                // A level's rooms come built from the chapter save (BuildingGameSaveContainer: room.SetUpgradeTier).
-                room.SetUpgradeTier(0);
+                // built as a chapter's graph builds it (SetBuildingUpgradeNode): its first tier's construction is set
+                room.FinishConstruction(System.Linq.Enumerable.First(GameData.Upgrades.Keys, k => GameData.Upgrades[k].related_buildings == buildingID && BuildingRoom.IsTierUpgrade(k, out int tier) && tier == 0), true);
             }
             return building;
         }

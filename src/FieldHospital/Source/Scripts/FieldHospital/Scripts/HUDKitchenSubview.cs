@@ -111,7 +111,7 @@ namespace FieldHospital
         }
         public void SetRationType(string type)
         {
-            if (type == GameData.Food.nutritious_rations.id && !Building.GetRoom().HasParam(GameData.Upgrades.FKT_U3.id))
+            if (type == GameData.Food.nutritious_rations.id && !Building.GetRoom().HasParam(GameData.Upgrades.FKT_U3.value))
             {
                 return;
             }
@@ -311,7 +311,7 @@ namespace FieldHospital
             halfRationsSelected.SetActive(rationType == GameData.Food.half_rations.id);
             normalRationsSelected.SetActive(rationType == GameData.Food.normal_rations.id || string.IsNullOrEmpty(rationType));
             nutritiousRationsSelected.SetActive(rationType == GameData.Food.nutritious_rations.id);
-            nutritiousRationsButton.enabled = Building.GetRoom().HasParam(GameData.Upgrades.FKT_U3.id);
+            nutritiousRationsButton.enabled = Building.GetRoom().HasParam(GameData.Upgrades.FKT_U3.value);
             nutritiousRationsDisabled.SetActive(!nutritiousRationsButton.enabled);
 
             string matchSate = GameData.Lang["sated"];

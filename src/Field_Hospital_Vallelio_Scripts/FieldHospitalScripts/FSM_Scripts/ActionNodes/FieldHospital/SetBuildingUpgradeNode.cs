@@ -16,10 +16,10 @@ namespace FieldHospital
         {
             base.Begin();
             var upgrade = GetLinkedString("upgrade");
-            var room = (Base.PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuildingRoom(Base.GameData.Upgrades[upgrade].related_buildings);
+            var room = (Base.PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuildingRoom(Base.GameData.Upgrades[upgrade].related_buildings, true);
             if (room)
             {
-                room.FinishConstruction(upgrade);
+                room.FinishConstruction(upgrade, !room.IsCurrentlyUpgrading(upgrade));
             }
 
             End();
