@@ -34,6 +34,7 @@ namespace FieldHospitalHost
             PlayerLoop.RegisterScene("StartScene", BuildStartScene);
             PlayerLoop.RegisterScene("Menu", BuildMenuScene);
             PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", BuildLevelScene);
+            PlayerLoop.RegisterScene("HQReport", BuildReportScene);
             Base.Events.Scene.OnLoadPreFinish += () => Debug.Log("[host] scene loaded: " + SceneManager.GetActiveScene().name);
             Events.Player.State.OnLevelInitialized += () => Debug.Log("[host] level initialized: " + GameFlowManager.Instance.Level);
             Events.Gameplay.Time.OnDayStart += day => Debug.Log("[host] day starts: " + day);
@@ -168,19 +169,7 @@ namespace FieldHospitalHost
             navigation.selectOnRight = play.Selectable;
             cont.Selectable.navigation = navigation;
 
-            GameObject creditsGo = Inactive("Credits", menuGo.transform);
-            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
-            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
-            viewPort.sizeDelta = new Vector2(1920f, 1080f);
-            RectTransform content = Child<RectTransform>(viewPort, "Content");
-            content.sizeDelta = new Vector2(1920f, 2000f);
-            content.gameObject.AddComponent<VerticalLayoutGroup>();
-            PlayerLoop.SetField(credits, "viewPort", viewPort);
-            PlayerLoop.SetField(credits, "content", content);
-            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
-            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
-            PlayerLoop.SetField(credits, "maxSpeed", 4f);
-            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
+            HUDCredits credits = Credits(menuGo.transform);
 
             GameObject cameraGo = new GameObject("MenuCamera");
             cameraGo.tag = "MainCamera";
@@ -524,6 +513,50 @@ namespace FieldHospitalHost
                     }
                 }
             }
+        }
+
+        // The credits view (a prefab the menu and the chapter report hold): its scrolling content under a viewport.
+        private static HUDCredits Credits(Transform parent)
+        {
+            GameObject creditsGo = Inactive("Credits", parent);
+            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
+            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
+            viewPort.sizeDelta = new Vector2(1920f, 1080f);
+            RectTransform content = Child<RectTransform>(viewPort, "Content");
+            content.sizeDelta = new Vector2(1920f, 2000f);
+            content.gameObject.AddComponent<VerticalLayoutGroup>();
+            PlayerLoop.SetField(credits, "viewPort", viewPort);
+            PlayerLoop.SetField(credits, "content", content);
+            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
+            PlayerLoop.SetField(credits, "maxSpeed", 4f);
+            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
+            return credits;
+        }
+
+        // The scene a chapter's graph ends on: the HQ report with the chapter's counters, its stamp, the next-chapter
+        // button (the sequence that loads the chapter the graph set to load) and the credits after the last chapter.
+        public static void BuildReportScene()
+        {
+            GameObject root = Inactive("ReportCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject reportGo = Inactive("HQReport", root.transform);
+            EndRaport raport = reportGo.AddComponent<EndRaport>();
+            PlayerLoop.SetField(raport, "playerName", Child<Text>(reportGo.transform, "PlayerName"));
+            PlayerLoop.SetField(raport, "patientSaved", Child<TextMeshProUGUI>(reportGo.transform, "Saved"));
+            PlayerLoop.SetField(raport, "patientDied", Child<TextMeshProUGUI>(reportGo.transform, "Died"));
+            PlayerLoop.SetField(raport, "civilians", Child<TextMeshProUGUI>(reportGo.transform, "Civilians"));
+            HUDHQReport report = reportGo.AddComponent<HUDHQReport>();
+            HUDCredits credits = Credits(reportGo.transform);
+            PlayerLoop.SetField(report, "endRaport", raport);
+            PlayerLoop.SetField(report, "nextLevelSequence", Resources.Load<ScriptableParentNode>("Sequences/NextChapter"));
+            PlayerLoop.SetField(report, "nextLevelButton", Child<Button>(reportGo.transform, "NextChapter").gameObject);
+            PlayerLoop.SetField(report, "chapterTitle", Child<TextMeshProUGUI>(reportGo.transform, "ChapterTitle"));
+            PlayerLoop.SetField(report, "stamp", Child<TextMeshProUGUI>(reportGo.transform, "Stamp"));
+            PlayerLoop.SetField(report, "credits", credits);
+            PlayerLoop.SetField(report, "subViews", new HUDView[] { credits });
+            root.SetActive(true);
+            root.AddComponent<MenuOpener>().View = report;
         }
 
         public static T Child<T>(Transform parent, string name) where T : Component

@@ -470,9 +470,11 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_chapter_saved_at_its_end_carries_staff_resources_and_metadata_into_the_next_chapter()
+        public void Chapter_1_ends_saving_the_chapter_and_its_report_starts_Chapter_2_from_the_save_with_staff_resources_and_metadata()
         {
             J05Level.RegisterActorPrefabs("nurse", "soldier");
+            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", J05Level.Build);
+            PlayerLoop.RegisterScene("HQReport", FieldHospitalHost.Program.BuildReportScene);
             J05Level.Start();
             PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             ActorHuman[] nurses = { human.Actors.CreateRandomActor("nurse"), human.Actors.CreateRandomActor("nurse") };
@@ -480,20 +482,24 @@ namespace FieldHospital.Tests
             string[] names = nurses.Select(n => n.FirstName + n.LastName).ToArray();
             int[] indices = nurses.Select(n => n.Index).ToArray();
             human.Metadata["H_R"] = 5;
-            human.Resources.SetAmount("freight", 40);
+            double freight = 0;
+            Base.Events.Generic.SaveState.OnChapterSave += () => freight = human.Resources.GetAmount("freight");
 
-            // the end of chapter 1: its graph saves the chapter state under the chapter's name
-            ScriptableParentNode end = J05Level.Graph("Chapter_1_End", "{'nodes':[{'type':'FSM.ValueNode','name':'chapter','values':[{'key':'levelName','value':'Chapter_1'}]},{'type':'FieldHospital.SaveChapterStateNode','name':'save'}],"
-                + "'links':[{'from':'chapter','output':'levelName','to':'save','input':'levelName'}],'start':['save']}");
-            NodeThread.GetThread().FireThread(end.GetNode());
-            PlayerLoop.Run(2);
+            // Chapter_1's graph ends the chapter after its three days: it saves the chapter and shows the report, which offers Chapter_2
+            // (at the fastest speed a frame is a game minute)
+            Time.timeScale = 3f;
+            for (int minute = 0; minute < 4400 && SceneManager.GetActiveScene().name != "HQReport"; minute++)
+            {
+                PlayerLoop.Frame(1f / 3f);
+            }
+            PlayerLoop.Run(3);
             Assert.True(File.Exists(Path.Combine(GameSave.SaveDirectory, "Chapter_1.sav")));
+            Assert.Equal("Chapter_2", TempData.GetString("LevelToLoad"));
+            HUDHQReport report = UnityEngine.Object.FindObjectOfType<HUDHQReport>();
+            Assert.True(PlayerLoop.GetField<GameObject>(report, "nextLevelButton").activeSelf);
 
-            // chapter 2 starts a new level whose graph loads the chapter 1 save
-            J05Level.Graph("Chapter_2", "{'nodes':[{'type':'FSM.ValueNode','name':'previous','values':[{'key':'levelName','value':'Chapter_1'}]},{'type':'FieldHospital.LoadChapterStateNode','name':'load'}],"
-                + "'links':[{'from':'previous','output':'levelName','to':'load','input':'levelName'}],'start':['load']}");
-            TempData.SetString("LevelToLoad", "Chapter_2");
-            SceneLoader.LoadScene("Level");
+            // its next-chapter button loads the level, whose Chapter_2 graph loads the chapter 1 save
+            report.OnAction();
             PlayerLoop.Run(5);
 
             human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
@@ -507,7 +513,7 @@ namespace FieldHospital.Tests
                 Assert.Equal(names[i], carried.FirstName + carried.LastName);
             }
             Assert.Equal(5, human.Metadata["H_R"]);
-            Assert.Equal(40, human.Resources.GetAmount("freight"), 0);
+            Assert.Equal(freight, human.Resources.GetAmount("freight"), 0);
         }
     }
 }
