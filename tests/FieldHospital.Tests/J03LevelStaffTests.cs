@@ -114,6 +114,16 @@ namespace FieldHospital.Tests
             Assert.Equal("Reed", medic.LastName);
             Assert.NotNull(medic.GetSideData<ActorSideDataMedicTeam>().Partner);
             Assert.Contains(staff, a => a.Job == "doctor_t1" && a.FirstName == "John" && a.LastName == "Watson");
+            // The graph builds the chapter's rooms through their first-tier construction, sets morale in the middle band and
+            // the trait counts, so each of the staff spawns with traits.
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            foreach (string construction in new[] { "HSW_U0", "ADM_U0", "FKT_U0", "WH_U0", "SL_U0" })
+            {
+                Assert.Equal(0, human.Actors.FindBuildingRoom(GameData.Upgrades[construction].related_buildings).UpgradeTier);
+                Assert.Equal(1, human.Metadata[construction]);
+            }
+            Assert.Equal(PlayerMetadataContainer.MoraleTreshold.Average, human.Metadata.GetMoraleTreshold());
+            Assert.All(staff, a => Assert.NotEmpty(a.Traits));
 
             // Ten seconds in, the ambulance comes up its road with two wounded; the medics carry them into the admission tent.
             ActorBuilding admission = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.FindBuilding("admission_tent");
@@ -127,6 +137,10 @@ namespace FieldHospital.Tests
             Assert.Equal(2, wounded.Count);
             Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
             Assert.All(wounded, w => Assert.Equal(1f, w.GetParam("wound_identified")));
+            // a wounded man dying in the tent lowers the morale
+            int morale = human.Metadata["globalMorale"];
+            wounded[0].KillActor();
+            Assert.True(human.Metadata["globalMorale"] < morale);
         }
 
         [Fact]

@@ -51,10 +51,14 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void Finishing_the_red_warehouse_upgrade_unlocks_its_achievement()
+        public void Finishing_the_red_warehouse_upgrade_and_the_last_housing_one_unlock_their_achievements()
         {
             Upgrade("warehouse", "WH_U1");
             Assert.False(IsUnlocked("achievement_25"));
+            // The chapter built the staff lodging's first tier; "all housing built" waits for its second.
+            Assert.False(IsUnlocked("achievement_9"));
+            Upgrade("staff_lodging", "SL_U1");
+            Assert.True(IsUnlocked("achievement_9"));
 
             Upgrade("warehouse", "RWH_U3");
             Assert.True(IsUnlocked("achievement_25"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Base;
 using Base.GenericEvents;
 using FieldHospital;
@@ -61,6 +62,23 @@ namespace FieldHospital.Tests
             output.WriteLine($"speed full {full} hungry {hungry} starving {starving}");
             Assert.Equal(full * GameData.Etc.hunger_data.medic_move_speed_float, hungry, 3);
             Assert.Equal(full * GameData.Etc.starvation_data.medic_move_speed_float, starving, 3);
+        }
+
+        [Fact]
+        public void With_a_chapter_s_trait_counts_each_job_spawns_with_a_trait_of_each_type()
+        {
+            foreach (string type in new[] { "positive", "neutral", "negative" })
+            {
+                level.Human.Metadata["traitsCount/" + type] = 1;
+            }
+            foreach (string job in new[] { "medic", "doctor", "nurse", "engineer", "soldier" })
+            {
+                for (int i = 0; i < 40; i++)
+                {
+                    List<ActorTrait> traits = ActorTraitManager.Instance.GetRandomTraits(job);
+                    Assert.Equal(new[] { ActorTrait.TraitType.Positive, ActorTrait.TraitType.Neutral, ActorTrait.TraitType.Negative }, traits.ConvertAll(t => t.Type).OrderBy(t => t));
+                }
+            }
         }
 
         [Fact]

@@ -31,6 +31,10 @@ namespace FieldHospital.Tests
             Res.ChangeAmount("food", 1000);
             _out.WriteLine("tier 1: food " + Res["food"] + " cap " + Res.GetCurrentCap("food"));
             Assert.Equal(350, Res["food"]);
+            // the red warehouse upgrade doubles the physical medicine cap of the tier
+            Assert.Equal(200, Res.GetCurrentCap("physical_medicine"));
+            warehouse.GetRoom().FinishConstruction("RWH_U3", true);
+            Assert.Equal(400, Res.GetCurrentCap("physical_medicine"));
             Res.ChangeAmount("food", -1000);
             Assert.Equal(0, Res["food"]);
             // Military drafts have no cap.
