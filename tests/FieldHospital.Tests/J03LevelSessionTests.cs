@@ -173,6 +173,7 @@ namespace FieldHospital.Tests
             Assert.NotNull(TempData.GetObject("DeceasedList"));
             GameObject view = UnityEngine.Object.FindObjectOfType<GameOver>().gameObject;
             Assert.Equal(GameData.Lang["GameOverReason_defenseLost"], view.transform.Find("Reason").GetComponent<TMPro.TMP_Text>().text);
+            Assert.NotEqual("GameOverReason_defenseLost", GameData.Lang["GameOverReason_defenseLost"]);
             Assert.Equal("2", view.transform.Find("Died").GetComponent<TMPro.TMP_Text>().text.Trim());
             Assert.Equal("5", view.transform.Find("Saved").GetComponent<TMPro.TMP_Text>().text.Trim());
             Assert.Equal("0", view.transform.Find("Civilians").GetComponent<TMPro.TMP_Text>().text.Trim());

@@ -397,7 +397,7 @@ namespace FieldHospital.Tests
 
             // a saved slot shows its chapter, then one empty slot to save into
             Assert.Equal(2, slots.ElementsCount);
-            Assert.StartsWith("Chapter_1 - ", SlotText(hud, "state1"));
+            Assert.StartsWith(GameData.Lang["Chapter_1"] + " - ", SlotText(hud, "state1"));
             Assert.True(Slot(hud, "state2").IsEmpty);
 
             // overwriting asks first; cancelling keeps the file, confirming rewrites it

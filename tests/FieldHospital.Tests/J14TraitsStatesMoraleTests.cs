@@ -41,7 +41,7 @@ namespace FieldHospital.Tests
             output.WriteLine($"morale {meta["globalMorale"]}, {meta.GetMoraleTreshold()}, communicates {shown.Count}: {shown[0].Target.Param.Communicate}");
             Assert.Equal(PlayerMetadataContainer.MoraleTreshold.DepressinglyLow, meta.GetMoraleTreshold());
             Assert.Single(shown);
-            Assert.Equal("Communicate_LowMorale", shown[0].Target.Param.Communicate);
+            Assert.Equal(GameData.Lang["Communicate_LowMorale"], shown[0].Target.Param.Communicate);
 
             meta["globalMorale"] = 10;   // already low: no second communicate
             meta["globalMorale"] = 900;  // rising: none either
