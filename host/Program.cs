@@ -77,6 +77,10 @@ namespace FieldHospitalHost
             for (int hour = 1; hour <= hours; hour++)
             {
                 PlayerLoop.Run(60, 1f / 3f);
+                if (SceneManager.GetActiveScene().name == "HQReport")
+                {
+                    break;
+                }
                 int buildings = 0;
                 foreach (string id in LevelBuildings)
                 {
@@ -109,6 +113,17 @@ namespace FieldHospitalHost
                 }
                 Debug.Log("[host]   staff: " + string.Join("; ", staff));
                 Debug.Log("[host]   wounded: " + wounded + ", in the admission tent: " + admitted + ": " + string.Join("; ", where));
+            }
+            if (SceneManager.GetActiveScene().name == "HQReport")
+            {
+                // The chapter's graph ended it: the report, then its next-chapter button starts that chapter from the chapter's save.
+                HUDHQReport report = UnityEngine.Object.FindObjectOfType<HUDHQReport>();
+                Debug.Log("[host] chapter ended, report: " + PlayerLoop.GetField<TMP_Text>(report, "chapterTitle").text + ", next chapter " + TempData.GetString("LevelToLoad"));
+                report.OnAction();
+                PlayerLoop.Run(5);
+                human = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
+                Debug.Log("[host] level " + GameFlowManager.Instance.Level + " starts with " + string.Join(", ", System.Linq.Enumerable.Select(human.Actors.GetAllActors(), a => a.name))
+                    + ", morale " + human.Metadata["globalMorale"]);
             }
             foreach (string id in LevelBuildings)
             {
@@ -280,6 +295,8 @@ namespace FieldHospitalHost
             managers.AddComponent<GameFlowManager>();
             managers.AddComponent<DraftPointQuestsManager>();
             managers.AddComponent<AchievementHelper>();
+            // The train schedule, which the level's saves read (no tracks are laid: no train runs).
+            managers.AddComponent<TrainController>();
             managers.SetActive(true);
 
             BuildDayTime();
