@@ -37,6 +37,7 @@ namespace FieldHospitalHost
             PlayerLoop.RegisterScene("StartScene", BuildStartScene);
             PlayerLoop.RegisterScene("Menu", BuildMenuScene);
             PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", BuildLevelScene);
+            PlayerLoop.RegisterScene("HQReport", BuildReportScene);
             Base.Events.Scene.OnLoadPreFinish += () => Debug.Log("[host] scene loaded: " + SceneManager.GetActiveScene().name);
             Events.Player.State.OnLevelInitialized += () => Debug.Log("[host] level initialized: " + GameFlowManager.Instance.Level);
             Events.Gameplay.Time.OnDayStart += day => Debug.Log("[host] day starts: " + day);
@@ -90,6 +91,10 @@ namespace FieldHospitalHost
             for (int hour = 1; hour <= hours; hour++)
             {
                 PlayerLoop.Run(60, 1f / 3f);
+                if (SceneManager.GetActiveScene().name == "HQReport")
+                {
+                    break;
+                }
                 int buildings = 0;
                 foreach (string id in LevelBuildings)
                 {
@@ -122,6 +127,17 @@ namespace FieldHospitalHost
                 }
                 Debug.Log("[host]   staff: " + string.Join("; ", staff));
                 Debug.Log("[host]   wounded: " + wounded + ", in the admission tent: " + admitted + ": " + string.Join("; ", where));
+            }
+            if (SceneManager.GetActiveScene().name == "HQReport")
+            {
+                // The chapter's graph ended it: the report, then its next-chapter button starts that chapter from the chapter's save.
+                HUDHQReport report = UnityEngine.Object.FindObjectOfType<HUDHQReport>();
+                Debug.Log("[host] chapter ended, report: " + PlayerLoop.GetField<TMP_Text>(report, "chapterTitle").text + ", next chapter " + TempData.GetString("LevelToLoad"));
+                report.OnAction();
+                PlayerLoop.Run(5);
+                human = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
+                Debug.Log("[host] level " + GameFlowManager.Instance.Level + " starts with " + string.Join(", ", System.Linq.Enumerable.Select(human.Actors.GetAllActors(), a => a.name))
+                    + ", morale " + human.Metadata["globalMorale"]);
             }
             foreach (string id in LevelBuildings)
             {
@@ -183,19 +199,7 @@ namespace FieldHospitalHost
             navigation.selectOnRight = play.Selectable;
             cont.Selectable.navigation = navigation;
 
-            GameObject creditsGo = Inactive("Credits", menuGo.transform);
-            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
-            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
-            viewPort.sizeDelta = new Vector2(1920f, 1080f);
-            RectTransform content = Child<RectTransform>(viewPort, "Content");
-            content.sizeDelta = new Vector2(1920f, 2000f);
-            content.gameObject.AddComponent<VerticalLayoutGroup>();
-            PlayerLoop.SetField(credits, "viewPort", viewPort);
-            PlayerLoop.SetField(credits, "content", content);
-            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
-            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
-            PlayerLoop.SetField(credits, "maxSpeed", 4f);
-            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
+            HUDCredits credits = Credits(menuGo.transform);
 
             // The chapter select: a level button a chapter in a grid, where the mod levels' buttons go too.
             GameObject chaptersGo = Inactive("ChaptersUI", menuGo.transform);
@@ -358,22 +362,6 @@ namespace FieldHospitalHost
             village.gameObject.SetActive(true);
             buildings.SetActive(true);
             Trains(buildings.transform.Find("train_station").GetComponent<ActorBuilding>(), buildings.transform.Find("warehouse").GetComponent<ActorBuilding>());
-            // The rooms a fresh chapter starts built: a room with tier upgrades in the data starts unbuilt (tier -1) and only a
-            // chapter save (BuildingGameSaveContainer) or the debug console sets its tier; Chapter_1 has no save, so the host
-            // stands in for it once the level is initialized.
-            Action built = null;
-            built = () =>
-            {
-                Events.Player.State.OnLevelInitialized -= built;
-                foreach (BuildingRoom room in buildings.GetComponentsInChildren<BuildingRoom>(true))
-                {
-                    if (room.UpgradeTier < 0)
-                    {
-                        room.SetUpgradeTier(0);
-                    }
-                }
-            };
-            Events.Player.State.OnLevelInitialized += built;
             foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
             {
                 GameObject eventObject = new GameObject(marker);
@@ -385,6 +373,7 @@ namespace FieldHospitalHost
             managers.AddComponent<GameFlowManager>();
             managers.AddComponent<DraftPointQuestsManager>();
             managers.AddComponent<AchievementHelper>();
+            // The train schedule, which the level's saves read (no tracks are laid: no train runs).
             managers.SetActive(true);
 
             BuildDayTime();
@@ -799,6 +788,50 @@ namespace FieldHospitalHost
                     }
                 }
             }
+        }
+
+        // The credits view (a prefab the menu and the chapter report hold): its scrolling content under a viewport.
+        private static HUDCredits Credits(Transform parent)
+        {
+            GameObject creditsGo = Inactive("Credits", parent);
+            HUDCredits credits = creditsGo.AddComponent<HUDCredits>();
+            RectTransform viewPort = Child<RectTransform>(creditsGo.transform, "ViewPort");
+            viewPort.sizeDelta = new Vector2(1920f, 1080f);
+            RectTransform content = Child<RectTransform>(viewPort, "Content");
+            content.sizeDelta = new Vector2(1920f, 2000f);
+            content.gameObject.AddComponent<VerticalLayoutGroup>();
+            PlayerLoop.SetField(credits, "viewPort", viewPort);
+            PlayerLoop.SetField(credits, "content", content);
+            PlayerLoop.SetField(credits, "canvasGroup", creditsGo.AddComponent<CanvasGroup>());
+            PlayerLoop.SetField(credits, "sctrollSpeed", 500f);
+            PlayerLoop.SetField(credits, "maxSpeed", 4f);
+            PlayerLoop.SetField(credits, "creditsConfig", ScriptableObject.CreateInstance<CreditsConfig>());
+            return credits;
+        }
+
+        // The scene a chapter's graph ends on: the HQ report with the chapter's counters, its stamp, the next-chapter
+        // button (the sequence that loads the chapter the graph set to load) and the credits after the last chapter.
+        public static void BuildReportScene()
+        {
+            GameObject root = Inactive("ReportCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject reportGo = Inactive("HQReport", root.transform);
+            EndRaport raport = reportGo.AddComponent<EndRaport>();
+            PlayerLoop.SetField(raport, "playerName", Child<Text>(reportGo.transform, "PlayerName"));
+            PlayerLoop.SetField(raport, "patientSaved", Child<TextMeshProUGUI>(reportGo.transform, "Saved"));
+            PlayerLoop.SetField(raport, "patientDied", Child<TextMeshProUGUI>(reportGo.transform, "Died"));
+            PlayerLoop.SetField(raport, "civilians", Child<TextMeshProUGUI>(reportGo.transform, "Civilians"));
+            HUDHQReport report = reportGo.AddComponent<HUDHQReport>();
+            HUDCredits credits = Credits(reportGo.transform);
+            PlayerLoop.SetField(report, "endRaport", raport);
+            PlayerLoop.SetField(report, "nextLevelSequence", Resources.Load<ScriptableParentNode>("Sequences/NextChapter"));
+            PlayerLoop.SetField(report, "nextLevelButton", Child<Button>(reportGo.transform, "NextChapter").gameObject);
+            PlayerLoop.SetField(report, "chapterTitle", Child<TextMeshProUGUI>(reportGo.transform, "ChapterTitle"));
+            PlayerLoop.SetField(report, "stamp", Child<TextMeshProUGUI>(reportGo.transform, "Stamp"));
+            PlayerLoop.SetField(report, "credits", credits);
+            PlayerLoop.SetField(report, "subViews", new HUDView[] { credits });
+            root.SetActive(true);
+            root.AddComponent<MenuOpener>().View = report;
         }
 
         public static T Child<T>(Transform parent, string name) where T : Component

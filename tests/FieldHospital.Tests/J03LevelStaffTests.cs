@@ -12,7 +12,7 @@ namespace FieldHospital.Tests
 {
     // The level scene's people, as the host's level scene holds them: the unit and ambulance prefabs under the Units
     // sheet's pool names, the staff presets, the staff's start position and the ambulance's roads, and buildings with
-    // their slots and door (rooms built once the level is initialized, as the host stands in for a chapter save).
+    // their slots and door (the chapter's graph builds their rooms).
     internal static class J03People
     {
         public static void Build()
@@ -26,16 +26,6 @@ namespace FieldHospital.Tests
             new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
             Program.Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
             Program.Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
-            Action built = null;
-            built = () =>
-            {
-                Events.Player.State.OnLevelInitialized -= built;
-                foreach (BuildingRoom room in UnityEngine.Object.FindObjectsOfType<BuildingRoom>())
-                {
-                    if (room.UpgradeTier < 0) room.SetUpgradeTier(0);
-                }
-            };
-            Events.Player.State.OnLevelInitialized += built;
             int index = 0;
             J03Level.Build(furnish: (building, room) =>
             {
@@ -94,6 +84,16 @@ namespace FieldHospital.Tests
             Assert.Equal("Reed", medic.LastName);
             Assert.NotNull(medic.GetSideData<ActorSideDataMedicTeam>().Partner);
             Assert.Contains(staff, a => a.Job == "doctor_t1" && a.FirstName == "John" && a.LastName == "Watson");
+            // The graph builds the chapter's rooms through their first-tier construction, sets morale in the middle band and
+            // the trait counts, so each of the staff spawns with traits.
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            foreach (string construction in new[] { "HSW_U0", "ADM_U0", "FKT_U0", "WH_U0", "SL_U0" })
+            {
+                Assert.Equal(0, human.Actors.FindBuildingRoom(GameData.Upgrades[construction].related_buildings).UpgradeTier);
+                Assert.Equal(1, human.Metadata[construction]);
+            }
+            Assert.Equal(PlayerMetadataContainer.MoraleTreshold.Average, human.Metadata.GetMoraleTreshold());
+            Assert.All(staff, a => Assert.NotEmpty(a.Traits));
 
             // Ten seconds in, the ambulance comes up its road with two wounded; the medics carry them into the admission tent.
             ActorBuilding admission = PlayersManager.GetPlayerAgent<PlayerHuman>(0).Actors.FindBuilding("admission_tent");
@@ -107,6 +107,10 @@ namespace FieldHospital.Tests
             Assert.Equal(2, wounded.Count);
             Assert.All(wounded, w => Assert.Same(admission, w.ActorContaining));
             Assert.All(wounded, w => Assert.Equal(1f, w.GetParam("wound_identified")));
+            // a wounded man dying in the tent lowers the morale
+            int morale = human.Metadata["globalMorale"];
+            wounded[0].KillActor();
+            Assert.True(human.Metadata["globalMorale"] < morale);
         }
 
         [Fact]
