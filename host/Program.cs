@@ -505,7 +505,7 @@ namespace FieldHospitalHost
                     PlayerLoop.SetField(overflow, "maxCap", -1);
                     break;
                 case "hospital_surgical_ward":
-                    PlayerLoop.SetField(add(SlotType.Worker, "doctor", 1), "linkedSlot", add(SlotType.Special, "", 1));
+                    PlayerLoop.SetField(add(SlotType.Worker, "doctor", 1), "linkedSlot", add(SlotType.Patient | SlotType.Special, "", 1));
                     add(SlotType.Worker, "nurse", 2);
                     add(SlotType.Patient, "", 2);
                     break;
