@@ -24,8 +24,8 @@ namespace FieldHospitalHost
     {
         public static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot", "rehab_tent", "barracks", "scout_tent", "emergency_waiting_place" };
 
-        // The level's places with no loop of their own: the soldiers' including place at the front and the village's spots.
-        public static readonly string[] LevelPlaces = { "includingPlace", "civilian_house", "meeting_spot" };
+        // The level's places with no loop of their own: the soldiers' including place at the front, their camp and the village's spots.
+        public static readonly string[] LevelPlaces = { "includingPlace", "civilian_house", "meeting_spot", "soldiers_camp" };
 
         // Each building prefab's default behaviour, in the order of LevelBuildings.
         public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding, BehaviourType.Rehab, BehaviourType.BarracksLoop, BehaviourType.ScoutingLoop, BehaviourType.EmergencyMeasure };
@@ -529,6 +529,7 @@ namespace FieldHospitalHost
                     break;
                 case "barracks":
                 case "includingPlace":
+                case "soldiers_camp":
                     add(SlotType.Worker, "soldier", id == "barracks" ? 10 : 4);
                     break;
                 case "scout_tent":
