@@ -10,7 +10,7 @@ using Xunit.Abstractions;
 namespace FieldHospital.Tests
 {
     // J13: wounded are carried to admission by idle medic teams, identified there and queued for a decision.
-    // On the host's level, under a graph that spawns nobody: each test brings its medics and wounded.
+    // On the host's level, under a graph that builds the admission tent and spawns nobody: each test brings its medics and wounded.
     public class J13WoundedTests : IDisposable
     {
         private readonly ITestOutputHelper output;
@@ -20,7 +20,7 @@ namespace FieldHospital.Tests
         public J13WoundedTests(ITestOutputHelper output)
         {
             this.output = output;
-            J05Level.Graph("J13", "{'nodes':[],'links':[],'start':[]}");
+            J05Level.Graph("J13", "{'nodes':[{'type':'FieldHospital.SetBuildingUpgradeNode','name':'build','values':[{'key':'upgrade','value':'ADM_U0'}]}],'links':[],'start':['build']}");
             J05Level.Start("J13");
             human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             admission = human.Actors.FindBuilding("admission_tent");

@@ -194,12 +194,13 @@ namespace FieldHospital.Tests
             Assert.Equal(BuildingDamageState.Normal, room.DamageState);
         }
 
-        // J29: a level graph (a tutorial step) outlines the ward its FindBuildingNode finds, in the colour the graph gives.
+        // J29: a level graph (a tutorial step) outlines the ward it built and its FindBuildingNode finds, in the colour the graph gives.
         [Fact]
         public void A_level_graph_outlines_the_building_it_finds()
         {
             J03Level.Host("Test_Outline", @"{
   ""nodes"": [
+    { ""type"": ""FieldHospital.SetBuildingUpgradeNode"", ""name"": ""build"", ""values"": [ { ""key"": ""upgrade"", ""value"": ""HSW_U0"" } ] },
     { ""type"": ""FieldHospital.FindBuildingNode"", ""name"": ""ward"", ""values"": [ { ""key"": ""building"", ""value"": ""hospital_surgical_ward"" } ] },
     { ""type"": ""FSM.OnTimeNode"", ""name"": ""later"", ""values"": [ { ""key"": ""time"", ""value"": ""2"" } ] },
     { ""type"": ""FieldHospital.ToggleBuildingOutlineNode"", ""name"": ""outline"", ""values"": [ { ""key"": ""state"", ""value"": ""true"" }, { ""key"": ""color"", ""value"": ""1,0,0,1"" } ] }
@@ -208,7 +209,7 @@ namespace FieldHospital.Tests
     { ""from"": ""later"", ""output"": ""out"", ""to"": ""outline"", ""input"": ""in"" },
     { ""from"": ""ward"", ""output"": ""output"", ""to"": ""outline"", ""input"": ""building"" }
   ],
-  ""start"": [ ""later"" ]
+  ""start"": [ ""build"", ""later"" ]
 }");
             EPOOutline.Outlinable outline = GameObject.Find("hospital_surgical_ward").GetComponentInChildren<EPOOutline.Outlinable>(true);
             Assert.False(outline.enabled);
