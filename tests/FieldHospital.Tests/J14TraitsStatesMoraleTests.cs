@@ -117,7 +117,7 @@ namespace FieldHospital.Tests
         {
             ActorHuman soldier = level.Human.Actors.CreateRandomActor("soldier", includeTraits: false);
             soldier.AddTrait("shell_shock");
-            soldier.AddTrait("tireless");
+            soldier.AddTrait("hardy");
             string removed = null;
             Events.Actors.States.OnTraitRemoved += (id, actor) => removed = id;
             PlayerLoop.RunSeconds(700f, 1f / 3f);
@@ -125,7 +125,7 @@ namespace FieldHospital.Tests
             PlayerLoop.RunSeconds(800f, 1f / 3f);
             output.WriteLine("traits after 1500 game seconds: " + string.Join(",", soldier.Traits.ConvertAll(t => t.ID)) + ", removed " + removed);
             Assert.DoesNotContain(soldier.Traits, t => t.ID == "shell_shock");
-            Assert.Contains(soldier.Traits, t => t.ID == "tireless");
+            Assert.Contains(soldier.Traits, t => t.ID == "hardy");
             Assert.Equal("shell_shock", removed);
         }
 
