@@ -24,8 +24,9 @@ namespace FieldHospitalHost
     {
         public static readonly string[] LevelBuildings = { "admission_tent", "hospital_surgical_ward", "field_kitchen", "cemetery", "warehouse", "train_station", "staff_lodging", "pharmacy", "engineering_depot", "rehab_tent", "barracks", "scout_tent", "emergency_waiting_place" };
 
-        // The level's places with no loop of their own: the soldiers' including place at the front, their camp and the village's spots.
-        public static readonly string[] LevelPlaces = { "includingPlace", "civilian_house", "meeting_spot", "soldiers_camp" };
+        // The level's places with no loop of their own: the soldiers' including place at the front, their camp, the village's spots
+        // and the trench's collection point for the wounded of its defence.
+        public static readonly string[] LevelPlaces = { "includingPlace", "civilian_house", "meeting_spot", "soldiers_camp", "ccs_trench_1" };
 
         // Each building prefab's default behaviour, in the order of LevelBuildings.
         public static readonly BehaviourType[] BuildingLoops = { BehaviourType.AdmissionTentLoop, BehaviourType.HospitalLoop, BehaviourType.KitchenLoop, BehaviourType.GraveyardLoop, BehaviourType.Warehouse, BehaviourType.TrainStation, BehaviourType.RestingPlaceLoop, BehaviourType.ProductionBuilding, BehaviourType.ProductionBuilding, BehaviourType.Rehab, BehaviourType.BarracksLoop, BehaviourType.ScoutingLoop, BehaviourType.EmergencyMeasure };
@@ -360,6 +361,12 @@ namespace FieldHospitalHost
                 startPoint = buildings.transform.Find("civilian_house").GetComponent<ActorBuilding>(), spline = path, endPoint = buildings.transform.Find("meeting_spot").GetComponent<ActorBuilding>()
             });
             village.gameObject.SetActive(true);
+            // The front: the defensive point in the trench with its nest, its wounded carried to the trench's collection point,
+            // and the trench's entry the attackers make for.
+            Transform collection = buildings.transform.Find("ccs_trench_1");
+            collection.position = new Vector3(0f, 0f, 130f);
+            DefensivePoint(buildings.transform, new Vector3(0f, 0f, 150f), 4, sceneID++, collection.GetComponent<ActorHolder>());
+            new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0f, 0f, 160f);
             buildings.SetActive(true);
             Trains(buildings.transform.Find("train_station").GetComponent<ActorBuilding>(), buildings.transform.Find("warehouse").GetComponent<ActorBuilding>());
             foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
@@ -438,6 +445,45 @@ namespace FieldHospitalHost
             int loop = Array.IndexOf(LevelBuildings, id);
             PlayerLoop.SetField(actor, "behaviour", new ActorBuilding.BuildingBehaviour { type = loop < 0 ? ActorBuilding.BuildingBehaviour.Type.None : ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop < 0 ? BehaviourType.Null : BuildingLoops[loop] });
             return actor;
+        }
+
+        // A defensive point (poi) of the player (inactive until its parent is enabled): its side data with one nest facing the
+        // front, the nest's defender places, its door and its loop; "aggregation" is where the wounded of its defence are carried.
+        public static ActorBuilding DefensivePoint(Transform parent, Vector3 at, int slots, int sceneID, ActorHolder aggregation)
+        {
+            GameObject root = Inactive("poi", parent);
+            root.transform.position = at;
+            root.AddComponent<BoxCollider>();
+            root.AddComponent<ActorHolder>();
+            root.AddComponent<Selection>();
+            Child<EPOOutline.Outlinable>(root.transform, "Outline").enabled = false;
+            ActorSideDataPOI data = root.AddComponent<ActorSideDataPOI>();
+            ActorBuilding building = root.AddComponent<ActorBuilding>();
+            PlayerLoop.SetField(building, "autoOwner", 1);
+            PlayerLoop.SetField(building, "buildingSceneID", sceneID);
+            PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BehaviourType.DefensivePointLoop });
+            POINest nest = Child<POINest>(root.transform, "Nest");
+            nest.transform.localPosition = Vector3.zero;
+            HolderSlot[] places = new HolderSlot[slots];
+            for (int i = 0; i < slots; i++)
+            {
+                places[i] = Child<HolderSlot>(nest.transform, "Slot" + i);
+                places[i].transform.localPosition = new Vector3(2f * i, 0f, 0f);
+                PlayerLoop.SetField(places[i], "type", SlotType.Worker | SlotType.DefenderSlot);
+                PlayerLoop.SetField(places[i], "maxCap", 1);
+                PlayerLoop.SetField(places[i], "enterDistance", 1f);
+            }
+            PlayerLoop.SetField(nest, "buildingID", "poi");
+            PlayerLoop.SetField(nest, "slots", places);
+            Child<CutsceneCamera>(nest.transform, "CameraFocus_T1");
+            PlayerLoop.SetField(building, "mainRoom", nest);
+            PlayerLoop.SetField(data, "nests", new System.Collections.Generic.List<POINest> { nest });
+            PlayerLoop.SetField(data, "adjacentPOIs", new System.Collections.Generic.List<ActorSideDataPOI>());
+            PlayerLoop.SetField(data, "fitToTerrainParents", new Transform[0]);
+            PlayerLoop.SetField(data, "ownerElements", new GameObject[0]);
+            PlayerLoop.SetField(data, "woundedAggregationPoint", aggregation);
+            Door(root.transform);
+            return building;
         }
 
         // The day time controller with its sky and fog volumes, seasons and the weather kinds of the level.
@@ -627,6 +673,9 @@ namespace FieldHospitalHost
                     break;
                 case "emergency_waiting_place":
                     add(SlotType.Patient, "", 4);
+                    break;
+                case "ccs_trench_1":
+                    add(SlotType.Patient | SlotType.Aftermath, "", 4);
                     break;
                 case "civilian_house":
                 case "meeting_spot":

@@ -65,6 +65,38 @@ namespace FieldHospital.Tests
             Assert.Contains(decided.History, h => h.entryKey == "actor_medical_history_sending_trenches");
         }
 
+        // On the host's level: the soldier the rehab sends back to the trenches reports at the including place, then mans the
+        // defensive point's nest.
+        [Fact]
+        public void On_the_host_level_a_soldier_sent_back_to_the_trenches_reaches_the_defensive_point()
+        {
+            J03Level.Host();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding rehab = human.Actors.FindBuilding("rehab_tent"), poi = human.Actors.FindBuilding("poi");
+            ActorHuman nurse = human.Actors.CreateRandomActor("nurse");
+            nurse.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
+            rehab.Holder.ActorEnter(nurse, SlotType.Worker);
+            ActorHuman soldier = human.Actors.CreateRandomActor("soldier", includeTraits: false);
+            soldier.AddState("rehab", 20);
+            soldier.SetParamModifier("PostRehabDecision", (int)RehabTableManager.CardBoxType.Trenches);
+            rehab.Holder.ActorEnter(soldier, SlotType.Patient);
+            // the places he walks to, in order
+            var walks = new List<string>();
+            for (int t = 0; t < 6000 && soldier.ActorContaining != poi; t++)
+            {
+                PlayerLoop.Frame(0.1f);
+                string to = soldier.CurrentBehaviour is AIBehaviourLeaveEnterHolder walk ? System.Linq.Enumerable.FirstOrDefault(walk.SideTargets)?.name : null;
+                if (to != null && (walks.Count == 0 || walks[walks.Count - 1] != to))
+                {
+                    walks.Add(to);
+                }
+            }
+            _out.WriteLine($"walks to {string.Join(", ", walks)}; in {soldier.ActorContaining?.name} doing {soldier.CurrentBehaviour?.Type}");
+            Assert.Equal(new[] { "includingPlace", "poi" }, walks);
+            Assert.Same(poi, soldier.ActorContaining);
+            Assert.True(soldier.HasBehaviourOfType(BehaviourType.DefensivePointLoop, true));
+        }
+
         // The rehab tent interior's table (RehabTableManager) with its four boxes and the card pool, as its prefab holds them.
         internal static RehabTableManager RehabTable()
         {

@@ -122,46 +122,8 @@ namespace FieldHospital.Tests
             }
         }
 
-        // A defensive point (poi) of the player: its side data, one nest facing the front with defender slots.
-        public static ActorBuilding DefensivePoint(Vector3 at, int slots)
-        {
-            GameObject root = new GameObject("POI");
-            root.SetActive(false);
-            root.transform.position = at;
-            root.AddComponent<BoxCollider>();
-            root.AddComponent<ActorHolder>();
-            ActorSideDataPOI data = root.AddComponent<ActorSideDataPOI>();
-            ActorBuilding building = root.AddComponent<ActorBuilding>();
-            PlayerLoop.SetField(building, "autoOwner", 1);
-            PlayerLoop.SetField(building, "buildingSceneID", 70);
-            PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = BehaviourType.DefensivePointLoop });
-            GameObject nestGo = new GameObject("Nest");
-            nestGo.transform.SetParent(root.transform, false);
-            POINest nest = nestGo.AddComponent<POINest>();
-            HolderSlot[] holderSlots = new HolderSlot[slots];
-            for (int i = 0; i < slots; i++)
-            {
-                GameObject slotGo = new GameObject("Slot" + i);
-                slotGo.transform.SetParent(nestGo.transform, false);
-                slotGo.transform.localPosition = new Vector3(i * 2, 0, 0);
-                holderSlots[i] = slotGo.AddComponent<HolderSlot>();
-                PlayerLoop.SetField(holderSlots[i], "type", SlotType.Worker | SlotType.DefenderSlot);
-                PlayerLoop.SetField(holderSlots[i], "maxCap", 1);
-                PlayerLoop.SetField(holderSlots[i], "enterDistance", 1f);
-            }
-            PlayerLoop.SetField(nest, "buildingID", "poi");
-            PlayerLoop.SetField(nest, "slots", holderSlots);
-            PlayerLoop.SetField(building, "mainRoom", nest);
-            PlayerLoop.SetField(data, "nests", new List<POINest> { nest });
-            PlayerLoop.SetField(data, "adjacentPOIs", new List<ActorSideDataPOI>());
-            PlayerLoop.SetField(data, "fitToTerrainParents", new Transform[0]);
-            PlayerLoop.SetField(data, "ownerElements", new GameObject[0]);
-            GameObject doorGo = new GameObject("Door");
-            doorGo.transform.SetParent(root.transform, false);
-            doorGo.transform.localPosition = new Vector3(0, 0, -3);
-            PlayerLoop.SetField(doorGo.AddComponent<HolderDoor>(), "areaSize", new Vector2(2, 2));
-            return J11Scene.Place(building);
-        }
+        // The host's defensive point (poi) of the player, with its nest's defender slots.
+        public static ActorBuilding DefensivePoint(Vector3 at, int slots) => J11Scene.Place(FieldHospitalHost.Program.DefensivePoint(null, at, slots, 70, null));
     }
 
     // J31 Combat: artillery strikes an area, makes craters and wounds; enemy assaults and defence; gas.
@@ -272,7 +234,6 @@ namespace FieldHospital.Tests
                     J09World.HumanPrefab(pool);
                 }
                 J31Artillery.RiflePrefab();
-                new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
                 new GameObject("SpawnNorth").AddComponent<ActorSpawner>().transform.position = new Vector3(0, 0, 200);
                 new GameObject("SpawnEast").AddComponent<ActorSpawner>().transform.position = new Vector3(200, 0, 0);
                 ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
