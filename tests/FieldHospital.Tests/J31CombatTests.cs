@@ -278,12 +278,12 @@ namespace FieldHospital.Tests
         }
 
         // Three soldiers handed to a defensive point's loop, as the level's order node and the workers manager do.
-        private List<ActorHuman> Defenders(AIBehaviourDefensivePointLoop loop)
+        private List<ActorHuman> Defenders(AIBehaviourDefensivePointLoop loop, PlayerHuman owner = null)
         {
             var defenders = new List<ActorHuman>();
             for (int i = 0; i < 3; i++)
             {
-                ActorHuman soldier = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+                ActorHuman soldier = (owner ?? player).Actors.CreateActor("soldier_t1", null, null, null, "");
                 soldier.transform.position = new Vector3(i * 3, 0, 40);
                 loop.AddTarget(soldier);
                 defenders.Add(soldier);
@@ -294,10 +294,19 @@ namespace FieldHospital.Tests
         [Fact]
         public void Soldiers_sent_to_a_defensive_point_man_its_nest_fire_at_the_attackers_they_see_and_win_the_defence()
         {
-            PlayerEnemy enemy = J31Artillery.Front();
-            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 3);
+            // The host's level with its defensive point; the case adds the enemy's spawner and covers in front of it.
+            J03Level.Host(furnish: () =>
+            {
+                new GameObject("SpawnNorth").AddComponent<ActorSpawner>().transform.position = new Vector3(0, 0, 275);
+                ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 175), 4, sceneID: 60);
+                PlayerLoop.SetField(cover, "autoOwner", 2);
+                cover.transform.SetParent(GameObject.Find("Buildings").transform);
+            });
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            PlayerEnemy enemy = PlayersManager.GetPlayerAgent<PlayerEnemy>(1);
+            ActorBuilding poi = human.Actors.FindBuilding("poi");
             var loop = poi.CurrentBehaviour as AIBehaviourDefensivePointLoop;
-            List<ActorHuman> defenders = Defenders(loop);
+            List<ActorHuman> defenders = Defenders(loop, human);
             PlayerLoop.RunSeconds(20f);
             Debug.Log("[J31] defenders " + string.Join(" | ", defenders.Select(d => d.CurrentBehaviour?.Type + " in " + d.ActorContaining?.name + " at " + d.transform.position)));
             int complete = 0, lost = 0, shots = 0;
