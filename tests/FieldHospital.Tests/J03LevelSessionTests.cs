@@ -49,64 +49,6 @@ namespace FieldHospital.Tests
             Base.Events.Scene.OnLoadPreFinish.Invoke();
             PlayerLoop.Run(3);
         }
-
-        public static GameManager Build(string level = "Chapter_1", Action<GameObject, BuildingRoom> furnish = null)
-        {
-            TempData.SetString("LevelToLoad", level);
-            GameObject cameraPrefab = Inactive("CAM_MainCamera_prefab");
-            GameObject cam = new GameObject("Main Camera");
-            cam.tag = "MainCamera";
-            cam.transform.SetParent(cameraPrefab.transform);
-            PlayerLoop.SetField(cameraPrefab.AddComponent<RTSCamera>(), "cam", cam.AddComponent<Camera>());
-            ObjectPool.RegisterPrefab("CAM_MainCamera", cameraPrefab);
-
-            GameObject boundsGo = new GameObject("CameraBounds");
-            CameraBounds bounds = boundsGo.AddComponent<CameraBounds>();
-            Transform cameraRoot = new GameObject("CameraRoot").transform;
-            cameraRoot.position = new Vector3(40f, 0f, 60f);
-
-            GameObject buildings = Inactive("Buildings");
-            int sceneID = 1;
-            foreach (string id in Buildings)
-            {
-                GameObject building = Program.Building(buildings.transform, id, sceneID++).gameObject;
-                GameObject room = new GameObject(id + "_room");
-                room.transform.SetParent(building.transform);
-                BuildingRoom buildingRoom = room.AddComponent<BuildingRoom>();
-                PlayerLoop.SetField(buildingRoom, "buildingID", id);
-                furnish?.Invoke(building, buildingRoom);
-            }
-            // The buildings stay off until the level enables them.
-            buildings.SetActive(true);
-            Program.Trains(buildings.transform.Find("train_station").GetComponent<ActorBuilding>(), buildings.transform.Find("warehouse").GetComponent<ActorBuilding>());
-            foreach (string marker in new[] { "Intro_Chapter_1", "Hint_Chapter_1" })
-            {
-                GameObject eventObject = new GameObject(marker);
-                eventObject.AddComponent<EventObject>();
-                Inactive(marker + "_content", eventObject.transform);
-            }
-
-            GameObject flow = Inactive("GameFlowManager");
-            flow.AddComponent<GameFlowManager>();
-            flow.AddComponent<DraftPointQuestsManager>();
-            flow.SetActive(true);
-
-            Program.BuildDayTime();
-
-            GameObject go = Inactive("GameManager");
-            GameManager manager = go.AddComponent<GameManager>();
-            GameManager.PlayerData[] players =
-            {
-                new GameManager.PlayerData { name = "Human", color = Color.blue, allies = new[] { 2 }, houseVolume = new GameObject("HumanHouse").AddComponent<BoxCollider>() },
-                new GameManager.PlayerData { name = "Enemy", color = Color.red, allies = new int[0], houseVolume = new GameObject("EnemyHouse").AddComponent<BoxCollider>() },
-                new GameManager.PlayerData { name = "Dummy", color = Color.gray, allies = new[] { 0 }, houseVolume = new GameObject("DummyHouse").AddComponent<BoxCollider>() }
-            };
-            PlayerLoop.SetField(manager, "players", players);
-            PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
-            PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
-            go.SetActive(true);
-            return manager;
-        }
     }
 
     public class J03LevelSessionTests : IDisposable
@@ -125,14 +67,13 @@ namespace FieldHospital.Tests
         [Fact]
         public void Scene_load_initializes_the_level_players_and_runs_its_graph()
         {
-            GameManager manager = J03Level.Build();
             bool initialized = false;
             Events.Player.State.OnLevelInitialized += () => initialized = true;
             int minutes = 0;
             Events.Gameplay.Time.OnMinutePass += (h, m) => minutes++;
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
+            J03Level.Host();
             // One game minute a second at normal speed (a frame is at most a third of a second): three game hours.
-            PlayerLoop.Run(543, 1f / 3f);
+            PlayerLoop.Run(540, 1f / 3f);
 
             Assert.True(initialized);
             Assert.Equal("Chapter_1", GameFlowManager.Instance.Level);
@@ -172,9 +113,7 @@ namespace FieldHospital.Tests
         public void Losing_loads_the_game_over_scene_with_its_reason_and_the_level_counters()
         {
             PlayerLoop.RegisterScene("GameOver", BuildGameOverScene);
-            J03Level.Build();
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(3);
+            J03Level.Host();
             TempData.ChangeNumber("sum_deaths", 1);
             TempData.ChangeNumber("sum_deaths", 1);
             TempData.ChangeNumber("sum_healed", 5);
@@ -234,11 +173,9 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_level_without_a_graph_is_reported_and_not_started()
         {
-            J03Level.Build("Chapter_9");
             bool initialized = false;
             Events.Player.State.OnLevelInitialized += () => initialized = true;
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(3);
+            J03Level.Host("Chapter_9");
             Assert.False(initialized);
             Assert.Null(GameFlowManager.Instance.Level);
             Assert.IsType<PlayerHuman>(PlayersManager.GetPlayerAgent(0));

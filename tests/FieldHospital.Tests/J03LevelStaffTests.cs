@@ -10,49 +10,9 @@ using Xunit;
 
 namespace FieldHospital.Tests
 {
-    // The level scene's people, as the host's level scene holds them: the unit and ambulance prefabs under the Units
-    // sheet's pool names, the staff presets, the staff's start position and the ambulance's roads, and buildings with
-    // their slots and door (the chapter's graph builds their rooms).
+    // The level scene's people, as the host's level scene holds them.
     internal static class J03People
     {
-        public static void Build()
-        {
-            foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B" })
-            {
-                ObjectPool.RegisterPrefab(prefab, J12Level.UnitPrefab(prefab));
-            }
-            ObjectPool.RegisterPrefab("Ambulance", Program.AmbulancePrefab());
-            Program.RegisterActorGenerator();
-            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(0f, 0f, 10f);
-            Program.Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
-            Program.Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
-            int index = 0;
-            J03Level.Build(furnish: (building, room) =>
-            {
-                int workers = room.BuildingID == "staff_lodging" ? 8 : 4;
-                int patients = room.BuildingID == "admission_tent" || room.BuildingID == "hospital_surgical_ward" ? 4 : 0;
-                HolderSlot[] slots = new HolderSlot[workers + patients];
-                for (int i = 0; i < slots.Length; i++)
-                {
-                    GameObject slot = new GameObject("slot" + i);
-                    slot.transform.SetParent(room.transform, false);
-                    slots[i] = slot.AddComponent<HolderSlot>();
-                    slots[i].transform.localPosition = new Vector3(i, 0f, 2f);
-                    PlayerLoop.SetField(slots[i], "type", i < workers ? SlotType.Worker : SlotType.Patient);
-                }
-                PlayerLoop.SetField(room, "slots", slots);
-                PlayerLoop.SetField(building.GetComponent<ActorBuilding>(), "mainRoom", room);
-                GameObject doorObject = new GameObject("Door");
-                doorObject.transform.SetParent(building.transform, false);
-                HolderDoor door = doorObject.AddComponent<HolderDoor>();
-                door.transform.localPosition = new Vector3(0f, 0f, -3f);
-                PlayerLoop.SetField(door, "entryPoint", door.transform);
-                PlayerLoop.SetField(door, "areaSize", new Vector2(3f, 3f));
-                building.transform.position = new Vector3(20f * index++ - 60f, 0f, 20f);
-            });
-            GameObject.Find("HumanHouse").GetComponent<BoxCollider>().size = new Vector3(400f, 50f, 400f);
-        }
-
         public static List<ActorHuman> People() => UnityEngine.Object.FindObjectsOfType<ActorHuman>().ToList();
     }
 
@@ -75,10 +35,8 @@ namespace FieldHospital.Tests
         [Fact]
         public void Chapter_1_spawns_its_staff_at_their_start_and_an_ambulance_whose_wounded_are_carried_to_admission()
         {
-            J03People.Build();
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(3);
-            List<ActorHuman> staff = J03People.People();
+            J03Level.Host();
+            List<ActorHuman> staff = J03People.People().Where(a => !a.Job.StartsWith("civilian")).ToList();
             Assert.Equal(new[] { "doctor_t1", "medic_t1", "medic_t1", "nurse_t1" }, staff.Select(a => a.Job).OrderBy(j => j));
             ActorHuman medic = staff.First(a => a.FirstName == "Tom");
             Assert.Equal("Reed", medic.LastName);
@@ -116,9 +74,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_spawn_node_naming_a_position_the_level_lacks_reports_it_and_removes_the_actor_it_created()
         {
-            J03People.Build();
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(3);
+            J03Level.Host();
             const string json = @"{ ""nodes"": [ { ""type"": ""FieldHospital.SpawnActorSpecificAtPosNode"", ""name"": ""lost_doctor"", ""values"": [
                 { ""key"": ""jobTier"", ""value"": ""doctor_t1"" }, { ""key"": ""name"", ""value"": ""Lost"" }, { ""key"": ""pos"", ""value"": ""Nowhere"" } ] } ],
                 ""links"": [], ""start"": [ ""lost_doctor"" ] }";

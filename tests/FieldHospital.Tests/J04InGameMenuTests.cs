@@ -13,56 +13,56 @@ namespace FieldHospital.Tests
     // J04: the in-game menu over a running level, its options tab, and the game speed keys.
     public class J04InGameMenuTests : IDisposable
     {
-        private readonly HUDIGM _igm;
-        private readonly HUDOptions _options;
-        private readonly Slider _music;
-        private readonly HUDIGMMainSubview _main;
-        private readonly HUDSaveLoad _saveLoad;
+        private HUDIGM _igm;
+        private HUDOptions _options;
+        private Slider _music;
+        private HUDIGMMainSubview _main;
+        private HUDSaveLoad _saveLoad;
 
         public J04InGameMenuTests()
         {
             J03Level.ResetWorld();
-            J03Level.Build();
-            GameObject hud = J03Level.Inactive("HUD");
-            hud.AddComponent<HUDInitializer>();
-            GameObject igm = J03Level.Inactive("IGM", hud.transform);
-            _igm = igm.AddComponent<HUDIGM>();
-            GameObject main = J03Level.Inactive("IGM_Main", igm.transform);
-            GameObject options = J03Level.Inactive("IGM_Options", igm.transform);
-            _options = options.AddComponent<HUDOptions>();
-            GameObject general = J03Level.Inactive("Options_General", options.transform);
-            GameObject tabs = new GameObject("Tabs");
-            tabs.transform.SetParent(options.transform);
-            tabs.AddComponent<HUDOptionsSettingsTab>();
-            GameObject tab = new GameObject("Tab_General");
-            tab.transform.SetParent(tabs.transform);
-            tab.AddComponent<Button>();
-            GameObject sliderGo = J03Level.Inactive("MusicVolume", general.transform);
-            sliderGo.AddComponent<Selectable>();
-            _music = sliderGo.AddComponent<Slider>();
-            HUDSliderOptions sliderOption = sliderGo.AddComponent<HUDSliderOptions>();
-            PlayerLoop.SetField(sliderOption, "slider", _music);
-            PlayerLoop.SetField(sliderOption, "optionsKey", "MusicVolume");
-            PlayerLoop.SetField(sliderOption, "text", new GameObject("MusicVolumeText").AddComponent<TextMeshProUGUI>());
-            sliderGo.SetActive(true);
-            PlayerLoop.SetField(_options, "subViews", new HUDView[] { general.AddComponent<HUDAutoView>() });
-            PlayerLoop.SetField(_options, "tabButtons", new[] { tab.AddComponent<HUDButton>() });
-            PlayerLoop.SetField(_options, "optionDescriptionText", new GameObject("Description").AddComponent<TextMeshProUGUI>());
-            PlayerLoop.SetField(_options, "confirmation", new GameObject("Confirmation"));
-            PlayerLoop.SetField(_options, "setDefaultButton", new GameObject("SetDefault"));
-            PlayerLoop.SetField(_options, "setDefaultGamePadButton", new GameObject("SetDefaultPad"));
-            _main = main.AddComponent<HUDIGMMainSubview>();
-            PlayerLoop.SetField(_main, "mainMenuButton", J02Menu.Child<Button>(main.transform, "MainMenu").gameObject.AddComponent<HUDButton>());
-            PlayerLoop.SetField(_main, "backToEditorButton", J02Menu.Child<Button>(main.transform, "BackToEditor").gameObject.AddComponent<HUDButton>());
-            PlayerLoop.SetField(_main, "quitGameButton", J02Menu.Child<Button>(main.transform, "Quit").gameObject.AddComponent<HUDButton>());
-            PlayerLoop.SetField(_main, "confirmationParent", J03Level.Inactive("Confirmation", main.transform));
-            PlayerLoop.SetField(_main, "confirmationText", J02Menu.Child<TextMeshProUGUI>(main.transform, "ConfirmationText"));
-            _saveLoad = J05Level.SaveLoadView(igm.transform);
-            PlayerLoop.SetField(_main, "saveLoadSubview", _saveLoad);
-            PlayerLoop.SetField(_igm, "subViews", new HUDView[] { _main, _options, _saveLoad });
-            hud.SetActive(true);
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(2);
+            J03Level.Host(furnish: () =>
+            {
+                GameObject hud = J03Level.Inactive("HUD");
+                hud.AddComponent<HUDInitializer>();
+                GameObject igm = J03Level.Inactive("IGM", hud.transform);
+                _igm = igm.AddComponent<HUDIGM>();
+                GameObject main = J03Level.Inactive("IGM_Main", igm.transform);
+                GameObject options = J03Level.Inactive("IGM_Options", igm.transform);
+                _options = options.AddComponent<HUDOptions>();
+                GameObject general = J03Level.Inactive("Options_General", options.transform);
+                GameObject tabs = new GameObject("Tabs");
+                tabs.transform.SetParent(options.transform);
+                tabs.AddComponent<HUDOptionsSettingsTab>();
+                GameObject tab = new GameObject("Tab_General");
+                tab.transform.SetParent(tabs.transform);
+                tab.AddComponent<Button>();
+                GameObject sliderGo = J03Level.Inactive("MusicVolume", general.transform);
+                sliderGo.AddComponent<Selectable>();
+                _music = sliderGo.AddComponent<Slider>();
+                HUDSliderOptions sliderOption = sliderGo.AddComponent<HUDSliderOptions>();
+                PlayerLoop.SetField(sliderOption, "slider", _music);
+                PlayerLoop.SetField(sliderOption, "optionsKey", "MusicVolume");
+                PlayerLoop.SetField(sliderOption, "text", new GameObject("MusicVolumeText").AddComponent<TextMeshProUGUI>());
+                sliderGo.SetActive(true);
+                PlayerLoop.SetField(_options, "subViews", new HUDView[] { general.AddComponent<HUDAutoView>() });
+                PlayerLoop.SetField(_options, "tabButtons", new[] { tab.AddComponent<HUDButton>() });
+                PlayerLoop.SetField(_options, "optionDescriptionText", new GameObject("Description").AddComponent<TextMeshProUGUI>());
+                PlayerLoop.SetField(_options, "confirmation", new GameObject("Confirmation"));
+                PlayerLoop.SetField(_options, "setDefaultButton", new GameObject("SetDefault"));
+                PlayerLoop.SetField(_options, "setDefaultGamePadButton", new GameObject("SetDefaultPad"));
+                _main = main.AddComponent<HUDIGMMainSubview>();
+                PlayerLoop.SetField(_main, "mainMenuButton", J02Menu.Child<Button>(main.transform, "MainMenu").gameObject.AddComponent<HUDButton>());
+                PlayerLoop.SetField(_main, "backToEditorButton", J02Menu.Child<Button>(main.transform, "BackToEditor").gameObject.AddComponent<HUDButton>());
+                PlayerLoop.SetField(_main, "quitGameButton", J02Menu.Child<Button>(main.transform, "Quit").gameObject.AddComponent<HUDButton>());
+                PlayerLoop.SetField(_main, "confirmationParent", J03Level.Inactive("Confirmation", main.transform));
+                PlayerLoop.SetField(_main, "confirmationText", J02Menu.Child<TextMeshProUGUI>(main.transform, "ConfirmationText"));
+                _saveLoad = J05Level.SaveLoadView(igm.transform);
+                PlayerLoop.SetField(_main, "saveLoadSubview", _saveLoad);
+                PlayerLoop.SetField(_igm, "subViews", new HUDView[] { _main, _options, _saveLoad });
+                hud.SetActive(true);
+            });
         }
 
         public void Dispose()

@@ -15,10 +15,7 @@ namespace FieldHospital.Tests
         {
             J03Level.ResetWorld();
             ForgetAchievements();
-            J03Level.Build();
-            new GameObject("AchievementHelper").AddComponent<AchievementHelper>();
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(2);
+            J03Level.Host();
         }
 
         public void Dispose()

@@ -326,11 +326,8 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_finished_construction_shows_its_notification_in_the_log_until_its_timer_runs_out()
         {
-            J03Level.ResetWorld();
-            J03Level.Build();
-            Transform log = Communicates();
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(2);
+            Transform log = null;
+            J03Level.Host(furnish: () => log = Communicates());
             BuildingRoom warehouse = (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuildingRoom("warehouse", true);
 
             warehouse.BeginConstruction("WH_U1");
