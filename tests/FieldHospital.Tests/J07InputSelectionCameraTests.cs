@@ -378,8 +378,7 @@ namespace FieldHospital.Tests
         public void Going_inside_the_admission_tent_switches_to_its_interior_camera_and_lays_out_the_cards()
         {
             J17HospitalLevel.Build();
-            ActorBuilding tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient);
-            J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            ActorBuilding tent = J17HospitalLevel.Building("admission_tent");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
             tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
             patient.SetParamModifier("wound_identified", 1);
@@ -426,7 +425,7 @@ namespace FieldHospital.Tests
             PlayerUI.CreateInstance();
             human.InitializeControllers();
             human.SetInputToKeyboardAndMouse();
-            ActorBuilding tent = J17HospitalLevel.Building("rehab_tent", SlotType.Patient, SlotType.Patient);
+            ActorBuilding tent = J17HospitalLevel.Building("rehab_tent");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
             patient.RemoveState("physical_1");
             patient.AddState("rehab", 30);

@@ -22,8 +22,8 @@ namespace FieldHospital.Tests
         {
             _out = output;
             _player = J17HospitalLevel.Build();
-            _tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient, SlotType.Patient);
-            _hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            _tent = J17HospitalLevel.Building("admission_tent");
+            _hospital = J17HospitalLevel.Building("hospital_surgical_ward");
             _doctor = J17HospitalLevel.Staff("doctor");
             _hospital.Holder.ActorEnter(_doctor, _hospital.Holder.FindEmptySlot(_doctor, SlotType.Worker));
         }

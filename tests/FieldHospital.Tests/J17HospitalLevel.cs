@@ -2,96 +2,31 @@ using System.Collections.Generic;
 using Base;
 using FieldHospital;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.StandIn;
 
 namespace FieldHospital.Tests
 {
-    // Shared setup of the hospital jobs (J17-J20, J26): the human player and the level's objects built as the scene builds them.
+    // Shared setup of the hospital jobs (J17-J20, J26): the host's level with a graph that spawns nobody, its buildings
+    // handed over built (tier 1), as a construction or the level's script does.
     internal static class J17HospitalLevel
     {
         public static PlayerHuman Player;
 
         public static PlayerHuman Build()
         {
-            PlayerLoop.Reset();
-            foreach (string prefab in new[] { "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Soldier_A", "Soldier_B", "Medic_A", "Medic_B" })
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
+            Player = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            foreach (string id in FieldHospitalHost.Program.LevelBuildings)
             {
-                GameObject go = new GameObject(prefab);
-                go.SetActive(false);
-                go.AddComponent<NavMeshAgent>();
-                go.AddComponent<UnitOutline>().outlinable = go.AddComponent<EPOOutline.Outlinable>();
-                if (prefab.StartsWith("Doctor") || prefab.StartsWith("Nurse"))
-                {
-                    go.AddComponent<ActorSideDataWorker>();
-                }
-                else if (prefab.StartsWith("Medic"))
-                {
-                    go.AddComponent<ActorSideDataMedicTeam>();
-                }
-                else
-                {
-                    go.AddComponent<ActorSideDataExperience>();
-                }
-                new GameObject("Model").AddComponent<Animator>().transform.SetParent(go.transform);
-                go.AddComponent<ActorHuman>();
-                ObjectPool.RegisterPrefab(prefab, go);
+                Player.Actors.FindBuildingRoom(id, true).SetUpgradeTier(0);
             }
-            new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
-            GameObject playerObject = new GameObject("Human");
-            Player = playerObject.AddComponent<PlayerHuman>();
-            Player.Initialize("Human", 0, Color.white);
-            PlayersManager.AddPlayer(Player);
+            PlayerLoop.Frame();
             return Player;
         }
 
-        // A building of the level: its holder, one room of the given id and the room's slots (type per slot).
-        public static ActorBuilding Building(string id, params SlotType[] slotTypes)
+        public static ActorBuilding Building(string id)
         {
-            return Building(id, null, slotTypes);
-        }
-
-        public static ActorBuilding Building(string id, BehaviourType? loop, params SlotType[] slotTypes)
-        {
-            GameObject go = new GameObject(id);
-            go.SetActive(false);
-            go.AddComponent<ActorHolder>();
-            go.AddComponent<Selection>();
-            ActorBuilding building = go.AddComponent<ActorBuilding>();
-            GameObject roomObject = new GameObject(id + "_room");
-            roomObject.transform.SetParent(go.transform);
-            BuildingRoom room = roomObject.AddComponent<BuildingRoom>();
-            PlayerLoop.SetField(room, "buildingID", id);
-            HolderSlot[] slots = new HolderSlot[slotTypes.Length];
-            for (int i = 0; i < slotTypes.Length; i++)
-            {
-                GameObject slotObject = new GameObject("Slot" + i);
-                slotObject.transform.SetParent(roomObject.transform);
-                slots[i] = slotObject.AddComponent<HolderSlot>();
-                PlayerLoop.SetField(slots[i], "type", slotTypes[i]);
-                PlayerLoop.SetField(slots[i], "maxCap", 1);
-            }
-            PlayerLoop.SetField(room, "slots", slots);
-            new GameObject("CameraFocus_T1").AddComponent<CutsceneCamera>().transform.SetParent(roomObject.transform);
-            GameObject door = new GameObject("Door");
-            door.transform.SetParent(roomObject.transform);
-            door.transform.position = new Vector3(0f, 0f, 3f);
-            HolderDoor holderDoor = door.AddComponent<HolderDoor>();
-            PlayerLoop.SetField(holderDoor, "entryPoint", door.transform);
-            PlayerLoop.SetField(holderDoor, "areaSize", new Vector2(2f, 2f));
-            PlayerLoop.SetField(room, "deactivationObjects", new GameObject[0]);
-            PlayerLoop.SetField(building, "mainRoom", room);
-            if (loop.HasValue)
-            {
-                PlayerLoop.SetField(building, "behaviour", new ActorBuilding.BuildingBehaviour { type = ActorBuilding.BuildingBehaviour.Type.OwnBehaviour, behaviourParam = loop.Value });
-            }
-            PlayerLoop.SetField(building, "autoOwner", 1);
-            go.SetActive(true);
-            building.InitializeAutoOwner();
-            PlayerLoop.Frame();
-            // The level hands the building over built (tier 1), as a construction or the level's script does.
-            room.SetUpgradeTier(0);
-            return building;
+            return Player.Actors.FindBuilding(id);
         }
 
         // Gives a component the child objects its prefab holds: every empty serialized field of an engine type

@@ -20,8 +20,7 @@ namespace FieldHospital.Tests
         {
             _out = output;
             _player = J17HospitalLevel.Build();
-            _hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
-            J17HospitalLevel.Building("rehab_tent", BehaviourType.Rehab, SlotType.Worker, SlotType.Patient, SlotType.Patient);
+            _hospital = J17HospitalLevel.Building("hospital_surgical_ward");
             _player.Resources["physical_medicine"] = 50;
             _player.Resources["chemical_medicine"] = 50;
         }
@@ -40,14 +39,15 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_doctor_operates_two_patients_one_after_the_other_into_rehab()
+        public void Two_patients_are_operated_one_after_the_other_into_rehab()
         {
-            ActorHuman doctor = J17HospitalLevel.Staff("doctor");
             int finished = 0;
             Action<AIBehaviourOperate> onFinish = op => finished++;
             Events.Gameplay.Operation.OnFinish += onFinish;
             foreach (string injury in new[] { "physical_1", "physical_2" })
             {
+                // a rested doctor each: one whose energy runs out mid-operation leaves for the staff lodging
+                ActorHuman doctor = J17HospitalLevel.Staff("doctor");
                 ActorHuman patient = Patient(injury, "operation_force_success");
                 AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
                 _out.WriteLine($"{injury}: medicine left {_player.Resources["physical_medicine"]}, time {operation.OperationTime}");
@@ -153,7 +153,6 @@ namespace FieldHospital.Tests
             hud.SetActive(true);
             PlayerLoop.Frame();
             // The admission tent's table is part of the level scene; the prompt reads the chances from it.
-            J17HospitalLevel.Building("admission_tent", SlotType.Patient);
             J17HospitalLevel.AdmissionTable();
 
             ActorHuman doctor = J17HospitalLevel.Staff("doctor");

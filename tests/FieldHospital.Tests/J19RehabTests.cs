@@ -20,7 +20,7 @@ namespace FieldHospital.Tests
         {
             _out = output;
             _player = J17HospitalLevel.Build();
-            _rehab = J17HospitalLevel.Building("rehab_tent", BehaviourType.Rehab, SlotType.Worker, SlotType.Patient, SlotType.Patient);
+            _rehab = J17HospitalLevel.Building("rehab_tent");
         }
 
         public void Dispose()
@@ -106,10 +106,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_rehab_table_sorts_the_patients_into_boxes_and_the_confirmed_decision_is_carried_out()
         {
-            J17HospitalLevel.Building("pharmacy");
-            J17HospitalLevel.Building("engineering_depot");
-            J17HospitalLevel.Building("staff_lodging", SlotType.Worker, SlotType.Worker);
-            ActorBuilding front = J17HospitalLevel.Building("includingPlace", SlotType.Idle, SlotType.Idle);
+            ActorBuilding front = J17HospitalLevel.Building("includingPlace");
             AddNurse();
             ActorHuman toTrenches = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
             ActorHuman undecided = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
@@ -158,7 +155,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void Emergency_measures_send_the_nearly_rehabilitated_soldiers_back_to_duty()
         {
-            ActorBuilding waitingPlace = J17HospitalLevel.Building("emergency_waiting_place", BehaviourType.EmergencyMeasure, SlotType.Idle);
+            ActorBuilding waitingPlace = J17HospitalLevel.Building("emergency_waiting_place");
             ActorHuman nearlyDone = InRehab(100, (int)RehabTableManager.CardBoxType.Pending);
             ActorHuman freshlyOperated = InRehab(100, (int)RehabTableManager.CardBoxType.Pending);
             nearlyDone.ChangeStateRemainintTime("rehab", -80);

@@ -62,7 +62,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_ward_loop_tires_the_nurses_on_shift_but_not_the_doctors()
         {
-            ActorBuilding ward = J17HospitalLevel.Building("hospital_surgical_ward", BehaviourType.HospitalLoop, SlotType.Worker, SlotType.Worker, SlotType.Patient);
+            ActorBuilding ward = J17HospitalLevel.Building("hospital_surgical_ward");
             ActorHuman nurse = J17HospitalLevel.Staff("nurse");
             ActorHuman doctor = J17HospitalLevel.Staff("doctor");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_1");

@@ -24,7 +24,7 @@ namespace FieldHospital.Tests
         {
             _out = output;
             _player = J17HospitalLevel.Build();
-            _hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            _hospital = J17HospitalLevel.Building("hospital_surgical_ward");
             GameObject go = new GameObject("GoverningPatient");
             go.SetActive(false);
             go.AddComponent<HUDGoverningHelper>();

@@ -259,8 +259,8 @@ namespace FieldHospital.Tests
         public void Tutorial_outlines_a_building_by_its_id_signals_its_hover_and_goes_on_only_when_it_is_selected()
         {
             J17HospitalLevel.Build();
-            ActorBuilding admission = J17HospitalLevel.Building("admission_tent", SlotType.Worker);
-            ActorBuilding lodging = J17HospitalLevel.Building("staff_lodging", SlotType.Worker);
+            ActorBuilding admission = J17HospitalLevel.Building("admission_tent");
+            ActorBuilding lodging = J17HospitalLevel.Building("staff_lodging");
             new Scene();
             NodeThread.GetThread().FireThread(Graph("BuildingTutorial", BuildingGraph).GetNode());
             Assert.True(PlayerLoop.GetField<bool>(admission.Selection, "_outlineForced"));
@@ -269,7 +269,7 @@ namespace FieldHospital.Tests
 
             PlayerSelection selection = new PlayerSelection(null);
             selection.SetHover(lodging);
-            Assert.Null(TempData.GetString("LevelToLoad"));
+            Assert.Equal("Chapter_1", TempData.GetString("LevelToLoad"));
             selection.SetHover(admission);
             Assert.Equal("hovered", TempData.GetString("LevelToLoad"));
             selection.Select(lodging);
@@ -363,8 +363,8 @@ namespace FieldHospital.Tests
         public void Forcing_the_operation_choice_leaves_only_the_forced_box_open_until_the_force_is_reset()
         {
             J17HospitalLevel.Build();
-            ActorBuilding tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient);
-            ActorBuilding hospital = J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker);
+            ActorBuilding tent = J17HospitalLevel.Building("admission_tent");
+            ActorBuilding hospital = J17HospitalLevel.Building("hospital_surgical_ward");
             ActorHuman doctor = J17HospitalLevel.Staff("doctor");
             hospital.Holder.ActorEnter(doctor, hospital.Holder.FindEmptySlot(doctor, SlotType.Worker));
             ActorHuman patient = J17HospitalLevel.Wounded("physical_1");

@@ -336,7 +336,7 @@ namespace FieldHospital.Tests
         public void The_rehab_tent_is_outlined_in_the_colour_of_its_waiting_load_and_released_when_none_waits()
         {
             J17HospitalLevel.Build();
-            ActorBuilding rehab = J17HospitalLevel.Building("rehab_tent", SlotType.Patient, SlotType.Patient, SlotType.Patient, SlotType.Patient);
+            ActorBuilding rehab = J17HospitalLevel.Building("rehab_tent");
             rehab.gameObject.AddComponent<BuildingHelperHighlightRehab>();
             ActorHuman Waiting()
             {
