@@ -343,9 +343,12 @@ namespace FieldHospitalHost
                 GameObject building = actor.gameObject;
                 BuildingRoom room = Child<BuildingRoom>(building.transform, id + "_room");
                 PlayerLoop.SetField(room, "buildingID", id);
-                // Its slots, the camera's focus on its first tier and its door in front.
+                // Its slots, the camera's focus on each tier and its door in front.
                 PlayerLoop.SetField(room, "slots", RoomSlots(room.transform, id));
-                Child<CutsceneCamera>(room.transform, "CameraFocus_T1");
+                foreach (string tier in new[] { "T0", "T1", "T2", "T3" })
+                {
+                    Child<CutsceneCamera>(room.transform, "CameraFocus_" + tier);
+                }
                 PlayerLoop.SetField(actor, "mainRoom", room);
                 Door(building.transform);
                 building.transform.position = new Vector3(20f * ((sceneID - 2) % 9) - 60f, 0f, 20f + 40f * ((sceneID - 2) / 9));

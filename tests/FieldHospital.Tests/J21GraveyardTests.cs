@@ -22,10 +22,8 @@ namespace FieldHospital.Tests
         public J21GraveyardTests(ITestOutputHelper output)
         {
             _out = output;
-            _level.StandardBuildings();
-            _ward = _level.Building("field_kitchen", BehaviourType.Null, false, null, SlotType.Worker, SlotType.Worker);
-            _cemetery = _level.Building("cemetery", BehaviourType.GraveyardLoop, false, typeof(ActorSideDataGraveyard),
-                SlotType.Dead, SlotType.Dead, SlotType.Worker, SlotType.Worker);
+            _ward = _level.Building("hospital_surgical_ward");
+            _cemetery = _level.Building("cemetery");
             _records = _cemetery.GetSideData<ActorSideDataGraveyard>();
         }
 
@@ -161,7 +159,7 @@ namespace FieldHospital.Tests
             ObjectPool.RegisterPrefab("Rifle", rifle);
             Camera.main.transform.position = new Vector3(0f, 20f, -40f);
             Camera.main.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -20f, 40f));
-            ActorBuilding barracks = _level.Building("barracks", BehaviourType.BarracksLoop, false, null, SlotType.Worker, SlotType.Worker);
+            ActorBuilding barracks = _level.Building("barracks");
             ActorHuman[] dead = DieInTheWardAndAreCarriedToTheCemetery("nurse_t1", "doctor_t1");
             HUDGraveyardBurialView burial = OpenBurialView();
             _out.WriteLine("cards: " + string.Join(", ", System.Linq.Enumerable.Select(burial.Cards, c => ((HUDBurialCard)c).Human.ToStringShort())));

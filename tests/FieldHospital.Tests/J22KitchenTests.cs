@@ -19,9 +19,7 @@ namespace FieldHospital.Tests
         public J22KitchenTests(ITestOutputHelper output)
         {
             _out = output;
-            _level.Clock();
-            _level.StandardBuildings();
-            _kitchen = _level.Building("field_kitchen", BehaviourType.KitchenLoop);
+            _kitchen = _level.Building("field_kitchen");
             _staff = new[] { _level.Actor("nurse_t1"), _level.Actor("nurse_t1"), _level.Actor("doctor_t1") };
             foreach (ActorHuman actor in _staff)
             {

@@ -22,7 +22,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void Resources_change_are_spent_and_capped_by_the_warehouse_tier()
         {
-            ActorBuilding warehouse = _level.Building("warehouse", BehaviourType.Warehouse);
+            ActorBuilding warehouse = _level.Building("warehouse");
             Res.ChangeAmount("food", 1000);
             Res.ChangeAmount("alcohol", 30);
             _out.WriteLine("tier 0: food " + Res["food"] + " cap " + Res.GetCurrentCap("food") + ", loop " + warehouse.CurrentBehaviour);
@@ -55,10 +55,11 @@ namespace FieldHospital.Tests
         [Fact]
         public void Drafts_and_freight_come_in_passively_and_the_drafts_bonus_raises_the_income()
         {
-            _level.Building("warehouse", BehaviourType.Warehouse);
+            // what came in while the level loaded
+            double drafts0 = Res["military_drafts"], freight0 = Res["freight"];
             PlayerLoop.RunSeconds(10f);
-            double drafts = Res["military_drafts"];
-            double freight = Res["freight"];
+            double drafts = Res["military_drafts"] - drafts0;
+            double freight = Res["freight"] - freight0;
             _out.WriteLine("10 s: drafts " + drafts + " freight " + freight);
             Assert.True(drafts > 0 && freight > 0);
             // passive_income 5 and 2 a minute: drafts come 2.5 times faster than freight.
@@ -66,13 +67,12 @@ namespace FieldHospital.Tests
             _level.Human.Metadata["drafts_income_bonus"] = 100;
             PlayerLoop.RunSeconds(10f);
             _out.WriteLine("20 s with +100%: drafts " + Res["military_drafts"] + " freight " + Res["freight"]);
-            Assert.Equal(2 * drafts, Res["military_drafts"] - drafts, 1);
+            Assert.Equal(2 * drafts, Res["military_drafts"] - drafts0 - drafts, 1);
         }
 
         [Fact]
         public void An_engineer_assigned_to_the_pharmacy_turns_freight_into_medicine()
         {
-            _level.StandardBuildings();
             _level.Human.Resources["physical_medicine"] = 0;
             ActorHuman engineer = _level.Actor("engineer_t1");
             engineer.transform.position = new Vector3(15f, 0f, 0f);

@@ -21,12 +21,7 @@ namespace FieldHospital.Tests
         public J24TrainsTests(ITestOutputHelper output)
         {
             _out = output;
-            _level.Clock();
-            _level.StandardBuildings();
-            ActorBuilding warehouse = _level.Building("warehouse", BehaviourType.Warehouse);
-            ActorBuilding station = _level.Building("train_station", BehaviourType.TrainStation, false, null, SlotType.Patient, SlotType.Patient, SlotType.Worker, SlotType.Worker);
-            J21to25Level.Prefabs("engineer_t1");
-            _trains = Program.Trains(station, warehouse);
+            _trains = UnityEngine.Object.FindObjectOfType<TrainController>();
         }
 
         public void Dispose() { _level.Dispose(); }
@@ -38,7 +33,6 @@ namespace FieldHospital.Tests
 
         private HUDShopResourceElement ShopElement(string resource)
         {
-            J21to25Level.Scene<UnityEngine.EventSystems.EventSystem>("EventSystem");
             GameObject hud = new GameObject("HUD");
             hud.SetActive(false);
             hud.AddComponent<HUDInitializer>();
@@ -96,8 +90,6 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_personnel_train_brings_the_staff_that_was_hired()
         {
-            _level.Building("hospital_surgical_ward", BehaviourType.HospitalLoop);
-            J21to25Level.Prefabs("nurse_t1");
             DayTimeController.ForceHour(8, 0);
             int before = _level.Human.Actors.CountActors("nurse");
             TrainController.CallToGivePersonel(2, 0, "nurse");
@@ -155,36 +147,6 @@ namespace FieldHospital.Tests
             Assert.Equal(20, _level.Human.Resources["food"], 3);
         }
 
-        // J13: a train with wounded arrives; the station's porters bring them off the train and the hospital's medics carry them to admission.
-        [Fact]
-        public void Wounded_brought_by_train_are_carried_from_the_station_to_admission()
-        {
-            ActorBuilding admission = _level.Building("admission_tent", BehaviourType.AdmissionTentLoop, false, null, SlotType.Worker, SlotType.Worker, SlotType.Patient, SlotType.Patient, SlotType.Patient);
-            foreach (string prefab in GameData.Units["medic_t1"].prefab_name_cell)
-            {
-                ObjectPool.RegisterPrefab(prefab, J12Level.UnitPrefab(prefab));   // medics with their stretcher
-            }
-            J21to25Level.Prefabs("soldier_t1");
-            var arrived = new List<ActorHuman>();
-            Events.Gameplay.Train.OnWoundedActorCome += (actor, track) => arrived.Add((ActorHuman)actor);
-            DayTimeController.ForceHour(8, 0);
-            TrainController.CallToGiveWounded(2, 0, "physical_1");
-            int arrival = TrainController.GetNextArrivalTime(0, true);
-            while (DayTimeController.FullDate < arrival - 10)
-            {
-                RunMinutes(10);
-            }
-            ActorHuman medic = _level.Human.Actors.CreateRandomActor("medic");   // the admission team on its shift as the train comes
-            while (DayTimeController.FullDate < arrival + 120 && !(arrived.Count == 2 && arrived.TrueForAll(w => w.ActorContaining == admission)))
-            {
-                RunMinutes(5);
-            _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " " + string.Join("; ", arrived.ConvertAll(w => w.name + " in " + w.ActorContaining?.name + " " + w.CurrentBehaviour?.Type)) + "; medic " + medic.CurrentBehaviour?.Type + " in " + medic.ActorContaining?.name + " energy " + medic.EnergyPercentage);
-            }
-            Assert.Equal(2, arrived.Count);
-            Assert.All(arrived, w => Assert.Same(admission, w.ActorContaining));
-            Assert.All(arrived, w => Assert.Equal(1f, w.GetParam("wound_identified")));
-        }
-
         // J13: the host's first chapter calls a train of wounded by its graph; the train brings them at its time and the
         // station's porters and the hospital's medics carry them to admission.
         [Fact]
@@ -209,12 +171,12 @@ namespace FieldHospital.Tests
             _out.WriteLine(DayTimeController.Hour + ":" + DayTimeController.Minutes + " " + string.Join("; ", arrived.ConvertAll(w => w.name + " in " + w.ActorContaining?.name + " " + w.CurrentBehaviour?.Type)));
             Assert.Equal(2, arrived.Count);
             Assert.All(arrived, w => Assert.Same(admission, w.ActorContaining));
+            Assert.All(arrived, w => Assert.Equal(1f, w.GetParam("wound_identified")));
         }
 
         // The train station screen as the HUD prefab holds it: the schedule tab and the staff shop tab with its nurses' element.
         private (CUITrainStation station, HUDTrainStationScheduleView schedule, HUDShopView shop, HUDShopPersonelElement nurses) StationScreen()
         {
-            J21to25Level.Scene<UnityEngine.EventSystems.EventSystem>("EventSystem");
             GameObject hud = J07Rig.HudRoot();
             GameObject entryGo = new GameObject("HUD_TrainScheduleEntry", typeof(RectTransform));
             entryGo.SetActive(false);
@@ -260,15 +222,6 @@ namespace FieldHospital.Tests
         [Fact]
         public void Staff_ordered_in_the_station_shop_are_paid_in_hiring_points_listed_in_the_schedule_and_brought_by_train()
         {
-            // The ward's three nurse places cap the nurses the shop sells.
-            ActorBuilding ward = _level.Building("hospital_surgical_ward", BehaviourType.HospitalLoop, false, null, SlotType.Worker, SlotType.Worker, SlotType.Worker);
-            foreach (HolderSlot slot in ward.GetComponentsInChildren<HolderSlot>())
-            {
-                PlayerLoop.SetField(slot, "job", "nurse");
-            }
-            J21to25Level.Prefabs("nurse_t1");
-            // The level's flow manager, whose level name seeds the trains' names and numbers.
-            PlayerLoop.SetField(J21to25Level.Scene<GameFlowManager>("GameFlowManager"), "Level", "Chapter_1");
             DayTimeController.ForceHour(8, 0);
             _level.Human.Resources["hiring_pts"] = 10;
             (CUITrainStation station, HUDTrainStationScheduleView schedule, HUDShopView shop, HUDShopPersonelElement nurses) = StationScreen();
@@ -316,8 +269,6 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_station_building_view_lists_each_coming_train_once_with_the_kind_of_its_cargo()
         {
-            J21to25Level.Prefabs("nurse_t1");
-            PlayerLoop.SetField(J21to25Level.Scene<GameFlowManager>("GameFlowManager"), "Level", "Chapter_1");
             DayTimeController.ForceHour(8, 0);
             // The station's building view and its schedule subview, opened by selecting the station.
             GameObject hud = J07Rig.HudRoot();

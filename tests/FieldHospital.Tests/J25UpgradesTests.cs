@@ -22,8 +22,7 @@ namespace FieldHospital.Tests
         public J25UpgradesTests(ITestOutputHelper output)
         {
             _out = output;
-            _level.StandardBuildings();
-            _kitchen = _level.Building("field_kitchen", BehaviourType.KitchenLoop, false, null, SlotType.Repair, SlotType.Repair);
+            _kitchen = _level.Building("field_kitchen");
             _room = _kitchen.GetRoom();
             _engineer = _level.Actor("engineer_t1");
             _engineer.transform.position = new Vector3(20f, 0f, 5f);
@@ -105,7 +104,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_tier_upgrade_raises_the_room_tier_and_the_warehouse_caps_and_an_unstarted_upgrade_is_not_applied()
         {
-            ActorBuilding warehouse = _level.Building("warehouse", BehaviourType.Warehouse);
+            ActorBuilding warehouse = _level.Building("warehouse");
             BuildingRoom room = warehouse.GetRoom();
             room.FinishConstruction("WH_U1");
             Assert.Equal(0, room.UpgradeTier);

@@ -273,8 +273,6 @@ namespace FieldHospital.Tests
         public void An_engineer_assigned_to_produce_medicine_works_in_the_pharmacy_on_that_product()
         {
             using J21to25Level level = new J21to25Level();
-            level.StandardBuildings();
-            J21to25Level.Prefabs("engineer_t1");
             level.Human.Resources["freight"] = 50;
             level.Human.Resources["physical_medicine"] = 0;
             new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(15f, 0f, 0f);

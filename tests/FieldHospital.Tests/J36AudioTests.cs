@@ -113,7 +113,6 @@ namespace FieldHospital.Tests
         public void A_walking_doctor_steps_on_the_surface_of_the_navmesh_area_under_him_turned_to_mud_by_rain_and_snow_outside()
         {
             using J21to25Level level = new J21to25Level();
-            J21to25Level.Prefabs("doctor_t1");
             foreach (ActorHuman prefab in UnityEngine.Object.FindObjectsOfType<ActorHuman>(true))
             {
                 GameObject feet = new GameObject("Footsteps");
@@ -130,7 +129,9 @@ namespace FieldHospital.Tests
             StudioEventEmitter emitter = doctor.GetComponentInChildren<ActorFootstepSoundsController>().GetComponent<StudioEventEmitter>();
             float Surface()
             {
-                doctor.Movement.MoveTo(doctor.transform.position + new Vector3(0f, 0f, 50f));
+                // the player looks at him and orders his walk (an idle doctor on the level would go to his rest)
+                RTSCamera.TeleportTo(doctor.transform.position, 0f, 0f, true);
+                level.Human.Orders.CreateBehaviour(BehaviourType.MoveTo, doctor, null, null, null, (AIBehaviour.BehaviourParam)(doctor.transform.position + new Vector3(0f, 0f, 50f)));
                 PlayerLoop.RunSeconds(1f);
                 emitter.EventInstance.getParameterByName("FootstepSurface", out float surface);
                 return surface;
