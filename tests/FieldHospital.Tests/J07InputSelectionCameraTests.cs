@@ -383,7 +383,6 @@ namespace FieldHospital.Tests
             tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
             patient.SetParamModifier("wound_identified", 1);
             AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
-            J07Rig.CameraRig();
             GameObject interior = J07Rig.Inactive("AdmissionInterior");
             Transform pivot = new GameObject("Pivot").transform;
             pivot.position = new Vector3(0f, 2f, 0f);
@@ -432,7 +431,6 @@ namespace FieldHospital.Tests
             tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
             J17HospitalLevel.AdmissionTable();
             RehabTableManager table = J19RehabTests.RehabTable();
-            J07Rig.CameraRig();
             GameObject interior = J07Rig.Inactive("RehabInterior");
             Transform pivot = new GameObject("Pivot").transform;
             pivot.position = new Vector3(50f, 2f, 0f);

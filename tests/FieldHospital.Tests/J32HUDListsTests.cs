@@ -65,7 +65,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_actor_gets_its_world_icon_when_it_joins_the_player_and_loses_it_when_disposed()
         {
-            PlayerHuman player = J09World.Start();
+            PlayerHuman player = J17HospitalLevel.Build();
             Sprite[] sprites = IconSprites("icon_doctor", "icon_nurse");
             IconPrefab("HUD_IconAllies");
             HUDIcons icons = Icons();
@@ -277,7 +277,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_staff_screen_lists_the_players_staff_of_each_tab_as_cards_from_the_pool()
         {
-            PlayerHuman player = J09World.Start();
+            PlayerHuman player = J17HospitalLevel.Build();
             ActorHuman[] nurses = { player.Actors.CreateRandomActor("nurse_t1"), player.Actors.CreateRandomActor("nurse_t1") };
             ActorHuman doctor = player.Actors.CreateRandomActor("doctor_t1");
             StaffElementPrefab();
@@ -428,7 +428,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_patients_screen_lists_the_wounded_as_cards_and_a_picked_card_fills_the_record()
         {
-            J12Level level = new J12Level();
+            J21to25Level level = new J21to25Level();
             ActorHuman[] wounded = { level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1"), level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2") };
             ActorHuman healthy = level.Human.Actors.CreateRandomActor("soldier");
             CUIPatientScrollElement card = J12Level.Card<CUIPatientScrollElement>("CUI_PatientElement");
