@@ -392,30 +392,34 @@ namespace FieldHospital.Tests
             [Fact]
         public void A_buildings_world_icon_counts_the_staff_inside_and_refreshes_as_they_enter()
         {
-            J12Level level = new J12Level();
-            IconSprites("icon_staff_lodging");
-            HUDIconInstanceBuilding prefab = J12Level.Card<HUDIconInstanceBuilding>("HUD_IconBuilding");
-            PlayerLoop.SetField(prefab, "priority", HUDIconInstance.PriorityType.low);
-            prefab.gameObject.SetActive(false);
-            ObjectPool.RegisterPrefab("HUD_IconBuilding", prefab.gameObject);
-            HUDIcons icons = Icons();
+            HUDIcons icons = null;
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}", furnish: () =>
+            {
+                IconSprites("icon_staff_lodging");
+                HUDIconInstanceBuilding prefab = J12Level.Card<HUDIconInstanceBuilding>("HUD_IconBuilding");
+                PlayerLoop.SetField(prefab, "priority", HUDIconInstance.PriorityType.low);
+                PlayerLoop.SetField(prefab, "holderJobToConsider", "doctor");
+                prefab.gameObject.SetActive(false);
+                ObjectPool.RegisterPrefab("HUD_IconBuilding", prefab.gameObject);
+                icons = Icons();
+            });
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding lodging = human.Actors.FindBuilding("staff_lodging");
+            lodging.GetRoom().FinishConstruction("SL_U0", true);
             PlayerLoop.Frame();
-
-            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(0f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
             HUDIconInstanceBuilding icon = (HUDIconInstanceBuilding)icons.FindHandle(lodging);
             Assert.NotNull(icon);
             TMPro.TMP_Text counter = PlayerLoop.GetField<TMPro.TMP_Text>(icon, "slotsCounter");
             Debug.Log("[J32] lodging icon: " + PlayerLoop.GetField<TMPro.TMP_Text>(icon, "buildingName").text + " " + counter.text);
             Assert.Same(PlayerLoop.GetField<HUDIcons.IconsParentHolder>(icons, "standardParent").lowPriority.field, icon.transform.parent);
-            Assert.Equal("00/04", counter.text);
+            Assert.Equal("00/02", counter.text);
 
-            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor");
+            ActorHuman doctor = human.Actors.CreateRandomActor("doctor");
             doctor.ChangeStat(1, -doctor.EnergyMax / 2);
-            PlayerLoop.RunSeconds(20f);
+            J17HospitalLevel.RunUntil(() => doctor.ActorContaining == lodging, 120f);
             Assert.Same(lodging, doctor.ActorContaining);
             Debug.Log("[J32] lodging icon with the doctor inside: " + counter.text);
-            Assert.Equal("01/04", counter.text);
-            level.Dispose();
+            Assert.Equal("01/02", counter.text);
         }
             private static CUIPatientsList.DataMarker Marks()
         {
