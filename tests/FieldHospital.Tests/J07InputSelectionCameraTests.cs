@@ -378,13 +378,11 @@ namespace FieldHospital.Tests
         public void Going_inside_the_admission_tent_switches_to_its_interior_camera_and_lays_out_the_cards()
         {
             J17HospitalLevel.Build();
-            ActorBuilding tent = J17HospitalLevel.Building("admission_tent", SlotType.Patient, SlotType.Patient);
-            J17HospitalLevel.Building("hospital_surgical_ward", SlotType.Worker, SlotType.Special);
+            ActorBuilding tent = J17HospitalLevel.Building("admission_tent");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
             tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
             patient.SetParamModifier("wound_identified", 1);
             AdmissionTableManager table = J17HospitalLevel.AdmissionTable();
-            J07Rig.CameraRig();
             GameObject interior = J07Rig.Inactive("AdmissionInterior");
             Transform pivot = new GameObject("Pivot").transform;
             pivot.position = new Vector3(0f, 2f, 0f);
@@ -426,14 +424,13 @@ namespace FieldHospital.Tests
             PlayerUI.CreateInstance();
             human.InitializeControllers();
             human.SetInputToKeyboardAndMouse();
-            ActorBuilding tent = J17HospitalLevel.Building("rehab_tent", SlotType.Patient, SlotType.Patient);
+            ActorBuilding tent = J17HospitalLevel.Building("rehab_tent");
             ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
             patient.RemoveState("physical_1");
             patient.AddState("rehab", 30);
             tent.Holder.ActorEnter(patient, tent.Holder.FindEmptySlot(patient, SlotType.Patient));
             J17HospitalLevel.AdmissionTable();
             RehabTableManager table = J19RehabTests.RehabTable();
-            J07Rig.CameraRig();
             GameObject interior = J07Rig.Inactive("RehabInterior");
             Transform pivot = new GameObject("Pivot").transform;
             pivot.position = new Vector3(50f, 2f, 0f);

@@ -65,7 +65,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void An_actor_gets_its_world_icon_when_it_joins_the_player_and_loses_it_when_disposed()
         {
-            PlayerHuman player = J09World.Start();
+            PlayerHuman player = J17HospitalLevel.Build();
             Sprite[] sprites = IconSprites("icon_doctor", "icon_nurse");
             IconPrefab("HUD_IconAllies");
             HUDIcons icons = Icons();
@@ -277,7 +277,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_staff_screen_lists_the_players_staff_of_each_tab_as_cards_from_the_pool()
         {
-            PlayerHuman player = J09World.Start();
+            PlayerHuman player = J17HospitalLevel.Build();
             ActorHuman[] nurses = { player.Actors.CreateRandomActor("nurse_t1"), player.Actors.CreateRandomActor("nurse_t1") };
             ActorHuman doctor = player.Actors.CreateRandomActor("doctor_t1");
             StaffElementPrefab();
@@ -326,11 +326,8 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_finished_construction_shows_its_notification_in_the_log_until_its_timer_runs_out()
         {
-            J03Level.ResetWorld();
-            J03Level.Build();
-            Transform log = Communicates();
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(2);
+            Transform log = null;
+            J03Level.Host(furnish: () => log = Communicates());
             BuildingRoom warehouse = (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors.FindBuildingRoom("warehouse", true);
 
             warehouse.BeginConstruction("WH_U1");
@@ -395,30 +392,34 @@ namespace FieldHospital.Tests
             [Fact]
         public void A_buildings_world_icon_counts_the_staff_inside_and_refreshes_as_they_enter()
         {
-            J12Level level = new J12Level();
-            IconSprites("icon_staff_lodging");
-            HUDIconInstanceBuilding prefab = J12Level.Card<HUDIconInstanceBuilding>("HUD_IconBuilding");
-            PlayerLoop.SetField(prefab, "priority", HUDIconInstance.PriorityType.low);
-            prefab.gameObject.SetActive(false);
-            ObjectPool.RegisterPrefab("HUD_IconBuilding", prefab.gameObject);
-            HUDIcons icons = Icons();
+            HUDIcons icons = null;
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}", furnish: () =>
+            {
+                IconSprites("icon_staff_lodging");
+                HUDIconInstanceBuilding prefab = J12Level.Card<HUDIconInstanceBuilding>("HUD_IconBuilding");
+                PlayerLoop.SetField(prefab, "priority", HUDIconInstance.PriorityType.low);
+                PlayerLoop.SetField(prefab, "holderJobToConsider", "doctor");
+                prefab.gameObject.SetActive(false);
+                ObjectPool.RegisterPrefab("HUD_IconBuilding", prefab.gameObject);
+                icons = Icons();
+            });
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding lodging = human.Actors.FindBuilding("staff_lodging");
+            lodging.GetRoom().FinishConstruction("SL_U0", true);
             PlayerLoop.Frame();
-
-            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(0f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
             HUDIconInstanceBuilding icon = (HUDIconInstanceBuilding)icons.FindHandle(lodging);
             Assert.NotNull(icon);
             TMPro.TMP_Text counter = PlayerLoop.GetField<TMPro.TMP_Text>(icon, "slotsCounter");
             Debug.Log("[J32] lodging icon: " + PlayerLoop.GetField<TMPro.TMP_Text>(icon, "buildingName").text + " " + counter.text);
             Assert.Same(PlayerLoop.GetField<HUDIcons.IconsParentHolder>(icons, "standardParent").lowPriority.field, icon.transform.parent);
-            Assert.Equal("00/04", counter.text);
+            Assert.Equal("00/02", counter.text);
 
-            ActorHuman doctor = level.Human.Actors.CreateRandomActor("doctor");
+            ActorHuman doctor = human.Actors.CreateRandomActor("doctor");
             doctor.ChangeStat(1, -doctor.EnergyMax / 2);
-            PlayerLoop.RunSeconds(20f);
+            J17HospitalLevel.RunUntil(() => doctor.ActorContaining == lodging, 120f);
             Assert.Same(lodging, doctor.ActorContaining);
             Debug.Log("[J32] lodging icon with the doctor inside: " + counter.text);
-            Assert.Equal("01/04", counter.text);
-            level.Dispose();
+            Assert.Equal("01/02", counter.text);
         }
             private static CUIPatientsList.DataMarker Marks()
         {
@@ -431,7 +432,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_patients_screen_lists_the_wounded_as_cards_and_a_picked_card_fills_the_record()
         {
-            J12Level level = new J12Level();
+            J21to25Level level = new J21to25Level();
             ActorHuman[] wounded = { level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_1"), level.Human.Actors.CreateRandomActor("soldier", forcedWound: "physical_2") };
             ActorHuman healthy = level.Human.Actors.CreateRandomActor("soldier");
             CUIPatientScrollElement card = J12Level.Card<CUIPatientScrollElement>("CUI_PatientElement");
