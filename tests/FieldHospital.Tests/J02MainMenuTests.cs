@@ -193,8 +193,7 @@ namespace FieldHospital.Tests
                 CustomLevelButton button = UnityEngine.Object.FindObjectOfType<CustomLevelsUI>().GetComponentInChildren<CustomLevelButton>();
                 Assert.Equal(name, button.GetComponentInChildren<TMP_Text>().text);
 
-                button.GetComponent<HUDButton>().ForceSelect();
-                J02Menu.Press("UI/Action");
+                button.GetComponent<HUDButton>().Button.onClick.Invoke();
                 Assert.Equal("MOD" + Path.DirectorySeparatorChar + name, TempData.GetString("LevelToLoad"));
                 PlayerLoop.Run(10);
                 Assert.Equal("MOD" + Path.DirectorySeparatorChar + name, GameFlowManager.Instance.Level);

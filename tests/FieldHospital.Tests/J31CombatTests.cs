@@ -211,8 +211,10 @@ namespace FieldHospital.Tests
     
         // The host's level with a trench front: its graph starts an assault from the two spawners linked to it, the attackers
         // shared between them.
-        [Fact]
-        public void A_level_graph_starts_an_enemy_assault_from_the_spawners_it_links()
+        [Theory]
+        [InlineData(2)]
+        [InlineData(1)]
+        public void A_level_graph_starts_an_enemy_assault_from_the_spawners_it_links(int spawners)
         {
             int attacks = 0;
             Events.Gameplay.Combat.OnAttack += () => attacks++;
@@ -223,8 +225,8 @@ namespace FieldHospital.Tests
     { ""type"": ""FieldHospital.AttackPlayerNode"", ""name"": ""assault"", ""values"": [ { ""key"": ""attackersCount"", ""value"": ""4"" }, { ""key"": ""defendersKilled"", ""value"": ""1"" }, { ""key"": ""moraleBreak"", ""value"": ""50"" }, { ""key"": ""combatTime"", ""value"": ""0.5"" } ] }
   ],
   ""links"": [
-    { ""from"": ""north"", ""output"": ""spawner"", ""to"": ""assault"", ""input"": ""spawners"" },
-    { ""from"": ""east"", ""output"": ""spawner"", ""to"": ""assault"", ""input"": ""spawners"" }
+    { ""from"": ""north"", ""output"": ""spawner"", ""to"": ""assault"", ""input"": ""spawners"" }" + (spawners == 2 ? @",
+    { ""from"": ""east"", ""output"": ""spawner"", ""to"": ""assault"", ""input"": ""spawners"" }" : "") + @"
   ],
   ""start"": [ ""assault"" ]
 }", () =>
@@ -242,8 +244,8 @@ namespace FieldHospital.Tests
             });
             List<ActorHuman> attackers = PlayersManager.GetPlayerAgent<PlayerEnemy>(1).Actors.GetAllActors().OfType<ActorHuman>().ToList();
             Assert.Equal(1, attacks);
-            Assert.Equal(2, attackers.Count(a => a.transform.position.z > 150));
-            Assert.Equal(2, attackers.Count(a => a.transform.position.x > 150));
+            Assert.Equal(4 / spawners, attackers.Count(a => a.transform.position.z > 150));
+            Assert.Equal(4 - 4 / spawners, attackers.Count(a => a.transform.position.x > 150));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 namespace FSM
@@ -175,7 +177,8 @@ namespace FSM
             return value is Color c ? c : _data.GetColor(input);
         }
 
-        // Several links into one port come as a List<object>, one entry per link (a List<string> when all are strings).
+        // Several links into one port come as a List<object>, one entry per link (a List<string> when all are strings);
+        // so does one link into a port the node declares as a list (IList in its InConnectors), unless it gives a list itself.
         public object GetLinkedObject(string input)
         {
             if (TryGetCached(input, out object cached))
@@ -186,20 +189,26 @@ namespace FSM
             {
                 return null;
             }
-            if (links.Count == 1)
-            {
-                return links[0].Key.ReadOutput().GetObject(links[0].Value);
-            }
             List<object> all = new List<object>(links.Count);
             for (int i = 0; i < links.Count; i++)
             {
                 all.Add(links[i].Key.ReadOutput().GetObject(links[i].Value));
+            }
+            if (all.Count == 1 && (all[0] == null || all[0] is IList || !DeclaresList(input)))
+            {
+                return all[0];
             }
             if (all.TrueForAll(value => value is string))
             {
                 return all.ConvertAll(value => (string)value);
             }
             return all;
+        }
+
+        private bool DeclaresList(string input)
+        {
+            PropertyInfo connectors = GetType().GetProperty("InConnectors", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            return connectors != null && ((List<KeyValuePair<string, Type>>)connectors.GetValue(null)).Exists(port => port.Key == input && typeof(IList).IsAssignableFrom(port.Value));
         }
 
         private bool TryGetLink(string input, out KeyValuePair<Node, string> link)

@@ -36,7 +36,9 @@ namespace FieldHospital
 
             foreach (string mod in Directory.GetDirectories(mods))
             {
-                Instantiate(customLevelButtonPrefab, transform).GetComponent<CustomLevelButton>().AssignLevel(Path.GetFileName(mod));
+                GameObject button = Instantiate(customLevelButtonPrefab, transform);
+                button.GetComponent<HUDButton>().Initialize();
+                button.GetComponent<CustomLevelButton>().AssignLevel(Path.GetFileName(mod));
             }
         }
     }

@@ -45,7 +45,9 @@ namespace FieldHospital
 
             foreach (string mod in Directory.GetDirectories(mods))
             {
-                Instantiate(customLevelButtonPrefab, buttonsParent.transform).GetComponent<CustomLevelButton>().AssignLevel(Path.GetFileName(mod));
+                GameObject button = Instantiate(customLevelButtonPrefab, buttonsParent.transform);
+                button.GetComponent<HUDButton>().Initialize();
+                button.GetComponent<CustomLevelButton>().AssignLevel(Path.GetFileName(mod));
             }
         }
 
