@@ -63,20 +63,6 @@ namespace FieldHospital.Tests
             return root;
         }
 
-        // The strategic camera rig of the level: RTSCameraFH on the pivot, the game camera below it.
-        public static RTSCameraFH CameraRig()
-        {
-            GameObject rig = Inactive("CAM_MainCamera");
-            GameObject cam = new GameObject("Camera");
-            cam.tag = "MainCamera";
-            cam.transform.SetParent(rig.transform);
-            cam.AddComponent<Camera>();
-            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            RTSCameraFH camera = rig.AddComponent<RTSCameraFH>();
-            rig.SetActive(true);
-            return camera;
-        }
-
         public static void Reset()
         {
             PlayerLoop.Reset();

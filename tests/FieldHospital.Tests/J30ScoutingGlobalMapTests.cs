@@ -65,6 +65,7 @@ namespace FieldHospital.Tests
             go.transform.position = at;
             go.AddComponent<BoxCollider>();
             go.AddComponent<Selection>();
+            go.AddComponent<EPOOutline.Outlinable>();
             go.AddComponent<GlobalMapRegion>();
             foreach ((string seg, bool isRoot) in segments)
             {
@@ -227,14 +228,17 @@ namespace FieldHospital.Tests
         [Fact]
         public void Opening_the_global_map_and_picking_a_mission_marker_lists_the_idle_squads_and_assigns_the_chosen_one()
         {
-            ScoutScene();
+            // The host's level with its scout tent and camera rig; the global map and its scout spot added.
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
+            PlayerHuman player = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            J28EventsQuestsTests.Scene.QuestList();
+            J30Map.Build(J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42)));
             ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman alone = player.Actors.CreateActor("scout_t1", null, null, null, "");
             // Members have joined the first two squads; the third has none and is below the mission's minimum.
             first.SetParamModifier("ScoutsCount", 1);
             second.SetParamModifier("ScoutsCount", 2);
-            J07Rig.CameraRig();
             GameObject mapCamera = J07Rig.Inactive("GlobalMapCamera");
             PlayerLoop.SetField(mapCamera.AddComponent<GlobalMapController>(), "stateName", "GlobalMap");
             mapCamera.SetActive(true);

@@ -13,11 +13,17 @@ namespace FieldHospital.Tests
     // J34 Terrain: the level's terrain manager answers ground heights and digs a crater where a shell lands; the vegetation hides where it lands.
     public class J34TerrainTests : IDisposable
     {
-        private readonly TerrainManager _manager;
+        private TerrainManager _manager;
 
         public J34TerrainTests()
         {
             PlayerLoop.Reset();
+            _manager = Terrain();
+        }
+
+        // The level's terrain: flat at half its 20 m height.
+        private static TerrainManager Terrain()
+        {
             GameObject go = new GameObject("Terrain");
             go.SetActive(false);
             Terrain terrain = go.AddComponent<Terrain>();
@@ -31,12 +37,13 @@ namespace FieldHospital.Tests
                 }
             }
             terrain.terrainData.SetHeights(0, 0, flat);
-            _manager = go.AddComponent<TerrainManager>();
-            _manager.deformationWidth = 8;
-            _manager.deformationHeight = 8;
-            _manager.DeformationCurve = AnimationCurve.Linear(0f, -0.1f, 1f, 0f);
+            TerrainManager manager = go.AddComponent<TerrainManager>();
+            manager.deformationWidth = 8;
+            manager.deformationHeight = 8;
+            manager.DeformationCurve = AnimationCurve.Linear(0f, -0.1f, 1f, 0f);
             go.SetActive(true);
             PlayerLoop.Frame();
+            return manager;
         }
 
         public void Dispose()
@@ -130,8 +137,8 @@ namespace FieldHospital.Tests
         [Fact]
         public void Vegetation_bakes_the_terrain_trees_and_a_shell_hides_those_within_its_radius()
         {
-            RTSCameraFH rig = J07Rig.CameraRig();
-            rig.GetComponentInChildren<Camera>().transform.position = new Vector3(50f, 60f, 20f);
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}", furnish: () => _manager = Terrain());
+            Base.RTSCamera.GameCamera.transform.position = new Vector3(50f, 60f, 20f);
             VegetationSystem system = Vegetation();
             VegetationSystem.RenderInstance[] trees = Trees(system);
             Assert.Equal(3, trees.Length);

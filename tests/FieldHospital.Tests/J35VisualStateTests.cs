@@ -280,14 +280,11 @@ namespace FieldHospital.Tests
         [Fact]
         public void Rain_occluders_are_drawn_around_the_game_camera_when_one_appears_or_goes()
         {
-            GameObject world = J33TimeWeatherTests.BuildWorld();
-            Camera occluderCamera = new GameObject("RainOccluderCamera").AddComponent<Camera>();
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
+            Camera occluderCamera = DayTimeController.Instance.rainOccluderCamera;
             occluderCamera.orthographicSize = 50f;
             occluderCamera.enabled = false;
-            world.GetComponentInChildren<DayTimeController>(true).rainOccluderCamera = occluderCamera;
-            world.SetActive(true);
-            RTSCameraFH rig = J07Rig.CameraRig();
-            PlayerLoop.Frame();
+            RTSCamera rig = RTSCamera.Instance;
             Vector3 view = rig.cam.transform.position;
             Vector3 cell = new Vector3(Mathf.Round(view.x), 55f, Mathf.Round(view.z));
             GameObject roof = new GameObject("TentRoof");
