@@ -39,6 +39,7 @@ namespace FieldHospitalHost
             PlayerLoop.RegisterScene("Menu", BuildMenuScene);
             PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", BuildLevelScene);
             PlayerLoop.RegisterScene("HQReport", BuildReportScene);
+            PlayerLoop.RegisterScene("GameOver", BuildGameOverScene);
             Base.Events.Scene.OnLoadPreFinish += () => Debug.Log("[host] scene loaded: " + SceneManager.GetActiveScene().name);
             Events.Player.State.OnLevelInitialized += () => Debug.Log("[host] level initialized: " + GameFlowManager.Instance.Level);
             Events.Gameplay.Time.OnDayStart += day => Debug.Log("[host] day starts: " + day);
@@ -885,6 +886,24 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(report, "subViews", new HUDView[] { credits });
             root.SetActive(true);
             root.AddComponent<MenuOpener>().View = report;
+        }
+
+        // The game-over scene: its view with the reason and the end report under one initialized HUD.
+        public static void BuildGameOverScene()
+        {
+            GameObject root = Inactive("GameOverCanvas");
+            root.AddComponent<HUDInitializer>();
+            GameObject view = new GameObject("GameOver");
+            view.transform.SetParent(root.transform);
+            EndRaport raport = view.AddComponent<EndRaport>();
+            PlayerLoop.SetField(raport, "playerName", Child<Text>(view.transform, "PlayerName"));
+            PlayerLoop.SetField(raport, "patientSaved", Child<TextMeshProUGUI>(view.transform, "Saved"));
+            PlayerLoop.SetField(raport, "patientDied", Child<TextMeshProUGUI>(view.transform, "Died"));
+            PlayerLoop.SetField(raport, "civilians", Child<TextMeshProUGUI>(view.transform, "Civilians"));
+            GameOver gameOver = view.AddComponent<GameOver>();
+            PlayerLoop.SetField(gameOver, "endRaport", raport);
+            PlayerLoop.SetField(gameOver, "gameOverReason", Child<TextMeshProUGUI>(view.transform, "Reason"));
+            root.SetActive(true);
         }
 
         public static T Child<T>(Transform parent, string name) where T : Component

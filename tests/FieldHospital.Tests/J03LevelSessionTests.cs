@@ -91,28 +91,10 @@ namespace FieldHospital.Tests
             }
         }
 
-        // The game-over scene: its view and the end report under one initialized HUD.
-        private static void BuildGameOverScene()
-        {
-            GameObject root = J03Level.Inactive("GameOverCanvas");
-            root.AddComponent<HUDInitializer>();
-            GameObject view = new GameObject("GameOver");
-            view.transform.SetParent(root.transform);
-            EndRaport report = view.AddComponent<EndRaport>();
-            PlayerLoop.SetField(report, "playerName", J02Menu.Child<UnityEngine.UI.Text>(view.transform, "PlayerName"));
-            PlayerLoop.SetField(report, "patientSaved", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Saved"));
-            PlayerLoop.SetField(report, "patientDied", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Died"));
-            PlayerLoop.SetField(report, "civilians", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Civilians"));
-            GameOver gameOver = view.AddComponent<GameOver>();
-            PlayerLoop.SetField(gameOver, "endRaport", report);
-            PlayerLoop.SetField(gameOver, "gameOverReason", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Reason"));
-            root.SetActive(true);
-        }
-
         [Fact]
         public void Losing_loads_the_game_over_scene_with_its_reason_and_the_level_counters()
         {
-            PlayerLoop.RegisterScene("GameOver", BuildGameOverScene);
+            PlayerLoop.RegisterScene("GameOver", Program.BuildGameOverScene);
             J03Level.Host();
             TempData.ChangeNumber("sum_deaths", 1);
             TempData.ChangeNumber("sum_deaths", 1);
@@ -138,27 +120,10 @@ namespace FieldHospital.Tests
             Assert.Equal("0", view.transform.Find("Civilians").GetComponent<TMPro.TMP_Text>().text.Trim());
         }
 
-        // The chapter's end report scene: the report view with its stamp under one initialized HUD.
-        private static void BuildHQReportScene()
-        {
-            GameObject root = J03Level.Inactive("HQReportCanvas");
-            root.AddComponent<HUDInitializer>();
-            GameObject view = new GameObject("HQReport");
-            view.transform.SetParent(root.transform);
-            EndRaport report = view.AddComponent<EndRaport>();
-            J05Level.Fill(report);
-            HUDHQReport hq = view.AddComponent<HUDHQReport>();
-            PlayerLoop.SetField(hq, "endRaport", report);
-            PlayerLoop.SetField(hq, "nextLevelButton", J03Level.Inactive("NextLevel", view.transform));
-            PlayerLoop.SetField(hq, "chapterTitle", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Title"));
-            PlayerLoop.SetField(hq, "stamp", J02Menu.Child<TMPro.TextMeshProUGUI>(view.transform, "Stamp"));
-            root.SetActive(true);
-        }
-
         [Fact]
         public void The_chapter_report_stamps_the_humane_choices_the_chapter_saved()
         {
-            PlayerLoop.RegisterScene("HQReport", BuildHQReportScene);
+            PlayerLoop.RegisterScene("HQReport", Program.BuildReportScene);
             J03Level.Host();
             // The chapter's end: a humane choice, then its graph saves the chapter state.
             NodeThread.GetThread().FireThread(J05Level.Graph("Chapter_1_End", "{'nodes':[{'type':'FieldHospital.ChangeMetaParamNode','name':'humane','values':[{'key':'metaParam','value':'H_R'},{'key':'value','value':'2'}]},"
