@@ -711,7 +711,7 @@ namespace FieldHospitalHost
 
         // A unit prefab: its agent, collider and pool marker, its side data (a medic team's stretcher with its helper and
         // carried slots, a worker's data), the human actor and its model.
-        private static GameObject UnitPrefab(string name)
+        public static GameObject UnitPrefab(string name)
         {
             GameObject go = Inactive(name);
             go.AddComponent<NavMeshAgent>();

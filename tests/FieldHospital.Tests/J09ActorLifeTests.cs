@@ -78,38 +78,7 @@ namespace FieldHospital.Tests
 
         public static GameObject HumanPrefab(string pool)
         {
-            GameObject go = new GameObject(pool);
-            go.SetActive(false);
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<NavMeshAgent>();
-            if (pool.StartsWith("Medic"))
-            {
-                go.AddComponent<ActorSideDataMedicTeam>();
-            }
-            else if (pool.StartsWith("Scout"))
-            {
-                go.AddComponent<ActorSideDataScout>();
-            }
-            else if (pool.Contains("Soldier"))
-            {
-                go.AddComponent<Melravex.Graphic.LineOfFire>();
-                ActorSideDataWeapon weapon = go.AddComponent<ActorSideDataWeapon>();
-                PlayerLoop.SetField(weapon, "weaponName", "Rifle");
-                foreach ((string field, string holder) in new[] { ("shootingWeaponHolder", "shoot"), ("standingWeaponHolder", "hand"), ("runningWeaponHolder", "runningHand") })
-                {
-                    GameObject h = new GameObject(holder);
-                    h.transform.SetParent(go.transform);
-                    PlayerLoop.SetField(weapon, field, h.transform);
-                }
-            }
-            else
-            {
-                go.AddComponent<ActorSideDataWorker>();
-            }
-            GameObject model = new GameObject("Model");
-            model.transform.SetParent(go.transform);
-            model.AddComponent<Animator>();
-            go.AddComponent<ActorHuman>();
+            GameObject go = FieldHospitalHost.Program.UnitPrefab(pool);
             ObjectPool.RegisterPrefab(pool, go);
             return go;
         }

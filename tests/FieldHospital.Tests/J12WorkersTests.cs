@@ -21,13 +21,13 @@ namespace FieldHospital.Tests
             PlayersManager.FlushPlayers();
             foreach (string prefab in new[] { "Medic_A", "Medic_B", "Doctor_A", "Doctor_B", "Nurse_A", "Nurse_B", "Engineer_A", "Soldier_A", "Soldier_B", "Civilian_Male_A", "Civilian_Female_A" })
             {
-                ObjectPool.RegisterPrefab(prefab, UnitPrefab(prefab));
+                ObjectPool.RegisterPrefab(prefab, FieldHospitalHost.Program.UnitPrefab(prefab));
             }
             new GameObject("DraftPointQuestsManager").AddComponent<DraftPointQuestsManager>();
             GameObject camera = new GameObject("Main Camera");
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
-            ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
+            ObjectPool.RegisterPrefab("Ambulance", FieldHospitalHost.Program.AmbulancePrefab());
             string[] names = { "Human", "Enemy", "Dummy" };
             for (int i = 0; i < names.Length; i++)
             {
@@ -110,87 +110,6 @@ namespace FieldHospital.Tests
                 room.FinishConstruction(System.Linq.Enumerable.First(GameData.Upgrades.Keys, k => GameData.Upgrades[k].related_buildings == id && BuildingRoom.IsTierUpgrade(k, out int tier) && tier == 0), true);
             }
             return building;
-        }
-
-        // The ambulance: a vehicle holding its driver and its stretchers, with a door at the back.
-        internal static GameObject AmbulancePrefab()
-        {
-            GameObject go = new GameObject("Ambulance");
-            go.SetActive(false);
-            go.AddComponent<NavMeshAgent>();
-            go.AddComponent<BoxCollider>();
-            go.AddComponent<PoolableObject>();
-            go.AddComponent<ActorHolder>();
-            SlotType[] types = { SlotType.Worker, SlotType.Patient, SlotType.Patient };
-            for (int i = 0; i < types.Length; i++)
-            {
-                HolderSlot slot = new GameObject("Seat" + i).AddComponent<HolderSlot>();
-                slot.transform.SetParent(go.transform, false);
-                PlayerLoop.SetField(slot, "type", types[i]);
-            }
-            GameObject door = new GameObject("BackDoor");
-            door.transform.SetParent(go.transform, false);
-            door.transform.localPosition = new Vector3(0f, 0f, -3f);
-            HolderDoor holderDoor = door.AddComponent<HolderDoor>();
-            PlayerLoop.SetField(holderDoor, "entryPoint", door.transform);
-            PlayerLoop.SetField(holderDoor, "areaSize", new Vector2(3f, 3f));
-            go.AddComponent<ActorVehicle>();
-            GameObject model = new GameObject("Model");
-            model.transform.SetParent(go.transform, false);
-            PlayerLoop.SetField(go.GetComponent<ActorVehicle>(), "model", model.transform);
-            return go;
-        }
-
-        internal static GameObject UnitPrefab(string name)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.AddComponent<NavMeshAgent>();
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<PoolableObject>();
-            go.AddComponent<UnitOutline>().outlinable = go.AddComponent<EPOOutline.Outlinable>();
-            bool medic = name.StartsWith("Medic");
-            if (medic)
-                go.AddComponent<ActorSideDataMedicTeam>();
-            else if (!name.StartsWith("Civilian"))
-                go.AddComponent<ActorSideDataWorker>();
-            HolderSlot helper = null, carried = null;
-            if (medic)
-            {
-                // A medic team's stretcher: the medic holds its helper and the carried patient.
-                go.AddComponent<ActorHolder>();
-                helper = new GameObject("HelperSlot").AddComponent<HolderSlot>();
-                helper.transform.SetParent(go.transform);
-                helper.transform.localPosition = new Vector3(0f, 0f, -1.5f);
-                PlayerLoop.SetField(helper, "type", SlotType.Worker);
-                PlayerLoop.SetField(helper, "isOutside", true);
-                carried = new GameObject("CarriedSlot").AddComponent<HolderSlot>();
-                carried.transform.SetParent(go.transform);
-                carried.transform.localPosition = new Vector3(0f, 0f, -0.75f);
-                PlayerLoop.SetField(carried, "type", SlotType.Patient);
-                PlayerLoop.SetField(carried, "isOutside", true);
-            }
-            go.AddComponent<ActorHuman>();
-            GameObject model = new GameObject("Model");
-            model.transform.SetParent(go.transform);
-            model.AddComponent<Animator>();
-            if (medic)
-            {
-                ActorHumanCarrier carrier = go.AddComponent<ActorHumanCarrier>();
-                PlayerLoop.SetField(carrier, "helperSlot", helper);
-                PlayerLoop.SetField(carrier, "carriedSlot", carried);
-                PlayerLoop.SetField(carrier, "actorModel", model.transform);
-                PlayerLoop.SetField(carrier, "modelHandsPivot", model.transform);
-                PlayerLoop.SetField(carrier, "helperHandsPivot", helper.transform);
-                GameObject stretcher = new GameObject("Stretcher");
-                stretcher.transform.SetParent(go.transform);
-                GameObject tip = new GameObject("StretcherTip");
-                tip.transform.SetParent(stretcher.transform);
-                tip.transform.localPosition = new Vector3(0f, 0f, 1.5f);
-                PlayerLoop.SetField(carrier, "holdBaseModel", stretcher.transform);
-                PlayerLoop.SetField(carrier, "holdBaseModelTip", tip.transform);
-            }
-            return go;
         }
 
         // A UI card as its prefab holds it: every serialized image, text and object field points at its own child.
