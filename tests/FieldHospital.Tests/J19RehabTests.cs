@@ -65,21 +65,53 @@ namespace FieldHospital.Tests
             Assert.Contains(decided.History, h => h.entryKey == "actor_medical_history_sending_trenches");
         }
 
-        // On the host's level: the soldier the rehab sends back to the trenches reports at the including place, then mans the
-        // defensive point's nest.
-        [Fact]
-        public void On_the_host_level_a_soldier_sent_back_to_the_trenches_reaches_the_defensive_point()
+        // On the host's level: a nurse in the rehab tent and a soldier in rehab with the given decision.
+        private static ActorHuman HostRehabPatient(RehabTableManager.CardBoxType decision, out PlayerHuman human)
         {
             J03Level.Host();
-            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
-            ActorBuilding rehab = human.Actors.FindBuilding("rehab_tent"), poi = human.Actors.FindBuilding("poi");
+            human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            ActorBuilding rehab = human.Actors.FindBuilding("rehab_tent");
             ActorHuman nurse = human.Actors.CreateRandomActor("nurse");
             nurse.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
             rehab.Holder.ActorEnter(nurse, SlotType.Worker);
             ActorHuman soldier = human.Actors.CreateRandomActor("soldier", includeTraits: false);
             soldier.AddState("rehab", 20);
-            soldier.SetParamModifier("PostRehabDecision", (int)RehabTableManager.CardBoxType.Trenches);
+            soldier.SetParamModifier("PostRehabDecision", (int)decision);
             rehab.Holder.ActorEnter(soldier, SlotType.Patient);
+            return soldier;
+        }
+
+        // On the host's level: the soldier the rehab sends to HQ turns into drafts, leaves by train and goes back to the pool,
+        // leaving no body and counting no death.
+        [Fact]
+        public void On_the_host_level_a_soldier_sent_to_HQ_becomes_drafts_and_leaves_by_train()
+        {
+            ActorHuman soldier = HostRehabPatient(RehabTableManager.CardBoxType.HQ, out PlayerHuman human);
+            double drafts = human.Resources["military_drafts"];
+            float released = 0;
+            Action<string, float> onDrafts = (resource, count) => released += resource == "military_drafts" ? count : 0;
+            Events.Gameplay.Workers.OnResourceCreationProgress += onDrafts;
+            int expected = Mathf.Clamp((int)soldier.GetParam("CombatPower"), 1, GameData.Etc.combat_power.upgrade_max_int) * GameData.Etc.sending_soldiers.drafts_per_cp_int;
+            for (int t = 0; t < 6000 && soldier.Poolable.Taken; t++)
+            {
+                PlayerLoop.Frame(0.1f);
+            }
+            Events.Gameplay.Workers.OnResourceCreationProgress -= onDrafts;
+            _out.WriteLine($"expected {expected}, released {released}, drafts {drafts} -> {human.Resources["military_drafts"]}; deaths {FSM.TempData.GetNumber("sum_deaths")}");
+            Assert.Equal(expected, released);
+            Assert.True(human.Resources["military_drafts"] >= drafts + expected);
+            Assert.False(soldier.Poolable.Taken);
+            Assert.False(soldier.HasState("cadaver"));
+            Assert.Equal(0, FSM.TempData.GetNumber("sum_deaths"));
+        }
+
+        // On the host's level: the soldier the rehab sends back to the trenches reports at the including place, then mans the
+        // defensive point's nest.
+        [Fact]
+        public void On_the_host_level_a_soldier_sent_back_to_the_trenches_reaches_the_defensive_point()
+        {
+            ActorHuman soldier = HostRehabPatient(RehabTableManager.CardBoxType.Trenches, out PlayerHuman human);
+            ActorBuilding poi = human.Actors.FindBuilding("poi");
             // the places he walks to, in order
             var walks = new List<string>();
             for (int t = 0; t < 6000 && soldier.ActorContaining != poi; t++)

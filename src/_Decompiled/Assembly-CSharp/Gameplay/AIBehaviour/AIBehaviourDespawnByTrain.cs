@@ -10,7 +10,7 @@ namespace FieldHospital
 			public override void Fire()
 			{
 				base.Fire();
-				Behaviour.Human.KillActor();
+				Behaviour.Human.KillActor(true);
 			}
 
 			public override void Update()
