@@ -380,6 +380,8 @@ namespace FieldHospitalHost
                 Inactive(marker + "_content", eventObject.transform);
             }
 
+            QuestList();
+
             GameObject managers = Inactive("Managers");
             managers.AddComponent<GameFlowManager>();
             managers.AddComponent<DraftPointQuestsManager>();
@@ -400,6 +402,57 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(manager, "cameraSpaces", new[] { new GameManager.CameraSpaceData { bounds = bounds, root = cameraRoot } });
             PlayerLoop.SetField(manager, "buildingsParents", new[] { buildings });
             gameManager.SetActive(true);
+        }
+
+        // The level HUD's side quest list (HUDQuests) with its pooled quest, objective and fail-condition prefabs.
+        public static RectTransform QuestList()
+        {
+            ObjectPool.RegisterPrefab("UI_Quest", QuestPrefab());
+            foreach (string pool in new[] { "UI_QuestObjective", "UI_QuestFailCondition" })
+            {
+                GameObject objective = Inactive(pool);
+                HUDQuestObjective hud = objective.AddComponent<HUDQuestObjective>();
+                GameObject name = Child<TextMeshProUGUI>(objective.transform, "Name").gameObject;
+                PlayerLoop.SetField(hud, "objectiveNameText", name.AddComponent<TextFormattable>());
+                PlayerLoop.SetField(hud, "objectiveCompleteObject", Child<RectTransform>(objective.transform, "Complete").gameObject);
+                PlayerLoop.SetField(hud, "objectiveFailedObject", Child<RectTransform>(objective.transform, "Failed").gameObject);
+                ObjectPool.RegisterPrefab(pool, objective);
+            }
+            GameObject side = Inactive("HUDQuests");
+            HUDQuestManager manager = side.AddComponent<HUDQuestManager>();
+            RectTransform list = Child<RectTransform>(side.transform, "List");
+            PlayerLoop.SetField(manager, "questList", list);
+            PlayerLoop.SetField(manager, "questDummyList", Child<RectTransform>(side.transform, "Dummies"));
+            PlayerLoop.SetField(manager, "hoverSlide", side.AddComponent<HUDHoverSlide>());
+            side.SetActive(true);
+            return list;
+        }
+
+        private static GameObject QuestPrefab()
+        {
+            GameObject quest = Inactive("UI_Quest");
+            quest.AddComponent<RectTransform>();
+            HUDQuest hud = quest.AddComponent<HUDQuest>();
+            hud.QuestDummy = Child<RectTransform>(quest.transform, "Dummy").gameObject;
+            PlayerLoop.SetField(hud, "questAnimator", quest.AddComponent<Animator>());
+            foreach (string image in new[] { "questIcon", "questProgress", "questFailProgress", "questTitleImage", "questIconBack" })
+            {
+                PlayerLoop.SetField(hud, image, Child<Image>(quest.transform, image));
+            }
+            foreach (string text in new[] { "questTimeText", "questTimeHiddenText", "questNameText" })
+            {
+                PlayerLoop.SetField(hud, text, Child<TextMeshProUGUI>(quest.transform, text));
+            }
+            GameObject description = Child<TextMeshProUGUI>(quest.transform, "Description").gameObject;
+            PlayerLoop.SetField(hud, "questDescriptionText", description.AddComponent<TextFormattable>());
+            PlayerLoop.SetField(hud, "questDescription", description);
+            PlayerLoop.SetField(hud, "questTitle", Child<RectTransform>(quest.transform, "Title").gameObject);
+            PlayerLoop.SetField(hud, "questOutcome", new[] { Child<RectTransform>(quest.transform, "Success").gameObject, Child<RectTransform>(quest.transform, "Fail").gameObject });
+            RectTransform objectives = Child<RectTransform>(quest.transform, "Objectives");
+            PlayerLoop.SetField(hud, "questObjectivesBg", objectives);
+            PlayerLoop.SetField(hud, "questObjectives", objectives.transform);
+            PlayerLoop.SetField(hud, "questLocationButton", Child<Button>(quest.transform, "Location").gameObject.AddComponent<HUDButton>());
+            return quest;
         }
 
         // The ActorGenerator asset with the presets of the staff's nationality: names and a face each.

@@ -160,65 +160,6 @@ namespace FieldHospital.Tests
                 line.SetActive(true);
             }
 
-            // The level HUD's side quest list with its pooled quest and objective prefabs.
-            public static RectTransform QuestList()
-            {
-                ObjectPool.RegisterPrefab("UI_Quest", QuestPrefab());
-                foreach (string pool in new[] { "UI_QuestObjective", "UI_QuestFailCondition" })
-                {
-                    GameObject objective = new GameObject(pool);
-                    objective.SetActive(false);
-                    HUDQuestObjective hud = objective.AddComponent<HUDQuestObjective>();
-                    GameObject name = Child(objective, "Name");
-                    name.AddComponent<TextMeshProUGUI>();
-                    PlayerLoop.SetField(hud, "objectiveNameText", name.AddComponent<TextFormattable>());
-                    PlayerLoop.SetField(hud, "objectiveCompleteObject", Child(objective, "Complete"));
-                    PlayerLoop.SetField(hud, "objectiveFailedObject", Child(objective, "Failed"));
-                    ObjectPool.RegisterPrefab(pool, objective);
-                }
-                GameObject side = new GameObject("HUDQuests");
-                side.SetActive(false);
-                HUDQuestManager manager = side.AddComponent<HUDQuestManager>();
-                RectTransform list = Child(side, "List").AddComponent<RectTransform>();
-                PlayerLoop.SetField(manager, "questList", list);
-                PlayerLoop.SetField(manager, "questDummyList", Child(side, "Dummies").AddComponent<RectTransform>());
-                PlayerLoop.SetField(manager, "hoverSlide", side.AddComponent<HUDHoverSlide>());
-                side.SetActive(true);
-                return list;
-            }
-
-            private static GameObject QuestPrefab()
-            {
-                GameObject quest = new GameObject("UI_Quest");
-                quest.SetActive(false);
-                quest.AddComponent<RectTransform>();
-                HUDQuest hud = quest.AddComponent<HUDQuest>();
-                hud.QuestDummy = Child(quest, "Dummy");
-                hud.QuestDummy.AddComponent<RectTransform>();
-                PlayerLoop.SetField(hud, "questAnimator", quest.AddComponent<Animator>());
-                foreach (string image in new[] { "questIcon", "questProgress", "questFailProgress", "questTitleImage", "questIconBack" })
-                {
-                    PlayerLoop.SetField(hud, image, Child(quest, image).AddComponent<Image>());
-                }
-                foreach (string text in new[] { "questTimeText", "questTimeHiddenText", "questNameText" })
-                {
-                    PlayerLoop.SetField(hud, text, Child(quest, text).AddComponent<TextMeshProUGUI>());
-                }
-                GameObject description = Child(quest, "Description");
-                description.AddComponent<TextMeshProUGUI>();
-                PlayerLoop.SetField(hud, "questDescriptionText", description.AddComponent<TextFormattable>());
-                PlayerLoop.SetField(hud, "questDescription", description);
-                PlayerLoop.SetField(hud, "questTitle", Child(quest, "Title"));
-                PlayerLoop.SetField(hud, "questOutcome", new[] { Child(quest, "Success"), Child(quest, "Fail") });
-                GameObject objectives = Child(quest, "Objectives");
-                PlayerLoop.SetField(hud, "questObjectivesBg", objectives.AddComponent<RectTransform>());
-                PlayerLoop.SetField(hud, "questObjectives", objectives.transform);
-                GameObject location = Child(quest, "Location");
-                location.AddComponent<Button>();
-                PlayerLoop.SetField(hud, "questLocationButton", location.AddComponent<HUDButton>());
-                return quest;
-            }
-
             // The pooled bubble prefab and a level event position it can float over.
             public static void BubblePlace(string position)
             {
@@ -258,21 +199,24 @@ namespace FieldHospital.Tests
         }
 
         // Chapter_1's shipped triage event, on the host's level: its trigger is the first two wounded brought into the admission tent.
+        // A save taken while its quest runs continues with the quest in the HUD's quest list.
         [Fact]
-        public void Chapter_1s_triage_event_fires_when_its_wounded_reach_the_admission_tent_and_gives_its_quest()
+        public void Chapter_1s_triage_event_fires_when_its_wounded_reach_the_admission_tent_and_gives_its_quest_that_a_save_keeps()
         {
-            TempData.SetString("LevelToLoad", "Chapter_1");
-            FieldHospitalHost.Program.BuildLevelScene();
             int inTent = 0;
             Func<int> woundedInTent = () => Array.FindAll(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.Job.StartsWith("soldier") && a.ActorContaining != null && a.ActorContaining.name == "admission_tent").Length;
             List<string> started = Scene.Quests(Events.Gameplay.Quest.OnStart, q => inTent = woundedInTent());
-            Base.Events.Scene.OnLoadPreFinish.Invoke();
-            PlayerLoop.Run(3);
+            J05Level.Start();
             Assert.Empty(started);
 
             J17HospitalLevel.RunUntil(() => started.Count > 0, 180f);
             Assert.Equal(new[] { "Q_Chapter_1_Triage" }, started);
             Assert.Equal(2, inTent);
+
+            GameSave.SaveGameState("j28_triage");
+            string log = J27LevelScriptTests.Scene.Log(() => { GameSave.LoadGameState("j28_triage"); J05Level.RunWhile(() => GameSave.LoadPending); });
+            Assert.DoesNotContain("[Error]", log);
+            Assert.Contains(PlayerLoop.GetField<List<HUDQuest>>(MonoSingleton<HUDQuestManager>.Instance, "quests"), q => q.Quest.QuestName == "Q_Chapter_1_Triage");
         }
 
         [Fact]
@@ -364,7 +308,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void Quest_HUD_lists_the_started_quest_with_its_objectives_and_fills_its_progress()
         {
-            RectTransform list = Scene.QuestList();
+            RectTransform list = FieldHospitalHost.Program.QuestList();
             Scene.Event("J28_Supplies", "J28Level", Scene.Graph("J28_Supplies", QuestGraph), Scene.Trigger(GameEvent.TriggerType.OnTime, ("hour", 8, null), ("minute", 0, null)));
             Scene.Level("J28Level", Scene.Graph("J28Level", @"{ ""nodes"": [] }"));
             // The quest prompt (HUDQuestView) hands a started quest to the side list when it closes.
@@ -491,7 +435,7 @@ namespace FieldHospital.Tests
             ScriptableParentNode questGraph = Scene.Graph("J28_Supplies", QuestGraph);
             Scene.Event("J28_Supplies", "J28Level", questGraph, Scene.Trigger(GameEvent.TriggerType.OnTime, ("hour", 8, null), ("minute", 0, null)));
             Scene.Player();
-            Scene.QuestList();
+            FieldHospitalHost.Program.QuestList();
             Scene.Level("J28Level", Scene.Graph("J28Level", @"{ ""nodes"": [] }"));
             Scene.Minutes(8, 0, 2);
             GameSave.SaveGameState("j28_quest");
@@ -503,7 +447,7 @@ namespace FieldHospital.Tests
             Singleton<GameSave>.Instance.AssignWorker(worker);
             Scene.Event("J28_Supplies", "J28Level", Scene.Graph("J28_Supplies", QuestGraph), Scene.Trigger(GameEvent.TriggerType.OnTime, ("hour", 8, null), ("minute", 0, null)));
             Scene.Player();
-            RectTransform list = Scene.QuestList();
+            RectTransform list = FieldHospitalHost.Program.QuestList();
             GameSave.LoadGameState("j28_quest");
             worker.FindContainer<FSMGameSaveContainer>().LevelToLoad = "J28Level";
             Scene.Level("J28Level", Scene.Graph("J28Level", @"{ ""nodes"": [] }"));

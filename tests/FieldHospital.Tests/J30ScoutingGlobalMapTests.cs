@@ -195,7 +195,7 @@ namespace FieldHospital.Tests
             J11Scene.Place(J11Scene.Building("ScoutTent", "scout_tent", BehaviourType.ScoutingLoop, new Vector3(40, 0, 0), sceneID: 40));
             J11Scene.Place(J11Scene.Building("Admission", "admission_tent", BehaviourType.AdmissionTentLoop, new Vector3(0, 0, 0), sceneID: 41));
             ActorBuilding spot = J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42));
-            J28EventsQuestsTests.Scene.QuestList();
+            FieldHospitalHost.Program.QuestList();
             J30Map.Build(spot);
         }
 
@@ -231,7 +231,6 @@ namespace FieldHospital.Tests
             // The host's level with its scout tent and camera rig; the global map and its scout spot added.
             J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
             PlayerHuman player = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
-            J28EventsQuestsTests.Scene.QuestList();
             J30Map.Build(J11Scene.Place(J11Scene.Building("ScoutSpot", "dummy_scout_spot", BehaviourType.Null, new Vector3(80, 0, 80), sceneID: 42)));
             ActorHuman first = player.Actors.CreateActor("scout_t1", null, null, null, "");
             ActorHuman second = player.Actors.CreateActor("scout_t1", null, null, null, "");
