@@ -326,6 +326,8 @@ namespace FieldHospitalHost
             Road("Ambulance_Entry", new Vector3(-80f, 0f, -200f), new Vector3(-80f, 0f, 10f));
             Road("Ambulance_Exit", new Vector3(-80f, 0f, 10f), new Vector3(200f, 0f, -200f));
 
+            BuildTerrain();
+
             GameObject cameraPrefab = Inactive("CAM_MainCamera_prefab");
             GameObject cam = new GameObject("Main Camera");
             cam.tag = "MainCamera";
@@ -488,6 +490,33 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(data, "woundedAggregationPoint", aggregation);
             Door(root.transform);
             return building;
+        }
+
+        // The level's terrain with its collider on the "Terrain" layer, 600 m across under the level: its ground at y 0 is
+        // half its 20 m height, so a shell's crater can go below it.
+        public static TerrainManager BuildTerrain()
+        {
+            GameObject go = Inactive("Terrain");
+            go.layer = LayerMask.NameToLayer("Terrain");
+            go.transform.position = new Vector3(-300f, -10f, -300f);
+            Terrain terrain = go.AddComponent<Terrain>();
+            terrain.terrainData = new TerrainData { heightmapResolution = 257, size = new Vector3(600f, 20f, 600f) };
+            float[,] ground = new float[257, 257];
+            for (int z = 0; z < 257; z++)
+            {
+                for (int x = 0; x < 257; x++)
+                {
+                    ground[z, x] = 0.5f;
+                }
+            }
+            terrain.terrainData.SetHeights(0, 0, ground);
+            go.AddComponent<TerrainCollider>().terrainData = terrain.terrainData;
+            TerrainManager manager = go.AddComponent<TerrainManager>();
+            manager.deformationWidth = 8;
+            manager.deformationHeight = 8;
+            manager.DeformationCurve = AnimationCurve.Linear(0f, -0.1f, 1f, 0f);
+            go.SetActive(true);
+            return manager;
         }
 
         // The day time controller with its sky and fog volumes, seasons and the weather kinds of the level.

@@ -45,11 +45,7 @@ namespace FieldHospital.Tests
             Run(console, "ForceHour 14 15");
             Assert.Equal(14, DayTimeController.Hour);
             Assert.InRange(DayTimeController.Minutes, 14, 15); // ForceHour sets the minute a hair short of it
-            // an artillery strike where the middle of the screen meets the terrain
-            GameObject ground = new GameObject("Ground");
-            ground.layer = LayerMask.NameToLayer("Terrain");
-            ground.transform.position = Camera.main.transform.position + Camera.main.transform.forward * 20f;
-            ground.AddComponent<BoxCollider>().size = new Vector3(100f, 100f, 1f);
+            // an artillery strike and two medics where the middle of the screen meets the level's terrain
             Run(console, "ArtilleryStrike");
             Assert.Equal(10f, PlayerLoop.GetField<float>(GameObject.Find("EventPosition").GetComponent<EventPosition>(), "randomisationRadius"));
             // events and quests read GameFlowManager's quest list
@@ -62,6 +58,9 @@ namespace FieldHospital.Tests
             Run(console, "ActorSetHealth 25");
             Assert.Equal(soldier.HealthMax / 4, soldier.Health);
             Assert.Equal("Invalid job name - no actor found", Run(console, "ActorSpawn nobody 2 1"));
+            // two medics where the camera looks, its root's place on the terrain
+            Assert.StartsWith("Spawned actor", Run(console, "ActorSpawn medic_t1 2"));
+            Assert.Equal(2, human.Actors.GetAllActors().OfType<ActorHuman>().Count(a => a.IsJob("medic") && a.transform.position == new Vector3(40f, 0f, 60f)));
             console.Select(new GameObject("Crate"));
             Assert.Equal("Invalid building", Run(console, "BuildingListRooms"));
             // patients and saves

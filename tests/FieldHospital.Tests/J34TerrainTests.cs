@@ -18,32 +18,8 @@ namespace FieldHospital.Tests
         public J34TerrainTests()
         {
             PlayerLoop.Reset();
-            _manager = Terrain();
-        }
-
-        // The level's terrain: flat at half its 20 m height.
-        private static TerrainManager Terrain()
-        {
-            GameObject go = new GameObject("Terrain");
-            go.SetActive(false);
-            Terrain terrain = go.AddComponent<Terrain>();
-            terrain.terrainData = new TerrainData { heightmapResolution = 65, size = new Vector3(100f, 20f, 100f) };
-            float[,] flat = new float[65, 65];
-            for (int z = 0; z < 65; z++)
-            {
-                for (int x = 0; x < 65; x++)
-                {
-                    flat[z, x] = 0.5f;
-                }
-            }
-            terrain.terrainData.SetHeights(0, 0, flat);
-            TerrainManager manager = go.AddComponent<TerrainManager>();
-            manager.deformationWidth = 8;
-            manager.deformationHeight = 8;
-            manager.DeformationCurve = AnimationCurve.Linear(0f, -0.1f, 1f, 0f);
-            go.SetActive(true);
+            _manager = FieldHospitalHost.Program.BuildTerrain();
             PlayerLoop.Frame();
-            return manager;
         }
 
         public void Dispose()
@@ -55,15 +31,15 @@ namespace FieldHospital.Tests
         public void A_shell_impact_digs_a_crater_deepest_at_its_centre_and_leaves_the_rest()
         {
             Vector3 impact = new Vector3(50f, 0f, 50f);
-            Assert.Equal(10f, TerrainManager.GetHeightAtLoc(impact), 3);
+            Assert.Equal(0f, TerrainManager.GetHeightAtLoc(impact), 3);
 
             TerrainManager.DeformHole(impact);
 
             float centre = TerrainManager.GetHeightAtLoc(impact);
             float rim = TerrainManager.GetHeightAtLoc(impact + new Vector3(5f, 0f, 0f));
-            Assert.True(centre < 9.5f, "centre " + centre);
-            Assert.True(rim > centre && rim < 10f, "rim " + rim);
-            Assert.Equal(10f, TerrainManager.GetHeightAtLoc(new Vector3(10f, 0f, 10f)), 3);
+            Assert.True(centre < -0.5f, "centre " + centre);
+            Assert.True(rim > centre && rim < 0f, "rim " + rim);
+            Assert.Equal(0f, TerrainManager.GetHeightAtLoc(new Vector3(10f, 0f, 10f)), 3);
 
             // A second shell in the same place deepens the crater.
             TerrainManager.DeformHole(impact);
@@ -71,10 +47,10 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_point_off_the_colliders_takes_its_height_from_the_terrain()
+        public void A_point_takes_its_height_from_the_terrain_collider_below_it()
         {
             Vector3 point = _manager.GetTerrainPoint(new Vector3(20f, 3f, 30f));
-            Assert.Equal(10f, point.y, 3);
+            Assert.Equal(0f, point.y, 3);
             Assert.Equal(20f, point.x);
         }
     
@@ -116,8 +92,8 @@ namespace FieldHospital.Tests
             terrain.terrainData.treeInstances = new[]
             {
                 new TreeInstance { position = new Vector3(0.5f, 0.5f, 0.5f), widthScale = 1f, heightScale = 1f },
-                new TreeInstance { position = new Vector3(0.53f, 0.5f, 0.5f), widthScale = 1f, heightScale = 1f },
-                new TreeInstance { position = new Vector3(0.2f, 0.5f, 0.2f), widthScale = 1f, heightScale = 1f }
+                new TreeInstance { position = new Vector3(0.5078125f, 0.5f, 0.5f), widthScale = 1f, heightScale = 1f },
+                new TreeInstance { position = new Vector3(0.4375f, 0.5f, 0.4375f), widthScale = 1f, heightScale = 1f }
             };
             GameObject go = new GameObject("Vegetation");
             go.SetActive(false);
@@ -137,15 +113,16 @@ namespace FieldHospital.Tests
         [Fact]
         public void Vegetation_bakes_the_terrain_trees_and_a_shell_hides_those_within_its_radius()
         {
-            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}", furnish: () => _manager = Terrain());
-            Base.RTSCamera.GameCamera.transform.position = new Vector3(50f, 60f, 20f);
+            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
+            _manager = TerrainManager.Instance;
+            Base.RTSCamera.GameCamera.transform.position = new Vector3(0f, 60f, -30f);
             VegetationSystem system = Vegetation();
             VegetationSystem.RenderInstance[] trees = Trees(system);
             Assert.Equal(3, trees.Length);
-            Assert.Equal(new Vector3(20f, 10f, 20f), trees[0].WorldPos);
+            Assert.Equal(new Vector3(-37.5f, 0f, -37.5f), trees[0].WorldPos);
             Assert.False(_manager.GetComponent<Terrain>().drawTreesAndFoliage);
 
-            system.HideObjects(new Vector3(50f, 0f, 50f), 5f * 1.2f);
+            system.HideObjects(Vector3.zero, 5f * 1.2f);
             for (int i = 0; i < 500 && !(trees[1].isHidden && trees[2].isHidden); i++)
             {
                 PlayerLoop.Frame();
@@ -159,7 +136,7 @@ namespace FieldHospital.Tests
             PlayerLoop.Frame();
             system = Vegetation();
             trees = Trees(system);
-            system.HideObjects(new Vector3(20f, 0f, 20f), 2f);
+            system.HideObjects(new Vector3(-37.5f, 0f, -37.5f), 2f);
             for (int i = 0; i < 500 && !trees[0].isHidden; i++)
             {
                 PlayerLoop.Frame();
