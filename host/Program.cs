@@ -613,7 +613,7 @@ namespace FieldHospitalHost
         }
 
         // A room's slots as its prefab holds them, a slot a place with the job it takes (the data's tier 1 counts; a medic team
-        // takes two places): the patients', the dead's and the staff's places; the surgical ward's doctor place is linked to its
+        // takes two places): the patients', the dead's, the staff's and the builders' places; the surgical ward's doctor place is linked to its
         // operating bed, the admission tent has its overflow area outside, a village spot takes any number of civilians.
         private static HolderSlot[] RoomSlots(Transform room, string id)
         {
@@ -689,6 +689,8 @@ namespace FieldHospitalHost
                     add(SlotType.Worker, "engineer", id == "field_kitchen" || id == "warehouse" ? 2 : 4);
                     break;
             }
+            // the builders' place, open from the unbuilt tier on
+            PlayerLoop.SetField(add(SlotType.Repair, "", 1), "requiredTier", -1);
             return slots.ToArray();
         }
 

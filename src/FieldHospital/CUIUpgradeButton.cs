@@ -282,7 +282,7 @@ namespace FieldHospital
 
         public bool IsUnlocked()
         {
-            var room = Player.Actors.FindBuildingRoom(RoomID);
+            var room = Player.Actors.FindBuildingRoom(RoomID,true);
             bool locked = TempData.GetString(UpgradeKey) == "Blocked";
             if (!locked)
             {

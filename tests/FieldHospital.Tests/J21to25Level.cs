@@ -9,18 +9,22 @@ using UnityEngine.StandIn;
 namespace FieldHospital.Tests
 {
     // Shared setup for J21-J25: the host's level with a graph that spawns nobody, its buildings built as a chapter's
-    // graph builds them (SetBuildingUpgradeNode: their first tier's construction is set).
+    // graph builds them (SetBuildingUpgradeNode: their first tier's construction is set), but those it leaves unbuilt.
     public sealed class J21to25Level : IDisposable
     {
         public PlayerHuman Human { get; private set; }
 
-        public J21to25Level()
+        public J21to25Level(params string[] unbuilt)
         {
             TempData.Clear();
             J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
             Human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             foreach (string id in Program.LevelBuildings)
             {
+                if (Array.IndexOf(unbuilt, id) >= 0)
+                {
+                    continue;
+                }
                 BuildingRoom room = Human.Actors.FindBuildingRoom(id, true);
                 string first = System.Linq.Enumerable.FirstOrDefault(GameData.Upgrades.Keys, k => GameData.Upgrades[k].related_buildings == id && BuildingRoom.IsTierUpgrade(k, out int tier) && tier == 0);
                 if (first != null)

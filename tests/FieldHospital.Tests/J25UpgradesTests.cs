@@ -13,15 +13,23 @@ namespace FieldHospital.Tests
     // J25 Construction, upgrades, repair: an engineer of the engineering depot walks in and builds or repairs.
     public class J25UpgradesTests : IDisposable
     {
-        private readonly J21to25Level _level = new J21to25Level();
         private readonly ITestOutputHelper _out;
-        private readonly ActorBuilding _kitchen;
-        private readonly BuildingRoom _room;
-        private readonly ActorHuman _engineer;
+        private J21to25Level _level;
+        private ActorBuilding _kitchen;
+        private BuildingRoom _room;
+        private ActorHuman _engineer;
 
         public J25UpgradesTests(ITestOutputHelper output)
         {
             _out = output;
+            Level();
+        }
+
+        // The level, with the rooms its graph leaves unbuilt, and an engineer of the engineering depot.
+        private void Level(params string[] unbuilt)
+        {
+            _level?.Dispose();
+            _level = new J21to25Level(unbuilt);
             _kitchen = _level.Building("field_kitchen");
             _room = _kitchen.GetRoom();
             _engineer = _level.Actor("engineer_t1");
@@ -138,8 +146,9 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(holder, "pickerButton", go.AddComponent<HUDButton>());
         }
 
-        // The task view of the HUD, which picks the engineers for an upgrade, and the upgrades screen with one upgrade button.
-        private (CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) UpgradesScreen(string upgrade)
+        // The task view of the HUD, which picks the engineers for an upgrade, the common screens with the upgrades screen holding
+        // one upgrade button, and the kitchen's view whose upgrades button opens it.
+        private (HUDBuildingCommonView view, CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) UpgradesScreen(string upgrade)
         {
             GameObject hud = J07Rig.HudRoot();
             hud.AddComponent<UnityEngine.UI.GraphicRaycaster>();
@@ -155,6 +164,19 @@ namespace FieldHospital.Tests
                 PlayerLoop.SetField(v, "preparedWorkersView", prepared);
             });
             taskView.gameObject.SetActive(false);
+            HUDBuildingCommonView view = J21to25Level.View<HUDBuildingCommonView>("KitchenView", hud.transform, v =>
+            {
+                PlayerLoop.SetField(v, "buildingType", "field_kitchen");
+                PlayerLoop.SetField(v, "buildingStates", new[] { "", "", "", "", "HUD_Building_Unbuilt", "HUD_Building_Damaged" });
+                PlayerLoop.SetField(v, "upgrades", new HUDBuildingCommonView.UpgradePreview[0]);
+                foreach (string text in new[] { "headerText", "stateText" })
+                {
+                    GameObject go = new GameObject(text, typeof(RectTransform));
+                    go.transform.SetParent(v.transform);
+                    PlayerLoop.SetField(v, text, go.AddComponent<TMPro.TextMeshProUGUI>());
+                }
+            });
+            view.gameObject.SetActive(false);
             GameObject screen = J07Rig.Inactive("CUI_Upgrades", hud.transform);
             // The kitchen's tree: a subview of the screen holding the upgrade's button.
             CUIUpgradeView tree = J07Rig.Inactive("KitchenTree", screen.transform).AddComponent<CUIUpgradeView>();
@@ -170,6 +192,19 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(upgrades, "buyUpgradeButtonButton", buy.AddComponent<HUDButton>());
             PlayerLoop.SetField(upgrades, "gamepadButton", buy.AddComponent<HUDDummyControlHelper>());
             PlayerLoop.SetField(upgrades, "subViews", new HUDView[] { tree });
+            // The workers' screen whose engineers' page lists the engineering tasks the upgrades screen hands on.
+            PooledPrefab<CUIWorkersAssignmentEngineerTask>("HUD_EngineerTask");
+            CUIWorkersAssignmentEngineering tasks = J17HospitalLevel.Wire(J07Rig.Inactive("Tasks", null).AddComponent<CUIWorkersAssignmentEngineering>());
+            PlayerLoop.SetField(tasks, "engineeringTaskPool", "HUD_EngineerTask");
+            CUIWorkersAssignmentChild engineers = J21to25Level.View<CUIWorkersAssignmentChild>("Engineers", null, v =>
+            {
+                tasks.transform.SetParent(v.transform);
+                PlayerLoop.SetField(v, "buildings", new CUIWorkersAssignmentBuilding[] { tasks });
+                PlayerLoop.SetField(v, "taskContainer", tasks);
+                PlayerLoop.SetField(tasks, "parentAssigment", v);
+            });
+            J07Rig.View<CUIWorkersAssignment>("Workers", hud.transform, engineers);
+            PlayerLoop.SetField(upgrades, "assigmentView", tasks);
             GameObject category = new GameObject("KitchenCategory", typeof(RectTransform));
             category.transform.SetParent(screen.transform);
             category.AddComponent<UnityEngine.UI.Button>();
@@ -177,50 +212,62 @@ namespace FieldHospital.Tests
             {
                 new CUIUpgrades.UpgradeView { view = tree, categoryButton = category.AddComponent<HUDButton>(), relatedBuildings = new List<string> { "field_kitchen" } },
             });
+            // The common screens, the upgrades one under the key "cui_upgrades".
+            CommonUI cui = J07Rig.View<CommonUI>("CUI", hud.transform, upgrades);
+            Type dataType = typeof(CommonUI).GetNestedType("CommonUIData", System.Reflection.BindingFlags.NonPublic);
+            object data = Activator.CreateInstance(dataType);
+            dataType.GetField("key").SetValue(data, "cui_upgrades");
+            dataType.GetField("value").SetValue(data, upgrades);
+            dataType.GetField("button").SetValue(data, category.GetComponent<HUDButton>());
+            Array config = Array.CreateInstance(dataType, 1);
+            config.SetValue(data, 0);
+            PlayerLoop.SetField(cui, "config", config);
             PlayerLoop.Frame();
-            upgrades.Activate();
-            PlayerLoop.Frame();
-            return (upgrades, button, taskView);
+            return (view, upgrades, button, taskView);
         }
 
         [Fact]
-        public void An_upgrade_bought_on_the_upgrades_screen_opens_the_task_view_whose_engineer_builds_it()
+        public void An_unbuilt_room_picked_in_its_view_is_bought_on_the_upgrades_screen_and_built_by_an_engineer()
         {
-            // The kitchen's first tier is built; its nutritious rations rest on it.
-            _room.BeginConstruction("FKT_U1", true);
-            _room.FinishConstruction("FKT_U1");
-            _level.Human.Resources["food"] = 10;
-            (CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) = UpgradesScreen("FKT_U3");
+            Level("field_kitchen");
+            (HUDBuildingCommonView view, CUIUpgrades upgrades, CUIUpgradeButton button, HUDTaskView taskView) = UpgradesScreen("FKT_U0");
+            // The player clicks the kitchen: its view shows it unbuilt, and its upgrades button opens the kitchen's upgrades.
+            _level.Human.Selection.Select(_kitchen);
+            PlayerLoop.Frame();
+            Assert.True(view.isActiveAndEnabled);
+            Assert.Equal("Building Unbuilt", PlayerLoop.GetField<TMPro.TMP_Text>(view, "stateText").text);
+            view.GoToUpgrades();
+            PlayerLoop.Frame();
+            Assert.True(upgrades.isActiveAndEnabled);
             Assert.True(button.AvailableToBuy);
             HUDButton buy = PlayerLoop.GetField<HUDButton>(upgrades, "buyUpgradeButtonButton");
-            // Picked without the food it costs, the buy button stays off.
+            // Picked without the freight it costs, the buy button stays off.
+            _level.Human.Resources["freight"] = 3;
             button.OnSelect();
             Assert.False(buy.Interactable);
-            // With the food, the player picks the upgrade and presses the buy button.
-            _level.Human.Resources["food"] = 100;
-            _level.Human.Resources["freight"] = 50;
+            // With the freight, the player picks it, presses the buy button and accepts the engineer the task view offers.
+            _level.Human.Resources["freight"] = 40;
             button.OnSelect();
-            Assert.True(buy.gameObject.activeSelf);
             Assert.True(buy.Interactable);
             upgrades.PrepareUpgrade();
             PlayerLoop.Frame();
-            _out.WriteLine("task view " + taskView.isActiveAndEnabled + " type " + taskView.Type + ", current " + HUDView.Current);
             Assert.True(taskView.isActiveAndEnabled);
             Assert.Equal(HUDTaskView.TaskType.engineeringTask, taskView.Type);
-            Assert.False(_room.IsCurrentlyUpgrading("FKT_U3"));
-
-            // The engineer's card is picked and the assignment accepted: the upgrade is paid and its task raised.
             taskView.TryInvokeOnAction(J17HospitalLevel.Performed());
             taskView.TryInvokeInput(HUDViewBase.INPT_OtherInput1, J17HospitalLevel.Performed());
             Log("accepted");
-            Assert.False(taskView.isActiveAndEnabled);
-            Assert.True(_room.IsCurrentlyUpgrading("FKT_U3"));
-            Assert.Equal(80, _level.Human.Resources["food"], 3);
-            Assert.Equal(40, _level.Human.Resources["freight"], 1);
-            Assert.Equal("FKT_U3", _engineer.GetSideData<ActorSideDataWorker>().AssignedTaskType);
-            RunUntil(() => _engineer.CurrentBehaviour is AIBehaviourUpgradeRoom, 60f);
+            Assert.True(_room.IsCurrentlyUpgrading("FKT_U0"));
+            Assert.Equal(35, _level.Human.Resources["freight"], 1);
+            // The player closes the screens and the game runs on.
+            ((CommonUI)HUDView.Current).ExitView();
+            RunUntil(() => _engineer.CurrentBehaviour is AIBehaviourConstructRoom, 60f);
             Log("arrived");
             Assert.Equal(_kitchen, _engineer.ActorContaining);
+            RunUntil(() => _kitchen.IsBuilt, 12000f);
+            Log("built");
+            Assert.Equal(0, _room.UpgradeTier);
+            Assert.Equal(1, _level.Human.Metadata["FKT_U0"]);
+            Assert.NotNull(_kitchen.Holder.FindEmptySlot(_level.Actor("engineer_t1"), SlotType.Worker, _room));
         }
 
         // The kitchen's building view and its upgrades tab, as the HUD prefab holds them: one tree row with the upgrade's button.

@@ -475,7 +475,7 @@ namespace FieldHospital {
         }
 
         public BuildingRoom FindBuildingRoom(string roomID) {
-            return ((PlayerGameAgent) PlayersManager.GetPlayerAgent(0)).Actors.FindBuildingRoom(roomID);
+            return ((PlayerGameAgent) PlayersManager.GetPlayerAgent(0)).Actors.FindBuildingRoom(roomID,true);
         }
 
         private void UpdateFillUpgrade(float value, string upgradeName) {
