@@ -402,6 +402,8 @@ namespace FieldHospital.Tests
             }
             Assert.Equal(5, human.Metadata["H_R"]);
             Assert.Equal(freight, human.Resources.GetAmount("freight"), 0);
+            // the save does not carry the morale: Chapter_2's graph sets its start (set_morale)
+            Assert.Equal(500, human.Metadata["globalMorale"]);
         }
     }
 }

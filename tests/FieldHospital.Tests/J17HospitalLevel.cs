@@ -6,15 +6,15 @@ using UnityEngine.StandIn;
 
 namespace FieldHospital.Tests
 {
-    // Shared setup of the hospital jobs (J17-J20, J26): the host's level with a graph that spawns nobody, its buildings
-    // handed over built (tier 1), as a construction or the level's script does.
+    // Shared setup of the hospital jobs (J17-J20, J26): the host's level with a graph that spawns nobody (or the given
+    // one, null for Chapter_1's own), its buildings handed over built (tier 1), as a construction or the level's script does.
     internal static class J17HospitalLevel
     {
         public static PlayerHuman Player;
 
-        public static PlayerHuman Build()
+        public static PlayerHuman Build(string graph = "{\"nodes\":[],\"links\":[],\"start\":[]}")
         {
-            J03Level.Host(graph: "{\"nodes\":[],\"links\":[],\"start\":[]}");
+            J03Level.Host(graph: graph);
             Player = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
             foreach (string id in FieldHospitalHost.Program.LevelBuildings)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Base;
 using FieldHospital;
 using UnityEngine;
@@ -9,20 +10,20 @@ using Xunit.Abstractions;
 
 namespace FieldHospital.Tests
 {
-    // J18 Operations and emergencies: AIBehaviourOperate with a doctor in the surgical ward.
+    // J18 Operations and emergencies: AIBehaviourOperate with a doctor in the surgical ward, on Chapter_1's graph and the medicine it gives.
     public class J18OperationTests : IDisposable
     {
         private readonly ITestOutputHelper _out;
         private readonly PlayerHuman _player;
         private readonly ActorBuilding _hospital;
+        private readonly int _medicine;
 
         public J18OperationTests(ITestOutputHelper output)
         {
             _out = output;
-            _player = J17HospitalLevel.Build();
+            _player = J17HospitalLevel.Build(null);
             _hospital = J17HospitalLevel.Building("hospital_surgical_ward");
-            _player.Resources["physical_medicine"] = 50;
-            _player.Resources["chemical_medicine"] = 50;
+            _medicine = (int)_player.Resources["physical_medicine"];
         }
 
         public void Dispose()
@@ -36,6 +37,22 @@ namespace FieldHospital.Tests
             patient.SetParamModifier(force, 1);
             patient.SetParamModifier("operation_force_noEvent", 1);
             return patient;
+        }
+
+        [Fact]
+        public void A_wounded_decided_for_the_doctor_is_carried_from_the_admission_tent_to_the_operation()
+        {
+            PlayerLoop.Run(300, 1f / 3f);   // the chapter's ambulance brings its wounded to the admission tent
+            List<ActorHuman> patients = new List<ActorHuman>();
+            J17HospitalLevel.Building("admission_tent").Holder.FetchActorsInsideWithJob(null, ref patients, SlotType.Patient);
+            ActorHuman doctor = _player.Actors.GetAllActors().OfType<ActorHuman>().First(a => a.IsJob("doctor"));
+            // the admission table puts him in the doctor's line (DoctorRow)
+            patients[0].SetParamModifier("ready_for_operation", 1);
+            patients[0].SetParamModifier("DoctorToOperate", doctor.Index + 1.1f);
+            J17HospitalLevel.RunUntil(() => patients[0].ActorContaining == _hospital, 300f);
+            _out.WriteLine($"states {J17HospitalLevel.States(patients[0])} in {patients[0].ActorContaining?.name}, doctor {doctor.CurrentBehaviour?.Type}");
+            Assert.Equal(_hospital, patients[0].ActorContaining);
+            Assert.True(doctor.HasBehaviourOfType(BehaviourType.Operate, true));
         }
 
         [Fact]
@@ -63,7 +80,7 @@ namespace FieldHospital.Tests
             Events.Gameplay.Operation.OnFinish -= onFinish;
             Assert.Equal(2, finished);
             // physical_1 costs 2 medicine, physical_2 its own cost from GameData.Injuries.
-            Assert.Equal(50 - 2 - GameData.Injuries["physical_2"].op_cost_int, (int)_player.Resources["physical_medicine"]);
+            Assert.Equal(_medicine - 2 - GameData.Injuries["physical_2"].op_cost_int, (int)_player.Resources["physical_medicine"]);
         }
 
         [Fact]
@@ -75,7 +92,7 @@ namespace FieldHospital.Tests
             int fullCost = AIBehaviourOperate.CalculateCostToHeal(patient, doctor);
 
             AIBehaviourOperate operation = J17HospitalLevel.Operate(_hospital, doctor, patient);
-            Assert.Equal(50 - Mathf.RoundToInt(fullCost * 0.5f), (int)_player.Resources["physical_medicine"]);
+            Assert.Equal(_medicine - Mathf.RoundToInt(fullCost * 0.5f), (int)_player.Resources["physical_medicine"]);
             J17HospitalLevel.RunUntil(() => !patient.HasState("physical_2"), 400f);
             _out.WriteLine($"states {J17HospitalLevel.States(patient)} disability_type {patient.GetParam("disability_type")}");
 
