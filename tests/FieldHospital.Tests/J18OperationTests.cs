@@ -167,6 +167,9 @@ namespace FieldHospital.Tests
             }
             PlayerLoop.SetField(view, "options", options.ToArray());
             J17HospitalLevel.Wire(view);
+            // the doctor's and the patient's cards the prompt opens beside it
+            PlayerLoop.SetField(view, "staffMemberCard", J17HospitalLevel.Wire(J07Rig.Inactive("StaffCard", viewObject.transform).AddComponent<HUDStaffMemberCard>()));
+            PlayerLoop.SetField(view, "patientCard", J17HospitalLevel.Wire(J07Rig.Inactive("PatientCard", viewObject.transform).AddComponent<HUDPatientInspectCard>()));
             hud.SetActive(true);
             PlayerLoop.Frame();
             // The admission tent's table is part of the level scene; the prompt reads the chances from it.

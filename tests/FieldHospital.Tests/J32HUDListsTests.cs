@@ -399,6 +399,7 @@ namespace FieldHospital.Tests
                 HUDIconInstanceBuilding prefab = J12Level.Card<HUDIconInstanceBuilding>("HUD_IconBuilding");
                 PlayerLoop.SetField(prefab, "priority", HUDIconInstance.PriorityType.low);
                 PlayerLoop.SetField(prefab, "holderJobToConsider", "doctor");
+                PlayerLoop.SetField(prefab, "holderTypeToConsider", SlotType.Worker);
                 prefab.gameObject.SetActive(false);
                 ObjectPool.RegisterPrefab("HUD_IconBuilding", prefab.gameObject);
                 icons = Icons();
