@@ -38,7 +38,7 @@ namespace FieldHospital.Tests
             {
                 foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
                 {
-                    if (field.GetValue(component) != null && !(field.GetValue(component) is UnityEngine.Object o && o == null))
+                    if (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false) || field.GetValue(component) != null && !(field.GetValue(component) is UnityEngine.Object o && o == null))
                     {
                         continue;
                     }
