@@ -306,11 +306,7 @@ namespace FieldHospitalHost
             }
             ObjectPool.RegisterPrefab("Ambulance", AmbulancePrefab());
             // The rifle the soldiers' weapon side data takes from its pool, and the trains' locomotive and wagon.
-            GameObject rifle = Inactive("Rifle");
-            Transform tip = new GameObject("Tip").transform;
-            tip.SetParent(rifle.transform);
-            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip);
-            ObjectPool.RegisterPrefab("Rifle", rifle);
+            RiflePrefab();
             foreach (string pool in new[] { "TRN_Locomotive", "TRN_Wagon" })
             {
                 ObjectPool.RegisterPrefab(pool, TrainPrefab(pool));
@@ -455,6 +451,15 @@ namespace FieldHospitalHost
             PlayerLoop.SetField(hud, "questObjectives", objectives.transform);
             PlayerLoop.SetField(hud, "questLocationButton", Child<Button>(quest.transform, "Location").gameObject.AddComponent<HUDButton>());
             return quest;
+        }
+
+        // The rifle prefab with its muzzle flash at the barrel's tip.
+        public static void RiflePrefab()
+        {
+            GameObject rifle = Inactive("Rifle");
+            Transform tip = Child<ParticleSystem>(rifle.transform, "Tip").transform;
+            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip);
+            ObjectPool.RegisterPrefab("Rifle", rifle);
         }
 
         // The ActorGenerator asset with the presets of the staff's nationality: names and a face each.

@@ -149,14 +149,6 @@ namespace FieldHospital.Tests
             {
                 J09World.HumanPrefab(pool);
             }
-            // The rifle prefab and its muzzle flash.
-            GameObject rifle = new GameObject("Rifle");
-            rifle.SetActive(false);
-            GameObject tip = new GameObject("Tip");
-            tip.transform.SetParent(rifle.transform);
-            tip.AddComponent<ParticleSystem>();
-            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
-            ObjectPool.RegisterPrefab("Rifle", rifle);
             Camera.main.transform.position = new Vector3(0f, 20f, -40f);
             Camera.main.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -20f, 40f));
             ActorBuilding barracks = _level.Building("barracks");

@@ -84,7 +84,7 @@ namespace FieldHospital.Tests
             {
                 J09World.HumanPrefab(pool);
             }
-            RiflePrefab();
+            FieldHospitalHost.Program.RiflePrefab();
             new GameObject("TrenchEntry").AddComponent<POIEntryReference>().transform.position = new Vector3(0, 0, 20);
             PlayerEnemy enemy = OtherPlayers();
             foreach ((string name, Vector3 at) in new[] { ("SpawnNorth", new Vector3(0, 0, 200)), ("SpawnEast", new Vector3(200, 0, 0)) })
@@ -95,17 +95,6 @@ namespace FieldHospital.Tests
             PlayerLoop.SetField(cover, "autoOwner", 2);
             J11Scene.Place(cover);
             return enemy;
-        }
-
-        // The rifle the soldiers' weapon side data takes from its pool.
-        public static void RiflePrefab()
-        {
-            GameObject rifle = new GameObject("Rifle");
-            rifle.SetActive(false);
-            GameObject tip = new GameObject("Tip");
-            tip.transform.SetParent(rifle.transform);
-            PlayerLoop.SetField(rifle.AddComponent<ActorWeaponInstance>(), "barrelTip", tip.transform);
-            ObjectPool.RegisterPrefab("Rifle", rifle);
         }
 
         // Soldiers carry the wounded off the line: their prefabs hold the one carried, as a stretcher does.
@@ -235,7 +224,7 @@ namespace FieldHospital.Tests
                 {
                     J09World.HumanPrefab(pool);
                 }
-                J31Artillery.RiflePrefab();
+                FieldHospitalHost.Program.RiflePrefab();
                 new GameObject("SpawnNorth").AddComponent<ActorSpawner>().transform.position = new Vector3(0, 0, 200);
                 new GameObject("SpawnEast").AddComponent<ActorSpawner>().transform.position = new Vector3(200, 0, 0);
                 ActorBuilding cover = J11Scene.Building("Covers", "german_attack_covers", BehaviourType.AttackerCover, new Vector3(0, 0, 100), 4, sceneID: 60);
@@ -340,7 +329,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void The_barracks_view_lists_the_idle_soldiers_of_the_barracks_and_those_at_the_defensive_points()
         {
-            J31Artillery.RiflePrefab();
+            FieldHospitalHost.Program.RiflePrefab();
             J31Artillery.OtherPlayers();
             ActorBuilding barracks = J11Scene.Building("Barracks", "barracks", BehaviourType.BarracksLoop, new Vector3(-40, 0, 0), 3, sceneID: 80);
             barracks.gameObject.AddComponent<Selection>();
@@ -393,7 +382,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_soldier_back_from_rehab_reports_at_the_including_place_and_is_sent_to_the_defensive_point_with_most_free_places()
         {
-            J31Artillery.RiflePrefab();
+            FieldHospitalHost.Program.RiflePrefab();
             J31Artillery.OtherPlayers();
             ActorBuilding including = J11Scene.Place(J11Scene.Building("IncludingPlace", "includingPlace", BehaviourType.Null, new Vector3(-30, 0, 40), 2, sceneID: 81));
             ActorBuilding small = J31Artillery.DefensivePoint(new Vector3(-20, 0, 75), 1);
