@@ -223,6 +223,7 @@ namespace FieldHospital.Tests
         {
             level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
             ActorBuilding rehab = level.Building("rehab_tent", 4, new Vector3(0f, 0f, 20f), BehaviourType.Rehab, 1, SlotType.Worker, 2);
+            level.Building("includingPlace", 5, new Vector3(20f, 0f, 20f), slots: 4);
             ActorHuman nurse = level.Human.Actors.CreateRandomActor("nurse");
             nurse.GetSideData<ActorSideDataWorker>().AssignBuilding("rehab_tent");
             var patients = new List<ActorHuman>();
