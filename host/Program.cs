@@ -81,7 +81,7 @@ namespace FieldHospitalHost
             GameObject.Find("Play").GetComponent<Button>().onClick.Invoke();
             PlayerLoop.Run(5);
             Debug.Log("[host] level to load: " + TempData.GetString("LevelToLoad") + ", scene " + SceneManager.GetActiveScene().name
-                + ", the level graph shows the chapter intro: " + (GameObject.Find("Intro_Chapter_1_content") != null));
+                + ", the level graph shows the chapter intro: " + (GameObject.Find("Intro_Chapter_1_content") != null) + ", camera zoom blocked: " + CameraMainControls.ZoomingBlocked);
 
             // Level: the player sets the fastest speed (key 3); a frame is then one game minute.
             InputAction fastest = PlayerAgent.Input.asset.FindAction("General/TimeScale3", true);

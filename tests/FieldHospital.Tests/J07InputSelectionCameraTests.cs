@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Base;
 using FieldHospital;
+using FieldHospitalHost;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -68,9 +69,6 @@ namespace FieldHospital.Tests
             PlayerLoop.Reset();
             PlayersManager.FlushPlayers();
             PlayerCursorController.HUDBlockSelection = false;
-            CameraMainControls.ZoomingBlocked = false;
-            CameraMainControls.PanningBlocked = false;
-            CameraMainControls.RotationBlocked = false;
             if (!string.IsNullOrEmpty(RTSCamera.CurrentCustomState))
             {
                 RTSCamera.ToggleCustomState("");
@@ -286,23 +284,29 @@ namespace FieldHospital.Tests
         [Fact]
         public void Camera_pans_and_zooms_within_bounds_and_a_view_blocks_zooming()
         {
-            J07Rig.Players();
+            // The player's path: the menu's view blocks the camera while it is open, then New game.
+            PlayerLoop.RegisterScene("Field_Hospital_Main_Scene", Program.BuildLevelScene);
+            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
+            J02Menu.Build().NewGameButton();
+            Assert.True(CameraMainControls.ZoomingBlocked);
+            PlayerLoop.Run(5);
             RTSCameraFH camera = (RTSCameraFH)RTSCamera.Instance;
             PlayerLoop.Frame();
             Transform cam = RTSCamera.GameCamera.transform;
             float startDistance = Vector3.Distance(cam.position, camera.transform.position);
+
+            // zooming works at once, with no view opened and closed first
+            J07Rig.Action("Camera", "Zoom").Trigger(1f);
+            PlayerLoop.RunSeconds(0.5f);
+            J07Rig.Action("Camera", "Zoom").Release();
+            PlayerLoop.Frame();
+            Assert.True(Vector3.Distance(cam.position, camera.transform.position) < startDistance - 1f);
 
             // The level's bounds reach 100 to each side of its camera root at x 40.
             J07Rig.Action("Camera", "Pan").Trigger(new Vector2(1f, 0f));
             PlayerLoop.RunSeconds(20f);
             J07Rig.Action("Camera", "Pan").Release();
             Assert.Equal(140f, camera.transform.position.x, 3);
-
-            J07Rig.Action("Camera", "Zoom").Trigger(1f);
-            PlayerLoop.RunSeconds(0.5f);
-            J07Rig.Action("Camera", "Zoom").Release();
-            PlayerLoop.Frame();
-            Assert.True(Vector3.Distance(cam.position, camera.transform.position) < startDistance - 1f);
 
             // A view open blocks zooming.
             CameraMainControls.ZoomingBlocked = true;
@@ -315,6 +319,7 @@ namespace FieldHospital.Tests
             // The next level builds its own camera and bounds: its first bounds are index 0.
             J05Level.Start();
             Assert.NotSame(camera, RTSCamera.Instance);
+            Assert.False(CameraMainControls.ZoomingBlocked);
             Assert.Equal(1, RTSCamera.BoundsCount);
             Assert.Equal(40f, RTSCamera.Instance.transform.position.x, 3);
         }

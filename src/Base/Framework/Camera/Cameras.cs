@@ -284,6 +284,10 @@ namespace Base
 
         protected virtual void Start()
         {
+            // A level's camera starts free: a view of the previous scene that blocked it went with that scene.
+            CameraMainControls.RotationBlocked = false;
+            CameraMainControls.PanningBlocked = false;
+            CameraMainControls.ZoomingBlocked = false;
             InitializeInputs();
         }
 
