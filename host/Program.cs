@@ -959,11 +959,7 @@ namespace FieldHospitalHost
             GameObject root = Inactive("ReportCanvas");
             root.AddComponent<HUDInitializer>();
             GameObject reportGo = Inactive("HQReport", root.transform);
-            EndRaport raport = reportGo.AddComponent<EndRaport>();
-            PlayerLoop.SetField(raport, "playerName", Child<Text>(reportGo.transform, "PlayerName"));
-            PlayerLoop.SetField(raport, "patientSaved", Child<TextMeshProUGUI>(reportGo.transform, "Saved"));
-            PlayerLoop.SetField(raport, "patientDied", Child<TextMeshProUGUI>(reportGo.transform, "Died"));
-            PlayerLoop.SetField(raport, "civilians", Child<TextMeshProUGUI>(reportGo.transform, "Civilians"));
+            EndRaport raport = EndReport(reportGo);
             HUDHQReport report = reportGo.AddComponent<HUDHQReport>();
             HUDCredits credits = Credits(reportGo.transform);
             PlayerLoop.SetField(report, "endRaport", raport);
@@ -977,6 +973,17 @@ namespace FieldHospitalHost
             root.AddComponent<MenuOpener>().View = report;
         }
 
+        // The end report of the chapter report and game-over views: the player's name and the saved, dead and civilian counters.
+        private static EndRaport EndReport(GameObject view)
+        {
+            EndRaport raport = view.AddComponent<EndRaport>();
+            PlayerLoop.SetField(raport, "playerName", Child<Text>(view.transform, "PlayerName"));
+            PlayerLoop.SetField(raport, "patientSaved", Child<TextMeshProUGUI>(view.transform, "Saved"));
+            PlayerLoop.SetField(raport, "patientDied", Child<TextMeshProUGUI>(view.transform, "Died"));
+            PlayerLoop.SetField(raport, "civilians", Child<TextMeshProUGUI>(view.transform, "Civilians"));
+            return raport;
+        }
+
         // The game-over scene: its view with the reason and the end report under one initialized HUD.
         public static void BuildGameOverScene()
         {
@@ -984,11 +991,7 @@ namespace FieldHospitalHost
             root.AddComponent<HUDInitializer>();
             GameObject view = new GameObject("GameOver");
             view.transform.SetParent(root.transform);
-            EndRaport raport = view.AddComponent<EndRaport>();
-            PlayerLoop.SetField(raport, "playerName", Child<Text>(view.transform, "PlayerName"));
-            PlayerLoop.SetField(raport, "patientSaved", Child<TextMeshProUGUI>(view.transform, "Saved"));
-            PlayerLoop.SetField(raport, "patientDied", Child<TextMeshProUGUI>(view.transform, "Died"));
-            PlayerLoop.SetField(raport, "civilians", Child<TextMeshProUGUI>(view.transform, "Civilians"));
+            EndRaport raport = EndReport(view);
             GameOver gameOver = view.AddComponent<GameOver>();
             PlayerLoop.SetField(gameOver, "endRaport", raport);
             PlayerLoop.SetField(gameOver, "gameOverReason", Child<TextMeshProUGUI>(view.transform, "Reason"));
