@@ -248,6 +248,10 @@ namespace FieldHospital {
 			if (rationType == Food.nutritious_rations.id) {
 				if (requiredAlcohol > alcohol) {
 					RestoreNormalRations();
+					rationType = Food.normal_rations.id;
+					foodConsumption = GetConsumptionMod(rationType, Building.GetRoom());
+					requiredFood = (foodConsumption == 0 ? 1 : 1 + foodConsumption) * Food.normal_rations.food_consumption_mod_float;
+					requiredAlcohol = (foodConsumption == 0 ? 1 : 1 + foodConsumption) * Food.normal_rations.alcohol_consumption_mod_float;
 				}
 			}
 			
@@ -278,6 +282,10 @@ namespace FieldHospital {
 							if (rationType == Food.nutritious_rations.id) {
 								if (requiredAlcohol > alcohol) {
 									RestoreNormalRations();
+									rationType = Food.normal_rations.id;
+									foodConsumption = GetConsumptionMod(rationType, Building.GetRoom());
+									requiredFood = (foodConsumption == 0 ? 1 : 1 + foodConsumption) * Food.normal_rations.food_consumption_mod_float;
+									requiredAlcohol = (foodConsumption == 0 ? 1 : 1 + foodConsumption) * Food.normal_rations.alcohol_consumption_mod_float;
 								}
 							}
 						}
