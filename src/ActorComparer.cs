@@ -35,18 +35,18 @@ namespace FieldHospital {
 			float weight2 = Units[actor2.Job].unit_weight_float;
 			
 			if (Math.Abs(weight1 - weight2) < float.Epsilon) {
-				if (actor1.IsJob("doctor") && !actor2.IsJob("doctor"))
-					return 1;
-				if (actor1.IsJob("nurse") && !actor2.IsJob("nurse"))
-					return 1;
-				if (actor1.IsJob("medic") && !actor2.IsJob("medic"))
-					return 1;
-				if (actor1.IsJob("engineer") && !actor2.IsJob("engineer"))
-					return 1;
+				if (actor1.IsJob("doctor") != actor2.IsJob("doctor"))
+					return actor1.IsJob("doctor") ? 1 : -1;
+				if (actor1.IsJob("nurse") != actor2.IsJob("nurse"))
+					return actor1.IsJob("nurse") ? 1 : -1;
+				if (actor1.IsJob("medic") != actor2.IsJob("medic"))
+					return actor1.IsJob("medic") ? 1 : -1;
+				if (actor1.IsJob("engineer") != actor2.IsJob("engineer"))
+					return actor1.IsJob("engineer") ? 1 : -1;
 				return 0;
 			}
 			
-			return Mathf.FloorToInt(weight1 - weight2);
+			return weight1.CompareTo(weight2);
 		}
 	}
 }
