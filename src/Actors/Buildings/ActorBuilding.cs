@@ -201,7 +201,7 @@ namespace FieldHospital {
 				room.GetCollidersOfVisualisers(ref colliders);
 			}
 			if (Selection && colliders.Count > 0) {
-				for(int i = colliders.Count; i <= 0; i--) {
+				for(int i = colliders.Count - 1; i >= 0; i--) {
 					if (!colliders[i].isTrigger) colliders.RemoveAt(i);
 				}
 				foreach (var col in colliders) 
