@@ -174,12 +174,12 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 			}
 		}
 		GameEventQuest.QuestRawData questRawData = new GameEventQuest.QuestRawData();
-		GlobalMapRegionSegment globalMapRegionSegment2 = GlobalMapManager.FindSegment(((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion : null).name, ((globalMapRegionSegment != null) ? globalMapRegionSegment.name : null));
+		GlobalMapRegionSegment globalMapRegionSegment2 = GlobalMapManager.FindSegment((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion.name : null, ((globalMapRegionSegment != null) ? globalMapRegionSegment.name : null));
 		int timeRemaining = TimeRemaining;
 		questRawData.icon = ScriptableSingleton<IconContainer>.Instance.FindPersonelIcon("scout");
 		questRawData.questDataType = ((!(globalMapRegionSegment2 == GlobalMapManager.RootSegment)) ? GameEventQuest.QuestType.ScoutLocation : GameEventQuest.QuestType.ReturnToHospital);
 		questRawData.questTimer = timeRemaining + WaitTime;
-		questRawData.questName = ((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion : null).name;
+		questRawData.questName = (globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion.name : null;
 		questRawData.questNamePrefix = "UI_scout_moving_to";
 		questRawData.descriptionLockit = AdditionalDesc;
 		questRawData.questIDHash = PrimaryScout.Index;
@@ -192,7 +192,7 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 	private void OnLocationReached()
 	{
 		GlobalMapRegionSegment globalMapRegionSegment = ((parameters.Count > 0) ? (parameters[0] as GlobalMapRegionSegment) : GlobalMapManager.RootSegment);
-		MonoSingleton<HUDQuestManager>.Instance.DisposeQuest(((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion : null).name);
+		MonoSingleton<HUDQuestManager>.Instance.DisposeQuest((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion.name : null);
 	}
 
 	protected override void OnDispose()
