@@ -55,7 +55,7 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 			foreach (Actor sideTarget in sideTargets)
 			{
 				ActorHuman actorHuman = sideTarget as ActorHuman;
-				if (actorHuman.IsJob("scout_member"))
+				if (actorHuman.IsJob("scout_member") && (scoutMembersAvailable == null || !scoutMembersAvailable.Contains(actorHuman)))
 				{
 					num2++;
 				}
