@@ -251,8 +251,12 @@ namespace FieldHospital
         {
             if (_parts[_currentPart].Backtrack)
             {
-                _currentPart -= 2;
-                ProcessPartCompletion();
+                _parts[_currentPart].OnEnd();
+                _currentPart = Mathf.Max(_currentPart - 1, 0);
+                _parts[_currentPart].Fire();
+
+                if (_parts[_currentPart].AutoComplete)
+                    ProcessPartCompletion();
             }
 
             _parts[_currentPart].Update();
@@ -1048,7 +1052,10 @@ namespace FieldHospital
                 string sChildID;
 
                 if (!container.TryGetValue("childID", out sChildID))
+                {
+                    tryAgain = true;
                     return;
+                }
 
                 int childID;
 
