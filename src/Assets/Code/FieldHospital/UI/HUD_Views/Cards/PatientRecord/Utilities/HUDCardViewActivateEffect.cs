@@ -38,7 +38,7 @@ public class HUDCardViewActivateEffect : HUDToggleEffect
 
 	public override void ForceOff()
 	{
-		_progress = 1f;
+		_progress = AnimationTime;
 	}
 
 	void LateUpdate()
