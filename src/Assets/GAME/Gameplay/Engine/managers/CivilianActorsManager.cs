@@ -247,8 +247,8 @@ namespace FieldHospital
         
         public void InitializeSleepingData(int sleepHour, int wakeHour)
         {
-            _player.Metadata["civilianSleepHour"] = (int) (sleepHour / 100 + sleepHour % 100f);
-            _player.Metadata["civilianWakeHour"] = (int) (wakeHour / 100 + wakeHour % 100f);
+            _player.Metadata["civilianSleepHour"] = (int) (sleepHour / 100 + sleepHour % 100 / 60f);
+            _player.Metadata["civilianWakeHour"] = (int) (wakeHour / 100 + wakeHour % 100 / 60f);
         }
         
         private void ProcessIdleActor(ActorHuman human)
@@ -283,7 +283,7 @@ namespace FieldHospital
             int meetingChancePercent = MeetingChance;
 
             int setTime;
-            if (time + meetingTimeMax > sleepHour)
+            if (time * 60 + meetingTimeMax > sleepHour * 60)
             {
                 if (time > sleepHour)
                 {
@@ -291,7 +291,7 @@ namespace FieldHospital
                 }
                 else
                 {
-                    setTime = Random.Range(meetingTimeMin, (int) (sleepHour - time));
+                    setTime = Random.Range(meetingTimeMin, Mathf.Max(meetingTimeMin, (int) ((sleepHour - time) * 60)));
                 }
             }
             else
@@ -304,8 +304,9 @@ namespace FieldHospital
             bool sleep;
             if (time > sleepHour || time < wakeHour)
             {
-                float value = time > sleepHour ? time - sleepHour + wakeHour + Random.Range(0f, 1f) : wakeHour - time + Random.Range(2f, 4f);
-                setTime = (int) value + (int) ((value - (int) value) * 60);
+                float value = time > sleepHour ? 24f - time + wakeHour + Random.Range(0f, 1f) : wakeHour - time + Random.Range(2f, 4f);
+                setTime = (int) (value * 60);
+                behaviour.WaitTimeInMinutes = setTime;
                 sleep = true;
             }
             else
@@ -336,7 +337,8 @@ namespace FieldHospital
         private void TryHideInRandomHouse(ActorHuman human)
         {
             if (!(human.ActorContaining is ActorBuilding currentSpot)) return;
-            if (currentSpot.GetSideData<CivilianPathSpot>().IsBuilding) return;
+            var side = currentSpot.GetSideData<CivilianPathSpot>();
+            if (side == null || side.IsBuilding) return;
             
             human.ClearAndDisposeBehaviour();
             TryMoveTo(true, human);
@@ -487,7 +489,7 @@ namespace FieldHospital
                 if (!isStart && !isEnd) continue;
                 var target = isStart ? path.endPoint : path.startPoint;
                 if (target.GetSideData<CivilianPathSpot>().IsBuilding != findABuilding) continue;
-                if (target.Holder.GetAvailableSlotsCount("") == 0 || 
+                if (target.Holder.GetAvailableSlotsCount("") == 0 &&
                     target.Holder.GetAvailableSlotsCount("civilian") == 0) 
                         continue;
 
