@@ -141,7 +141,10 @@ namespace FieldHospital
             foreach (var camp in camps)
             {
                 if (temp <= 0)
-                    return;
+                {
+                    if (camp.IsBuilt) camp.GetRoom().SetUpgradeTier(-1);
+                    continue;
+                }
 
                 var tier = 0;
                 if (temp > tier1Count)
