@@ -3028,7 +3028,7 @@ namespace FieldHospital
                 amountInPOIs += poiBehaviour.TargetsCount;
             }
 
-            amountInPOIs /= PoIs.Count;
+            amountInPOIs /= Mathf.Max(1, PoIs.Count);
             if (amountInPOIs > 0)
             {
                 for (int i = 0; i < PoIs.Count; i++)
@@ -3154,6 +3154,7 @@ namespace FieldHospital
                     return;
                 }
                 task.Start();
+                return;
             }
             task = CreateTask(target, taskType, taskKey);
             task.Start();
