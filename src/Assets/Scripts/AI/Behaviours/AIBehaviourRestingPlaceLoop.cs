@@ -237,13 +237,13 @@ namespace FieldHospital
             float restRoomModifier = building == null ? 1.0f : (1.0f + building.GetParamModOfRoom("building_ep_rest"));
             float jobModifier = 1.0f;
             float restTime = 1.0f;
-            if (actor.Job == "Doctor")
+            if (actor.IsJob("doctor"))
             {
                 if(actor.HasState("hunger"))
                 {
                     jobModifier = 1.25f;
                 }
-                else if (actor.HasState("starving"))
+                else if (actor.HasState("starvation"))
                 {
                     jobModifier = 2.0f;
                 }
