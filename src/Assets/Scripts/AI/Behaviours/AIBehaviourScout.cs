@@ -182,7 +182,7 @@ namespace FieldHospital
                 {
                     ssd.SetCurrentMission(quest);
                 }
-                var currentSegment = ssd.CurrentSegment;
+                var currentSegment = ssd != null ? ssd.CurrentSegment : null;
                 var questSegment = GlobalMapManager.FindSegment(quest.region, quest.segment);
                 totalTime = GetTravelTime(PrimaryScout, questSegment, currentSegment);
                 totalTime += (int)quest.waitTime;
