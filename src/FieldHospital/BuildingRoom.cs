@@ -1967,6 +1967,14 @@ namespace FieldHospital
                         }
                     }
 
+                    if (visualisers.TryGetValue(key + "_empty", out var emptyVisualisers))
+                    {
+                        foreach (var visual in emptyVisualisers)
+                        {
+                            visual.LoadUpgrade(this);
+                        }
+                    }
+
                     if (ChapterSave.ChapterSaveInProgress 
                         && Array.IndexOf(Upgrades[key].param_cell, "ambulance_count") >= 0)
                     {

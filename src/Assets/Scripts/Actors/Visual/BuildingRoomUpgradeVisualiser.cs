@@ -28,7 +28,7 @@ namespace FieldHospital {
 				string emptyVisualiserID = upgradeID + "_empty";
 				List<BuildingRoomUpgradeVisualiser> visualiserList;
 				if(!_room.visualisers.TryGetValue(emptyVisualiserID, out visualiserList)) {
-					_room.visualisers[upgradeID] = visualiserList = new List<BuildingRoomUpgradeVisualiser>();
+					_room.visualisers[emptyVisualiserID] = visualiserList = new List<BuildingRoomUpgradeVisualiser>();
 				}
 				visualiserList.Add(this);
 			}
