@@ -283,7 +283,7 @@ namespace FieldHospital {
 			if(startPoint.sqrMagnitude > 0.1f) {
 				var narrowSpline = spline as BezierSpline4PointWide;
 				if(narrowSpline != null) {
-					startPosition = narrowSpline.FindClosestPoint(startPoint, out startProgress, _splineDirection * offsetX);
+					startPosition = narrowSpline.FindClosestPoint(startPoint, out startProgress, offsetX);
 				} else {
 					startPosition = spline.FindClosestPoint(startPoint, out startProgress);
 				}
@@ -296,11 +296,12 @@ namespace FieldHospital {
 			_currentSpline = spline;
 			_splineProgress = startProgress;
 			_splineDirection = _splineTarget > startProgress ? 1 : -1;
+			_splineSpeed = Mathf.Abs(startSpeed) * _splineDirection;
 
 			transform.position = GetTerrainPoint(startPosition);
 			var narrowSplinePP = spline as BezierSpline4PointWide;
 			if(narrowSplinePP != null ) {
-				transform.LookAt(narrowSplinePP.GetPoint(startProgress + _splineDirection, _splineDirection*offsetX));
+				transform.LookAt(narrowSplinePP.GetPoint(startProgress + _splineDirection, offsetX));
 			} else {
 				transform.LookAt(spline.GetPoint(startProgress + _splineDirection));
 			}
