@@ -183,6 +183,10 @@ namespace FieldHospital
             {
                 ForceWeather(nextWeather, duration, false);
             }
+            else
+            {
+                activePattern = new WeatherPattern(activePattern.Type, time, duration);
+            }
         }
 
         public void ChangeWeather(string presetName, int duration = 0, bool persistent = true)
