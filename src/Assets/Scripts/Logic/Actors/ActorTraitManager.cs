@@ -107,9 +107,10 @@ namespace FieldHospital
                 GetListTraitsOfType(ActorTrait.TraitType.Negative, ref negTraits);
 
                 typesToChooseFrom.Clear();
-                if (posCount > 0) { typesToChooseFrom.Add(0, posTraits); }
-                if (neutCount > 0) { typesToChooseFrom.Add(1, neuTraits); }
-                if (negCount > 0) { typesToChooseFrom.Add(2, negTraits); }
+                if (posCount > 0 && posTraits.Count > 0) { typesToChooseFrom.Add(0, posTraits); }
+                if (neutCount > 0 && neuTraits.Count > 0) { typesToChooseFrom.Add(1, neuTraits); }
+                if (negCount > 0 && negTraits.Count > 0) { typesToChooseFrom.Add(2, negTraits); }
+                if (typesToChooseFrom.Count == 0) { break; }
 
                 int randomTypes = UnityEngine.Random.Range(0, typesToChooseFrom.Count);
                 KeyValuePair<int, List<ActorTrait>> chosenFromTraits = typesToChooseFrom.ElementAt(randomTypes);
