@@ -485,6 +485,10 @@ namespace FieldHospital
             }
 
             List<GlobalMapRegionSegment> path = GlobalMapManager.FindPathBetweenSegments(start, end);
+            if (path == null)
+            {
+                return;
+            }
 
             for (int i = path.Count - 2; i >= 0; i--)
             {
@@ -505,11 +509,15 @@ namespace FieldHospital
             }
             start = start == null ? RootSegment : start;
             end = end == null ? RootSegment : end;
+            List<GlobalMapRegionSegment> path = GlobalMapManager.FindPathBetweenSegments(start, end);
 
             for (int i = this._connections.Count - 1; i >= 0; i--)
             {
                 HUDMapMarkerConnection connection = this._connections[i];
-                if (connection.Start == start.transform && connection.End == end.transform)
+                bool onPath = false;
+                for (int j = 0; path != null && j < path.Count - 1; j++)
+                    onPath |= connection.Start == path[j].transform && connection.End == path[j + 1].transform;
+                if (onPath)
                 {
                     connection.Dispose();
                     this._connections.RemoveAt(i);
@@ -661,6 +669,7 @@ namespace FieldHospital
 
             int action = Mathf.RoundToInt(vehicle.GetParam("depot_work"));
             actor.KillActor(true);
+            TrucksOnGlobalMap.Remove(vehicle);
 
             if (action != 0)
             {
@@ -681,12 +690,15 @@ namespace FieldHospital
                 return;
             }
 
+            TrucksOnGlobalMap.Remove(vehicle);
             this.RefreshIcons();
         }
 
         public static void Loot(string region, string segment, ActorHuman squad)
         {
             int id = FindLoot(region, segment);
+            if (id < 0)
+                return;
             GlobalMapLootingLocation loc = MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Keys.ElementAt(id);
 
             squad.AddItemToInventory(GameData.Items.physical_medicine.id, loc.physMed);
@@ -696,12 +708,15 @@ namespace FieldHospital
             squad.AddItemToInventory(GameData.Items.freight.id, loc.freight);
             squad.AddItemToInventory(GameData.Items.alcohol.id, loc.alcohol);
 
+            bool available = MonoSingleton<GlobalMapManager>.Instance.lootingLocations[loc];
+            MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Remove(loc);
             loc.physMed = 0;
             loc.chemMed = 0;
             loc.psychMed = 0;
             loc.food = 0;
             loc.freight = 0;
             loc.alcohol = 0;
+            MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Add(loc, available);
         }
 
         public static void QueueSegmentActivation(GlobalMapRegionSegment segment)
@@ -765,7 +780,7 @@ namespace FieldHospital
             foreach (KeyValuePair<ActorVehicle, GlobalMapRegionSegment> entry in MonoSingleton<GlobalMapManager>.Instance.TrucksOnGlobalMap)
             {
                 var sideData = entry.Key.GetSideData<ActorSideDataScout>();
-                if (sideData.TargetSegment.ParentRegion.name == region && sideData.TargetSegment.name == segment)
+                if (sideData.TargetSegment != null && sideData.TargetSegment.ParentRegion.name == region && sideData.TargetSegment.name == segment)
                     return entry.Key;
             }
 
