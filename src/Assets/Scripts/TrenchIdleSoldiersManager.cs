@@ -76,6 +76,7 @@ namespace FieldHospital
             _maxNumberOfActivities = (int)data[3];
 
             _idleSoldiers = new List<ActorHuman>();
+            _waitingForLoadToEnd = true;
         }
 
         void GetAggregationPoints()
@@ -140,7 +141,7 @@ namespace FieldHospital
             }
             else if (_idleSoldiers.Count > SoldiersToSpawn)
             {
-                for (int i = _idleSoldiers.Count - 1; i >= 0; i--)
+                for (int i = _idleSoldiers.Count - 1; i >= SoldiersToSpawn; i--)
                 {
                     _idleSoldiers[i].BlockVisualAids = false;
                     _idleSoldiers[i].KillActor();
