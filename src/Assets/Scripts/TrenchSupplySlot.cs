@@ -130,7 +130,7 @@ namespace FieldHospital
             }
             else if (runType != SupplyRunType.OneWay)
             {
-                _dummyPlayer.Orders.CreateBehaviour(BehaviourType.LeaveEnterHolder, human, null, slot.Holder.Building, slot);
+                _dummyPlayer.Orders.CreateBehaviour(BehaviourType.LeaveEnterHolder, human, null, _slot.Holder.Building, _slot);
             }
 
 
