@@ -317,6 +317,10 @@ namespace FieldHospital
 				_currentElement = -1;
 				SelectElement(num);
 			}
+			else if (_currentElement > -1 && _elements.IndexOf(element) < _currentElement)
+			{
+				_currentElement--;
+			}
 			element.Deselect();
 			SetNavigationOf(element.Selectable, null, null, null, null);
 			_elements.Remove(element);
@@ -476,6 +480,10 @@ namespace FieldHospital
 
 		private void RefreshNavigation_Horizontal()
 		{
+			if (_elements.Count <= 0)
+			{
+				return;
+			}
 			for (int i = 0; i < _elements.Count; i++)
 			{
 				Selectable left = ((i != 0) ? _elements[i - 1].Selectable : SelectionLeft);
