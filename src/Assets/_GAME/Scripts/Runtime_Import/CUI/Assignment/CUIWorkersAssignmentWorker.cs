@@ -180,7 +180,7 @@ namespace FieldHospital
             bool hasCollapsed = Worker.HasState("completely_exhausted");
             bool resting = hasCollapsed
                 || Worker.HasState("breakTime_resting")
-                || Worker.GetSideData<ActorSideDataWorker>().AssignedBuildingType == "staff_lodging" && Worker.Energy < Worker.EnergyMax;
+                || Worker.GetSideData<ActorSideDataWorker>() != null && Worker.GetSideData<ActorSideDataWorker>().AssignedBuildingType == "staff_lodging" && Worker.Energy < Worker.EnergyMax;
 
             actorImage.color = Color.white;
             if (secondaryActorImage != null)
@@ -393,7 +393,7 @@ namespace FieldHospital
             {
                 Events.Gameplay.Workers.OnWorkerRemoveFromTask?.Invoke(sideDataWorker.Worker, sideDataWorker.AssignedTaskType);
             }
-            else
+            if (task != null)
             {
                 Events.Gameplay.Workers.OnWorkerAssignedToTask?.Invoke(sideDataWorker.Worker, task);
             }
