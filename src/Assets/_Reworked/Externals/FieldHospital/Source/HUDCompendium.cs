@@ -119,7 +119,7 @@ namespace FieldHospital
 			
 			RefreshCompendiums();
 
-			if (currentEntry.Platform != HUDCompendiumElement.PlatformDestination.both &&
+			if (currentEntry.Platform == HUDCompendiumElement.PlatformDestination.both ||
 				currentEntry.ShouldBeActive)
 			{
 				return;
