@@ -325,7 +325,10 @@ namespace FieldHospital {
 				currentCompendium = newEntry;
 			}
 
-			OnEntryPicked(compendiums[currentCompendium]);
+			if (compendiums.Count > currentCompendium)
+			{
+				OnEntryPicked(compendiums[currentCompendium]);
+			}
 
 			CheckSide();
 		}
@@ -344,7 +347,10 @@ namespace FieldHospital {
 				currentCompendium = newEntry;
 			}
 
-			OnEntryPicked(compendiums[currentCompendium]);
+			if (compendiums.Count > currentCompendium)
+			{
+				OnEntryPicked(compendiums[currentCompendium]);
+			}
 
 			CheckSide();
 		}
