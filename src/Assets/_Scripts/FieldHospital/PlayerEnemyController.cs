@@ -852,7 +852,7 @@ namespace FieldHospital
 		{
 			if (reference)
 			{
-				int refIndex = System.Array.IndexOf(CoverHolders, reference);
+				int refIndex = System.Array.FindIndex(CoverHolders, c => c.Holder == reference);
 				int step = Random.Range(0, 2) == 0 ? -1 : 1;
 				refIndex += step;
 				refIndex = Mathf.Clamp(refIndex, 0, CoverHolders.Length - 1);
