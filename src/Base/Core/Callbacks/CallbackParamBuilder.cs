@@ -552,7 +552,12 @@ namespace FieldHospital
 
         private static void RemoveNotification()
         {
-            switch (_communicateType)
+            RemoveNotification(_communicateType);
+        }
+
+        private static void RemoveNotification(CommunicateType type)
+        {
+            switch (type)
             {
                 case CommunicateType.PatientDiedAdmission:
                     _countDiedAdmission = 0;
@@ -605,7 +610,8 @@ namespace FieldHospital
                 hides.Add((int)t);
             }
             
-            return new Base.CallbackParam(_communicate, (int)_communicateType, GetImpactColor(_communicateType), hides, _icon, _timer, _endEffect, _autoEnd, _format, _stayOnTop, RemoveNotification);
+            var communicateType = _communicateType;
+            return new Base.CallbackParam(_communicate, (int)_communicateType, GetImpactColor(_communicateType), hides, _icon, _timer, _endEffect, _autoEnd, _format, _stayOnTop, () => RemoveNotification(communicateType));
         }
 
         #endregion building
