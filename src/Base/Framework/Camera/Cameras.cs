@@ -165,6 +165,8 @@ namespace Base
         [SerializeField]
         private float desaturationRadius;
 
+        private static CutsceneCamera _current;
+
         public bool isActive { get; private set; }
 
         public GameObject Context => context;
@@ -176,6 +178,11 @@ namespace Base
         public void SetEnabled(bool state, bool reset = false)
         {
             isActive = state;
+            if (!state && _current != this)
+            {
+                return;
+            }
+            _current = state ? this : null;
             RTSCamera.SetCutsceneCamera(state ? this : null, reset);
         }
     }
