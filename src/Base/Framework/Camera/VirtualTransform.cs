@@ -33,12 +33,13 @@ public class VirtualTransform
 
     public Vector3 TransformPoint(Vector3 point)
     {
-        return position + rotation * Vector3.Scale(point, localScale);
+        var local = localPosition + localRotation * Vector3.Scale(point, localScale);
+        return parent == null ? local : parent.TransformPoint(local);
     }
 
     public Vector3 InverseTransformPoint(Vector3 point)
     {
-        var local = Quaternion.Inverse(rotation) * (point - position);
+        var local = Quaternion.Inverse(localRotation) * ((parent == null ? point : parent.InverseTransformPoint(point)) - localPosition);
         return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
     }
 }
