@@ -140,7 +140,7 @@ namespace FieldHospital
             Load(out ActorVehicle ambulance);
             Load(out int stateInt);
             State state = (State) stateInt;
-            if (!ambulance)
+            if (!ambulance && state != State.WaitUntilHaveSpace)
             {
                 NodeThread.Current.StopTicking(this);
                 return;
