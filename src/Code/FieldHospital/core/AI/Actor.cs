@@ -398,7 +398,7 @@ namespace FieldHospital
 
             Events.Actors.States.OnDispose.Invoke(this);
 
-            if (PlayersManager.Instance != null && PlayersManager.PlayersCount > Owner)
+            if (PlayersManager.Instance != null && Owner > -1 && PlayersManager.PlayersCount > Owner)
                 (PlayersManager.GetPlayerAgent(Owner) as PlayerGameAgent).Actors.RemoveActor(this);
 
             if (Poolable != null)
