@@ -35,7 +35,6 @@ namespace FieldHospital
             {
                 NodeThread.Current.SubscribeToEvent(Events.UI.Radials.OnRadialNavigateGamepad, this, OnRadialSelected);
             }
-            End();
         }
 
         void OnRadialSelected()
