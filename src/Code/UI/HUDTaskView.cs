@@ -148,7 +148,7 @@ namespace FieldHospital
 
         public override void OnDraggableStart(HUDDraggable draggable)
         {
-            base.OnDraggableDrop(draggable);
+            base.OnDraggableStart(draggable);
             CUIWorkersAssignmentWorker assignmentWorker = draggable as CUIWorkersAssignmentWorker;
             this.SetElementOfAssignedWorker(assignmentWorker.Worker);
         }
@@ -173,6 +173,8 @@ namespace FieldHospital
             if (context.performed)
             {
                 this._selected = this.currentControl as CUIWorkersAssignmentWorker;
+                if ((UnityEngine.Object)this._selected == (UnityEngine.Object)null)
+                    return base.TryInvokeOnAction(context);
                 ActorHuman worker = this._selected.Worker;
                 if ((UnityEngine.Object)worker == (UnityEngine.Object)null)
                     return true;
