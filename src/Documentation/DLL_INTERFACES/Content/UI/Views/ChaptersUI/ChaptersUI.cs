@@ -55,7 +55,14 @@ namespace FieldHospital
         {
             RectTransform parentRect = buttonsParent.transform as RectTransform;
             Vector2 available = Base.TransformExtensions.GetWorldRect(parentRect).size / parentCanvas.scaleFactor + buttonsParent.spacing;
-            int buttonsCount = parentRect.childCount;
+            int buttonsCount = 0;
+            foreach (Transform child in parentRect)
+            {
+                if (child.gameObject.activeSelf)
+                {
+                    buttonsCount++;
+                }
+            }
             yFit = (int)Mathf.Sqrt(buttonsCount);
             xFit = Mathf.CeilToInt((float)buttonsCount / yFit);
             float aspect = baseButtonSize.x / baseButtonSize.y;
