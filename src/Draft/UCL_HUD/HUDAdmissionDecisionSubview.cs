@@ -690,7 +690,7 @@ namespace FieldHospital
         
         public override void OnDraggableDrop(HUDDraggable draggable)
         {
-            base.OnDraggableStart(draggable);
+            base.OnDraggableDrop(draggable);
             
             denied.Selectable.interactable = true;
             toDecide.Selectable.interactable = true;
@@ -823,10 +823,15 @@ namespace FieldHospital
                 int pY = (int) humanY.GetParam("operation_priority");
                 if (pX > 0 || pY > 0)
                 {
+                    if (pX == pY)
+                        return 0;
                     if (pX > pY != ascending)
                         return -1;
                     return 1;
                 }
+                
+                if (ShouldBeBefore(humanX, humanY) == ShouldBeBefore(humanY, humanX))
+                    return 0;
                 
                 if (ShouldBeBefore(humanX, humanY) != ascending)
                     return -1;
