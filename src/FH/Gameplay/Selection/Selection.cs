@@ -191,7 +191,7 @@ namespace FieldHospital
 				for (int i = 0; i < _subSelections.Length; i++)
 				{
 					float distanceToPointer = HUDViewBase.GetDistanceToPointer(_subSelections[i].IconPosition.position + _subSelections[i].IconOffset, scaleFactor, true);
-					if (distanceToPointer < closestDistance)
+					if (_subSelections[i].enabled && distanceToPointer < closestDistance)
 					{
 						closestDistance = distanceToPointer;
 						_lastHoveredOver = i;
