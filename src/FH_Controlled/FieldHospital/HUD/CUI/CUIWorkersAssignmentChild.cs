@@ -521,10 +521,9 @@ namespace FieldHospital
 
         public void OnAssignToTask(CUIWorkersAssignmentEngineerTask task)
         {
-            if (task.ConstructionInProgress)
+            if (task.ConstructionInProgress && _selected != null)
             {
                 ChangeAssignment(_selected, task.Building, false, task);
-                task.AssignWorker(_selected.Worker);
             }
 
             Refresh();
@@ -677,6 +676,21 @@ namespace FieldHospital
                 return;
             }
 
+            if (checkSameAssigments && newAssignment == currentAssignment)
+            {
+                if (lastTaskByWorker != null && task != null)
+                {
+                    if (lastTaskByWorker.taskKey == task.taskKey)
+                    {
+                        return;
+                    }
+                }
+                else
+                {
+                    return;
+                }
+            }
+
             bool holderFull = newHolder != null ? !newHolder.HasFreeSlots : false;
             if (holderFull && task != null)
             {
@@ -702,20 +716,6 @@ namespace FieldHospital
                 }
             }
 
-            if (checkSameAssigments && newAssignment == currentAssignment)
-            {
-                if (lastTaskByWorker != null && task != null)
-                {
-                    if (lastTaskByWorker.taskKey == task.taskKey)
-                    {
-                        return;
-                    }
-                }
-                else
-                {
-                    return;
-                }
-            }
             // Remove from current assignment
             if (currentAssignment != "staff_lodging")
             {
