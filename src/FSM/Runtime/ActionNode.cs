@@ -125,7 +125,7 @@ namespace FSM
             {
                 return base.GetObject(name);
             }
-            object value = NodeThread.Current.GetObject(name);
+            object value = Data.HasValue(name) ? null : NodeThread.Current.GetObject(name);
             if (value != null)
             {
                 return value;
