@@ -15,7 +15,10 @@ namespace FieldHospital
 
         public static Sprite GetAvatarSprite()
         {
-            return Sprite.Create(GetAvatar(SteamUser.GetSteamID(), out uint width, out uint height), new Rect(0, 0, width, height), Vector2.zero);
+            Texture2D avatar = GetAvatar(SteamUser.GetSteamID(), out uint width, out uint height);
+            if (avatar == null)
+                return null;
+            return Sprite.Create(avatar, new Rect(0, 0, width, height), Vector2.zero);
         }
 
         private static Texture2D GetAvatar(CSteamID id, out uint width, out uint height)
