@@ -71,6 +71,8 @@ namespace FieldHospital
                 return;
             }
             traitsParent.SetActive(true);
+            if (_traits.Count == 0)
+                _traits.AddRange(GetComponentsInChildren<HUDActorTrait>(true));
             for (int i = 0; i < _traits.Count; i++)
             {
                 if (doctor.Traits.Count - 1 < i)
