@@ -231,6 +231,7 @@ namespace FieldHospital
 
             if (Current == this) Current = null;
             Base.Events.Generic.OnLanguageChanged -= OnLanguageRefresh;
+            Base.Events.Generic.OnControllerStateChange -= OnControllerStateChange;
 
             if (_cachedMappings != null) _cachedMappings = null;
         }
