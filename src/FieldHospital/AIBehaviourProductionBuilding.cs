@@ -248,7 +248,12 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 		public void AddWorker(ActorHuman worker)
 		{
 			Workers.Add(worker);
-			GetSlot(Workers.Count - 1).Worker = worker;
+			int slotIndex = 0;
+			while (GetSlot(slotIndex).Worker != null)
+			{
+				slotIndex++;
+			}
+			GetSlot(slotIndex).Worker = worker;
 		}
 
 		public bool TryRemoveWorker(ActorHuman actor, out Slot slot)
@@ -258,8 +263,11 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 				if (Workers[i] == actor)
 				{
 					Workers.RemoveAt(i);
-					slot = GetSlot(i);
-					slot.Worker = null;
+					slot = FindWorkersSlot(actor);
+					if (slot != null)
+					{
+						slot.Worker = null;
+					}
 					return true;
 				}
 			}
@@ -789,8 +797,12 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 	{
 		CreationInstance creationInstance = FindCreationInstance(resource);
 		_resourceToCreate = resource;
-		int workersCount = creationInstance.WorkersCount;
-		Events.Gameplay.Workers.OnTaskCreated.Invoke(creationInstance.GetSlot(workersCount), "create", null);
+		int slotIndex = 0;
+		while (creationInstance.GetSlot(slotIndex).Worker != null)
+		{
+			slotIndex++;
+		}
+		Events.Gameplay.Workers.OnTaskCreated.Invoke(creationInstance.GetSlot(slotIndex), "create", null);
 	}
 
 	public string GetResourceBeingCreated(ActorHuman worker)
