@@ -1008,7 +1008,7 @@ namespace FieldHospital
                     if (Owner == 0)
                     {
                         var containingBuilding = ActorContaining as ActorBuilding;
-                        bool dyingOnDefense = containingBuilding != null && (containingBuilding.TypeNoTier != "ccs_trench_1" || containingBuilding.TypeNoTier != "ccs_trench_2");
+                        bool dyingOnDefense = containingBuilding != null && (containingBuilding.TypeNoTier != "ccs_trench_1" && containingBuilding.TypeNoTier != "ccs_trench_2");
                         bool behaviourCarry = CurrentBehaviour is AIBehaviourCarry || CurrentBehaviour is AIBehaviourOperate;
                         if (dyingOnDefense || behaviourCarry)
                         {
