@@ -205,7 +205,6 @@ namespace FieldHospital
 
             if (!PlayerAgent.Initialized && PlayerAgentBase.IsSkipButtonPressed(out bool _))
             {
-                GameEvents.Generic.Cinematics.OnCinematicEnded.Invoke(videoPlayer);
                 RaiseEvent("onSkip");
                 Finish();
             }
