@@ -24,6 +24,9 @@ namespace FieldHospital {
 
         protected override bool AutoComplete(int count = 1) {
             var player = Base.PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            if (string.IsNullOrEmpty(buildingTier)) {
+                return false;
+            }
             var buildingName = buildingTier.Substring(0, buildingTier.LastIndexOf("_"));
             var targetTier = int.Parse(buildingTier.Substring(buildingTier.LastIndexOf("t") + 1, 1)) - 1; // ej: old_hospital_t1
             var building = player.Actors.FindBuildingRoom(buildingName);
