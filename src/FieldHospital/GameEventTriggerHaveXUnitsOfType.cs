@@ -20,7 +20,7 @@ namespace FieldHospital {
         int unitsCount;
 
         protected override void InitializeInner(ITriggerSource source) {
-            compare = (Compare)source.GetInt("mode");
+            compare = (Compare)source.GetInt("compare");
             unitsCount = source.GetInt("countUnits");
             base.InitializeInner(source);
         }
