@@ -51,6 +51,7 @@ namespace FieldHospital
 				if (CheckWounded(wounded.ActorContaining.Holder, wounded))
 				{
 					count++;
+					wounded.SetParamModifier("lockedTriggerAssigment", 1f);
 				}
 			}
 			return count;
@@ -93,7 +94,11 @@ namespace FieldHospital
 
 		private void OnRehabFinished(ActorHuman human)
 		{
-			ChangeProgress(-1f);
+			if (human.GetParam("lockedTriggerAssigment") != 1f)
+			{
+				return;
+			}
+			ChangeProgress(-1);
 			human.SetParamModifier("lockedTriggerAssigment", 0f);
 		}
 
