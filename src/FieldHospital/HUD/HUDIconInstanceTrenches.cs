@@ -76,7 +76,7 @@ namespace FieldHospital
         }
         private void RefreshCounter()
         {
-            if(!inTrenches)
+            if(isPointIcon ? !inTrenches : inTrenches)
             {
                 return;
             }
