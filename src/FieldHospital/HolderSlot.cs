@@ -442,7 +442,7 @@ namespace FieldHospital
 
 		private void ChangeChildrenParent(Transform mainParent, Transform nextParent)
 		{
-			for (int i = 0; i < mainParent.childCount; i++)
+			for (int i = mainParent.childCount - 1; i >= 0; i--)
 			{
 				mainParent.GetChild(i).SetParent(nextParent);
 			}
@@ -456,6 +456,8 @@ namespace FieldHospital
 			ResetAnimator(true);
 
 			actorsInside.Remove(actor);
+			if (actorsInside.Count > 0)
+				ProcessAnimator();
 
 			if (!IsDoctorBed(actor))
 				reservedBy.Remove(actor);
@@ -687,6 +689,17 @@ namespace FieldHospital
 				for(int j = 0; j < _overrideAnimationHashes.Length; j++)
 				{
 					if(_overrideAnimationHashes[j] != -1) actor.Animator.SetBool(_overrideAnimationHashes[j], false);
+				}
+				if (subHolders != null)
+				{
+					foreach (SubHolderSlot subholder in subHolders)
+					{
+						int[] subHashes = subholder.AnimationHashes;
+						for (int j = 0; subHashes != null && j < subHashes.Length; j++)
+						{
+							if (subHashes[j] != -1) actor.Animator.SetBool(subHashes[j], false);
+						}
+					}
 				}
 				actor.Animator.SetBool(_lyingAnimationHash, false);
 				actor.Animator.SetBool(_lyingCarriedAnimationHash, false);
