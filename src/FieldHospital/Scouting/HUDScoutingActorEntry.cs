@@ -71,7 +71,7 @@ namespace FieldHospital
 
 		public void OnHover()
 		{
-			if (PlayerAgentBase.GamepadInUse)
+			if (PlayerAgentBase.GamepadInUse && _assignView)
 			{
 				_assignView.Actor = Actor;
 				_assignView.TogglePath();
