@@ -14,6 +14,7 @@ namespace FieldHospital
 
         private int lastVal;
         private bool localise;
+        private bool hasIntValue;
 
         private string Text => localise ? GameData.Lang[text] : text;
         public int LastValue => lastVal;
@@ -22,7 +23,7 @@ namespace FieldHospital
         {
             this.text = text;
             this.localise = localise;
-            string sValue = GameData.Lang[text];
+            string sValue = Text;
             builder = new StringBuilder(sValue.Length);
             //Copy() of given string to builder
             builder.Append(sValue);
@@ -30,10 +31,13 @@ namespace FieldHospital
 
         public void SetValue(int value, TMP_Text text)
         {
-            if (value == lastVal) return;
+            if (hasIntValue && value == lastVal) return;
+            hasIntValue = true;
             lastVal = value;
             int markerIndex = Text.IndexOf("&v");
             if (markerIndex < 0) return;
+            builder.Clear();
+            builder.Append(Text);
             builder.FillIntToStringBuilder(value, markerIndex, markerIndex+1);
             text.SetText(builder);
         }
@@ -41,10 +45,12 @@ namespace FieldHospital
         public void SetValue(string value, TMP_Text text)
         {
             lastVal = 0;
+            hasIntValue = false;
             int markerIndex = Text.IndexOf("&v");
             if (markerIndex < 0) return;
-            for(int i = 0;i < value.Length; i++)
-                builder[markerIndex + i] = value[i];
+            builder.Clear();
+            builder.Append(Text);
+            builder.Replace("&v", value, markerIndex, 2);
             text.SetText(builder);
         }
     }
