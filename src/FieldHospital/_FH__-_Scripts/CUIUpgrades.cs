@@ -847,14 +847,13 @@ namespace FieldHospital {
         }
 
         public void OnUpgradeSelect(CUIUpgradeButton upgrade) {
-            RefreshDescription(upgrade);
-
             if (lastSelected != null && lastSelected != upgrade) {
                 lastSelected.SetChoosen(false);
                 descriptionField.SetActive(false);
             }
 
             lastSelected = upgrade;
+            RefreshDescription(upgrade);
             lastSelected.SetChoosen(true);
         }
 
@@ -932,7 +931,7 @@ namespace FieldHospital {
             if (PlayerAssigningWorker) return WorkersAssignment.TryInvokeOnAction(context);
 
             if (context.performed) {
-                lastSelected.OnSelect();
+                if (lastSelected != null) lastSelected.OnSelect();
                 return true;
             }
 
@@ -996,7 +995,9 @@ namespace FieldHospital {
                 viewButton = GetUpgradeButtonByBuilding(upgradeViews[id].relatedBuildings[0]);
             }
 
-            TargetUpgrade = Upgrades[viewButton.UpgradeKey].related_buildings;
+            TargetUpgrade = viewButton != null
+                ? Upgrades[viewButton.UpgradeKey].related_buildings
+                : upgradeViews[id].relatedBuildings[0];
             ActivateSubView(id);
         }
 
