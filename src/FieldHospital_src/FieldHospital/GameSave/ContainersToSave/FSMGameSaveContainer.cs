@@ -43,10 +43,10 @@ namespace FieldHospital
 			{
 				rawData = rawData.Substring(6);
 				var split = rawData.Split('_');
-				var actors = new List<Actor>(split.Length);
-				foreach (var s in split)
+				var actors = new List<Actor>(split.Length / 3);
+				for (var i = 0; i + 2 < split.Length; i += 3)
 				{
-					actors.Add(GetActorFromCustomData(s));
+					actors.Add(GetActorFromCustomData(split[i] + "_" + split[i + 1] + "_" + split[i + 2]));
 				}
 				list = actors;
 				return true;
@@ -57,10 +57,10 @@ namespace FieldHospital
 			{
 				rawData = rawData.Substring(9);
 				var split = rawData.Split('_');
-				var splines = new List<BezierSpline>(split.Length);
-				foreach (var s in split)
+				var splines = new List<BezierSpline>(split.Length / 2);
+				for (var i = 0; i + 1 < split.Length; i += 2)
 				{
-					splines.Add(GetBezierFromCustomData(s));
+					splines.Add(GetBezierFromCustomData(split[i] + "_" + split[i + 1]));
 				}
 				list = splines;
 				return true;
@@ -76,14 +76,14 @@ namespace FieldHospital
 
 			if (list is List<Actor> actors)
 			{
-				rawData = "LACT::" + actors.Select(SerializeActor).Aggregate((f, n) => f + "_" + n);
+				rawData = "LACT::" + string.Join("_", actors.Select(SerializeActor));
 				return true;
 			}
 			
 			// List of splines
 			if (list is List<BezierSpline> splines)
 			{
-				rawData = "LSPLINE::" + splines.Select(SerializeBezier).Aggregate((f, n) => f + "_" + n);
+				rawData = "LSPLINE::" + string.Join("_", splines.Select(SerializeBezier));
 				return true;
 			}
 
