@@ -22,8 +22,12 @@ namespace FieldHospital {
 		}
 
 		private void OnDestroy() {
-			if (_markedObjects != null && _markedObjects.ContainsKey(Marker)) {
-				_markedObjects.Remove(Marker);
+			List<TutorialMarker> list;
+			if (_markedObjects != null && _markedObjects.TryGetValue(Marker, out list)) {
+				list.Remove(this);
+				if (list.Count == 0) {
+					_markedObjects.Remove(Marker);
+				}
 			}
 			Events.Player.Tutorial.OnToggle -= OnTutorialToggle;
 		}
