@@ -43,7 +43,7 @@ if(slot!=null && !slot.IsOutside){
 target=actor.Holder.GetClosestDoor(Behaviour.actors[0].transform.position,false).EntryPoint;}}}
 this.pointByTarget=target;
 NavigationConfig.Current.SamplePosition(ref this.pointByTarget,Behaviour.MainCarrier.Movement.AreaMask,4f);
-if(UnityEngine.Vector3.Distance(target,this.pointByTarget)<MinNavmeshDistance){return;}
+if(UnityEngine.Vector3.Distance(target,this.pointByTarget)>MinNavmeshDistance){return;}
 Behaviour.SetActorsDestination(this.pointByTarget);}
 public override void OnDebugGUI(){base.OnDebugGUI();
 DebugDrawLine(UnityEngine.Color.green,Behaviour.MainCarrier.transform.position,this.pointByTarget);}}
@@ -56,7 +56,7 @@ private void CalculateDestination(){
 var target=Behaviour.MainCarrier.transform.position;
 var prev = target;
 NavigationConfig.Current.SamplePosition(ref target,Behaviour.MainCarrier.Movement.AreaMask,1f);
-if(UnityEngine.Vector3.Distance(target, prev)<MinNavmeshDistance){return;}
+if(UnityEngine.Vector3.Distance(target, prev)>MinNavmeshDistance){return;}
 Behaviour.SetActorsDestination(target,1);
 }
 private void CheckIfIsInRange(){
@@ -118,6 +118,7 @@ public override void Update()
 public override void RareUpdate(){
 if(!Behaviour._carryingCadaver && Behaviour.CarryTarget.Health<=0){
 Behaviour._carryingCadaver = true;
+Behaviour.TargetSlotType = SlotType.Dead;
 PlayerGameAgent agent = Base.PlayersManager.GetPlayerAgent(Behaviour.MainCarrier.Owner) as PlayerGameAgent;
 if(Behaviour.TargetSlot!=null){
 Behaviour.TargetSlot.Unreserve(Behaviour.CarryTarget);
@@ -169,6 +170,7 @@ public override void Update()
 }
 public override void RareUpdate()
 {
+if(!isComplete){SeekSlot();}
 }
 private bool IsDestinationBuilding(){
 if(Behaviour.CarryDestination==null && Behaviour.CarryDestinationVehicle==null){
@@ -251,6 +253,7 @@ else
     TargetSlotType = CarryTarget.Health<=0 || CarryTarget.HasState("cadaver") ? SlotType.Dead : SlotType.BuildingOverflow;
 }
 TargetSlot.Reserve(CarryTarget);}
+else{TargetSlotType = CarryTarget.Health<=0 || CarryTarget.HasState("cadaver") ? SlotType.Dead : SlotType.Patient;}
 if(GameSave.LoadPending)
 {
     if(CurrentPart==4)
