@@ -201,11 +201,7 @@ namespace FieldHospital
 							continue;
 					}
 
-					if(_bestSelectable == null)
-					{
-						_bestSelectable = _selectable;
-					}
-					else
+					if(_bestSelectable != null)
 					{
 						if(_bestSelectable.SelectionPriority > _selectable.SelectionPriority)
 							continue;
