@@ -168,6 +168,8 @@ namespace FieldHospital
 				return false;
 
 			ActorBuilding wounded = GetRandomBuildingWithEmptySlot(_woundedPoints);
+			if(wounded == null)
+				return false;
 			ActorBuilding medicSpawn = GetRandomBuildingWithEmptySlot(_medicPoints);
 
 			ActorHuman corpse = this.Player.Actors.CreateRandomActor("soldier_t1", true);
