@@ -86,8 +86,8 @@ namespace FieldHospital {
 				Y += y.Energy;
 			}
 
-			// If ascending, reverse sign
-			if( ( _priority & PriorityMask.PrioritiseLowest ) > 0 ) {
+			// Unless prioritising lowest, reverse sign
+			if( ( _priority & PriorityMask.PrioritiseLowest ) == 0 ) {
 				X *= -1;
 				Y *= -1;
 			}
