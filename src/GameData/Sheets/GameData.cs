@@ -112,7 +112,7 @@ namespace Base
 
             protected virtual DataRow CreateRow(string key)
             {
-                FieldInfo named = GetType().GetField(key, BindingFlags.Public | BindingFlags.Instance);
+                FieldInfo named = key != null ? GetType().GetField(key, BindingFlags.Public | BindingFlags.Instance) : null;
                 if (named != null && typeof(DataRow).IsAssignableFrom(named.FieldType))
                 {
                     return (DataRow)Activator.CreateInstance(named.FieldType);
@@ -199,8 +199,12 @@ namespace Base
                 if (!bindingsOfRow.TryGetValue(type, out List<Binding> bindings))
                 {
                     bindings = new List<Binding>();
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
                     {
+                        if (field.DeclaringType == typeof(DataRow))
+                        {
+                            continue;
+                        }
                         if (ResolveColumn(field.Name, out int column, out int item))
                         {
                             bindings.Add(new Binding { field = field, column = column, item = item });
@@ -448,7 +452,7 @@ namespace Base
 
             public IEnumerable<KeyValuePair<string, string[]>> GetCells()
             {
-                for (int c = 1; c < cells.Length; c++)
+                for (int c = 1; c < cells.Length && c < sheet.Headers.Length; c++)
                 {
                     if (!string.IsNullOrWhiteSpace(cells[c]))
                     {
