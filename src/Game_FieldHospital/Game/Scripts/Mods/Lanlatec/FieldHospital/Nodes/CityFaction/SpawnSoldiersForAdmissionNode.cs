@@ -123,7 +123,7 @@ public class SpawnSoldiersForAdmissionNode : ActionNode, ITickableNode, IOnThrea
         
         Load(out List<ActorHuman> carriers, carriersListName);
 
-        if (carriers.Contains(actorH))
+        if (carriers != null && carriers.Contains(actorH))
         {
             carriers.Remove(actorH);
         }
@@ -224,7 +224,7 @@ public class SpawnSoldiersForAdmissionNode : ActionNode, ITickableNode, IOnThrea
     {
         Load(out List<ActorHuman> carriers, carriersListName);
 
-        if (carriers == null)
+        if (carriers == null || carriers.Count == 0)
         {
             return null;
         }
