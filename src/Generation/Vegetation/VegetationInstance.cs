@@ -113,6 +113,7 @@ namespace Melravex.Vegetation
                 obstacle.center = ObstacleCenter;
                 obstacle.size = ObstacleSize;
                 obstacle.radius = ObstacleRadius;
+                obstacle.height = ObstacleHeight;
                 obstacle.carving = ObstacleCarve;
             }
             return collisionGO;

@@ -127,6 +127,7 @@ namespace UnityEngine.AI
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 1f;
         public bool carving { get; set; }
     }
 }
