@@ -347,8 +347,16 @@ namespace FieldHospital
             if (elementWithSide == null)
                 return;
 
-            GlobalMapManager.ScoutingQuest mission = GlobalMapManager.GetMissionDetails(elementWithSide.Mission);
-            GlobalMapRegionSegment targetSegment = GlobalMapManager.FindSegment(mission.region, mission.segment);
+            GlobalMapRegionSegment targetSegment;
+            if (elementWithSide.MarkerType == MarkerType.Mission)
+            {
+                GlobalMapManager.ScoutingQuest mission = GlobalMapManager.GetMissionDetails(elementWithSide.Mission);
+                targetSegment = GlobalMapManager.FindSegment(mission.region, mission.segment);
+            }
+            else
+            {
+                targetSegment = GlobalMapManager.FindSegment(elementWithSide.Mission, elementWithSide.MissionDesc);
+            }
 
             MonoSingleton<GlobalMapManager>.Instance.ShowPath(sideData.CurrentSegment, targetSegment);
         }
