@@ -26,7 +26,7 @@ namespace FieldHospital
 
         protected override void OnDispose()
         {
-            if (Human.IsJob("medic"))
+            if (Human && Human.IsJob("medic"))
             {
                 Human.SetMovementSpeed(1f);
             }

@@ -27,7 +27,7 @@ namespace FieldHospital
 
         protected override void OnDispose()
         {
-            if (Human.IsJob("medic"))
+            if (Human && Human.IsJob("medic"))
             {
                 Human.SetMovementSpeed(1);
             }
