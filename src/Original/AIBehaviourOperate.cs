@@ -536,11 +536,10 @@ namespace FieldHospital
             // Если по данной болезни доктор является специалистом
             if (IsDoctorSpecialist(HeadDoctor, Injury.StateID, out bool injuryFits))
             {
-                docStatMod2 *= injuryFits ? 
+                float otherMod = injuryFits ? 
                     GameData.Units_Specializations_Doctor[HeadDoctor.Job].rehab_time_mod_choosen_float : 
                     GameData.Units_Specializations_Doctor[HeadDoctor.Job].rehab_time_mod_choosen_float;
 
-                float otherMod = docStatMod2;
                 if (!Mathf.Approximately(otherMod, 0))
                 {
                     docStatMod2 *= otherMod;
@@ -1339,7 +1338,7 @@ namespace FieldHospital
             container["Progress"] = SerializationHelper.SerializeFloat(progress);
             container["forcedNoEvent"] = forcedNoEvent ? "1" : "0";
 
-            if (emergencyMoment > 0 || awaitingEmergencyReaction)
+            if (CurrentEmergency != null)
             {
                 container["EmergencyMoment"] = emergencyMoment.ToString();
                 container["EmergencyID"] = CurrentEmergency.ID;
