@@ -130,6 +130,11 @@ namespace FieldHospital
         {
             actor = curretActor;
 
+            for (int i = 0; i < statBlocks.Length; i++)
+            {
+                statBlocks[i].AssignActor(actor);
+            }
+
             DisposeTraits();
             PopulateTraits();
         }
