@@ -145,7 +145,7 @@ namespace FieldHospital
         {
             Load(out List<ActorMovable> units, unitsCache);
 
-            return units[0] != null && units[0].CurrentSpeed > 0;
+            return units.Count > 0 && units[0] != null && units[0].CurrentSpeed > 0;
         }
 
         public override object GetObject(string name = "")
@@ -225,6 +225,7 @@ namespace FieldHospital
 
             if (vehicle == null)
             {
+                totalUnitCount--;
                 return;
             }
 
@@ -370,8 +371,6 @@ namespace FieldHospital
 
             lowestUnitSpeed = units[0].MaxSpeed;
 
-            Save(lowestUnitSpeed, unitsSpeedCache);
-
             foreach (var unit in units)
             {
                 if(unit.MaxSpeed < lowestUnitSpeed)
@@ -379,6 +378,8 @@ namespace FieldHospital
                     lowestUnitSpeed = unit.MaxSpeed;
                 }
             }
+
+            Save(lowestUnitSpeed, unitsSpeedCache);
 
             foreach (var unit in units)
             {
