@@ -69,7 +69,7 @@ namespace FieldHospital
                 NavigationConfig.Current.SamplePosition(ref position, actor.Movement.AreaMask, 30f);
                 actor.Warp(position);
                 actor.MoveTo(position, 0f);
-                actor.LookAt(idleBuilding.rotation * (position + Vector3.forward));
+                actor.LookAt(position + idleBuilding.rotation * Vector3.forward);
                 Save(actor);
             }
             else

@@ -34,7 +34,7 @@ namespace FieldHospital
                 actor.Warp(p);
 
                 actor.MoveTo(p, 0);
-                actor.LookAt(tr.rotation * (p + Vector3.forward));
+                actor.LookAt(p + tr.rotation * Vector3.forward);
 
                 NodeThread.Current.SetObject(Name, actor);
             }
