@@ -68,6 +68,7 @@ namespace FieldHospital
             Save(taskType, "taskType");
             Save(region, "region");
             Save(segment, "segment");
+            Save(waitTime, "waitTime");
 
             if (taskType == "Mission")
             {
@@ -134,7 +135,7 @@ namespace FieldHospital
             if (taskType == "Mission")
             {
                 Load(out string missionName, "missionName");
-                if (Events.Gameplay.Scouting.OnMissionCancel.lastParam2 != actor && Events.Gameplay.Scouting.OnMissionCancel.lastParam1 != missionName)
+                if (Events.Gameplay.Scouting.OnMissionCancel.lastParam2 != actor || Events.Gameplay.Scouting.OnMissionCancel.lastParam1 != missionName)
                 {
                     return;
                 }
@@ -147,7 +148,7 @@ namespace FieldHospital
                 Load(out string region, "region");
                 Load(out string segment, "segment");
 
-                if (Events.Gameplay.Scouting.OnLootingCancelActor.lastParam3 != actor && Events.Gameplay.Scouting.OnLootingCancelActor.lastParam2 != segment && Events.Gameplay.Scouting.OnLootingCancelActor.lastParam1 != region)
+                if (Events.Gameplay.Scouting.OnLootingCancelActor.lastParam3 != actor || Events.Gameplay.Scouting.OnLootingCancelActor.lastParam2 != segment || Events.Gameplay.Scouting.OnLootingCancelActor.lastParam1 != region)
                 {
                     return;
                 }

@@ -138,7 +138,7 @@ namespace FieldHospital
 
         private void OnCancelTruck()
         {
-            if (Events.Gameplay.Scouting.OnDepotCancelTruck.lastParam1 != region && Events.Gameplay.Scouting.OnDepotCancelTruck.lastParam1 != segment)
+            if (Events.Gameplay.Scouting.OnDepotCancelTruck.lastParam1 != region || Events.Gameplay.Scouting.OnDepotCancelTruck.lastParam2 != segment)
                 return;
 
             truck = null;
@@ -149,7 +149,7 @@ namespace FieldHospital
 
         private void OnFetchTruck()
         {
-            if (Events.Gameplay.Scouting.OnDepotFetchTruck.lastParam1 != region && Events.Gameplay.Scouting.OnDepotFetchTruck.lastParam1 != segment)
+            if (Events.Gameplay.Scouting.OnDepotFetchTruck.lastParam1 != region || Events.Gameplay.Scouting.OnDepotFetchTruck.lastParam2 != segment)
             {
                 return;
             }

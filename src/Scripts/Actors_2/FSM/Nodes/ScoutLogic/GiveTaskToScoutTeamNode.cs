@@ -83,7 +83,7 @@ namespace FieldHospital
 		{
 			ActorHuman load;
 			base.Load<ActorHuman>(out load);
-			if (!(Events.Gameplay.Scouting.OnMissionCancel.lastParam2 != load && Events.Gameplay.Scouting.OnMissionCancel.lastParam1 != SerializationPath))
+			if (!(Events.Gameplay.Scouting.OnMissionCancel.lastParam2 != load || Events.Gameplay.Scouting.OnMissionCancel.lastParam1 != SerializationPath))
 			{
 				NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnMissionCancel, this);
 				NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnFinish, this);
