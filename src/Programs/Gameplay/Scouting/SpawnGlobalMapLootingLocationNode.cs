@@ -28,6 +28,7 @@ namespace FieldHospital
             if (scout)
             {
                 NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLocationReached, this, OnLocationReached);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnLootingCancelActor, this, OnActorCancel);
                 return;
             }
 
@@ -139,7 +140,7 @@ namespace FieldHospital
             TryFindRegionAfterOldSave();
             Load(out string regionCache, _regionCache);
             Load(out string segmentCache, _segmentCache);
-            if (Events.Gameplay.Scouting.OnLootingSendActor.lastParam1 != regionCache && Events.Gameplay.Scouting.OnLootingSendActor.lastParam2 != segmentCache)
+            if (Events.Gameplay.Scouting.OnLootingSendActor.lastParam1 != regionCache || Events.Gameplay.Scouting.OnLootingSendActor.lastParam2 != segmentCache)
             {
                 return;
             }
@@ -174,8 +175,8 @@ namespace FieldHospital
             Load(out string regionCache, _regionCache);
             Load(out string segmentCache, _segmentCache);
             Load(out Actor scout);
-            if (Events.Gameplay.Scouting.OnLootingCancelActor.lastParam1 != regionCache &&
-                Events.Gameplay.Scouting.OnLootingCancelActor.lastParam2 != segmentCache &&
+            if (Events.Gameplay.Scouting.OnLootingCancelActor.lastParam1 != regionCache ||
+                Events.Gameplay.Scouting.OnLootingCancelActor.lastParam2 != segmentCache ||
                 Events.Gameplay.Scouting.OnLootingCancelActor.lastParam3 != scout)
             {
                 return;
