@@ -215,7 +215,7 @@ namespace FieldHospital
                             bool isPlayerNear = closestDefender != null;
                             if (isPlayerNear)
                             {
-                                isPlayerNear = Behaviour.Soldier.LineOfSight.Range < coverPosition.FlatDistanceTo(closestDefender.transform.position);
+                                isPlayerNear = coverPosition.FlatDistanceTo(closestDefender.transform.position) <= Behaviour.Soldier.LineOfSight.Range;
                             }
 
                             _coverTimer = Behaviour.EnemyController.GetCoverWaitTime(isPlayerNear);
