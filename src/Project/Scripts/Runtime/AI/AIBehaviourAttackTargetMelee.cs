@@ -292,7 +292,7 @@ namespace FieldHospital
                 {
                     if (Behaviour.FollowTarget.IsHealthy())
                     {
-                        if (Behaviour.AttackTarget != Behaviour.FollowTargetBehaviour.AttackTarget)
+                        if (Behaviour.FollowTargetBehaviour != null && Behaviour.AttackTarget != Behaviour.FollowTargetBehaviour.AttackTarget)
                         {
                             Behaviour.AttackTarget = Behaviour.FollowTargetBehaviour.AttackTarget;
                         }
