@@ -62,6 +62,11 @@ namespace FieldHospital
             Base.Events.Generic.Overlay.OnToggle.Invoke(false, 0.5f);
 
             var player = Base.PlayersManager.GetPlayerAgent(0) as PlayerHuman;
+            if (player == null)
+            {
+                Base.Events.Generic.UI.OnToggleSimple.Invoke(true);
+                return;
+            }
             var cemetery = player.Actors.FindBuilding("cemetery");
             var cameraPoint = cemetery.GetRoom(0).GetCustomCameraPoint(0);
             if (cameraPoint)
