@@ -125,7 +125,10 @@ public class ActorSideDataWeapon : ActorSideData
     ActorWeaponInstance slotWeapon = null)
   {
     if ((UnityEngine.Object) this.Weapon != (UnityEngine.Object) null && this.Weapon.Poolable != null)
+    {
       ObjectPool.ReturnToPool((IAutoPoolable) this.Weapon);
+      this.Weapon = (ActorWeaponInstance) null;
+    }
     this.GetWeapon(slotWeapon);
     this.RefreshAnimator(holder);
   }
