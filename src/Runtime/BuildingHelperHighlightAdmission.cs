@@ -18,7 +18,7 @@ public class BuildingHelperHighlightAdmission : BuildingHelperHighlightBase
         {
           ActorBuilding actorContaining = actor.ActorContaining as ActorBuilding;
           if ((UnityEngine.Object) actorContaining == (UnityEngine.Object) null || !ActorBuilding.IsTypeCompatible(actorContaining.Type, "admission_tent"))
-            break;
+            continue;
         }
         actors.Add(actor);
       }
