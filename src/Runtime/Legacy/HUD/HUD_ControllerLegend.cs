@@ -28,7 +28,7 @@ namespace FieldHospital
         private void Update()
         {
             var useIcons = false;
-            if (Gamepad.current != null && Gamepad.current.lastUpdateTime > Keyboard.current.lastUpdateTime)
+            if (Gamepad.current != null && (Keyboard.current == null || Gamepad.current.lastUpdateTime > Keyboard.current.lastUpdateTime))
             {
                 useIcons = true;
             }
