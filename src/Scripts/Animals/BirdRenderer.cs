@@ -110,6 +110,12 @@ namespace FieldHospital.Animals
                     }
                     grp.SetBoundingSpheres(spheres);
                     grp.SetBoundingSphereCount(count);
+                    drawInstances.Clear();
+                    for (int i = 0; i < count; i++)
+                    {
+                        if (grp.IsVisible(i) && grp.GetDistance(i) <= 0) drawInstances.Add(instances[i]);
+                    }
+                    instancesDirty = true;
                     grp.onStateChanged += UpdateGroupState;
                     isDirty = false;
                 }

@@ -414,6 +414,16 @@ namespace UnityEngine
             m_ReferenceTransform = transform;
         }
 
+        public bool IsVisible(int index)
+        {
+            return (m_States[index] & 128) != 0;
+        }
+
+        public int GetDistance(int index)
+        {
+            return m_States[index] & 127;
+        }
+
         private void Update()
         {
             if (!enabled)
