@@ -140,6 +140,11 @@ namespace FieldHospital
         private bool IsActorInRehab()
         {
             ActorBuilding rehab = GetRehabBuilding();
+            if (rehab == null)
+            {
+                return false;
+            }
+
             return rehab.Holder.GetActorsReservedSlot(Actor, SlotType.Idle) || Human.ActorContaining == rehab;
         }
 
