@@ -144,7 +144,10 @@ public abstract class GameEvent : Base.ICommunicateCallback {
 
         if (timer > 0) {
             timer -= 1;
-            if (timer <= 0) OnConditionsMet();
+            if (timer <= 0) {
+                if (failConditionsMet) OnFailConditionsMet();
+                else OnConditionsMet();
+            }
         }
         return conditionsMet && timer <= 0;
     }
