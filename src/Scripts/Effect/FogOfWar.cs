@@ -131,8 +131,8 @@ public sealed class FogOfWar: CustomPostProcessVolumeComponent, IPostProcessComp
         Shader.SetGlobalFloat(Shader_CloudsBias, cloudsBias.value);
         Shader.SetGlobalFloat(Shader_CloudsPower, cloudsPower.value);
 
-        if(cloudsStartHeight != cloudsHeight.value) {
-            cloudsStartHeight = cloudsHeight.value;
+        if(cloudsStartHeight != cloudsStart.value) {
+            cloudsStartHeight = cloudsStart.value;
             cloudsPlane = new Plane(Vector3.up, cloudsStartHeight);            
         }
 
