@@ -179,8 +179,7 @@ namespace FieldHospital {
             if (target == null) {
                 foreach (var item in this.instanceRegions) {
                     if (item is HUDRadialInstance<int> context) {
-                        int.TryParse(name, NumberStyles.Any, GameData.FloatParseInfo, out int res);
-                        if (context.Context == res) {
+                        if (int.TryParse(name, NumberStyles.Any, GameData.FloatParseInfo, out int res) && context.Context == res) {
                             target = item;
                             break;
                         }
