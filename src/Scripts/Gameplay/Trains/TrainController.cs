@@ -1681,7 +1681,8 @@ namespace FieldHospital
         TrainArrivalEvent ev = item;
         if (ev.effect.cost > 0)
         {
-          playerAgent.Resources["military_drafts"] += ev.effect.cost;
+          string key = ev.effect.type == TrainArrivalEvent.Type.Personel ? "hiring_pts" : "military_drafts";
+          playerAgent.Resources[key] += ev.effect.cost;
         }
       }
     }
