@@ -544,10 +544,11 @@ namespace FieldHospital
 		public ActorHuman GetRandomActorInside(int side = -1)
 		{
 			int r = UnityEngine.Random.Range(0, actorsInside.Count);
-			for (int i = 0; i < actorsInside.Count; i++)
+			for (int k = 0; k < actorsInside.Count; k++)
 			{
+				int i = (r + k) % actorsInside.Count;
 				if (side != -1 && side != actorsInside[i].Owner) continue;
-				if (i >= r) return actorsInside[i];
+				return actorsInside[i];
 			}
 			return null;
 		}
