@@ -1088,7 +1088,7 @@ namespace FieldHospital
             var workerSideData = worker.GetSideData<ActorSideDataWorker>();
             foreach (var i in _actors)
             {
-                if (i == null) continue;
+                if (!(i is ActorHuman)) continue;
                 if (i is ActorHuman human)
                 {
                     if (human == worker) continue;
@@ -1451,11 +1451,11 @@ namespace FieldHospital
             }
             else
             {
-                for (int i = 0; i < actors.Count; i++)
+                for (int i = 0; i < _actors.Count; i++)
                 {
-                    if (filter.Contains(actors[i].FirstName) && filter.Contains(actors[i].LastName))
+                    if (_actors[i] is ActorHuman human && filter.Contains(human.FirstName) && filter.Contains(human.LastName))
                     {
-                        a = actors[i];
+                        a = human;
                     }
                 }
             }
@@ -1519,7 +1519,7 @@ namespace FieldHospital
             for (int i = 0; i < _actors.Count; ++i)
             {
                 if (!(_actors[i] is ActorHuman actor)) continue;
-                if(state == "cadaver" && actor.HasState("cadaver")) continue; //don't count dead workers
+                if(state != "cadaver" && actor.HasState("cadaver")) continue; //don't count dead workers
                 if (actor.HasState(state) && ActorMovable.IsJobCompatible(actor.Job, job)) result++;
             }
             return result;
@@ -1688,7 +1688,7 @@ namespace FieldHospital
                 if (!room) return 0;
                 return room.GetCountOfSlotTypeForJob(actor.id_no_tier, SlotType.Worker);
             }
-            else if (staffBuilding.CheckContainingSlotForJob(actor.base_id))
+            else if (!staffBuilding || staffBuilding.CheckContainingSlotForJob(actor.base_id))
             {
                 if (!staffBuilding) return 0;
                 return staffBuilding.GetCountOfSlotTypeForJob(actor.base_id, SlotType.Worker);
