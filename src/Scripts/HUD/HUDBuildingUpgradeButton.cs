@@ -167,7 +167,7 @@ namespace FieldHospital
 				{
 					animator.SetBool(Clicked, true);
 				}
-				if(room.HasParam(upgradeKey) || (_uptierUpgrade >= 0 && room.UpgradeTier == _uptierUpgrade))
+				if(room && (room.HasParam(upgradeKey) || (_uptierUpgrade >= 0 && room.UpgradeTier == _uptierUpgrade)))
 				{
 					_btn.SetActivityVisuals(true);
 				}
