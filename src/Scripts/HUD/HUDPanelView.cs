@@ -145,6 +145,7 @@ namespace FieldHospital
             
             _panels.Clear();
             _elements.Clear();
+            _currentPanel = 0;
         }
 
         /// <summary>
