@@ -79,6 +79,21 @@ namespace Melravex.Vegetation
             }
             
             OnEnable_Colliders();
+            if (RenderTypes.Count > 0)
+            {
+                foreach (var item in RenderTypes)
+                {
+                    for (int i = 0; i < item.Value.LodsCount; i++)
+                    {
+                        item.Value.LodLevels[i].Clear();
+                        item.Value.LodLevels[i].RefreshCounts();
+                    }
+                    item.Value.RemoveCrossfades.Clear();
+                    item.Value.BakeInstances();
+                    if (CurrentCamera != null) item.Value.AssignCamera(CurrentCamera);
+                }
+                StartThread();
+            }
             RTSCamera.RegisterMainCameraAssigned(AssignCamera);
         }
 
@@ -221,7 +236,7 @@ namespace Melravex.Vegetation
         {
             if (collider is BoxCollider)
             {
-                Vector3 forwardOffset = (collider as BoxCollider).size;
+                Vector3 forwardOffset = (collider as BoxCollider).size * 0.5f;
                 Vector3 center = collider.transform.position;
 
                 List<Vector3> vectorList = new List<Vector3>();
@@ -772,7 +787,7 @@ namespace Melravex.Vegetation
                     }
 
                     int i = 0;
-                    for (; e.MoveNext() && i < MaxMemoryAllocation; i++)
+                    for (; i < MaxMemoryAllocation && e.MoveNext(); i++)
                     {
                         RenderPatches[x].InstancesArray[i] = e.Current;
                         RenderPatches[x].SpheresArray[i] = RenderPatches[x].InstancesArray[i].Sphere;
@@ -952,7 +967,8 @@ namespace Melravex.Vegetation
 
                 int StoredCount;
 
-                float[] StoredCrossfades = new float[MaxInstancesAllocation];
+                float[] StoredCrossfades = new float[MaxDrawcallSets * MaxInstancesAllocation];
+                float[] CrossfadeSetBuffer = new float[MaxInstancesAllocation];
 
                 Vector4[] StoredOcclusionProbes = new Vector4[MaxInstancesAllocation];
                 MaterialPropertyBlock[] MPB;
@@ -1067,20 +1083,21 @@ namespace Melravex.Vegetation
 
                             if (HasCrossfade)
                             {
-                                MPB[matrixSet].SetFloatArray(_InstancedLodCrossfade, StoredCrossfades);
+                                Array.Copy(StoredCrossfades, matrixSet * MaxInstancesAllocation, CrossfadeSetBuffer, 0, MaxInstancesAllocation);
+                                MPB[matrixSet].SetFloatArray(_InstancedLodCrossfade, CrossfadeSetBuffer);
                             }
                             if (HasLightProbes)
                             {
                                 MPB[matrixSet].CopySHCoefficientArraysFrom(StoredLightProbes[matrixSet], 0, 0, MaxInstancesAllocation);
                             }
                         }
-                        NeedRefreshMPB = false;
 
                         for (m = 0; m < Materials.Length; m++)
                         {
                             Graphics.DrawMeshInstanced(Mesh, m, Materials[m], StoredMatrixes[matrixSet], Val, MPB[matrixSet], ShadowCasting, true, Layer, null, LightProbesUsage, LightProbesUsage == LightProbeUsage.UseProxyVolume ? Instance.volume : null);
                         }
                     }
+                    NeedRefreshMPB = false;
                     sem.Release();
 
                 }
@@ -1091,7 +1108,7 @@ namespace Melravex.Vegetation
 
         private static Matrix4x4[] _matrices = new Matrix4x4[MaxDrawcallSets * MaxInstancesAllocation];
         private static SphericalHarmonicsL2[] _LightProbes = new SphericalHarmonicsL2[MaxDrawcallSets * MaxInstancesAllocation];
-        private static float[] _crossfades = new float[MaxInstancesAllocation];
+        private static float[] _crossfades = new float[MaxDrawcallSets * MaxInstancesAllocation];
         private static Vector3[] TempPositions = new Vector3[1];
         private static SphericalHarmonicsL2[] TempLightProbes = new SphericalHarmonicsL2[1];
         public LightProbeProxyVolume volume;
@@ -1241,17 +1258,18 @@ namespace Melravex.Vegetation
                         try
                         {
                             EvaluateCrossfade(t1_DeltaTime);
+                            bool hide = hideObjects;
 
                             foreach (var item in RenderTypes)
                             {
-                                if (hideObjects)
+                                if (hide)
                                 {
                                     item.Value.ExecuteHiding(objectsToHide);
                                 }
                                 item.Value.Refresh();
                             }
 
-                            if (hideObjects)
+                            if (hide)
                             {
                                 objectsToHide.Clear();
                                 hideObjects = false;
