@@ -57,7 +57,7 @@ namespace FieldHospital
             if (!string.IsNullOrEmpty(building))
             {
                 ActorBuilding actuallyAssigned = ((PlayerHuman)Base.PlayersManager.GetPlayerAgent(0)).Actors.FindBuilding(building, "", 0);
-                if (ActorMovable.IsJobCompatible(actor.Job, "engineer"))
+                if (ActorMovable.IsJobCompatible(string.IsNullOrEmpty(job) ? actor.Job : job, "engineer"))
                 {
                     AIBehaviourProductionBuilding production = actuallyAssigned.CurrentBehaviour as AIBehaviourProductionBuilding;
                     if (production != null)
@@ -183,14 +183,19 @@ namespace FieldHospital
 
             var shiftType = BuildingShiftType.Shift24H;
             Load(out ActorHuman actor);
+            string job = GetJobName();
+            if (string.IsNullOrEmpty(job))
+            {
+                job = actor.Job;
+            }
             var currentBuildingBehaviour = building.GetCurrentBehaviour<AIBehaviourWorkerBuildingBase>(false);
             if (currentBuildingBehaviour != null)
             {
-                if (ActorMovable.IsJobCompatible(actor.Job, "medic"))
+                if (ActorMovable.IsJobCompatible(job, "medic"))
                 {
                     shiftType = currentBuildingBehaviour.CurrentBuildingMedicsShiftType;
                 }
-                else if (ActorMovable.IsJobCompatible(actor.Job, "nurse"))
+                else if (ActorMovable.IsJobCompatible(job, "nurse"))
                 {
                     shiftType = currentBuildingBehaviour.CurrentBuildingNursesShiftType;
                 }
