@@ -22,6 +22,9 @@ namespace FieldHospital
             var actor = GetLinkedObject("actor") as ActorHuman;
             float value;
 
+            if (actor == null)
+                return 0f;
+
             if (stat == ActorStatType.Energy)
                 value = actor.EnergyPercentage;
             else
