@@ -151,6 +151,7 @@ namespace FieldHospital
 
             NodeThread.Current.SubscribeToEvent(EvOnUpgradeFinished, this, RefreshSpreadRate);
             NodeThread.Current.SubscribeToEvent(EvOnRationsChanged, this, RefreshSpreadRate);
+            NodeThread.Current.SubscribeToEvent(EvOnPlagueEnded, this, OnPlagueEnded);
         }
 
         #endregion Methods
