@@ -100,9 +100,12 @@ namespace FieldHospital
 
         IEnumerator UpdateEffect()
         {
+            float lastTime = Time.unscaledTime;
             while (effect != Effects.None)
             {
-                effectTime += Time.unscaledDeltaTime;
+                float now = Time.unscaledTime;
+                effectTime += now - lastTime;
+                lastTime = now;
                 if (effectDuration > 0 && effectTime >= effectDuration)
                 {
                     effect = Effects.None;
