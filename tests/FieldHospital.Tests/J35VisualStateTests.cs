@@ -67,16 +67,19 @@ namespace FieldHospital.Tests
             PlayerLoop.Frame();
             MaterialPropertyBlock block = new MaterialPropertyBlock();
             body.GetPropertyBlock(block);
+            Assert.InRange(block.GetVector(Shader.PropertyToID("_DirtOpacity")).x, 0.001f, 0.5f);
+            PlayerLoop.RunSeconds(2.5f);
+            body.GetPropertyBlock(block);
             Assert.Equal(new Vector4(1f, 0f, 0f, 0f), block.GetVector(Shader.PropertyToID("_DirtOpacity")));
 
             dirt.ShowMud(true);
             dirt.ShowBlood(false);
-            PlayerLoop.Frame();
+            PlayerLoop.RunSeconds(2.5f);
             body.GetPropertyBlock(block);
             Assert.Equal(new Vector4(0f, 1f, 0f, 0f), block.GetVector(Shader.PropertyToID("_DirtOpacity")));
 
             dirt.ShowMud(false);
-            PlayerLoop.Frame();
+            PlayerLoop.RunSeconds(2.5f);
             Assert.False(body.HasPropertyBlock());
         }
 

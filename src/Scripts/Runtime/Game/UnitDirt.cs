@@ -110,7 +110,7 @@ namespace FieldHospital
         private void UpdateTask()
         {
             bool Repeat = true;
-            while (Repeat)
+            if (Repeat)
             {
                 Repeat = false;
                 Repeat |= SmoothToValue(ref _opacityBlood, _targetOpacityBlood, BlendSpeed_Blood);
@@ -118,6 +118,7 @@ namespace FieldHospital
                 Repeat |= SmoothToValue(ref _opacityRimlight, _targetOpacityRimlight, BlendSpeed_Rimlight);
 
                 ApplyPropertyBlock();
+                _updateTaskPending |= Repeat;
             }
         }
 
