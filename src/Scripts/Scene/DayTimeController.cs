@@ -85,7 +85,7 @@ namespace FieldHospital
         private Quaternion moonLocalAngle;
 
         public static float Time_0_24 => Instance == null ? 12 : Instance.hour + Instance.minutes / 60;
-        public static float Time_0_1 => Instance == null ? 0.5f : (Instance.hour / 24f) + (Instance.minutes / 60f);
+        public static float Time_0_1 => Instance == null ? 0.5f : (Instance.hour / 24f) + (Instance.minutes / 1440f);
 
         public static int Hour => Instance == null ? 12 : Instance.hour;
         public static int Minutes => Instance == null ? 0 : (int)Instance.minutes;
@@ -502,7 +502,7 @@ namespace FieldHospital
 
                 sceneLight.color = color.Evaluate(lerp);
                 sceneLight.colorTemperature = sunTemperature.Evaluate(lerp);
-                sceneLight.intensity = (1 + sunIntensity.Evaluate(lerp)) * sunBaseIntensity;
+                sceneLight.intensity = (1 + intensity.Evaluate(lerp)) * sunBaseIntensity;
 
                 Shader.SetGlobalFloat(SHADER_NearGroundFogStrength, nearGroundFog.Evaluate(Time_0_24));
 
@@ -967,7 +967,7 @@ namespace FieldHospital
             }
 
             self.rainOccluderCamera.enabled = true;
-            Graphics.DrawMeshInstanced(self.rainOccluderMesh, 0, self.rainOccluderMaterial, occluderMatrixes, count, null, ShadowCastingMode.Off, false, 15, self.rainOccluderCamera);
+            Graphics.DrawMeshInstanced(self.rainOccluderMesh, 0, self.rainOccluderMaterial, occluderMatrixes, index, null, ShadowCastingMode.Off, false, 15, self.rainOccluderCamera);
             self.rainOccluderCamera.Render();
             self.rainOccluderCamera.enabled = false;
 

@@ -82,7 +82,7 @@ namespace Melravex.Graphic
 			mpb.SetVectorArray(SHADER_SourcePositions, sourcePosition);
 			mpb.SetVectorArray(SHADER_TargetPositions, targetPosition);
 
-	        Graphics.DrawMeshInstanced(mesh, 0, material, matrixes, count, mpb);
+	        Graphics.DrawMeshInstanced(mesh, 0, material, matrixes, c, mpb);
 		}
 	}
 }
