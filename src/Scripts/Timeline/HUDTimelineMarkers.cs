@@ -259,7 +259,7 @@ namespace FieldHospital
 
         private float GetTimeFromActorState()
         {
-            ActorStateEffect state = ObservedActor.GetState(observedState);
+            ActorStateEffect state = ObservedActor != null ? ObservedActor.GetState(observedState) : null;
 
             if (ObservedActor is ActorHuman actor)
             {
