@@ -17,7 +17,7 @@ namespace FieldHospital
                 return false;
             }
 
-            return actorHuman.CheckContainTrait(otherActorTrait) && otherHuman.CheckContainTrait(actorTrait) &&
+            return actorHuman.CheckContainTrait(actorTrait) && otherHuman.CheckContainTrait(otherActorTrait) &&
                    actorHuman.HasTraitConflict(otherHuman);
         }
     }
