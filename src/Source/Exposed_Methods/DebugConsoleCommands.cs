@@ -1047,7 +1047,7 @@ namespace FieldHospital
 			sSeason = sSeason.ToLower();
 			switch (sSeason)
 			{
-				case "summer": DayTimeController.ChangeTimeOfYear(DayTimeController.TimeOfYear.Spring); break;
+				case "summer": DayTimeController.ChangeTimeOfYear(DayTimeController.TimeOfYear.Summer); break;
 				case "winter": DayTimeController.ChangeTimeOfYear(DayTimeController.TimeOfYear.Winter); break;
 				case "autumn":
 				case "fall": DayTimeController.ChangeTimeOfYear(DayTimeController.TimeOfYear.Autumn); break;
