@@ -93,6 +93,7 @@ namespace FieldHospital
                 if(humanTarget.ActorContaining != null && humanTarget.ActorContaining is ActorBuilding)
                 {
                     positionObject = humanTarget.ActorContaining;
+                    this.positionObject = positionObject;
                 }
 
                 Events.ActorsHolder.OnEnter += OnActorEnter;
