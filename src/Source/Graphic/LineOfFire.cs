@@ -10,7 +10,7 @@ namespace Melravex.Graphic
 
         private void OnDestroy()
         {
-            if (_currentTarget)
+            if (!ReferenceEquals(_currentTarget, null))
             {
                 LineOfFireRenderer.UnregisterLOF(this);
             }
@@ -19,7 +19,7 @@ namespace Melravex.Graphic
 
         public void SetTarget(Transform newTarget)
         {
-            if (newTarget == _currentTarget) 
+            if (ReferenceEquals(newTarget, _currentTarget)) 
             {
                 return;
             }
