@@ -234,7 +234,7 @@ namespace FieldHospital
             {
                 if (result <= 0)
                 {
-                    result = int.MaxValue;
+                    return int.MaxValue;
                 }
 
                 var mod = Warehouse ? Warehouse.GetParamModOfRoom(resource) : 0;
