@@ -50,9 +50,10 @@ namespace FieldHospital {
             _lastTarget = data.TargetSegment;
             _lastSource = data.CurrentSegment;
 
-            if (_lastTarget == _lastSource) { return; }
+            if (_lastTarget == null || _lastTarget == _lastSource) { return; }
 
             var chain = GlobalMapManager.FindPathBetweenSegments(_lastSource != null ? _lastSource : rootSegment, _lastTarget);
+            if (chain == null) { return; }
             for (int i = chain.Count - 1; i >= 0; i--) {
                 var segment = chain[i];
                 _route.Add(segment.transform.position - rootSegment.transform.position);
@@ -212,6 +213,7 @@ namespace FieldHospital {
         private void UpdatePosition(Vector3 offset, Vector3 target = default) {
             var rootPos = GlobalMapManager.RootSegment.transform.position;
             var pos = rootPos + offset;
+            bool hasTarget = target.sqrMagnitude > 0.01f;
             target += rootPos;
 
             foreach (var point in raycastPoints) {
@@ -221,7 +223,7 @@ namespace FieldHospital {
             }
 
             transform.position = pos;
-            if (target.sqrMagnitude > 0.01f) {
+            if (hasTarget) {
                 target.y = pos.y;
 
                 transform.LookAt(target);
