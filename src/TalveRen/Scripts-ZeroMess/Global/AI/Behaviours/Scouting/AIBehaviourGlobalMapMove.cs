@@ -197,12 +197,12 @@ namespace FieldHospital
 				{
 					var tent = (Base.PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Actors
 					                                                    .FindBuilding("scout_tent");
+					Events.ActorsHolder.OnEnter.Subscribe(EnteredHolder);
 					for (int i = 0; i < Behaviour.actors.Count; i++)
 					{
 						var human = Behaviour.actors[i] as ActorHuman;
 						// Return to base
 						Behaviour.OrderActor(BehaviourType.LeaveEnterHolder, human, null, tent);
-						Events.ActorsHolder.OnEnter.Subscribe(EnteredHolder);
 						if (DebugConsole.GetCheat("iamspeed") > 0)
 						{
 							HolderDoor door = tent.Holder.GetClosestDoor(human.transform.position);
@@ -257,7 +257,7 @@ namespace FieldHospital
 			public override void	Dispose()
 			{
 				base.Dispose();
-				
+				Events.ActorsHolder.OnEnter.Unsubscribe(EnteredHolder);
 			}
 			
 			public override bool	IsFinished()
