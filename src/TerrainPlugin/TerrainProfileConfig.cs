@@ -153,6 +153,7 @@ namespace Melravex.RtsTerrain
                 if (!rTex.IsCreated()) rTex.Create();
             }
 
+            TerrainProfileConfig.rTex = rTex;
             Graphics.Blit(null, rTex, dataMaterial, pass);
         }
     }
