@@ -253,7 +253,7 @@ namespace FieldHospital
 
             var maxStrength = GetStrength() * 0.9f + (Actor.Holder.ActorsInsideCount * 0.1f);
 
-            var safetyLevel = allied / maxStrength;
+            var safetyLevel = maxStrength != 0.0f ? allied / maxStrength : 0.0f;
 
             return safetyLevel * myStrength;
         }
