@@ -142,7 +142,6 @@ namespace FieldHospital
 
             int countFull = AdmissionTent.Holder.CountActorsInside("", SlotType.Patient);
             int countOverflow = AdmissionTent.Holder.CountActorsInside("", SlotType.HolderCapacityOverflow);
-            countFull += countOverflow;
 
             if (countOverflow > 0)
             {
