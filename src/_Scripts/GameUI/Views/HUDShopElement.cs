@@ -268,7 +268,8 @@ namespace FieldHospital
 
                     while (neighbourBeyond.ElementIsBlocked && 
                         neighbourBeyond.Selectable.navigation.selectOnUp != null && 
-                        neighbourBeyond.Selectable.navigation.selectOnUp != neighbourBeyond.Selectable)
+                        neighbourBeyond.Selectable.navigation.selectOnUp != neighbourBeyond.Selectable &&
+                        neighbourBeyond.neighbourUp != null)
                     {
                         neighbourBeyond = neighbourBeyond.neighbourUp;
                     }
@@ -284,7 +285,8 @@ namespace FieldHospital
 
                     while (neighbourBeyond.ElementIsBlocked && 
                         neighbourBeyond.Selectable.navigation.selectOnDown != null && 
-                        neighbourBeyond.Selectable.navigation.selectOnDown != neighbourBeyond.Selectable)
+                        neighbourBeyond.Selectable.navigation.selectOnDown != neighbourBeyond.Selectable &&
+                        neighbourBeyond.neighbourDown != null)
                     {
                         neighbourBeyond = neighbourBeyond.neighbourDown;
                     }
