@@ -63,7 +63,7 @@ namespace FieldHospital
 			else
 			{
 				TargetSlotType = deadattarget ? SlotType.Dead 
-						: CarryDestination.IsType(GameAssetData.DataBuildingType.staff_lodging) ? SlotType.Worker : SlotType.Patient;
+						: CarryDestination != null && CarryDestination.IsType(GameAssetData.DataBuildingType.staff_lodging) ? SlotType.Worker : SlotType.Patient;
 			}
 
 			if (GameSave.LoadPending)
@@ -386,10 +386,17 @@ namespace FieldHospital
 					Behaviour.sideTargets.Clear();
 					targetDoor = null;
 					ActorBuilding cemeteryBuilding = agent.Actors.FindBuilding(GameAssetData.DataBuildingType.cemetery);
-					HolderSlot deadslot = cemeteryBuilding.Holder.FindEmptySlot(Behaviour.CarryTarget, SlotType.Dead);
-					deadslot.Reserve(Behaviour.CarryTarget);
-					Behaviour.sideTargets.Add(cemeteryBuilding);
-					Behaviour.parameters.Add(deadslot);
+					HolderSlot deadslot = cemeteryBuilding != null ? cemeteryBuilding.Holder.FindEmptySlot(Behaviour.CarryTarget, SlotType.Dead) : null;
+					if (deadslot != null)
+					{
+						deadslot.Reserve(Behaviour.CarryTarget);
+						Behaviour.sideTargets.Add(cemeteryBuilding);
+						Behaviour.parameters.Add(deadslot);
+					}
+					else if (Behaviour.structParams.Count == 0)
+					{
+						Behaviour.structParams.Add(Behaviour.MainCarrier.transform.position);
+					}
 					Behaviour.TargetSlotType = SlotType.Dead;
 					CalculateTarget();
 					Behaviour.CarryTarget.SpawnCommunicateAboutActor(CommunicateType.PatientDiedCarried);

@@ -126,10 +126,13 @@ Behaviour.parameters.Clear();}
 Behaviour.sideTargets.Clear();
 targetDoor = null;
 ActorBuilding cemetery= agent.Actors.FindBuilding("cemetery");
-HolderSlot slot = cemetery.Holder.FindEmptySlot(Behaviour.CarryTarget,SlotType.Dead);
+HolderSlot slot = cemetery!=null ? cemetery.Holder.FindEmptySlot(Behaviour.CarryTarget,SlotType.Dead) : null;
+if(slot!=null){
 slot.Reserve(Behaviour.CarryTarget);
 Behaviour.sideTargets.Add(cemetery);
 Behaviour.parameters.Add(slot);
+}else if(Behaviour.structParams.Count==0){
+Behaviour.structParams.Add(Behaviour.MainCarrier.transform.position);}
 CalculateTarget();}}
 private void CalculateTarget(){
 if(Behaviour.CarryDestination==null){
