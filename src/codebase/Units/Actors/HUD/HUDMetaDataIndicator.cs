@@ -55,6 +55,7 @@ namespace FieldHospital
 
             float lerpValue = (float)(player.Metadata[metaParam] - minValue) / (maxValue - minValue);
             if (indicator.gameObject.activeInHierarchy) {
+                StopAllCoroutines();
                 StartCoroutine(ApplyValue(lerpValue));
             }
         }
