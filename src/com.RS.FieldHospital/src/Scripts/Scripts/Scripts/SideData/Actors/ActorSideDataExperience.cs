@@ -185,7 +185,8 @@ namespace FieldHospital
 		{
 			if( IgnoreLevelUp )
 			{
-				_level++;
+				while( LevelUpReady )
+					_level++;
 				return;
 			}
 
