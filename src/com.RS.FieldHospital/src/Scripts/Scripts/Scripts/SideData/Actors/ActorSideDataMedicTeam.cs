@@ -78,7 +78,7 @@ namespace FieldHospital
 		{
 			base.LevelUp( traitToRemove, traitToAdd );
 
-			if( !Actor.GetParamFlag("MainMedic") )
+			if( !Actor.GetParamFlag("MainMedic") || Partner == null )
 				return;
 
 			Partner.RemoveTrait( traitToRemove );
