@@ -143,7 +143,7 @@ namespace FieldHospital
 			}
 
 			bool canOperate = governingHelper.CanOperate(actor);
-			stampOperate.interactable = canOperate;
+			stampOperate.interactable = stampOperate.interactable && canOperate;
 
 			PlayerHuman player = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
 
