@@ -38,6 +38,10 @@ namespace FieldHospital
         }
         private void OnEnable()
         {
+            if (jobPicker == null)
+            {
+                jobPicker = GetComponent<HUDDoublePicker>();
+            }
             jobPicker.OnValueChanged += PickedValueChanged;
             Base.Events.Generic.OnLanguageChanged += RefreshBuilders;
             if (buildingView == null)
@@ -103,6 +107,10 @@ namespace FieldHospital
                     return;
                 }
                 int difference = previousPickedNumber - jobPicker.GetPickedIndex();
+                if (actorsWithThatJob.Count < difference)
+                {
+                    difference = actorsWithThatJob.Count;
+                }
                 for (int i = 0; i < difference; i++)
                 {
                     DismissUnitFromBuilding(actorsWithThatJob[i]);
