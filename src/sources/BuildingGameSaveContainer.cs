@@ -175,6 +175,10 @@ namespace FieldHospital
 					buildings[i].AssignBehaviour( this.MyWorker.FindBehaviourByID(buildingsData[i].bSt[j]) );
 				}
 				PlayerGameAgent pl = PlayersManager.GetPlayerAgent(buildingsData[i].o) as PlayerGameAgent;
+				if (pl == null)
+				{
+					pl = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
+				}
 				foreach ( BuildingData.StateData sd in buildingsData[i].stt )
 				{
 					buildings[i].AddState( sd.id, sd.tim, -1, null, pl.Actors.FindActorByIndex(sd.oId, false), SpecificPairUtility.ToDictionary(sd.cDt) );
