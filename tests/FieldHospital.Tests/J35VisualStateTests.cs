@@ -62,6 +62,7 @@ namespace FieldHospital.Tests
             MeshRenderer body = unit.AddComponent<MeshRenderer>();
             UnitDirt dirt = unit.AddComponent<UnitDirt>();
             dirt.renderers = new Renderer[] { body };
+            Time.timeScale = 1f;
 
             dirt.ShowBlood(true);
             PlayerLoop.Frame();
