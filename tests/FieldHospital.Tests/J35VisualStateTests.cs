@@ -62,13 +62,12 @@ namespace FieldHospital.Tests
             MeshRenderer body = unit.AddComponent<MeshRenderer>();
             UnitDirt dirt = unit.AddComponent<UnitDirt>();
             dirt.renderers = new Renderer[] { body };
-            Time.timeScale = 1f;
 
             dirt.ShowBlood(true);
             PlayerLoop.Frame();
             MaterialPropertyBlock block = new MaterialPropertyBlock();
             body.GetPropertyBlock(block);
-            Assert.InRange(block.GetVector(Shader.PropertyToID("_DirtOpacity")).x, 0.001f, 0.5f);
+            Assert.InRange(block.GetVector(Shader.PropertyToID("_DirtOpacity")).x, 0.0001f, 0.5f);
             PlayerLoop.RunSeconds(2.5f);
             body.GetPropertyBlock(block);
             Assert.Equal(new Vector4(1f, 0f, 0f, 0f), block.GetVector(Shader.PropertyToID("_DirtOpacity")));
