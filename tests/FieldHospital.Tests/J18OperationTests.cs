@@ -84,6 +84,20 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
+        public void A_specialist_doctor_shortens_the_rehab_by_his_specialty_modifier_once()
+        {
+            ActorHuman doctor = J17HospitalLevel.Staff("doctor_spec_physical");
+            ActorHuman patient = Patient("physical_1", "operation_force_success");
+            J17HospitalLevel.Operate(_hospital, doctor, patient);
+            J17HospitalLevel.RunUntil(() => patient.HasState("rehab"), 400f);
+            int rehab = patient.GetState("rehab").State.InitialTime;
+            float mod = GameData.Units_Specializations_Doctor[doctor.Job].rehab_time_mod_choosen_float;
+            _out.WriteLine($"{doctor.Job}: rehab {rehab} minutes, modifier {mod}");
+            // physical_1's rehab time in minutes, times the physical specialist's rehab_time_mod_choosen (0.8)
+            Assert.Equal((int)(GameData.Injuries["physical_1"].rehab_time_float * 60f * mod), rehab);
+        }
+
+        [Fact]
         public void An_amputation_stamped_as_operation_amputation_reaches_the_operation()
         {
             ActorHuman doctor = J17HospitalLevel.Staff("doctor");
@@ -143,6 +157,11 @@ namespace FieldHospital.Tests
             _out.WriteLine($"time {time} -> {operation.OperationTime}, medicine {medicine} -> {_player.Resources["physical_medicine"]}");
             Assert.Equal(time + (int)(time * 0.01f * 20), operation.OperationTime);
             Assert.True(_player.Resources["physical_medicine"] < medicine);
+            // the resolved emergency and its choice go into the save, so a loaded operation keeps their effects
+            Dictionary<string, string> saved = new Dictionary<string, string>();
+            operation.GetDataOnGameSave(saved);
+            Assert.Equal("em_bleeding", saved.GetValueOrDefault("EmergencyID"));
+            Assert.Equal("0", saved.GetValueOrDefault("EmergencyChoice"));
             J17HospitalLevel.RunUntil(() => patient.HasState("rehab"), 400f);
             Assert.True(patient.HasState("rehab"));
         }
