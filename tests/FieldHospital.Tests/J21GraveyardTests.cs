@@ -106,6 +106,19 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
+        public void A_soldier_dying_in_the_trench_is_not_counted_among_the_deaths_but_one_dying_in_the_ward_is()
+        {
+            ActorHuman inTrench = _level.Actor("soldier");
+            _level.Building("ccs_trench_1").Holder.ActorEnter(inTrench, SlotType.Patient);
+            inTrench.KillActor(false);
+            Assert.Equal(0, TempData.GetNumber("sum_deaths"));
+            ActorHuman inWard = _level.Actor("soldier");
+            _ward.Holder.ActorEnter(inWard, SlotType.Patient);
+            inWard.KillActor(false);
+            Assert.Equal(1, TempData.GetNumber("sum_deaths"));
+        }
+
+        [Fact]
         public void The_memorial_stone_node_unlocks_the_memorial_in_the_player_metadata()
         {
             ToggleMemorialStoneNode node = J21to25Level.Node<ToggleMemorialStoneNode>(("toggle", true));
