@@ -216,6 +216,20 @@ namespace FieldHospital.Tests
             Assert.True(patient.HasState("rehab"));
         }
 
+        // In a world without a rehab tent (J09's) a soldier in rehab waits, his state's rare updates not throwing.
+        [Fact]
+        public void Without_a_rehab_tent_a_soldier_in_rehab_waits_without_errors()
+        {
+            ActorHuman soldier = J09World.Start().Actors.CreateRandomActor("soldier");
+            soldier.AddState("rehab", 30);
+            using (J11Log log = new J11Log())
+            {
+                PlayerLoop.RunSeconds(5f);
+                Assert.DoesNotContain("Exception", log.Text);
+            }
+            Assert.True(soldier.HasState("rehab"));
+        }
+
         [Fact]
         public void Emergency_measures_send_the_nearly_rehabilitated_soldiers_back_to_duty()
         {
