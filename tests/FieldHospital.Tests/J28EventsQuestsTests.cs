@@ -198,6 +198,21 @@ namespace FieldHospital.Tests
             Assert.Equal("won", TempData.GetString("LevelToLoad"));
         }
 
+        [Fact]
+        public void Level_event_on_more_than_one_nurse_waits_until_the_second_nurse_comes()
+        {
+            using J12Level level = new J12Level();
+            string graph = @"{ ""nodes"": [ { ""type"": ""SetScenarioToLoadNode"", ""name"": ""fired"", ""values"": [ { ""key"": ""scenario"", ""value"": ""fired"" } ] } ], ""links"": [], ""start"": [ ""fired"" ] }";
+            Scene.Event("J28_Nurses", "J28Level", Scene.Graph("J28_Nurses", graph), Scene.Trigger(GameEvent.TriggerType.HaveXUnitsOfType, ("compare", 2, null), ("countUnits", 1, null), ("job", 0, "nurse")));
+            Scene.Level("J28Level", Scene.Graph("J28Level", @"{ ""nodes"": [] }"));
+
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            level.Human.Actors.CreateRandomActor("nurse");
+            Assert.Null(TempData.GetString("LevelToLoad"));
+            level.Human.Actors.CreateRandomActor("nurse");
+            Assert.Equal("fired", TempData.GetString("LevelToLoad"));
+        }
+
         // Chapter_1's shipped triage event, on the host's level: its trigger is the first two wounded brought into the admission tent.
         // A save taken while its quest runs continues with the quest in the HUD's quest list.
         [Fact]
@@ -236,6 +251,24 @@ namespace FieldHospital.Tests
             Assert.Equal(new[] { "Q_Supplies" }, failed);
             Assert.Equal("lost", TempData.GetString("LevelToLoad"));
             Scene.Minutes(8, 2, 5);
+            Assert.Equal("lost", TempData.GetString("LevelToLoad"));
+        }
+
+        [Fact]
+        public void A_raid_failing_a_quest_with_a_trigger_delay_loses_it_when_the_delay_is_up()
+        {
+            string graph = QuestGraph.Replace(@"{ ""type"": ""QuestNode"", ""name"": ""Q_Supplies"" }", @"{ ""type"": ""QuestNode"", ""name"": ""Q_Supplies"", ""values"": [ { ""key"": ""triggerDelay"", ""value"": ""2"" } ] }");
+            Scene.Event("J28_Supplies", "J28Level", Scene.Graph("J28_Supplies", graph), Scene.Trigger(GameEvent.TriggerType.OnTime, ("hour", 8, null), ("minute", 0, null)));
+            Scene.Event("J28_Raid", "J28Level", Scene.Graph("J28_Raid", @"{ ""nodes"": [] }"), Scene.Trigger(GameEvent.TriggerType.OnTime, ("hour", 8, null), ("minute", 1, null)));
+            Scene.Level("J28Level", Scene.Graph("J28Level", @"{ ""nodes"": [] }"));
+            List<string> failed = Scene.Quests(Events.Gameplay.Quest.OnFail);
+            List<string> succeeded = Scene.Quests(Events.Gameplay.Quest.OnSuccess);
+
+            Scene.Minutes(8, 0, 2);
+            Assert.Empty(failed);
+            Scene.Minutes(8, 2, 3);
+            Assert.Equal(new[] { "Q_Supplies" }, failed);
+            Assert.Empty(succeeded);
             Assert.Equal("lost", TempData.GetString("LevelToLoad"));
         }
 
