@@ -287,6 +287,19 @@ namespace FieldHospital.Tests
             Assert.True(level.Human.Resources["physical_medicine"] >= 2);
         }
 
+        [Fact]
+        public void A_nurse_the_script_sets_to_produce_medicine_becomes_a_pharmacy_worker_on_that_product()
+        {
+            using J21to25Level level = new J21to25Level();
+            new GameObject("Staff_Start").AddComponent<EventPosition>().transform.position = new Vector3(15f, 0f, 0f);
+
+            NodeThread.GetThread().FireThread(Scene.Graph("Assign", SpawnAndAssign.Replace("tendWounded/ADS", "produce/RedMed")).GetNode());
+            ActorHuman nurse = Array.Find(UnityEngine.Object.FindObjectsOfType<ActorHuman>(), a => a.LastName == "Seacole");
+            AIBehaviourProductionBuilding pharmacy = (AIBehaviourProductionBuilding)level.Human.Actors.FindBuilding("pharmacy").CurrentBehaviour;
+            Assert.True(nurse.IsJob("engineer"));
+            Assert.Equal("physical_medicine", pharmacy.GetResourceBeingCreated(nurse));
+        }
+
         // The script sends its spawned nurse to a spot of the level for a while, then lets her go back to work.
         private const string SpawnAndSend = @"{
   ""nodes"": [
