@@ -92,6 +92,8 @@ namespace FieldHospital.Tests
             // 1.5 food and 0.5 alcohol a head: the first two eat well, then the alcohol runs out.
             Assert.Equal("normal_rations", TempData.GetString("rationType"));
             Assert.True(_level.Human.Resources["alcohol"] < 0.01);
+            // The rest eat normal rations; nobody goes hungry.
+            Assert.DoesNotContain(_staff, actor => actor.HasState("hunger"));
         }
     }
 }
