@@ -20,9 +20,13 @@ namespace FieldHospital.Tests
         [Fact]
         public void Disabled_soldiers_raise_the_refugee_camp_and_are_sent_to_it()
         {
-            level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
+            ActorBuilding lodging = level.Building("staff_lodging", 3, new Vector3(-20f, 0f, 20f), BehaviourType.RestingPlaceLoop, 4);
             ActorBuilding camp = level.Building("refugee_camp_A", 6, new Vector3(20f, 0f, 20f), BehaviourType.Null, 4, requiresConstruction: true);
             level.Human.Civilians.InitializeSleepingData(2200, 600);
+            // The village panics while a civilian shelters in the lodging, no village spot: the player's tick goes on.
+            ActorHuman sheltering = level.Human.Actors.CreateRandomActor("civilian_male_t1");
+            Assert.True(lodging.Holder.ActorEnter(sheltering, SlotType.Worker));
+            level.Human.Civilians.ChangeCivilianStatus(CivilianActorsManager.State.Panic);
             Assert.False(camp.IsBuilt);
             var disabled = new List<ActorHuman>();
             for (int i = 0; i < 2; i++)
@@ -97,6 +101,22 @@ namespace FieldHospital.Tests
             output.WriteLine($"{walker.name} in {walker.ActorContaining?.name} at {walker.transform.position}");
             Assert.Contains(walker.ActorContaining, spots);
             Assert.NotSame(at[civilians.IndexOf(walker)], walker.ActorContaining);
+        }
+
+        // Sleep hours come as hhmm: from half past nine at night the village's civilians, as each wait ends, sleep till morning.
+        [Fact]
+        public void Civilians_sleep_from_a_sleep_hour_given_with_minutes()
+        {
+            J03Level.Host();
+            PlayerHuman human = PlayersManager.GetPlayerAgent<PlayerHuman>(0);
+            human.Civilians.InitializeSleepingData(2130, 600);
+            DayTimeController.ForceHour(21, 45);
+            var civilians = new List<ActorHuman>();
+            human.Actors.GetAllActorsWithJob("civilian", ref civilians);
+            PlayerLoop.Run(130 * 3, 1f / 3f);   // past each one's wait (at most two hours), to 23:55
+            output.WriteLine($"{DayTimeController.Hour}:{DayTimeController.Minutes} " + string.Join("; ", civilians.ConvertAll(c => $"{c.name} in {c.ActorContaining?.name} {c.CurrentBehaviour?.Type} {(c.CurrentBehaviour as AIBehaviourWaitForTime)?.WaitTimeInMinutes}")));
+            // Each waits out the night, till six.
+            Assert.All(civilians, c => Assert.True((c.CurrentBehaviour as AIBehaviourWaitForTime)?.WaitTimeInMinutes > 6 * 60));
         }
 
         [Fact]
