@@ -197,6 +197,21 @@ namespace FieldHospital.Tests
             Assert.Equal(0, complete);
             Assert.Equal(1, lost);
         }
+
+        // No defensive point on the level: the enemy, whose morale breaks at once, flees and the defence is complete.
+        [Fact]
+        public void An_enemy_assault_that_breaks_at_once_on_a_level_without_a_defensive_point_completes_the_defence()
+        {
+            PlayerEnemy enemy = J31Artillery.Front();
+            int complete = 0;
+            Action onComplete = () => complete++;
+            Events.Gameplay.Combat.OnDefenseComplete += onComplete;
+            enemy.EnemyController.InitializeAttack(2, 0, 0, 0, 0.5f, false, new List<string> { "SpawnNorth" });
+            PlayerLoop.RunSeconds(1f);
+            Events.Gameplay.Combat.OnDefenseComplete -= onComplete;
+            Assert.Equal(1, complete);
+            Assert.All(enemy.Actors.GetAllActors().OfType<ActorHuman>(), a => Assert.Equal(BehaviourType.EnemyFlee, a.CurrentBehaviour.Type));
+        }
     
         // The host's level with a trench front: its graph starts an assault from the two spawners linked to it, the attackers
         // shared between them.
