@@ -23,13 +23,13 @@ namespace FieldHospital
 				{
 					if (Behaviour.TargetsCount > 0)
 					{
-						float num = Mathf.Ceil((float)Behaviour.TargetsCount / (float)Behaviour.truckCap);
-						if (num != (float)Behaviour.orderedTrucks)
+						float neededTrucks = Mathf.Ceil((float)Behaviour.TargetsCount / (float)Behaviour.truckCap);
+						if (neededTrucks != (float)Behaviour.orderedTrucks)
 						{
 							Behaviour.possibleTruckOrder = false;
-							int num2 = (int)num - Behaviour.orderedTrucks;
-							OrderTrucks(num2);
-							Behaviour.orderedTrucks = (int)num;
+							int trucksToOrder = (int)neededTrucks - Behaviour.orderedTrucks;
+							OrderTrucks(trucksToOrder);
+							Behaviour.orderedTrucks = (int)neededTrucks;
 						}
 					}
 					else

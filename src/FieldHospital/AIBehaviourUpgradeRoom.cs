@@ -151,17 +151,17 @@ namespace FieldHospital
 
 			public override void Update()
 			{
-				float num = DayTimeController.TimeFlowDeltaTime;
-				if (UnityEngine.Mathf.Approximately(num, 0f))
+				float progressDelta = DayTimeController.TimeFlowDeltaTime;
+				if (UnityEngine.Mathf.Approximately(progressDelta, 0f))
 				{
 					return;
 				}
-				num *= base.Behaviour.Room.GetBuildingProgressMod(base.Behaviour.actors, base.Behaviour, true, true, 1f);
+				progressDelta *= base.Behaviour.Room.GetBuildingProgressMod(base.Behaviour.actors, base.Behaviour, true, true, 1f);
 				if (Base.DebugConsole.GetCheat("bobdabuilder") != 0)
 				{
-					num *= 600f;
+					progressDelta *= 600f;
 				}
-				base.Behaviour.Room.IncreaseConstructionProgress(base.Behaviour.TaskType, num);
+				base.Behaviour.Room.IncreaseConstructionProgress(base.Behaviour.TaskType, progressDelta);
 			}
 		}
 

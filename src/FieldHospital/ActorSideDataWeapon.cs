@@ -85,14 +85,14 @@ public class ActorSideDataWeapon : ActorSideData
   {
     if (!this.IsEquipped || this.IsShooting)
       return;
-    bool flag = (double) this.Human.CurrentSpeed > 0.0099999997764825821;
-    if (flag == this._wasRunning)
+    bool isRunning = (double) this.Human.CurrentSpeed > 0.0099999997764825821;
+    if (isRunning == this._wasRunning)
       return;
-    if (flag)
+    if (isRunning)
       this.EquipWeapon(this.Human, ActorSideDataWeapon.runningHolder);
     else
       this.EquipWeapon(this.Human, ActorSideDataWeapon.standingHolder);
-    this._wasRunning = flag;
+    this._wasRunning = isRunning;
   }
 
   private void GetWeapon(ActorWeaponInstance slotWeapon = null)
@@ -222,10 +222,10 @@ public class ActorSideDataWeapon : ActorSideData
     Transform transform = this.transform;
     if (this.IsMachineGun)
       transform = this.Weapon.transform;
-    Quaternion quaternion1 = Quaternion.Inverse(transform.rotation);
-    Quaternion quaternion2 = !this.IsMachineGun ? quaternion1 * this.shootingWeaponHolder.transform.rotation : quaternion1 * this.Weapon.BarrelTip.rotation;
+    Quaternion inverseRotation = Quaternion.Inverse(transform.rotation);
+    Quaternion weaponLocalRotation = !this.IsMachineGun ? inverseRotation * this.shootingWeaponHolder.transform.rotation : inverseRotation * this.Weapon.BarrelTip.rotation;
     Quaternion rotation = Quaternion.LookRotation((target.position - this.shootingWeaponHolder.position).normalized);
-    Vector3 eulerAngles = (Quaternion.Inverse(quaternion2) * rotation).eulerAngles;
+    Vector3 eulerAngles = (Quaternion.Inverse(weaponLocalRotation) * rotation).eulerAngles;
     eulerAngles.x = eulerAngles.z = 0.0f;
     if ((UnityEngine.Object) this.Weapon != (UnityEngine.Object) null && (double) this.Weapon.RotationClamp != 0.0)
     {
@@ -235,11 +235,11 @@ public class ActorSideDataWeapon : ActorSideData
       }
       else
       {
-        float num = 360f + this.minRotation;
-        if ((double) eulerAngles.y > (double) this.maxRotation && (double) eulerAngles.y < (double) num)
+        float wrappedMinRotation = 360f + this.minRotation;
+        if ((double) eulerAngles.y > (double) this.maxRotation && (double) eulerAngles.y < (double) wrappedMinRotation)
         {
-          if ((double) num - (double) eulerAngles.y < (double) eulerAngles.y - (double) this.maxRotation)
-            eulerAngles.y = num;
+          if ((double) wrappedMinRotation - (double) eulerAngles.y < (double) eulerAngles.y - (double) this.maxRotation)
+            eulerAngles.y = wrappedMinRotation;
           else
             eulerAngles.y = this.maxRotation;
         }

@@ -37,11 +37,11 @@ namespace FieldHospital
                 case "emergencyTravel": return new ActorStateEmergencyTravel();
                 case "emergency": return new ActorStateEmergency();
             }
-            if (_effectsPool.TryGetValue("empty", out Stack<ActorStateEffect> pool2))
+            if (_effectsPool.TryGetValue("empty", out Stack<ActorStateEffect> emptyPool))
             {
-                if (pool2.Count > 0)
+                if (emptyPool.Count > 0)
                 {
-                    return pool2.Pop();
+                    return emptyPool.Pop();
                 }
             }
             return new ActorStateEmpty();

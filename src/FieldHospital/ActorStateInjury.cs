@@ -85,8 +85,8 @@ namespace FieldHospital
 				_deteriorationTime -= (float)count * (float)DayTimeController.TimeFlow / 60f;
 				if (_deteriorationTime <= 0f)
 				{
-					string text = ((Injuries[_injuryID].tier_int + 1 != 2) ? "3" : "2");
-					string match = Injuries.GetMatch("tier", text);
+					string nextTier = ((Injuries[_injuryID].tier_int + 1 != 2) ? "3" : "2");
+					string match = Injuries.GetMatch("tier", nextTier);
 					if (!string.IsNullOrEmpty(match))
 					{
 						_injuryID = match;
@@ -95,15 +95,15 @@ namespace FieldHospital
 					}
 				}
 			}
-			int num = HPDepletion / 60;
-			if (Actor.Health - num <= 0 && StateID == "disease_1")
+			int hpLoss = HPDepletion / 60;
+			if (Actor.Health - hpLoss <= 0 && StateID == "disease_1")
 			{
 				Actor.ChangeStat(0, Actor.HealthMax, true, false);
 				ShouldBeDisposed = true;
 			}
 			else
 			{
-				Actor.ChangeStat(0, -num);
+				Actor.ChangeStat(0, -hpLoss);
 			}
 		}
 
@@ -121,23 +121,23 @@ namespace FieldHospital
 
 		public int EstimateTimeTillDeath(bool ignoreResistance = false)
 		{
-			int num = HPDepletion / 60;
-			num /= GameManager.GetHandicapRatio(-1);
-			int num2 = Actor.Health;
+			int hpLossRate = HPDepletion / 60;
+			hpLossRate /= GameManager.GetHandicapRatio(-1);
+			int health = Actor.Health;
 			if (!ignoreResistance)
 			{
-				int num3 = (int)Actor.GetParam("hp_depletion_resistance");
-				if (num3 >= 100)
+				int resistance = (int)Actor.GetParam("hp_depletion_resistance");
+				if (resistance >= 100)
 				{
 					return int.MaxValue;
 				}
-				num = num * (100 - num3) / 100;
+				hpLossRate = hpLossRate * (100 - resistance) / 100;
 			}
-			if (num <= 0)
+			if (hpLossRate <= 0)
 			{
 				return int.MaxValue;
 			}
-			return num2 / num;
+			return health / hpLossRate;
 		}
 
 		public void OverrideInjuryStats(int hpDepletion, float operationTime, int operationCost, int energyCost, float rehabTime)
@@ -166,21 +166,21 @@ namespace FieldHospital
 
 		public int GetStatusDataRaw(bool ignoreResistance = false)
 		{
-			int num = EstimateTimeTillDeath(ignoreResistance);
+			int timeTillDeath = EstimateTimeTillDeath(ignoreResistance);
 			int result;
-			if (num > 1440)
+			if (timeTillDeath > 1440)
 			{
 				result = 4;
 			}
-			else if (num > 720)
+			else if (timeTillDeath > 720)
 			{
 				result = 3;
 			}
-			else if (num > 360)
+			else if (timeTillDeath > 360)
 			{
 				result = 2;
 			}
-			else if (num > 180)
+			else if (timeTillDeath > 180)
 			{
 				result = 1;
 			}
@@ -193,59 +193,59 @@ namespace FieldHospital
 
 		public void GetSuccessChanceRaw(out int currentChance, out int newChance, Emergency emergency = null, int choice = 0, bool excludeModifiers = false, bool onlyFailChance = false)
 		{
-			int num = 6;
-			int num2 = 0;
+			int maxChance = 6;
+			int minChance = 0;
 			ActorHuman actor = Actor as ActorHuman;
 			ActorHuman actorHuman = (excludeModifiers ? null : MonoSingleton<AdmissionTableManager>.Instance.GetAssignedDoctor(actor));
 			if (!excludeModifiers)
 			{
 				PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-				int num3 = (int)actor.GetParam("DoctorToOperate") - 1;
-				if (num3 > 0)
+				int doctorIndex = (int)actor.GetParam("DoctorToOperate") - 1;
+				if (doctorIndex > 0)
 				{
-					actorHuman = playerGameAgent.Actors.FindActorByIndex(num3) as ActorHuman;
+					actorHuman = playerGameAgent.Actors.FindActorByIndex(doctorIndex) as ActorHuman;
 				}
 			}
-			float num4 = AIBehaviourOperate.GetFailChance(this, actor, actorHuman, null, null, -1, excludeModifiers) * 100f;
-			currentChance = GetFailChanceValue(num4);
+			float failChance = AIBehaviourOperate.GetFailChance(this, actor, actorHuman, null, null, -1, excludeModifiers) * 100f;
+			currentChance = GetFailChanceValue(failChance);
 			if (onlyFailChance)
 			{
-				currentChance = num - currentChance;
+				currentChance = maxChance - currentChance;
 			}
-			float num5 = num4;
+			float newFailChance = failChance;
 			if (emergency != null)
 			{
-				float num6 = 1f + 0.01f * (float)emergency.GetFailChanceModifier(choice);
-				num5 *= num6;
+				float failChanceMultiplier = 1f + 0.01f * (float)emergency.GetFailChanceModifier(choice);
+				newFailChance *= failChanceMultiplier;
 			}
-			newChance = GetFailChanceValue(num5);
+			newChance = GetFailChanceValue(newFailChance);
 			if (onlyFailChance)
 			{
-				newChance = num - newChance;
+				newChance = maxChance - newChance;
 			}
-			if (newChance > num)
+			if (newChance > maxChance)
 			{
-				newChance = num;
+				newChance = maxChance;
 			}
-			if (newChance < num2)
+			if (newChance < minChance)
 			{
-				newChance = num2;
+				newChance = minChance;
 			}
-			if (emergency != null && currentChance == newChance && num4 != num5)
+			if (emergency != null && currentChance == newChance && failChance != newFailChance)
 			{
-				int num7 = newChance;
-				num7 = ((!(num4 > num5)) ? (newChance + (onlyFailChance ? 1 : (-1))) : (newChance + (onlyFailChance ? (-1) : 1)));
-				if (num7 < num2)
+				int adjustedChance = newChance;
+				adjustedChance = ((!(failChance > newFailChance)) ? (newChance + (onlyFailChance ? 1 : (-1))) : (newChance + (onlyFailChance ? (-1) : 1)));
+				if (adjustedChance < minChance)
 				{
-					num7 = num2;
+					adjustedChance = minChance;
 					currentChance++;
 				}
-				if (num7 > num)
+				if (adjustedChance > maxChance)
 				{
-					num7 = num;
+					adjustedChance = maxChance;
 					currentChance--;
 				}
-				newChance = num7;
+				newChance = adjustedChance;
 			}
 		}
 
@@ -349,14 +349,14 @@ namespace FieldHospital
 		public void GetOperationDifficulty(out int currentDifficulty, out int newDifficulty, Emergency emergency = null, int choice = 0)
 		{
 			ActorHuman actorHuman = Actor as ActorHuman;
-			ActorHuman actorHuman2 = null;
+			ActorHuman doctor = null;
 			PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-			int num = (int)actorHuman.GetParam("DoctorToOperate") - 1;
-			if (num > 0)
+			int doctorIndex = (int)actorHuman.GetParam("DoctorToOperate") - 1;
+			if (doctorIndex > 0)
 			{
-				actorHuman2 = playerGameAgent.Actors.FindActorByIndex(num) as ActorHuman;
+				doctor = playerGameAgent.Actors.FindActorByIndex(doctorIndex) as ActorHuman;
 			}
-			currentDifficulty = AIBehaviourOperate.CalculateEnergyCostToHeal(actorHuman, actorHuman2);
+			currentDifficulty = AIBehaviourOperate.CalculateEnergyCostToHeal(actorHuman, doctor);
 			if (currentDifficulty > 6)
 			{
 				currentDifficulty = 6;
@@ -364,15 +364,15 @@ namespace FieldHospital
 			newDifficulty = currentDifficulty;
 			if (emergency != null)
 			{
-				bool flag = false;
-				int num2 = 0;
-				num2 += emergency.GetModifier("ev_doctor_energy_spend", choice);
-				num2 -= emergency.GetModifier("ev_doctor_energy_regain", choice);
-				if (num2 < 0)
+				bool regainsEnergy = false;
+				int energyModifier = 0;
+				energyModifier += emergency.GetModifier("ev_doctor_energy_spend", choice);
+				energyModifier -= emergency.GetModifier("ev_doctor_energy_regain", choice);
+				if (energyModifier < 0)
 				{
-					flag = true;
+					regainsEnergy = true;
 				}
-				newDifficulty += num2;
+				newDifficulty += energyModifier;
 				if (newDifficulty > 6)
 				{
 					newDifficulty = 6;
@@ -381,18 +381,18 @@ namespace FieldHospital
 				{
 					newDifficulty = 0;
 				}
-				int num3 = Mathf.Abs(num2);
+				int modifierMagnitude = Mathf.Abs(energyModifier);
 				if (currentDifficulty == newDifficulty)
 				{
 					if (currentDifficulty == 6)
 					{
-						newDifficulty += (flag ? (-num3) : 0);
-						currentDifficulty += (flag ? 0 : (-num3));
+						newDifficulty += (regainsEnergy ? (-modifierMagnitude) : 0);
+						currentDifficulty += (regainsEnergy ? 0 : (-modifierMagnitude));
 					}
 					if (currentDifficulty == 0)
 					{
-						newDifficulty += (flag ? 0 : num3);
-						currentDifficulty += (flag ? num3 : 0);
+						newDifficulty += (regainsEnergy ? 0 : modifierMagnitude);
+						currentDifficulty += (regainsEnergy ? modifierMagnitude : 0);
 					}
 				}
 			}
@@ -435,15 +435,15 @@ namespace FieldHospital
 		public void GetOperationEventChance(out int stateID, out string statusKey, out string descKey, out Color statusColor, bool fullDescription, bool isNegative, bool excludeModifiers = false)
 		{
 			ActorHuman actorHuman = Actor as ActorHuman;
-			ActorHuman actorHuman2 = null;
+			ActorHuman doctor = null;
 			PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-			int num = (int)actorHuman.GetParam("DoctorToOperate") - 1;
-			if (num > 0)
+			int doctorIndex = (int)actorHuman.GetParam("DoctorToOperate") - 1;
+			if (doctorIndex > 0)
 			{
-				actorHuman2 = playerGameAgent.Actors.FindActorByIndex(num) as ActorHuman;
+				doctor = playerGameAgent.Actors.FindActorByIndex(doctorIndex) as ActorHuman;
 			}
-			float num2 = AIBehaviourOperate.CalculateEmergencyProbability(isNegative, this, actorHuman, actorHuman2, excludeModifiers) * 100f;
-			stateID = ((num2 <= 0f) ? 0 : ((num2 < 20f) ? 1 : ((num2 < 40f) ? 2 : ((num2 < 60f) ? 3 : ((num2 < 80f) ? 4 : ((!(num2 < 100f)) ? (-1) : 5))))));
+			float eventProbability = AIBehaviourOperate.CalculateEmergencyProbability(isNegative, this, actorHuman, doctor, excludeModifiers) * 100f;
+			stateID = ((eventProbability <= 0f) ? 0 : ((eventProbability < 20f) ? 1 : ((eventProbability < 40f) ? 2 : ((eventProbability < 60f) ? 3 : ((eventProbability < 80f) ? 4 : ((!(eventProbability < 100f)) ? (-1) : 5))))));
 			statusKey = stateID switch
 			{
 				5 => "injury_chance_certain", 
@@ -489,13 +489,13 @@ namespace FieldHospital
 			base.ApplyCustomSerializationData(container);
 			_deteriorationTime = SerializationHelper.DeserializeFloat(container["deteriorationTime"]);
 			OperationTime = SerializationHelper.DeserializeFloat(container["OperationTime"]);
-			if (int.TryParse(container["OperationCost"], out var result))
+			if (int.TryParse(container["OperationCost"], out var operationCost))
 			{
-				OperationCost = result;
+				OperationCost = operationCost;
 			}
-			if (int.TryParse(container["EnergyCost"], out var result2))
+			if (int.TryParse(container["EnergyCost"], out var energyCost))
 			{
-				EnergyCost = result2;
+				EnergyCost = energyCost;
 			}
 			RehabTime = SerializationHelper.DeserializeFloat(container["RehabTime"]);
 		}
@@ -529,9 +529,9 @@ namespace FieldHospital
 				{
 					return 1000f;
 				}
-				float param2 = Actor.GetParam("medic_hp_depletion_resistance");
-				float param3 = Actor.GetParam("nurse_hp_depletion_resistance");
-				return param2 + param3;
+				float medicResistance = Actor.GetParam("medic_hp_depletion_resistance");
+				float nurseResistance = Actor.GetParam("nurse_hp_depletion_resistance");
+				return medicResistance + nurseResistance;
 			}
 			return base.GetParam(param);
 		}

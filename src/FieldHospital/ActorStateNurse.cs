@@ -19,14 +19,14 @@ namespace FieldHospital
 		protected override void OnRareUpdate(int count)
 		{
 			ActorBuilding actorBuilding = State.Owner as ActorBuilding;
-			float num = ((Actor.GetParam("ready_for_operation") == -1f) ? 0f : actorBuilding.GetParamWithRoomMultiplicative("at_hp_slow"));
-			float num2 = 1f;
-			int num3 = actorBuilding.Holder.CountActorsInside(null, SlotType.HolderCapacityOverflow);
-			for (int i = 0; i < num3; i++)
+			float hpSlowdown = ((Actor.GetParam("ready_for_operation") == -1f) ? 0f : actorBuilding.GetParamWithRoomMultiplicative("at_hp_slow"));
+			float overflowMultiplier = 1f;
+			int overflowCount = actorBuilding.Holder.CountActorsInside(null, SlotType.HolderCapacityOverflow);
+			for (int i = 0; i < overflowCount; i++)
 			{
-				num2 *= 1f - Etc.admission_modifiers.overflow_penalty_float;
+				overflowMultiplier *= 1f - Etc.admission_modifiers.overflow_penalty_float;
 			}
-			Actor.SetParamModifier("nurse_hp_depletion_resistance", 100f * num * num2);
+			Actor.SetParamModifier("nurse_hp_depletion_resistance", 100f * hpSlowdown * overflowMultiplier);
 		}
 	}
 }

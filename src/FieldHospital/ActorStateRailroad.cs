@@ -57,15 +57,15 @@ namespace FieldHospital
 
 		public int GetDelayForTrackInDate(int trackId, int startDate, int endDate)
 		{
-			int num = 0;
-			foreach (RailroadDelay item in railroadDelays)
+			int totalDelay = 0;
+			foreach (RailroadDelay railroadDelay in railroadDelays)
 			{
-				if (item.startTime < startDate && item.endTime > endDate && item.track == trackId)
+				if (railroadDelay.startTime < startDate && railroadDelay.endTime > endDate && railroadDelay.track == trackId)
 				{
-					num += item.delay;
+					totalDelay += railroadDelay.delay;
 				}
 			}
-			return num;
+			return totalDelay;
 		}
 
 		private void CheckDelays()
@@ -75,11 +75,11 @@ namespace FieldHospital
 				ShouldBeDisposed = true;
 				return;
 			}
-			for (int num = railroadDelays.Count - 1; num >= 0; num--)
+			for (int index = railroadDelays.Count - 1; index >= 0; index--)
 			{
-				if (railroadDelays[num].endTime < DayTimeController.FullDate)
+				if (railroadDelays[index].endTime < DayTimeController.FullDate)
 				{
-					railroadDelays.RemoveAt(num);
+					railroadDelays.RemoveAt(index);
 				}
 			}
 		}
@@ -100,9 +100,9 @@ namespace FieldHospital
 		public override void ApplyCustomSerializationData(Dictionary<string, string> container)
 		{
 			base.ApplyCustomSerializationData(container);
-			if (int.TryParse(container["delaysCount"], out var result))
+			if (int.TryParse(container["delaysCount"], out var delaysCount))
 			{
-				for (int i = 0; i < result; i++)
+				for (int i = 0; i < delaysCount; i++)
 				{
 					railroadDelays.Add(new RailroadDelay
 					{

@@ -91,8 +91,8 @@ public class ActorVehicle : ActorMovable
       this._engineStopTimeout = 0.0f;
     if ((UnityEngine.Object) this.engineLoop == (UnityEngine.Object) null)
       return;
-    float num = this.CurrentSpeed / this.MaxSpeed;
-    this._lastRPM = Mathf.Lerp(this._lastRPM, num, Time.deltaTime * 2f);
+    float speedRatio = this.CurrentSpeed / this.MaxSpeed;
+    this._lastRPM = Mathf.Lerp(this._lastRPM, speedRatio, Time.deltaTime * 2f);
     this.engineLoop.SetParameter("VehicleRPM", this._lastRPM);
   }
 
@@ -195,40 +195,40 @@ public class ActorVehicle : ActorMovable
       return;
     if (this.frontWheels.Length == 0 || this.backWheels.Length == 0 || (UnityEngine.Object) this.model == (UnityEngine.Object) null)
       return;
-    Vector3 vector3_1 = Vector3.zero;
-    Vector3 vector3_2 = Vector3.zero;
+    Vector3 frontAxleCenter = Vector3.zero;
+    Vector3 backAxleCenter = Vector3.zero;
     for (int index = 0; index < this.frontWheels.Length; ++index)
     {
       Vector3 position = this.frontWheels[index].position;
       RaycastHit hitInfo;
       Physics.Raycast(new Ray(position + this.transform.up * 5f, -this.transform.up), out hitInfo, 100f, this._terrainLayer);
       position.y = hitInfo.point.y;
-      vector3_1 += position;
+      frontAxleCenter += position;
     }
-    vector3_1 /= (float) this.frontWheels.Length;
+    frontAxleCenter /= (float) this.frontWheels.Length;
     for (int index = 0; index < this.backWheels.Length; ++index)
     {
       Vector3 position = this.backWheels[index].position;
       RaycastHit hitInfo;
       Physics.Raycast(new Ray(position + this.transform.up * 5f, -this.transform.up), out hitInfo, 100f, this._terrainLayer);
       position.y = hitInfo.point.y;
-      vector3_2 += position;
+      backAxleCenter += position;
     }
-    vector3_2 /= (float) this.backWheels.Length;
-    this.model.transform.position = Vector3.Lerp(vector3_2, vector3_1, 0.5f);
-    this.model.transform.LookAt(vector3_1);
+    backAxleCenter /= (float) this.backWheels.Length;
+    this.model.transform.position = Vector3.Lerp(backAxleCenter, frontAxleCenter, 0.5f);
+    this.model.transform.LookAt(frontAxleCenter);
     if (this.frontWheelsModels.Length == 0 || this.backWheelsModels.Length == 0 || (UnityEngine.Object) this._currentSpline == (UnityEngine.Object) null)
       return;
     this._wheelRotation = (this._wheelRotation + this.CurrentSpeed / (6.2831855f * this.wheelRadius) * Time.deltaTime * 57.29578f) % 360f;
     float splineProgress;
-    Vector3 vector3_3 = this._currentSpline.FindClosestPoint(vector3_1, out splineProgress) - this.model.transform.position;
-    float to = Mathf.Clamp(Vector3.SignedAngle(this.model.transform.forward, vector3_3, Vector3.up), -this.wheelAngleMax, this.wheelAngleMax);
-    this._wheelTurnAngle = Mathf.Lerp(this._wheelTurnAngle, to, this.wheelTurningSpeed);
-    Quaternion quaternion1 = Quaternion.Euler(0.0f, this._wheelTurnAngle, this._wheelRotation);
-    Quaternion quaternion2 = Quaternion.Euler(0.0f, 0.0f, this._wheelRotation);
+    Vector3 toClosestSplinePoint = this._currentSpline.FindClosestPoint(frontAxleCenter, out splineProgress) - this.model.transform.position;
+    float targetTurnAngle = Mathf.Clamp(Vector3.SignedAngle(this.model.transform.forward, toClosestSplinePoint, Vector3.up), -this.wheelAngleMax, this.wheelAngleMax);
+    this._wheelTurnAngle = Mathf.Lerp(this._wheelTurnAngle, targetTurnAngle, this.wheelTurningSpeed);
+    Quaternion frontWheelRotation = Quaternion.Euler(0.0f, this._wheelTurnAngle, this._wheelRotation);
+    Quaternion backWheelRotation = Quaternion.Euler(0.0f, 0.0f, this._wheelRotation);
     foreach (Transform frontWheelsModel in this.frontWheelsModels)
-      frontWheelsModel.localRotation = quaternion1;
+      frontWheelsModel.localRotation = frontWheelRotation;
     foreach (Transform backWheelsModel in this.backWheelsModels)
-      backWheelsModel.localRotation = quaternion2;
+      backWheelsModel.localRotation = backWheelRotation;
   }
 }

@@ -27,17 +27,17 @@ public class BuildingHelperHighlightAdmission : BuildingHelperHighlightBase
 
   protected override int CountWaitingPatients(List<ActorHuman> actors)
   {
-    bool flag1 = false;
+    bool hasUrgentPatient = false;
     int waitingPatients = 0;
     foreach (ActorHuman actor in actors)
     {
       if ((int) actor.GetParam("ready_for_operation") == 0)
       {
         ++waitingPatients;
-        bool flag2 = flag1 || actor.GetFirstHealableState().GetStatusDataRaw() < 3;
-        flag1 = flag2;
+        bool foundUrgentPatient = hasUrgentPatient || actor.GetFirstHealableState().GetStatusDataRaw() < 3;
+        hasUrgentPatient = foundUrgentPatient;
       }
     }
-    return flag1 || (float) waitingPatients / (float) this.TotalCapacity >= 0.3f ? waitingPatients : 0;
+    return hasUrgentPatient || (float) waitingPatients / (float) this.TotalCapacity >= 0.3f ? waitingPatients : 0;
   }
 }

@@ -19,8 +19,8 @@ public class GameEventFSMContainer : ScriptableSingleton<GameEventFSMContainer> 
     }
 
     public static void GetAllEventsForChapter(string chapter, ref List<GameEventFSMObject> events) {
-        GameEventFSMObject[] array = Instance._allEvents;
-        foreach (GameEventFSMObject eventFsmObject in array) {
+        GameEventFSMObject[] allEvents = Instance._allEvents;
+        foreach (GameEventFSMObject eventFsmObject in allEvents) {
             if (eventFsmObject.IsChapterCompatible(chapter)) {
                 events.Add(eventFsmObject);
             }
@@ -28,8 +28,8 @@ public class GameEventFSMContainer : ScriptableSingleton<GameEventFSMContainer> 
     }
 
     public static GameEventFSMObject FindEvent(string name) {
-        GameEventFSMObject[] array = Instance._allEvents;
-        foreach (GameEventFSMObject eventFsmObject in array) {
+        GameEventFSMObject[] allEvents = Instance._allEvents;
+        foreach (GameEventFSMObject eventFsmObject in allEvents) {
             if (eventFsmObject.name == name) {
                 return eventFsmObject;
             }

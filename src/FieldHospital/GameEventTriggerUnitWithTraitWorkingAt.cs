@@ -97,14 +97,14 @@ namespace FieldHospital
 			{
 				return null;
 			}
-			string[] array = new string[Base.GameData.Traits.Keys.Length + 2];
-			array[0] = "None";
-			array[1] = "Any";
+			string[] traitOptions = new string[Base.GameData.Traits.Keys.Length + 2];
+			traitOptions[0] = "None";
+			traitOptions[1] = "Any";
 			for (int i = 0; i < Base.GameData.Traits.Keys.Length; i++)
 			{
-				array[i + 2] = Base.GameData.Traits.Keys[i];
+				traitOptions[i + 2] = Base.GameData.Traits.Keys[i];
 			}
-			return array;
+			return traitOptions;
 		}
 	}
 }

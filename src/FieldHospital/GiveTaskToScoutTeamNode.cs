@@ -35,9 +35,9 @@ namespace FieldHospital
 		{
 			base.Begin();
 			ActorHuman response = GetLinkedObject("squad") as ActorHuman;
-			string linkedString = GetLinkedString("mission");
-			string linkedString2 = GetLinkedString("region");
-			string linkedString3 = GetLinkedString("segment");
+			string mission = GetLinkedString("mission");
+			string region = GetLinkedString("region");
+			string segment = GetLinkedString("segment");
 			Save(response, "");
 			NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnFinish, this, OnFinish);
 			NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnMissionCancel, this, OnCancel);
@@ -53,12 +53,12 @@ namespace FieldHospital
 				End();
 				return;
 			}
-			if (GlobalMapManager.GetDummyDestinationForMission(GlobalMapManager.FindSegment(linkedString2, linkedString3).ParentRegion.name) == null)
+			if (GlobalMapManager.GetDummyDestinationForMission(GlobalMapManager.FindSegment(region, segment).ParentRegion.name) == null)
 			{
 				End();
 				return;
 			}
-			GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest(SerializationPath, linkedString, linkedString, 1, false, linkedString2, linkedString3));
+			GlobalMapManager.UnlockMission(new GlobalMapManager.ScoutingQuest(SerializationPath, mission, mission, 1, false, region, segment));
 			AIBehaviourScoutingLoop aIBehaviourScoutingLoop = actorBuilding.CurrentBehaviour as AIBehaviourScoutingLoop;
 			if (aIBehaviourScoutingLoop == null)
 			{

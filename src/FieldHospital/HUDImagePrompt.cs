@@ -172,9 +172,9 @@ namespace FieldHospital
             }
             if (this._lettersShowing < this.description.text.Length)
             {
-                float num = Time.unscaledDeltaTime;
-                num = Mathf.Clamp(num, 0.01f, 0.033f);
-                this._textShowDelay += num;
+                float frameDelta = Time.unscaledDeltaTime;
+                frameDelta = Mathf.Clamp(frameDelta, 0.01f, 0.033f);
+                this._textShowDelay += frameDelta;
                 if (this._textShowDelay >= this.TextShowSpeed)
                 {
                     this._textShowDelay -= this.TextShowSpeed;

@@ -246,12 +246,12 @@ public class HUDRehabInterior : HUDView
 	private void RefreshControls()
 	{
 		bool isCardPickedUp = MonoSingleton<RehabTableManager>.Instance.IsCardPickedUp;
-		Transform[] array = targetBoxControls;
-		for (int i = 0; i < array.Length; i++)
+		Transform[] boxControls = targetBoxControls;
+		for (int i = 0; i < boxControls.Length; i++)
 		{
-			if (array[i].gameObject.activeSelf != isCardPickedUp)
+			if (boxControls[i].gameObject.activeSelf != isCardPickedUp)
 			{
-				array[i].gameObject.SetActive(isCardPickedUp);
+				boxControls[i].gameObject.SetActive(isCardPickedUp);
 			}
 		}
 	}

@@ -217,19 +217,19 @@ namespace FieldHospital
 
 		public void OnOutsideSelection(HUDScrollElement element)
 		{
-			int num = -1;
+			int elementIndex = -1;
 			for (int i = 0; i < _elements.Count; i++)
 			{
 				if (_elements[i] == element)
 				{
-					num = i;
+					elementIndex = i;
 					break;
 				}
 			}
-			if (num >= 0 && num != _currentElement)
+			if (elementIndex >= 0 && elementIndex != _currentElement)
 			{
-				SelectElement(num);
-				_currentElement = num;
+				SelectElement(elementIndex);
+				_currentElement = elementIndex;
 				ScrollToSelectionIfNeeded();
 			}
 		}
@@ -309,13 +309,13 @@ namespace FieldHospital
 			}
 			if (_currentElement > -1 && _elements[_currentElement] == element)
 			{
-				int num = _currentElement - 1;
-				if (num < 0)
+				int previousIndex = _currentElement - 1;
+				if (previousIndex < 0)
 				{
-					num = 0;
+					previousIndex = 0;
 				}
 				_currentElement = -1;
-				SelectElement(num);
+				SelectElement(previousIndex);
 			}
 			else if (_currentElement > -1 && _elements.IndexOf(element) < _currentElement)
 			{
@@ -405,10 +405,10 @@ namespace FieldHospital
 		{
 			if (!Mathf.Approximately(delta.sqrMagnitude, 0f))
 			{
-				Vector2 vector = -delta * scrollSpeed * _scroll.scrollSensitivity;
-				if (!(currentScrollSpeed.y < 0f && vector.y < 0f && vector.sqrMagnitude < currentScrollSpeed.sqrMagnitude))
+				Vector2 newScrollSpeed = -delta * scrollSpeed * _scroll.scrollSensitivity;
+				if (!(currentScrollSpeed.y < 0f && newScrollSpeed.y < 0f && newScrollSpeed.sqrMagnitude < currentScrollSpeed.sqrMagnitude))
 				{
-					currentScrollSpeed = vector;
+					currentScrollSpeed = newScrollSpeed;
 				}
 			}
 		}
@@ -523,59 +523,59 @@ namespace FieldHospital
 		private void RefreshNavigation_Grid()
 		{
 			GridLayoutGroup gridLayoutGroup = _layoutGroup as GridLayoutGroup;
-			Vector2 vector = Vector2.right * (gridLayoutGroup.spacing.x + gridLayoutGroup.cellSize.x) * gridLayoutGroup.transform.lossyScale.x;
-			Vector2 vector2 = Vector2.up * (gridLayoutGroup.spacing.y + gridLayoutGroup.cellSize.y) * gridLayoutGroup.transform.lossyScale.y;
-			Selectable selectable = null;
-			Selectable selectable2 = null;
-			Selectable selectable3 = null;
-			Selectable selectable4 = null;
+			Vector2 horizontalStep = Vector2.right * (gridLayoutGroup.spacing.x + gridLayoutGroup.cellSize.x) * gridLayoutGroup.transform.lossyScale.x;
+			Vector2 verticalStep = Vector2.up * (gridLayoutGroup.spacing.y + gridLayoutGroup.cellSize.y) * gridLayoutGroup.transform.lossyScale.y;
+			Selectable leftEdgeElement = null;
+			Selectable rightEdgeElement = null;
+			Selectable topEdgeElement = null;
+			Selectable bottomEdgeElement = null;
 			for (int i = 0; i < _elements.Count; i++)
 			{
 				Vector2 center = (_elements[i].transform as RectTransform).GetWorldRect().center;
-				Selectable selectable5 = FindSelectableWithPoint(center - vector);
-				Selectable selectable6 = FindSelectableWithPoint(center + vector);
-				Selectable selectable7 = FindSelectableWithPoint(center + vector2);
-				Selectable selectable8 = FindSelectableWithPoint(center - vector2);
-				if (!selectable5)
+				Selectable leftNeighbor = FindSelectableWithPoint(center - horizontalStep);
+				Selectable rightNeighbor = FindSelectableWithPoint(center + horizontalStep);
+				Selectable upNeighbor = FindSelectableWithPoint(center + verticalStep);
+				Selectable downNeighbor = FindSelectableWithPoint(center - verticalStep);
+				if (!leftNeighbor)
 				{
-					selectable5 = SelectionLeft;
-					if ((bool)selectable5 && (selectable == null || !selectable.transform.IsCloserToThan(selectable5.transform, _elements[i].transform)))
+					leftNeighbor = SelectionLeft;
+					if ((bool)leftNeighbor && (leftEdgeElement == null || !leftEdgeElement.transform.IsCloserToThan(leftNeighbor.transform, _elements[i].transform)))
 					{
-						selectable = _elements[i].Selectable;
+						leftEdgeElement = _elements[i].Selectable;
 					}
 				}
-				if (!selectable6)
+				if (!rightNeighbor)
 				{
-					selectable6 = SelectionRight;
-					if ((bool)selectable6 && (selectable2 == null || !selectable2.transform.IsCloserToThan(selectable6.transform, _elements[i].transform)))
+					rightNeighbor = SelectionRight;
+					if ((bool)rightNeighbor && (rightEdgeElement == null || !rightEdgeElement.transform.IsCloserToThan(rightNeighbor.transform, _elements[i].transform)))
 					{
-						selectable2 = _elements[i].Selectable;
+						rightEdgeElement = _elements[i].Selectable;
 					}
 				}
-				if (!selectable7)
+				if (!upNeighbor)
 				{
-					selectable7 = SelectionUp;
-					if ((bool)selectable7 && (selectable3 == null || !selectable3.transform.IsCloserToThan(selectable7.transform, _elements[i].transform)))
+					upNeighbor = SelectionUp;
+					if ((bool)upNeighbor && (topEdgeElement == null || !topEdgeElement.transform.IsCloserToThan(upNeighbor.transform, _elements[i].transform)))
 					{
-						selectable3 = _elements[i].Selectable;
+						topEdgeElement = _elements[i].Selectable;
 					}
 				}
-				if (!selectable8)
+				if (!downNeighbor)
 				{
-					selectable8 = SelectionDown;
-					if ((bool)selectable8 && (selectable4 == null || !selectable4.transform.IsCloserToThan(selectable8.transform, _elements[i].transform)))
+					downNeighbor = SelectionDown;
+					if ((bool)downNeighbor && (bottomEdgeElement == null || !bottomEdgeElement.transform.IsCloserToThan(downNeighbor.transform, _elements[i].transform)))
 					{
-						selectable4 = _elements[i].Selectable;
+						bottomEdgeElement = _elements[i].Selectable;
 					}
 				}
-				SetNavigationOf(_elements[i].Selectable, selectable7, selectable8, selectable5, selectable6);
+				SetNavigationOf(_elements[i].Selectable, upNeighbor, downNeighbor, leftNeighbor, rightNeighbor);
 			}
 			if (!dontChangeNeighborNavigation)
 			{
-				TrySetNavigationOfDownElement(selectable4);
-				TrySetNavigationOfLeftElement(selectable);
-				TrySetNavigationOfRightElement(selectable2);
-				TrySetNavigationOfUpElement(selectable3);
+				TrySetNavigationOfDownElement(bottomEdgeElement);
+				TrySetNavigationOfLeftElement(leftEdgeElement);
+				TrySetNavigationOfRightElement(rightEdgeElement);
+				TrySetNavigationOfUpElement(topEdgeElement);
 			}
 		}
 

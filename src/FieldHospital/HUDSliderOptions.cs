@@ -92,10 +92,10 @@ namespace FieldHospital
         {
             GameOptions.SetFloatOption(this.optionsKey, newVal);
             this._builder[0] = ((newVal < 0f) ? '-' : ' ');
-            int num = (int)Mathf.Abs(newVal);
-            int num2 = (int)((Mathf.Abs(newVal) - num) * 100f);
-            TextUtility.FillIntToStringBuilder(this._builder, num, 1, 1, false, '0');
-            TextUtility.FillIntToStringBuilder(this._builder, num2, 3, 4, false, '0');
+            int integerPart = (int)Mathf.Abs(newVal);
+            int hundredths = (int)((Mathf.Abs(newVal) - integerPart) * 100f);
+            TextUtility.FillIntToStringBuilder(this._builder, integerPart, 1, 1, false, '0');
+            TextUtility.FillIntToStringBuilder(this._builder, hundredths, 3, 4, false, '0');
             this.text.SetText(this._builder);
         }
 

@@ -288,8 +288,8 @@ namespace FieldHospital
 
                 _segmentsToActivate.OrderBy((GlobalMapRegionSegment segment) => segment.Depth);
 
-                foreach (GlobalMapRegionSegment segment2 in _segmentsToActivate)
-                    segment2.gameObject.SetActive(true);
+                foreach (GlobalMapRegionSegment segmentToActivate in _segmentsToActivate)
+                    segmentToActivate.gameObject.SetActive(true);
 
                 _segmentsToActivate.Clear();
 

@@ -25,13 +25,13 @@ namespace FieldHospital
             base.Begin();
             bool state = GetLinkedFlag("state");
             float time = GetLinkedNumber("time");
-            GameObject obj = EventObject.GetObject(GetLinkedString("objParent"));
-            if (obj)
+            GameObject parentObject = EventObject.GetObject(GetLinkedString("objParent"));
+            if (parentObject)
             {
-                Toggle(obj, state);
+                Toggle(parentObject, state);
                 if (time > 0f)
                 {
-                    Save(obj);
+                    Save(parentObject);
                     SaveFlag(state);
                     Save(time);
                     NodeThread.Current.StartTicking(this);
@@ -50,9 +50,9 @@ namespace FieldHospital
             }
             else
             {
-                Load(out GameObject obj);
+                Load(out GameObject parentObject);
                 LoadFlag(out bool state);
-                Toggle(obj, !state);
+                Toggle(parentObject, !state);
                 NodeThread.Current.StopTicking(this);
             }
         }
@@ -72,8 +72,8 @@ namespace FieldHospital
         }
         public void OnGameLoaded()
         {
-            GameObject obj = EventObject.GetObject(GetLinkedString("objParent"));
-            Save(obj);
+            GameObject parentObject = EventObject.GetObject(GetLinkedString("objParent"));
+            Save(parentObject);
         }
 
         static string EditorType => "FSM.ActionNodeEditor";

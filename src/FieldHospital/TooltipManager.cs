@@ -99,12 +99,12 @@ namespace FieldHospital
 		public void RemoveTooltip(TooltipComponent tooltipComponent)
 		{
 			tooltips.Remove(tooltipComponent);
-			for (var num = visibleTooltips.Count - 1; num >= 0; num--)
+			for (var index = visibleTooltips.Count - 1; index >= 0; index--)
 			{
-				if (visibleTooltips[num].Key == tooltipComponent)
+				if (visibleTooltips[index].Key == tooltipComponent)
 				{
-					RemoveTooltip(visibleTooltips[num]);
-					visibleTooltips.Remove(visibleTooltips[num]);
+					RemoveTooltip(visibleTooltips[index]);
+					visibleTooltips.Remove(visibleTooltips[index]);
 				}
 			}
 		}
@@ -283,37 +283,37 @@ namespace FieldHospital
 				return;
 			}
 			var tooltipPair = visibleTooltips[0];
-			foreach (var (key, value2) in visibleTooltips)
+			foreach (var (key, tooltip) in visibleTooltips)
 			{
-				value2.transform.localScale = Vector3.zero;
+				tooltip.transform.localScale = Vector3.zero;
 				var position = ((key.transform is RectTransform) ? key.transform.position : RTSCamera.GameCamera.WorldToScreenPoint(key.transform.position));
-				value2.transform.position = position;
-				value2.RootImage.transform.position = position;
-				value2.Connector.transform.position = position;
+				tooltip.transform.position = position;
+				tooltip.RootImage.transform.position = position;
+				tooltip.Connector.transform.position = position;
 			}
 			if (isMouse)
 			{
 				foreach (var item in visibleTooltips)
 				{
-					var value = Vector3.zero;
-					var position2 = ((tooltipPair.Key.transform is RectTransform) ? tooltipPair.Key.transform.position : RTSCamera.GameCamera.WorldToScreenPoint(tooltipPair.Key.transform.position));
-					var num = Vector2.Distance(MousePos, position2);
+					var itemScreenPosition = Vector3.zero;
+					var bestPosition = ((tooltipPair.Key.transform is RectTransform) ? tooltipPair.Key.transform.position : RTSCamera.GameCamera.WorldToScreenPoint(tooltipPair.Key.transform.position));
+					var bestDistance = Vector2.Distance(MousePos, bestPosition);
 					if (item.Key.transform is RectTransform { } rectTransform)
 					{
 						var worldRect = rectTransform.GetWorldRect();
-						value = new Vector3(worldRect.center.x, worldRect.center.y);
+						itemScreenPosition = new Vector3(worldRect.center.x, worldRect.center.y);
 					}
 					else if (RTSCamera.GameCamera != null)
 					{
-						var position3 = item.Key.transform.position;
-						var v = RTSCamera.GameCamera.WorldToViewportPoint(position3);
+						var itemWorldPosition = item.Key.transform.position;
+						var v = RTSCamera.GameCamera.WorldToViewportPoint(itemWorldPosition);
 						if (v == Vector3.zero || v.x < 0f || v.y < 0f || v.x > 1f || v.y > 1f)
 						{
 							continue;
 						}
-						value = RTSCamera.GameCamera.WorldToScreenPoint(position3);
+						itemScreenPosition = RTSCamera.GameCamera.WorldToScreenPoint(itemWorldPosition);
 					}
-					if (Vector2.Distance(MousePos, value) < num)
+					if (Vector2.Distance(MousePos, itemScreenPosition) < bestDistance)
 					{
 						tooltipPair = item;
 					}
@@ -328,44 +328,44 @@ namespace FieldHospital
 				tooltipPair = visibleTooltips[tooltipIndexOverride];
 			}
             tooltipPair.Value.transform.localScale = Vector3.one;
-			var rectTransform2 = tooltipPair.Value.RectTransform;
-			FixOverlaps(tooltipPair.Key.transform.position, rectTransform2, tooltipPair.Key.Rect);
-			var worldRect2 = tooltipPair.Value.RectTransform.GetWorldRect();
-			if (worldRect2.xMin <= 0f)
+			var tooltipRectTransform = tooltipPair.Value.RectTransform;
+			FixOverlaps(tooltipPair.Key.transform.position, tooltipRectTransform, tooltipPair.Key.Rect);
+			var tooltipWorldRect = tooltipPair.Value.RectTransform.GetWorldRect();
+			if (tooltipWorldRect.xMin <= 0f)
 			{
-				rectTransform2.localPosition += Vector3.left * worldRect2.xMin;
+				tooltipRectTransform.localPosition += Vector3.left * tooltipWorldRect.xMin;
 			}
-			if (worldRect2.xMax >= Screen.width)
+			if (tooltipWorldRect.xMax >= Screen.width)
 			{
-				rectTransform2.localPosition += Vector3.left * (worldRect2.xMax - Screen.width);
+				tooltipRectTransform.localPosition += Vector3.left * (tooltipWorldRect.xMax - Screen.width);
 			}
-			if (worldRect2.yMin <= 0f)
+			if (tooltipWorldRect.yMin <= 0f)
 			{
-				rectTransform2.localPosition += Vector3.down * worldRect2.yMin;
+				tooltipRectTransform.localPosition += Vector3.down * tooltipWorldRect.yMin;
 			}
-			if (worldRect2.yMax >= Screen.height)
+			if (tooltipWorldRect.yMax >= Screen.height)
 			{
-				rectTransform2.localPosition += Vector3.down * (worldRect2.yMax - Screen.height);
+				tooltipRectTransform.localPosition += Vector3.down * (tooltipWorldRect.yMax - Screen.height);
 			}
 		}
 
 		private static void FixOverlaps(Vector3 position, RectTransform rectTransform, Rect otherRect)
 		{
-			var vector = new Vector3((float)Screen.width * 0.5f, (float)Screen.height * 0.5f);
-			var num = position.x;
-			var num2 = position.y;
-			var num3 = 0;
-			while (rectTransform.GetWorldRect().Overlaps(otherRect) && num3 < MaxIterationCount)
+			var screenCenter = new Vector3((float)Screen.width * 0.5f, (float)Screen.height * 0.5f);
+			var positionX = position.x;
+			var positionY = position.y;
+			var iterations = 0;
+			while (rectTransform.GetWorldRect().Overlaps(otherRect) && iterations < MaxIterationCount)
 			{
-				if (num2 < vector.y)
+				if (positionY < screenCenter.y)
 				{
 					rectTransform.localPosition += Vector3.up;
 				}
-				else if (num2 > vector.y)
+				else if (positionY > screenCenter.y)
 				{
 					rectTransform.localPosition += Vector3.down;
 				}
-				else if (num > vector.x)
+				else if (positionX > screenCenter.x)
 				{
 					rectTransform.localPosition += Vector3.left;
 				}
@@ -373,7 +373,7 @@ namespace FieldHospital
 				{
 					rectTransform.localPosition += Vector3.right;
 				}
-				num3++;
+				iterations++;
 			}
 		}
 

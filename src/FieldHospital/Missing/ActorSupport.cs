@@ -76,11 +76,11 @@ namespace FieldHospital
 
         public void DisableAll()
         {
-            foreach (GameObject obj in objects)
+            foreach (GameObject prop in objects)
             {
-                if (obj != null)
+                if (prop != null)
                 {
-                    obj.SetActive(false);
+                    prop.SetActive(false);
                 }
             }
         }
