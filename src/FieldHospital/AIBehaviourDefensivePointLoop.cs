@@ -207,9 +207,9 @@ namespace FieldHospital
 
 		private void CheckSoldiersOutOfBattle()
 		{
-			for (int num = targets.Count - 1; num >= 0; num--)
+			for (int targetIndex = targets.Count - 1; targetIndex >= 0; targetIndex--)
 			{
-				ActorHuman actorHuman = (ActorHuman)targets[num];
+				ActorHuman actorHuman = (ActorHuman)targets[targetIndex];
 				Events.Actors.States.OnChangedBlocker.Invoke(actorHuman, "battle", false);
 				if (actorHuman.HasState("reappear_trauma") && actorHuman.IsHealthy() && UnityEngine.Random.Range(0, 100) >= 50)
 				{
@@ -233,8 +233,8 @@ namespace FieldHospital
 			actorHuman.SetParamModifier("CarrierDummy", 1f);
 			woundedAggregationPoint.ActorEnter(actorHuman, SlotType.Patient);
 			Dummy.Orders.CreateBehaviour(BehaviourType.MoveAndDispose, actorHuman, null, null, null, woundedAggregationPoint.transform.position);
-			bool flag = wounded.Health <= 0 || wounded.HasState("cadaver");
-			Dummy.Orders.CreateBehaviour(BehaviourType.Carry, actorHuman, wounded, woundedAggregationPoint.Building, woundedAggregationPoint.FindEmptySlot(wounded, flag ? SlotType.Aftermath : SlotType.Patient));
+			bool isDead = wounded.Health <= 0 || wounded.HasState("cadaver");
+			Dummy.Orders.CreateBehaviour(BehaviourType.Carry, actorHuman, wounded, woundedAggregationPoint.Building, woundedAggregationPoint.FindEmptySlot(wounded, isDead ? SlotType.Aftermath : SlotType.Patient));
 		}
 
 		private void ProcessWounded()
@@ -272,9 +272,9 @@ namespace FieldHospital
 			_dummyRangedTargets.Clear();
 			POINest nest = Nest;
 			List<ActorHuman> attackers = (PlayersManager.GetPlayerAgent(1) as PlayerEnemy).EnemyController.Attackers;
-			for (int num = 0; num < attackers.Count; num++)
+			for (int attackerIndex = 0; attackerIndex < attackers.Count; attackerIndex++)
 			{
-				ActorHuman actorHuman = attackers[num];
+				ActorHuman actorHuman = attackers[attackerIndex];
 				if (actorHuman.IsDetected && nest.LineOfSight.IsInSight(actorHuman.transform.position) && actorHuman.IsHealthy() && !actorHuman.GetParamFlag("IsRetreating") && !actorHuman.IsCurrentBehaviour(BehaviourType.AttackTargetMelee) && !actorHuman.GetParamFlag("InTrench"))
 				{
 					if ((int)actorHuman.GetParam("DummyAttacker") > 0)
@@ -305,17 +305,17 @@ namespace FieldHospital
 			}
 			PlayerEnemyController enemyController = (PlayersManager.GetPlayerAgent(1) as PlayerEnemy).EnemyController;
 			PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(POI.Owner) as PlayerGameAgent;
-			for (int num = 0; num < targets.Count; num++)
+			for (int targetIndex = 0; targetIndex < targets.Count; targetIndex++)
 			{
-				ActorHuman actorHuman = targets[num] as ActorHuman;
+				ActorHuman actorHuman = targets[targetIndex] as ActorHuman;
 				if (!(actorHuman.CurrentBehaviour != this))
 				{
-					List<ActorHuman> list = _rangedTargets;
+					List<ActorHuman> targetPool = _rangedTargets;
 					if ((_rangedTargets.Count == 0 || !enemyController.CanStrikeEnemySoon()) && _dummyRangedTargets.Count > 0)
 					{
-						list = _dummyRangedTargets;
+						targetPool = _dummyRangedTargets;
 					}
-					ActorHuman attacker = list[UnityEngine.Random.Range(0, list.Count)];
+					ActorHuman attacker = targetPool[UnityEngine.Random.Range(0, targetPool.Count)];
 					playerGameAgent.Orders.CreateBehaviour(BehaviourType.DefendPosition, actorHuman, null, attacker);
 				}
 			}
@@ -331,13 +331,13 @@ namespace FieldHospital
 		protected override void ApplyCustomSerializationData(Dictionary<string, string> container)
 		{
 			base.ApplyCustomSerializationData(container);
-			if (container.TryGetValue("combatInProgress", out var value))
+			if (container.TryGetValue("combatInProgress", out var combatValue))
 			{
-				_combatInProgress = int.Parse(value) == 1;
+				_combatInProgress = int.Parse(combatValue) == 1;
 			}
-			if (container.TryGetValue("gasAttackHappening", out var value2))
+			if (container.TryGetValue("gasAttackHappening", out var gasAttackValue))
 			{
-				_gasAttackHappening = int.Parse(value2) == 1;
+				_gasAttackHappening = int.Parse(gasAttackValue) == 1;
 			}
 		}
 	}

@@ -50,17 +50,17 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 	{
 		get
 		{
-			int num = ((scoutMembersAvailable != null) ? scoutMembersAvailable.Count : 0);
-			int num2 = 0;
+			int listedMembers = ((scoutMembersAvailable != null) ? scoutMembersAvailable.Count : 0);
+			int sideMembers = 0;
 			foreach (Actor sideTarget in sideTargets)
 			{
 				ActorHuman actorHuman = sideTarget as ActorHuman;
 				if (actorHuman.IsJob("scout_member") && (scoutMembersAvailable == null || !scoutMembersAvailable.Contains(actorHuman)))
 				{
-					num2++;
+					sideMembers++;
 				}
 			}
-			return num + num2;
+			return listedMembers + sideMembers;
 		}
 	}
 
@@ -92,13 +92,13 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 			foreach (Actor sideTarget in sideTargets)
 			{
 				ActorHuman actorHuman = sideTarget as ActorHuman;
-				bool flag = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_t1.id_no_tier);
-				bool flag2 = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_member_t1.id_no_tier);
-				if (flag)
+				bool isScout = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_t1.id_no_tier);
+				bool isScoutMember = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_member_t1.id_no_tier);
+				if (isScout)
 				{
 					scoutsWaiting.Add(sideTarget as ActorHuman);
 				}
-				else if (flag2 && !scoutMembersAvailable.Contains(sideTarget as ActorHuman))
+				else if (isScoutMember && !scoutMembersAvailable.Contains(sideTarget as ActorHuman))
 				{
 					scoutMembersAvailable.Add(sideTarget as ActorHuman);
 				}
@@ -114,13 +114,13 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 	private void BuildingUpgradeFinished()
 	{
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-		float num = playerGameAgent.Actors.FindBuilding(GameData.Buildings.scout_tent_t1.id_no_tier).GetRoom(0).GetParamMod("kannel_capacity");
-		int num2 = 0;
+		float kennelCapacity = playerGameAgent.Actors.FindBuilding(GameData.Buildings.scout_tent_t1.id_no_tier).GetRoom(0).GetParamMod("kannel_capacity");
+		int dogsAssigned = 0;
 		foreach (Actor allActor in playerGameAgent.Actors.GetAllActors())
 		{
-			num2 += Mathf.RoundToInt(allActor.GetParam("DogsCount"));
+			dogsAssigned += Mathf.RoundToInt(allActor.GetParam("DogsCount"));
 		}
-		playerGameAgent.Resources.SetAmount("dogs", num - (double)num2);
+		playerGameAgent.Resources.SetAmount("dogs", kennelCapacity - (double)dogsAssigned);
 	}
 
 	protected override void OnDispose()
@@ -141,50 +141,50 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 			SceneAudioManager.Play2DSound("FB_Scout_MissionEnd");
 		}
 		ActorHuman actorHuman = human;
-		bool flag = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_t1.id_no_tier);
-		bool flag2 = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_member_t1.id_no_tier);
-		if (flag)
+		bool isScout = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_t1.id_no_tier);
+		bool isScoutMember = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_member_t1.id_no_tier);
+		if (isScout)
 		{
-			string s = actorHuman.ToStringShort();
-			List<ActorHuman> fromGenericPool = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+			string leaderName = actorHuman.ToStringShort();
+			List<ActorHuman> joinedMembers = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
 			foreach (Actor target in targets)
 			{
-				ActorHuman actorHuman2 = target as ActorHuman;
-				if (actorHuman2.IsJob(GameData.Units.scout_member_t1.id_no_tier) && !(actorHuman2.GetStringParam("LeaderName") != s))
+				ActorHuman squadMember = target as ActorHuman;
+				if (squadMember.IsJob(GameData.Units.scout_member_t1.id_no_tier) && !(squadMember.GetStringParam("LeaderName") != leaderName))
 				{
-					int num = Mathf.RoundToInt(actorHuman.GetParam("AwaitingCount"));
-					if (num > 0)
+					int awaitingCount = Mathf.RoundToInt(actorHuman.GetParam("AwaitingCount"));
+					if (awaitingCount > 0)
 					{
-						fromGenericPool.Add(actorHuman2);
-						int num2 = Mathf.RoundToInt(actorHuman.GetParam("ScoutsCount"));
-						scoutMembersAvailable.Remove(actorHuman2);
-						actorHuman.SetParamModifier("ScoutsCount", num2 + 1);
-						actorHuman.SetParamModifier("AwaitingCount", num - 1);
-						string toAdd = actorHuman2.ToStringShort();
-						human.SetStringParam($"SquadMemberName_{num2}", toAdd);
+						joinedMembers.Add(squadMember);
+						int scoutsCount = Mathf.RoundToInt(actorHuman.GetParam("ScoutsCount"));
+						scoutMembersAvailable.Remove(squadMember);
+						actorHuman.SetParamModifier("ScoutsCount", scoutsCount + 1);
+						actorHuman.SetParamModifier("AwaitingCount", awaitingCount - 1);
+						string toAdd = squadMember.ToStringShort();
+						human.SetStringParam($"SquadMemberName_{scoutsCount}", toAdd);
 					}
 				}
 			}
-			for (int num3 = fromGenericPool.Count - 1; num3 >= 0; num3--)
+			for (int memberIndex = joinedMembers.Count - 1; memberIndex >= 0; memberIndex--)
 			{
-				RemoveTarget(fromGenericPool[num3]);
-				fromGenericPool[num3].KillActor();
+				RemoveTarget(joinedMembers[memberIndex]);
+				joinedMembers[memberIndex].KillActor();
 			}
-			ObjectPool.ReturnToGenericPool(fromGenericPool);
+			ObjectPool.ReturnToGenericPool(joinedMembers);
 		}
-		else if (flag2)
+		else if (isScoutMember)
 		{
-			string stringParam = actorHuman.GetStringParam("LeaderName");
-			foreach (Actor target2 in targets)
+			string leaderName = actorHuman.GetStringParam("LeaderName");
+			foreach (Actor target in targets)
 			{
-				ActorHuman actorHuman3 = target2 as ActorHuman;
-				if (actorHuman3.IsJob("scout") && !(actorHuman3.ToStringShort() != stringParam) && TryLinkActorToLeader(actorHuman, actorHuman3))
+				ActorHuman leader = target as ActorHuman;
+				if (leader.IsJob("scout") && !(leader.ToStringShort() != leaderName) && TryLinkActorToLeader(actorHuman, leader))
 				{
 					return;
 				}
 			}
 		}
-		if (!targets.Contains(human) && (flag || flag2) && !human.HasBehaviourOfType(BehaviourType.Scout) && !human.HasBehaviourOfType(BehaviourType.ScoutingLocation))
+		if (!targets.Contains(human) && (isScout || isScoutMember) && !human.HasBehaviourOfType(BehaviourType.Scout) && !human.HasBehaviourOfType(BehaviourType.ScoutingLocation))
 		{
 			sideTargets.Add(human);
 		}
@@ -196,35 +196,35 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 		{
 			return;
 		}
-		for (int num = sideTargets.Count - 1; num >= 0; num--)
+		for (int sideIndex = sideTargets.Count - 1; sideIndex >= 0; sideIndex--)
 		{
-			ActorHuman actorHuman = sideTargets[num] as ActorHuman;
+			ActorHuman actorHuman = sideTargets[sideIndex] as ActorHuman;
 			if (actorHuman.IsJob("scout_member_t1"))
 			{
-				string stringParam = actorHuman.GetStringParam("LeaderName");
-				if (string.IsNullOrEmpty(stringParam))
+				string leaderName = actorHuman.GetStringParam("LeaderName");
+				if (string.IsNullOrEmpty(leaderName))
 				{
 					continue;
 				}
-				ActorHuman actorHuman2 = null;
+				ActorHuman leader = null;
 				foreach (Actor target in targets)
 				{
-					ActorHuman actorHuman3 = target as ActorHuman;
-					if ((object)actorHuman3 != null && !(actorHuman3.ToStringShort() != stringParam))
+					ActorHuman candidate = target as ActorHuman;
+					if ((object)candidate != null && !(candidate.ToStringShort() != leaderName))
 					{
-						actorHuman2 = actorHuman3;
+						leader = candidate;
 						break;
 					}
 				}
-				if (actorHuman2 == null)
+				if (leader == null)
 				{
 					continue;
 				}
-				TryLinkActorToLeader(actorHuman, actorHuman2);
+				TryLinkActorToLeader(actorHuman, leader);
 			}
 			else
 			{
-				sideTargets.RemoveAt(num);
+				sideTargets.RemoveAt(sideIndex);
 				AddTarget(actorHuman);
 			}
 		}
@@ -232,20 +232,20 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 
 	private bool TryLinkActorToLeader(ActorHuman member, ActorHuman leader)
 	{
-		int num = Mathf.RoundToInt(leader.GetParam("AwaitingCount"));
-		int num2 = Mathf.RoundToInt(leader.GetParam("ArrivedMembers"));
-		if (num > 0)
+		int awaitingCount = Mathf.RoundToInt(leader.GetParam("AwaitingCount"));
+		int arrivedMembers = Mathf.RoundToInt(leader.GetParam("ArrivedMembers"));
+		if (awaitingCount > 0)
 		{
-			int num3 = Mathf.RoundToInt(leader.GetParam("ScoutsCount"));
-			leader.SetParamModifier("ScoutsCount", num3 + 1);
-			leader.SetParamModifier("AwaitingCount", num - 1);
-			if (num2 > 0)
+			int scoutsCount = Mathf.RoundToInt(leader.GetParam("ScoutsCount"));
+			leader.SetParamModifier("ScoutsCount", scoutsCount + 1);
+			leader.SetParamModifier("AwaitingCount", awaitingCount - 1);
+			if (arrivedMembers > 0)
 			{
-				leader.SetParamModifier("ArrivedMembers", num2 - 1);
+				leader.SetParamModifier("ArrivedMembers", arrivedMembers - 1);
 			}
 			string toAdd = member.ToStringShort();
 			scoutMembersAvailable.Remove(member);
-			leader.SetStringParam($"SquadMemberName_{num3}", toAdd);
+			leader.SetStringParam($"SquadMemberName_{scoutsCount}", toAdd);
 			member.KillActor();
 			Events.Gameplay.Scouting.OnTeamGotNewMember.Invoke(member);
 			return true;
@@ -278,30 +278,30 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 			}
 			else if (movement[j].ReadyToDispose)
 			{
-				Actor mainActor2 = movement[j].GetMainActor();
+				Actor mainActor = movement[j].GetMainActor();
 				movement[j].Dispose();
 				movement.RemoveAt(j);
-				AddTarget(mainActor2);
+				AddTarget(mainActor);
 			}
 		}
 	}
 
 	public void FetchIdleScouts(ref List<ActorHuman> actors, int scoutCount, bool requiresDog)
 	{
-		foreach (ActorHuman item in scoutsWaiting)
+		foreach (ActorHuman scout in scoutsWaiting)
 		{
-			if (MeetsRequirements(item, scoutCount, requiresDog))
+			if (MeetsRequirements(scout, scoutCount, requiresDog))
 			{
-				actors.Add(item);
+				actors.Add(scout);
 			}
 		}
 	}
 
 	public bool MeetsRequirements(Actor actor, int scoutCount, bool requiresDog)
 	{
-		int num = (int)actor.GetParam("ScoutsCount");
-		int num2 = (int)actor.GetParam("DogsCount");
-		return num >= scoutCount && (num2 > 0 || !requiresDog);
+		int scoutsCount = (int)actor.GetParam("ScoutsCount");
+		int dogsCount = (int)actor.GetParam("DogsCount");
+		return scoutsCount >= scoutCount && (dogsCount > 0 || !requiresDog);
 	}
 
 	public void SendToMission(string mission, Actor actor, bool cancelBlocked = false)
@@ -367,28 +367,28 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 		}
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
 		ActorBuilding buildingOnLoad = playerGameAgent.Actors.FindBuilding("scout_tent");
-		int num = GameData.Etc.scouting.base_scout_count_int + Mathf.RoundToInt(buildingOnLoad.GetRoom(0).GetParamMod("scout_team_size"));
-		int num2 = Mathf.RoundToInt(scoutTeamLeader.GetParam("ScoutsCount"));
-		if (num2 >= num)
+		int maxTeamSize = GameData.Etc.scouting.base_scout_count_int + Mathf.RoundToInt(buildingOnLoad.GetRoom(0).GetParamMod("scout_team_size"));
+		int scoutsCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("ScoutsCount"));
+		if (scoutsCount >= maxTeamSize)
 		{
 			return;
 		}
 		ActorHuman actorHuman = scoutMembersAvailable[0];
 		scoutMembersAvailable.Remove(actorHuman);
 		actorHuman.KillActor();
-		scoutTeamLeader.SetParamModifier("ScoutsCount", num2 + 1);
+		scoutTeamLeader.SetParamModifier("ScoutsCount", scoutsCount + 1);
 	}
 
 	private void IncreaseOrder(ActorHuman scoutTeamLeader)
 	{
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
 		ActorBuilding buildingOnLoad = playerGameAgent.Actors.FindBuilding("scout_tent");
-		int num = GameData.Etc.scouting.base_scout_count_int + Mathf.RoundToInt(buildingOnLoad.GetRoom(0).GetParamMod("scout_team_size"));
-		int num2 = Mathf.RoundToInt(scoutTeamLeader.GetParam("ScoutsCount"));
-		int num3 = Mathf.RoundToInt(scoutTeamLeader.GetParam("AwaitingCount"));
-		int num4 = num - num2 - num3;
+		int maxTeamSize = GameData.Etc.scouting.base_scout_count_int + Mathf.RoundToInt(buildingOnLoad.GetRoom(0).GetParamMod("scout_team_size"));
+		int scoutsCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("ScoutsCount"));
+		int awaitingCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("AwaitingCount"));
+		int freeSlots = maxTeamSize - scoutsCount - awaitingCount;
 		int orderFor = GetOrderFor(scoutTeamLeader);
-		if (orderFor < num4)
+		if (orderFor < freeSlots)
 		{
 			_currentOrders[scoutTeamLeader] = orderFor + 1;
 		}
@@ -408,16 +408,16 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 			return;
 		}
 		int singleScoutOrderCost = HUDScoutingActorEditableEntry.SingleScoutOrderCost;
-		int num = orderFor * singleScoutOrderCost;
+		int totalCost = orderFor * singleScoutOrderCost;
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-		if (playerGameAgent.Resources["hiring_pts"] < (double)num)
+		if (playerGameAgent.Resources["hiring_pts"] < (double)totalCost)
 		{
 			return;
 		}
-		playerGameAgent.Resources["hiring_pts"] -= num;
-		TrainController.CallToGivePersonel(orderFor, num, GameData.Units.scout_member_t1.id_no_tier, scoutTeamLeader.ToStringShort());
-		int num2 = Mathf.RoundToInt(scoutTeamLeader.GetParam("AwaitingCount"));
-		scoutTeamLeader.SetParamModifier("AwaitingCount", num2 + orderFor);
+		playerGameAgent.Resources["hiring_pts"] -= totalCost;
+		TrainController.CallToGivePersonel(orderFor, totalCost, GameData.Units.scout_member_t1.id_no_tier, scoutTeamLeader.ToStringShort());
+		int awaitingCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("AwaitingCount"));
+		scoutTeamLeader.SetParamModifier("AwaitingCount", awaitingCount + orderFor);
 		_currentOrders[scoutTeamLeader] = 0;
 	}
 
@@ -433,14 +433,14 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 			DecreaseOrder(scoutTeamLeader);
 			return;
 		}
-		int num = Mathf.RoundToInt(scoutTeamLeader.GetParam("AwaitingCount"));
-		if (num > 0)
+		int awaitingCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("AwaitingCount"));
+		if (awaitingCount > 0)
 		{
-			scoutTeamLeader.SetParamModifier("AwaitingCount", num - 1);
+			scoutTeamLeader.SetParamModifier("AwaitingCount", awaitingCount - 1);
 			return;
 		}
-		int num2 = Mathf.RoundToInt(scoutTeamLeader.GetParam("ScoutsCount"));
-		if (num2 <= 0)
+		int scoutsCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("ScoutsCount"));
+		if (scoutsCount <= 0)
 		{
 			return;
 		}
@@ -448,20 +448,20 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 		ActorHuman actorHuman = playerGameAgent.Actors.CreateRandomActor(GameData.Units.scout_member_t1.id_no_tier);
 		ScoutsTent.Holder.ActorEnter(actorHuman, SlotType.Worker);
 		scoutMembersAvailable.Add(actorHuman);
-		scoutTeamLeader.SetParamModifier("ScoutsCount", num2 - 1);
+		scoutTeamLeader.SetParamModifier("ScoutsCount", scoutsCount - 1);
 	}
 
 	public void AddDogToScoutTeam(ActorHuman scoutTeamLeader)
 	{
-		int num = Mathf.RoundToInt(scoutTeamLeader.GetParam("DogsCount"));
-		if (num >= GameData.Etc.scouting.max_dog_count_int)
+		int dogsCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("DogsCount"));
+		if (dogsCount >= GameData.Etc.scouting.max_dog_count_int)
 		{
 			return;
 		}
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
 		if (!(playerGameAgent.Resources["dogs"] <= 0.0))
 		{
-			scoutTeamLeader.SetParamModifier("DogsCount", num + 1);
+			scoutTeamLeader.SetParamModifier("DogsCount", dogsCount + 1);
 			playerGameAgent.Resources["dogs"] -= 1.0;
 			Events.Gameplay.Scouting.OnTeamDogsCountChanged.Invoke(arg1: true, scoutTeamLeader);
 		}
@@ -470,10 +470,10 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 	public void RemoveDogFromScoutTeam(ActorHuman scoutTeamLeader)
 	{
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-		int num = Mathf.RoundToInt(scoutTeamLeader.GetParam("DogsCount"));
-		if (num > 0)
+		int dogsCount = Mathf.RoundToInt(scoutTeamLeader.GetParam("DogsCount"));
+		if (dogsCount > 0)
 		{
-			scoutTeamLeader.SetParamModifier("DogsCount", num - 1);
+			scoutTeamLeader.SetParamModifier("DogsCount", dogsCount - 1);
 			playerGameAgent.Resources["dogs"] += 1.0;
 			Events.Gameplay.Scouting.OnTeamDogsCountChanged.Invoke(arg1: false, scoutTeamLeader);
 		}
@@ -538,13 +538,13 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 	protected override void OnAddTarget(Actor target)
 	{
 		ActorHuman actorHuman = target as ActorHuman;
-		bool flag = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_t1.id_no_tier);
-		bool flag2 = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_member_t1.id_no_tier);
-		if (flag)
+		bool isScout = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_t1.id_no_tier);
+		bool isScoutMember = actorHuman != null && actorHuman.IsJob(GameData.Units.scout_member_t1.id_no_tier);
+		if (isScout)
 		{
 			scoutsWaiting.Add(actorHuman);
 		}
-		else if (flag2)
+		else if (isScoutMember)
 		{
 			scoutMembersAvailable.Add(actorHuman);
 		}
@@ -598,25 +598,25 @@ public class AIBehaviourScoutingLoop : AIBehaviour
 	{
 		base.ApplyCustomSerializationData(container);
 		PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(Owner) as PlayerGameAgent;
-		int num = int.Parse(container["MissionsCount"]);
-		int num2 = int.Parse(container["MovementCount"]);
-		int num3 = int.Parse(container["ScoutsWaiting"]);
-		int num4 = int.Parse(container["ScoutMembersAvailable"]);
-		for (int i = 0; i < num; i++)
+		int missionsCount = int.Parse(container["MissionsCount"]);
+		int movementCount = int.Parse(container["MovementCount"]);
+		int waitingCount = int.Parse(container["ScoutsWaiting"]);
+		int availableCount = int.Parse(container["ScoutMembersAvailable"]);
+		for (int i = 0; i < missionsCount; i++)
 		{
-			AIBehaviourScout item = playerGameAgent.Orders.FindBehaviourByID(int.Parse(container[$"Mission{i}"])) as AIBehaviourScout;
-			missions.Add(item);
+			AIBehaviourScout mission = playerGameAgent.Orders.FindBehaviourByID(int.Parse(container[$"Mission{i}"])) as AIBehaviourScout;
+			missions.Add(mission);
 		}
-		for (int j = 0; j < num2; j++)
+		for (int j = 0; j < movementCount; j++)
 		{
-			AIBehaviourScoutingLocation item2 = playerGameAgent.Orders.FindBehaviourByID(int.Parse(container[$"Movement{j}"])) as AIBehaviourScoutingLocation;
-			movement.Add(item2);
+			AIBehaviourScoutingLocation location = playerGameAgent.Orders.FindBehaviourByID(int.Parse(container[$"Movement{j}"])) as AIBehaviourScoutingLocation;
+			movement.Add(location);
 		}
-		for (int k = 0; k < num3; k++)
+		for (int k = 0; k < waitingCount; k++)
 		{
 			scoutsWaiting.Add(playerGameAgent.Actors.FindActorByIndex(int.Parse(container[$"ScoutWaiting{k}"])) as ActorHuman);
 		}
-		for (int l = 0; l < num4; l++)
+		for (int l = 0; l < availableCount; l++)
 		{
 			scoutMembersAvailable.Add(playerGameAgent.Actors.FindActorByIndex(int.Parse(container[$"ScoutMembersAvailable{l}"])) as ActorHuman);
 		}

@@ -73,18 +73,18 @@ namespace FieldHospital
       if (this.nextSupplySlots.Count == 0)
         this.RandomizeSupplySlotsOrder();
       TrenchSupplySlot nextSupplySlot = (TrenchSupplySlot) null;
-      int num = 0;
+      int slotIndex = 0;
       while ((Object) nextSupplySlot == (Object) null)
       {
-        if (num >= this.nextSupplySlots.Count)
+        if (slotIndex >= this.nextSupplySlots.Count)
           return;
-        if (!this.nextSupplySlots[num].CanRun)
+        if (!this.nextSupplySlots[slotIndex].CanRun)
         {
-          ++num;
+          ++slotIndex;
         }
         else
         {
-          nextSupplySlot = this.nextSupplySlots[num];
+          nextSupplySlot = this.nextSupplySlots[slotIndex];
           this.nextSupplySlots.Remove(nextSupplySlot);
         }
       }
@@ -94,24 +94,24 @@ namespace FieldHospital
 
     public int IdleSoldierSlotsCount()
     {
-      int num = 0;
+      int activeSlots = 0;
       for (int index = 0; index < this.idleSoldierSlots.Length; ++index)
       {
         if (this.idleSoldierSlots[index].gameObject.activeInHierarchy)
-          ++num;
+          ++activeSlots;
       }
-      return num;
+      return activeSlots;
     }
 
     public int FreeIdleSoldierSlotsCount()
     {
-      int num = 0;
+      int freeSlots = 0;
       for (int index = 0; index < this.idleSoldierSlots.Length; ++index)
       {
         if (this.idleSoldierSlots[index].gameObject.activeInHierarchy && this.idleSoldierSlots[index].Slot.IsFree && (Object) this.idleSoldierSlots[index].Slot.GetReserver(0) == (Object) null)
-          ++num;
+          ++freeSlots;
       }
-      return num;
+      return freeSlots;
     }
 
     public IdleSoldierSlot GetFreeIdleSoldierSlot()

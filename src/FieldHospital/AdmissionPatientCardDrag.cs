@@ -252,8 +252,8 @@ namespace FieldHospital
                 PatientCard.SetStateUnassigned();
             }
 
-            if (prevBox is DoctorRow doctorRow2 && doctorRow2.Cards.Count == 0) 
-                doctorRow2.UpdateDoctorRestMarker(true);
+            if (prevBox is DoctorRow previousRow && previousRow.Cards.Count == 0) 
+                previousRow.UpdateDoctorRestMarker(true);
 
             foreach (DoctorRow row in AdmissionTableManager.Instance.LineupBoard.DoctorRows)
             {

@@ -212,8 +212,8 @@ namespace FieldHospital {
 
 		void PopulatePatientCards() {
 			PlayerHuman human = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
-			foreach (ActorHuman item in human.WoundedActors.Container) {
-				SpawnPatientCard(item);
+			foreach (ActorHuman patient in human.WoundedActors.Container) {
+				SpawnPatientCard(patient);
 			}
 
 			foreach (DoctorRow doctorRow in doctorLines) {
@@ -403,14 +403,14 @@ namespace FieldHospital {
 
 		public int GetReservedMedicine(string ward) {
 			IEnumerable<ActorHuman> actors = (PlayersManager.GetPlayerAgent(0) as PlayerHuman).WoundedActors.Container;
-			int num = 0;
+			int reservedMedicine = 0;
 
-			foreach (ActorHuman item in actors) {
-				if (!lineup.HasPatient(item)) {
+			foreach (ActorHuman patient in actors) {
+				if (!lineup.HasPatient(patient)) {
 					continue;
 				}
 
-				ActorStateInjury injuryState = item.GetFirstHealableState();
+				ActorStateInjury injuryState = patient.GetFirstHealableState();
 				if (injuryState == null) {
 					continue;
 				}
@@ -423,12 +423,12 @@ namespace FieldHospital {
 				if (ward != type) {
 					continue;
 				}
-				if (!item.HasBehaviourOfType(BehaviourType.Operate)) {
-					num += AIBehaviourOperate.CalculateCostToHeal(item, GetAssignedDoctor(item));
+				if (!patient.HasBehaviourOfType(BehaviourType.Operate)) {
+					reservedMedicine += AIBehaviourOperate.CalculateCostToHeal(patient, GetAssignedDoctor(patient));
 				}
 			}
 
-			return num;
+			return reservedMedicine;
 		}
 
 		public bool CardCanBeDragged(AdmissionPatientCard card) {
@@ -550,17 +550,17 @@ namespace FieldHospital {
 			}
 
 			IEnumerable<ActorHuman> actors = (PlayersManager.GetPlayerAgent(0) as PlayerHuman).WoundedActors.Container;
-			bool flag = false;
+			bool ordersCleared = false;
 			foreach (ActorHuman patient in actors) {
 				if ((int)patient.GetParam("DoctorToOperate") - 1 == unit.Index
 					&& !patient.HasBehaviourOfType(BehaviourType.Operate)) {
-					flag = true;
+					ordersCleared = true;
 					patient.SetParamModifier("DoctorToOperate", 0f);
 					patient.SetParamModifier("ready_for_operation", 0f);
 				}
 			}
 
-			if (flag) {
+			if (ordersCleared) {
 				ChangeWard(CurrentWard);
 			}
 		}
@@ -998,8 +998,8 @@ namespace FieldHospital {
 			deniedBox.Dispose();
 			pendingBox.Dispose();
 
-			foreach (DoctorRow item in doctorLines) {
-				item.Dispose();
+			foreach (DoctorRow doctorRow in doctorLines) {
+				doctorRow.Dispose();
 			}
 
 			Selected = null;

@@ -68,7 +68,7 @@ public class AdmissionWardsSelection : WSUISelectable
   {
     float x = 0.0f;
     float y = 0.0f;
-    float num1 = this.IsActive ? 1f : 0.67f;
+    float plaqueScale = this.IsActive ? 1f : 0.67f;
     if ((Object) this.toLeft != (Object) null)
     {
       AdmissionWardsSelection activeWardToLeft;
@@ -80,19 +80,19 @@ public class AdmissionWardsSelection : WSUISelectable
     }
     if (this.hovered && !this.IsActive)
       y = 0.0093f;
-    Vector3 vector3_1 = new Vector3(x, 0.0f, 0.0f);
-    Vector3 vector3_2 = new Vector3(0.0f, y, 0.0f);
-    this.transform.localPosition = Vector3.MoveTowards(this.transform.localPosition, vector3_1, UnityEngine.Time.unscaledDeltaTime * 0.1f);
-    this.plaque.transform.localPosition = Vector3.MoveTowards(this.plaque.transform.localPosition, vector3_2, UnityEngine.Time.unscaledDeltaTime * 0.1f);
-    this.plaque.transform.localScale = Vector3.MoveTowards(this.plaque.transform.localScale, Vector3.one * num1, UnityEngine.Time.unscaledDeltaTime * 2f);
+    Vector3 targetPosition = new Vector3(x, 0.0f, 0.0f);
+    Vector3 plaqueTargetPosition = new Vector3(0.0f, y, 0.0f);
+    this.transform.localPosition = Vector3.MoveTowards(this.transform.localPosition, targetPosition, UnityEngine.Time.unscaledDeltaTime * 0.1f);
+    this.plaque.transform.localPosition = Vector3.MoveTowards(this.plaque.transform.localPosition, plaqueTargetPosition, UnityEngine.Time.unscaledDeltaTime * 0.1f);
+    this.plaque.transform.localScale = Vector3.MoveTowards(this.plaque.transform.localScale, Vector3.one * plaqueScale, UnityEngine.Time.unscaledDeltaTime * 2f);
   }
 
   public void RefreshState()
   {
-    bool flag = this.IsWardAvailable;
-    if (this.gameObject.activeSelf == flag)
+    bool isAvailable = this.IsWardAvailable;
+    if (this.gameObject.activeSelf == isAvailable)
       return;
-    this.gameObject.SetActive(flag);
+    this.gameObject.SetActive(isAvailable);
   }
 
   public void RefreshCounter(int count, string headerKey)

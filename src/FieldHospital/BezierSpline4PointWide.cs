@@ -57,8 +57,8 @@ public sealed class BezierSpline4PointWide : BezierSpline
     {
       if ((double) distance <= (double) this.parts[index].length)
       {
-        float num = distance / this.parts[index].length;
-        remainingDistance = (1f - num) * this.parts[index].length;
+        float fraction = distance / this.parts[index].length;
+        remainingDistance = (1f - fraction) * this.parts[index].length;
         if (index < this.parts.Length - 1)
           remainingDistance += this.parts[index + 1].length;
         finished = index == this.parts.Length - 1 && (double) remainingDistance <= 0.0099999997764825821;
@@ -122,55 +122,55 @@ public sealed class BezierSpline4PointWide : BezierSpline
     distance = 0.0f;
     if (this.parts.Length == 0)
       return this.transform.position;
-    int index1 = 0;
-    float num1 = Vector3.SqrMagnitude(reference - (this.parts[0].middle + this.transform.position));
-    float num2;
-    for (int index2 = 1; index2 < this.parts.Length; ++index2)
+    int closestPart = 0;
+    float closestPartSqrDist = Vector3.SqrMagnitude(reference - (this.parts[0].middle + this.transform.position));
+    float partSqrDist;
+    for (int partIndex = 1; partIndex < this.parts.Length; ++partIndex)
     {
-      if ((double) (num2 = Vector3.SqrMagnitude(reference - (this.parts[index2].middle + this.transform.position))) < (double) num1)
+      if ((double) (partSqrDist = Vector3.SqrMagnitude(reference - (this.parts[partIndex].middle + this.transform.position))) < (double) closestPartSqrDist)
       {
-        num1 = num2;
-        index1 = index2;
+        closestPartSqrDist = partSqrDist;
+        closestPart = partIndex;
       }
     }
-    float num3 = Mathf.Max(0.5f, this.parts[index1].length / 10f);
+    float step = Mathf.Max(0.5f, this.parts[closestPart].length / 10f);
     Vector3 point1;
-    Vector3 point2 = point1 = this.transform.position + (Vector3) this.parts[index1].GetPoint(0.0f, width);
-    float sqrMagnitude = (point1 - reference).sqrMagnitude;
-    float num4 = float.MaxValue;
-    float num5 = 0.0f;
-    bool flag = false;
-    float num6 = num3;
-    while ((double) num6 <= (double) this.parts[index1].length)
+    Vector3 point2 = point1 = this.transform.position + (Vector3) this.parts[closestPart].GetPoint(0.0f, width);
+    float closestSqrDist = (point1 - reference).sqrMagnitude;
+    float neighbourSqrDist = float.MaxValue;
+    float closestProgress = 0.0f;
+    bool neighbourIsAhead = false;
+    float sampleProgress = step;
+    while ((double) sampleProgress <= (double) this.parts[closestPart].length)
     {
       Vector3 position;
-      Vector3 vector3 = position = this.transform.position + (Vector3) this.parts[index1].GetPoint(num6 += num3, width);
-      float num7 = (vector3 - reference).sqrMagnitude;
-      if (!Mathf.Approximately(num7, sqrMagnitude))
+      Vector3 samplePoint = position = this.transform.position + (Vector3) this.parts[closestPart].GetPoint(sampleProgress += step, width);
+      float sampleSqrDist = (samplePoint - reference).sqrMagnitude;
+      if (!Mathf.Approximately(sampleSqrDist, closestSqrDist))
       {
-        if ((double) sqrMagnitude > (double) num7)
+        if ((double) closestSqrDist > (double) sampleSqrDist)
         {
           point2 = point1;
-          num4 = sqrMagnitude;
-          flag = false;
+          neighbourSqrDist = closestSqrDist;
+          neighbourIsAhead = false;
           point1 = position;
-          sqrMagnitude = num7;
-          num5 = num6;
+          closestSqrDist = sampleSqrDist;
+          closestProgress = sampleProgress;
         }
-        else if ((double) num4 > (double) num7)
+        else if ((double) neighbourSqrDist > (double) sampleSqrDist)
         {
           point2 = position;
-          num4 = num7;
-          flag = true;
+          neighbourSqrDist = sampleSqrDist;
+          neighbourIsAhead = true;
         }
       }
     }
-    distance += num5;
-    for (int index3 = 0; index3 < index1; ++index3)
-      distance += this.parts[index3].length;
-    Vector3 normalized1 = (point1 - point2).normalized;
-    float num8 = Vector3.Dot((reference - point1).normalized, normalized1) * Mathf.Sqrt(sqrMagnitude);
-    distance += (float) (flag ? -1 : 1) * num8;
+    distance += closestProgress;
+    for (int precedingPart = 0; precedingPart < closestPart; ++precedingPart)
+      distance += this.parts[precedingPart].length;
+    Vector3 segmentDirection = (point1 - point2).normalized;
+    float offset = Vector3.Dot((reference - point1).normalized, segmentDirection) * Mathf.Sqrt(closestSqrDist);
+    distance += (float) (neighbourIsAhead ? -1 : 1) * offset;
     return this.GetPoint(distance, width);
   }
 
@@ -209,15 +209,15 @@ public sealed class BezierSpline4PointWide : BezierSpline
       this.endTangent = endTangent;
       this.end = end;
       this.middle = (Vector3) BezierSpline4PointWide.BezierPartWide.GetPoint(start, (Vector5) startTangent, (Vector5) endTangent, end, 0.5f);
-      Vector3 vector3_1 = (Vector3) start;
+      Vector3 previousPoint = (Vector3) start;
       this.lengthLookup = new float[100];
-      float num = 0.0f;
+      float accumulatedLength = 0.0f;
       for (int index = 1; index <= 100; ++index)
       {
-        Vector3 vector3_2 = (Vector3) BezierSpline4PointWide.BezierPartWide.GetPoint(start, (Vector5) startTangent, (Vector5) endTangent, end, (float) index / 100f);
-        num += Vector3.Distance(vector3_1, vector3_2);
-        this.lengthLookup[index - 1] = num;
-        vector3_1 = vector3_2;
+        Vector3 nextPoint = (Vector3) BezierSpline4PointWide.BezierPartWide.GetPoint(start, (Vector5) startTangent, (Vector5) endTangent, end, (float) index / 100f);
+        accumulatedLength += Vector3.Distance(previousPoint, nextPoint);
+        this.lengthLookup[index - 1] = accumulatedLength;
+        previousPoint = nextPoint;
       }
     }
 
@@ -234,22 +234,22 @@ public sealed class BezierSpline4PointWide : BezierSpline
           break;
         }
       }
-      float num1 = index1 >= 0 ? this.lengthLookup[index1] : 0.0f;
-      float num2 = (distance - num1) / (this.lengthLookup[index1 + 1] - num1);
+      float lengthBefore = index1 >= 0 ? this.lengthLookup[index1] : 0.0f;
+      float segmentFraction = (distance - lengthBefore) / (this.lengthLookup[index1 + 1] - lengthBefore);
       width = Mathf.Clamp(width, -1f, 1f);
-      float num3 = this.start.w * width;
-      float num4 = this.end.w * width;
-      Vector3 vector3_1 = this.startTangent - (Vector3) this.start;
-      Vector3 vector3_2 = this.endTangent - (Vector3) this.end;
-      Vector3 normalized1 = Vector3.Cross(vector3_1, Vector3.up).normalized;
-      Vector3 normalized2 = Vector3.Cross(vector3_2, Vector3.up).normalized;
-      Vector3 vector3_3 = normalized1 * -num3;
-      Vector3 vector3_4 = normalized2 * num4;
-      Vector3 vector3_5 = (Vector3) this.start + vector3_3;
-      Vector3 vector3_6 = (Vector3) this.end + vector3_4;
-      Vector5 point1 = BezierSpline4PointWide.BezierPartWide.GetPoint((Vector5) vector3_5, (Vector5) (vector3_3 + this.startTangent), (Vector5) (vector3_4 + this.endTangent), (Vector5) vector3_6, (float) (index1 + 1) / 100f);
-      Vector5 point2 = BezierSpline4PointWide.BezierPartWide.GetPoint((Vector5) vector3_5, (Vector5) (vector3_3 + this.startTangent), (Vector5) (vector3_4 + this.endTangent), (Vector5) vector3_6, (float) (index1 + 2) / 100f);
-      return (Vector5) Vector3.Lerp((Vector3) point1, (Vector3) point2, num2);
+      float startOffset = this.start.w * width;
+      float endOffset = this.end.w * width;
+      Vector3 startDirection = this.startTangent - (Vector3) this.start;
+      Vector3 endDirection = this.endTangent - (Vector3) this.end;
+      Vector3 startSide = Vector3.Cross(startDirection, Vector3.up).normalized;
+      Vector3 endSide = Vector3.Cross(endDirection, Vector3.up).normalized;
+      Vector3 startShift = startSide * -startOffset;
+      Vector3 endShift = endSide * endOffset;
+      Vector3 shiftedStart = (Vector3) this.start + startShift;
+      Vector3 shiftedEnd = (Vector3) this.end + endShift;
+      Vector5 point1 = BezierSpline4PointWide.BezierPartWide.GetPoint((Vector5) shiftedStart, (Vector5) (startShift + this.startTangent), (Vector5) (endShift + this.endTangent), (Vector5) shiftedEnd, (float) (index1 + 1) / 100f);
+      Vector5 point2 = BezierSpline4PointWide.BezierPartWide.GetPoint((Vector5) shiftedStart, (Vector5) (startShift + this.startTangent), (Vector5) (endShift + this.endTangent), (Vector5) shiftedEnd, (float) (index1 + 2) / 100f);
+      return (Vector5) Vector3.Lerp((Vector3) point1, (Vector3) point2, segmentFraction);
     }
 
     private static Vector5 GetPoint(
@@ -260,8 +260,8 @@ public sealed class BezierSpline4PointWide : BezierSpline
       float t)
     {
       t = Mathf.Clamp01(t);
-      float num = 1f - t;
-      return num * num * num * p1 + 3f * num * num * t * p2 + 3f * num * t * t * p3 + t * t * t * p4;
+      float inverseT = 1f - t;
+      return inverseT * inverseT * inverseT * p1 + 3f * inverseT * inverseT * t * p2 + 3f * inverseT * t * t * p3 + t * t * t * p4;
     }
   }
 }

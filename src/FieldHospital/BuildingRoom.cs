@@ -220,12 +220,12 @@ namespace FieldHospital
                 return;
             }
 
-            var list = new List<NavMeshObstacle>();
+            var tierObstacles = new List<NavMeshObstacle>();
 
             var obstacles = damageState.parent.GetComponentsInChildren<NavMeshObstacle>();
             if (obstacles.Length != 0)
             {
-                list.AddRange(obstacles);
+                tierObstacles.AddRange(obstacles);
             }
 
             // check construction obstacles
@@ -234,11 +234,11 @@ namespace FieldHospital
                 obstacles = damageState.construction_state_parent.GetComponentsInChildren<NavMeshObstacle>();
                 if (obstacles.Length != 0)
                 {
-                    list.AddRange(obstacles);
+                    tierObstacles.AddRange(obstacles);
                 }
             }
 
-            _obstacles.Add(list);
+            _obstacles.Add(tierObstacles);
         }
 
         private void Start()
@@ -422,34 +422,34 @@ namespace FieldHospital
                     
                     foreach (var obs in _obstacles[tier])
                     {
-                        var list = ObjectPool.GetFromGenericPool<List<Vector3>>();
+                        var corners = ObjectPool.GetFromGenericPool<List<Vector3>>();
                         // expand on the edge to force units to move out, give more space
                         var s = obs.size * 0.65f;
                         var pos = obs.transform.position;
                         var right = obs.transform.right * s.x * obs.transform.lossyScale.x;
                         var forward = obs.transform.forward * s.z * obs.transform.lossyScale.z;
-                        list.Add(pos + right + forward);
-                        list.Add(pos - right + forward);
-                        list.Add(pos - right - forward);
-                        list.Add(pos + right - forward);
+                        corners.Add(pos + right + forward);
+                        corners.Add(pos - right + forward);
+                        corners.Add(pos - right - forward);
+                        corners.Add(pos + right - forward);
 
-                        cachedPlayer.Actors.FilterActorsInArea(list, ref hits, false, false, false, "", true);
+                        cachedPlayer.Actors.FilterActorsInArea(corners, ref hits, false, false, false, "", true);
                         foreach (var hit in hits)
                         {
                             if (hit is ActorHuman human && !human.ActorContaining)
                             {
-                                for (var i = 0; i < list.Count; i++)
+                                for (var i = 0; i < corners.Count; i++)
                                 {
-                                    if (UnityEngine.AI.NavMesh.SamplePosition(list[i], out var hit2, 15.0f, int.MaxValue))
+                                    if (UnityEngine.AI.NavMesh.SamplePosition(corners[i], out var navHit, 15.0f, int.MaxValue))
                                     {
-                                        human.Warp(hit2.position);
+                                        human.Warp(navHit.position);
                                         break;
                                     }
                                 }
                             }
                         }
 
-                        ObjectPool.ReturnToGenericPool(list);
+                        ObjectPool.ReturnToGenericPool(corners);
                     }
 
                     ObjectPool.ReturnToGenericPool(hits);

@@ -46,23 +46,23 @@ namespace FieldHospital
                 int counter = temp.Count-1;
                 foreach (KeyValuePair<string, double> kvp in temp)
                 {
-                    string text = GameData.Lang[RESOURCE_PER_HOUR];
-                    text = text.Replace("{0}", kvp.Key);
-                    text = text.Replace("{count}", Math.Round(kvp.Value * speed, 1).ToString());
-                    informationText += text;
+                    string usageText = GameData.Lang[RESOURCE_PER_HOUR];
+                    usageText = usageText.Replace("{0}", kvp.Key);
+                    usageText = usageText.Replace("{count}", Math.Round(kvp.Value * speed, 1).ToString());
+                    informationText += usageText;
                     if (counter > 0) { informationText += "+ "; }
                     counter--;
                 }
                 informationText += "<size=8><#Resources_ArrowRight></size> ";
-                string text2 = GameData.Lang[RESOURCE_PER_HOUR];
+                string outputText = GameData.Lang[RESOURCE_PER_HOUR];
                 string resourceText = resource;
                 if (GameData.Items[resource].related_building == "pharmacy")
                 {
                     GetMedicineName(resource, ref resourceText);
                 }
-                text2 = text2.Replace("{0}", resourceText); 
-                text2 = text2.Replace("{count}", Math.Round(speed, 1).ToString());
-                informationText += text2;
+                outputText = outputText.Replace("{0}", resourceText); 
+                outputText = outputText.Replace("{count}", Math.Round(speed, 1).ToString());
+                informationText += outputText;
                 informationText = informationText + " " + GameData.Lang[UNIT_PER_HOUR];
                 producionInformation.SetText(informationText);
                 ObjectPool.ReturnToGenericPool(temp);

@@ -30,26 +30,26 @@ namespace FieldHospital
         {
             PlayerGameAgent playerGameAgent = PlayersManager.FindPlayerAgent<PlayerHuman>();
             ActorBuilding actorBuilding = playerGameAgent.Actors.FindBuilding("warehouse");
-            int num = 0;
+            int truckCount = 0;
             if ((bool)actorBuilding)
             {
-                num = Mathf.RoundToInt(actorBuilding.GetParamModOfRoom("truck_count"));
+                truckCount = Mathf.RoundToInt(actorBuilding.GetParamModOfRoom("truck_count"));
             }
             Dictionary<ActorVehicle, GlobalMapRegionSegment> trucksOnGlobalMap = MonoSingleton<GlobalMapManager>.Instance.TrucksOnGlobalMap;
-            int num2 = 0;
-            foreach (KeyValuePair<ActorVehicle, GlobalMapRegionSegment> item in trucksOnGlobalMap)
+            int truckIndex = 0;
+            foreach (KeyValuePair<ActorVehicle, GlobalMapRegionSegment> truckOnMap in trucksOnGlobalMap)
             {
-                trucks[num2++].Refresh(item.Key, item.Value);
+                trucks[truckIndex++].Refresh(truckOnMap.Key, truckOnMap.Value);
             }
-            for (; num2 < trucks.Length; num2++)
+            for (; truckIndex < trucks.Length; truckIndex++)
             {
-                if (num2 < num)
+                if (truckIndex < truckCount)
                 {
-                    trucks[num2].Refresh(null, null);
+                    trucks[truckIndex].Refresh(null, null);
                 }
                 else
                 {
-                    trucks[num2].ToggleOFF();
+                    trucks[truckIndex].ToggleOFF();
                 }
             }
         }

@@ -63,8 +63,8 @@ namespace FieldHospital
         public override void Initialize()
         {
             base.Initialize();
-            HUDDecisionViewOption[] array = options;
-            foreach (HUDDecisionViewOption option in array)
+            HUDDecisionViewOption[] allOptions = options;
+            foreach (HUDDecisionViewOption option in allOptions)
             {
                 option.Toggle(state: false);
             }
@@ -78,9 +78,9 @@ namespace FieldHospital
             {
                 header = callback.Header;
             }
-            if (!GameData.Lang.TryGetValue(callback.Body, out var text))
+            if (!GameData.Lang.TryGetValue(callback.Body, out var body))
             {
-                text = callback.Body;
+                body = callback.Body;
             }
             if ((bool)this.header)
             {
@@ -88,7 +88,7 @@ namespace FieldHospital
             }
             if ((bool)contents)
             {
-                contents.SetText(text);
+                contents.SetText(body);
             }
             for (int id = 0; id < options.Length - 1; id++)
             {
@@ -151,8 +151,8 @@ namespace FieldHospital
         protected override void PostDeactivate()
         {
             base.PostDeactivate();
-            HUDDecisionViewOption[] array = options;
-            foreach (HUDDecisionViewOption option in array)
+            HUDDecisionViewOption[] allOptions = options;
+            foreach (HUDDecisionViewOption option in allOptions)
             {
                 option.Toggle(state: false);
             }
@@ -180,8 +180,8 @@ namespace FieldHospital
         protected override void PostActivate()
         {
             base.PostActivate();
-            HUDDecisionViewOption[] array = options;
-            foreach (HUDDecisionViewOption option in array)
+            HUDDecisionViewOption[] allOptions = options;
+            foreach (HUDDecisionViewOption option in allOptions)
             {
                 option.ForceRebuild();
             }

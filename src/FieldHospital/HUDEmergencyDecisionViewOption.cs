@@ -7,12 +7,12 @@ namespace FieldHospital
     {
         public void Customize(List<KeyValuePair<string, string>> texts)
         {
-            string text = this.description.text;
-            foreach (KeyValuePair<string, string> keyValuePair in texts)
+            string descriptionText = this.description.text;
+            foreach (KeyValuePair<string, string> replacement in texts)
             {
-                text = text.Replace(keyValuePair.Key, keyValuePair.Value);
+                descriptionText = descriptionText.Replace(replacement.Key, replacement.Value);
             }
-            this.description.SetText(text);
+            this.description.SetText(descriptionText);
         }
 
         private string tooltip;
@@ -55,16 +55,16 @@ namespace FieldHospital
             base.OnSetup(info);
             this.tooltip = null;
             this.tooltipParts.Clear();
-            int num = 0;
-            int num3;
-            for (; (num = info.contents.IndexOf("#Events_", num)) > 0; num = num3)
+            int tagIndex = 0;
+            int iconEnd;
+            for (; (tagIndex = info.contents.IndexOf("#Events_", tagIndex)) > 0; tagIndex = iconEnd)
             {
-                int num2 = num + "#Events_".Length;
-                num3 = info.contents.IndexOf(">", num2);
-                string text = LookupIconTooltip(info.contents.Substring(num2, num3 - num2));
-                if (!string.IsNullOrEmpty(text))
+                int iconStart = tagIndex + "#Events_".Length;
+                iconEnd = info.contents.IndexOf(">", iconStart);
+                string tooltipKey = LookupIconTooltip(info.contents.Substring(iconStart, iconEnd - iconStart));
+                if (!string.IsNullOrEmpty(tooltipKey))
                 {
-                    this.tooltipParts.Add(text);
+                    this.tooltipParts.Add(tooltipKey);
                 }
             }
             if (info.contents.Contains("medicine_type"))

@@ -22,12 +22,12 @@ namespace FieldHospital
                 return;
             }
             RectTransform rectTransform = base.transform as RectTransform;
-            Vector3 vector = Start.Parent.IconPosition.position + Start.Parent.IconOffset;
-            Vector3 vector2 = Center.Parent.IconPosition.position + Center.Parent.IconOffset;
-            Vector3 vector3 = vector2 - vector;
-            float num = vector3.magnitude * imageScale;
-            rectTransform.position = vector2;
-            rectTransform.sizeDelta = new Vector2(num, num);
+            Vector3 startPosition = Start.Parent.IconPosition.position + Start.Parent.IconOffset;
+            Vector3 centerPosition = Center.Parent.IconPosition.position + Center.Parent.IconOffset;
+            Vector3 startToCenter = centerPosition - startPosition;
+            float size = startToCenter.magnitude * imageScale;
+            rectTransform.position = centerPosition;
+            rectTransform.sizeDelta = new Vector2(size, size);
             rectTransform.eulerAngles = new Vector3(90f, RTSCamera.GameCamera.transform.eulerAngles.y, 0f);
         }
 

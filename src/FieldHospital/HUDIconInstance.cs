@@ -42,9 +42,9 @@ namespace FieldHospital
                 {
                     parent.SetActive(true);
                 }
-                int num = MathUtility.CountDigits(count);
+                int digitCount = MathUtility.CountDigits(count);
                 StringBuilder stringBuilder;
-                switch (num)
+                switch (digitCount)
                 {
                     case 1:
                         stringBuilder = shortBuilder;
@@ -56,9 +56,9 @@ namespace FieldHospital
                         stringBuilder = largeBuilder;
                         break;
                 }
-                StringBuilder stringBuilder2 = stringBuilder;
-                TextUtility.FillIntToStringBuilder(stringBuilder2, count);
-                counter.SetText(stringBuilder2);
+                StringBuilder builder = stringBuilder;
+                TextUtility.FillIntToStringBuilder(builder, count);
+                counter.SetText(builder);
             }
         }
 
@@ -135,14 +135,14 @@ namespace FieldHospital
         public virtual void UpdatePosition(bool allowLerpScale = true)
         {
             Anchor.anchoredPosition = GetPositionOnScreen();
-            Vector3 vector = (isOutOfScreen ? (Vector3.one * Parent.IconScale / 1.5f) : (Vector3.one * Parent.IconScale));
+            Vector3 targetScale = (isOutOfScreen ? (Vector3.one * Parent.IconScale / 1.5f) : (Vector3.one * Parent.IconScale));
             if (allowLerpScale && LerpScale)
             {
-                Anchor.localScale = Vector3.Lerp(Anchor.localScale, vector, Time.unscaledDeltaTime * 5f);
+                Anchor.localScale = Vector3.Lerp(Anchor.localScale, targetScale, Time.unscaledDeltaTime * 5f);
             }
             else
             {
-                Anchor.localScale = vector;
+                Anchor.localScale = targetScale;
             }
         }
 
@@ -154,36 +154,36 @@ namespace FieldHospital
                 return default(Vector3);
             }
             Transform iconPosition = Parent.IconPosition;
-            Vector3 vector = gameCamera.WorldToScreenPoint(iconPosition.position + Parent.IconOffset) / HUDIcons.ScaleFactor;
-            if (vector.z < 0f)
+            Vector3 screenPosition = gameCamera.WorldToScreenPoint(iconPosition.position + Parent.IconOffset) / HUDIcons.ScaleFactor;
+            if (screenPosition.z < 0f)
             {
-                vector.x *= -1f;
-                vector.y *= -1f;
+                screenPosition.x *= -1f;
+                screenPosition.y *= -1f;
             }
             if (AllowToOffScreen)
             {
-                isOutOfScreen = vector.x <= 0f || vector.x >= (float)Screen.width / HUDIcons.ScaleFactor || vector.y <= 0f || vector.y >= (float)Screen.height / HUDIcons.ScaleFactor;
+                isOutOfScreen = screenPosition.x <= 0f || screenPosition.x >= (float)Screen.width / HUDIcons.ScaleFactor || screenPosition.y <= 0f || screenPosition.y >= (float)Screen.height / HUDIcons.ScaleFactor;
                 if (isOutOfScreen)
                 {
-                    if (vector.x <= widthBorderSize)
+                    if (screenPosition.x <= widthBorderSize)
                     {
-                        vector.x = widthBorderSize;
+                        screenPosition.x = widthBorderSize;
                     }
-                    if (vector.x >= (float)Screen.width / HUDIcons.ScaleFactor - widthBorderSize)
+                    if (screenPosition.x >= (float)Screen.width / HUDIcons.ScaleFactor - widthBorderSize)
                     {
-                        vector.x = (float)Screen.width / HUDIcons.ScaleFactor - widthBorderSize;
+                        screenPosition.x = (float)Screen.width / HUDIcons.ScaleFactor - widthBorderSize;
                     }
-                    if (vector.y <= heigthBorderSize)
+                    if (screenPosition.y <= heigthBorderSize)
                     {
-                        vector.y = heigthBorderSize;
+                        screenPosition.y = heigthBorderSize;
                     }
-                    if (vector.y >= (float)Screen.height / HUDIcons.ScaleFactor - heigthBorderSize)
+                    if (screenPosition.y >= (float)Screen.height / HUDIcons.ScaleFactor - heigthBorderSize)
                     {
-                        vector.y = (float)Screen.height / HUDIcons.ScaleFactor - heigthBorderSize;
+                        screenPosition.y = (float)Screen.height / HUDIcons.ScaleFactor - heigthBorderSize;
                     }
                 }
             }
-            return vector;
+            return screenPosition;
         }
 
         public virtual void Refresh()

@@ -282,66 +282,66 @@ namespace FieldHospital
             {
                 return;
             }
-            for (int num = personelIcons.Count - 1; num >= 0; num--)
+            for (int iconIndex = personelIcons.Count - 1; iconIndex >= 0; iconIndex--)
             {
-                ObjectPool.ReturnToPool(personelIcons[num]);
+                ObjectPool.ReturnToPool(personelIcons[iconIndex]);
             }
             personelIcons.Clear();
-            bool flag = false;
+            bool showWarning = false;
             string[] unit_id_cell = Buildings[Building.Type].unit_id_cell;
             foreach (string unitID in unit_id_cell)
             {
-                List<ActorHuman> fromGenericPool = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-                List<ActorHuman> fromGenericPool2 = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-                playerGameAgent.Actors.GetAllActorsAssignedToBuilding(ref fromGenericPool, Building.TypeNoTier, unitID);
-                foreach (ActorHuman item in fromGenericPool)
+                List<ActorHuman> assignedWorkers = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+                List<ActorHuman> readyWorkers = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+                playerGameAgent.Actors.GetAllActorsAssignedToBuilding(ref assignedWorkers, Building.TypeNoTier, unitID);
+                foreach (ActorHuman worker in assignedWorkers)
                 {
-                    ActorSideDataWorker sideData = item.GetSideData<ActorSideDataWorker>();
-                    if (!(sideData == null) && sideData.IsOnShift() && !item.IsJob("doctor"))
+                    ActorSideDataWorker sideData = worker.GetSideData<ActorSideDataWorker>();
+                    if (!(sideData == null) && sideData.IsOnShift() && !worker.IsJob("doctor"))
                     {
-                        if (item.HasState(tiredState))
+                        if (worker.HasState(tiredState))
                         {
-                            MakeStateIcon(item, isCollapsed: false);
+                            MakeStateIcon(worker, isCollapsed: false);
                         }
-                        else if (item.HasState(collapsedState))
+                        else if (worker.HasState(collapsedState))
                         {
-                            MakeStateIcon(item, isCollapsed: true);
+                            MakeStateIcon(worker, isCollapsed: true);
                         }
                         else
                         {
-                            fromGenericPool2.Add(item);
+                            readyWorkers.Add(worker);
                         }
                     }
                 }
                 if (!GameOptions.GetBoolOption("Tutorials") || playerGameAgent.Metadata["buildingWarnings"] == 1)
                 {
-                    if (!flag && Buildings[Building.Type].warning_icon_int == 1)
+                    if (!showWarning && Buildings[Building.Type].warning_icon_int == 1)
                     {
-                        flag = fromGenericPool2.Count <= 0;
+                        showWarning = readyWorkers.Count <= 0;
                     }
                 }
-                ObjectPool.ReturnToGenericPool(fromGenericPool);
-                ObjectPool.ReturnToGenericPool(fromGenericPool2);
+                ObjectPool.ReturnToGenericPool(assignedWorkers);
+                ObjectPool.ReturnToGenericPool(readyWorkers);
             }
-            warningMarker.SetActive(flag);
+            warningMarker.SetActive(showWarning);
             LayoutRebuilder.ForceRebuildLayoutImmediate(iconStatesHolder);
         }
 
         private void MakeStateIcon(ActorHuman human, bool isCollapsed)
         {
-            HUDIconPersonelState component = ObjectPool.GetFromPool("HUD_PersonelStateIcon").GetComponent<HUDIconPersonelState>();
-            component.Initialize(GetSpriteByJob(human.JobNoTier), isCollapsed);
-            component.transform.SetParent(iconStatesHolder);
-            component.transform.LocalReset();
-            personelIcons.Add(component);
+            HUDIconPersonelState personelIcon = ObjectPool.GetFromPool("HUD_PersonelStateIcon").GetComponent<HUDIconPersonelState>();
+            personelIcon.Initialize(GetSpriteByJob(human.JobNoTier), isCollapsed);
+            personelIcon.transform.SetParent(iconStatesHolder);
+            personelIcon.transform.LocalReset();
+            personelIcons.Add(personelIcon);
         }
 
         private Sprite GetSpriteByJob(string job)
         {
-            StateIcon[] array = iconStates;
-            for (int i = 0; i < array.Length; i++)
+            StateIcon[] icons = iconStates;
+            for (int i = 0; i < icons.Length; i++)
             {
-                StateIcon stateIcon = array[i];
+                StateIcon stateIcon = icons[i];
                 if (ActorMovable.IsJobCompatible(job, stateIcon.job))
                 {
                     return stateIcon.sprite;
@@ -360,12 +360,12 @@ namespace FieldHospital
 
         protected virtual void RefreshCounter()
         {
-            int num = Building.Holder.CountActorsInside(holderJobToConsider, holderTypeToConsider, false, "", 0f, countOnlyUnhealthyOrRehab) + GetAdditionalCount();
-            int num2 = (string.IsNullOrEmpty(holderJobToIgnore) ? 0 : Building.Holder.CountActorsInside(holderJobToIgnore, holderTypeToConsider));
-            SetCounterText(num - num2);
+            int totalInside = Building.Holder.CountActorsInside(holderJobToConsider, holderTypeToConsider, false, "", 0f, countOnlyUnhealthyOrRehab) + GetAdditionalCount();
+            int ignoredCount = (string.IsNullOrEmpty(holderJobToIgnore) ? 0 : Building.Holder.CountActorsInside(holderJobToIgnore, holderTypeToConsider));
+            SetCounterText(totalInside - ignoredCount);
             if (outline != null)
             {
-                outline.color = EvaluateColor(num, MaxCount);
+                outline.color = EvaluateColor(totalInside, MaxCount);
             }
         }
 
@@ -423,13 +423,13 @@ namespace FieldHospital
 
         private static Color EvaluateColor(int actorsCount, int maxCount)
         {
-            float num = (float)actorsCount / (float)maxCount;
-            Color color = ((num > 0f && num <= 0.3f) ? ActorStateInjury.GetColorById(4) : ((num > 0.3f && num <= 0.5f) ? ActorStateInjury.GetColorById(3) : ((num > 0.5f && num <= 0.75f) ? ActorStateInjury.GetColorById(2) : ((!(num > 0.75f) || !(num <= 0.9f)) ? ((num > 0.9f) ? ActorStateInjury.GetColorById(0) : Color.clear) : ActorStateInjury.GetColorById(1)))));
-            if (num > 0f && num <= 1f)
+            float fillRatio = (float)actorsCount / (float)maxCount;
+            Color color = ((fillRatio > 0f && fillRatio <= 0.3f) ? ActorStateInjury.GetColorById(4) : ((fillRatio > 0.3f && fillRatio <= 0.5f) ? ActorStateInjury.GetColorById(3) : ((fillRatio > 0.5f && fillRatio <= 0.75f) ? ActorStateInjury.GetColorById(2) : ((!(fillRatio > 0.75f) || !(fillRatio <= 0.9f)) ? ((fillRatio > 0.9f) ? ActorStateInjury.GetColorById(0) : Color.clear) : ActorStateInjury.GetColorById(1)))));
+            if (fillRatio > 0f && fillRatio <= 1f)
             {
                 color = Color.Lerp(color, Color.white, 0.5f);
             }
-            color.a = num;
+            color.a = fillRatio;
             return color;
         }
     }

@@ -59,12 +59,12 @@ namespace FieldHospital
             }
             for (int i = 0; i < this.options.Length; i++)
             {
-                HUDLevelUpDecisionViewOption hudlevelUpDecisionViewOption = this.options[i] as HUDLevelUpDecisionViewOption;
-                if (hudlevelUpDecisionViewOption == null || !hudlevelUpDecisionViewOption.gameObject.activeSelf)
+                HUDLevelUpDecisionViewOption levelUpOption = this.options[i] as HUDLevelUpDecisionViewOption;
+                if (levelUpOption == null || !levelUpOption.gameObject.activeSelf)
                 {
                     break;
                 }
-                Navigation navigation = hudlevelUpDecisionViewOption.Selectable.navigation;
+                Navigation navigation = levelUpOption.Selectable.navigation;
                 switch (i)
                 {
                     case 0:
@@ -84,7 +84,7 @@ namespace FieldHospital
                         navigation.selectOnLeft = (this.options[2].gameObject.activeSelf ? this.options[2].Selectable : null);
                         break;
                 }
-                hudlevelUpDecisionViewOption.Selectable.navigation = navigation;
+                levelUpOption.Selectable.navigation = navigation;
             }
             this.Activate();
         }
@@ -95,23 +95,23 @@ namespace FieldHospital
             {
                 return;
             }
-            int num = -1;
+            int freeOptionIndex = -1;
             for (int i = 0; i < this.options.Length; i++)
             {
                 if (!this.options[i].gameObject.activeSelf)
                 {
-                    num = i;
+                    freeOptionIndex = i;
                     break;
                 }
             }
-            if (num == -1)
+            if (freeOptionIndex == -1)
             {
                 return;
             }
-            HUDLevelUpDecisionViewOption hudlevelUpDecisionViewOption = this.options[num] as HUDLevelUpDecisionViewOption;
-            if (hudlevelUpDecisionViewOption != null)
+            HUDLevelUpDecisionViewOption levelUpOption = this.options[freeOptionIndex] as HUDLevelUpDecisionViewOption;
+            if (levelUpOption != null)
             {
-                hudlevelUpDecisionViewOption.Setup(info);
+                levelUpOption.Setup(info);
             }
         }
 

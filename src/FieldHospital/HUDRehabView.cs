@@ -139,18 +139,18 @@ public class HUDRehabView : HUDBuildingView
 	{
 		List<Actor> elements = ObjectPool.GetFromGenericPool<List<Actor>>();
 		Behaviour.FetchTargets(ref elements);
-		for (int num = elements.Count - 1; num >= 0; num--)
+		for (int elementIndex = elements.Count - 1; elementIndex >= 0; elementIndex--)
 		{
-			ActorHuman actorHuman = elements[num] as ActorHuman;
+			ActorHuman actorHuman = elements[elementIndex] as ActorHuman;
 			if (!(actorHuman == null) && ActorMovable.IsJobCompatible(actorHuman.Job, "nurse"))
 			{
-				if (_pickedNurses.Contains(elements[num]))
+				if (_pickedNurses.Contains(elements[elementIndex]))
 				{
-					_pickedNurses.Remove(elements[num]);
+					_pickedNurses.Remove(elements[elementIndex]);
 				}
 				else
 				{
-					Behaviour.RemoveTarget(elements[num]);
+					Behaviour.RemoveTarget(elements[elementIndex]);
 				}
 			}
 		}

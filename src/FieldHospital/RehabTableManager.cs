@@ -90,13 +90,13 @@ namespace FieldHospital
                 targettableBoxes = new RehabPatientCardBox[boxes.Length - 1];
             }
 
-            var list = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+            var rehabPatients = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
 
             player = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
 
-            player.Actors.GetAllActorsWithJobAndState("", "rehab", ref list);
+            player.Actors.GetAllActorsWithJobAndState("", "rehab", ref rehabPatients);
 
-            foreach (var actor in list)
+            foreach (var actor in rehabPatients)
             {
                 var building = actor.ActorContaining as ActorBuilding;
 
@@ -123,7 +123,7 @@ namespace FieldHospital
                 SpawnPatientCard(actor);
             }
 
-            ObjectPool.ReturnToGenericPool(list);
+            ObjectPool.ReturnToGenericPool(rehabPatients);
 
             FocusFirstNonEmptyBox();
 
@@ -299,9 +299,9 @@ namespace FieldHospital
 
             ToggleHighlightBlockedBoxes(true, PickedCard);
 
-            if (selectable is RehabPatientCardBox box1)
+            if (selectable is RehabPatientCardBox selectedBox)
             {
-                box1.Selection.ForceOutline(selectedBoxColor);
+                selectedBox.Selection.ForceOutline(selectedBoxColor);
             }
         }
 
@@ -329,12 +329,12 @@ namespace FieldHospital
                     card.CardDrag.Selection.Dehover();
                 }
             }
-            if (selectable is RehabPatientCardBox box1)
+            if (selectable is RehabPatientCardBox selectedBox)
             {
-                _cards = box1.Cards;
+                _cards = selectedBox.Cards;
 
                 if (!string.IsNullOrEmpty(_lastFocus)) Events.UI.Other.OnInteriorFocusEnter.Invoke("rehab", _lastFocus);
-                _lastFocus = GetFocusName(box1.Type);
+                _lastFocus = GetFocusName(selectedBox.Type);
                 Events.UI.Other.OnInteriorFocusExit.Invoke("rehab", _lastFocus);
 
                 if (Mathf.Approximately(_singleCardHeight, 0) && _cards != null && _cards.Count > 0)
@@ -344,9 +344,9 @@ namespace FieldHospital
 
                 if (forceSelectFirstCard)
                 {
-                    if (box1.Cards.Count > 0)
+                    if (selectedBox.Cards.Count > 0)
                     {
-                        PickedCard = box1.Cards[0] as RehabPatientCard;
+                        PickedCard = selectedBox.Cards[0] as RehabPatientCard;
                     }
                     this.FocusFirstNonEmptyBox();
                 }
@@ -355,9 +355,9 @@ namespace FieldHospital
                 {
                     PickedCard.CardDrag.Selection.Hover();
                 }
-                else if (allowFocusFirstCard && box1.Cards.Count > 0 && PlayerAgentBase.GamepadInUse)
+                else if (allowFocusFirstCard && selectedBox.Cards.Count > 0 && PlayerAgentBase.GamepadInUse)
                 {
-                    box1.SelectCardById(0);
+                    selectedBox.SelectCardById(0);
                 }
             }
             _cardsOpened = Selected != null;

@@ -18,17 +18,17 @@ namespace FieldHospital
 		}
 		public ResourceEvent(string serializedString)
 		{
-			string[] array = serializedString.Split(';', StringSplitOptions.None);
-			if (array.Length != 3)
+			string[] fields = serializedString.Split(';', StringSplitOptions.None);
+			if (fields.Length != 3)
 			{
 				this.resource = "";
 				this.amount = 0;
 				this.time = 0;
 				return;
 			}
-			this.resource = array[0];
-			this.amount = int.Parse(array[1]);
-			this.time = int.Parse(array[2]);
+			this.resource = fields[0];
+			this.amount = int.Parse(fields[1]);
+			this.time = int.Parse(fields[2]);
 		}
 
 		public readonly string resource;

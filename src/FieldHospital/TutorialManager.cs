@@ -134,9 +134,9 @@ namespace FieldHospital {
 
 			if (!string.IsNullOrEmpty(marker) & pointArrow) {
 				MonoSingleton<TutorialManager>.Instance.tutorialArrowPointing = true;
-				TutorialMarker obj = TutorialMarker.FindMarkedObject(marker);
-				if (obj != null) {
-					Transform target = obj.transform;
+				TutorialMarker markedObject = TutorialMarker.FindMarkedObject(marker);
+				if (markedObject != null) {
+					Transform target = markedObject.transform;
 					if (childID > 0) {
 						if (target.childCount < childID) {
 							target = null;
@@ -168,9 +168,9 @@ namespace FieldHospital {
 				MonoSingleton<TutorialManager>.Instance.focusingMarker = true;
 				MonoSingleton<TutorialManager>.Instance.AllowTutorialClick();
 				MonoSingleton<TutorialManager>.Instance.tutorialArrowPointing = true;
-				TutorialMarker obj = TutorialMarker.FindMarkedObject(marker);
-				if (obj != null) {
-					HUDTutorialArrow.PointAt(obj.transform, false, prompt, image);
+				TutorialMarker markedObject = TutorialMarker.FindMarkedObject(marker);
+				if (markedObject != null) {
+					HUDTutorialArrow.PointAt(markedObject.transform, false, prompt, image);
 				}
 			} else {
 				MonoSingleton<TutorialManager>.Instance.focusingMarker = false;
@@ -339,9 +339,9 @@ namespace FieldHospital {
 				return;
 			}
 
-			TutorialMarker obj = TutorialMarker.FindMarkedObject(focusedControl);
-			if (obj != null) {
-				Transform target = obj.transform;
+			TutorialMarker markedObject = TutorialMarker.FindMarkedObject(focusedControl);
+			if (markedObject != null) {
+				Transform target = markedObject.transform;
 				if (focusedControlID > 0) {
 					if (target.childCount < focusedControlID) {
 						target = null;
