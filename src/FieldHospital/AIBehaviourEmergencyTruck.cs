@@ -34,19 +34,19 @@ namespace FieldHospital
 			public override void Fire()
 			{
 				base.Fire();
-				List<ActorHuman> fromGenericPool = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-				Behaviour.WaitingPlace.Holder.FetchActorsInsideWithJob("soldier", ref fromGenericPool);
-				int num = ((fromGenericPool.Count <= 10) ? fromGenericPool.Count : 10);
-				for (int i = 0; i < num; i++)
+				List<ActorHuman> soldiers = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+				Behaviour.WaitingPlace.Holder.FetchActorsInsideWithJob("soldier", ref soldiers);
+				int passengerCount = ((soldiers.Count <= 10) ? soldiers.Count : 10);
+				for (int i = 0; i < passengerCount; i++)
 				{
-					while (!fromGenericPool[i].IsIdle)
+					while (!soldiers[i].IsIdle)
 					{
-						fromGenericPool[i].ClearAndDisposeBehaviour();
+						soldiers[i].ClearAndDisposeBehaviour();
 					}
-					Behaviour.AddTarget(fromGenericPool[i]);
-					Behaviour.Player.Orders.CreateBehaviour(BehaviourType.LeaveEnterHolder, fromGenericPool[i], null, Behaviour.Truck);
+					Behaviour.AddTarget(soldiers[i]);
+					Behaviour.Player.Orders.CreateBehaviour(BehaviourType.LeaveEnterHolder, soldiers[i], null, Behaviour.Truck);
 				}
-				ObjectPool.ReturnToGenericPool(fromGenericPool);
+				ObjectPool.ReturnToGenericPool(soldiers);
 				Behaviour.Truck.AddState("emergencyTravel");
 			}
 
@@ -107,10 +107,10 @@ namespace FieldHospital
 			public override void Fire()
 			{
 				Behaviour.Truck.RemoveState("emergencyTravel");
-				for (int num = Behaviour.targets.Count - 1; num >= 0; num--)
+				for (int targetIndex = Behaviour.targets.Count - 1; targetIndex >= 0; targetIndex--)
 				{
-					Behaviour.Truck.Holder.ActorLeave(Behaviour.targets[num] as ActorHuman, true);
-					Behaviour.targets[num].ClearAndDisposeBehaviour();
+					Behaviour.Truck.Holder.ActorLeave(Behaviour.targets[targetIndex] as ActorHuman, true);
+					Behaviour.targets[targetIndex].ClearAndDisposeBehaviour();
 				}
 				BezierSpline bezierSpline = null;
 				switch (Behaviour.choosenSpline)

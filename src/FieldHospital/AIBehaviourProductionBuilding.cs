@@ -81,18 +81,18 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 				{
 					return;
 				}
-				WorkState state = _state;
-				bool flag = state == WorkState.Working || state == WorkState.Pending;
+				WorkState previousState = _state;
+				bool wasWorking = previousState == WorkState.Working || previousState == WorkState.Pending;
 				_state = value;
-				if (!flag)
+				if (!wasWorking)
 				{
-					WorkState workState = value;
-					if (workState == WorkState.Working || workState == WorkState.Pending)
+					WorkState newState = value;
+					if (newState == WorkState.Working || newState == WorkState.Pending)
 					{
 						RuntimeManager.PlayOneShot(productionStartSound);
 					}
 				}
-				if (!flag)
+				if (!wasWorking)
 				{
 					return;
 				}
@@ -232,12 +232,12 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 		public int GetRemainingToCraft()
 		{
 			double currentCap = Player.Resources.GetCurrentCap(Resource);
-			double num = Player.Resources[Resource];
-			if (num >= currentCap)
+			double currentAmount = Player.Resources[Resource];
+			if (currentAmount >= currentCap)
 			{
 				State = WorkState.WarhouseFull;
 			}
-			return (int)(currentCap - num);
+			return (int)(currentCap - currentAmount);
 		}
 
 		public bool IsUnlocked()
@@ -322,48 +322,48 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 		private float GetTotalCostModifier()
 		{
 			PlayersManager.GetPlayerAgent(0);
-			float num = 1f;
-			float num2 = 1f;
+			float baseModifier = 1f;
+			float workersModifier = 1f;
 			foreach (ActorHuman worker in Workers)
 			{
 				float param = worker.GetParam("production_cost_mod");
-				num2 *= (Mathf.Approximately(param, 0f) ? 1f : param);
+				workersModifier *= (Mathf.Approximately(param, 0f) ? 1f : param);
 			}
-			return num * (1f + Room.GetParamMod("production_cost")) * num2;
+			return baseModifier * (1f + Room.GetParamMod("production_cost")) * workersModifier;
 		}
 
 		private float GetTotalProductionModifier(bool countActorsOnTheWay = false)
 		{
-			int num = CountWorkersOnShift(!countActorsOnTheWay);
-			if (num == 0)
+			int workersOnShift = CountWorkersOnShift(!countActorsOnTheWay);
+			if (workersOnShift == 0)
 			{
 				return 0f;
 			}
-			float num2 = 0f;
-			for (int i = 0; i < num; i++)
+			float productionModifier = 0f;
+			for (int i = 0; i < workersOnShift; i++)
 			{
-				float num3 = 1f;
+				float workerSpeed = 1f;
 				if (Workers[i].HasState("hunger"))
 				{
-					num3 /= GameData.Etc.hunger_data.engineer_prod_speed_float;
+					workerSpeed /= GameData.Etc.hunger_data.engineer_prod_speed_float;
 				}
 				else if (Workers[i].HasState("starvation"))
 				{
-					num3 /= GameData.Etc.starvation_data.engineer_prod_speed_float;
+					workerSpeed /= GameData.Etc.starvation_data.engineer_prod_speed_float;
 				}
-				num2 += num3;
+				productionModifier += workerSpeed;
 			}
-			num2 *= 1f - Room.GetParamMod("production_speed");
-			PlayerHuman obj = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
-			num2 *= obj.Metadata.GetMoraleModifier(GameData.Morale.engineers_producing) / 100f;
-			return num2;
+			productionModifier *= 1f - Room.GetParamMod("production_speed");
+			PlayerHuman playerHuman = PlayersManager.GetPlayerAgent(0) as PlayerHuman;
+			productionModifier *= playerHuman.Metadata.GetMoraleModifier(GameData.Morale.engineers_producing) / 100f;
+			return productionModifier;
 		}
 
 		public float GetProductionSpeed(bool countActorsOnTheWay = false)
 		{
-			float num = 1f / GameData.Items[Resource].production_time_float;
+			float baseSpeed = 1f / GameData.Items[Resource].production_time_float;
 			float totalProductionModifier = GetTotalProductionModifier(countActorsOnTheWay);
-			return num * totalProductionModifier;
+			return baseSpeed * totalProductionModifier;
 		}
 
 		public void DisposeWorkers(int count = -1)
@@ -378,9 +378,9 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 				count = WorkersCount;
 			}
 			int workersCount = WorkersCount;
-			for (int num = workersCount - 1; num >= workersCount - count; num--)
+			for (int workerIndex = workersCount - 1; workerIndex >= workersCount - count; workerIndex--)
 			{
-				Actor actor = Workers[num];
+				Actor actor = Workers[workerIndex];
 				while (!actor.IsIdle)
 				{
 					actor.ClearAndDisposeBehaviour();
@@ -390,7 +390,7 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 
 		private int CountWorkersOnShift(bool onlyInside = false)
 		{
-			int num = 0;
+			int workersOnShift = 0;
 			for (int i = 0; i < Workers.Count; i++)
 			{
 				if (onlyInside && !_room.IsActorInside(Workers[i]))
@@ -400,10 +400,10 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 				ActorSideDataWorker sideData = Workers[i].GetSideData<ActorSideDataWorker>();
 				if (!(sideData == null) && sideData.IsOnShift())
 				{
-					num++;
+					workersOnShift++;
 				}
 			}
-			return num;
+			return workersOnShift;
 		}
 	}
 
@@ -451,26 +451,26 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 		{
 			this.currentBuildingShiftType = value;
 			
-			var actorVar = Base.PlayersManager.GetPlayerAgent(0) as PlayerHuman;
-			List<Actor> list = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
-			List<Actor> list1 = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
-			actorVar.Actors.GetAllActorsAssignedToBuilding(ref list, this.Building.TypeNoTier);
-			CreationInstance[] creationInstanceArray = this._createdResources;
-			for (int i = 0; i < (int)creationInstanceArray.Length; i++)
+			var player = Base.PlayersManager.GetPlayerAgent(0) as PlayerHuman;
+			List<Actor> assignedActors = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
+			List<Actor> allAssignedActors = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
+			player.Actors.GetAllActorsAssignedToBuilding(ref assignedActors, this.Building.TypeNoTier);
+			CreationInstance[] createdResources = this._createdResources;
+			for (int i = 0; i < (int)createdResources.Length; i++)
 			{
-				CreationInstance creationInstanceVar = creationInstanceArray[i];
-				actorVar.Actors.GetAllActorsAssignedToBuilding(ref list, creationInstanceVar.Resource);
-				list1.AddRange(list);
+				CreationInstance creationInstance = createdResources[i];
+				player.Actors.GetAllActorsAssignedToBuilding(ref assignedActors, creationInstance.Resource);
+				allAssignedActors.AddRange(assignedActors);
 			}
-			for (int j = 0; j < list1.Count; j++)
+			for (int j = 0; j < allAssignedActors.Count; j++)
 			{
-				ActorSideDataWorker shiftType = list1[j].GetSideData<ActorSideDataWorker>();
+				ActorSideDataWorker shiftType = allAssignedActors[j].GetSideData<ActorSideDataWorker>();
 				if (!(shiftType == null) && !shiftType.HasTaskAssignment)
 				{
 					int shiftSlotIndex = 0;
-					ActorSideDataWorker sideData1 = shiftType;
+					ActorSideDataWorker workerSideData = shiftType;
 					
-					BuildingShiftType currentBuildingShiftType_ = this.currentBuildingShiftType;
+					BuildingShiftType assignedShiftType = this.currentBuildingShiftType;
 					BuildingShiftType buildingShiftType = this.currentBuildingShiftType;
 					if (buildingShiftType == BuildingShiftType.Shift12H)
 					{
@@ -480,14 +480,14 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 					{
 						shiftSlotIndex = j % 3;
 					}
-					sideData1.AssignBuildingShift(currentBuildingShiftType_, shiftSlotIndex);
+					workerSideData.AssignBuildingShift(assignedShiftType, shiftSlotIndex);
 					
-					ActorSideDataMedicTeam medicTeam = list1[j].GetSideData<ActorSideDataMedicTeam>();
+					ActorSideDataMedicTeam medicTeam = allAssignedActors[j].GetSideData<ActorSideDataMedicTeam>();
 					if ((medicTeam != null) && medicTeam.Partner != null)
 					{
 						ActorSideDataWorker partnerSideData = medicTeam.Partner.GetSideData<ActorSideDataWorker>();
 						
-						currentBuildingShiftType_ = this.currentBuildingShiftType;
+						assignedShiftType = this.currentBuildingShiftType;
 						buildingShiftType =  this.currentBuildingShiftType;
 						if (buildingShiftType == BuildingShiftType.Shift12H)
 						{
@@ -497,12 +497,12 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 						{
 							shiftSlotIndex = j % 3;
 						}
-						partnerSideData.AssignBuildingShift(currentBuildingShiftType_, shiftSlotIndex);
+						partnerSideData.AssignBuildingShift(assignedShiftType, shiftSlotIndex);
 					}
 				}
 			}
-			Base.ObjectPool.ReturnToGenericPool<List<Actor>>(list);
-			Base.ObjectPool.ReturnToGenericPool<List<Actor>>(list1);
+			Base.ObjectPool.ReturnToGenericPool<List<Actor>>(assignedActors);
+			Base.ObjectPool.ReturnToGenericPool<List<Actor>>(allAssignedActors);
 		}
 	}
 
@@ -517,9 +517,9 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 
 	protected override bool OnFire()
 	{
-		List<string> fromGenericPool = Base.ObjectPool.GetFromGenericPool<List<string>>();
-		GameData.Items.GetMatches("related_building", Building.TypeNoTier, ref fromGenericPool);
-		_createdResources = new CreationInstance[fromGenericPool.Count];
+		List<string> resourceIds = Base.ObjectPool.GetFromGenericPool<List<string>>();
+		GameData.Items.GetMatches("related_building", Building.TypeNoTier, ref resourceIds);
+		_createdResources = new CreationInstance[resourceIds.Count];
 		if (_pendingSerializationData.instances != null && _pendingSerializationData.instances.Length != 0)
 		{
 			for (int i = 0; i < _pendingSerializationData.instances.Length; i++)
@@ -530,26 +530,26 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 			PlayerHuman playerAgent = Base.PlayersManager.GetPlayerAgent(Building.Owner) as PlayerHuman;
 			for (int j = 0; j < _pendingSerializationData.instances.Length; j++)
 			{
-				CreationInstanceSerializationData.Part part2 = _pendingSerializationData.instances[j];
-				_resourceToCreate = part2.resource;
-				for (int k = 0; k < part2.workers.Length; k++)
+				CreationInstanceSerializationData.Part part = _pendingSerializationData.instances[j];
+				_resourceToCreate = part.resource;
+				for (int k = 0; k < part.workers.Length; k++)
 				{
-					if (playerAgent.Actors.FindActorByIndex(part2.workers[k]) is ActorHuman actorHuman)
+					if (playerAgent.Actors.FindActorByIndex(part.workers[k]) is ActorHuman worker)
 					{
-						AddWorker(actorHuman, _resourceToCreate, fromSerialization: true);
+						AddWorker(worker, _resourceToCreate, fromSerialization: true);
 					}
 				}
 			}
 		}
 		else
 		{
-			for (int l = 0; l < fromGenericPool.Count; l++)
+			for (int l = 0; l < resourceIds.Count; l++)
 			{
-				_createdResources[l] = new CreationInstance(fromGenericPool[l], Building.GetRoom(), -1f);
+				_createdResources[l] = new CreationInstance(resourceIds[l], Building.GetRoom(), -1f);
 			}
 		}
 		_pendingSerializationData = default(CreationInstanceSerializationData);
-		Base.ObjectPool.ReturnToGenericPool<List<string>>(fromGenericPool);
+		Base.ObjectPool.ReturnToGenericPool<List<string>>(resourceIds);
 		return true;
 	}
 
@@ -625,14 +625,14 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 		{
 			_createdResources[i].Tick();
 		}
-		bool flag = IsAnyWorking();
-		bool flag2 = IsAnyUpgrading();
-		if (_workedLastFrame != flag)
+		bool isWorking = IsAnyWorking();
+		bool isUpgrading = IsAnyUpgrading();
+		if (_workedLastFrame != isWorking)
 		{
-			_workedLastFrame = flag;
-			if (!flag2)
+			_workedLastFrame = isWorking;
+			if (!isUpgrading)
 			{
-				Building.SetRoomVisualState(-1, flag ? BuildingEffectState.Working : BuildingEffectState.None);
+				Building.SetRoomVisualState(-1, isWorking ? BuildingEffectState.Working : BuildingEffectState.None);
 			}
 		}
 	}
@@ -727,18 +727,18 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 	public int GetBuildingAvailableSlotsCount(string resource, bool subtractAssigned = true)
 	{
 		string slot_name = GameData.Items[resource].slot_name;
-		int num = (int)Building.GetParamWithRoomAdditive(slot_name);
+		int availableSlots = (int)Building.GetParamWithRoomAdditive(slot_name);
 		if (subtractAssigned)
 		{
 			for (int i = 0; i < _createdResources.Length; i++)
 			{
 				if (GameData.Items[_createdResources[i].Resource].slot_name == slot_name)
 				{
-					num -= _createdResources[i].WorkersCount;
+					availableSlots -= _createdResources[i].WorkersCount;
 				}
 			}
 		}
-		return num;
+		return availableSlots;
 	}
 
 	public void FetchWorkersForResource(string resource, ref List<ActorHuman> workers)
@@ -752,12 +752,12 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 
 	public string GetCreationStateKey(string resource)
 	{
-		CreationInstance obj = FindCreationInstance(resource);
-		if (obj == null)
+		CreationInstance creationInstance = FindCreationInstance(resource);
+		if (creationInstance == null)
 		{
 			return "HUD_Production_Progress_Idle";
 		}
-		return obj.State switch
+		return creationInstance.State switch
 		{
 			CreationInstance.WorkState.Working => "working", 
 			CreationInstance.WorkState.NoWorker => "HUD_Production_Progress_NoWorker", 
@@ -830,8 +830,8 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 	protected override void GetCustomSerializationData(Dictionary<string, string> container)
 	{
 		base.GetCustomSerializationData(container);
-		CreationInstanceSerializationData.Part[] array = new CreationInstanceSerializationData.Part[_createdResources.Length];
-		for (int i = 0; i < array.Length; i++)
+		CreationInstanceSerializationData.Part[] parts = new CreationInstanceSerializationData.Part[_createdResources.Length];
+		for (int i = 0; i < parts.Length; i++)
 		{
 			CreationInstanceSerializationData.Part part = default(CreationInstanceSerializationData.Part);
 			part.resource = _createdResources[i].Resource;
@@ -841,12 +841,12 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 			{
 				part.workers[j] = _createdResources[i].GetWorker(j).Index;
 			}
-			array[i] = part;
+			parts[i] = part;
 		}
 		CreationInstanceSerializationData creationInstanceSerializationData = default(CreationInstanceSerializationData);
-		creationInstanceSerializationData.instances = array;
-		CreationInstanceSerializationData obj = creationInstanceSerializationData;
-		container["SerializationData"] = JsonUtility.ToJson(obj);
+		creationInstanceSerializationData.instances = parts;
+		CreationInstanceSerializationData serializationData = creationInstanceSerializationData;
+		container["SerializationData"] = JsonUtility.ToJson(serializationData);
 		container["currentShift"] = ((int)CurrentBuildingShiftType).ToString();
 	}
 
@@ -854,9 +854,9 @@ public class AIBehaviourProductionBuilding : AIBehaviour
 	{
 		base.ApplyCustomSerializationData(container);
 		_pendingSerializationData = (CreationInstanceSerializationData)JsonUtility.FromJson(container["SerializationData"], typeof(CreationInstanceSerializationData));
-		if (container.TryGetValue("currentShift", out var value) && int.TryParse(value, out var result))
+		if (container.TryGetValue("currentShift", out var shiftText) && int.TryParse(shiftText, out var shiftIndex))
 		{
-			currentBuildingShiftType = (BuildingShiftType)result;
+			currentBuildingShiftType = (BuildingShiftType)shiftIndex;
 		}
 	}
 }

@@ -12,8 +12,8 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 		public override void Fire()
 		{
 			base.Fire();
-			GlobalMapRegionSegment globalMapRegionSegment = ((Behaviour.parameters.Count <= 0) ? GlobalMapManager.RootSegment : (Behaviour.parameters[0] as GlobalMapRegionSegment));
-			Behaviour.OrderAllActors(BehaviourType.GlobalMapMove, null, Behaviour.sideTargets[0], globalMapRegionSegment);
+			GlobalMapRegionSegment destination = ((Behaviour.parameters.Count <= 0) ? GlobalMapManager.RootSegment : (Behaviour.parameters[0] as GlobalMapRegionSegment));
+			Behaviour.OrderAllActors(BehaviourType.GlobalMapMove, null, Behaviour.sideTargets[0], destination);
 		}
 
 		public override bool IsFinished()
@@ -35,8 +35,8 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 		public override void Fire()
 		{
 			base.Fire();
-			AIBehaviourWaitForTime aIBehaviourWaitForTime = (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Orders.CreateBehaviour(BehaviourType.WaitForTime, Behaviour.PrimaryScout) as AIBehaviourWaitForTime;
-			aIBehaviourWaitForTime.WaitTimeInMinutes = Behaviour.WaitTime;
+			AIBehaviourWaitForTime waitBehaviour = (PlayersManager.GetPlayerAgent(0) as PlayerGameAgent).Orders.CreateBehaviour(BehaviourType.WaitForTime, Behaviour.PrimaryScout) as AIBehaviourWaitForTime;
+			waitBehaviour.WaitTimeInMinutes = Behaviour.WaitTime;
 		}
 
 		public override bool IsFinished()
@@ -120,22 +120,22 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 			{
 				return totalTime;
 			}
-			AIBehaviourGlobalMapMove currentBehaviour = PrimaryScout.GetCurrentBehaviour<AIBehaviourGlobalMapMove>();
-			AIBehaviourWaitForTime currentBehaviour2 = PrimaryScout.GetCurrentBehaviour<AIBehaviourWaitForTime>();
-			float num = 0f;
-			if (currentBehaviour != null)
+			AIBehaviourGlobalMapMove moveBehaviour = PrimaryScout.GetCurrentBehaviour<AIBehaviourGlobalMapMove>();
+			AIBehaviourWaitForTime waitBehaviour = PrimaryScout.GetCurrentBehaviour<AIBehaviourWaitForTime>();
+			float elapsedTime = 0f;
+			if (moveBehaviour != null)
 			{
-				num += currentBehaviour.TimeMoved;
+				elapsedTime += moveBehaviour.TimeMoved;
 			}
 			else if (CurrentPart != -1)
 			{
-				num += totalTime - (float)WaitTime;
+				elapsedTime += totalTime - (float)WaitTime;
 			}
-			if (currentBehaviour2 != null)
+			if (waitBehaviour != null)
 			{
-				num += currentBehaviour2.TimeWaited;
+				elapsedTime += waitBehaviour.TimeWaited;
 			}
-			return num;
+			return elapsedTime;
 		}
 	}
 
@@ -160,26 +160,26 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 	protected override bool OnFire()
 	{
 		ReadyToDispose = false;
-		GlobalMapRegionSegment globalMapRegionSegment = ((parameters.Count > 0) ? (parameters[0] as GlobalMapRegionSegment) : GlobalMapManager.RootSegment);
+		GlobalMapRegionSegment destination = ((parameters.Count > 0) ? (parameters[0] as GlobalMapRegionSegment) : GlobalMapManager.RootSegment);
 		if (!GameSave.LoadPending)
 		{
 			PrimaryScout.SetParamModifier("VO_AssignmentChanged", 1.1f);
 			SceneAudioManager.Play2DSound("FB_Scout_MissionStart");
 			ActorSideDataScout sideData = PrimaryScout.GetSideData<ActorSideDataScout>();
 			GlobalMapRegionSegment currentSegment = sideData.CurrentSegment;
-			totalTime = (float)GlobalMapManager.CalculateMovementTimeToForActor(PrimaryScout, sideData.CurrentSegment, globalMapRegionSegment) + (float)WaitTime;
-			if (currentSegment == null || globalMapRegionSegment == null || currentSegment == GlobalMapManager.RootSegment || globalMapRegionSegment == GlobalMapManager.RootSegment)
+			totalTime = (float)GlobalMapManager.CalculateMovementTimeToForActor(PrimaryScout, sideData.CurrentSegment, destination) + (float)WaitTime;
+			if (currentSegment == null || destination == null || currentSegment == GlobalMapManager.RootSegment || destination == GlobalMapManager.RootSegment)
 			{
 				totalTime += 60f;
 			}
 		}
 		GameEventQuest.QuestRawData questRawData = new GameEventQuest.QuestRawData();
-		GlobalMapRegionSegment globalMapRegionSegment2 = GlobalMapManager.FindSegment((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion.name : null, ((globalMapRegionSegment != null) ? globalMapRegionSegment.name : null));
+		GlobalMapRegionSegment resolvedDestination = GlobalMapManager.FindSegment((destination != null) ? destination.ParentRegion.name : null, ((destination != null) ? destination.name : null));
 		int timeRemaining = TimeRemaining;
 		questRawData.icon = ScriptableSingleton<IconContainer>.Instance.FindPersonelIcon("scout");
-		questRawData.questDataType = ((!(globalMapRegionSegment2 == GlobalMapManager.RootSegment)) ? GameEventQuest.QuestType.ScoutLocation : GameEventQuest.QuestType.ReturnToHospital);
+		questRawData.questDataType = ((!(resolvedDestination == GlobalMapManager.RootSegment)) ? GameEventQuest.QuestType.ScoutLocation : GameEventQuest.QuestType.ReturnToHospital);
 		questRawData.questTimer = timeRemaining + WaitTime;
-		questRawData.questName = (globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion.name : null;
+		questRawData.questName = (destination != null) ? destination.ParentRegion.name : null;
 		questRawData.questNamePrefix = "UI_scout_moving_to";
 		questRawData.descriptionLockit = AdditionalDesc;
 		questRawData.questIDHash = PrimaryScout.Index;
@@ -191,8 +191,8 @@ public class AIBehaviourScoutingLocation : AIBehaviour, ICommunicateCallback, Ga
 
 	private void OnLocationReached()
 	{
-		GlobalMapRegionSegment globalMapRegionSegment = ((parameters.Count > 0) ? (parameters[0] as GlobalMapRegionSegment) : GlobalMapManager.RootSegment);
-		MonoSingleton<HUDQuestManager>.Instance.DisposeQuest((globalMapRegionSegment != null) ? globalMapRegionSegment.ParentRegion.name : null);
+		GlobalMapRegionSegment destination = ((parameters.Count > 0) ? (parameters[0] as GlobalMapRegionSegment) : GlobalMapManager.RootSegment);
+		MonoSingleton<HUDQuestManager>.Instance.DisposeQuest((destination != null) ? destination.ParentRegion.name : null);
 	}
 
 	protected override void OnDispose()

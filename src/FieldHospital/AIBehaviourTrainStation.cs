@@ -62,18 +62,18 @@ namespace FieldHospital
 		protected override void GetCustomSerializationData(Dictionary<string, string> container)
 		{
 			base.GetCustomSerializationData(container);
-			int num = 0;
+			int dummyIndex = 0;
 			foreach (Actor actor in this.dummyData.Keys)
 			{
-				container[string.Format("DummyActor{0}", num)] = actor.Index.ToString();
-				container[string.Format("DummyState{0}", num)] = ((int)this.dummyData[actor].State).ToString();
-				container[string.Format("DummyTracks{0}", num)] = this.dummyData[actor].Tracks.ToString();
-				container[string.Format("DummyPositionX{0}", num)] = SerializationHelper.SerializeFloat(this.dummyData[actor].InitialPosition.x);
-				container[string.Format("DummyPositionY{0}", num)] = SerializationHelper.SerializeFloat(this.dummyData[actor].InitialPosition.y);
-				container[string.Format("DummyPositionZ{0}", num)] = SerializationHelper.SerializeFloat(this.dummyData[actor].InitialPosition.z);
-				num++;
+				container[string.Format("DummyActor{0}", dummyIndex)] = actor.Index.ToString();
+				container[string.Format("DummyState{0}", dummyIndex)] = ((int)this.dummyData[actor].State).ToString();
+				container[string.Format("DummyTracks{0}", dummyIndex)] = this.dummyData[actor].Tracks.ToString();
+				container[string.Format("DummyPositionX{0}", dummyIndex)] = SerializationHelper.SerializeFloat(this.dummyData[actor].InitialPosition.x);
+				container[string.Format("DummyPositionY{0}", dummyIndex)] = SerializationHelper.SerializeFloat(this.dummyData[actor].InitialPosition.y);
+				container[string.Format("DummyPositionZ{0}", dummyIndex)] = SerializationHelper.SerializeFloat(this.dummyData[actor].InitialPosition.z);
+				dummyIndex++;
 			}
-			container["DummyCount"] = num.ToString();
+			container["DummyCount"] = dummyIndex.ToString();
 			container["WestTimeWaiting"] = this.actualWaitingTimeWest.ToString();
 			container["EastTimeWaiting"] = this.actualWaitingTimeEast.ToString();
 		}
@@ -81,15 +81,15 @@ namespace FieldHospital
 		protected override void ApplyCustomSerializationData(Dictionary<string, string> container)
 		{
 			base.ApplyCustomSerializationData(container);
-			int num = int.Parse(container["DummyCount"]);
-			for (int i = 0; i < num; i++)
+			int dummyCount = int.Parse(container["DummyCount"]);
+			for (int i = 0; i < dummyCount; i++)
 			{
 				ActorHuman actorHuman = Dummy.Actors.FindActorByIndex(int.Parse(container[string.Format("DummyActor{0}", i)]), false) as ActorHuman;
-				ActorBoxCarrier component = actorHuman.GetComponent<ActorBoxCarrier>();
+				ActorBoxCarrier boxCarrier = actorHuman.GetComponent<ActorBoxCarrier>();
 				AIBehaviourTrainStation.DummyState state = (AIBehaviourTrainStation.DummyState)int.Parse(container[string.Format("DummyState{0}", i)]);
-				if (component && state <= AIBehaviourTrainStation.DummyState.MovingToUnloadLocation)
+				if (boxCarrier && state <= AIBehaviourTrainStation.DummyState.MovingToUnloadLocation)
 				{
-					component.SetState(true);
+					boxCarrier.SetState(true);
 				}
 				int tracks = int.Parse(container[string.Format("DummyTracks{0}", i)]);
 				Vector3 initialPosition = new Vector3(SerializationHelper.DeserializeFloat(container[string.Format("DummyPositionX{0}", i)]), SerializationHelper.DeserializeFloat(container[string.Format("DummyPositionY{0}", i)]), SerializationHelper.DeserializeFloat(container[string.Format("DummyPositionZ{0}", i)]));
@@ -160,69 +160,69 @@ namespace FieldHospital
 				}
 				HolderSlot slot = trainRandomCart.Holder.FindEmptySlot(actorHuman, SlotType.Special, null);
 				actorHuman.Warp(slot.transform.position);
-				Vector3 vector = actorHuman.transform.position;
-				actorHuman.Movement.SamplePosition(ref vector, 6f);
+				Vector3 spawnPosition = actorHuman.transform.position;
+				actorHuman.Movement.SamplePosition(ref spawnPosition, 6f);
 				MonoSingleton<TrainController>.Instance.SetWaiting(track, true);
-				actorHuman.Warp(vector);
-				ActorBoxCarrier component = actorHuman.GetComponent<ActorBoxCarrier>();
-				if (component != null)
+				actorHuman.Warp(spawnPosition);
+				ActorBoxCarrier boxCarrier = actorHuman.GetComponent<ActorBoxCarrier>();
+				if (boxCarrier != null)
 				{
-					component.SetState(true);
+					boxCarrier.SetState(true);
 				}
-				base.Behaviour.dummyData[actorHuman] = new AIBehaviourTrainStation.DummyData(AIBehaviourTrainStation.DummyState.Idle, track, vector);
+				base.Behaviour.dummyData[actorHuman] = new AIBehaviourTrainStation.DummyData(AIBehaviourTrainStation.DummyState.Idle, track, spawnPosition);
 				base.Behaviour.actors.Add(actorHuman);
 			}
 
 			private void OnPersonnelBought(ActorHuman human, int track)
 			{
 				PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-				Vector3 vector = human.transform.position;
-				human.Movement.SamplePosition(ref vector, 6f);
+				Vector3 navmeshPosition = human.transform.position;
+				human.Movement.SamplePosition(ref navmeshPosition, 6f);
 				human.ActorContaining.Holder.ActorLeave(human, true, default(Vector3));
-				playerGameAgent.Orders.CreateBehaviour(BehaviourType.LerpTo, human, null, null, null, (AIBehaviour.BehaviourParam)vector, 0);
+				playerGameAgent.Orders.CreateBehaviour(BehaviourType.LerpTo, human, null, null, null, (AIBehaviour.BehaviourParam)navmeshPosition, 0);
 			}
 
 			private void OnWoundedCame(Actor wounded, int track)
 			{
-				ActorHuman actorHuman = wounded as ActorHuman;
-				if (!actorHuman || !actorHuman.ActorContaining)
+				ActorHuman woundedHuman = wounded as ActorHuman;
+				if (!woundedHuman || !woundedHuman.ActorContaining)
 				{
 					return;
 				}
-				HolderSlot actorsSlot = actorHuman.ActorContaining.Holder.GetActorsSlot(actorHuman);
+				HolderSlot actorsSlot = woundedHuman.ActorContaining.Holder.GetActorsSlot(woundedHuman);
 				ActorHolder woundedHolder = MonoSingleton<TrainController>.Instance.woundedHolder;
-				HolderSlot slot = woundedHolder.FindEmptySlot(actorHuman, SlotType.Patient, null);
+				HolderSlot slot = woundedHolder.FindEmptySlot(woundedHuman, SlotType.Patient, null);
 				MonoSingleton<TrainController>.Instance.SetWaiting(track, true);
-				ActorHuman actorHuman2 = AIBehaviourTrainStation.Dummy.Actors.CreateRandomActor(GameData.Units.medic_t1.id_no_tier, false, "", null, false, true, -1, true, false);
-				ActorHuman partner = actorHuman2.GetSideData<ActorSideDataMedicTeam>().Partner;
-				actorHuman2.BlockVisualAids = true;
+				ActorHuman medic = AIBehaviourTrainStation.Dummy.Actors.CreateRandomActor(GameData.Units.medic_t1.id_no_tier, false, "", null, false, true, -1, true, false);
+				ActorHuman partner = medic.GetSideData<ActorSideDataMedicTeam>().Partner;
+				medic.BlockVisualAids = true;
 				partner.BlockVisualAids = true;
 				Vector3 position = actorsSlot.transform.position;
-				base.Behaviour.actors.Add(actorHuman2);
+				base.Behaviour.actors.Add(medic);
 				base.Behaviour.actors.Add(partner);
-				List<Actor> fromGenericPool = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
-				List<Actor> fromGenericPool2 = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
-				List<Actor> fromGenericPool3 = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
-				List<object> fromGenericPool4 = Base.ObjectPool.GetFromGenericPool<List<object>>();
-				Vector3 vector = position;
-				actorHuman.Movement.SamplePosition(ref vector, 6f);
-				actorHuman2.Warp(vector);
-				partner.Warp(vector);
-				actorHuman.Warp(vector);
-				actorHuman2.PurgeBehaviours();
+				List<Actor> medics = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
+				List<Actor> patients = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
+				List<Actor> targetBuildings = Base.ObjectPool.GetFromGenericPool<List<Actor>>();
+				List<object> targetSlots = Base.ObjectPool.GetFromGenericPool<List<object>>();
+				Vector3 startPosition = position;
+				woundedHuman.Movement.SamplePosition(ref startPosition, 6f);
+				medic.Warp(startPosition);
+				partner.Warp(startPosition);
+				woundedHuman.Warp(startPosition);
+				medic.PurgeBehaviours();
 				partner.PurgeBehaviours();
-				fromGenericPool.Add(actorHuman2);
-				fromGenericPool.Add(partner);
-				fromGenericPool2.Add(actorHuman);
-				fromGenericPool3.Add(woundedHolder.Building);
-				fromGenericPool4.Add(slot);
-				base.Behaviour.dummyData[actorHuman2] = new AIBehaviourTrainStation.DummyData(AIBehaviourTrainStation.DummyState.MovingToUnloadLocation, track, vector);
-				base.Behaviour.dummyData[partner] = new AIBehaviourTrainStation.DummyData(AIBehaviourTrainStation.DummyState.MovingToUnloadLocation, track, vector);
-				AIBehaviourTrainStation.Dummy.Orders.CreateBehaviour(BehaviourType.Carry, fromGenericPool, fromGenericPool2, fromGenericPool3, fromGenericPool4, null, 0);
-				Base.ObjectPool.ReturnToGenericPool<List<Actor>>(fromGenericPool);
-				Base.ObjectPool.ReturnToGenericPool<List<Actor>>(fromGenericPool2);
-				Base.ObjectPool.ReturnToGenericPool<List<Actor>>(fromGenericPool3);
-				Base.ObjectPool.ReturnToGenericPool<List<object>>(fromGenericPool4);
+				medics.Add(medic);
+				medics.Add(partner);
+				patients.Add(woundedHuman);
+				targetBuildings.Add(woundedHolder.Building);
+				targetSlots.Add(slot);
+				base.Behaviour.dummyData[medic] = new AIBehaviourTrainStation.DummyData(AIBehaviourTrainStation.DummyState.MovingToUnloadLocation, track, startPosition);
+				base.Behaviour.dummyData[partner] = new AIBehaviourTrainStation.DummyData(AIBehaviourTrainStation.DummyState.MovingToUnloadLocation, track, startPosition);
+				AIBehaviourTrainStation.Dummy.Orders.CreateBehaviour(BehaviourType.Carry, medics, patients, targetBuildings, targetSlots, null, 0);
+				Base.ObjectPool.ReturnToGenericPool<List<Actor>>(medics);
+				Base.ObjectPool.ReturnToGenericPool<List<Actor>>(patients);
+				Base.ObjectPool.ReturnToGenericPool<List<Actor>>(targetBuildings);
+				Base.ObjectPool.ReturnToGenericPool<List<object>>(targetSlots);
 			}
 
 			private void OnEmptyCame(int track)
@@ -232,15 +232,15 @@ namespace FieldHospital
 
 			private void TickDummyActors()
 			{
-				bool flag = false;
-				bool flag2 = false;
-				ActorHolder actorHolder = (MonoSingleton<TrainController>.Instance != null) ? MonoSingleton<TrainController>.Instance.personelHolder : null;
-				ActorHolder actorHolder2 = (MonoSingleton<TrainController>.Instance != null) ? MonoSingleton<TrainController>.Instance.woundedHolder : null;
-				if (actorHolder == null)
+				bool hasEastDummies = false;
+				bool hasWestDummies = false;
+				ActorHolder personnelHolder = (MonoSingleton<TrainController>.Instance != null) ? MonoSingleton<TrainController>.Instance.personelHolder : null;
+				ActorHolder woundedHolder = (MonoSingleton<TrainController>.Instance != null) ? MonoSingleton<TrainController>.Instance.woundedHolder : null;
+				if (personnelHolder == null)
 				{
 					return;
 				}
-				if (actorHolder2 == null)
+				if (woundedHolder == null)
 				{
 					return;
 				}
@@ -251,11 +251,11 @@ namespace FieldHospital
 					{
 						if (base.Behaviour.dummyData[actorHuman].Tracks == 0)
 						{
-							flag2 = true;
+							hasWestDummies = true;
 						}
 						if (base.Behaviour.dummyData[actorHuman].Tracks == 1)
 						{
-							flag = true;
+							hasEastDummies = true;
 						}
 					}
 					if (!(actorHuman == null) && actorHuman.IsIdle)
@@ -284,10 +284,10 @@ namespace FieldHospital
 							{
 								return;
 							}
-							ActorBoxCarrier component = actorHuman.GetComponent<ActorBoxCarrier>();
-							if (component != null)
+							ActorBoxCarrier boxCarrier = actorHuman.GetComponent<ActorBoxCarrier>();
+							if (boxCarrier != null)
 							{
-								component.SetState(false);
+								boxCarrier.SetState(false);
 							}
 							if (actorHuman.ActorContaining != null)
 							{
@@ -318,13 +318,13 @@ namespace FieldHospital
 						}
 					}
 				}
-				if (this.CanBeSentBack(1) || this.CheckWaitingTimer(flag, ref base.Behaviour.actualWaitingTimeEast))
+				if (this.CanBeSentBack(1) || this.CheckWaitingTimer(hasEastDummies, ref base.Behaviour.actualWaitingTimeEast))
 				{
 					base.Behaviour.actualWaitingTimeEast = 0f;
 					this.ClearActors(1);
 					MonoSingleton<TrainController>.Instance.SetWaiting(1, false);
 				}
-				if (this.CanBeSentBack(0) || this.CheckWaitingTimer(flag2, ref base.Behaviour.actualWaitingTimeWest))
+				if (this.CanBeSentBack(0) || this.CheckWaitingTimer(hasWestDummies, ref base.Behaviour.actualWaitingTimeWest))
 				{
 					base.Behaviour.actualWaitingTimeWest = 0f;
 					this.ClearActors(0);
@@ -346,10 +346,10 @@ namespace FieldHospital
 
 			private void ClearActors(int trackId)
 			{
-				int num = base.Behaviour.actors.Count - 1;
-				while (num > 0)
+				int actorIndex = base.Behaviour.actors.Count - 1;
+				while (actorIndex > 0)
 				{
-					Actor actor = base.Behaviour.actors[num];
+					Actor actor = base.Behaviour.actors[actorIndex];
 					if (!object.ReferenceEquals(actor, null) && base.Behaviour.dummyData.ContainsKey(actor) && base.Behaviour.dummyData[actor].Tracks == trackId)
 					{
 						base.Behaviour.dummyData.Remove(actor);
@@ -358,9 +358,9 @@ namespace FieldHospital
 							actor.ClearBehaviour();
 						}
 						actor.KillActor(true);
-						base.Behaviour.actors.RemoveAt(num);
+						base.Behaviour.actors.RemoveAt(actorIndex);
 					}
-					num--;
+					actorIndex--;
 				}
 			}
 

@@ -99,9 +99,9 @@ namespace FieldHospital
 
 		private void TickUpgrade()
 		{
-			float num = 1000f * DayTimeController.TimeFlowDeltaTime;
-			num *= 200f;
-			this.progress += num;
+			float progressTick = 1000f * DayTimeController.TimeFlowDeltaTime;
+			progressTick *= 200f;
+			this.progress += progressTick;
 		}
 
 		private class Part2_UpgradeLop : AIBehaviour.Part<AIBehaviourUpgradeSlot>

@@ -105,9 +105,9 @@ namespace FieldHospital
                 {
                     var relative = transform.InverseTransformPoint(frontModel.position).normalized;
                     float atan2 = Mathf.Atan2(relative.y, relative.z);
-                    Vector3 single = new Vector3(0f, Mathf.Sin(atan2), Mathf.Cos(atan2)) *
+                    Vector3 modelOffset = new Vector3(0f, Mathf.Sin(atan2), Mathf.Cos(atan2)) *
                                      _baseModelLength / 2f;
-                    actorModel.localPosition = single;
+                    actorModel.localPosition = modelOffset;
                 }
                 else
                 {
@@ -118,9 +118,9 @@ namespace FieldHospital
                 {
                     var relative = transform.InverseTransformPoint(backModel.position).normalized;
                     float atan2 = Mathf.Atan2(relative.y, relative.z);
-                    Vector3 single = new Vector3(0f, Mathf.Sin(atan2), Mathf.Cos(atan2)) *
+                    Vector3 modelOffset = new Vector3(0f, Mathf.Sin(atan2), Mathf.Cos(atan2)) *
                                      _baseModelLength / 2f;
-                    helperSlot.transform.localPosition = single;
+                    helperSlot.transform.localPosition = modelOffset;
                 }
                 else
                 {

@@ -54,15 +54,15 @@ namespace FieldHospital
 
 		protected virtual void TryCreateRelapse()
 		{
-			float num = Random.Range(0, 100);
-			if (RelapseChance > num)
+			float relapseRoll = Random.Range(0, 100);
+			if (RelapseChance > relapseRoll)
 			{
-				float num2 = Random.Range(0, 100);
-				if (num2 <= Etc.reappear_chance.lower_tier_float * 100f)
+				float tierRoll = Random.Range(0, 100);
+				if (tierRoll <= Etc.reappear_chance.lower_tier_float * 100f)
 				{
 					ChangeInjuryTier(-1);
 				}
-				else if (num2 > Etc.reappear_chance.lower_tier_float * 100f && num2 <= (Etc.reappear_chance.lower_tier_float + Etc.reappear_chance.same_tier_float) * 100f)
+				else if (tierRoll > Etc.reappear_chance.lower_tier_float * 100f && tierRoll <= (Etc.reappear_chance.lower_tier_float + Etc.reappear_chance.same_tier_float) * 100f)
 				{
 					ChangeInjuryTier(0);
 				}
@@ -111,17 +111,17 @@ namespace FieldHospital
 
 		protected virtual void ChangeInjuryTier(int levelDifference)
 		{
-			int num = InjuryTier + levelDifference;
-			if (num <= 0)
+			int newTier = InjuryTier + levelDifference;
+			if (newTier <= 0)
 			{
-				num = 1;
+				newTier = 1;
 			}
-			if (num > 3)
+			if (newTier > 3)
 			{
 				CriticalTime();
 				return;
 			}
-			string match = Injuries.GetMatch("type", InjuryType, "tier", ConvertIntTier(num));
+			string match = Injuries.GetMatch("type", InjuryType, "tier", ConvertIntTier(newTier));
 			Actor.AddState(match);
 		}
 
@@ -185,17 +185,17 @@ namespace FieldHospital
 		public override void ApplyCustomSerializationData(Dictionary<string, string> container)
 		{
 			base.ApplyCustomSerializationData(container);
-			if (container.TryGetValue("RelapseChance", out var value))
+			if (container.TryGetValue("RelapseChance", out var savedValue))
 			{
-				RelapseChance = SerializationHelper.DeserializeFloat(value);
+				RelapseChance = SerializationHelper.DeserializeFloat(savedValue);
 			}
-			if (container.TryGetValue("lastInjury", out value))
+			if (container.TryGetValue("lastInjury", out savedValue))
 			{
-				lastInjury = value;
+				lastInjury = savedValue;
 			}
-			if (container.TryGetValue("blockersCount", out value) && int.TryParse(value, out var result))
+			if (container.TryGetValue("blockersCount", out savedValue) && int.TryParse(savedValue, out var blockersCount))
 			{
-				for (int i = 0; i < result; i++)
+				for (int i = 0; i < blockersCount; i++)
 				{
 					BlockerChanger(Actor, container["blockMaker" + i], isBlocker: true);
 				}

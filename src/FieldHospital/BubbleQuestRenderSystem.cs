@@ -71,14 +71,14 @@ public class BubbleQuestRenderSystem : MonoBehaviour
 		{
 			return;
 		}
-		int num = 0;
+		int bubbleIndex = 0;
 		foreach (BubbleQuestRenderer bubble in bubbles)
 		{
-			matrixes[num] = bubble.localToWorld;
-			icons[num] = bubble.iconRect;
-			ground[num] = bubble.Ground;
-			num++;
-			if (num >= 64)
+			matrixes[bubbleIndex] = bubble.localToWorld;
+			icons[bubbleIndex] = bubble.iconRect;
+			ground[bubbleIndex] = bubble.Ground;
+			bubbleIndex++;
+			if (bubbleIndex >= 64)
 			{
 				break;
 			}

@@ -172,16 +172,16 @@ public sealed class DayTime : VolumeComponent, IPostProcessComponent
 		MoonColor = dayTime.moonColor.value;
 		MoonIntensity = dayTime.moonIntensity.value;
 		NearGroundFog = dayTime.nearGroundFog.value;
-		Vector2 value = dayTime.cloudsSpeed.value;
-		Clouds = new Vector4(value.x, value.y, dayTime.cloudsStrength.value, dayTime.cloudsMinimum.value);
+		Vector2 cloudsSpeedValue = dayTime.cloudsSpeed.value;
+		Clouds = new Vector4(cloudsSpeedValue.x, cloudsSpeedValue.y, dayTime.cloudsStrength.value, dayTime.cloudsMinimum.value);
 		Rain = dayTime.rain.value;
 		Wetness = dayTime.wetness.value;
 		Snow = dayTime.snow.value;
 		Autumn = dayTime.autumn.value;
 		Winter = dayTime.winter.value;
-		Vector2 value2 = dayTime.sunDaytimeAngles.value;
-		SunDaytimeAngles = new Vector4(value2.x, value2.y, dayTime.sunAngle.value, dayTime.sunSouthAngle.value);
-		Vector2 value3 = dayTime.moonNightimeAngles.value;
-		MoonNighttimeAngles = new Vector4(value3.x, value3.y, dayTime.moonAngle.value, dayTime.moonSouthAngle.value);
+		Vector2 sunAngleRange = dayTime.sunDaytimeAngles.value;
+		SunDaytimeAngles = new Vector4(sunAngleRange.x, sunAngleRange.y, dayTime.sunAngle.value, dayTime.sunSouthAngle.value);
+		Vector2 moonAngleRange = dayTime.moonNightimeAngles.value;
+		MoonNighttimeAngles = new Vector4(moonAngleRange.x, moonAngleRange.y, dayTime.moonAngle.value, dayTime.moonSouthAngle.value);
 	}
 }

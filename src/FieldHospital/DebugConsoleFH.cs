@@ -91,26 +91,26 @@ namespace FieldHospital
 
         protected override void ProcessSelection(RaycastHit[] hits, int hitsCount)
         {
-            GameObject item = hits[0].transform.gameObject;
+            GameObject objectToSelect = hits[0].transform.gameObject;
             Actor selectableActor = null;
             for (int i = hitsCount - 1; i >= 0; i--)
             {
-                Actor component2 = hits[i].transform.GetComponent<Actor>();
-                if (component2 != null && (component2 is ActorHuman || selectableActor == null))
+                Actor hitActor = hits[i].transform.GetComponent<Actor>();
+                if (hitActor != null && (hitActor is ActorHuman || selectableActor == null))
                 {
-                    selectableActor = component2;
+                    selectableActor = hitActor;
                 }
             }
             if (selectableActor)
             {
-                item = selectableActor.gameObject;
+                objectToSelect = selectableActor.gameObject;
             }
-            if (selected == item)
+            if (selected == objectToSelect)
             {
                 Select(null);
                 return;
             }
-            Select(item);
+            Select(objectToSelect);
         }
     }
 }

@@ -675,10 +675,10 @@ namespace FieldHospital
 			{
 				return false;
 			}
-			List<Actor> fromGenericPool = ObjectPool.GetFromGenericPool<List<Actor>>();
-			playerHuman.Actors.GetAllActorsAssignedToBuilding(ref fromGenericPool, "cemetery");
+			List<Actor> cemeteryWorkers = ObjectPool.GetFromGenericPool<List<Actor>>();
+			playerHuman.Actors.GetAllActorsAssignedToBuilding(ref cemeteryWorkers, "cemetery");
 			bool hasAvailableWorker = false;
-			foreach (Actor actor in fromGenericPool)
+			foreach (Actor actor in cemeteryWorkers)
 			{
 				ActorHuman human;
 				if ((human = (actor as ActorHuman)) != null && !human.HasBehaviourOfType(BehaviourType.RestingPlaceLoop, true))
@@ -687,20 +687,20 @@ namespace FieldHospital
 					break;
 				}
 			}
-			ObjectPool.ReturnToGenericPool<List<Actor>>(fromGenericPool);
+			ObjectPool.ReturnToGenericPool<List<Actor>>(cemeteryWorkers);
 			infoText = GameData.Lang[DoctorRow.DEAD_PATIENT_INFO];
 			return !hasAvailableWorker;
 		}
 
 		private void RefreshMarkers(bool checkLastEnergyLevel = true)
 		{
-			string text;
-			if (this.ShouldShowDeadPatientInfo(out text))
+			string deadPatientInfo;
+			if (this.ShouldShowDeadPatientInfo(out deadPatientInfo))
 			{
 				this.timeParent.SetActive(false);
 				this.tirednessWatermark.gameObject.SetActive(false);
 				this.additionalInfo.gameObject.SetActive(true);
-				this.additionalInfo.SetText(text, true);
+				this.additionalInfo.SetText(deadPatientInfo, true);
 				return;
 			}
 			this.RefreshTimer(checkLastEnergyLevel);
@@ -714,59 +714,59 @@ namespace FieldHospital
 			{
 				energy = this.Doctor.Energy / Actor.STAT_RESOLUTION;
 			}
-			int result;
+			int energyLevel;
 			if (energy >= 9)
 			{
-				result = 4;
+				energyLevel = 4;
 			}
 			else if (energy >= 6)
 			{
-				result = 3;
+				energyLevel = 3;
 			}
 			else if (energy > 2)
 			{
-				result = 2;
+				energyLevel = 2;
 			}
 			else if (energy > -1)
 			{
-				result = 1;
+				energyLevel = 1;
 			}
 			else if (energy > -5)
 			{
-				result = 0;
+				energyLevel = 0;
 			}
 			else
 			{
-				result = -1;
+				energyLevel = -1;
 			}
-			return result;
+			return energyLevel;
 		}
 
 		private string GetEnergyStatusKey(int energyLevel)
 		{
-			string result;
+			string statusKey;
 			switch (energyLevel)
 			{
 			case 0:
-				result = "doctor_energy_0";
+				statusKey = "doctor_energy_0";
 				break;
 			case 1:
-				result = "doctor_energy_1";
+				statusKey = "doctor_energy_1";
 				break;
 			case 2:
-				result = "doctor_energy_2";
+				statusKey = "doctor_energy_2";
 				break;
 			case 3:
-				result = "doctor_energy_3";
+				statusKey = "doctor_energy_3";
 				break;
 			case 4:
-				result = "doctor_energy_4";
+				statusKey = "doctor_energy_4";
 				break;
 			default:
-				result = "doctor_energy_-1";
+				statusKey = "doctor_energy_-1";
 				break;
 			}
-			return result;
+			return statusKey;
 		}
 
 		public override Vector3 GetCardPosition(PatientCard card)
@@ -788,9 +788,9 @@ namespace FieldHospital
 		public bool IsCardVisible(PatientCard card)
 		{
 			int index = base.Cards.IndexOf(card);
-			bool result;
-			this.GetCardPositionByID(index, out result, false, 0);
-			return result;
+			bool isVisible;
+			this.GetCardPositionByID(index, out isVisible, false, 0);
+			return isVisible;
 		}
 
 		private Vector3 GetCardPositionByID(int index, out bool isVisible, bool ignoreVisibilty = false, int minimalID = 0)
@@ -973,23 +973,23 @@ namespace FieldHospital
 		{
 			public int Compare(PatientCard x, PatientCard y)
 			{
-				AdmissionPatientCard admissionPatientCard = x as AdmissionPatientCard;
-				AdmissionPatientCard admissionPatientCard2 = y as AdmissionPatientCard;
-				if (admissionPatientCard == null && admissionPatientCard2 == null)
+				AdmissionPatientCard firstCard = x as AdmissionPatientCard;
+				AdmissionPatientCard secondCard = y as AdmissionPatientCard;
+				if (firstCard == null && secondCard == null)
 				{
 					return 0;
 				}
-				if (admissionPatientCard == null)
+				if (firstCard == null)
 				{
 					return -1;
 				}
-				if (admissionPatientCard2 == null)
+				if (secondCard == null)
 				{
 					return 1;
 				}
-				if (admissionPatientCard.LineupPriority >= admissionPatientCard2.LineupPriority)
+				if (firstCard.LineupPriority >= secondCard.LineupPriority)
 				{
-					if (admissionPatientCard.LineupPriority <= admissionPatientCard2.LineupPriority)
+					if (firstCard.LineupPriority <= secondCard.LineupPriority)
 					{
 						return 0;
 					}

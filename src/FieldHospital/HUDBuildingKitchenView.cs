@@ -98,66 +98,66 @@ namespace FieldHospital
 
 		protected override void OnRefresh()
 		{
-			AIBehaviourKitchenLoop aIBehaviourKitchenLoop = Building.CurrentBehaviour as AIBehaviourKitchenLoop;
-			if (aIBehaviourKitchenLoop == null)
+			AIBehaviourKitchenLoop kitchenLoop = Building.CurrentBehaviour as AIBehaviourKitchenLoop;
+			if (kitchenLoop == null)
 			{
 				return;
 			}
-			float num = aIBehaviourKitchenLoop.EstimateMoraleChange();
-			string text = ((num != 0f) ? ((num > 0f) ? MORALEUP : MORALEDOWN) : MORALEMID);
-			moraleInf.SetText(GameData.Lang[text]);
-			string text2 = FSM.TempData.GetString("rationType");
-			if (string.IsNullOrEmpty(text2))
+			float moraleChange = kitchenLoop.EstimateMoraleChange();
+			string moraleKey = ((moraleChange != 0f) ? ((moraleChange > 0f) ? MORALEUP : MORALEDOWN) : MORALEMID);
+			moraleInf.SetText(GameData.Lang[moraleKey]);
+			string rationType = FSM.TempData.GetString("rationType");
+			if (string.IsNullOrEmpty(rationType))
 			{
-				text2 = GameData.Food.normal_rations.id;
+				rationType = GameData.Food.normal_rations.id;
 			}
-			if (text2 == GameData.Food.nutritious_rations.id)
+			if (rationType == GameData.Food.nutritious_rations.id)
 			{
 				alcoholRation.SetActive(value: true);
-				int resourceCount = (int)aIBehaviourKitchenLoop.GetCurrentAlcoholConsumption();
-				SetResourceToConsumption(resourceCount, alcoholRationInf);
+				int alcoholRationCount = (int)kitchenLoop.GetCurrentAlcoholConsumption();
+				SetResourceToConsumption(alcoholRationCount, alcoholRationInf);
 			}
 			else
 			{
 				alcoholRation.SetActive(value: false);
 			}
-			rationTypeText.SetText(GameData.Lang["food_" + text2 + "_title"]);
-			int resourceCount2 = (int)aIBehaviourKitchenLoop.GetCurrentFoodConsumption(true);
-			SetResourceToConsumption(resourceCount2, foodRationInf);
-			int num2 = (int)aIBehaviourKitchenLoop.GetCurrentFoodConsumption(false);
-			TextUtility.FillIntToStringBuilder(consumptionBuilder, num2, 0, 2);
+			rationTypeText.SetText(GameData.Lang["food_" + rationType + "_title"]);
+			int foodRationCount = (int)kitchenLoop.GetCurrentFoodConsumption(true);
+			SetResourceToConsumption(foodRationCount, foodRationInf);
+			int foodConsumption = (int)kitchenLoop.GetCurrentFoodConsumption(false);
+			TextUtility.FillIntToStringBuilder(consumptionBuilder, foodConsumption, 0, 2);
 			PlayerGameAgent playerGameAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-			List<ActorBuilding> fromGenericPool = ObjectPool.GetFromGenericPool<List<ActorBuilding>>();
-			playerGameAgent.Actors.GetAllBuildings(ref fromGenericPool);
-			double num3 = 0.0;
-			foreach (ActorBuilding item in fromGenericPool)
+			List<ActorBuilding> buildings = ObjectPool.GetFromGenericPool<List<ActorBuilding>>();
+			playerGameAgent.Actors.GetAllBuildings(ref buildings);
+			double foodSupply = 0.0;
+			foreach (ActorBuilding building in buildings)
 			{
-				if (!(item.CurrentBehaviour is AIBehaviourProductionBuilding aIBehaviourProductionBuilding))
+				if (!(building.CurrentBehaviour is AIBehaviourProductionBuilding productionBuilding))
 				{
 					continue;
 				}
-				Dictionary<string, double> creationUsage = aIBehaviourProductionBuilding.GetCreationUsage("food");
+				Dictionary<string, double> creationUsage = productionBuilding.GetCreationUsage("food");
 				if (creationUsage != null)
 				{
 					foreach (string key in creationUsage.Keys)
 					{
-						num3 += creationUsage[key];
+						foodSupply += creationUsage[key];
 					}
 				}
 			}
-			ObjectPool.ReturnToGenericPool(fromGenericPool);
+			ObjectPool.ReturnToGenericPool(buildings);
 			int endTime = RealTimeUtility.DayToMinutes + DayTimeController.FullDate;
-			num3 += MonoSingleton<TrainController>.Instance.GetResourceFromArrivalsInTime("food", endTime);
-			TextUtility.FillIntToStringBuilder(consumptionBuilder, (int)num3, 4, 6);
+			foodSupply += MonoSingleton<TrainController>.Instance.GetResourceFromArrivalsInTime("food", endTime);
+			TextUtility.FillIntToStringBuilder(consumptionBuilder, (int)foodSupply, 4, 6);
 			foodConsumptionSupplyText.SetText(consumptionBuilder);
-			int value = playerGameAgent.Actors.CountActors("") - playerGameAgent.Actors.CountActors("soldier");
-			TextUtility.FillIntToStringBuilder(longBuilder, value, 0, 3);
+			int populationCount = playerGameAgent.Actors.CountActors("") - playerGameAgent.Actors.CountActors("soldier");
+			TextUtility.FillIntToStringBuilder(longBuilder, populationCount, 0, 3);
 			populationCountText.SetText(longBuilder);
-			int num4 = playerGameAgent.Actors.CountActorsWithState("hunger");
-			TextUtility.FillIntToStringBuilder(longBuilder, num4, 0, 3);
+			int hungryCount = playerGameAgent.Actors.CountActorsWithState("hunger");
+			TextUtility.FillIntToStringBuilder(longBuilder, hungryCount, 0, 3);
 			hungerCountText.SetText(longBuilder);
-			int value2 = playerGameAgent.Actors.CountActorsWithState("starvation");
-			TextUtility.FillIntToStringBuilder(longBuilder, value2, 0, 3);
+			int starvingCount = playerGameAgent.Actors.CountActorsWithState("starvation");
+			TextUtility.FillIntToStringBuilder(longBuilder, starvingCount, 0, 3);
 			starvationCountText.SetText(longBuilder);
 			LayoutRebuilder.ForceRebuildLayoutImmediate(rationTypeText.transform.parent as RectTransform);
 			LayoutRebuilder.ForceRebuildLayoutImmediate(foodConsumptionSupplyText.transform.parent as RectTransform);
@@ -193,8 +193,8 @@ namespace FieldHospital
 
 		private void SetResourceToConsumption(int resourceCount, TMP_Text textToSet)
 		{
-			int num = MathUtility.CountDigits(resourceCount);
-			StringBuilder sb = num switch
+			int digitCount = MathUtility.CountDigits(resourceCount);
+			StringBuilder sb = digitCount switch
 			{
 				1 => shortestBuilder, 
 				2 => shortBuilder, 
@@ -214,24 +214,24 @@ namespace FieldHospital
 		public static int GetTimeToNextFeed()
 		{
 			GameData.DataRow_Etc_feeding_times feeding_times = GameData.Etc.feeding_times;
-			int num = int.MaxValue;
+			int nextFeedingHour = int.MaxValue;
 			int hour = DayTimeController.Hour;
 			foreach (KeyValuePair<string, string[]> cell in feeding_times.GetCells())
 			{
-				int num2 = (int)float.Parse(cell.Value[0], GameData.FloatParseInfo);
-				num = ((num2 < num && hour < num2) ? num2 : num);
+				int feedingHour = (int)float.Parse(cell.Value[0], GameData.FloatParseInfo);
+				nextFeedingHour = ((feedingHour < nextFeedingHour && hour < feedingHour) ? feedingHour : nextFeedingHour);
 			}
-			int num3;
-			if (num == int.MaxValue)
+			int minutesToNextFeed;
+			if (nextFeedingHour == int.MaxValue)
 			{
-				num = feeding_times.feeding_time_morning_int;
-				num3 = (num + 24 - hour) * 60 - DayTimeController.Minutes;
+				nextFeedingHour = feeding_times.feeding_time_morning_int;
+				minutesToNextFeed = (nextFeedingHour + 24 - hour) * 60 - DayTimeController.Minutes;
 			}
 			else
 			{
-				num3 = (num - hour) * 60 - DayTimeController.Minutes;
+				minutesToNextFeed = (nextFeedingHour - hour) * 60 - DayTimeController.Minutes;
 			}
-			return num3;
+			return minutesToNextFeed;
 		}
 	}
 }

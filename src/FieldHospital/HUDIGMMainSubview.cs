@@ -69,10 +69,10 @@ namespace FieldHospital
 
         protected override void OnActivate()
         {
-            bool flag = TempData.GetFlag("TestingMod");
-            mainMenuButton.gameObject.SetActive(!flag);
-            backToEditorButton.gameObject.SetActive(flag);
-            quitGameButton.gameObject.SetActive(!flag);
+            bool isTestingMode = TempData.GetFlag("TestingMod");
+            mainMenuButton.gameObject.SetActive(!isTestingMode);
+            backToEditorButton.gameObject.SetActive(isTestingMode);
+            quitGameButton.gameObject.SetActive(!isTestingMode);
         }
 
         protected override void OnDeactivate()

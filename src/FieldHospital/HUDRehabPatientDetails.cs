@@ -135,12 +135,12 @@ public class HUDRehabPatientDetails : HUDView, IActorTraitView
 
 	private void PopulateMedicalHistory()
 	{
-		foreach (Actor.HistoryEntry item in patient.History)
+		foreach (Actor.HistoryEntry entry in patient.History)
 		{
-			HUDOperationPatientHistoryElement component = ObjectPool.GetFromPool(medicalHistoryEntryPool).GetComponent<HUDOperationPatientHistoryElement>();
-			component.AssignData(item.date, item.entryKey, item.injuryName);
-			((Component)component).transform.SetParent(medicalHistoryParent);
-			_medicalHistoryElements.Add(component);
+			HUDOperationPatientHistoryElement historyElement = ObjectPool.GetFromPool(medicalHistoryEntryPool).GetComponent<HUDOperationPatientHistoryElement>();
+			historyElement.AssignData(entry.date, entry.entryKey, entry.injuryName);
+			((Component)historyElement).transform.SetParent(medicalHistoryParent);
+			_medicalHistoryElements.Add(historyElement);
 		}
 	}
 
@@ -152,15 +152,15 @@ public class HUDRehabPatientDetails : HUDView, IActorTraitView
 		}
 		foreach (ActorTrait trait in patient.Traits)
 		{
-			HUDActorTrait component = ObjectPool.GetFromPool(traitPool).GetComponent<HUDActorTrait>();
-			component.Initialize(trait, this);
-			_traits.Add(component);
-			((Component)component).transform.SetParent(traitsParents[patient.Traits.IndexOf(trait) / 3]);
+			HUDActorTrait traitElement = ObjectPool.GetFromPool(traitPool).GetComponent<HUDActorTrait>();
+			traitElement.Initialize(trait, this);
+			_traits.Add(traitElement);
+			((Component)traitElement).transform.SetParent(traitsParents[patient.Traits.IndexOf(trait) / 3]);
 		}
-		Transform[] array = traitsParents;
-		for (int i = 0; i < array.Length; i++)
+		Transform[] parentRows = traitsParents;
+		for (int i = 0; i < parentRows.Length; i++)
 		{
-			((Component)array[i]).gameObject.SetActive(patient.Traits.Count > 3 * i);
+			((Component)parentRows[i]).gameObject.SetActive(patient.Traits.Count > 3 * i);
 		}
 		if (patient.Traits.Count == 0)
 		{

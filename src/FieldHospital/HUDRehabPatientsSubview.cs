@@ -53,11 +53,11 @@ public class HUDRehabPatientsSubview : HUDCardView
 		ClearElements();
 		List<ActorHuman> elements = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
 		RehabTent.Holder.FetchActorsInsideWithJob(string.Empty, ref elements, SlotType.Static, false);
-		foreach (ActorHuman item in elements)
+		foreach (ActorHuman occupant in elements)
 		{
-			if (!item.IsJob("nurse"))
+			if (!occupant.IsJob("nurse"))
 			{
-				(SpawnCard(false) as HUDPatientRehabCard).AssignPatient(item);
+				(SpawnCard(false) as HUDPatientRehabCard).AssignPatient(occupant);
 			}
 		}
 		SortCards();
@@ -67,11 +67,11 @@ public class HUDRehabPatientsSubview : HUDCardView
 	public override void SortCards()
 	{
 		base.SortCards();
-		int num = RehabTent.Holder.CountActorsInside(string.Empty, SlotType.Static, false, "", 0f, false, "", "");
-		int num2 = RehabTent.Holder.CountActorsInside("nurse", SlotType.Static, false, "", 0f, false, "", "");
-		num -= num2;
+		int patientCount = RehabTent.Holder.CountActorsInside(string.Empty, SlotType.Static, false, "", 0f, false, "", "");
+		int nurseCount = RehabTent.Holder.CountActorsInside("nurse", SlotType.Static, false, "", 0f, false, "", "");
+		patientCount -= nurseCount;
 		int availableSlotsCount = RehabTent.Holder.GetAvailableSlotsCount(string.Empty, false, SlotType.Patient, 0, false);
-		TextUtility.FillIntToStringBuilder(_bedBuilder, num, 0, 1, false, ' ');
+		TextUtility.FillIntToStringBuilder(_bedBuilder, patientCount, 0, 1, false, ' ');
 		TextUtility.FillIntToStringBuilder(_bedBuilder, availableSlotsCount, 3, 4, false, ' ');
 		counterBeds.SetText(_bedBuilder);
 	}
@@ -79,8 +79,8 @@ public class HUDRehabPatientsSubview : HUDCardView
 	protected override void OnCardAction_Inner(HUDCard card)
 	{
 		base.OnCardAction_Inner(card);
-		HUDPatientRehabCard hUDPatientRehabCard = card as HUDPatientRehabCard;
-		detailsView.AssignPatient(hUDPatientRehabCard.Patient);
+		HUDPatientRehabCard rehabCard = card as HUDPatientRehabCard;
+		detailsView.AssignPatient(rehabCard.Patient);
 		SubParent.ActivateSubView(detailsView);
 	}
 

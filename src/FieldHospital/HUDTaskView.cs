@@ -294,9 +294,9 @@ namespace FieldHospital
           bool includeAssigmentType = false,
           Sprite assigmentSprite = null)
         {
-            TooltipComponent component = workerCard.Poolable.GetComponent<TooltipComponent>();
-            if ((UnityEngine.Object)component != (UnityEngine.Object)null)
-                component.enabled = false;
+            TooltipComponent tooltip = workerCard.Poolable.GetComponent<TooltipComponent>();
+            if ((UnityEngine.Object)tooltip != (UnityEngine.Object)null)
+                tooltip.enabled = false;
             workerCard.transform.SetParent(slotsParent);
             workerCard.transform.LocalReset();
             workerCard.AssignWorker(worker, includeAssigmentType, assigmentSprite);
@@ -306,28 +306,28 @@ namespace FieldHospital
 
         private void PopulateWorkerPlaces(string job, bool isOneJob)
         {
-            List<ActorHuman> fromGenericPool1 = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-            List<ActorHuman> fromGenericPool2 = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
-            List<Assigment> fromGenericPool3 = ObjectPool.GetFromGenericPool<List<Assigment>>();
-            List<string> fromGenericPool4 = ObjectPool.GetFromGenericPool<List<string>>();
+            List<ActorHuman> actorsWithJob = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+            List<ActorHuman> candidates = ObjectPool.GetFromGenericPool<List<ActorHuman>>();
+            List<Assigment> assigments = ObjectPool.GetFromGenericPool<List<Assigment>>();
+            List<string> jobs = ObjectPool.GetFromGenericPool<List<string>>();
             PlayerGameAgent playerAgent = PlayersManager.GetPlayerAgent(0) as PlayerGameAgent;
-            playerAgent.Actors.GetAllActorsWithJob(job, ref fromGenericPool1);
-            foreach (ActorHuman actorHuman in fromGenericPool1)
+            playerAgent.Actors.GetAllActorsWithJob(job, ref actorsWithJob);
+            foreach (ActorHuman actorHuman in actorsWithJob)
             {
                 if (!actorHuman.ConsideredCivilian)
                 {
                     if (actorHuman.IsJob("medic"))
                     {
                         ActorSideDataMedicTeam sideData = actorHuman.GetSideData<ActorSideDataMedicTeam>();
-                        if (fromGenericPool2.Contains(sideData.Partner))
+                        if (candidates.Contains(sideData.Partner))
                             continue;
                     }
-                    fromGenericPool2.Add(actorHuman);
+                    candidates.Add(actorHuman);
                 }
             }
-            if (fromGenericPool2.Count == 0)
+            if (candidates.Count == 0)
                 return;
-            foreach (ActorHuman human in fromGenericPool2)
+            foreach (ActorHuman human in candidates)
             {
                 string assigment = "";
                 HUDTaskView.AssignType assignType = HUDTaskView.AssignType.building;
@@ -353,11 +353,11 @@ namespace FieldHospital
                 {
                     if (!isOneJob)
                         assignType = HUDTaskView.AssignType.unitType;
-                    if (!this.AssigmentExist(fromGenericPool3, job, assigment))
+                    if (!this.AssigmentExist(assigments, job, assigment))
                     {
-                        if (!fromGenericPool4.Contains(job))
-                            fromGenericPool4.Add(job);
-                        fromGenericPool3.Add(new Assigment()
+                        if (!jobs.Contains(job))
+                            jobs.Add(job);
+                        assigments.Add(new Assigment()
                         {
                             job = job,
                             key = assigment,
@@ -366,11 +366,11 @@ namespace FieldHospital
                             unitAssign = unitType
                         });
                     }
-                    foreach (Assigment assigment1 in fromGenericPool3)
+                    foreach (Assigment existingAssigment in assigments)
                     {
-                        if (assigment1.key == assigment && assigment1.job == job)
+                        if (existingAssigment.key == assigment && existingAssigment.job == job)
                         {
-                            assigment1.workers.Add(human);
+                            existingAssigment.workers.Add(human);
                             break;
                         }
                     }
@@ -378,40 +378,40 @@ namespace FieldHospital
             }
             if (isOneJob)
             {
-                foreach (Assigment assigment2 in fromGenericPool3)
-                    this.PopulateTaskElement(assigment2, isOneJob);
+                foreach (Assigment assigment in assigments)
+                    this.PopulateTaskElement(assigment, isOneJob);
             }
             else
             {
-                foreach (string str in fromGenericPool4)
+                foreach (string jobKey in jobs)
                 {
-                    HUDTaskViewElement component = ObjectPool.GetFromPool("HUD_WorkersInPlace").GetComponent<HUDTaskViewElement>();
-                    component.transform.SetParent(this.workerPlacesHolder);
-                    component.transform.LocalReset();
-                    component.Initialize(this, str, str, (List<ActorHuman>)null, HUDTaskView.AssignType.unitType, HUDTaskView.AssignType.building, true, true);
-                    foreach (Assigment assigment in fromGenericPool3)
+                    HUDTaskViewElement element = ObjectPool.GetFromPool("HUD_WorkersInPlace").GetComponent<HUDTaskViewElement>();
+                    element.transform.SetParent(this.workerPlacesHolder);
+                    element.transform.LocalReset();
+                    element.Initialize(this, jobKey, jobKey, (List<ActorHuman>)null, HUDTaskView.AssignType.unitType, HUDTaskView.AssignType.building, true, true);
+                    foreach (Assigment assigment in assigments)
                     {
-                        if (assigment.job == str)
-                            component.AssingWorkers(assigment.workers, assigment.key, assigment.job, assigment.unitAssign, !ActorMovable.IsJobCompatible(assigment.job, "doctor"), true);
+                        if (assigment.job == jobKey)
+                            element.AssingWorkers(assigment.workers, assigment.key, assigment.job, assigment.unitAssign, !ActorMovable.IsJobCompatible(assigment.job, "doctor"), true);
                     }
-                    component.RefreshWorkersGrid();
-                    this.workersPlaces.Add(component);
+                    element.RefreshWorkersGrid();
+                    this.workersPlaces.Add(element);
                 }
             }
-            ObjectPool.ReturnToGenericPool<List<ActorHuman>>(fromGenericPool1);
-            ObjectPool.ReturnToGenericPool<List<ActorHuman>>(fromGenericPool2);
-            ObjectPool.ReturnToGenericPool<List<Assigment>>(fromGenericPool3);
-            ObjectPool.ReturnToGenericPool<List<string>>(fromGenericPool4);
+            ObjectPool.ReturnToGenericPool<List<ActorHuman>>(actorsWithJob);
+            ObjectPool.ReturnToGenericPool<List<ActorHuman>>(candidates);
+            ObjectPool.ReturnToGenericPool<List<Assigment>>(assigments);
+            ObjectPool.ReturnToGenericPool<List<string>>(jobs);
             this.RefreshNavigateOfPlaces();
         }
 
         private void PopulateTaskElement(Assigment assigment, bool isOneJob)
         {
-            HUDTaskViewElement component = ObjectPool.GetFromPool("HUD_WorkersInPlace").GetComponent<HUDTaskViewElement>();
-            component.transform.SetParent(this.workerPlacesHolder);
-            component.transform.LocalReset();
-            component.Initialize(this, assigment.job, assigment.key, assigment.workers, assigment.assignType, assigment.unitAssign, assigment.unitAssign == HUDTaskView.AssignType.production || !isOneJob, false);
-            this.workersPlaces.Add(component);
+            HUDTaskViewElement element = ObjectPool.GetFromPool("HUD_WorkersInPlace").GetComponent<HUDTaskViewElement>();
+            element.transform.SetParent(this.workerPlacesHolder);
+            element.transform.LocalReset();
+            element.Initialize(this, assigment.job, assigment.key, assigment.workers, assigment.assignType, assigment.unitAssign, assigment.unitAssign == HUDTaskView.AssignType.production || !isOneJob, false);
+            this.workersPlaces.Add(element);
         }
 
         public void AssignPreparedWorkers()

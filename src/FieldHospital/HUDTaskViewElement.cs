@@ -86,22 +86,22 @@ namespace FieldHospital {
         {
             foreach (ActorHuman actorHuman in workers)
             {
-                CUIWorkersAssignmentWorker component = ObjectPool.GetFromPool(actorHuman.IsJob("medic") ? HUDTaskViewElement.WORKER_CARD_MEDIC : "HUD_CUI_WorkerSlot").GetComponent<CUIWorkersAssignmentWorker>();
-                this.parentView.PrepareWorkerCard(component, actorHuman, this.slotsParent, includeAssigmentType, getAssignmentSprite ? this.GetIconByAssignmentType(building, type) : null);
-                this._slots.Add(component);
-                List<AssignedWorker> assignedWorkers1 = this.assignedWorkers;
+                CUIWorkersAssignmentWorker workerCard = ObjectPool.GetFromPool(actorHuman.IsJob("medic") ? HUDTaskViewElement.WORKER_CARD_MEDIC : "HUD_CUI_WorkerSlot").GetComponent<CUIWorkersAssignmentWorker>();
+                this.parentView.PrepareWorkerCard(workerCard, actorHuman, this.slotsParent, includeAssigmentType, getAssignmentSprite ? this.GetIconByAssignmentType(building, type) : null);
+                this._slots.Add(workerCard);
+                List<AssignedWorker> assignedList = this.assignedWorkers;
                 AssignedWorker assignedWorker;
                 assignedWorker = new AssignedWorker();
                 assignedWorker.assigment = building;
                 assignedWorker.isPrepared = false;
-                bool flag;
+                bool isWorkerBlocked;
                 if (actorHuman.HasState("completely_exhausted") || actorHuman.IsJob("doctor") && !actorHuman.HasBehaviourOfType(BehaviourType.RestingPlaceLoop, true))
-                    flag = true;
+                    isWorkerBlocked = true;
                 else
-                    flag = false;
-                assignedWorker.isBlocked = flag;
+                    isWorkerBlocked = false;
+                assignedWorker.isBlocked = isWorkerBlocked;
                 assignedWorker.worker = actorHuman;
-                assignedWorkers1.Add(assignedWorker);
+                assignedList.Add(assignedWorker);
             }
         }
 
@@ -111,9 +111,9 @@ namespace FieldHospital {
         {
             foreach (CUIWorkersAssignmentWorker slot in this._slots)
             {
-                TooltipComponent component = slot.Poolable.GetComponent<TooltipComponent>();
-                if ((Object)component != (Object)null)
-                    component.enabled = true;
+                TooltipComponent tooltip = slot.Poolable.GetComponent<TooltipComponent>();
+                if ((Object)tooltip != (Object)null)
+                    tooltip.enabled = true;
                 ObjectPool.ReturnToPool((IAutoPoolable)slot);
             }
             this._slots.Clear();
@@ -145,16 +145,16 @@ namespace FieldHospital {
         {
             for (int index = 0; index < this._slots.Count; ++index)
             {
-                int num;
+                int preparedOrBlocked;
                 if (!this.assignedWorkers[index].isPrepared)
-                    num = this.assignedWorkers[index].isBlocked ? 1 : 0;
+                    preparedOrBlocked = this.assignedWorkers[index].isBlocked ? 1 : 0;
                 else
-                    num = 1;
-                bool isPrepared = num != 0;
-                string text = "";
+                    preparedOrBlocked = 1;
+                bool isPrepared = preparedOrBlocked != 0;
+                string markerKey = "";
                 if (this.assignedWorkers[index].worker.IsJob("doctor") && this.assignedWorkers[index].worker.HasBehaviourOfType(BehaviourType.Operate, true))
-                    text = "HUD_Workers_Doctor_Operating";
-                this._slots[index].ToggleTakenMarker(isPrepared, !string.IsNullOrEmpty(text), text);
+                    markerKey = "HUD_Workers_Doctor_Operating";
+                this._slots[index].ToggleTakenMarker(isPrepared, !string.IsNullOrEmpty(markerKey), markerKey);
             }
         }
 

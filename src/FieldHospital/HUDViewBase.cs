@@ -365,14 +365,14 @@ namespace FieldHospital
 
 		public virtual void OnMousePos(InputAction.CallbackContext context)
 		{
-			Vector2 vector = context.ReadValue<Vector2>();
+			Vector2 mousePosition = context.ReadValue<Vector2>();
 			this.hoveredOverScrollView = null;
 			if (this._hudElements != null)
 			{
 				for (int i = 0; i < this._hudElements.Length; i++)
 				{
 					HUDScrollView hudscrollView = this._hudElements[i] as HUDScrollView;
-					if (hudscrollView && (hudscrollView.transform as RectTransform).GetWorldRect().Contains(vector))
+					if (hudscrollView && (hudscrollView.transform as RectTransform).GetWorldRect().Contains(mousePosition))
 					{
 						this.hoveredOverScrollView = hudscrollView;
 						return;
@@ -421,7 +421,7 @@ namespace FieldHospital
 
 		protected Vector2 Read2DAxisInput(InputAction.CallbackContext context)
 		{
-			Vector2 vector = context.ReadValue<Vector2>();
+			Vector2 axisInput = context.ReadValue<Vector2>();
 			if (this.IsContextDPad(context))
 			{
 				foreach (InputControl inputControl in context.action.controls)
@@ -451,60 +451,60 @@ namespace FieldHospital
 					{
 						continue;
 					}
-					this.lastDelta = vector;
+					this.lastDelta = axisInput;
 					this._pressedTimer = 0f;
 				}
 			}
 			else
 			{
-				Vector2 vector2 = vector;
-				vector = Vector2.zero;
-				foreach (InputControl inputControl2 in context.action.controls)
+				Vector2 rawInput = axisInput;
+				axisInput = Vector2.zero;
+				foreach (InputControl inputControl in context.action.controls)
 				{
-					ButtonControl buttonControl = inputControl2 as ButtonControl;
+					ButtonControl buttonControl = inputControl as ButtonControl;
 					if (buttonControl == null)
 					{
 						continue;
 					}
-					if (!this._pressedThisFrame.Contains(inputControl2.displayName) && buttonControl.wasPressedThisFrame)
+					if (!this._pressedThisFrame.Contains(inputControl.displayName) && buttonControl.wasPressedThisFrame)
 					{
-						if (inputControl2.displayName.EndsWith("Right"))
+						if (inputControl.displayName.EndsWith("Right"))
 						{
-							vector = Vector2.right;
+							axisInput = Vector2.right;
 						}
-						else if (inputControl2.displayName.EndsWith("Left"))
+						else if (inputControl.displayName.EndsWith("Left"))
 						{
-							vector = -Vector2.right;
+							axisInput = -Vector2.right;
 						}
-						else if (inputControl2.displayName.EndsWith("Up"))
+						else if (inputControl.displayName.EndsWith("Up"))
 						{
-							vector = Vector2.up;
+							axisInput = Vector2.up;
 						}
 						else
 						{
-							vector = -Vector2.up;
+							axisInput = -Vector2.up;
 						}
 						this.lastControl = buttonControl;
-						this.lastDelta = vector;
+						this.lastDelta = axisInput;
 						this._pressedTimer = 0f;
-						this._pressedThisFrame.Add(inputControl2.displayName);
+						this._pressedThisFrame.Add(inputControl.displayName);
 					}
-					else if (this._pressedThisFrame.Contains(inputControl2.displayName) && buttonControl.wasReleasedThisFrame)
+					else if (this._pressedThisFrame.Contains(inputControl.displayName) && buttonControl.wasReleasedThisFrame)
 					{
 						this._pressedTimer = 0f;
-						this._pressedThisFrame.Remove(inputControl2.displayName);
+						this._pressedThisFrame.Remove(inputControl.displayName);
 					}
 				}
-				if (Mathf.Abs(vector.x) > 0.5f && Mathf.Abs(vector2.x) < 0.499f)
+				if (Mathf.Abs(axisInput.x) > 0.5f && Mathf.Abs(rawInput.x) < 0.499f)
 				{
-					vector = Vector2.zero;
+					axisInput = Vector2.zero;
 				}
-				else if (Mathf.Abs(vector.y) > 0.5f && Mathf.Abs(vector2.y) < 0.499f)
+				else if (Mathf.Abs(axisInput.y) > 0.5f && Mathf.Abs(rawInput.y) < 0.499f)
 				{
-					vector = Vector2.zero;
+					axisInput = Vector2.zero;
 				}
 			}
-			return vector;
+			return axisInput;
 		}
 
 		public virtual void OnScrollMouse(InputAction.CallbackContext context)
@@ -559,16 +559,16 @@ namespace FieldHospital
 					for (int i = 0; i < inputAction.bindings.Count; i++)
 					{
 						InputBinding bindingMask = InputBinding.MaskByGroup(inputAction.bindings[i].groups);
-						InputBinding? bindingMask2 = PlayerAgent.Input.bindingMask;
-						if (bindingMask2 != null && bindingMask == bindingMask2.GetValueOrDefault())
+						InputBinding? activeBindingMask = PlayerAgent.Input.bindingMask;
+						if (activeBindingMask != null && bindingMask == activeBindingMask.GetValueOrDefault())
 						{
 							bindingIndexOnActionToDisplay = i;
 							break;
 						}
 					}
 				}
-				string text;
-				inputAction.GetBindingDisplayString(bindingIndexOnActionToDisplay, out text, out path, default(InputBinding.DisplayStringOptions));
+				string displayString;
+				inputAction.GetBindingDisplayString(bindingIndexOnActionToDisplay, out displayString, out path, default(InputBinding.DisplayStringOptions));
 				HUDViewBase._cachedMappings[id] = path;
 			}
 			Sprite sprite = HUDControlsHelperContainer.FindSprite(path);
@@ -576,13 +576,13 @@ namespace FieldHospital
 			{
 				return;
 			}
-			HUDControlsHelperInstance component = ObjectPool.GetFromPool("UI_ControlHelper").GetComponent<HUDControlsHelperInstance>();
-			RectTransform rectTransform = base.transform as RectTransform;
-			RectTransform rectTransform2 = rt.transform as RectTransform;
-			bool flag = rectTransform.GetWorldRect().center.x > rectTransform2.GetWorldRect().center.x;
-			Vector2 offset = new Vector2((float)(flag ? 0 : 1), 0.5f);
-			component.Attach(sprite, rectTransform2, offset, scale);
-			this._controlHelpers[rt] = component;
+			HUDControlsHelperInstance helper = ObjectPool.GetFromPool("UI_ControlHelper").GetComponent<HUDControlsHelperInstance>();
+			RectTransform viewRect = base.transform as RectTransform;
+			RectTransform targetRect = rt.transform as RectTransform;
+			bool isTargetOnLeft = viewRect.GetWorldRect().center.x > targetRect.GetWorldRect().center.x;
+			Vector2 offset = new Vector2((float)(isTargetOnLeft ? 0 : 1), 0.5f);
+			helper.Attach(sprite, targetRect, offset, scale);
+			this._controlHelpers[rt] = helper;
 		}
 
 		public void TryHideHelper(IHUDControl element)
@@ -596,10 +596,10 @@ namespace FieldHospital
 
 		public void TryHideHelper(RectTransform rt)
 		{
-			HUDControlsHelperInstance component;
-			if (this._controlHelpers.TryGetValue(rt, out component))
+			HUDControlsHelperInstance helper;
+			if (this._controlHelpers.TryGetValue(rt, out helper))
 			{
-				ObjectPool.ReturnToPool(component.Poolable);
+				ObjectPool.ReturnToPool(helper.Poolable);
 				this._controlHelpers.Remove(rt);
 			}
 		}
@@ -616,102 +616,102 @@ namespace FieldHospital
 			{
 				return 0f;
 			}
-			Vector2 a = PlayerAgentBase.GamepadInUse ? new Vector2((float)Screen.width, (float)Screen.height) / 2f : Mouse.current.position.ReadValue();
-			Vector2 b = gameCamera.WorldToScreenPoint(worldPos);
+			Vector2 pointerPos = PlayerAgentBase.GamepadInUse ? new Vector2((float)Screen.width, (float)Screen.height) / 2f : Mouse.current.position.ReadValue();
+			Vector2 targetScreenPos = gameCamera.WorldToScreenPoint(worldPos);
 			if (sqrtDist)
 			{
-				return Vector3.SqrMagnitude(a - b);
+				return Vector3.SqrMagnitude(pointerPos - targetScreenPos);
 			}
-			return Vector3.Magnitude(a - b);
+			return Vector3.Magnitude(pointerPos - targetScreenPos);
 		}
 
 		public static bool ScrollTo(RectTransform position, ScrollRect scrollRect, LayoutGroup layoutGroup, out float targetPos)
 		{
 			RectTransform content = scrollRect.content;
-			RectTransform rectTransform = content.parent as RectTransform;
+			RectTransform viewport = content.parent as RectTransform;
 			targetPos = 0f;
-			bool flag = layoutGroup is HorizontalLayoutGroup;
+			bool isHorizontal = layoutGroup is HorizontalLayoutGroup;
 			if (layoutGroup is GridLayoutGroup)
 			{
 				Rect worldRect = (layoutGroup.transform as RectTransform).GetWorldRect();
-				flag = (worldRect.width > worldRect.height);
+				isHorizontal = (worldRect.width > worldRect.height);
 			}
-			if (flag)
+			if (isHorizontal)
 			{
-				float b = 0f;
-				Rect rect = content.rect;
-				float num = rect.width;
-				Rect rect2 = rectTransform.rect;
-				float num2 = num - rect2.width;
-				if (num2 < b)
+				float minScroll = 0f;
+				Rect contentRect = content.rect;
+				float contentWidth = contentRect.width;
+				Rect tempRect = viewport.rect;
+				float maxScroll = contentWidth - tempRect.width;
+				if (maxScroll < minScroll)
 				{
-					num2 = b;
+					maxScroll = minScroll;
 				}
-				float num3 = content.anchoredPosition.x;
-				if (num3 < 0f)
+				float currentScroll = content.anchoredPosition.x;
+				if (currentScroll < 0f)
 				{
-					num3 *= -1f;
+					currentScroll *= -1f;
 				}
-				float num4 = position.anchoredPosition.x;
-				if (num4 < 0f)
+				float elementPos = position.anchoredPosition.x;
+				if (elementPos < 0f)
 				{
-					num4 *= -1f;
+					elementPos *= -1f;
 				}
-				rect2 = position.rect;
-				float num5 = rect2.width;
-				for (RectTransform rectTransform3 = position.parent as RectTransform; rectTransform3 != content && rectTransform3 != null; rectTransform3 = (rectTransform3.parent as RectTransform))
+				tempRect = position.rect;
+				float elementWidth = tempRect.width;
+				for (RectTransform ancestor = position.parent as RectTransform; ancestor != content && ancestor != null; ancestor = (ancestor.parent as RectTransform))
 				{
-					num4 -= rectTransform3.anchoredPosition.x;
+					elementPos -= ancestor.anchoredPosition.x;
 				}
-				num4 -= layoutGroup.padding.left + num5 * (1f - position.pivot.x);
-				float num6 = num4;
-				rect2 = rectTransform.rect;
-				float num7 = num6 - rect2.width + num5 * 1.333f;
-				float num8 = num4 - num5 * 1.333f;
-				num7 = Mathf.Clamp(num7, b, num2);
-				num8 = Mathf.Clamp(num8, b, num2);
-				if (num3 >= num7 && num3 <= num8)
+				elementPos -= layoutGroup.padding.left + elementWidth * (1f - position.pivot.x);
+				float elementPosCopy = elementPos;
+				tempRect = viewport.rect;
+				float minScrollToShow = elementPosCopy - tempRect.width + elementWidth * 1.333f;
+				float maxScrollToShow = elementPos - elementWidth * 1.333f;
+				minScrollToShow = Mathf.Clamp(minScrollToShow, minScroll, maxScroll);
+				maxScrollToShow = Mathf.Clamp(maxScrollToShow, minScroll, maxScroll);
+				if (currentScroll >= minScrollToShow && currentScroll <= maxScrollToShow)
 				{
 					return false;
 				}
-				targetPos = ((Mathf.Abs(num7 - num3) < Mathf.Abs(num8 - num3)) ? num7 : num8);
+				targetPos = ((Mathf.Abs(minScrollToShow - currentScroll) < Mathf.Abs(maxScrollToShow - currentScroll)) ? minScrollToShow : maxScrollToShow);
 				return true;
 			}
 			else
 			{
-				float b2 = 0f;
-				Rect rect3 = content.rect;
-				float num9 = rect3.height;
-				Rect rect4 = rectTransform.rect;
-				float num10 = num9 - rect4.height;
-				if (num10 < 0f)
+				float minScroll = 0f;
+				Rect contentRect = content.rect;
+				float contentHeight = contentRect.height;
+				Rect tempRect = viewport.rect;
+				float maxScroll = contentHeight - tempRect.height;
+				if (maxScroll < 0f)
 				{
-					num10 = 0f;
+					maxScroll = 0f;
 				}
-				float num11 = content.anchoredPosition.y;
-				float num12 = position.anchoredPosition.y;
-				if (num12 < 0f)
+				float currentScroll = content.anchoredPosition.y;
+				float elementPos = position.anchoredPosition.y;
+				if (elementPos < 0f)
 				{
-					num12 *= -1f;
+					elementPos *= -1f;
 				}
-				rect4 = position.rect;
-				float num13 = rect4.height;
-				for (RectTransform rectTransform4 = position.parent as RectTransform; rectTransform4 != content && rectTransform4 != null; rectTransform4 = (rectTransform4.parent as RectTransform))
+				tempRect = position.rect;
+				float elementHeight = tempRect.height;
+				for (RectTransform ancestor = position.parent as RectTransform; ancestor != content && ancestor != null; ancestor = (ancestor.parent as RectTransform))
 				{
-					num12 -= rectTransform4.anchoredPosition.y;
+					elementPos -= ancestor.anchoredPosition.y;
 				}
-				num12 -= layoutGroup.padding.top + num13 * (1f - position.pivot.y);
-				float num14 = num12;
-				rect4 = rectTransform.rect;
-				float num15 = num14 - rect4.height + num13 * 1.333f;
-				float num16 = num12 - num13 * 1.333f;
-				num15 = Mathf.Clamp(num15, b2, num10);
-				num16 = Mathf.Clamp(num16, b2, num10);
-				if (num11 >= num15 && num11 <= num16)
+				elementPos -= layoutGroup.padding.top + elementHeight * (1f - position.pivot.y);
+				float elementPosCopy = elementPos;
+				tempRect = viewport.rect;
+				float minScrollToShow = elementPosCopy - tempRect.height + elementHeight * 1.333f;
+				float maxScrollToShow = elementPos - elementHeight * 1.333f;
+				minScrollToShow = Mathf.Clamp(minScrollToShow, minScroll, maxScroll);
+				maxScrollToShow = Mathf.Clamp(maxScrollToShow, minScroll, maxScroll);
+				if (currentScroll >= minScrollToShow && currentScroll <= maxScrollToShow)
 				{
 					return false;
 				}
-				targetPos = ((Mathf.Abs(num15 - num11) < Mathf.Abs(num16 - num11)) ? num15 : num16);
+				targetPos = ((Mathf.Abs(minScrollToShow - currentScroll) < Mathf.Abs(maxScrollToShow - currentScroll)) ? minScrollToShow : maxScrollToShow);
 				return true;
 			}
 		}

@@ -25,23 +25,23 @@ namespace FieldHospital
 		{
 			get
 			{
-				List<KeyValuePair<string, Type>> list = new List<KeyValuePair<string, Type>>();
-				list.Add(new KeyValuePair<string, Type>("charMood", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("mood", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("Icon", typeof(Sprite)));
-				list.Add(new KeyValuePair<string, Type>("timer", typeof(float)));
-				list.Add(new KeyValuePair<string, Type>("soundEvent", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("triggerDelay", typeof(float)));
-				list.Add(new KeyValuePair<string, Type>("hidden", typeof(bool)));
-				list.Add(new KeyValuePair<string, Type>("mainQuest", typeof(bool)));
-				list.Add(new KeyValuePair<string, Type>("location", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("descriptionLockit", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("rewardLockit", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("successDescLockit", typeof(string)));
-				list.Add(new KeyValuePair<string, Type>("conditions", typeof(object)));
-				list.Add(new KeyValuePair<string, Type>("failConditions", typeof(object)));
-				list.Add(new KeyValuePair<string, Type>("telegraphOrder", typeof(bool)));
-				return list;
+				List<KeyValuePair<string, Type>> connectors = new List<KeyValuePair<string, Type>>();
+				connectors.Add(new KeyValuePair<string, Type>("charMood", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("mood", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("Icon", typeof(Sprite)));
+				connectors.Add(new KeyValuePair<string, Type>("timer", typeof(float)));
+				connectors.Add(new KeyValuePair<string, Type>("soundEvent", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("triggerDelay", typeof(float)));
+				connectors.Add(new KeyValuePair<string, Type>("hidden", typeof(bool)));
+				connectors.Add(new KeyValuePair<string, Type>("mainQuest", typeof(bool)));
+				connectors.Add(new KeyValuePair<string, Type>("location", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("descriptionLockit", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("rewardLockit", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("successDescLockit", typeof(string)));
+				connectors.Add(new KeyValuePair<string, Type>("conditions", typeof(object)));
+				connectors.Add(new KeyValuePair<string, Type>("failConditions", typeof(object)));
+				connectors.Add(new KeyValuePair<string, Type>("telegraphOrder", typeof(bool)));
+				return connectors;
 			}
 		}
 
@@ -49,12 +49,12 @@ namespace FieldHospital
 		{
 			get
 			{
-				List<KeyValuePair<string, Type>> list = new List<KeyValuePair<string, Type>>();
-				list.Add(new KeyValuePair<string, Type>("onWindowClose", typeof(Action)));
-				list.Add(new KeyValuePair<string, Type>("success", typeof(Action)));
-				list.Add(new KeyValuePair<string, Type>("fail", typeof(Action)));
-				list.Add(new KeyValuePair<string, Type>("afterQuest", typeof(Action)));
-				return list;
+				List<KeyValuePair<string, Type>> connectors = new List<KeyValuePair<string, Type>>();
+				connectors.Add(new KeyValuePair<string, Type>("onWindowClose", typeof(Action)));
+				connectors.Add(new KeyValuePair<string, Type>("success", typeof(Action)));
+				connectors.Add(new KeyValuePair<string, Type>("fail", typeof(Action)));
+				connectors.Add(new KeyValuePair<string, Type>("afterQuest", typeof(Action)));
+				return connectors;
 			}
 		}
 
@@ -117,10 +117,10 @@ namespace FieldHospital
 			list.Clear();
 			failList.Clear();
 			questRawData.questName = base.Name;
-			string linkedString = this.GetLinkedString("charMood");
-			string linkedString2 = this.GetLinkedString("mood");
+			string charMood = this.GetLinkedString("charMood");
+			string mood = this.GetLinkedString("mood");
 			string valueToTranslate;
-			CharacterMoodHolder.GetCharacterMoodData(linkedString, linkedString2, true, out questRawData.characterArt, out valueToTranslate);
+			CharacterMoodHolder.GetCharacterMoodData(charMood, mood, true, out questRawData.characterArt, out valueToTranslate);
 			questRawData.icon = base.GetLinkedObject("Icon") as Sprite;
 			questRawData.questTimer = (int)this.GetLinkedNumber("timer");
 			questRawData.soundEvent = this.GetLinkedString("soundEvent");
@@ -131,39 +131,39 @@ namespace FieldHospital
 			questRawData.descriptionLockit = this.GetLinkedString("descriptionLockit");
 			questRawData.rewardLockit = this.GetLinkedString("rewardLockit");
 			questRawData.successDescLockit = this.GetLinkedString("successDescLockit");
-			object linkedObject = GetLinkedObject("conditions");
-			if (linkedObject is List<object>)
+			object conditions = GetLinkedObject("conditions");
+			if (conditions is List<object>)
 			{
-				List<object> list = linkedObject as List<object>;
-				for (int i = 0; i < list.Count; i++)
+				List<object> conditionList = conditions as List<object>;
+				for (int i = 0; i < conditionList.Count; i++)
 				{
-					this.list.Add(list[i] as TriggerNode);
+					this.list.Add(conditionList[i] as TriggerNode);
 				}
 			}
 			else
 			{
-				TriggerNode triggerNode = linkedObject as TriggerNode;
-				if (triggerNode != null)
+				TriggerNode conditionNode = conditions as TriggerNode;
+				if (conditionNode != null)
 				{
-					this.list.Add(triggerNode);
+					this.list.Add(conditionNode);
 				}
 			}
 			questRawData.conditions = this.list;
-			object linkedObject2 = GetLinkedObject("failConditions");
-			if (linkedObject2 is List<object>)
+			object failConditions = GetLinkedObject("failConditions");
+			if (failConditions is List<object>)
 			{
-				List<object> list2 = linkedObject2 as List<object>;
-				for (int i = 0; i < list2.Count; i++)
+				List<object> failConditionList = failConditions as List<object>;
+				for (int i = 0; i < failConditionList.Count; i++)
 				{
-					failList.Add(list2[i] as TriggerNode);
+					failList.Add(failConditionList[i] as TriggerNode);
 				}
 			}
 			else
 			{
-				TriggerNode triggerNode2 = linkedObject2 as TriggerNode;
-				if (triggerNode2 != null)
+				TriggerNode failConditionNode = failConditions as TriggerNode;
+				if (failConditionNode != null)
 				{
-					failList.Add(triggerNode2);
+					failList.Add(failConditionNode);
 				}
 			}
 			questRawData.failConditions = failList;

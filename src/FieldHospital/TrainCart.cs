@@ -154,24 +154,24 @@ namespace FieldHospital
 
 		public float GetLengthFromThisCart()
 		{
-			var num = Length;
+			var totalLength = Length;
 			TrainCart previousCart;
 			for (var trainCart = this; (previousCart = trainCart.previousCart); trainCart = previousCart)
 			{
-				num += previousCart.Length;
+				totalLength += previousCart.Length;
 			}
-			return num;
+			return totalLength;
 		}
 
 		public TrainCart GetLastCart()
 		{
-			var result = this;
+			var lastCart = this;
 			TrainCart previous;
-			while ((previous = result.previousCart))
+			while ((previous = lastCart.previousCart))
 			{
-				result = previous;
+				lastCart = previous;
 			}
-			return result;
+			return lastCart;
 		}
 
 		public void Dispose()
@@ -185,10 +185,10 @@ namespace FieldHospital
 				}
 				ObjectPool.ReturnToPool(lastCart.Poolable);
 				lastCart.gameObject.SetActive(value: false);
-				var result = lastCart.nextCart;
+				var followingCart = lastCart.nextCart;
 				lastCart.nextCart = null;
 				lastCart.previousCart = null;
-				lastCart = result;
+				lastCart = followingCart;
 			}
 		}
 

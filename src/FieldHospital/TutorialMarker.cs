@@ -22,10 +22,10 @@ namespace FieldHospital {
 		}
 
 		private void OnDestroy() {
-			List<TutorialMarker> list;
-			if (_markedObjects != null && _markedObjects.TryGetValue(Marker, out list)) {
-				list.Remove(this);
-				if (list.Count == 0) {
+			List<TutorialMarker> markerList;
+			if (_markedObjects != null && _markedObjects.TryGetValue(Marker, out markerList)) {
+				markerList.Remove(this);
+				if (markerList.Count == 0) {
 					_markedObjects.Remove(Marker);
 				}
 			}
@@ -37,13 +37,13 @@ namespace FieldHospital {
 				_markedObjects = new Dictionary<string, List<TutorialMarker>>();
 			}
 
-			List<TutorialMarker> obj;
-			if (!_markedObjects.TryGetValue(marker.Marker, out obj)) {
-				obj = new List<TutorialMarker>();
-				_markedObjects[marker.Marker] = obj;
+			List<TutorialMarker> markerList;
+			if (!_markedObjects.TryGetValue(marker.Marker, out markerList)) {
+				markerList = new List<TutorialMarker>();
+				_markedObjects[marker.Marker] = markerList;
 			}
 
-			obj.Add(marker);
+			markerList.Add(marker);
 		}
 
 		private void OnTutorialToggle(bool state) {
