@@ -237,9 +237,8 @@ namespace FieldHospital
                 if (Patient)
                 {
                     SetData(Patient, false);
+                    RefreshRemainingTime(out _);
                 }
-
-                RefreshRemainingTime(out _);
             }
         }
 

@@ -208,6 +208,20 @@ namespace FieldHospital.Tests
             Assert.Same(_rehab, undecided.ActorContaining);
         }
 
+        // A language change refreshes the table's cards and its inspect card, which holds no patient while none is inspected.
+        [Fact]
+        public void A_language_change_with_no_patient_inspected_refreshes_the_table()
+        {
+            ActorHuman patient = InRehab(30, (int)RehabTableManager.CardBoxType.Pending);
+            J17HospitalLevel.AdmissionTable(); // the rehab cards lay out with the admission table's SetRandomPosition
+            RehabTableManager table = RehabTable();
+            table.Activate();
+            PlayerLoop.Frame();
+            Assert.Null(table.PatientInspect.CurrentlyInspected);
+            Base.Events.Generic.OnLanguageChanged.Invoke();
+            Assert.Same(patient, table.PendingBox.Cards[0].Patient);
+        }
+
         [Fact]
         public void Without_a_nurse_the_rehab_does_not_progress()
         {
