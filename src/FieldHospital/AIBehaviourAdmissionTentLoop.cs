@@ -385,7 +385,9 @@ namespace FieldHospital
                 if ((int)human.GetParam("ready_for_operation") == -1)
                 {
                     Building.Holder.ActorLeave(human);
-                    var toSlot = Building.Holder.GetSlotForActor(human, SlotType.Special);
+                    var toSlot = Building.Holder.GetSlotForActor(human, SlotType.Special)
+                                 ?? Building.Holder.GetSlotForActor(human, SlotType.Patient)
+                                 ?? Building.Holder.GetSlotForActor(human, SlotType.HolderCapacityOverflow);
                     if (toSlot)
                     {
                         Building.Holder.ActorEnter(human, toSlot, false);

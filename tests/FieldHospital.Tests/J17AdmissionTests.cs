@@ -70,6 +70,17 @@ namespace FieldHospital.Tests
             Assert.True(decided > 0);
         }
 
+        // A patient set aside (not ready for operation) with no special place free keeps his place in the tent.
+        [Fact]
+        public void A_patient_set_aside_without_a_free_special_place_stays_in_the_tent()
+        {
+            ActorHuman setAside = Waiting("physical_1");
+            setAside.SetParamModifier("ready_for_operation", -1);
+            PlayerLoop.RunSeconds(5f);
+            _out.WriteLine($"in {setAside.ActorContaining?.name} slot {_tent.Holder.GetActorsSlot(setAside)?.Type}");
+            Assert.Same(_tent, setAside.ActorContaining);
+        }
+
         [Fact]
         public void The_special_operation_needs_the_wards_amputation_upgrade_and_toggles_off_again()
         {
