@@ -1088,7 +1088,7 @@ namespace FieldHospital
             {
                 resourceChange = currentResource;
             }
-            player.Resources.ChangeAmount(resourceName, currentResource - resourceChange);
+            player.Resources.ChangeAmount(resourceName, -resourceChange);
             return true;
         }
 

@@ -129,6 +129,20 @@ namespace FieldHospital.Tests
             Assert.Equal("shell_shock", removed);
         }
 
+        // A thieving trait (its chance and amounts as the actor's params) takes its share of the stock at the day's start.
+        [Fact]
+        public void A_stealing_trait_takes_food_from_the_stock_at_the_day_start()
+        {
+            ActorHuman thief = level.Human.Actors.CreateRandomActor("medic", includeTraits: false);
+            thief.SetParamModifier("chance_steal_food", 1);
+            thief.SetParamModifier("min_steal_food", 5);
+            thief.SetParamModifier("max_steal_food", 5);
+            level.Human.Resources.SetAmount("food", 20);
+            Events.Gameplay.Time.OnDayStart.Invoke(2);
+            output.WriteLine($"food {level.Human.Resources.GetAmount("food")}");
+            Assert.Equal(15, level.Human.Resources.GetAmount("food"), 3);
+        }
+
         [Fact]
         public void An_injury_drains_health_faster_by_its_tier_and_a_healthy_soldier_keeps_his()
         {
