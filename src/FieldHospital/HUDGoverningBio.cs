@@ -27,7 +27,7 @@ namespace FieldHospital
             if (!actor) return;
 
             actorName.SetText(actor.ToStringShort());
-            _ageBuilder.SetValue(0, actorAge);
+            _ageBuilder.SetValue(actor.GetAge(), actorAge);
             actorAdditionalInfo.SetText(actor.AdditionalInfo);
             actorDescription.SetText(actor.Description);
             actorImage.sprite = actor.Face;

@@ -80,6 +80,17 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
+        public void The_file_shows_the_patients_age()
+        {
+            DayTimeController.ForceDate(1916, 6, 1);
+            ActorHuman patient = Identified("physical_1");
+            _view.CycleActor(1);
+            TMP_Text age = PlayerLoop.GetField<TMP_Text>(_view.GetComponentInChildren<HUDGoverningBio>(), "actorAge");
+            _out.WriteLine($"file shows '{age.text}' for an age of {patient.GetAge()}");
+            Assert.Equal("Age: " + patient.GetAge(), age.text);
+        }
+
+        [Fact]
         public void An_operation_stamp_without_the_medicine_is_refused()
         {
             _player.Resources["physical_medicine"] = 0;
