@@ -22,14 +22,21 @@ namespace FieldHospital
         private void Awake()
         {
             Events.ActorsHolder.OnEnter += OnActorEnterHolder;
+            Events.ActorsHolder.OnLeave += OnActorEnterHolder;
 
             builder = new StringBuilder(3);
             builder.Append("999");
         }
 
+        private void Start()
+        {
+            if (Base.PlayersManager.PlayersCount > 0) Refresh();
+        }
+
         private void OnDestroy()
         {
             Events.ActorsHolder.OnEnter -= OnActorEnterHolder;
+            Events.ActorsHolder.OnLeave -= OnActorEnterHolder;
         }
 
         private void OnActorEnterHolder(ActorHolder holder, ActorHuman actor)

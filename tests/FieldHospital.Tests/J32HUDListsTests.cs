@@ -422,6 +422,30 @@ namespace FieldHospital.Tests
             Debug.Log("[J32] lodging icon with the doctor inside: " + counter.text);
             Assert.Equal("01/02", counter.text);
         }
+        [Fact]
+        public void The_wounded_counter_shows_the_count_from_the_start_and_refreshes_as_a_healed_patient_leaves_the_ward()
+        {
+            J17HospitalLevel.Build();
+            ActorBuilding ward = J17HospitalLevel.Building("hospital_surgical_ward");
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_1");
+            J17HospitalLevel.Wounded("physical_2");
+            ward.Holder.ActorEnter(patient, ward.Holder.FindEmptySlot(patient, SlotType.Patient));
+            GameObject go = new GameObject("WoundedCounter");
+            go.SetActive(false);
+            HUDActorCounter counter = go.AddComponent<HUDActorCounter>();
+            TMPro.TMP_Text text = new GameObject("Count").AddComponent<TMPro.TextMeshProUGUI>();
+            PlayerLoop.SetField(counter, "jobs", new[] { "soldier" });
+            PlayerLoop.SetField(counter, "findWounded", true);
+            PlayerLoop.SetField(counter, "counter", text);
+            go.SetActive(true);
+            PlayerLoop.Frame();
+            Assert.Equal("2", text.text);
+
+            patient.RemoveState("physical_1");
+            ward.Holder.ActorLeave(patient, false);
+            Assert.Equal("1", text.text);
+        }
+
             private static CUIPatientsList.DataMarker Marks()
         {
             CUIPatientsList.DataMarker marker = new CUIPatientsList.DataMarker { container = new GameObject("Marks") };
