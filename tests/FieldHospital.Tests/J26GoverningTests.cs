@@ -88,6 +88,7 @@ namespace FieldHospital.Tests
             TMP_Text age = PlayerLoop.GetField<TMP_Text>(_view.GetComponentInChildren<HUDGoverningBio>(), "actorAge");
             _out.WriteLine($"file shows '{age.text}' for an age of {patient.GetAge()}");
             Assert.Equal("Age: " + patient.GetAge(), age.text);
+            Assert.InRange(patient.GetAge(), 17, 40);
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Base
 
         private static readonly DateTime Epoch = new DateTime(1900, 1, 1);
 
-        private static DateTime ToDateTime(int date) => Epoch.AddMinutes(Math.Max(0, date));
+        private static DateTime ToDateTime(int date) => Epoch.AddMinutes(date);
 
         public static int CreateDate(int year, int month, int day, int hour, int minutes)
         {
