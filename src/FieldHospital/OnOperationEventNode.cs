@@ -46,11 +46,11 @@ namespace FieldHospital
                     NodeThread.Current.SubscribeToEvent(Events.Gameplay.Operation.OnFinish, this, OnOperationSuccess);
                     break;
                 case "OperationComplication":
-                    SaveFlag(false);
+                    SaveFlag(true);
                     NodeThread.Current.SubscribeToEvent(Events.Gameplay.Operation.OnEmergency, this, OnOperationEmergency);
                     break;
                 case "OperationSimplification":
-                    SaveFlag(true);
+                    SaveFlag(false);
                     NodeThread.Current.SubscribeToEvent(Events.Gameplay.Operation.OnEmergency, this, OnOperationEmergency);
                     break;
             }

@@ -371,5 +371,30 @@ namespace FieldHospital.Tests
             Assert.All(nurses, n => Assert.Equal("staff_lodging", n.GetSideData<ActorSideDataWorker>().AssignedBuildingType));
             Assert.Equal("rehab_tent", elsewhere.GetSideData<ActorSideDataWorker>().AssignedBuildingType);
         }
+
+        // The script waits for a complication during an operation (em_bleeding is one).
+        private const string OnComplication = @"{
+  ""nodes"": [
+    { ""type"": ""OnOperationEventNode"", ""name"": ""complication"", ""values"": [ { ""key"": ""opEvent"", ""value"": ""OperationComplication"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""fired"", ""values"": [ { ""key"": ""scenario"", ""value"": ""fired"" } ] }
+  ],
+  ""links"": [ { ""from"": ""complication"", ""output"": ""out"", ""to"": ""fired"", ""input"": ""in"" } ],
+  ""start"": [ ""complication"" ]
+}";
+
+        [Fact]
+        public void The_script_waiting_for_a_complication_goes_on_when_an_operation_has_one()
+        {
+            J17HospitalLevel.Build();
+            ActorHuman patient = J17HospitalLevel.Wounded("physical_2");
+            patient.SetParamModifier("operation_force_success", 1);
+            TempData.SetString("forced_emergency", "em_bleeding");
+            NodeThread.GetThread().FireThread(Scene.Graph("Complication", OnComplication).GetNode());
+
+            AIBehaviourOperate operation = J17HospitalLevel.Operate(J17HospitalLevel.Building("hospital_surgical_ward"), J17HospitalLevel.Staff("doctor"), patient);
+            J17HospitalLevel.RunUntil(() => operation.EmergencyPending);
+            Assert.Equal(EmergencyType.Complication, operation.CurrentEmergency.Type);
+            Assert.Equal("fired", TempData.GetString("LevelToLoad"));
+        }
     }
 }
