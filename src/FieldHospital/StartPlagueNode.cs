@@ -124,13 +124,13 @@ namespace FieldHospital
             var rationReduction = GetLinkedNumber("nutritiousRationsSpreadRateReductionPercent");
 
             var centre = _player.Actors.FindBuildingRoom("hospital_surgical_ward", false);
-            var ward = _player.Actors.FindBuildingRoom("hospital_surgical_ward", false);
-            var surgical = _player.Actors.FindBuildingRoom("hospital_surgical_ward", false);
+            var ward = _player.Actors.FindBuildingRoom("hospital_chemical_ward", false);
+            var psychological = _player.Actors.FindBuildingRoom("hospital_psychological_ward", false);
             var ads = _player.Actors.FindBuildingRoom("admission_tent", false);
             var rehab = _player.Actors.FindBuildingRoom("rehab_tent", false);
             var surgicalUpgradeRed = (centre != null) && (centre.UpgradeTier >= 2) ? upgradeReduction : 0f;
             var wardUpgradeRed = (ward != null) && (ward.UpgradeTier >= 2) ? upgradeReduction : 0f;
-            var hospitalUpgradeRed = (surgical != null) && (surgical.UpgradeTier >= 2) ? upgradeReduction : 0f;
+            var hospitalUpgradeRed = (psychological != null) && (psychological.UpgradeTier >= 2) ? upgradeReduction : 0f;
             var admissionUpgradeRed = (ads != null) && (ads.UpgradeTier >= 2) ? upgradeReduction : 0f;
             var rehabUpgradeRed = (rehab != null) && (rehab.UpgradeTier >= 2) ? upgradeReduction : 0f;
             var ration = (FSM.TempData.GetString("rationType") == Base.GameData.Food.nutritious_rations.id) ? rationReduction : 0f;

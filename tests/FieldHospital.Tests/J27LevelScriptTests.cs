@@ -396,5 +396,15 @@ namespace FieldHospital.Tests
             Assert.Equal(EmergencyType.Complication, operation.CurrentEmergency.Type);
             Assert.Equal("fired", TempData.GetString("LevelToLoad"));
         }
+
+        [Fact]
+        public void A_plague_spreads_slower_by_the_reduction_once_for_an_upgraded_surgical_ward()
+        {
+            using J21to25Level level = new J21to25Level();
+            level.Human.Actors.FindBuildingRoom("hospital_surgical_ward").SetUpgradeTier(2);
+            NodeThread.GetThread().FireThread(Scene.Graph("Plague", @"{ ""nodes"": [ { ""type"": ""StartPlagueNode"", ""name"": ""plague"", ""values"": [
+                { ""key"": ""spreadRate"", ""value"": ""10"" }, { ""key"": ""buildingUpgradeRateReductionPercent"", ""value"": ""50"" } ] } ], ""links"": [], ""start"": [ ""plague"" ] }").GetNode());
+            Assert.Equal((int)(9.5f * Actor.STAT_RESOLUTION), level.Human.Metadata["spreadRate"]);
+        }
     }
 }
