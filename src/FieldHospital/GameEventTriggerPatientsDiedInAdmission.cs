@@ -35,7 +35,7 @@ namespace FieldHospital
 			var building = human.ActorContaining as ActorBuilding;
 			if (!building || !building.IsType("admission_tent"))
 				return;
-			if (human.GetParam("to_be_disabled") > 0f)
+			if (human.GetParam("ready_for_operation") > 0f)
 			{
 				if (human.GetParam("to_be_disabled") > 0f)
 				{

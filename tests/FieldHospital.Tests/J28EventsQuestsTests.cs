@@ -213,6 +213,23 @@ namespace FieldHospital.Tests
             Assert.Equal("fired", TempData.GetString("LevelToLoad"));
         }
 
+        [Fact]
+        public void Level_event_on_deaths_in_admission_counts_a_patient_waiting_for_a_regular_operation()
+        {
+            using J12Level level = new J12Level();
+            ActorBuilding admission = level.Building("admission_tent", 3, new Vector3(0f, 0f, 20f), BehaviourType.Null, 0, SlotType.Worker, 2);
+            string graph = @"{ ""nodes"": [ { ""type"": ""SetScenarioToLoadNode"", ""name"": ""fired"", ""values"": [ { ""key"": ""scenario"", ""value"": ""fired"" } ] } ], ""links"": [], ""start"": [ ""fired"" ] }";
+            Scene.Event("J28_Died", "J28Level", Scene.Graph("J28_Died", graph), Scene.Trigger(GameEvent.TriggerType.PatientsDiedInAdmission, ("count", 1, null), ("waitingOpRegular", 1, null)));
+            Scene.Level("J28Level", Scene.Graph("J28Level", @"{ ""nodes"": [] }"));
+
+            ActorHuman patient = level.Human.Actors.CreateRandomActor("soldier");
+            admission.Holder.ActorEnter(patient, SlotType.Patient);
+            patient.SetParamModifier("ready_for_operation", 1);
+            patient.KillActor();
+            Assert.Same(admission, patient.ActorContaining);
+            Assert.Equal("fired", TempData.GetString("LevelToLoad"));
+        }
+
         // Chapter_1's shipped triage event, on the host's level: its trigger is the first two wounded brought into the admission tent.
         // A save taken while its quest runs continues with the quest in the HUD's quest list.
         [Fact]
