@@ -27,7 +27,6 @@ namespace FieldHospital
             NodeThread.Current.SubscribeToEvent(Base.Events.Generic.SaveState.OnChapterLoad, this, () => OnLoadDone("loadFinished"));
             NodeThread.Current.SubscribeToEvent(Base.Events.Generic.SaveState.OnChapterLoadFailed, this, () => OnLoadDone("loadFailed"));
             ChapterSave.Load(GetLinkedString("levelName"));
-            End();
         }
 
         private void OnLoadDone(string output)
@@ -35,6 +34,7 @@ namespace FieldHospital
             NodeThread.Current.UnsubscribeFromEvent(Base.Events.Generic.SaveState.OnChapterLoad, this);
             NodeThread.Current.UnsubscribeFromEvent(Base.Events.Generic.SaveState.OnChapterLoadFailed, this);
             RaiseEvent(output);
+            End();
         }
 
         // The node waits only while the chapter save it asked for loads: nothing of it is saved or restored.
