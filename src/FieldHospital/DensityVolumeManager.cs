@@ -125,14 +125,14 @@ namespace FieldHospital
             {
                 if (currentFogDistance > minFogDistance)
                 {
-                    currentFogDistance -= fogChangeSpeed * Time.deltaTime;
+                    currentFogDistance = Mathf.Max(currentFogDistance - fogChangeSpeed * Time.deltaTime, minFogDistance);
                     densityVolume.parameters.meanFreePath = currentFogDistance;
                 }
-                else if (currentFogDistance < maxFogDistance)
-                {
-                    currentFogDistance += fogChangeSpeed * Time.deltaTime;
-                    densityVolume.parameters.meanFreePath = currentFogDistance;
-                }
+            }
+            else if (currentFogDistance < maxFogDistance)
+            {
+                currentFogDistance = Mathf.Min(currentFogDistance + fogChangeSpeed * Time.deltaTime, maxFogDistance);
+                densityVolume.parameters.meanFreePath = currentFogDistance;
             }
         }
 

@@ -257,6 +257,29 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
+        public void The_gas_fog_holds_at_its_nearest_distance_while_the_gas_flag_is_set_and_thins_back_to_its_furthest_when_cleared()
+        {
+            GameObject go = new GameObject("GasFog");
+            go.SetActive(false);
+            DensityVolumeManager manager = go.AddComponent<DensityVolumeManager>();
+            manager.densityVolume = go.AddComponent<UnityEngine.Rendering.HighDefinition.LocalVolumetricFog>();
+            manager.densityVolume.parameters.meanFreePath = 100f;
+            PlayerLoop.SetField(manager, "minFogDistance", 20f);
+            PlayerLoop.SetField(manager, "maxFogDistance", 100f);
+            PlayerLoop.SetField(manager, "fogChangeSpeed", 10f);
+            go.SetActive(true);
+            PlayerLoop.Frame();
+
+            J21to25Level.Node<GasFlagNode>(("GasEnabled", true)).Begin();
+            PlayerLoop.RunSeconds(10f);
+            Assert.Equal(20f, manager.densityVolume.parameters.meanFreePath);
+
+            J21to25Level.Node<GasFlagNode>(("GasEnabled", false)).Begin();
+            PlayerLoop.RunSeconds(10f);
+            Assert.Equal(100f, manager.densityVolume.parameters.meanFreePath);
+        }
+
+        [Fact]
         public void Open_blur_panels_show_the_stored_blur_texture_follow_its_reallocation_and_the_blur_runs_only_while_one_is_open()
         {
             Texture first = new RenderTexture(64, 64, 0);
