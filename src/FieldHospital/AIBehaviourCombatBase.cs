@@ -106,6 +106,7 @@ namespace FieldHospital
             protected void InitializeCombatData()
             {
                 HolderSlot slot = null;
+                weapon = null;
                 if(Behaviour.Soldier.ActorContaining != null)
                 {
                     slot = Behaviour.Soldier.ActorContaining.Holder.GetActorsSlot(Behaviour.Soldier);
@@ -137,6 +138,17 @@ namespace FieldHospital
 
                 attackRangeSqared = attackRange * attackRange;
 
+                string[] woundWeightsRaw = Weapons[weapon].wound_distribution_cell;
+                if (woundWeights == null || woundWeights.Length != woundWeightsRaw.Length)
+                {
+                    woundWeights = new int[woundWeightsRaw.Length];
+                }
+                for(int i = 0; i < woundWeights.Length; i++)
+                {
+                    int.TryParse(woundWeightsRaw[i], out int result);
+                    woundWeights[i] = result;
+                }
+
                 if(animationsInitialized)
                 {
                     return;
@@ -161,17 +173,6 @@ namespace FieldHospital
                 else
                 {
                     useReloadAnimation = false;
-                }
-
-                string[] woundWeightsRaw = Weapons[weapon].wound_distribution_cell;
-                if (woundWeights == null || woundWeights.Length != woundWeightsRaw.Length)
-                {
-                    woundWeights = new int[woundWeightsRaw.Length];
-                }
-                for(int i = 0; i < woundWeights.Length; i++)
-                {
-                    int.TryParse(woundWeightsRaw[i], out int result);
-                    woundWeights[i] = result;
                 }
             }
 

@@ -283,6 +283,36 @@ namespace FieldHospital.Tests
             Assert.Equal(0, J31Artillery.Taken("MAP_GasPoint"));
         }
 
+        [Fact]
+        public void A_defenders_combat_order_used_again_at_the_machine_gun_and_then_at_a_rifle_place_wounds_as_the_weapon_there_does()
+        {
+            FieldHospitalHost.Program.RiflePrefab();
+            PlayerEnemy enemy = J31Artillery.OtherPlayers();
+            ActorBuilding poi = J31Artillery.DefensivePoint(new Vector3(0, 0, 75), 2);
+            HolderSlot[] places = poi.GetComponentInChildren<POINest>().Slots.ToArray();
+            PlayerLoop.SetField(places[1], "defaultContents", "gunner");
+            ActorHuman rifleman = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            ActorHuman gunner = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            poi.Holder.ActorEnter(rifleman, places[0]);
+            poi.Holder.ActorEnter(gunner, places[1]);
+            J09World.HumanPrefab("EnemySoldier_A");
+            J09World.HumanPrefab("EnemySoldier_B");
+            ActorHuman attacker = enemy.Actors.CreateActor("enemy_soldier_t1", null, null, null, "");
+            // The order ends at once (the attacker is not attacking) and goes back to the pool, whence the next order takes it.
+            int[] WoundWeightsOfOrderFor(ActorHuman defender)
+            {
+                AIBehaviour order = player.Orders.CreateBehaviour(BehaviourType.DefendPosition, defender, null, attacker);
+                int[] weights = PlayerLoop.GetField<int[]>(PlayerLoop.GetField<System.Collections.IList>(order, "_parts")[0], "woundWeights");
+                PlayerLoop.RunSeconds(1f);
+                Assert.Null(defender.CurrentBehaviour);
+                return (int[])weights.Clone();
+            }
+            int[] Column(string weapon) => GameData.Weapons[weapon].wound_distribution_cell.Select(int.Parse).ToArray();
+            Assert.Equal(Column("rifle"), WoundWeightsOfOrderFor(rifleman));
+            Assert.Equal(Column("machine_gun"), WoundWeightsOfOrderFor(gunner));
+            Assert.Equal(Column("rifle"), WoundWeightsOfOrderFor(rifleman));
+        }
+
         // Three soldiers handed to a defensive point's loop, as the level's order node and the workers manager do.
         private List<ActorHuman> Defenders(AIBehaviourDefensivePointLoop loop, PlayerHuman owner = null)
         {
