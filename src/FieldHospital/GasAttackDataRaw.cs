@@ -16,6 +16,10 @@ namespace FieldHospital
 		public float tim;
 		public int neS;
 		public GasPoint.GasPointDataRaw[] gaP;
+		public float miF;
+		public float maF;
+		public float shC;
+		public int saC;
 
 		public GasAttackDataRaw(GasAttack data)
 		{
@@ -29,6 +33,10 @@ namespace FieldHospital
 			tim = data.timePassed;
 			neS = data.nextSalve;
 			gaP = data.GetGasPointsData();
+			miF = data.minGasFogTime;
+			maF = data.maxGasFogTime;
+			shC = data.shellCountPerSalve;
+			saC = data.salvesCount;
 		}
 	}
 }
