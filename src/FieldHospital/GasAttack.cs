@@ -55,6 +55,11 @@ namespace FieldHospital
 			cpAffected = data.cpA;
 			timePassed = data.tim;
 			nextSalve = data.neS;
+			minGasFogTime = data.miF;
+			maxGasFogTime = data.maF;
+			shellCountPerSalve = data.shC;
+			salvesCount = data.saC;
+			InitSalves(salvesCount, duration * 0.4f);
 			foreach (GasPoint.GasPointDataRaw gaPoint in data.gaP)
 			{
 				var gp = Base.ObjectPool.GetFromPool(GAS_POINT_POOL).GetComponent<GasPoint>();

@@ -313,6 +313,34 @@ namespace FieldHospital.Tests
             Assert.Equal(Column("rifle"), WoundWeightsOfOrderFor(rifleman));
         }
 
+        [Fact]
+        public void A_gas_attack_loaded_from_a_save_fires_its_further_salves_whose_fog_lasts()
+        {
+            J31Artillery.Controller(new Vector3(100, 0, 0), new Vector3(20, 2, 20));
+            J31Artillery.GasPointPrefab();
+            J31Artillery.OtherPlayers();
+            ActorHuman a = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            ActorHuman b = player.Actors.CreateActor("soldier_t1", null, null, null, "");
+            a.transform.position = new Vector3(95, 0, 0);
+            b.transform.position = new Vector3(105, 0, 5);
+            // Two salves of two shells, at 0 s and 8 s, wounding no one; the game is saved after the first.
+            GasAttackController.InitializeAttack(ArtilleryArea.ArtilleryAreaType.trenches, new WoundedWeights(), 0, false, 40f, 15f, 20f, 2, 2);
+            PlayerLoop.RunSeconds(1f);
+            ArtilleryAttackController.GetAttacksDataForSave(out Vector3[] struck, out ArtilleryAttackController.StrikeData[] queued, out string[] gas, out string[] artillery);
+            PlayerLoop.RunSeconds(45f);
+            Assert.False(GasAttackController.IsAttackInProgress);
+            int shells = 0;
+            Action<Vector3, Actor, int, ArtilleryAttackController.StrikeType> onStrike = (p, t, r, type) => { if (type == ArtilleryAttackController.StrikeType.gasPoint) shells++; };
+            Events.Gameplay.Map.OnArtilleryStrike += onStrike;
+            ArtilleryAttackController.SetCrateDataFromSave(struck, queued, gas, artillery);
+            PlayerLoop.RunSeconds(12f);
+            Events.Gameplay.Map.OnArtilleryStrike -= onStrike;
+            Assert.Equal(2, shells);
+            GasPoint[] points = UnityEngine.Object.FindObjectsOfType<GasPoint>();
+            Assert.Equal(4, points.Length);
+            Assert.All(points, g => Assert.InRange(g.Duration, 15f, 20f));
+        }
+
         // Three soldiers handed to a defensive point's loop, as the level's order node and the workers manager do.
         private List<ActorHuman> Defenders(AIBehaviourDefensivePointLoop loop, PlayerHuman owner = null)
         {
