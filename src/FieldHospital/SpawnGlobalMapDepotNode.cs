@@ -25,10 +25,11 @@ namespace FieldHospital
             if (truck != null)
             {
                 NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, this, OnFetchTruck);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotCancelTruck, this, OnCancelTruck);
             }
             else
             {
-                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, this, OnSendTruck);
+                NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotSendTruck, this, OnSendTruck);
             }
 
             
@@ -124,12 +125,13 @@ namespace FieldHospital
 
         private void OnSendTruck()
         {
-            if (Events.Gameplay.Scouting.OnLocationReached.lastParam != truck)
+            if (Events.Gameplay.Scouting.OnDepotSendTruck.lastParam1 != region || Events.Gameplay.Scouting.OnDepotSendTruck.lastParam2 != segment)
             {
                 return;
             }
 
-            truck = GlobalMapManager.FindVehicleInDepot(region, segment);
+            truck = GlobalMapManager.FindTruckOnTheWay(region, segment);
+            Save(truck);
             NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotSendTruck, (Node)this);
             NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotCancelTruck, this, OnCancelTruck);
             NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, this, OnFetchTruck);
@@ -142,9 +144,12 @@ namespace FieldHospital
                 return;
 
             truck = null;
+            ClearSavedObject();
 
             NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotCancelTruck, (Node)this);
             NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnDepotFetchTruck, (Node)this);
+            NodeThread.Current.UnsubscribeFromEvent(Events.Gameplay.Scouting.OnProductionStart, (Node)this);
+            NodeThread.Current.SubscribeToEvent(Events.Gameplay.Scouting.OnDepotSendTruck, this, OnSendTruck);
         }
 
         private void OnFetchTruck()

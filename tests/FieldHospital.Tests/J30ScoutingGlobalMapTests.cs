@@ -29,6 +29,11 @@ namespace FieldHospital.Tests
             {
                 object d = Activator.CreateInstance(destination);
                 destination.GetField("building").SetValue(d, dummyDestinations[i]);
+                // The road a depot's truck drives out to it and back by.
+                BezierSpline4PointWide road = new GameObject("DummyRoad" + i).AddComponent<BezierSpline4PointWide>();
+                PlayerLoop.SetField(road, "parts", new[] { new BezierSpline4PointWide.BezierPartWide((Vector5)new Vector3(-80, 0, 0), new Vector3(-80, 0, 30), new Vector3(-80, 0, 60), (Vector5)new Vector3(-80, 0, 90)) });
+                destination.GetField("splineOut").SetValue(d, road);
+                destination.GetField("splineIn").SetValue(d, road);
                 destinations.SetValue(d, i);
             }
             PlayerLoop.SetField(manager, "dummyDestinations", destinations);
@@ -325,6 +330,125 @@ namespace FieldHospital.Tests
             RTSCamera.ToggleCustomState("GlobalMap");
             PlayerLoop.Frame();
             Assert.False(GlobalMapManager.IsActive);
+        }
+
+        // A level graph: a depot node spawns its depot on the map; when the truck sent to it starts production or is fetched, the graph goes on.
+        private const string DepotGraph = @"{
+  ""nodes"": [
+    { ""type"": ""SpawnGlobalMapDepotNode"", ""name"": ""mill_depot"", ""values"": [ { ""key"": ""name"", ""value"": ""Depot"" }, { ""key"": ""description"", ""value"": ""d"" }, { ""key"": ""region"", ""value"": ""North"" }, { ""key"": ""segment"", ""value"": ""Mill"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""producing"", ""values"": [ { ""key"": ""scenario"", ""value"": ""producing"" } ] },
+    { ""type"": ""SetScenarioToLoadNode"", ""name"": ""fetched"", ""values"": [ { ""key"": ""scenario"", ""value"": ""fetched"" } ] }
+  ],
+  ""links"": [
+    { ""from"": ""mill_depot"", ""output"": ""OnProductionStart"", ""to"": ""producing"", ""input"": ""in"" },
+    { ""from"": ""mill_depot"", ""output"": ""OnTruckFetch"", ""to"": ""fetched"", ""input"": ""in"" }
+  ],
+  ""start"": [ ""mill_depot"" ]
+}";
+
+        // The host's level with the depot graph as its level graph, the global map with the road to and from its camp,
+        // and the truck prefab; a save loads this scene back.
+        private static void DepotLevel()
+        {
+            PlayerLoop.Reset();
+            PlayersManager.FlushPlayers();
+            J05Level.Graph("J30Depot", DepotGraph);
+            Singleton<GameSave>.Instance.AssignWorker(new FHGameSaveWorker());
+            PlayerLoop.RegisterScene("Level", () =>
+            {
+                FieldHospitalHost.Program.BuildLevelScene();
+                GameObject truck = FieldHospitalHost.Program.AmbulancePrefab();
+                truck.AddComponent<ActorSideDataScout>();
+                ObjectPool.RegisterPrefab("Truck", truck);
+                J30Map.Build((ActorBuilding)null);
+            });
+            TempData.SetString("LevelToLoad", "J30Depot");
+            SceneLoader.LoadScene("Level");
+            PlayerLoop.Run(5);
+        }
+
+        // Runs the game until the graph goes on (300 seconds at most) and says where it went; the level to load is the level again.
+        private static string RunUntilTheGraphGoesOn()
+        {
+            for (int s = 0; s < 30 && TempData.GetString("LevelToLoad") == "J30Depot"; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+            }
+            string next = TempData.GetString("LevelToLoad");
+            TempData.SetString("LevelToLoad", "J30Depot");
+            return next;
+        }
+
+        // Saves the game to a slot and loads it back. Unity's JSON writes a truck's unset mission as an empty string;
+        // the host's keeps it null, which the scout data can't read back.
+        private static void SaveAndLoad()
+        {
+            foreach (ActorVehicle truck in GlobalMapManager.Instance.TrucksOnGlobalMap.Keys)
+            {
+                truck.GetSideData<ActorSideDataScout>().RemoveCurrentMission();
+            }
+            GameSave.SaveGameState("j30_depot");
+            GameSave.LoadGameState("j30_depot");
+            J05Level.RunWhile(() => GameSave.LoadPending);
+        }
+
+        [Fact]
+        public void The_depot_node_hears_the_truck_sent_to_its_depot_start_production()
+        {
+            DepotLevel();
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Assert.Equal("producing", RunUntilTheGraphGoesOn());
+        }
+
+        [Fact]
+        public void After_a_save_and_load_the_depot_node_still_knows_its_truck_and_hears_it_fetched()
+        {
+            DepotLevel();
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Assert.Equal("producing", RunUntilTheGraphGoesOn());
+            SaveAndLoad();
+            Events.Gameplay.Scouting.OnDepotFetchTruck.Invoke("North", "Mill");
+            Assert.Equal("fetched", TempData.GetString("LevelToLoad"));
+        }
+
+        [Fact]
+        public void A_depot_node_hears_the_truck_sent_after_the_first_was_called_back_on_its_way()
+        {
+            DepotLevel();
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Events.Gameplay.Scouting.OnDepotCancelTruck.Invoke("North", "Mill");
+            for (int s = 0; s < 30 && GlobalMapManager.CountTrucksInUse() > 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+            }
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Assert.Equal("producing", RunUntilTheGraphGoesOn());
+        }
+
+        [Fact]
+        public void A_depot_node_loaded_before_any_truck_was_sent_hears_the_first_truck_sent()
+        {
+            DepotLevel();
+            SaveAndLoad();
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Assert.Equal("producing", RunUntilTheGraphGoesOn());
+        }
+
+        [Fact]
+        public void A_depot_node_loaded_with_its_truck_at_work_hears_it_called_back_and_the_next_truck_sent()
+        {
+            DepotLevel();
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Assert.Equal("producing", RunUntilTheGraphGoesOn());
+            SaveAndLoad();
+            Events.Gameplay.Scouting.OnDepotCancelTruck.Invoke("North", "Mill");
+            SaveAndLoad();
+            for (int s = 0; s < 30 && GlobalMapManager.CountTrucksInUse() > 0; s++)
+            {
+                PlayerLoop.RunSeconds(10f);
+            }
+            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
+            Assert.Equal("producing", RunUntilTheGraphGoesOn());
         }
     }
 }
