@@ -78,6 +78,7 @@ namespace FieldHospital
 			public StringIntPair[] reg;
 			public GlobalMapManager.GlobalMapDepot[] dpt;
 			public GlobalMapManager.GlobalMapLootingLocation[] lot;
+			public bool[] lotA;
 			public LevelGameSaveContainer.TrainShipmentData tSD;
 			public float[] tIS;
 			public StringFloatPair[] dpQCd;
@@ -111,7 +112,7 @@ namespace FieldHospital
 				MonoSingleton<GameFlowManager>.Instance.GetQuestDataForSave(out qst);
 			
 				// Maps
-				GlobalMapManager.Serialize(out fMs, out reg, out dpt, out lot);
+				GlobalMapManager.Serialize(out fMs, out reg, out dpt, out lot, out lotA);
 
 				// Trench manager
 				if (MonoSingleton<TrenchIdleSoldiersManager>.Exists)
@@ -163,7 +164,7 @@ namespace FieldHospital
 			Worker.FindContainer<FSMGameSaveContainer>().LevelToLoad = data.lvl;
 
 			// Maps
-			GlobalMapManager.Deserialize(data.fMs, data.reg, data.dpt, data.lot);
+			GlobalMapManager.Deserialize(data.fMs, data.reg, data.dpt, data.lot, data.lotA);
 			
 			// Trench manager
 			if (MonoSingleton<TrenchIdleSoldiersManager>.Exists)

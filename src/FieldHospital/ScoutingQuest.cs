@@ -1194,7 +1194,7 @@ namespace FieldHospital
             return null;
         }
 
-        public static void Serialize(out ScoutingQuest[] missions, out StringIntPair[] regionStates, out GlobalMapDepot[] depots, out GlobalMapLootingLocation[] lootingLocations)
+        public static void Serialize(out ScoutingQuest[] missions, out StringIntPair[] regionStates, out GlobalMapDepot[] depots, out GlobalMapLootingLocation[] lootingLocations, out bool[] lootingAvailable)
         {
             if (MonoSingleton<GlobalMapManager>.Instance == null)
             {
@@ -1202,12 +1202,14 @@ namespace FieldHospital
                 regionStates = new StringIntPair[0];
                 depots = new GlobalMapDepot[0];
                 lootingLocations = new GlobalMapLootingLocation[0];
+                lootingAvailable = new bool[0];
                 return;
             }
 
             missions = MonoSingleton<GlobalMapManager>.Instance.finishedMission.ToArray();
             depots = MonoSingleton<GlobalMapManager>.Instance.depots.ToArray();
             lootingLocations = MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Keys.ToArray();
+            lootingAvailable = MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Values.ToArray();
             regionStates = new StringIntPair[MonoSingleton<GlobalMapManager>.Instance._regions.Length];
 
             for (int i = 0; i < regionStates.Length; i++)
@@ -1216,7 +1218,7 @@ namespace FieldHospital
             }
         }
 
-        public static void Deserialize(ScoutingQuest[] missions, StringIntPair[] regionStates, GlobalMapDepot[] depots, GlobalMapLootingLocation[] lootingLocations)
+        public static void Deserialize(ScoutingQuest[] missions, StringIntPair[] regionStates, GlobalMapDepot[] depots, GlobalMapLootingLocation[] lootingLocations, bool[] lootingAvailable)
         {
             if (MonoSingleton<GlobalMapManager>.Instance == null)
             {
@@ -1227,9 +1229,10 @@ namespace FieldHospital
             MonoSingleton<GlobalMapManager>.Instance.AllMissions.AddRange(missions);
 
             MonoSingleton<GlobalMapManager>.Instance.depots.AddRange(depots);
-            foreach (GlobalMapLootingLocation loc in lootingLocations)
+            for (int i = 0; i < lootingLocations.Length; i++)
             {
-                MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Add(loc, true);
+                // A save made before availability was kept brings every location back available.
+                MonoSingleton<GlobalMapManager>.Instance.lootingLocations.Add(lootingLocations[i], lootingAvailable == null || i >= lootingAvailable.Length || lootingAvailable[i]);
             }
             
 

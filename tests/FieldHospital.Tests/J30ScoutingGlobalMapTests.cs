@@ -450,5 +450,18 @@ namespace FieldHospital.Tests
             Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
             Assert.Equal("producing", RunUntilTheGraphGoesOn());
         }
+    
+        [Fact]
+        public void A_looting_location_a_squad_is_on_its_way_to_stays_unavailable_after_a_save_and_load()
+        {
+            DepotLevel();
+            GlobalMapManager.SpawnLootingLocation(new GlobalMapManager.GlobalMapLootingLocation("Barn", "b", "North", "Farm", 10, 20, 0, 0, 0, 0));
+            GlobalMapManager.SpawnLootingLocation(new GlobalMapManager.GlobalMapLootingLocation("Mill", "m", "North", "Mill", 5, 0, 0, 0, 0, 0));
+            GlobalMapManager.MarkLocationAvailable("North", "Farm", false);
+            SaveAndLoad();
+            Assert.True(GlobalMapManager.TryFindLootIn("North", "Farm", out _));
+            Assert.False(GlobalMapManager.IsLocationAvailable("North", "Farm"));
+            Assert.True(GlobalMapManager.IsLocationAvailable("North", "Mill"));
+        }
     }
 }
