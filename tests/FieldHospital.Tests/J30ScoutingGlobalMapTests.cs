@@ -383,10 +383,6 @@ namespace FieldHospital.Tests
         // the host's keeps it null, which the scout data can't read back.
         private static void SaveAndLoad()
         {
-            foreach (ActorVehicle truck in GlobalMapManager.Instance.TrucksOnGlobalMap.Keys)
-            {
-                truck.GetSideData<ActorSideDataScout>().RemoveCurrentMission();
-            }
             GameSave.SaveGameState("j30_depot");
             GameSave.LoadGameState("j30_depot");
             J05Level.RunWhile(() => GameSave.LoadPending);

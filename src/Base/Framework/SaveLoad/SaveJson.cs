@@ -59,6 +59,12 @@ namespace Base
                     typeInfo.Properties.Add(property);
                 }
             }
+            // Unity writes a null string as an empty one.
+            foreach (var property in typeInfo.Properties.Where(p => p.PropertyType == typeof(string) && p.Get != null))
+            {
+                var get = property.Get;
+                property.Get = owner => get(owner) ?? "";
+            }
             if (typeInfo.CreateObject == null && !typeInfo.Type.IsAbstract && !typeInfo.Type.IsInterface)
             {
                 var type = typeInfo.Type;
