@@ -379,21 +379,12 @@ namespace FieldHospital.Tests
             return next;
         }
 
-        // Saves the game to a slot and loads it back. Unity's JSON writes a truck's unset mission as an empty string;
-        // the host's keeps it null, which the scout data can't read back.
+        // Saves the game to a slot and loads it back.
         private static void SaveAndLoad()
         {
             GameSave.SaveGameState("j30_depot");
             GameSave.LoadGameState("j30_depot");
             J05Level.RunWhile(() => GameSave.LoadPending);
-        }
-
-        [Fact]
-        public void The_depot_node_hears_the_truck_sent_to_its_depot_start_production()
-        {
-            DepotLevel();
-            Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
-            Assert.Equal("producing", RunUntilTheGraphGoesOn());
         }
 
         [Fact]
@@ -446,7 +437,7 @@ namespace FieldHospital.Tests
             Events.Gameplay.Scouting.OnDepotSendTruck.Invoke("North", "Mill");
             Assert.Equal("producing", RunUntilTheGraphGoesOn());
         }
-    
+
         [Fact]
         public void A_looting_location_a_squad_is_on_its_way_to_stays_unavailable_after_a_save_and_load()
         {

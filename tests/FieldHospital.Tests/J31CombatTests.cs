@@ -252,8 +252,8 @@ namespace FieldHospital.Tests
             Assert.Equal(4 - 4 / spawners, attackers.Count(a => a.transform.position.x > 150));
         }
 
-        [Fact]
-        public void A_gas_attack_fires_gas_shells_whose_fog_wounds_the_soldiers_in_it_and_then_ends()
+        // The artillery controller over the trenches, the gas point prefab and two soldiers in the area.
+        private (ActorHuman, ActorHuman) GasAreaWithTwoSoldiers()
         {
             J31Artillery.Controller(new Vector3(100, 0, 0), new Vector3(20, 2, 20));
             J31Artillery.GasPointPrefab();
@@ -262,6 +262,13 @@ namespace FieldHospital.Tests
             ActorHuman b = player.Actors.CreateActor("soldier_t1", null, null, null, "");
             a.transform.position = new Vector3(95, 0, 0);
             b.transform.position = new Vector3(105, 0, 5);
+            return (a, b);
+        }
+
+        [Fact]
+        public void A_gas_attack_fires_gas_shells_whose_fog_wounds_the_soldiers_in_it_and_then_ends()
+        {
+            (ActorHuman a, ActorHuman b) = GasAreaWithTwoSoldiers();
             int finished = 0;
             Action onFinished = () => finished++;
             Events.Gameplay.Map.OnGasAttackFinished += onFinished;
@@ -316,13 +323,7 @@ namespace FieldHospital.Tests
         [Fact]
         public void A_gas_attack_loaded_from_a_save_fires_its_further_salves_whose_fog_lasts()
         {
-            J31Artillery.Controller(new Vector3(100, 0, 0), new Vector3(20, 2, 20));
-            J31Artillery.GasPointPrefab();
-            J31Artillery.OtherPlayers();
-            ActorHuman a = player.Actors.CreateActor("soldier_t1", null, null, null, "");
-            ActorHuman b = player.Actors.CreateActor("soldier_t1", null, null, null, "");
-            a.transform.position = new Vector3(95, 0, 0);
-            b.transform.position = new Vector3(105, 0, 5);
+            GasAreaWithTwoSoldiers();
             // Two salves of two shells, at 0 s and 8 s, wounding no one; the game is saved after the first.
             GasAttackController.InitializeAttack(ArtilleryArea.ArtilleryAreaType.trenches, new WoundedWeights(), 0, false, 40f, 15f, 20f, 2, 2);
             PlayerLoop.RunSeconds(1f);

@@ -222,7 +222,7 @@ namespace FieldHospital.Tests
         }
 
         [Fact]
-        public void A_gas_flag_thickens_the_gas_fog_and_starts_half_its_clouds_and_clearing_the_flag_stops_them()
+        public void A_gas_flag_thickens_the_gas_fog_to_its_nearest_and_starts_half_its_clouds_and_clearing_the_flag_stops_them_and_thins_the_fog_back()
         {
             GameObject go = new GameObject("GasFog");
             go.SetActive(false);
@@ -250,31 +250,12 @@ namespace FieldHospital.Tests
             Assert.InRange(clouds.Count(c => c.isPlaying), 1, 2);
             Assert.False(clouds[3].isPlaying);
             Assert.InRange(manager.densityVolume.parameters.meanFreePath, 65f, 75f);
+            PlayerLoop.RunSeconds(7f);
+            Assert.Equal(20f, manager.densityVolume.parameters.meanFreePath);
 
             J21to25Level.Node<GasFlagNode>(("GasEnabled", false)).Begin();
             PlayerLoop.Frame();
             Assert.DoesNotContain(clouds, c => c.isPlaying);
-        }
-
-        [Fact]
-        public void The_gas_fog_holds_at_its_nearest_distance_while_the_gas_flag_is_set_and_thins_back_to_its_furthest_when_cleared()
-        {
-            GameObject go = new GameObject("GasFog");
-            go.SetActive(false);
-            DensityVolumeManager manager = go.AddComponent<DensityVolumeManager>();
-            manager.densityVolume = go.AddComponent<UnityEngine.Rendering.HighDefinition.LocalVolumetricFog>();
-            manager.densityVolume.parameters.meanFreePath = 100f;
-            PlayerLoop.SetField(manager, "minFogDistance", 20f);
-            PlayerLoop.SetField(manager, "maxFogDistance", 100f);
-            PlayerLoop.SetField(manager, "fogChangeSpeed", 10f);
-            go.SetActive(true);
-            PlayerLoop.Frame();
-
-            J21to25Level.Node<GasFlagNode>(("GasEnabled", true)).Begin();
-            PlayerLoop.RunSeconds(10f);
-            Assert.Equal(20f, manager.densityVolume.parameters.meanFreePath);
-
-            J21to25Level.Node<GasFlagNode>(("GasEnabled", false)).Begin();
             PlayerLoop.RunSeconds(10f);
             Assert.Equal(100f, manager.densityVolume.parameters.meanFreePath);
         }
